@@ -1,0 +1,15 @@
+using Avalonia.Controls;
+
+namespace BrasaVik.UI.Views.Settings;
+
+public partial class HandsFreeSettingsView : UserControl
+{
+    /// <summary>
+    /// Layout and bindings come from the paired markup file, not code.
+    /// </summary>
+    public HandsFreeSettingsView()
+    {
+        // Must run first; controls from markup don't exist until it does.
+        InitializeComponent();
+    }
+}

@@ -1,0 +1,30 @@
+using System;
+using Avalonia.Controls;
+using Avalonia.Input.Platform;
+using Avalonia.Interactivity;
+using Avalonia.Markup.Xaml;
+
+namespace BrasaVik.UI.Views.Settings;
+
+public partial class HistoryDetailDrawer : UserControl
+{
+    public HistoryDetailDrawer()
+    {
+        InitializeComponent();
+    }
+
+    private async void OnPaneTapped(object? sender, RoutedEventArgs e)
+    {
+        // Handles taps anywhere in the pane, so only buttons styled "copy-icon" that carry
+        // non-empty string text in Tag copy anything.
+        if (e.Source is Button { Classes: var classes } button && classes.Contains("copy-icon")
+            && button.Tag is string content && !string.IsNullOrEmpty(content))
+        {
+            // Clipboard comes from the hosting top level, which is absent when the drawer is
+            // detached; the copy is then skipped silently.
+            var clipboard = TopLevel.GetTopLevel(this)?.Clipboard;
+            if (clipboard is not null)
+                await clipboard.SetTextAsync(content);
+        }
+    }
+}

@@ -1,0 +1,7 @@
+namespace BrasaVik.Abstractions.Settings;
+
+/// <summary>
+/// Result of converting to or from private sync, with the number of changes still to send
+/// and optional detail.
+/// </summary>
+public sealed record PrivateSyncConversionResult(PrivateSyncConversionOutcome Outcome, int RemainingChanges = 0, string? Detail = null);

@@ -1,0 +1,9 @@
+namespace BrasaVik.Abstractions.Settings;
+
+/// <summary>Controller cycle classification.</summary>
+public enum SyncCycleKind
+{
+    Full,
+    PushOnly,
+    PullTargeted,
+}

@@ -1,0 +1,9 @@
+namespace BrasaVik.Abstractions.Workspaces;
+
+public enum WorkspaceEntryCategory
+{
+    ToneAdjustment,
+    OutputStyle,
+    DomainContext,
+    CustomInstruction
+}

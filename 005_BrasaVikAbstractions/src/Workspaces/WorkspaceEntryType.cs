@@ -1,0 +1,7 @@
+namespace BrasaVik.Abstractions.Workspaces;
+
+public enum WorkspaceEntryType
+{
+    Text,
+    File
+}
