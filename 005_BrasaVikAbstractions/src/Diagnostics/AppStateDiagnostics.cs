@@ -1,3 +1,5 @@
+using BrasaVik.Abstractions.SystemIntegration;
+
 namespace BrasaVik.Abstractions.Diagnostics;
 
 public sealed record AppStateDiagnostics

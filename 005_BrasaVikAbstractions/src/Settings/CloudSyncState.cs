@@ -6,10 +6,10 @@ namespace BrasaVik.Abstractions.Settings;
 public enum CloudSyncState
 {
     Disabled,
-    Syncing,
-    Synced,
-    EncryptionPending,
-    LinkingDevice,
+    Initializing,
+    Active,
+    Paused,
+    Linking,
     AuthExpired,
-    Failing
+    ServerUnreachable
 }

@@ -33,6 +33,9 @@ public enum SyncCycleKind
 
     /// <summary>Device-discovery recovery first, then normal sync work.</summary>
     DeviceLinking,
+
+    /// <summary>Started by the user (sync now).</summary>
+    Manual,
 }
 
 /// <summary>

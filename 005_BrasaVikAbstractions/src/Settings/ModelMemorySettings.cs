@@ -1,21 +1,6 @@
 namespace BrasaVik.Abstractions.Settings;
 
 /// <summary>
-/// When a local (on-device) model is unloaded from memory between uses.
-/// </summary>
-public enum ModelMemoryStrategy
-{
-    /// <summary>Keep the model loaded for the lifetime of the app (fastest repeat dictations, highest steady memory use).</summary>
-    AlwaysKeepLoaded,
-
-    /// <summary>Unload the model after a period with no dictation (balances speed and memory).</summary>
-    AutoUnload,
-
-    /// <summary>Unload the model as soon as each dictation finishes (lowest steady memory use, pays a load cost every dictation).</summary>
-    UnloadImmediately
-}
-
-/// <summary>
 /// Settings for local model memory management.
 /// </summary>
 public class ModelMemorySettings

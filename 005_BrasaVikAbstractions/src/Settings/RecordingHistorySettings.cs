@@ -5,6 +5,9 @@ namespace BrasaVik.Abstractions.Settings;
 /// </summary>
 public enum HistoryRetention
 {
+    /// <summary>Never delete automatically — records are kept until manually removed.</summary>
+    Forever,
+
     /// <summary>1 day.</summary>
     OneDay,
 
@@ -21,10 +24,7 @@ public enum HistoryRetention
     SixMonths,
 
     /// <summary>365 days.</summary>
-    OneYear,
-
-    /// <summary>Never delete automatically — records are kept until manually removed.</summary>
-    Forever
+    OneYear
 }
 
 /// <summary>Extensions on <see cref="HistoryRetention"/>.</summary>

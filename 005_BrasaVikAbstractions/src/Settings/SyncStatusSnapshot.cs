@@ -1,12 +1,12 @@
 namespace BrasaVik.Abstractions.Settings;
 
 /// <summary>
-/// Immutable snapshot of one sync pass; a fresh instance starts Idle, with privacy Off, zero counts
+/// Immutable snapshot of one sync pass; a fresh instance starts Disabled, with privacy Unknown, zero counts
 /// and empty detail lists.
 /// </summary>
 public sealed record SyncStatusSnapshot
 {
-    public CloudSyncState State { get; init; } = CloudSyncState.Idle;
+    public CloudSyncState State { get; init; } = CloudSyncState.Disabled;
 
     /// <summary>
     /// Null until a sync succeeds; compare with LastAttemptUtc to tell whether the latest attempt
@@ -58,5 +58,5 @@ public sealed record SyncStatusSnapshot
     /// </summary>
     public DateTime? IdentitySwitchAtUtc { get; init; }
 
-    public SyncPrivacyMode PrivacyMode { get; init; } = SyncPrivacyMode.Off;
+    public SyncPrivacyMode PrivacyMode { get; init; } = SyncPrivacyMode.Unknown;
 }

@@ -72,3 +72,26 @@ public sealed record BundleImportSummary(
     int VocabularyAdded,
     int Skipped,
     IReadOnlyList<string> Warnings);
+
+/// <summary>
+/// What a bundle file holds, read before import. Valid is false when the file could not be read.
+/// </summary>
+public sealed record BundlePreview(
+    bool Valid,
+    int GroupCount,
+    int MappingCount,
+    int FavoriteCount,
+    int VocabularyCount,
+    string? SourcePlatform,
+    string CurrentPlatform,
+    IReadOnlyList<string> Warnings)
+{
+    /// <summary>Favorites are per-OS, so ones exported on another platform may not match apps here.</summary>
+    public bool FavoritesCrossPlatform =>
+        SourcePlatform != null && !string.Equals(SourcePlatform, CurrentPlatform, StringComparison.OrdinalIgnoreCase);
+}
+
+/// <summary>
+/// Which parts of a bundle the user chose to import.
+/// </summary>
+public sealed record BundleImportSelection(bool Commands, bool Favorites, bool Vocabulary);

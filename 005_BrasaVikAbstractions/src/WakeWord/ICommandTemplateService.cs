@@ -11,5 +11,5 @@ public interface ICommandTemplateService
     /// Creates a ready-to-save CommandMapping from a template, assigned to
     /// the provided group.
     /// </summary>
-    CommandMapping Instantiate(CommandTemplate template, Guid? groupId);
+    CommandMapping Instantiate(CommandTemplate template, Guid? groupId = null);
 }
