@@ -34,7 +34,7 @@ public class AudioCaptureService : IAudioCaptureService
         // Only a single default device is reported.
         var devices = new List<AudioDevice>
         {
-            new("default", "Default Microphone", isDefault: true)
+            new("default", "Default Microphone", IsDefault: true)
         };
         return Task.FromResult<IReadOnlyList<AudioDevice>>(devices);
     }

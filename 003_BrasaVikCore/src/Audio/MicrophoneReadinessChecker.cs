@@ -78,11 +78,11 @@ public sealed class MicrophoneReadinessChecker
 
                 // FixApplied leaves the warning and the strike count in place, since the device
                 // needed repair.
-                if (state.Availability is MicrophoneAvailability.Healthy or MicrophoneAvailability.FixApplied)
+                if (state.Availability is MicrophoneAvailability.Ok or MicrophoneAvailability.FixApplied)
                 {
                     // Condition cleared — a Healthy preflight forgets this device's warning so a
                     // future mute is reported again, and resets the silent-strike streak.
-                    if (state.Availability == MicrophoneAvailability.Healthy)
+                    if (state.Availability == MicrophoneAvailability.Ok)
                     {
                         _warned.Remove(deviceName);
                         _silentStrikes.Remove(deviceName);
@@ -197,7 +197,7 @@ public sealed class MicrophoneReadinessChecker
                 MicrophoneAvailability.CaptureUnusable,
                 deviceName,
                 AudioInputUnavailableSource.Dictation,
-                canAutoFix: false));
+                CanAutoFix: false));
         }
         catch (Exception ex)
         {

@@ -11,4 +11,5 @@ public interface IAudioDeviceEnumerator
     Task<AudioDevice?> GetDefaultInputDeviceAsync();
     void RefreshDeviceCache();
     Task<bool> ForceRefreshDeviceCacheAsync();
+    Task<IReadOnlyList<AudioDevice>> EnumerateDevicesAsync() => GetInputDevicesAsync();
 }
