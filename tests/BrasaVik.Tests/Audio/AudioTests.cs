@@ -1,0 +1,166 @@
+using System.Collections.Concurrent;
+using System.Diagnostics;
+using System.Runtime.InteropServices;
+using BrasaVik.Abstractions.Settings;
+using BrasaVik.Core.Audio;
+using Concentus;
+using Concentus.Oggfile;
+using Microsoft.Extensions.Logging.Abstractions;
+
+namespace BrasaVik.Tests.Audio;
+
+/// <summary>
+/// Points ALSA at the microphone stand-in (stubs/alsa/asound.conf) before PortAudio starts, and feeds its
+/// FIFO at real-time pace (16 kHz mono S16_LE): queued speech, otherwise silence.
+/// </summary>
+public sealed class AlsaMicFixture : IDisposable
+{
+    [DllImport("libc")] private static extern int setenv(string name, string value, int overwrite);
+    [DllImport("libc")] private static extern int mkfifo(string path, uint mode);
+
+    private const int Chunk = 3200; // 100 ms
+    private readonly ConcurrentQueue<byte[]> _queue = new();
+    private readonly FileStream _fifo;
+    private volatile bool _stop;
+
+    public string Dir { get; } = Directory.CreateTempSubdirectory("brasavik-audio").FullName;
+
+    public AlsaMicFixture()
+    {
+        var repo = AppContext.BaseDirectory;
+        while (!File.Exists(Path.Combine(repo, "stubs/alsa/asound.conf"))) repo = Path.GetDirectoryName(repo)!;
+        var fifo = Path.Combine(Dir, "mic.raw");
+        Assert.Equal(0, mkfifo(fifo, 0x180));
+        setenv("ALSA_CONFIG_PATH", "/usr/share/alsa/alsa.conf:" + Path.Combine(repo, "stubs/alsa/asound.conf"), 1);
+        setenv("BRASAVIK_MIC_RAW", fifo, 1);
+        _fifo = new FileStream(fifo, FileMode.Open, FileAccess.ReadWrite, FileShare.ReadWrite, 1);
+        new Thread(Feed) { IsBackground = true }.Start();
+    }
+
+    public void Speak(byte[] pcm)
+    {
+        for (var i = 0; i < pcm.Length; i += Chunk)
+        {
+            var c = new byte[Chunk];
+            Array.Copy(pcm, i, c, 0, Math.Min(Chunk, pcm.Length - i));
+            _queue.Enqueue(c);
+        }
+    }
+
+    private void Feed()
+    {
+        var silence = new byte[Chunk];
+        while (!_stop)
+        {
+            _fifo.Write(_queue.TryDequeue(out var c) ? c : silence);
+            _fifo.Flush();
+            Thread.Sleep(100);
+        }
+    }
+
+    public void Dispose()
+    {
+        _stop = true;
+        Directory.Delete(Dir, true);
+    }
+}
+
+public class AudioTests(AlsaMicFixture mic) : IClassFixture<AlsaMicFixture>
+{
+    private sealed class Paths(string dir) : IStoragePathResolver
+    {
+        public string RecordingsDirectory => dir;
+        public string ModelsDirectory => dir;
+        public string AppDataDirectory => dir;
+        public string ResolveRecordingPath(string relativePath) => Path.Combine(dir, relativePath);
+        public void Reload(StorageSettings storage) { }
+        public string ValidatePath(string path) => path;
+    }
+
+    private static byte[] Speech(string text)
+    {
+        var raw = Path.GetTempFileName();
+        var p = Process.Start("bash", ["-c", $"espeak-ng --stdout \"{text}\" | sox -t wav - -r 16000 -c 1 -b 16 -e signed-integer -t raw {raw}"]);
+        p.WaitForExit();
+        var pcm = File.ReadAllBytes(raw);
+        File.Delete(raw);
+        Assert.True(pcm.Length > 16000, "espeak-ng/sox produced no speech");
+        return pcm;
+    }
+
+    // RMS per window of `window` samples, over 16-bit little-endian PCM.
+    private static double[] Envelope(short[] s, int window) =>
+        Enumerable.Range(0, s.Length / window)
+            .Select(w => Math.Sqrt(s.Skip(w * window).Take(window).Average(x => (double)x * x)) / 32768).ToArray();
+
+    private static short[] Samples(byte[] pcm) => MemoryMarshal.Cast<byte, short>(pcm).ToArray();
+
+    [Fact]
+    public async Task Capture_delivers_spoken_phrase_with_speech_energy()
+    {
+        var speech = Speech("Please write down this short dictation test.");
+        var expectedLoud = Envelope(Samples(speech), 1600).Count(r => r > 0.05);
+        var captured = new List<byte>();
+        float maxLevel = 0;
+        using var capture = new AudioCaptureService(NullLogger<AudioCaptureService>.Instance,
+            new PortAudioCaptureDriver(NullLogger<PortAudioCaptureDriver>.Instance));
+        capture.AudioDataAvailable += (_, e) => { lock (captured) captured.AddRange(e.PcmData.ToArray()); };
+        capture.AudioLevelChanged += (_, e) => maxLevel = Math.Max(maxLevel, e.Level);
+
+        await capture.StartCaptureAsync();
+        Assert.True(capture.IsCapturing);
+        mic.Speak(speech);
+        int Loud() { lock (captured) return Envelope(Samples(captured.ToArray()), 1600).Count(r => r > 0.05); }
+        var sw = Stopwatch.StartNew();
+        while (Loud() < expectedLoud * 0.8 && sw.Elapsed < TimeSpan.FromSeconds(30)) await Task.Delay(200);
+        await capture.StopCaptureAsync();
+
+        Assert.False(capture.IsCapturing);
+        Assert.InRange(Loud(), (int)(expectedLoud * 0.8), expectedLoud + 2);
+        Assert.True(maxLevel > 0.05f, $"level peaked at {maxLevel}");
+    }
+
+    [Fact]
+    public async Task Recording_saves_as_ogg_opus_and_reads_back()
+    {
+        var speech = Speech("The meeting starts at nine tomorrow.");
+        var rel = new AudioRecordingSaver(new Paths(mic.Dir), NullLogger<AudioRecordingSaver>.Instance).Save(Guid.NewGuid(), speech);
+        var path = Path.Combine(mic.Dir, rel!);
+        var file = File.ReadAllBytes(path);
+        Assert.Equal("OggS", System.Text.Encoding.ASCII.GetString(file, 0, 4));
+
+        var decoded = new List<short>();
+        using (var fs = File.OpenRead(path))
+        using (var decoder = OpusCodecFactory.CreateDecoder(16000, 1))
+        {
+            var reader = new OpusOggReadStream(decoder, fs);
+            while (reader.HasNextPacket) decoded.AddRange(reader.DecodeNextPacket() ?? []);
+        }
+        var original = Samples(speech);
+        Assert.InRange(decoded.Count, original.Length - 320, original.Length + 960);
+
+        // The loudness envelope survives the codec (the saver normalizes, so compare shape, not level).
+        var a = Envelope(original, 320);
+        var b = Envelope(decoded.ToArray(), 320).Take(a.Length).ToArray();
+        double ma = a.Average(), mb = b.Average();
+        var corr = a.Zip(b).Sum(p => (p.First - ma) * (p.Second - mb))
+                   / Math.Sqrt(a.Sum(x => (x - ma) * (x - ma)) * b.Sum(x => (x - mb) * (x - mb)));
+        Assert.True(corr > 0.9, $"envelope correlation {corr:F3}");
+
+        using var playback = new AudioPlaybackService(NullLogger<AudioPlaybackService>.Instance);
+        var done = new TaskCompletionSource();
+        playback.PlaybackCompleted += () => done.TrySetResult();
+        await playback.PlayFileAsync(path);
+        await done.Task.WaitAsync(TimeSpan.FromSeconds(30));
+        Assert.False(playback.IsPlaying);
+    }
+
+    [Fact]
+    public async Task Enumeration_lists_the_stand_in_microphone()
+    {
+        using var enumerator = new PortAudioDeviceEnumerator(NullLogger<PortAudioDeviceEnumerator>.Instance);
+        var devices = await enumerator.GetInputDevicesAsync();
+        Assert.Contains(devices, d => d is { Id: "default", Name: "default", IsDefault: true });
+        Assert.Equal("default", (await enumerator.GetDefaultInputDeviceAsync())?.Name);
+    }
+}
