@@ -1124,7 +1124,7 @@ public partial class App : Application
         if (settings.UiLanguage is null)
         {
             settings.UiLanguage = JsonLocalizationService.DetectOsLanguage();
-            settingsService.SaveSync(settings, "App", SettingsChangeKind.Localization, "InitializeLocalization");
+            settingsService.SaveSync(settings, "App", SettingsChangeKind.UiLanguage, "InitializeLocalization");
             Serilog.Log.Information("Auto-detected UI language: {Language}", settings.UiLanguage);
         }
 

@@ -770,7 +770,7 @@ public partial class SettingsViewModel : ViewModelBase
             return;
 
         var switchOutcome = await _deviceEnvironmentSwitcher.ApplyEnvironmentChangeAsync(settings, newApiEnv);
-        if (switchOutcome == DeviceEnvironmentSwitchOutcome.Success)
+        if (switchOutcome == DeviceEnvironmentSwitchOutcome.Applied)
         {
             General.NotifyEnvironmentChanged(newApiEnv);
             return;
@@ -834,7 +834,7 @@ public partial class SettingsViewModel : ViewModelBase
 
         // When provider mode changes, re-sync platform catalog (new mode may have different
         // model availability — e.g., Claude-only mode has Anthropic models that need re-adding)
-        if (changeKind.HasFlag(SettingsChangeKind.Llm) || changeKind.HasFlag(SettingsChangeKind.Provider))
+        if (changeKind.HasFlag(SettingsChangeKind.LlmProvider) || changeKind.HasFlag(SettingsChangeKind.Provider))
         {
             try
             {
@@ -862,7 +862,7 @@ public partial class SettingsViewModel : ViewModelBase
 
         // Notify model lifecycle manager of settings change (LLM, ASR, model memory or storage), so backends
         // detect provider mode changes and adopt the new backend (e.g., Local → BYOP)
-        if ((changeKind & (SettingsChangeKind.Llm | SettingsChangeKind.Provider | SettingsChangeKind.ModelMemory | SettingsChangeKind.Storage)) != 0)
+        if ((changeKind & (SettingsChangeKind.LlmProvider | SettingsChangeKind.Provider | SettingsChangeKind.ModelMemory | SettingsChangeKind.Storage)) != 0)
         {
             var lifecycleManager = App.Services.GetService<IModelLifecycleManager>();
             if (lifecycleManager != null)

@@ -132,7 +132,7 @@ public sealed class DeviceCredentialStore : IDeviceCredentialStore
         // Collected up front so a key that is retained as both Valid and Invalid is treated as
         // rejected, whichever copy sorts first.
         var invalidKeys = records
-            .Where(record => record.State == DeviceCredentialState.Invalid)
+            .Where(record => record.State == DeviceCredentialState.RejectedByServer)
             .Select(record => record.DeviceApiKey)
             .ToHashSet(StringComparer.Ordinal);
 
@@ -161,7 +161,7 @@ public sealed class DeviceCredentialStore : IDeviceCredentialStore
             // Returns the Invalid copy of the current key so the caller sees it as rejected, even
             // if a Valid copy with the same key is also retained.
             return DeviceCredentialLookup.Found(
-                records.First(record => string.Equals(record.DeviceApiKey, current.DeviceApiKey, StringComparison.Ordinal) && record.State == DeviceCredentialState.Invalid),
+                records.First(record => string.Equals(record.DeviceApiKey, current.DeviceApiKey, StringComparison.Ordinal) && record.State == DeviceCredentialState.RejectedByServer),
                 records);
         }
 
@@ -197,7 +197,7 @@ public sealed class DeviceCredentialStore : IDeviceCredentialStore
 
         // Fail loud (AP-7C2 US-007): callers must be able to tell whether the
         // retirement stuck.
-        var result = await SaveAsync(current with { State = DeviceCredentialState.Invalid }).ConfigureAwait(false);
+        var result = await SaveAsync(current with { State = DeviceCredentialState.RejectedByServer }).ConfigureAwait(false);
         if (result != DeviceCredentialSaveResult.Saved)
         {
             return result;

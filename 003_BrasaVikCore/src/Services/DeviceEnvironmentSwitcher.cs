@@ -81,7 +81,7 @@ public sealed class DeviceEnvironmentSwitcher : IDeviceEnvironmentSwitcher
             _logger.LogWarning(
                 "Retained device credential store is unavailable for environment {Environment} — deferring the environment transition",
                 effectiveEnvironment);
-            return DeviceEnvironmentSwitchOutcome.DeferredUnavailableKeystore;
+            return DeviceEnvironmentSwitchOutcome.Unavailable;
         }
 
         // US-007 reconciliation (AP-7C2 US-007): a pending-recovery rejection is
@@ -103,7 +103,7 @@ public sealed class DeviceEnvironmentSwitcher : IDeviceEnvironmentSwitcher
                 _logger.LogWarning(
                     "The pending rejection for environment {Environment} could not be confirmed — deferring the environment transition",
                     effectiveEnvironment);
-                return DeviceEnvironmentSwitchOutcome.DeferredUnavailableKeystore;
+                return DeviceEnvironmentSwitchOutcome.Unavailable;
             }
 
             // The rejected record is now Invalid; reload to see what remains
@@ -111,7 +111,7 @@ public sealed class DeviceEnvironmentSwitcher : IDeviceEnvironmentSwitcher
             lookup = await _deviceCredentialStore.LoadAsync(effectiveEnvironment).ConfigureAwait(false);
             if (lookup.Status == DeviceCredentialLookupStatus.Unavailable)
             {
-                return DeviceEnvironmentSwitchOutcome.DeferredUnavailableKeystore;
+                return DeviceEnvironmentSwitchOutcome.Unavailable;
             }
         }
 

@@ -136,7 +136,7 @@ public sealed class PrivateSyncCoordinator : IPrivateSyncCoordinator, IDisposabl
             Direction = direction,
             StartedAtUtc = DateTime.UtcNow,
         });
-        await _settingsService.SaveAsync(settings, "PrivateSyncCoordinator", SettingsChangeKind.Sync, "WriteMarkerAsync")
+        await _settingsService.SaveAsync(settings, "PrivateSyncCoordinator", SettingsChangeKind.CloudSync, "WriteMarkerAsync")
             .ConfigureAwait(false);
         _logger.LogInformation("Private sync conversion marker set to {Direction}", direction);
         SetPendingDirection(direction);
@@ -165,7 +165,7 @@ public sealed class PrivateSyncCoordinator : IPrivateSyncCoordinator, IDisposabl
         var stillActive = string.Equals(settings.PlatformAccount?.UserId, accountId, StringComparison.Ordinal);
         if (removed > 0)
         {
-            await _settingsService.SaveAsync(settings, "PrivateSyncCoordinator", SettingsChangeKind.Sync, "ClearMarkerAsync")
+            await _settingsService.SaveAsync(settings, "PrivateSyncCoordinator", SettingsChangeKind.CloudSync, "ClearMarkerAsync")
                 .ConfigureAwait(false);
             _logger.LogInformation("Private sync conversion marker cleared");
         }

@@ -9,7 +9,7 @@ public interface IDeviceCredentialStore
 {
     /// <summary>
     /// Persists the record for its environment and verifies it was stored.
-    /// <see cref="DeviceCredentialSaveResult.NotConfirmed"/> means the key did NOT confirm-persist:
+    /// <see cref="DeviceCredentialSaveResult.NotPersisted"/> means the key did NOT confirm-persist:
     /// the caller MUST NOT rely on it being stored.
     /// </summary>
     Task<DeviceCredentialSaveResult> SaveAsync(DeviceCredentialRecord record);

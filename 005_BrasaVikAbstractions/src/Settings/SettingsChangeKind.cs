@@ -20,5 +20,18 @@ public enum SettingsChangeKind
     IntranetSync = 1 << 10,
     CloudSync = 1 << 11,
     WakeWord = 1 << 12,
+    AdminApplied = 1 << 13,
+    AccountInfo = 1 << 14,
+    AudioDevice = 1 << 15,
+    Dictation = 1 << 16,
+    Factory = 1 << 17,
+    InjectionRules = 1 << 18,
+    ModelId = 1 << 19,
+    ModelLifecycle = 1 << 20,
+    PersonalContext = 1 << 21,
+    PreferredLanguages = 1 << 22,
+    Provider = 1 << 23,
+    TieredModels = 1 << 24,
+    Transcription = 1 << 25,
     All = ~0
 }

@@ -101,7 +101,7 @@ public partial class IntranetSyncSettingsViewModel : ViewModelBase
                 // true while the server is not running.
                 var currentSettings = _settingsService.LoadSync();
                 currentSettings.IntranetSyncEnabled = true;
-                _settingsService.SaveSync(currentSettings, nameof(IntranetSyncSettingsViewModel), SettingsChangeKind.Sync, nameof(ToggleEnabled));
+                _settingsService.SaveSync(currentSettings, nameof(IntranetSyncSettingsViewModel), SettingsChangeKind.IntranetSync, nameof(ToggleEnabled));
                 await _syncServer.StartAsync();
                 _logger.LogInformation("[ToggleEnabled] Server started on port {Port}", _syncServer.Port);
             }
@@ -110,7 +110,7 @@ public partial class IntranetSyncSettingsViewModel : ViewModelBase
                 _logger.LogInformation("[ToggleEnabled] Server running → stopping");
                 var currentSettings = _settingsService.LoadSync();
                 currentSettings.IntranetSyncEnabled = false;
-                _settingsService.SaveSync(currentSettings, nameof(IntranetSyncSettingsViewModel), SettingsChangeKind.Sync, nameof(ToggleEnabled));
+                _settingsService.SaveSync(currentSettings, nameof(IntranetSyncSettingsViewModel), SettingsChangeKind.IntranetSync, nameof(ToggleEnabled));
                 await _syncServer.StopAsync();
                 _logger.LogInformation("[ToggleEnabled] Server stopped");
             }
@@ -139,7 +139,7 @@ public partial class IntranetSyncSettingsViewModel : ViewModelBase
         // only persists it.
         var currentSettings = _settingsService.LoadSync();
         currentSettings.IntranetSyncAutoStart = AutoStartOnLaunch;
-        _settingsService.SaveSync(currentSettings, nameof(IntranetSyncSettingsViewModel), SettingsChangeKind.Sync, nameof(ToggleAutoStart));
+        _settingsService.SaveSync(currentSettings, nameof(IntranetSyncSettingsViewModel), SettingsChangeKind.IntranetSync, nameof(ToggleAutoStart));
         _logger.LogInformation("Intranet sync auto-start set to {AutoStart}", AutoStartOnLaunch);
     }
 

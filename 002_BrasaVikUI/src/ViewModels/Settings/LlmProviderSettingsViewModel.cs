@@ -461,7 +461,7 @@ public partial class LlmProviderSettingsViewModel : ViewModelBase, ISettingsPage
             // Persist the active id before loading the model.
             var latestSettings = await _settingsService.LoadAsync();
             latestSettings.LlmProvider = ToSettings();
-            await _settingsService.SaveAsync(latestSettings, "User", SettingsChangeKind.Llm, "OnModelActivateRequested");
+            await _settingsService.SaveAsync(latestSettings, "User", SettingsChangeKind.LlmProvider, "OnModelActivateRequested");
 
             // When MainViewModel is not registered, the choice is saved but no model is loaded.
             var mainViewModel = App.Services.GetService<MainViewModel>();
@@ -494,7 +494,7 @@ public partial class LlmProviderSettingsViewModel : ViewModelBase, ISettingsPage
             // The test runs against the saved settings, so the current form is persisted before
             // testing.
             latestSettings.LlmProvider = ToSettings();
-            await _settingsService.SaveAsync(latestSettings, "User", SettingsChangeKind.Llm, "TestConnectionAsync");
+            await _settingsService.SaveAsync(latestSettings, "User", SettingsChangeKind.LlmProvider, "TestConnectionAsync");
 
             var success = await _refinementService.TestConnectionAsync();
             ConnectionTestSuccess = success;

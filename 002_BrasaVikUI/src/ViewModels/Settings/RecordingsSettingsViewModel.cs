@@ -45,11 +45,11 @@ public partial class RecordingsSettingsViewModel : ViewModelBase, ISettingsPage
         RetentionOptions = new[]
         {
             new RetentionOption(HistoryRetention.Forever, _loc.GetString("settings.recordings.retention.keepForever")),
-            new RetentionOption(HistoryRetention.Days7, _loc.GetString("settings.general.retention.oneWeek")),
-            new RetentionOption(HistoryRetention.Days30, _loc.GetString("settings.general.retention.oneMonth")),
-            new RetentionOption(HistoryRetention.Days90, _loc.GetString("settings.general.retention.threeMonths")),
-            new RetentionOption(HistoryRetention.Days180, _loc.GetString("settings.general.retention.sixMonths")),
-            new RetentionOption(HistoryRetention.Days365, _loc.GetString("settings.general.retention.oneYear")),
+            new RetentionOption(HistoryRetention.OneWeek, _loc.GetString("settings.general.retention.oneWeek")),
+            new RetentionOption(HistoryRetention.OneMonth, _loc.GetString("settings.general.retention.oneMonth")),
+            new RetentionOption(HistoryRetention.ThreeMonths, _loc.GetString("settings.general.retention.threeMonths")),
+            new RetentionOption(HistoryRetention.SixMonths, _loc.GetString("settings.general.retention.sixMonths")),
+            new RetentionOption(HistoryRetention.OneYear, _loc.GetString("settings.general.retention.oneYear")),
         };
 
         // Defaults fill the fields and become the snapshot, so the page starts clean until
