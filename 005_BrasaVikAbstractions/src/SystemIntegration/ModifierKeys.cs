@@ -14,4 +14,6 @@ public enum ModifierKeys
     Alt = 1 << 1,
     Shift = 1 << 2,
     Meta = 1 << 3,
+    // Platform names of the same keys (Windows/macOS code and the hotkey recorder use them).
+    Control = Ctrl, Option = Alt, Command = Meta, Win = Meta,
 }
