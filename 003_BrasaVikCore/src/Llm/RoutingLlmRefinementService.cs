@@ -71,7 +71,7 @@ public sealed class RoutingLlmRefinementService : ILlmRefinementService
         }
         else
         {
-            resolved = await _aiProviderService.ResolveActiveModelAsync(ModelCapability.LlmRefinement);
+            resolved = await _aiProviderService.ResolveActiveModelAsync(ModelCapability.TextProcessing);
         }
 
         // Only a resolved model marked built-in goes to the Responses API; a null result (no model

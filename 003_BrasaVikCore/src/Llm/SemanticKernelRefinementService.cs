@@ -20,6 +20,7 @@ public class SemanticKernelRefinementService : ILlmRefinementService
     private readonly TonePresetResolver _tonePresetResolver;
     private readonly IAiProviderService? _aiProviderService;
     private readonly LlmResponseCache _responseCache;
+    private readonly HttpMessageHandler _httpHandler;
 
     /// <summary>
     /// Shared HTTP handler with connection pooling for all LLM requests.
@@ -42,7 +43,8 @@ public class SemanticKernelRefinementService : ILlmRefinementService
         TonePresetResolver tonePresetResolver,
         LlmResponseCache responseCache,
         LlamaSharpLocalService? localService = null,
-        IAiProviderService? aiProviderService = null)
+        IAiProviderService? aiProviderService = null,
+        HttpMessageHandler? httpHandler = null)
     {
         _settingsService = settingsService;
         _credentialStore = credentialStore;
@@ -51,6 +53,7 @@ public class SemanticKernelRefinementService : ILlmRefinementService
         _responseCache = responseCache;
         _localService = localService;
         _aiProviderService = aiProviderService;
+        _httpHandler = httpHandler ?? SharedHttpHandler;
     }
 
     /// <summary>
@@ -62,7 +65,7 @@ public class SemanticKernelRefinementService : ILlmRefinementService
         if (_aiProviderService == null) return null;
         return overrideModelId.HasValue
             ? await _aiProviderService.ResolveModelAsync(overrideModelId.Value)
-            : await _aiProviderService.ResolveActiveModelAsync(ModelCapability.Text);
+            : await _aiProviderService.ResolveActiveModelAsync(ModelCapability.TextProcessing);
     }
 
     public async Task<RefinementResult> RefineAsync(
@@ -190,7 +193,7 @@ public class SemanticKernelRefinementService : ILlmRefinementService
             var refined = StripLeakedTags(response.Content?.Trim()) ?? rawTranscription;
 
             // Detect output divergence (safety net against hallucinations)
-            var hasToneOrCode = !string.IsNullOrEmpty(toneInstruction) || context.OutputMode != OutputMode.General;
+            var hasToneOrCode = !string.IsNullOrEmpty(toneInstruction) || context.OutputMode != OutputMode.Standard;
             if (RefinementPostProcessor.OutputDivergedFromInput(rawTranscription, refined, hasToneOrCode))
             {
                 _logger.LogWarning(
@@ -363,7 +366,7 @@ public class SemanticKernelRefinementService : ILlmRefinementService
             }
 
             // Detect output divergence (safety net against hallucinations)
-            var hasToneOrCode = !string.IsNullOrEmpty(toneInstruction) || context.OutputMode != OutputMode.General;
+            var hasToneOrCode = !string.IsNullOrEmpty(toneInstruction) || context.OutputMode != OutputMode.Standard;
             if (RefinementPostProcessor.OutputDivergedFromInput(rawTranscription, refined, hasToneOrCode))
             {
                 _logger.LogWarning(
@@ -496,7 +499,7 @@ public class SemanticKernelRefinementService : ILlmRefinementService
             }
             else
             {
-                var hasToneOrCode = !string.IsNullOrEmpty(toneInstruction) || context.OutputMode != OutputMode.General;
+                var hasToneOrCode = !string.IsNullOrEmpty(toneInstruction) || context.OutputMode != OutputMode.Standard;
                 if (RefinementPostProcessor.OutputDivergedFromInput(rawTranscription, result, hasToneOrCode))
                 {
                     _logger.LogWarning(
@@ -625,7 +628,7 @@ public class SemanticKernelRefinementService : ILlmRefinementService
     /// Builds a kernel from a resolved active model configuration. Each call creates its own
     /// <c>HttpClient</c> over the shared pooled <see cref="SharedHttpHandler"/>.
     /// </summary>
-    private static Kernel BuildKernelFromConfig(ResolvedModelConfig config)
+    private Kernel BuildKernelFromConfig(ResolvedModelConfig config)
     {
         var httpClient = CreatePooledHttpClient(config.ApiBaseUrl, config.TimeoutSeconds);
 
@@ -647,8 +650,8 @@ public class SemanticKernelRefinementService : ILlmRefinementService
     /// would otherwise break pooling for every later request. A non-positive timeout becomes 30
     /// seconds, and the trailing slash is trimmed from the base address.
     /// </summary>
-    private static HttpClient CreatePooledHttpClient(string baseUrl, int timeoutSeconds)
-        => new(SharedHttpHandler, disposeHandler: false)
+    private HttpClient CreatePooledHttpClient(string baseUrl, int timeoutSeconds)
+        => new(_httpHandler, disposeHandler: false)
         {
             BaseAddress = new Uri(baseUrl.TrimEnd('/')),
             Timeout = TimeSpan.FromSeconds(timeoutSeconds > 0 ? timeoutSeconds : 30)

@@ -305,7 +305,7 @@ public class AiProviderService : IAiProviderService, IDisposable
         var isLocalMode = capability switch
         {
             ModelCapability.ASR => settings.AsrProvider.Mode == AsrProviderMode.OnDevice,
-            ModelCapability.TextProcessing => settings.LlmProvider.Mode == Abstractions.Llm.LlmProviderMode.OnDevice,
+            ModelCapability.TextProcessing => settings.LlmProvider.Mode == Abstractions.Llm.LlmProviderMode.Local,
             _ => false
         };
 

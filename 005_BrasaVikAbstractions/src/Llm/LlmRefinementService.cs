@@ -3,6 +3,17 @@ using BrasaVik.Abstractions.Transcription;
 namespace BrasaVik.Abstractions.Llm;
 
 /// <summary>
+/// Turns a raw transcription into the final text; on any failure implementations return the raw
+/// text with IsRawFallback set rather than throwing.
+/// </summary>
+public interface ILlmRefinementService
+{
+    Task<RefinementResult> RefineAsync(string rawTranscription, RefinementContext context, CancellationToken cancellationToken = default);
+    Task<RefinementResult> RefineStreamingAsync(string rawTranscription, RefinementContext context, Action<string> onToken, CancellationToken cancellationToken = default);
+    Task<bool> TestConnectionAsync(CancellationToken cancellationToken = default);
+}
+
+/// <summary>
 /// The default LLM system prompt, loaded at startup via
 /// <see cref="PromptLoader"/> from the <c>refinement-system</c> prompt.
 /// </summary>
