@@ -90,4 +90,47 @@ internal static class CoreGraphics
     /// </summary>
     [DllImport(Lib, CallingConvention = CallingConvention.Cdecl)]
     internal static extern ulong CGEventSourceFlagsState(int stateID);
+
+    /// <summary>Event type that matches any input event (kCGAnyInputEventType).</summary>
+    internal const uint kCGAnyInputEventType = 0xFFFFFFFF;
+
+    /// <summary>Seconds since the last event of the given type from the given source state.</summary>
+    [DllImport(Lib, CallingConvention = CallingConvention.Cdecl)]
+    internal static extern double CGEventSourceSecondsSinceLastEventType(int stateID, uint eventType);
+
+    // ---- Helpers ----
+
+    /// <summary>
+    /// Posts one key press and release with exactly <paramref name="flags"/> held. A private source
+    /// keeps modifiers the user is still holding (the hotkey's) out of the posted events.
+    /// </summary>
+    internal static void PostKeyStroke(ushort virtualKey, ulong flags) => Post(virtualKey, flags, null);
+
+    /// <summary>Types text as Unicode key events, at most 20 UTF-16 units per event (the event's limit).</summary>
+    internal static void PostUnicodeString(string text)
+    {
+        for (var i = 0; i < text.Length; i += 20)
+            Post(0, 0, text.Substring(i, Math.Min(20, text.Length - i)).Select(c => (ushort)c).ToArray());
+    }
+
+    private static void Post(ushort virtualKey, ulong flags, ushort[]? unicode)
+    {
+        var source = CGEventSourceCreate(kCGEventSourceStatePrivate);
+        try
+        {
+            foreach (var keyDown in new[] { true, false })
+            {
+                var ev = CGEventCreateKeyboardEvent(source, virtualKey, keyDown);
+                if (ev == 0) continue;
+                CGEventSetFlags(ev, flags);
+                if (unicode is not null) CGEventKeyboardSetUnicodeString(ev, unicode.Length, unicode);
+                CGEventPost(kCGAnnotatedSessionEventTap, ev);
+                CFRelease(ev);
+            }
+        }
+        finally
+        {
+            if (source != 0) CFRelease(source);
+        }
+    }
 }

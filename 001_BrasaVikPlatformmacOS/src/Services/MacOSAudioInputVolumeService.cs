@@ -258,7 +258,7 @@ public sealed class MacOSAudioInputVolumeService : IAudioInputVolumeService, IMi
         {
             var deviceId = FindInputDevice(deviceName);
             if (deviceId == 0)
-                return new MicrophoneState(MicrophoneAvailability.DeviceMissingOrUnresolvable, -1f, IsRestorable: false);
+                return new MicrophoneState(MicrophoneAvailability.DeviceMissingOrUnresolvable, -1f, CanAutoFix: false);
 
             var muted = TryGetMute(deviceId);
             var volume = TryGetVolume(deviceId);
@@ -272,7 +272,7 @@ public sealed class MacOSAudioInputVolumeService : IAudioInputVolumeService, IMi
         catch (Exception ex)
         {
             _logger.LogDebug(ex, "MicrophoneState: probe failed for '{Name}'", deviceName);
-            return new MicrophoneState(MicrophoneAvailability.DeviceMissingOrUnresolvable, -1f, IsRestorable: false);
+            return new MicrophoneState(MicrophoneAvailability.DeviceMissingOrUnresolvable, -1f, CanAutoFix: false);
         }
     }
 

@@ -90,10 +90,10 @@ public class MacOSContextHarvester : IContextHarvester
             }
 
             var context = new AppContext(
-                AppName: appName,
+                ActiveAppName: appName,
                 WindowTitle: windowTitle,
                 SelectedText: selectedText,
-                AppIdentifier: bundleId,
+                BundleIdOrProcessName: bundleId,
                 FocusedElementRole: focusedRole,
                 CharBeforeCursor: charBeforeCursor);
 
@@ -213,7 +213,7 @@ public class MacOSContextHarvester : IContextHarvester
     private string? GetWindowTitleFromAttribute(nint appElement, nint windowAttribute, string attrName)
     {
         var axError = HIServices.AXUIElementCopyAttributeValue(appElement, windowAttribute, out var window);
-        if (axError != HIServices.AXErrorSuccess || window == nint.Zero) return null;
+        if (axError != HIServices.kAXErrorSuccess || window == nint.Zero) return null;
 
         try
         {
@@ -250,7 +250,7 @@ public class MacOSContextHarvester : IContextHarvester
             int axError = HIServices.AXUIElementCopyAttributeValue(
                 systemWide, FocusedElementAttr.Value, out nint focusedElement);
 
-            if (axError != HIServices.AXErrorSuccess || focusedElement == nint.Zero)
+            if (axError != HIServices.kAXErrorSuccess || focusedElement == nint.Zero)
             {
                 // System-wide query failed — try app-element path
                 if (pid > 0)
@@ -269,7 +269,7 @@ public class MacOSContextHarvester : IContextHarvester
 
             // This is checked again because both paths can fail. When pid <= 0, the system-wide
             // error is the one that stands.
-            if (axError != HIServices.AXErrorSuccess || focusedElement == nint.Zero)
+            if (axError != HIServices.kAXErrorSuccess || focusedElement == nint.Zero)
             {
                 _logger.LogDebug("No focused element found from system-wide or app element (AXError={Error})", axError);
                 return (null, null, null, null);
@@ -286,7 +286,7 @@ public class MacOSContextHarvester : IContextHarvester
                 // its title is used only as a fallback by the caller.
                 var windowErr = HIServices.AXUIElementCopyAttributeValue(
                     focusedElement, WindowAttr.Value, out var windowElement);
-                if (windowErr == HIServices.AXErrorSuccess && windowElement != nint.Zero)
+                if (windowErr == HIServices.kAXErrorSuccess && windowElement != nint.Zero)
                 {
                     try { windowTitle = GetStringAttribute(windowElement, TitleAttr.Value); }
                     finally { HIServices.CFRelease(windowElement); }
@@ -328,7 +328,7 @@ public class MacOSContextHarvester : IContextHarvester
             // Get AXSelectedTextRange (returns an AXValueRef wrapping a CFRange)
             int axError = HIServices.AXUIElementCopyAttributeValue(
                 focusedElement, SelectedTextRangeAttr.Value, out rangeRef);
-            if (axError != HIServices.AXErrorSuccess || rangeRef == nint.Zero)
+            if (axError != HIServices.kAXErrorSuccess || rangeRef == nint.Zero)
                 return null;
 
             // Extract CFRange from AXValueRef
@@ -340,7 +340,7 @@ public class MacOSContextHarvester : IContextHarvester
                 focusedElement, ValueAttr.Value, out valueRef);
             // length is in UTF-16 units and is 0 when AXValue is missing. valueRef is released in
             // finally on every return below.
-            int length = axError == HIServices.AXErrorSuccess && valueRef != nint.Zero
+            int length = axError == HIServices.kAXErrorSuccess && valueRef != nint.Zero
                 ? HIServices.CFStringGetLength(valueRef)
                 : 0;
 
@@ -410,7 +410,7 @@ public class MacOSContextHarvester : IContextHarvester
                     systemWide, FocusedElementAttr.Value, out var focused);
 
                 nint appElement = nint.Zero;
-                if (axError != HIServices.AXErrorSuccess || focused == nint.Zero)
+                if (axError != HIServices.kAXErrorSuccess || focused == nint.Zero)
                 {
                     // System-wide failed — try app element
                     if (pid > 0)
@@ -426,7 +426,7 @@ public class MacOSContextHarvester : IContextHarvester
 
                 // If both paths failed, decide by whether the frontmost app is known — many apps
                 // (e.g. Electron) don't expose AXFocusedUIElement through the old AX API
-                if (axError != HIServices.AXErrorSuccess || focused == nint.Zero)
+                if (axError != HIServices.kAXErrorSuccess || focused == nint.Zero)
                 {
                     // This early return bypasses the finally below, so the app element is released
                     // here.
@@ -496,7 +496,7 @@ public class MacOSContextHarvester : IContextHarvester
     private static string? GetStringAttribute(nint element, nint attribute)
     {
         int axError = HIServices.AXUIElementCopyAttributeValue(element, attribute, out var valueRef);
-        if (axError != HIServices.AXErrorSuccess || valueRef == nint.Zero)
+        if (axError != HIServices.kAXErrorSuccess || valueRef == nint.Zero)
             return null;
 
         try
