@@ -73,7 +73,7 @@ public sealed class PortAudioCaptureDriver : IAudioCaptureDriver
         {
             if (_isCapturing) throw new InvalidOperationException("Audio capture is already in progress.");
             _isStarting = true;
-            (_deviceId, _onData, _onLevel) = (deviceId, onData, onLevel);
+            (_deviceId, _onData, _onLevel, _samplesDelivered) = (deviceId, onData, onLevel, 0);
             await Task.Run(() => Open(), cancellationToken).ConfigureAwait(false);
             if (cancellationToken.IsCancellationRequested)
             {
@@ -130,7 +130,6 @@ public sealed class PortAudioCaptureDriver : IAudioCaptureDriver
             _channels = Math.Clamp(info.maxInputChannels, 1, 2);
             _ratio = rate / (double)TargetSampleRate;
             _offset = 0;
-            _samplesDelivered = 0;
             _filters?.Initialize(TargetSampleRate);
 
             var inputParams = new StreamParameters

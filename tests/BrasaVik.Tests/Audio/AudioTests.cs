@@ -2,6 +2,7 @@ using System.Collections.Concurrent;
 using System.Diagnostics;
 using System.Runtime.InteropServices;
 using BrasaVik.Abstractions.Settings;
+using BrasaVik.Abstractions.SystemIntegration;
 using BrasaVik.Core.Audio;
 using Concentus;
 using Concentus.Oggfile;
@@ -11,8 +12,12 @@ namespace BrasaVik.Tests.Audio;
 
 /// <summary>
 /// Points ALSA at the microphone stand-in (stubs/alsa/asound.conf) before PortAudio starts, and feeds its
-/// FIFO at real-time pace (16 kHz mono S16_LE): queued speech, otherwise silence.
+/// FIFO at real-time pace (16 kHz mono S16_LE): queued speech, otherwise silence. Tests that capture from
+/// the microphone join the "AlsaMic" collection so they share the one stand-in and run one at a time.
 /// </summary>
+[CollectionDefinition("AlsaMic")]
+public sealed class AlsaMicCollection : ICollectionFixture<AlsaMicFixture>;
+
 public sealed class AlsaMicFixture : IDisposable
 {
     [DllImport("libc")] private static extern int setenv(string name, string value, int overwrite);
@@ -35,6 +40,18 @@ public sealed class AlsaMicFixture : IDisposable
         setenv("BRASAVIK_MIC_RAW", fifo, 1);
         _fifo = new FileStream(fifo, FileMode.Open, FileAccess.ReadWrite, FileShare.ReadWrite, 1);
         new Thread(Feed) { IsBackground = true }.Start();
+    }
+
+    /// <summary>espeak-ng speech as raw 16 kHz mono PCM16.</summary>
+    public static byte[] Speech(string text)
+    {
+        var raw = Path.GetTempFileName();
+        var p = Process.Start("bash", ["-c", $"espeak-ng --stdout \"{text}\" | sox -t wav - -r 16000 -c 1 -b 16 -e signed-integer -t raw {raw}"]);
+        p.WaitForExit();
+        var pcm = File.ReadAllBytes(raw);
+        File.Delete(raw);
+        Assert.True(pcm.Length > 16000, "espeak-ng/sox produced no speech");
+        return pcm;
     }
 
     public void Speak(byte[] pcm)
@@ -65,7 +82,8 @@ public sealed class AlsaMicFixture : IDisposable
     }
 }
 
-public class AudioTests(AlsaMicFixture mic) : IClassFixture<AlsaMicFixture>
+[Collection("AlsaMic")]
+public class AudioTests(AlsaMicFixture mic)
 {
     private sealed class Paths(string dir) : IStoragePathResolver
     {
@@ -75,17 +93,6 @@ public class AudioTests(AlsaMicFixture mic) : IClassFixture<AlsaMicFixture>
         public string ResolveRecordingPath(string relativePath) => Path.Combine(dir, relativePath);
         public void Reload(StorageSettings storage) { }
         public string ValidatePath(string path) => path;
-    }
-
-    private static byte[] Speech(string text)
-    {
-        var raw = Path.GetTempFileName();
-        var p = Process.Start("bash", ["-c", $"espeak-ng --stdout \"{text}\" | sox -t wav - -r 16000 -c 1 -b 16 -e signed-integer -t raw {raw}"]);
-        p.WaitForExit();
-        var pcm = File.ReadAllBytes(raw);
-        File.Delete(raw);
-        Assert.True(pcm.Length > 16000, "espeak-ng/sox produced no speech");
-        return pcm;
     }
 
     // RMS per window of `window` samples, over 16-bit little-endian PCM.
@@ -98,7 +105,7 @@ public class AudioTests(AlsaMicFixture mic) : IClassFixture<AlsaMicFixture>
     [Fact]
     public async Task Capture_delivers_spoken_phrase_with_speech_energy()
     {
-        var speech = Speech("Please write down this short dictation test.");
+        var speech = AlsaMicFixture.Speech("Please write down this short dictation test.");
         var expectedLoud = Envelope(Samples(speech), 1600).Count(r => r > 0.05);
         var captured = new List<byte>();
         float maxLevel = 0;
@@ -107,8 +114,9 @@ public class AudioTests(AlsaMicFixture mic) : IClassFixture<AlsaMicFixture>
         capture.AudioDataAvailable += (_, e) => { lock (captured) captured.AddRange(e.PcmData.ToArray()); };
         capture.AudioLevelChanged += (_, e) => maxLevel = Math.Max(maxLevel, e.Level);
 
-        await capture.StartCaptureAsync();
+        await capture.StartCaptureAsync("default"); // the Id the enumeration lists for the stand-in
         Assert.True(capture.IsCapturing);
+        await Assert.ThrowsAsync<InvalidOperationException>(() => capture.StartCaptureAsync());
         mic.Speak(speech);
         int Loud() { lock (captured) return Envelope(Samples(captured.ToArray()), 1600).Count(r => r > 0.05); }
         var sw = Stopwatch.StartNew();
@@ -120,10 +128,43 @@ public class AudioTests(AlsaMicFixture mic) : IClassFixture<AlsaMicFixture>
         Assert.True(maxLevel > 0.05f, $"level peaked at {maxLevel}");
     }
 
+    private sealed class Wake : ISleepWakeNotifier
+    {
+        public event EventHandler? SystemWoke;
+        public event EventHandler? SystemWillSleep;
+        public event EventHandler? ScreenLocked;
+        public event EventHandler? ScreenUnlocked;
+        public void Raise() => SystemWoke?.Invoke(this, EventArgs.Empty);
+    }
+
+    [Fact]
+    public async Task Capture_reopens_the_stream_after_wake_and_keeps_time()
+    {
+        var wake = new Wake();
+        var stamps = new List<TimeSpan>();
+        var loud = 0;
+        using var capture = new AudioCaptureService(NullLogger<AudioCaptureService>.Instance,
+            new PortAudioCaptureDriver(NullLogger<PortAudioCaptureDriver>.Instance, sleepWakeNotifier: wake));
+        capture.AudioDataAvailable += (_, e) =>
+        {
+            lock (stamps) { stamps.Add(e.Timestamp); loud += Envelope(Samples(e.PcmData.ToArray()), 1600).Count(r => r > 0.05); }
+        };
+        await capture.StartCaptureAsync();
+        await Task.Delay(500);
+        wake.Raise();
+        mic.Speak(AlsaMicFixture.Speech("Still listening after the wake."));
+        var sw = Stopwatch.StartNew();
+        while (Volatile.Read(ref loud) < 5 && sw.Elapsed < TimeSpan.FromSeconds(30)) await Task.Delay(200);
+        await capture.StopCaptureAsync();
+
+        Assert.True(loud >= 5, $"only {loud} loud windows after the wake");
+        lock (stamps) Assert.True(stamps.Zip(stamps.Skip(1)).All(p => p.Second > p.First), "timestamps went back");
+    }
+
     [Fact]
     public async Task Recording_saves_as_ogg_opus_and_reads_back()
     {
-        var speech = Speech("The meeting starts at nine tomorrow.");
+        var speech = AlsaMicFixture.Speech("The meeting starts at nine tomorrow.");
         var rel = new AudioRecordingSaver(new Paths(mic.Dir), NullLogger<AudioRecordingSaver>.Instance).Save(Guid.NewGuid(), speech);
         var path = Path.Combine(mic.Dir, rel!);
         var file = File.ReadAllBytes(path);
