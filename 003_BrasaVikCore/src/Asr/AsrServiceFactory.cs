@@ -119,7 +119,7 @@ public class AsrServiceFactory : IAsrServiceFactory, IDisposable
 
         if (_aiProviderService is not null)
         {
-            var activeModel = await _aiProviderService.ResolveActiveModelAsync(ModelCapability.Asr);
+            var activeModel = await _aiProviderService.ResolveActiveModelAsync(ModelCapability.SpeechRecognition);
             if (activeModel is not null)
             {
                 LastResolvedBackend = $"{activeModel.ProviderName}/{activeModel.ModelApiId}";
@@ -260,7 +260,7 @@ public class AsrServiceFactory : IAsrServiceFactory, IDisposable
             _cachedCloudService?.Dispose();
             var tempSettings = new AsrProviderSettings
             {
-                Mode = AsrProviderMode.Cloud,
+                Mode = AsrProviderMode.CloudApi,
                 ApiBaseUrl = apiBaseUrl,
                 ModelName = modelName,
                 TimeoutSeconds = timeoutSeconds,

@@ -112,16 +112,16 @@ public static class QwenAsrModelCatalog
             return new AsrModelInfo(
                 Id: pair.Key,
                 DisplayName: entry.DisplayName,
-                Family: "qwen3-asr",
-                DirName: entry.DirName,
-                DiskSpace: entry.TotalSizeBytes,
+                Engine: "qwen3-asr",
+                FileName: entry.DirName,
+                SizeBytes: entry.TotalSizeBytes,
                 Description: entry.Description,
-                IsAvailable: isAvailable,
-                ModelPath: isAvailable ? directory : null,
+                IsDownloaded: isAvailable,
+                LocalPath: isAvailable ? directory : null,
                 Speed: entry.Speed,
                 Accuracy: entry.Accuracy,
-                LatencyProfile: string.Empty,
-                MemoryFootprint: string.Empty,
+                HuggingFaceRepo: string.Empty,
+                HuggingFacePath: string.Empty,
                 LanguageSupport: entry.LanguageSupport);
         }).ToList();
     }

@@ -58,25 +58,25 @@ public class WhisperEngine : IAsrService, IDisposable, ITimestampedAsrService
     /// </summary>
     /// <param name="logger">Logger instance</param>
     /// <param name="platformConfig">Platform audio configuration (supplies the Whisper runtime order)</param>
-    /// <param name="preferGpu">Whether to use GPU acceleration (default: false)</param>
-    /// <param name="preferGpuProvider">Optional callback that returns whether GPU should be preferred.
-    /// Evaluated at model load time when provided (takes precedence over preferGpu).</param>
-    /// <param name="gpuProvisioner">Optional on-demand GPU runtime provisioner. When supplied
+    /// <param name="gpuEnabled">Whether to use GPU acceleration (default: false)</param>
+    /// <param name="getGpuForDictationSetting">Optional callback that returns whether GPU should be preferred.
+    /// Evaluated at model load time when provided (takes precedence over gpuEnabled).</param>
+    /// <param name="gpuRuntimeProvisioner">Optional on-demand GPU runtime provisioner. When supplied
     /// and installed, its <see cref="IGpuRuntimeProvisioner.LibraryPath"/> is used by
     /// <see cref="Whisper.net.LibraryLoader.RuntimeOptions.LibraryPath"/>; otherwise the
     /// internal bundled runtimes are used unchanged.</param>
     public WhisperEngine(
         ILogger<WhisperEngine> logger,
         IAudioPlatformConfig platformConfig,
-        bool preferGpu = false,
-        Func<bool>? preferGpuProvider = null,
-        IGpuRuntimeProvisioner? gpuProvisioner = null)
+        bool gpuEnabled = false,
+        Func<bool>? getGpuForDictationSetting = null,
+        IGpuRuntimeProvisioner? gpuRuntimeProvisioner = null)
     {
         _logger = logger;
         _platformConfig = platformConfig;
-        _preferGpu = preferGpu;
-        _preferGpuProvider = preferGpuProvider;
-        _gpuProvisioner = gpuProvisioner;
+        _preferGpu = gpuEnabled;
+        _preferGpuProvider = getGpuForDictationSetting;
+        _gpuProvisioner = gpuRuntimeProvisioner;
     }
 
     /// <summary>
@@ -371,9 +371,9 @@ public class WhisperEngine : IAsrService, IDisposable, ITimestampedAsrService
                         StartMs: segment.Start.TotalMilliseconds,
                         EndMs: segment.End.TotalMilliseconds,
                         Text: segment.Text.Trim(),
-                        Confidence: segment.Probability,
+                        Probability: segment.Probability,
                         Language: string.IsNullOrEmpty(segment.Language) ? null : segment.Language,
-                        NoSpeechProb: segment.NoSpeechProbability));
+                        NoSpeechProbability: segment.NoSpeechProbability));
                 }
             }
 

@@ -72,18 +72,18 @@ public class WhisperModelManager : IWhisperModelManager
             return new AsrModelInfo(
                 Id: id,
                 DisplayName: kvp.Value.Description,
-                Family: "whisper",
+                Engine: "whisper",
                 FileName: kvp.Value.FileName,
-                ApproxSizeBytes: kvp.Value.ApproxSizeBytes,
+                SizeBytes: kvp.Value.ApproxSizeBytes,
                 Description: kvp.Value.Description,
                 IsDownloaded: isDownloaded,
                 LocalPath: isDownloaded ? localPath : null,
-                SpeedScore: kvp.Value.SpeedScore,
-                AccuracyScore: kvp.Value.AccuracyScore,
-                Repo: "ggerganov/whisper.cpp",
-                File: kvp.Value.FileName,
-                Languages: "99+ languages",
-                AccessTier: FreeModelIds.Contains(id) ? "free" : null);
+                Speed: kvp.Value.SpeedScore,
+                Accuracy: kvp.Value.AccuracyScore,
+                HuggingFaceRepo: "ggerganov/whisper.cpp",
+                HuggingFacePath: kvp.Value.FileName,
+                LanguageSupport: "99+ languages",
+                Tier: FreeModelIds.Contains(id) ? "free" : null);
         }).ToList();
 
         return Task.FromResult<IReadOnlyList<AsrModelInfo>>(models);

@@ -221,7 +221,7 @@ public sealed class DiagnosticReportCollector : IDiagnosticReportCollector
         AiRefinementEnabled = s?.AiRefinementEnabled ?? false,
         NoiseFilterEnabled = s?.AudioProcessing.DeepFilterEnabled ?? false,
         // Only the MODE, never the user-entered model name.
-        CloudModelName = s?.AsrProvider.Mode == AsrProviderMode.Cloud
+        CloudModelName = s?.AsrProvider.Mode == AsrProviderMode.CloudApi
             ? "(cloud ASR)" : null,
     };
     /// <summary>

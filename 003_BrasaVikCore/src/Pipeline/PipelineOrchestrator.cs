@@ -583,7 +583,7 @@ public partial class PipelineOrchestrator : IPipelineOrchestrator, IPipelineAudi
                     {
                         // "warm" or "cold" records whether the ASR model was resident before this
                         // start. This is used only for the diagnostic timeline.
-                        diagModelLoadDetail = _modelLifecycleManager.IsLoaded(ManagedModelKind.Asr) ? "warm" : "cold";
+                        diagModelLoadDetail = _modelLifecycleManager.IsLoaded(ManagedModelKind.Whisper) ? "warm" : "cold";
                         _diag!.Mark("asr_model_load_start", diagModelLoadDetail);
                     }
 
@@ -596,7 +596,7 @@ public partial class PipelineOrchestrator : IPipelineOrchestrator, IPipelineAudi
                         {
                             if (settings.AsrProvider.Mode == AsrProviderMode.Local)
                             {
-                                await _modelLifecycleManager.EnsureLoadedAsync(ManagedModelKind.Asr, default);
+                                await _modelLifecycleManager.EnsureLoadedAsync(ManagedModelKind.Whisper, default);
                             }
                             if (settings.AiRefinementEnabled)
                             {
@@ -2905,7 +2905,7 @@ public partial class PipelineOrchestrator : IPipelineOrchestrator, IPipelineAudi
                 // the message suggests upgrading.
                 bool trialExhausted = tierSource == "free" && account.TrialAudioSecondsUsed > 0;
 
-                if (settings.AsrProvider.Mode == AsrProviderMode.Cloud && settings.ActiveSpeechRecognitionModelId is Guid asrModelId)
+                if (settings.AsrProvider.Mode == AsrProviderMode.CloudApi && settings.ActiveSpeechRecognitionModelId is Guid asrModelId)
                 {
                     var asrModel = await _aiProviderService.GetModelAsync(asrModelId);
                     if (asrModel != null)

@@ -52,7 +52,7 @@ public static class ModelDownloadOutcome
             return new ModelDownloadSummary(
                 Title: "Download Cancelled",
                 Message: progress + " BrasaVik will offer the remaining downloads again next time you start it.",
-                IsError: false);
+                IsFailure: false);
         }
 
         if (failed.Count == 0)
@@ -65,7 +65,7 @@ public static class ModelDownloadOutcome
                 Message: many
                     ? "All models were downloaded successfully."
                     : "The model was downloaded successfully.",
-                IsError: false);
+                IsFailure: false);
         }
 
         // Some succeeded and some did not. Neither "Setup Failed" nor
@@ -75,12 +75,12 @@ public static class ModelDownloadOutcome
             return new ModelDownloadSummary(
                 Title: "Setup Incomplete",
                 Message: $"Downloaded {succeeded} of {planned}. Could not download: {names}. BrasaVik will offer the missing download again next time you start it.",
-                IsError: true);
+                IsFailure: true);
         }
 
         return new ModelDownloadSummary(
             Title: "Download Failed",
             Message: "Could not download: " + names + ". Check your internet connection — BrasaVik will offer the download again next time you start it.",
-            IsError: true);
+            IsFailure: true);
     }
 }

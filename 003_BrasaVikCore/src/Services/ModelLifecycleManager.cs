@@ -70,7 +70,7 @@ public sealed class ModelLifecycleManager : IModelLifecycleManager, IDisposable
         _logger.LogInformation("ModelLifecycleManager initialized — strategy: {Strategy}, idle timeout: {TimeoutMin} min",
             _strategy, _settings.ModelMemory.IdleTimeoutMinutes);
 
-        if (_strategy == ModelMemoryStrategy.PermanentLoad)
+        if (_strategy == ModelMemoryStrategy.AlwaysLoaded)
         {
             if (!IsAsrCloud())
                 await EnsureLoadedAsync(ManagedModelKind.Whisper, ct);
@@ -414,7 +414,7 @@ public sealed class ModelLifecycleManager : IModelLifecycleManager, IDisposable
 
     public void RecordActivity()
     {
-        // Under PermanentLoad the timer is never armed, so models stay loaded until settings
+        // Under AlwaysLoaded the timer is never armed, so models stay loaded until settings
         // change or something calls UnloadAsync.
         if (_strategy == ModelMemoryStrategy.AutoUnload)
         {

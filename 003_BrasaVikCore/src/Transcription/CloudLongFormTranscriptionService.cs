@@ -64,7 +64,7 @@ public sealed class CloudLongFormTranscriptionService : ILongFormTranscriptionSe
 
         ResolvedModelConfig? config = request.OverrideModelId is { } modelId
             ? await _providers.ResolveModelAsync(modelId).ConfigureAwait(false)
-            : await _providers.ResolveActiveModelAsync(ModelCapability.Transcription).ConfigureAwait(false);
+            : await _providers.ResolveActiveModelAsync(ModelCapability.SpeechRecognition).ConfigureAwait(false);
 
         if (config is null)
         {

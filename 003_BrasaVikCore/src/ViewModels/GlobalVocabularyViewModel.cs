@@ -357,7 +357,7 @@ public partial class GlobalVocabularyViewModel : ObservableObject
             return;
         }
 
-        var active = await _aiProviderService.ResolveActiveModelAsync(ModelCapability.Audio);
+        var active = await _aiProviderService.ResolveActiveModelAsync(ModelCapability.SpeechRecognition);
         // Custom or unresolved audio models are treated as unlimited, so only built-in catalog
         // models can show the phrase-list banner.
         if (active is null || !active.IsBuiltIn)

@@ -11,7 +11,7 @@ public record AsrModelInfo(
     long SizeBytes,
     string Description,
     bool IsDownloaded,
-    string LocalPath,
+    string? LocalPath,
     int Speed,
     int Accuracy,
     string HuggingFaceRepo,
