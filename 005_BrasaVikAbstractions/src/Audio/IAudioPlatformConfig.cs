@@ -1,7 +1,7 @@
 namespace BrasaVik.Abstractions.Audio;
 
 /// <summary>
-/// Per-platform audio settings: the VAD frame size and LSTM reset, and the Whisper runtime order.
+/// Per-platform tuning of voice activity detection and the Whisper runtime order.
 /// </summary>
 public interface IAudioPlatformConfig
 {
