@@ -50,11 +50,11 @@ public static class AsrPromptBuilder
     {
         var useWorkspace = composition is
             VocabularyComposition.WorkspaceOnly or
-            VocabularyComposition.WorkspacePlusGlobal;
+            VocabularyComposition.WorkspacePlusGlobal or VocabularyComposition.ForcedGlobalPlusWorkspace;
 
         var useGlobal = composition is
             VocabularyComposition.GlobalOnly or
-            VocabularyComposition.WorkspacePlusGlobal;
+            VocabularyComposition.WorkspacePlusGlobal or VocabularyComposition.ForcedGlobalPlusWorkspace;
 
         IEnumerable<string> ordered = [];
 

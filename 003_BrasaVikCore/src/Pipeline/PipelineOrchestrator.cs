@@ -939,7 +939,7 @@ public partial class PipelineOrchestrator : IPipelineOrchestrator, IPipelineAudi
                                 var workspaceEntries = await _workspaceService!.GetEntriesAsync(resolvedWorkspace.Id);
                                 startupToken.ThrowIfCancellationRequested();
                                 var contextEntries = workspaceEntries
-                                    .Where(entry => entry.IsActive && entry.Category == WorkspaceEntryCategory.Context)
+                                    .Where(entry => entry.IsActive && entry.Category == WorkspaceEntryCategory.DomainContext)
                                     .Select(entry => entry.Content);
                                 string promptWithContext = AsrPromptBuilder.BuildWithContext(resolvedWorkspace, streamSyncedSettings, streamVocabComposition, streamDictTriggers, resolvedWorkspace.SystemPrompt, contextEntries);
                                 int contextLength = GetAppendedContextLength(asrPrompt, promptWithContext);

@@ -111,13 +111,13 @@ public sealed class CloudSyncStatusViewModel : ObservableObject, IDisposable
     public bool IsRecoveryKeyRequired =>
         !IsConverting
             && _snapshot.State == CloudSyncState.Paused
-            && _snapshot.PrivacyMode == SyncPrivacyMode.EncryptedE2E;
+            && _snapshot.PrivacyMode == SyncPrivacyMode.Private;
 
     /// <summary>Paused account whose privacy mode is not known.</summary>
     public bool IsPrivacyModeIndeterminate =>
         !IsConverting
             && _snapshot.State == CloudSyncState.Paused
-            && _snapshot.PrivacyMode == SyncPrivacyMode.None;
+            && _snapshot.PrivacyMode == SyncPrivacyMode.Standard;
 
     /// <summary>One-line status, localized.</summary>
     public string StatusText

@@ -23,9 +23,9 @@ public static class PrivateSyncMessages
         {
             UnlockResult.Success => loc.GetString("settings.account.privateSync.unlock.success"),
             UnlockResult.WrongKey => loc.GetString("settings.account.privateSync.unlock.wrongKey"),
-            UnlockResult.Malformed => loc.GetString("settings.account.privateSync.unlock.malformed"),
-            UnlockResult.NoKey => loc.GetString("settings.account.privateSync.unlock.noKey"),
-            UnlockResult.LegacyPasswordKey => loc.GetString("settings.account.privateSync.unlock.legacyPassword"),
+            UnlockResult.MalformedKey => loc.GetString("settings.account.privateSync.unlock.malformed"),
+            UnlockResult.NoEscrowedKey => loc.GetString("settings.account.privateSync.unlock.noKey"),
+            UnlockResult.LegacyPasswordWrapped => loc.GetString("settings.account.privateSync.unlock.legacyPassword"),
             _ => loc.GetString("settings.account.privateSync.unlock.unavailable"),
         };
     }
@@ -36,7 +36,7 @@ public static class PrivateSyncMessages
     /// step, and Success isn't a failure.
     /// </summary>
     public static bool IsRetryable(UnlockResult result) =>
-        result is UnlockResult.WrongKey or UnlockResult.Malformed or UnlockResult.IncompatibleEnvelope;
+        result is UnlockResult.WrongKey or UnlockResult.MalformedKey or UnlockResult.IncompatibleEnvelope;
 
     /// <summary>
     /// Message for a Personal Sync enable/disable conversion outcome. A successful commit reads
@@ -52,15 +52,15 @@ public static class PrivateSyncMessages
         // yields some message.
         return outcome switch
         {
-            PrivateSyncConversionOutcome.Committed
+            PrivateSyncConversionOutcome.Success
                 => loc.GetString(enabling ? "settings.account.privateSync.msg.enabled" : "settings.account.privateSync.msg.disabled"),
             PrivateSyncConversionOutcome.AlreadyInTargetState
                 => loc.GetString("settings.account.privateSync.msg.alreadyEnabled"),
             PrivateSyncConversionOutcome.SessionNotElevated
                 => loc.GetString(enabling ? "settings.account.privateSync.msg.enableRejected" : "settings.account.privateSync.msg.disableRejected"),
-            PrivateSyncConversionOutcome.NotSignedIn
+            PrivateSyncConversionOutcome.NoAccount
                 => loc.GetString("settings.account.privateSync.msg.notSignedIn"),
-            PrivateSyncConversionOutcome.CloudSyncDisabled
+            PrivateSyncConversionOutcome.CloudSyncOff
                 => loc.GetString("settings.account.privateSync.msg.cloudSyncDisabled"),
             PrivateSyncConversionOutcome.DisableNotAuthorized
                 => loc.GetString("settings.account.privateSync.msg.disableNotAuthorized"),

@@ -216,7 +216,7 @@ public sealed class AppFavoritesService : IAppFavoritesService, IDisposable
         FavoritesChanged?.Invoke(this, EventArgs.Empty);
     }
 
-    public async Task AddBatchAsync(IReadOnlyList<(string appIdentifier, string displayName)> apps)
+    public async Task AddBatchAsync(IReadOnlyList<(string AppIdentifier, string DisplayName)> apps)
     {
         if (apps.Count == 0) return;
 

@@ -51,7 +51,7 @@ public sealed class DefaultWorkspaceSeeder
             var entry = new WorkspaceEntry
             {
                 WorkspaceId = ws.Id,
-                EntryType = WorkspaceEntryType.Prompt,
+                EntryType = WorkspaceEntryType.Text,
                 Category = preset.Category,
                 Title = _loc.GetString(preset.TitleKey),
                 Content = _loc.GetString(preset.ContentKey)

@@ -10,4 +10,6 @@ public enum VocabularyComposition
     GlobalOnly,
     WorkspaceOnly,
     WorkspacePlusGlobal,
+    /// <summary>The workspace override forces the global layer on, over the master switch.</summary>
+    ForcedGlobalPlusWorkspace,
 }

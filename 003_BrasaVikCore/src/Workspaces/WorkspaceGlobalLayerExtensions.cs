@@ -112,7 +112,7 @@ public static class WorkspaceGlobalLayerExtensions
             "on" => globalEligible
                 ? VocabularyComposition.ForcedGlobalPlusWorkspace : VocabularyComposition.GlobalOnly,
             _ => globalEligible
-                ? VocabularyComposition.GlobalPlusWorkspace : VocabularyComposition.WorkspaceOnly,
+                ? VocabularyComposition.WorkspacePlusGlobal : VocabularyComposition.WorkspaceOnly,
         };
     }
 

@@ -19,7 +19,7 @@ public static class WorkspacePresetLibrary
             // Tone presets come first; list order is preserved by GetByCategory, so reordering
             // here changes the order presets appear in.
             Key = "tone.professional",
-            Category = WorkspaceEntryCategory.Tone,
+            Category = WorkspaceEntryCategory.ToneAdjustment,
             TitleKey = "preset.tone.professional.title",
             ContentKey = "preset.tone.professional.content",
             TooltipKey = "preset.tone.professional.tooltip"
@@ -27,7 +27,7 @@ public static class WorkspacePresetLibrary
         new WorkspacePresetDefinition
         {
             Key = "tone.casual",
-            Category = WorkspaceEntryCategory.Tone,
+            Category = WorkspaceEntryCategory.ToneAdjustment,
             TitleKey = "preset.tone.casual.title",
             ContentKey = "preset.tone.casual.content",
             TooltipKey = "preset.tone.casual.tooltip"
@@ -35,7 +35,7 @@ public static class WorkspacePresetLibrary
         new WorkspacePresetDefinition
         {
             Key = "tone.neutral",
-            Category = WorkspaceEntryCategory.Tone,
+            Category = WorkspaceEntryCategory.ToneAdjustment,
             TitleKey = "preset.tone.neutral.title",
             ContentKey = "preset.tone.neutral.content",
             TooltipKey = "preset.tone.neutral.tooltip"
@@ -43,7 +43,7 @@ public static class WorkspacePresetLibrary
         new WorkspacePresetDefinition
         {
             Key = "tone.empathetic",
-            Category = WorkspaceEntryCategory.Tone,
+            Category = WorkspaceEntryCategory.ToneAdjustment,
             TitleKey = "preset.tone.empathetic.title",
             ContentKey = "preset.tone.empathetic.content",
             TooltipKey = "preset.tone.empathetic.tooltip"
@@ -51,7 +51,7 @@ public static class WorkspacePresetLibrary
         new WorkspacePresetDefinition
         {
             Key = "tone.direct",
-            Category = WorkspaceEntryCategory.Tone,
+            Category = WorkspaceEntryCategory.ToneAdjustment,
             TitleKey = "preset.tone.direct.title",
             ContentKey = "preset.tone.direct.content",
             TooltipKey = "preset.tone.direct.tooltip"
@@ -59,7 +59,7 @@ public static class WorkspacePresetLibrary
         new WorkspacePresetDefinition
         {
             Key = "tone.academic",
-            Category = WorkspaceEntryCategory.Tone,
+            Category = WorkspaceEntryCategory.ToneAdjustment,
             TitleKey = "preset.tone.academic.title",
             ContentKey = "preset.tone.academic.content",
             TooltipKey = "preset.tone.academic.tooltip"
@@ -69,7 +69,7 @@ public static class WorkspacePresetLibrary
         new WorkspacePresetDefinition
         {
             Key = "style.conciseParagraphs",
-            Category = WorkspaceEntryCategory.Style,
+            Category = WorkspaceEntryCategory.OutputStyle,
             TitleKey = "preset.style.conciseParagraphs.title",
             ContentKey = "preset.style.conciseParagraphs.content",
             TooltipKey = "preset.style.conciseParagraphs.tooltip"
@@ -77,7 +77,7 @@ public static class WorkspacePresetLibrary
         new WorkspacePresetDefinition
         {
             Key = "style.bulletPoints",
-            Category = WorkspaceEntryCategory.Style,
+            Category = WorkspaceEntryCategory.OutputStyle,
             TitleKey = "preset.style.bulletPoints.title",
             ContentKey = "preset.style.bulletPoints.content",
             TooltipKey = "preset.style.bulletPoints.tooltip"
@@ -85,7 +85,7 @@ public static class WorkspacePresetLibrary
         new WorkspacePresetDefinition
         {
             Key = "style.stepByStep",
-            Category = WorkspaceEntryCategory.Style,
+            Category = WorkspaceEntryCategory.OutputStyle,
             TitleKey = "preset.style.stepByStep.title",
             ContentKey = "preset.style.stepByStep.content",
             TooltipKey = "preset.style.stepByStep.tooltip"
@@ -93,7 +93,7 @@ public static class WorkspacePresetLibrary
         new WorkspacePresetDefinition
         {
             Key = "style.executiveSummary",
-            Category = WorkspaceEntryCategory.Style,
+            Category = WorkspaceEntryCategory.OutputStyle,
             TitleKey = "preset.style.executiveSummary.title",
             ContentKey = "preset.style.executiveSummary.content",
             TooltipKey = "preset.style.executiveSummary.tooltip"
@@ -101,7 +101,7 @@ public static class WorkspacePresetLibrary
         new WorkspacePresetDefinition
         {
             Key = "style.codeFormatted",
-            Category = WorkspaceEntryCategory.Style,
+            Category = WorkspaceEntryCategory.OutputStyle,
             TitleKey = "preset.style.codeFormatted.title",
             ContentKey = "preset.style.codeFormatted.content",
             TooltipKey = "preset.style.codeFormatted.tooltip"
@@ -109,7 +109,7 @@ public static class WorkspacePresetLibrary
         new WorkspacePresetDefinition
         {
             Key = "style.detailedPrompting",
-            Category = WorkspaceEntryCategory.Style,
+            Category = WorkspaceEntryCategory.OutputStyle,
             TitleKey = "preset.style.detailedPrompting.title",
             ContentKey = "preset.style.detailedPrompting.content",
             TooltipKey = "preset.style.detailedPrompting.tooltip"
@@ -117,7 +117,7 @@ public static class WorkspacePresetLibrary
         new WorkspacePresetDefinition
         {
             Key = "output.plainMessage",
-            Category = WorkspaceEntryCategory.Style,
+            Category = WorkspaceEntryCategory.OutputStyle,
             TitleKey = "preset.output.plainMessage.title",
             ContentKey = "preset.output.plainMessage.content",
             TooltipKey = "preset.output.plainMessage.tooltip"
@@ -125,7 +125,7 @@ public static class WorkspacePresetLibrary
         new WorkspacePresetDefinition
         {
             Key = "output.emailBody",
-            Category = WorkspaceEntryCategory.Style,
+            Category = WorkspaceEntryCategory.OutputStyle,
             TitleKey = "preset.output.emailBody.title",
             ContentKey = "preset.output.emailBody.content",
             TooltipKey = "preset.output.emailBody.tooltip"
@@ -133,7 +133,7 @@ public static class WorkspacePresetLibrary
         new WorkspacePresetDefinition
         {
             Key = "output.bulletList",
-            Category = WorkspaceEntryCategory.Style,
+            Category = WorkspaceEntryCategory.OutputStyle,
             TitleKey = "preset.output.bulletList.title",
             ContentKey = "preset.output.bulletList.content",
             TooltipKey = "preset.output.bulletList.tooltip"
@@ -141,7 +141,7 @@ public static class WorkspacePresetLibrary
         new WorkspacePresetDefinition
         {
             Key = "style.conversational",
-            Category = WorkspaceEntryCategory.Style,
+            Category = WorkspaceEntryCategory.OutputStyle,
             TitleKey = "preset.style.conversational.title",
             ContentKey = "preset.style.conversational.content",
             TooltipKey = "preset.style.conversational.tooltip"
@@ -149,7 +149,7 @@ public static class WorkspacePresetLibrary
         new WorkspacePresetDefinition
         {
             Key = "style.polished",
-            Category = WorkspaceEntryCategory.Style,
+            Category = WorkspaceEntryCategory.OutputStyle,
             TitleKey = "preset.style.polished.title",
             ContentKey = "preset.style.polished.content",
             TooltipKey = "preset.style.polished.tooltip"
@@ -157,7 +157,7 @@ public static class WorkspacePresetLibrary
         new WorkspacePresetDefinition
         {
             Key = "style.concise",
-            Category = WorkspaceEntryCategory.Style,
+            Category = WorkspaceEntryCategory.OutputStyle,
             TitleKey = "preset.style.concise.title",
             ContentKey = "preset.style.concise.content",
             TooltipKey = "preset.style.concise.tooltip"
@@ -176,7 +176,7 @@ public static class WorkspacePresetLibrary
     /// </summary>
     public static IReadOnlyList<WorkspaceEntryCategory> CategoriesWithPresets { get; } = new[]
     {
-        WorkspaceEntryCategory.Tone,
-        WorkspaceEntryCategory.Style
+        WorkspaceEntryCategory.ToneAdjustment,
+        WorkspaceEntryCategory.OutputStyle
     };
 }

@@ -477,7 +477,7 @@ public class WorkspaceService : IWorkspaceService, IDisposable
             WorkspaceEntryCategory.ToneAdjustment => "[TONE ADJUSTMENT]",
             WorkspaceEntryCategory.OutputStyle => "[OUTPUT STYLE]",
             WorkspaceEntryCategory.DomainContext => "[DOMAIN CONTEXT]",
-            WorkspaceEntryCategory.CustomInstructions => "[CUSTOM INSTRUCTIONS]",
+            WorkspaceEntryCategory.CustomInstruction => "[CUSTOM INSTRUCTIONS]",
             _ => "[CUSTOM INSTRUCTIONS]"
         };
     }
@@ -492,7 +492,7 @@ public class WorkspaceService : IWorkspaceService, IDisposable
             WorkspaceEntryCategory.ToneAdjustment => "[/TONE ADJUSTMENT]",
             WorkspaceEntryCategory.OutputStyle => "[/OUTPUT STYLE]",
             WorkspaceEntryCategory.DomainContext => "[/DOMAIN CONTEXT]",
-            WorkspaceEntryCategory.CustomInstructions => "[/CUSTOM INSTRUCTIONS]",
+            WorkspaceEntryCategory.CustomInstruction => "[/CUSTOM INSTRUCTIONS]",
             _ => "[/CUSTOM INSTRUCTIONS]"
         };
     }

@@ -5,11 +5,15 @@ namespace BrasaVik.Abstractions.Settings;
 /// </summary>
 public enum PrivateSyncConversionOutcome
 {
-    Completed,
-    AlreadyEnabledElsewhere,
-    PushRejected,
+    Success,
+    AlreadyInTargetState,
+    Rejected,
     Failed,
-    NotSignedIn,
-    CloudSyncDisabled,
-    NotAuthorized
+    NoAccount,
+    CloudSyncOff,
+    DisableNotAuthorized,
+    KeyRejected,
+    TemporarilyBlocked,
+    SessionNotElevated,
+    CompletedWithProviderRollForward
 }

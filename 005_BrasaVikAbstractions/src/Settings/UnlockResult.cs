@@ -9,4 +9,5 @@ public enum UnlockResult
     NoEscrowedKey,
     LegacyPasswordWrapped,
     Unavailable,
+    IncompatibleEnvelope,
 }
