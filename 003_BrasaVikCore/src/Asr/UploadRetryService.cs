@@ -40,7 +40,7 @@ internal sealed class UploadRetryService : IUploadRetryService
     }
 
     /// <summary>
-    /// Returns true only when a FailedUpload record was transcribed and saved as Success; every
+    /// Returns true only when a FailedUpload record was transcribed and saved as Completed; every
     /// other path returns false.
     /// </summary>
     public async Task<bool> RetryAsync(TransactionRecord record, CancellationToken cancellationToken = default)
@@ -89,17 +89,17 @@ internal sealed class UploadRetryService : IUploadRetryService
             // Context, language and hotwords are not kept on the record, so the retry sends audio
             // only.
             var result = await service.TranscribeAsync(
-                audioBytes: pcm,
-                context: null,
+                pcmAudio: pcm,
+                prompt: null,
                 language: null,
-                hotwords: null,
+                keywords: null,
                 cancellationToken: cancellationToken);
 
             // Both raw and final text are overwritten with the new transcript, replacing any
             // earlier content.
             record.RawTranscription = result.Text;
             record.FinalContent = result.Text;
-            record.Metadata.Status = TransactionStatus.Success;
+            record.Metadata.Status = TransactionStatus.Completed;
             record.Metadata.LastErrorCode = null;
             record.Metadata.LastErrorMessage = null;
             await _history.UpdateStatusAsync(record);

@@ -1,7 +1,6 @@
 using BrasaVik.Abstractions.Asr;
 using BrasaVik.Abstractions.Audio;
 using BrasaVik.Abstractions.Dictionary;
-using BrasaVik.Abstractions.Hotkeys;
 using BrasaVik.Abstractions.IDE;
 using BrasaVik.Abstractions.Pipeline;
 using BrasaVik.Abstractions.Settings;
@@ -18,6 +17,7 @@ using BrasaVik.Core.Account;
 using BrasaVik.Core.Asr;
 using BrasaVik.Core.Audio;
 using BrasaVik.Core.Events;
+using BrasaVik.Core.Recording;
 using BrasaVik.Core.Sync;
 using BrasaVik.Core.WakeWord;
 using BrasaVik.Core.Workspaces;
@@ -359,7 +359,7 @@ public partial class PipelineOrchestrator : IPipelineOrchestrator, IPipelineAudi
                 return;
             }
 
-            if (_wakeWordService is VoskWakeWordService voskService && voskService.IsStreamOpen)
+            if (_wakeWordService is { IsStreamOpen: true })
             {
                 _logger.LogDebug("Audio warm-up skipped (wake-word stream is live — opening parallel capture would stall it)");
                 return;
@@ -644,7 +644,7 @@ public partial class PipelineOrchestrator : IPipelineOrchestrator, IPipelineAudi
                 if (trialGateTask != null)
                 {
                     var trialGate = await trialGateTask;
-                    if (trialGate == TrialUsageGateResult.Exhausted)
+                    if (trialGate == TrialUsageGateResult.TrialExhausted)
                     {
                         await overlayTask;
                         await _overlayService.HideAsync();
@@ -2602,7 +2602,7 @@ public partial class PipelineOrchestrator : IPipelineOrchestrator, IPipelineAudi
         int scanLength = Math.Min(pcmAudio.Length, 256000);
         int scanStart = pcmAudio.Length - scanLength;
 
-        if (_wakeWordService is not VoskWakeWordService voskService)
+        if (_wakeWordService is not IWakeWordGrammarRecognizer voskService)
         {
             return 0;
         }

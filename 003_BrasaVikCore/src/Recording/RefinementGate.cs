@@ -1,3 +1,5 @@
+using BrasaVik.Core.Pipeline;
+
 namespace BrasaVik.Core.Recording;
 
 /// <summary>

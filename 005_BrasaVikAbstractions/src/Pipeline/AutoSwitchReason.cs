@@ -7,4 +7,7 @@ public enum AutoSwitchReason
 {
     ProviderUnavailable,
     ModelRetired,
+    ModelNotFound,
+    ProviderChanged,
+    RecommendedModel,
 }

@@ -8,7 +8,15 @@ public enum WatchdogPhase
     Startup,
     Processing,
     Injecting,
-    OverlayOrphan
+    OverlayOrphan,
+    OverlayInitializing,
+    ModelWarming,
+    Refining,
+    Cleanup,
+    Recording,
+    Delivery,
+    CopyMode,
+    OverlayVisible
 }
 
 /// <summary>

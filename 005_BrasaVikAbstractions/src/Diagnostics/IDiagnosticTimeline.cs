@@ -1,0 +1,10 @@
+namespace BrasaVik.Abstractions.Diagnostics;
+
+/// <summary>
+/// Timestamped marks along one dictation, recorded only while a diagnostic run has armed it.
+/// </summary>
+public interface IDiagnosticTimeline
+{
+    bool IsArmed { get; }
+    void Mark(string name, string? detail = null);
+}
