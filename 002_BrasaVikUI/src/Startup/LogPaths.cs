@@ -1,0 +1,8 @@
+namespace BrasaVik.UI;
+
+/// <summary>Where the log files go; needed before dependency injection exists.</summary>
+public static class LogPaths
+{
+    public static string LogDirectory { get; } =
+        Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "BrasaVik", "logs");
+}
