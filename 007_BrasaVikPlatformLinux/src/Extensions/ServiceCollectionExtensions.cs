@@ -1,3 +1,4 @@
+using BrasaVik.Abstractions.Audio;
 using BrasaVik.Abstractions.Context;
 using BrasaVik.Abstractions.Services;
 using BrasaVik.Abstractions.Settings;
@@ -32,6 +33,14 @@ public static class ServiceCollectionExtensions
         services.AddSingleton<IIdleTimeProvider, XssIdleTimeProvider>();
         services.AddSingleton<ISleepWakeNotifier, LogindSleepWakeNotifier>();
         services.AddSingleton<IDeepLinkHandler, LinuxDeepLinkHandler>();
+        services.AddSingleton<IAudioPlatformConfig, LinuxAudioPlatformConfig>();
+        services.AddSingleton<IAudioDeviceChangeNotifier, PulseAudioDeviceChangeNotifier>();
+        // One pactl-backed instance serves the mixer interfaces, so the ducked level and the last reset are shared.
+        services.AddSingleton<PulseAudioMixerService>();
+        services.AddSingleton<IMicrophoneStateService>(sp => sp.GetRequiredService<PulseAudioMixerService>());
+        services.AddSingleton<IAudioInputVolumeService>(sp => sp.GetRequiredService<PulseAudioMixerService>());
+        services.AddSingleton<IAudioDuckingService>(sp => sp.GetRequiredService<PulseAudioMixerService>());
+        services.AddSingleton<IAudioDeviceResetter>(sp => sp.GetRequiredService<PulseAudioMixerService>());
         return services;
     }
 }

@@ -11,7 +11,7 @@ internal static class Cli
     }
 
     /// <summary>
-    /// Runs a tool to its end, feeding <paramref name="input"/> to stdin. With readOutput false, stdout and stderr go to
+    /// Runs a tool to its end (continuations off the caller's context), feeding <paramref name="input"/> to stdin. With readOutput false, stdout and stderr go to
     /// /dev/null so a tool that forks a daemon (xclip -i keeps serving the selection) cannot hold our pipe open.
     /// </summary>
     public static async Task<Result> RunAsync(string file, IEnumerable<string> args, byte[]? input = null, bool readOutput = true, CancellationToken ct = default)
@@ -24,23 +24,30 @@ internal static class Cli
         psi.RedirectStandardOutput = readOutput;
         psi.RedirectStandardError = readOutput;
         psi.UseShellExecute = false;
-        using var p = Process.Start(psi)!;
-        if (input is not null) await p.StandardInput.BaseStream.WriteAsync(input, ct);
+        Process p;
+        // A tool that is not installed fails like a command shells cannot find.
+        try { p = Process.Start(psi)!; }
+        catch (System.ComponentModel.Win32Exception) { return new Result(127, []); }
+        using var _ = p;
+        if (input is not null) await p.StandardInput.BaseStream.WriteAsync(input, ct).ConfigureAwait(false);
         p.StandardInput.Close();
         var output = Array.Empty<byte>();
         if (readOutput)
         {
             using var ms = new MemoryStream();
             var err = p.StandardError.ReadToEndAsync(ct);
-            await p.StandardOutput.BaseStream.CopyToAsync(ms, ct);
-            await err;
+            await p.StandardOutput.BaseStream.CopyToAsync(ms, ct).ConfigureAwait(false);
+            await err.ConfigureAwait(false);
             output = ms.ToArray();
         }
-        await p.WaitForExitAsync(ct);
+        await p.WaitForExitAsync(ct).ConfigureAwait(false);
         return new Result(p.ExitCode, output);
     }
 
     public static Task<Result> RunAsync(string file, params string[] args) => RunAsync(file, args, null, true);
+
+    /// <summary>Blocking form for synchronous members; safe on the UI thread since RunAsync never resumes on its context.</summary>
+    public static Result Run(string file, params string[] args) => RunAsync(file, args).GetAwaiter().GetResult();
 
     /// <summary>Whether a tool is on PATH.</summary>
     public static bool Exists(string tool) =>

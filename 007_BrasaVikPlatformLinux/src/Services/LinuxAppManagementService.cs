@@ -36,7 +36,7 @@ public class LinuxAppManagementService : IAppManagementService
 
     public Task ForceCloseAsync(string appIdentifier) => Signal(appIdentifier, "KILL");
 
-    public Task BringToFrontAsync(string appIdentifier) => ForWindows(appIdentifier, (_, w) => Cli.RunAsync("xdotool", "windowactivate", w.ToString()).Wait());
+    public Task BringToFrontAsync(string appIdentifier) => ForWindows(appIdentifier, (_, w) => Cli.Run("xdotool", "windowactivate", w.ToString()));
 
     public Task SendToBackAsync(string appIdentifier) => ForWindows(appIdentifier, (d, w) => X11.XLowerWindow(d, w));
 

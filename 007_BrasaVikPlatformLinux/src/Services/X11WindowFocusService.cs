@@ -22,7 +22,7 @@ public class X11WindowFocusService : IWindowFocusService
         var window = Interlocked.Exchange(ref _captured, 0);
         if (window == 0) return;
         var hasWm = X11.WithDisplay(d => X11.GetCardinals(d, X11.XDefaultRootWindow(d), "_NET_SUPPORTING_WM_CHECK") is not null, false);
-        var r = Cli.RunAsync("xdotool", hasWm ? "windowactivate" : "windowfocus", "--sync", window.ToString()).GetAwaiter().GetResult();
+        var r = Cli.Run("xdotool", hasWm ? "windowactivate" : "windowfocus", "--sync", window.ToString());
         if (r.ExitCode != 0) _logger.LogWarning("Could not give the focus back to window {Window}", window);
     }
 }

@@ -69,20 +69,32 @@ public class X11PlatformTests
         Assert.Single(pressed);
     }
 
-    [Fact]
-    public async Task Injected_text_arrives_in_the_focused_window()
+    /// <summary>Opens an xev window (it prints each KeyPress with the text it makes) and returns it with its X id.</summary>
+    private static async Task<(Process Xev, string Window, System.Text.StringBuilder Log)> OpenXevAsync(string name)
     {
-        // xev opens a window and prints each KeyPress with the text it makes.
-        using var xev = Process.Start(new ProcessStartInfo("stdbuf", "-oL xev -name brasavik-inject-test") { RedirectStandardOutput = true })!;
+        var xev = Process.Start(new ProcessStartInfo("stdbuf", "-oL xev -name " + name) { RedirectStandardOutput = true })!;
         var log = new System.Text.StringBuilder();
         xev.OutputDataReceived += (_, e) => { lock (log) log.AppendLine(e.Data); };
         xev.BeginOutputReadLine();
+        string window = "";
+        for (var i = 0; i < 100 && window == ""; i++, await Task.Delay(50))
+            window = Run("xdotool", "search", "--name", name).Split('\n')[0];
+        return (xev, window, log);
+    }
+
+    [Fact]
+    public async Task Injected_text_arrives_in_the_window_that_had_the_focus()
+    {
+        var (target, window, log) = await OpenXevAsync("brasavik-inject-test");
+        var (other, otherWindow, _) = await OpenXevAsync("brasavik-overlay-stand-in");
         try
         {
-            string window = "";
-            for (var i = 0; i < 100 && window == ""; i++, await Task.Delay(50))
-                window = Run("xdotool", "search", "--name", "brasavik-inject-test").Split('\n')[0];
             Run("xdotool", "windowfocus", "--sync", window);
+            var focus = new X11WindowFocusService(NullLogger<X11WindowFocusService>.Instance);
+            focus.CaptureCurrentWindow();
+            Assert.Equal("brasavik-inject-test", (await new X11ContextHarvester().GetCurrentContextAsync()).WindowTitle);
+            Run("xdotool", "windowfocus", "--sync", otherWindow);
+            focus.RestoreCapturedWindow();
 
             var injector = new XdotoolTextInjectionService(new XclipClipboardService(), NullLogger<XdotoolTextInjectionService>.Instance);
             Assert.True(await injector.InjectTextAsync("Hello, X11 world!", resolvedMode: TextInjectionMode.SendKeys));
@@ -94,7 +106,11 @@ public class X11PlatformTests
                         .Select(m => m.Groups[1].Value));
             Assert.Equal("Hello, X11 world!", typed);
         }
-        finally { xev.Kill(); }
+        finally
+        {
+            target.Kill();
+            other.Kill();
+        }
     }
 
     [Fact]
