@@ -1,5 +1,6 @@
 using BrasaVik.Abstractions.Audio;
 using BrasaVik.Abstractions.Context;
+using BrasaVik.Abstractions.Diagnostics;
 using BrasaVik.Abstractions.Services;
 using BrasaVik.Abstractions.Settings;
 using BrasaVik.Abstractions.SystemIntegration;
@@ -33,6 +34,7 @@ public static class ServiceCollectionExtensions
         services.AddSingleton<IIdleTimeProvider, XssIdleTimeProvider>();
         services.AddSingleton<ISleepWakeNotifier, LogindSleepWakeNotifier>();
         services.AddSingleton<IDeepLinkHandler, LinuxDeepLinkHandler>();
+        services.AddSingleton<ICrashEventProvider, CoredumpCrashEventProvider>();
         services.AddSingleton<IAudioPlatformConfig, LinuxAudioPlatformConfig>();
         services.AddSingleton<IAudioDeviceChangeNotifier, PulseAudioDeviceChangeNotifier>();
         // One pactl-backed instance serves the mixer interfaces, so the ducked level and the last reset are shared.

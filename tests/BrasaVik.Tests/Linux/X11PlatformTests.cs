@@ -53,6 +53,9 @@ public class X11PlatformTests
         var pressed = new List<HotkeyPressedEventArgs>();
         hotkeys.HotkeyPressed += (_, e) => { lock (pressed) pressed.Add(e); };
         Assert.True(await hotkeys.RegisterHotkeyAsync(1, ModifierKeys.Ctrl | ModifierKeys.Shift, 'K'));
+        // Another X client (its own connection) cannot grab the same combination: BadAccess, reported as false.
+        using (var other = new X11GlobalHotkeyService(NullLogger<X11GlobalHotkeyService>.Instance))
+            Assert.False(await other.RegisterHotkeyAsync(9, ModifierKeys.Ctrl | ModifierKeys.Shift, 'K'));
 
         Run("xdotool", "key", "ctrl+shift+j", "ctrl+k", "k");
         await Task.Delay(300);
