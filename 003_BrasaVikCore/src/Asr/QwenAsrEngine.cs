@@ -115,15 +115,17 @@ public sealed class QwenAsrEngine : IAsrService
         var filters = MelFilters(bins);
         var mel = new float[Mels * frames];
         var re = new double[bins]; var im = new double[bins];
+        var cos = Enumerable.Range(0, NFft).Select(i => Math.Cos(2 * Math.PI * i / NFft)).ToArray();
+        var sin = Enumerable.Range(0, NFft).Select(i => Math.Sin(2 * Math.PI * i / NFft)).ToArray();
         for (int f = 0; f < frames; f++)
         {
             Array.Clear(re); Array.Clear(im);
             for (int n = 0; n < NFft; n++)
             {
                 int i = f * Hop + n - NFft / 2;
-                double s = i >= 0 && i < x.Length ? x[i] * (0.5 - 0.5 * Math.Cos(2 * Math.PI * n / NFft)) : 0;
+                double s = i >= 0 && i < x.Length ? x[i] * (0.5 - 0.5 * cos[n]) : 0;
                 if (s == 0) continue;
-                for (int k = 0; k < bins; k++) { re[k] += s * Math.Cos(2 * Math.PI * k * n / NFft); im[k] -= s * Math.Sin(2 * Math.PI * k * n / NFft); }
+                for (int k = 0; k < bins; k++) { re[k] += s * cos[k * n % NFft]; im[k] -= s * sin[k * n % NFft]; }
             }
             for (int m = 0; m < Mels; m++)
             {
