@@ -68,6 +68,28 @@ public class AsrServiceFactoryTests : IDisposable
     }
 
     [Fact]
+    public async Task Parakeet_cpu_bridge_decodes_tokens_and_durations_through_the_ONNX_graphs()
+    {
+        var dir = Path.Combine(_paths.AppDataDirectory, "parakeet");
+        Directory.CreateDirectory(dir);
+        AsrFixtures.Run("/usr/bin/python3", $"\"{Path.Combine(AsrFixtures.RepoRoot(), "tests", "BrasaVik.Tests", "Asr", "make-parakeet-graphs.py")}\" \"{dir}\"");
+        // Per frame: token (3 = blank) and duration index (4 + frames to advance). Frame 3 is skipped by frame 2's
+        // duration; frame 4 is a blank with duration 0, which still advances one frame.
+        (int Token, int Duration)[] frames = [(0, 5), (1, 5), (2, 6), (1, 5), (3, 4), (3, 5)];
+        var pcm = new byte[128 * frames.Length * 2];
+        for (int t = 0; t < frames.Length; t++)
+            foreach (var c in new[] { frames[t].Token, frames[t].Duration })
+                BitConverter.GetBytes((short)16384).CopyTo(pcm, 2 * (c * frames.Length + t));
+
+        using var parakeet = new ParakeetEngine(new ParakeetCpuBridge(NullLogger<ParakeetCpuBridge>.Instance), NullLogger<ParakeetEngine>.Instance);
+        await parakeet.InitializeAsync(dir);
+        var result = await parakeet.TranscribeAsync(pcm, language: "en");
+
+        Assert.Equal("hello world", result.Text);
+        Assert.Equal("en", result.Language);
+    }
+
+    [Fact]
     public async Task Cloud_mode_needs_the_stored_key_and_then_returns_the_cloud_service()
     {
         _settings.AsrProvider = new AsrProviderSettings { Mode = AsrProviderMode.CloudApi, ApiBaseUrl = "http://127.0.0.1:9/v1" };
