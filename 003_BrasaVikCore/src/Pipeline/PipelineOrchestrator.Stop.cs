@@ -231,6 +231,10 @@ public partial class PipelineOrchestrator
             {
                 _soundEffectService?.PlayError();
             }
+            if (_trialExpiredDuringSession && ex is PlatformQuotaExceededException)
+            {
+                TierGateBlocked?.Invoke(this, TrialExpiredGateMessage);
+            }
             TransitionState(PipelineState.Error, ex.Message);
             await _overlayService.UpdateStateAsync(OverlayState.Error);
             await Task.Delay(2000, CancellationToken.None);

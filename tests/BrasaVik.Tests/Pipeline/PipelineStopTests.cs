@@ -117,13 +117,14 @@ public sealed class PipelineStopTests : IDisposable
     }
 
     /// <summary>A cloud ASR whose server answers 503.</summary>
-    private CloudAsrService FailingCloud() => new(new AsrProviderSettings { ApiBaseUrl = "http://127.0.0.1:9" }, "key",
-        NullLogger<CloudAsrService>.Instance, new HttpClient(new StatusHandler(HttpStatusCode.ServiceUnavailable)));
+    private CloudAsrService FailingCloud(HttpStatusCode status = HttpStatusCode.ServiceUnavailable, string body = "{}") =>
+        new(new AsrProviderSettings { ApiBaseUrl = "http://127.0.0.1:9" }, "key",
+            NullLogger<CloudAsrService>.Instance, new HttpClient(new StatusHandler(status, body)));
 
-    private sealed class StatusHandler(HttpStatusCode status) : HttpMessageHandler
+    private sealed class StatusHandler(HttpStatusCode status, string body) : HttpMessageHandler
     {
         protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken ct) =>
-            Task.FromResult(new HttpResponseMessage(status) { Content = new StringContent("{}") });
+            Task.FromResult(new HttpResponseMessage(status) { Content = new StringContent(body) });
     }
 
     [Fact]
@@ -190,6 +191,21 @@ public sealed class PipelineStopTests : IDisposable
         Assert.Equal(0, _capture.Fake.Count("StartCaptureAsync"));
         Assert.Equal(0, _localAsr.Fake.Count("TranscribeAsync"));
         Assert.Equal(PipelineState.Idle, _pipeline.CurrentState);
+    }
+
+    [Fact]
+    public async Task Trial_expired_by_the_cloud_is_refused_without_local_fallback()
+    {
+        _settings.PlatformAccount = new PlatformAccountSettings { Tier = "pro", TierSource = "trial" };
+        var cloud = FailingCloud(HttpStatusCode.TooManyRequests, "{\"error\":{\"code\":\"trial_expired\"}}");
+        _factory.Fake.On["GetServiceAsync"] = _ => Task.FromResult<IAsrService>(cloud);
+        await RecordOneSecondAsync();
+
+        await Assert.ThrowsAnyAsync<Exception>(() => _pipeline.StopRecordingAndProcessAsync());
+
+        Assert.Contains("trial has ended", Assert.Single(_blocked));
+        Assert.Equal(0, _localAsr.Fake.Count("TranscribeAsync"));
+        Assert.Equal(0, _inject.Fake.Count("InjectTextAsync"));
     }
 
     [Fact]
