@@ -1,6 +1,7 @@
 using System.Collections.Concurrent;
 using System.Diagnostics;
 using System.Runtime.InteropServices;
+using BrasaVik.Abstractions.Pipeline;
 using BrasaVik.Abstractions.Settings;
 using BrasaVik.Abstractions.SystemIntegration;
 using BrasaVik.Core.Audio;
@@ -159,6 +160,42 @@ public class AudioTests(AlsaMicFixture mic)
 
         Assert.True(loud >= 5, $"only {loud} loud windows after the wake");
         lock (stamps) Assert.True(stamps.Zip(stamps.Skip(1)).All(p => p.Second > p.First), "timestamps went back");
+    }
+
+    private sealed class Receiver : IPipelineAudioReceiver
+    {
+        public byte[] Seed = [];
+        public readonly List<byte> Received = new();
+        public bool Ended;
+        public void SeedAudio(ReadOnlySpan<byte> pcm) => Seed = pcm.ToArray();
+        public void ReceiveAudio(ReadOnlySpan<byte> pcm) { lock (Received) Received.AddRange(pcm.ToArray()); }
+        public void EndSubscription() => Ended = true;
+    }
+
+    [Fact]
+    public async Task Hub_seeds_a_late_pipeline_subscription_with_the_speech_already_spoken()
+    {
+        using var hub = new MicCaptureHub(new AudioCaptureService(NullLogger<AudioCaptureService>.Instance,
+            new PortAudioCaptureDriver(NullLogger<PortAudioCaptureDriver>.Instance)), NullLogger<MicCaptureHub>.Instance);
+        var loud = 0;
+        hub.MicDataAvailable += (_, e) => Interlocked.Add(ref loud, Envelope(Samples(e.PcmData.ToArray()), 1600).Count(r => r > 0.05));
+        await hub.StartAsync();
+        mic.Speak(AlsaMicFixture.Speech("Remind me to call the office."));
+        var sw = Stopwatch.StartNew();
+        while (Volatile.Read(ref loud) < 3 && sw.Elapsed < TimeSpan.FromSeconds(30)) await Task.Delay(50);
+
+        var receiver = new Receiver();
+        hub.BeginPipelineSubscription(receiver);
+        Assert.True(hub.HasActivePipelineSubscription);
+        await Task.Delay(500);
+        hub.EndPipelineSubscription();
+        await hub.StopAsync();
+
+        Assert.InRange(receiver.Seed.Length, 3200, 32000);
+        Assert.Contains(Envelope(Samples(receiver.Seed), 1600), r => r > 0.05);
+        lock (receiver.Received) Assert.True(receiver.Received.Count >= 3200, $"{receiver.Received.Count} bytes after the seed");
+        Assert.True(receiver.Ended);
+        Assert.False(hub.IsActive);
     }
 
     [Fact]
