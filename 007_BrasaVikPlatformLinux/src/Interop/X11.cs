@@ -48,8 +48,51 @@ internal static unsafe class X11
     {
         var dpy = Open();
         if (dpy == 0) return fallback;
-        try { return use(dpy); }
+        try
+        {
+            var result = fallback;
+            Guard(dpy, () => result = use(dpy));
+            return result;
+        }
         finally { XCloseDisplay(dpy); }
+    }
+
+    private static readonly object ErrorLock = new();
+    private static nint _previousHandler, _guarded;
+    [ThreadStatic] private static int _lastError;
+
+    /// <summary>
+    /// Runs X requests on <paramref name="dpy"/> with an error handler that records their error (a window that went
+    /// away, a key another client has grabbed) instead of Xlib's default, which ends the process; returns the last error
+    /// code, 0 for none. Errors of other connections go on to the handler that was installed before.
+    /// </summary>
+    public static int Guard(nint dpy, Action requests)
+    {
+        lock (ErrorLock)
+        {
+            _lastError = 0;
+            _guarded = dpy;
+            _previousHandler = XSetErrorHandler((nint)(delegate* unmanaged<nint, nint, int>)&OnError);
+            try
+            {
+                requests();
+                XSync(dpy, 0);
+            }
+            finally
+            {
+                XSetErrorHandler(_previousHandler);
+                _guarded = 0;
+            }
+            return _lastError;
+        }
+    }
+
+    [UnmanagedCallersOnly]
+    private static int OnError(nint dpy, nint ev)
+    {
+        if (dpy != _guarded && _previousHandler != 0) return ((delegate* unmanaged<nint, nint, int>)_previousHandler)(dpy, ev);
+        _lastError = ((byte*)ev)[8 + 3 * nint.Size];  // XErrorEvent.error_code after type, display, resourceid, serial
+        return 0;
     }
 
     /// <summary>The window with the focus: _NET_ACTIVE_WINDOW from the window manager, else the X input focus (no window manager).</summary>

@@ -19,9 +19,6 @@ public sealed unsafe class X11GlobalHotkeyService : IGlobalHotkeyService
     private Thread? _thread;
     private nint _dpy, _root;
     private volatile bool _disposed;
-    [ThreadStatic] private static int _lastError;
-    private static nint _previousHandler, _grabDisplay;
-    private static readonly delegate* unmanaged<nint, nint, int> ErrorHandlerPtr = &OnXError;
 
     public event EventHandler<HotkeyPressedEventArgs>? HotkeyPressed;
 
@@ -101,27 +98,16 @@ public sealed unsafe class X11GlobalHotkeyService : IGlobalHotkeyService
 
     private bool Grab(byte xkey, uint[] masks)
     {
-        _lastError = 0;
-        _grabDisplay = _dpy;
-        _previousHandler = X11.XSetErrorHandler((nint)ErrorHandlerPtr);
-        foreach (var m in masks) X11.XGrabKey(_dpy, xkey, m, _root, 0, X11.GrabModeAsync, X11.GrabModeAsync);
-        X11.XSync(_dpy, 0);
-        X11.XSetErrorHandler(_previousHandler);
-        if (_lastError == X11.BadAccess)
+        var error = X11.Guard(_dpy, () =>
+        {
+            foreach (var m in masks) X11.XGrabKey(_dpy, xkey, m, _root, 0, X11.GrabModeAsync, X11.GrabModeAsync);
+        });
+        if (error == X11.BadAccess)
         {
             foreach (var m in masks) X11.XUngrabKey(_dpy, xkey, m, _root);
             X11.XFlush(_dpy);
         }
-        return _lastError == 0;
-    }
-
-    /// <summary>Records errors on our thread's requests; any other thread's error goes to the handler that was there before.</summary>
-    [UnmanagedCallersOnly]
-    private static int OnXError(nint dpy, nint ev)
-    {
-        if (dpy != _grabDisplay && _previousHandler != 0) return ((delegate* unmanaged<nint, nint, int>)_previousHandler)(dpy, ev);
-        _lastError = ((byte*)ev)[8 + 3 * nint.Size];  // XErrorEvent.error_code after type, display, resourceid, serial
-        return 0;
+        return error == 0;
     }
 
     private bool Ungrab(int id)
