@@ -44,13 +44,13 @@ namespace BrasaVik.Core.WakeWord
 
         /// <summary>
         /// The state a completed operation transitions to. Start and Resume settle in
-        /// <see cref="WakeWordState.Listening"/>, Stop in <see cref="WakeWordState.Idle"/>
+        /// <see cref="WakeWordState.Listening"/>, Stop in <see cref="WakeWordState.Stopped"/>
         /// and Pause in <see cref="WakeWordState.Paused"/>.
         /// </summary>
         public static WakeWordState SettledState(CaptureOperation operation) => operation switch
         {
             CaptureOperation.Start => WakeWordState.Listening,
-            CaptureOperation.Stop => WakeWordState.Idle,
+            CaptureOperation.Stop => WakeWordState.Stopped,
             CaptureOperation.Pause => WakeWordState.Paused,
             CaptureOperation.Resume => WakeWordState.Listening,
             _ => throw new ArgumentOutOfRangeException(nameof(operation))
@@ -87,7 +87,7 @@ namespace BrasaVik.Core.WakeWord
         {
             if (IsTransitional(c.State))
                 return CaptureDecision.Conflict;
-            if (c.State == WakeWordState.Idle)
+            if (c.State == WakeWordState.Stopped)
                 return CaptureDecision.Proceed;
             return CaptureDecision.NoOp;
         }
@@ -102,7 +102,7 @@ namespace BrasaVik.Core.WakeWord
                 return CaptureDecision.Conflict;
             // Idle still proceeds to Stop if a recognizer or audio capture is held, so leftover
             // resources get torn down. HasPipelineSubscription is not considered here.
-            if (c.State == WakeWordState.Idle && !c.HasAudioCapture && !c.HasRecognizer)
+            if (c.State == WakeWordState.Stopped && !c.HasAudioCapture && !c.HasRecognizer)
                 return CaptureDecision.NoOp;
             return CaptureDecision.Proceed;
         }
@@ -129,7 +129,7 @@ namespace BrasaVik.Core.WakeWord
             if (!c.HasRecognizer)
                 return CaptureDecision.NoOp;
             // Resume from Listening is a NoOp, so calling it twice is harmless.
-            if (c.State is not (WakeWordState.Idle or WakeWordState.Paused))
+            if (c.State is not (WakeWordState.Stopped or WakeWordState.Paused))
                 return CaptureDecision.NoOp;
             return CaptureDecision.Proceed;
         }
