@@ -19,6 +19,8 @@ public partial class ConfirmationDialog : Window
     /// </summary>
     public bool IsConfirmed { get; private set; }
 
+    public ConfirmationDialog() => InitializeComponent();
+
     /// <summary>
     /// Create a new confirmation dialog.
     /// </summary>
@@ -91,9 +93,11 @@ public partial class ConfirmationDialog : Window
         string? cancelText = null,
         double? width = null,
         double? height = null,
-        string? typeToConfirm = null)
+        string? typeToConfirm = null,
+        bool showCancel = true)
     {
         var dialog = new ConfirmationDialog(title, message, confirmText, isDestructive, cancelText, width, height, typeToConfirm);
+        dialog.CancelButton.IsVisible = showCancel;
         await dialog.ShowDialog(owner);
         // This stays false unless the Confirm button closed the dialog; Cancel or any other close
         // returns false.

@@ -8,6 +8,8 @@ namespace BrasaVik.UI.Views;
 
 public partial class ListeningOverlayWindow : Window
 {
+    private void InitializeComponent() => PopulateLayout(new LayoutTarget(this), this);
+
     private INotifyPropertyChanged? _subscribedVm;
 
     public ListeningOverlayWindow()

@@ -22,8 +22,6 @@ namespace BrasaVik.UI.Views;
 
 public partial class WorkspaceWizardDialog : Window
 {
-    public WorkspaceWizardDialog() => BuildLayout();
-
     private void BuildLayout()
     {
         // One shared scope is passed into the builders, so the names registered there

@@ -135,11 +135,6 @@ public partial class WorkspaceWizardDialog : Window
         return grid;
     });
 
-    public WorkspaceWizardDialog()
-    {
-        InitializeComponent();
-    }
-
     /// <summary>
     /// Each item's DataContext is the item itself, so commands are found on the nearest enclosing
     /// ItemsControl's DataContext, which holds the list's view model.

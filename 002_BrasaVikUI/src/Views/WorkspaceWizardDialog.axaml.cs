@@ -11,6 +11,10 @@ namespace BrasaVik.UI.Views;
 
 public partial class WorkspaceWizardDialog : Window
 {
+    private void InitializeComponent() => BuildLayout();
+
+    private AppPickerControl AppPickerView => this.FindControl<AppPickerControl>("AppPickerView")!;
+
     /// <summary>
     /// Stays null unless CloseRequested fires, so Escape, the cancel path or the title bar close
     /// all return null.

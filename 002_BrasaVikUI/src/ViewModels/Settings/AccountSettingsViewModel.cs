@@ -616,7 +616,7 @@ public partial class AccountSettingsViewModel : ViewModelBase, IDisposable
                 _loc.GetString("settings.account.removeDialog.title"),
                 _loc.GetString("settings.account.removeDialog.message"),
                 _loc.GetString("settings.account.removeDialog.confirm"),
-                isDanger: true,
+                isDestructive: true,
                 _loc.GetString("common.cancel"),
                 null,
                 null,

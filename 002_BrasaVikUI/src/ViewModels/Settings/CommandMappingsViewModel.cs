@@ -1784,25 +1784,3 @@ public partial class CommandMappingsViewModel : ObservableObject
 
 }
 
-/// <summary>
-/// Represents a segment of the spoken phrase for colored inline display.
-/// IsParam = true renders with accent background pill.
-/// </summary>
-public record PhraseSegment(string Text, bool IsParam);
-
-/// <summary>
-/// Simple ViewModel for the action type toggle button group.
-/// </summary>
-public class ActionTypeDisplayItem
-{
-    public CommandActionType Value { get; }
-    public string Glyph { get; }
-    public string DisplayName { get; }
-
-    public ActionTypeDisplayItem(CommandActionType value, string glyph, string displayName)
-    {
-        Value = value;
-        Glyph = glyph;
-        DisplayName = displayName;
-    }
-}

@@ -519,7 +519,7 @@ public partial class GeneralSettingsViewModel : ViewModelBase, ISettingsPage
         var isMac = RuntimeInformation.IsOSPlatform(OSPlatform.OSX);
         // The OptionEnter entry is listed only on macOS. On other platforms it is skipped.
         RebuildEnum(RdpNewlineModeItems, SelectedRdpNewlineMode, v => SelectedRdpNewlineModeItem = v,
-            isMac ? null : (NewlineMode v) => v == NewlineMode.OptionEnter);
+            isMac ? null : (Func<NewlineMode, bool>)(v => v == NewlineMode.OptionEnter));
 
         // The seven entries must stay in this order, because the index is cast to and from
         // HistoryRetention in LoadFrom and ToStorageSettings. Index 0 means no limit.

@@ -257,8 +257,8 @@ public partial class PrivateSyncSectionViewModel : ViewModelBase
             _loc.GetString("settings.account.privateSync.disableDialog.title"),
             _loc.GetString("settings.account.privateSync.disableDialog.message"),
             _loc.GetString("settings.account.privateSync.disableDialog.confirm"),
-            destructive: true,
-            cancelLabel: _loc.GetString("common.cancel"));
+            isDestructive: true,
+            cancelText: _loc.GetString("common.cancel"));
         if (!confirmed)
         {
             return false;

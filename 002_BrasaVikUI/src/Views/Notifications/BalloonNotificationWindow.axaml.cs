@@ -493,7 +493,7 @@ public partial class BalloonNotificationWindow : Window
         Hide();
     }
 
-    public void PositionOnActiveMonitor(BrasaVik.Abstractions.Settings.BalloonPosition position = BrasaVik.Abstractions.Settings.BalloonPosition.Auto)
+    public void PositionOnActiveMonitor(BrasaVik.Abstractions.Settings.BalloonPosition position = BrasaVik.Abstractions.Settings.BalloonPosition.Default)
     {
         // The primary screen is the fallback when there is a single screen, when the cursor is on
         // no screen, or when the native query throws.

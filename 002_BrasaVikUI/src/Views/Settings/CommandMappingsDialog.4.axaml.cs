@@ -9,10 +9,6 @@ using Avalonia.Media.Immutable;
 using Avalonia.Markup.Xaml;
 using Avalonia.Markup.Xaml.MarkupExtensions;
 using Avalonia.Markup.Xaml.MarkupExtensions.CompiledBindings;
-using BrasaVik.Platform.Windows.Discovery;
-using BrasaVik.Platform.Windows.Mapping;
-using BrasaVik.UI.Models;
-using BrasaVik.UI.PluginRuntime;
 using BrasaVik.UI.Services;
 
 namespace BrasaVik.UI.Views.Settings;
@@ -127,17 +123,4 @@ public partial class CommandMappingsDialog : Window
         return row;
     }
 
-    /// <summary>
-    /// Binds Text to a compiled property path whose accessor is built for INotifyPropertyChanged,
-    /// so the text refreshes when that property raises change notification.
-    /// </summary>
-    private static Control CreateValueText()
-    {
-        var text = new TextBlock();
-        var path = new CompiledBindingPathBuilder()
-            .Property(CompiledAvaloniaXaml.XamlIlHelpers.idz(), PropertyInfoAccessorFactory.CreateInpcPropertyAccessor)
-            .Build();
-        text.Bind(TextBlock.TextProperty, new CompiledBinding(path));
-        return text;
-    }
 }

@@ -21,16 +21,6 @@ namespace BrasaVik.UI.Views.Settings;
 /// </summary>
 public partial class CommandMappingsDialog : Window
 {
-    public CommandMappingsDialog()
-    {
-        InitializeComponent();
-    }
-
-    private void InitializeComponent()
-    {
-        AvaloniaXamlLoader.Load(this);
-    }
-
     /// <summary>
     /// Builds the card for one mapping group: a header row with its actions and the list of its mappings.
     /// </summary>

@@ -20,6 +20,8 @@ public partial class EnterRecoveryKeyDialog : Window
     /// <summary>The outcome of the last unlock attempt; null if none was made.</summary>
     public UnlockResult? Result { get; private set; }
 
+    public EnterRecoveryKeyDialog() => InitializeComponent();
+
     public EnterRecoveryKeyDialog(Func<string, Task<UnlockResult>> unlock) : this()
     {
         _unlock = unlock;

@@ -11,11 +11,6 @@ namespace BrasaVik.UI.Views.Settings;
 /// </summary>
 public partial class GlobalVocabularySettingsView : UserControl
 {
-    public GlobalVocabularySettingsView()
-    {
-        InitializeComponent();
-    }
-
     /// <summary>
     /// Removes a vocabulary term only after the user confirms; returns silently without a view
     /// model, an owner window, or a button tagged with a row.

@@ -79,49 +79,6 @@ public partial class GlobalVocabularySettingsView : UserControl
         vm.ReportRejectedTerms(submission.RejectedTerms);
     }
 
-    /// <summary>
-    /// Persists the open document when the editor loses focus.
-    /// </summary>
-    private async void OnEntryEditorLostFocus(object? sender, RoutedEventArgs e)
-    {
-        if (DataContext is not GlobalVocabularyViewModel vm)
-        {
-            return;
-        }
-
-        // Saves on every focus loss, whether or not the text changed.
-        await vm.SaveCommand.ExecuteAsync(null);
-    }
-
-    private async void OnDeleteEntryClick(object? sender, RoutedEventArgs e)
-    {
-        // Only a button whose Tag holds an entry can delete, and that entry is the one removed.
-        if (sender is not Button { Tag: GlobalVocabularyEntryViewModel entry })
-        {
-            return;
-        }
-
-        if (DataContext is not GlobalVocabularyViewModel vm)
-        {
-            return;
-        }
-
-        var owner = OwnerWindow;
-        if (owner is null)
-        {
-            return;
-        }
-
-        // A dialog closed without a result yields false, which counts as a cancel.
-        var confirmed = await new DeleteConfirmDialog(entry.Text).ShowDialog<bool>(owner);
-        if (!confirmed)
-        {
-            return; // cancelled — leave the document untouched.
-        }
-
-        await vm.DeleteEntryCommand.ExecuteAsync(entry);
-    }
-
     private MenuFlyout? _domainVocabFlyout;
 
     /// <summary>

@@ -18,10 +18,5 @@ namespace BrasaVik.UI.Views.Settings
                 [!TextBlock.TextProperty] = new ReflectionBinding("DisplayName")
             });
 
-        public HandsFreeSettingsView()
-        {
-            // Must run first so the markup's controls exist before any other setup.
-            AvaloniaXamlLoader.Load(this);
-        }
     }
 }

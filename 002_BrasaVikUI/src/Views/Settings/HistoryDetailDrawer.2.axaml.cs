@@ -35,11 +35,6 @@ public partial class HistoryDetailDrawer : Avalonia.Controls.UserControl
     private ModelSelector AsrModelSelector = null!;
     private ModelSelector LlmModelSelector = null!;
 
-    public HistoryDetailDrawer()
-    {
-        InitializeComponent();
-    }
-
     private void InitializeComponent()
     {
         var nameScope = new NameScope();

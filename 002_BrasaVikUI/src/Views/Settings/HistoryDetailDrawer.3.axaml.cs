@@ -8,12 +8,7 @@ namespace BrasaVik.UI.Views.Settings;
 
 public partial class HistoryDetailDrawer : UserControl
 {
-    public HistoryDetailDrawer()
-    {
-        InitializeComponent();
-    }
-
-    private async void OnPaneTapped(object? sender, RoutedEventArgs e)
+    private async void OnCopyIconClick(object? sender, RoutedEventArgs e)
     {
         // Handles taps anywhere in the pane, so only buttons styled "copy-icon" that carry
         // non-empty string text in Tag copy anything.

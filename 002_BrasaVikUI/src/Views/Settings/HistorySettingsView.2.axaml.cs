@@ -190,9 +190,9 @@ public partial class HistorySettingsView : UserControl
         // first matching template wins, so a type deriving from both would use the transaction
         // card.
         items.DataTemplates.Add(new FuncDataTemplate<TransactionRecordViewModel>(
-            (_, _) => BuildTransactionRecordItem(serviceProvider)));
+            (_, _) => view.BuildHistoryItemCard(serviceProvider)));
         items.DataTemplates.Add(new FuncDataTemplate<RecordingHistoryItemViewModel>(
-            (_, _) => BuildRecordingHistoryItem(serviceProvider)));
+            (_, _) => view.BuildHistoryEntryCard()));
         page.Children.Add(items);
 
         // Paging

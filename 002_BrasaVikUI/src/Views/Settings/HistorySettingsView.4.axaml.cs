@@ -184,10 +184,4 @@ public partial class HistorySettingsView : UserControl
         return cardButton;
     }
 
-    private Geometry? FindGeometry(string key)
-    {
-        // Returns null when the key is missing or is not a Geometry, which leaves that path empty
-        // instead of throwing.
-        return this.FindResource(key) as Geometry;
-    }
 }

@@ -10,6 +10,12 @@ namespace BrasaVik.UI.Views.Settings;
 
 public partial class HistorySettingsView : UserControl
 {
+    private void InitializeComponent() => PopulateLayout(new LayoutTarget(this), this);
+
+    private Control DimmingOverlay => this.FindControl<Control>("DimmingOverlay")!;
+
+    private ScrollViewer HistoryScrollViewer => this.FindControl<ScrollViewer>("HistoryScrollViewer")!;
+
     public HistorySettingsView()
     {
         InitializeComponent();

@@ -10,6 +10,13 @@ namespace BrasaVik.UI.Views.Settings;
 
 public partial class InjectionRulesDialog : Window
 {
+    private void InitializeComponent() => BuildLayout(null);
+
+    private partial class XamlClosure_37
+    {
+        public static object Build_1(IServiceProvider _) => Avalonia.Media.StreamGeometry.Parse("M6 15l6-6 6 6");
+    }
+
     public PixelPoint? MonitorAnchor { get; set; }
 
     public InjectionRulesDialog()

@@ -12,6 +12,8 @@ public partial class RecoveryKeyDialog : Window
     /// <summary>Whether the user confirmed they stored the key.</summary>
     public bool IsConfirmed { get; private set; }
 
+    public RecoveryKeyDialog() => InitializeComponent();
+
     public RecoveryKeyDialog(string recoveryKey) : this()
     {
         KeyText.Text = recoveryKey;

@@ -36,8 +36,8 @@ public partial class WorkspaceDetailPanel : UserControl
             "• Append on top of Global — your global terms plus these.\n" +
             "• Use only this workspace's vocabulary — ignore the global list here.",
             "Append on top of Global",
-            primaryIsDestructive: true,
-            secondaryLabel: "Use only this workspace's");
+            isDestructive: true,
+            cancelText: "Use only this workspace's");
 
         // On and Off are always written as opposites so exactly one mode is selected after the
         // prompt.
@@ -65,8 +65,8 @@ public partial class WorkspaceDetailPanel : UserControl
                     $"Use \"{vm.SelectedWorkspace.Name}\" as the default instead?\n\n" +
                     "This takes effect when you click Save Workspace.",
                     "Use as default",
-                    primaryIsDestructive: true,
-                    secondaryLabel: "Cancel");
+                    isDestructive: true,
+                    cancelText: "Cancel");
                 if (!confirmed) return;
             }
         }
