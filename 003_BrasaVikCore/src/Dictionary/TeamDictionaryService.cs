@@ -16,16 +16,11 @@ public sealed class TeamDictionaryService : ITeamDictionaryService
     private readonly string _filePath;
     private (DateTime Stamp, IReadOnlyList<DictionaryEntry> Entries)? _cache;
 
-    public TeamDictionaryService(ISettingsService settings, ILogger<TeamDictionaryService> logger)
-        : this(settings, logger, Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "BrasaVik", "team-dictionary.json"))
-    {
-    }
-
-    public TeamDictionaryService(ISettingsService settings, ILogger<TeamDictionaryService> logger, string filePath)
+    public TeamDictionaryService(ISettingsService settings, ILogger<TeamDictionaryService> logger, string? filePath = null)
     {
         _settings = settings;
         _logger = logger;
-        _filePath = filePath;
+        _filePath = filePath ?? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "BrasaVik", "team-dictionary.json");
     }
 
     public async Task<bool> IsTeamDictionaryActiveAsync()
