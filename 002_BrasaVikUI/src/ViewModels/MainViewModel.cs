@@ -1004,14 +1004,14 @@ public partial class MainViewModel : ViewModelBase
             {
                 CommandActionType.OpenApp => $"Opening {target ?? "app"}",
                 CommandActionType.CloseApp => $"Closing {target ?? "app"}",
-                CommandActionType.KillApp => $"Force closing {target ?? "app"}",
-                CommandActionType.FocusApp => $"Bringing {target ?? "app"} to front",
-                CommandActionType.BackgroundApp => $"Sending {target ?? "app"} to back",
-                CommandActionType.MinimizeApp => $"Hiding {target ?? "app"}",
+                CommandActionType.ForceCloseApp => $"Force closing {target ?? "app"}",
+                CommandActionType.BringToFront => $"Bringing {target ?? "app"} to front",
+                CommandActionType.SendToBack => $"Sending {target ?? "app"} to back",
+                CommandActionType.HideApp => $"Hiding {target ?? "app"}",
                 CommandActionType.OpenUrl => $"Opening {target ?? "URL"}",
                 CommandActionType.OpenFile => $"Opening {target ?? "file"}",
-                CommandActionType.SendKeysText => FormatSendKeysTitle(root, target),
-                CommandActionType.SendKeyCombo => "Key combo sent",
+                CommandActionType.SendKeys => FormatSendKeysTitle(root, target),
+                CommandActionType.KeyCombo => "Key combo sent",
                 _ => $"Command: {actionType}"
             };
         }

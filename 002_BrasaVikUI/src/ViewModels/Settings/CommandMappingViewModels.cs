@@ -96,7 +96,7 @@ public class CommandMappingItemViewModel : INotifyPropertyChanged, ISearchableCo
         CommandActionType.ForceCloseApp => "⚡",
         CommandActionType.BringToFront => "↗",
         CommandActionType.SendToBack => "↙",
-        CommandActionType.MinimizeApp => "◇",
+        CommandActionType.HideApp => "◇",
         CommandActionType.OpenUrl => "🔗",
         CommandActionType.OpenFile => "📁",
         _ => "•"
@@ -111,7 +111,7 @@ public class CommandMappingItemViewModel : INotifyPropertyChanged, ISearchableCo
         CommandActionType.ForceCloseApp => "Force Close",
         CommandActionType.BringToFront => "Bring Front",
         CommandActionType.SendToBack => "Send Back",
-        CommandActionType.MinimizeApp => "Hide App",
+        CommandActionType.HideApp => "Hide App",
         CommandActionType.OpenUrl => "Open URL",
         CommandActionType.OpenFile => "Open File",
         _ => "Action"
@@ -202,7 +202,7 @@ public class CommandMappingItemViewModel : INotifyPropertyChanged, ISearchableCo
                 CommandActionType.ForceCloseApp => FormatAppAction("Force close"),
                 CommandActionType.BringToFront => FormatAppAction("Bring to front"),
                 CommandActionType.SendToBack => FormatAppAction("Send to back"),
-                CommandActionType.MinimizeApp => FormatAppAction("Hide"),
+                CommandActionType.HideApp => FormatAppAction("Hide"),
                 CommandActionType.OpenUrl => FormatOpenUrl(),
                 CommandActionType.OpenFile => FormatOpenFile(),
                 _ => Model.ActionParamsJson
@@ -225,7 +225,7 @@ public class CommandMappingItemViewModel : INotifyPropertyChanged, ISearchableCo
                 CommandActionType.OpenUrl => JsonSerializer.Deserialize<OpenUrlParams>(Model.ActionParamsJson, ParamsJsonOptions)?.Url,
                 CommandActionType.OpenFile => JsonSerializer.Deserialize<OpenFileParams>(Model.ActionParamsJson, ParamsJsonOptions)?.FilePath,
                 CommandActionType.OpenApp or CommandActionType.CloseApp or CommandActionType.ForceCloseApp
-                    or CommandActionType.BringToFront or CommandActionType.SendToBack or CommandActionType.MinimizeApp
+                    or CommandActionType.BringToFront or CommandActionType.SendToBack or CommandActionType.HideApp
                     => BuildAppCopyContent(),
                 _ => null
             };
@@ -293,7 +293,7 @@ public class CommandMappingItemViewModel : INotifyPropertyChanged, ISearchableCo
             // Only the six app actions share CloseAppParams; any other type returns false without
             // parsing.
             if (t is not (CommandActionType.OpenApp or CommandActionType.CloseApp or CommandActionType.ForceCloseApp
-                or CommandActionType.BringToFront or CommandActionType.SendToBack or CommandActionType.MinimizeApp))
+                or CommandActionType.BringToFront or CommandActionType.SendToBack or CommandActionType.HideApp))
                 return false;
             try
             {

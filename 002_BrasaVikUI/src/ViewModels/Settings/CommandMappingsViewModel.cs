@@ -188,7 +188,7 @@ public partial class CommandMappingsViewModel : ObservableObject
 
     // --- Action type visibility ---
     public bool IsActionSendKeys => EditActionType == CommandActionType.SendKeys;
-    public bool IsActionKeyCombo => EditActionType == CommandActionType.KeyCombination;
+    public bool IsActionKeyCombo => EditActionType == CommandActionType.KeyCombo;
     public bool IsActionOpenApp => EditActionType == CommandActionType.OpenApp;
     public bool IsActionAppTarget => EditActionType is CommandActionType.CloseApp
         or CommandActionType.ForceCloseApp
@@ -401,7 +401,7 @@ public partial class CommandMappingsViewModel : ObservableObject
     public IReadOnlyList<ActionTypeDisplayItem> ActionTypeOptions { get; } =
     [
         new(CommandActionType.SendKeys, "⌨", "Send Keys"),
-        new(CommandActionType.KeyCombination, "⌘", "Key Combination"),
+        new(CommandActionType.KeyCombo, "⌘", "Key Combination"),
         new(CommandActionType.OpenApp, "▶", "Open App"),
         new(CommandActionType.CloseApp, "✕", "Close App"),
         new(CommandActionType.ForceCloseApp, "⚡", "Force Close App"),
@@ -1087,7 +1087,7 @@ public partial class CommandMappingsViewModel : ObservableObject
                     }
                     break;
 
-                case CommandActionType.KeyCombination:
+                case CommandActionType.KeyCombo:
                     var keyCombo = JsonSerializer.Deserialize<KeyComboParams>(paramsJson, ParamsJsonOptions);
                     if (keyCombo is not null)
                     {
@@ -1211,7 +1211,7 @@ public partial class CommandMappingsViewModel : ObservableObject
         // Action types without a case here are saved as an empty JSON object.
         return EditActionType switch
         {
-            CommandActionType.KeyCombination =>
+            CommandActionType.KeyCombo =>
                 JsonSerializer.Serialize(new KeyComboParams
                 {
                     Key = EditKeyComboKey.Trim(),
@@ -1302,7 +1302,7 @@ public partial class CommandMappingsViewModel : ObservableObject
                     return "Text to send is required.";
                 break;
 
-            case CommandActionType.KeyCombination:
+            case CommandActionType.KeyCombo:
                 if (string.IsNullOrWhiteSpace(EditKeyComboKey))
                     return "Key is required for key combination.";
                 break;
@@ -1605,7 +1605,7 @@ public partial class CommandMappingsViewModel : ObservableObject
             CommandActionType.SendKeys => ["text"],
             CommandActionType.OpenUrl => ["url", "query"],
             CommandActionType.OpenFile => ["path"],
-            CommandActionType.KeyCombination => ["key"],
+            CommandActionType.KeyCombo => ["key"],
             _ => ["app", "text", "query", "url", "path", "key"],
         };
     }
