@@ -29,6 +29,7 @@ public sealed class VoskWakeWordService : IWakeWordService, IWakeWordGrammarReco
     private readonly ISettingsService _settings;
     private readonly VoskModelManager _modelManager;
     private readonly ICommandMappingService? _commands;
+    private readonly IVadService? _vad;
     private readonly IMediaPlaybackMonitor? _media;
     private readonly IAudioDeviceChangeNotifier? _deviceChanges;
     private readonly object _recLock = new();
@@ -47,6 +48,7 @@ public sealed class VoskWakeWordService : IWakeWordService, IWakeWordGrammarReco
     private IPipelineAudioReceiver? _receiver;
     private bool _pausedForMedia;
     private DateTime _lastLoudUtc;
+    private volatile bool _vadSpeech;
 
     public VoskWakeWordService(ILogger<VoskWakeWordService> logger, ISettingsService settings, VoskModelManager modelManager,
         ILoggerFactory loggerFactory, IAudioDeviceChangeNotifier? deviceChanges = null, IAudioPlaybackService? playback = null,
@@ -60,9 +62,11 @@ public sealed class VoskWakeWordService : IWakeWordService, IWakeWordGrammarReco
         _settings = settings;
         _modelManager = modelManager;
         _commands = commands;
+        _vad = vad;
         _media = media;
         _deviceChanges = deviceChanges;
         ModelStatus = modelManager.IsModelDownloaded() ? WakeWordModelStatus.Ready : WakeWordModelStatus.NotDownloaded;
+        if (_vad != null) _vad.StateChanged += OnVadStateChanged;
         if (_media != null) _media.PlaybackChanged += OnPlaybackChanged;
         if (_deviceChanges != null) _deviceChanges.DevicesChanged += OnDevicesChanged;
         if (_commands != null) _commands.MappingsChanged += OnMappingsChanged;
@@ -251,9 +255,10 @@ public sealed class VoskWakeWordService : IWakeWordService, IWakeWordGrammarReco
         _receiver?.ReceiveAudio(span);
         AddToRing(span);
         if (State != WakeWordState.Listening) return;
-        // RMS gate: the recognizer gets audio while it is loud, and for two seconds after, so phrase tails and
-        // the silence that ends them still arrive.
-        if (Rms(span) >= RmsGate) _lastLoudUtc = DateTime.UtcNow;
+        // Speech gate (Silero VAD when given, else RMS energy): the recognizer gets audio while speech is on,
+        // and for two seconds after, so phrase tails and the silence that ends them still arrive.
+        if (_vad != null) _vad.ProcessAudioFrame(Floats(span));
+        if (_vad != null ? _vadSpeech : Rms(span) >= RmsGate) _lastLoudUtc = DateTime.UtcNow;
         if (DateTime.UtcNow - _lastLoudUtc > TimeSpan.FromSeconds(2)) return;
         string? result = null;
         lock (_recLock)
@@ -263,6 +268,19 @@ public sealed class VoskWakeWordService : IWakeWordService, IWakeWordGrammarReco
             if (_recognizer.AcceptWaveform(bytes, bytes.Length)) result = _recognizer.Result();
         }
         if (result != null) OnResult(result);
+    }
+
+    private void OnVadStateChanged(object? sender, VadStateChangedEventArgs e)
+    {
+        _vadSpeech = e.IsSpeechDetected;
+        _lastLoudUtc = DateTime.UtcNow;
+    }
+
+    private static float[] Floats(ReadOnlySpan<byte> pcm)
+    {
+        var f = new float[pcm.Length / 2];
+        for (int i = 0; i < f.Length; i++) f[i] = (short)(pcm[2 * i] | pcm[2 * i + 1] << 8) / 32768f;
+        return f;
     }
 
     private static float Rms(ReadOnlySpan<byte> pcm)
@@ -434,6 +452,7 @@ public sealed class VoskWakeWordService : IWakeWordService, IWakeWordGrammarReco
 
     public void Dispose()
     {
+        if (_vad != null) _vad.StateChanged -= OnVadStateChanged;
         if (_media != null) _media.PlaybackChanged -= OnPlaybackChanged;
         if (_deviceChanges != null) _deviceChanges.DevicesChanged -= OnDevicesChanged;
         if (_commands != null) _commands.MappingsChanged -= OnMappingsChanged;
