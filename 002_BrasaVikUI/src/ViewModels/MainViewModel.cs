@@ -474,7 +474,7 @@ public partial class MainViewModel : ViewModelBase
             }
 
             var models = fetchedModels
-                .Select(m => (m.Id, m.DisplayName, m.Provider, m.Type, m.Tier, m.MaxAudioSeconds, m.MaxContextTokens))
+                .Select(m => (m.Id, m.DisplayName, m.Provider, m.Tier, m.Type, m.MaxAudioSeconds, m.MaxContextTokens))
                 .ToList();
 
             await _aiProviderService.SyncBuiltInModelsFromCatalogAsync(models);

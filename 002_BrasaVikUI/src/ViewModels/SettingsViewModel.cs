@@ -847,7 +847,7 @@ public partial class SettingsViewModel : ViewModelBase
                     // the built-in models.
                     if (catalog.Count > 0)
                     {
-                        var tuples = catalog.Select(m => (m.Id, m.DisplayName, m.Provider, m.Type, m.Tier,
+                        var tuples = catalog.Select(m => (m.Id, m.DisplayName, m.Provider, m.Tier, m.Type,
                             (int?)m.MaxAudioSeconds, (int?)m.MaxContextTokens)).ToList();
                         await providerService.SyncBuiltInModelsFromCatalogAsync(tuples);
                         _logger.LogInformation("Re-synced {Count} platform models after settings save", tuples.Count);

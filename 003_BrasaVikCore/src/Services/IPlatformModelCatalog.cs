@@ -1,3 +1,5 @@
+using BrasaVik.Shared.Api;
+
 namespace BrasaVik.Core.Services;
 
 /// <summary>

@@ -1,3 +1,4 @@
+using BrasaVik.Abstractions.IntranetSync;
 using BrasaVik.Abstractions.Settings;
 using BrasaVik.Core.IntranetSync;
 using BrasaVik.Core.Services;
@@ -20,7 +21,7 @@ public class AiProviderService : IAiProviderService, IDisposable
     private readonly ILogger<AiProviderService> _logger;
 
     private IntranetVersionTracker? _versionTracker;
-    private IntranetSyncServer? _syncServer;
+    private IIntranetSyncServer? _syncServer;
 
     private IPlatformModelCatalog? _catalogService;
 
@@ -48,7 +49,7 @@ public class AiProviderService : IAiProviderService, IDisposable
         _catalogService = catalogService;
     }
 
-    internal void SetSyncInfrastructure(IntranetVersionTracker versionTracker, IntranetSyncServer syncServer)
+    internal void SetSyncInfrastructure(IntranetVersionTracker versionTracker, IIntranetSyncServer syncServer)
     {
         _versionTracker = versionTracker;
         _syncServer = syncServer;
@@ -238,7 +239,7 @@ public class AiProviderService : IAiProviderService, IDisposable
             // falls through to text processing rather than failing the sync.
             var capabilityFlags = capability.ToLowerInvariant() switch
             {
-                "audio" => ModelCapability.ASR,
+                "audio" => ModelCapability.SpeechRecognition,
                 "both" => ModelCapability.Both,
                 "audio_refine" => ModelCapability.AudioRefine,
                 _ => ModelCapability.TextProcessing
@@ -297,14 +298,14 @@ public class AiProviderService : IAiProviderService, IDisposable
         // to the admin default.
         var activeModelId = capability switch
         {
-            ModelCapability.ASR => settings.ActiveSpeechRecognitionModelId,
+            ModelCapability.SpeechRecognition => settings.ActiveSpeechRecognitionModelId,
             ModelCapability.TextProcessing => settings.ActiveTextProcessingModelId,
             _ => (Guid?)null
         };
 
         var isLocalMode = capability switch
         {
-            ModelCapability.ASR => settings.AsrProvider.Mode == AsrProviderMode.OnDevice,
+            ModelCapability.SpeechRecognition => settings.AsrProvider.Mode == AsrProviderMode.Local,
             ModelCapability.TextProcessing => settings.LlmProvider.Mode == Abstractions.Llm.LlmProviderMode.Local,
             _ => false
         };
@@ -315,7 +316,7 @@ public class AiProviderService : IAiProviderService, IDisposable
             // on-device routing; without that choice the admin default still applies.
             if (isLocalMode && capability switch
             {
-                ModelCapability.ASR => !string.IsNullOrEmpty(settings.SelectedAsrModelId),
+                ModelCapability.SpeechRecognition => !string.IsNullOrEmpty(settings.SelectedAsrModelId),
                 ModelCapability.TextProcessing => !string.IsNullOrEmpty(settings.LlmProvider.ActiveLocalModelId),
                 _ => false
             })
@@ -381,7 +382,7 @@ public class AiProviderService : IAiProviderService, IDisposable
             return null;
 
         // Every capability other than ASR, including Both and AudioRefine, takes the text default.
-        var defaultApiId = capability == ModelCapability.ASR
+        var defaultApiId = capability == ModelCapability.SpeechRecognition
             ? _catalogService.DefaultAudioModelId
             : _catalogService.DefaultTextModelId;
 
@@ -515,7 +516,7 @@ public class AiProviderService : IAiProviderService, IDisposable
             ApiBaseUrl: provider.ApiBaseUrl,
             ApiKey: apiKey,
             TimeoutSeconds: provider.TimeoutSeconds,
-            ModelDbId: model.Id,
+            ModelId: model.Id,
             ModelApiId: model.ModelId,
             Capabilities: model.Capabilities,
             Temperature: temperature,

@@ -35,7 +35,7 @@ public interface IAiProviderService
     /// Updates built-in models from the server catalog tuples, including optional token limits.
     /// </summary>
     Task SyncBuiltInModelsFromCatalogAsync(
-        IReadOnlyList<(string ModelId, string Name, string RoutingTier, string PrivacyTier, string PricingTier, int? DefaultMaxOutputTokens, int? DefaultContextWindow)> catalogModels);
+        IReadOnlyList<(string ModelId, string DisplayName, string UpstreamProvider, string Tier, string Capability, int? MaxAudioSeconds, int? ContextSize)> catalogModels);
 
     /// <summary>
     /// Returns the Provider.Name of the first enabled built-in provider that

@@ -16,7 +16,12 @@ public sealed record PlatformModel(
     bool IsAvailable,
     string? RequiredTier,
     ModelMetadata Metadata
-);
+)
+{
+    public int? PhraseListLimit => Metadata?.PhraseListLimit;
+    public int? MaxAudioSeconds => Metadata?.MaxAudioSeconds;
+    public int? MaxContextTokens => Metadata?.MaxContextTokens;
+}
 
 /// <summary>
 /// Source-specific model metadata
