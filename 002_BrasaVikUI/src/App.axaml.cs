@@ -1843,7 +1843,7 @@ public partial class App : Application
             var registration = await authService.EnsureDeviceRegisteredAsync(startupCts.Token);
             switch (registration.Outcome)
             {
-                case DeviceRegistrationOutcome.Ok:
+                case DeviceRegistrationOutcome.Succeeded:
                     Serilog.Log.Information("Device registration verified");
                     break;
                 case DeviceRegistrationOutcome.Rejected:

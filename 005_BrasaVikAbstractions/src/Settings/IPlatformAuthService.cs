@@ -27,7 +27,7 @@ public interface IPlatformAuthService
     /// </summary>
     Task<LicenseActivationResult> ReclaimDeviceWithLicenseAsync(string licenseKey, CancellationToken ct = default);
     Task<LicenseActivationResult> DeactivateLicenseAsync(string deviceId, CancellationToken ct = default);
-    Task<TrialStatusResult> GetTrialStatusAsync(CancellationToken ct = default);
+    Task<TrialStatusResult?> GetTrialStatusAsync(CancellationToken ct = default);
 
     /// <summary>
     /// Links this device to the signed-in account on the server.

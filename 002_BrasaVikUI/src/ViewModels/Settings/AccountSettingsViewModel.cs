@@ -554,7 +554,7 @@ public partial class AccountSettingsViewModel : ViewModelBase, IDisposable
             }
             else if (string.IsNullOrEmpty(deviceId))
             {
-                result = new LicenseActivationResult(false, ErrorMessage: _loc.GetString("settings.account.msg.deviceNotRegistered"));
+                result = new LicenseActivationResult(false, Tier: null, ErrorMessage: _loc.GetString("settings.account.msg.deviceNotRegistered"));
             }
             else
             {
