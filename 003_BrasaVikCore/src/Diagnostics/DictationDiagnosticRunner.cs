@@ -200,7 +200,7 @@ public sealed class DictationDiagnosticRunner : IDictationDiagnosticRunner
 
             // The interface exposes no engine-ready event; poll until Active (cancelled by
             // the step timeout) and report how long activation took.
-            while (_wakeWord.State != WakeWordState.Active)
+            while (_wakeWord.State != WakeWordState.Listening)
             {
                 await Task.Delay(EnginePollInterval, token).ConfigureAwait(false);
             }
@@ -514,7 +514,7 @@ public sealed class DictationDiagnosticRunner : IDictationDiagnosticRunner
         {
             // Only real detections count; other trigger types are ignored so the wait keeps
             // running.
-            if (e.TriggerType == WakeWordTriggerType.Detection)
+            if (e.TriggerType == WakeWordTriggerType.Wake)
             {
                 tcs.TrySetResult();
             }

@@ -36,7 +36,7 @@ public sealed class ThreadCpuTracker
                 // Threads new since the last call, and zero or negative deltas such as a reused id
                 // with a reset counter, are left out.
                 if (delta > 0)
-                    deltas.Add(new ThreadCpuSample(nativeId, delta));
+                    deltas.Add(new ThreadCpuSample(nativeId, delta * 1000));
             }
         }
 
