@@ -21,11 +21,11 @@ public static class DiagnosticTextSanitizer
         text = Bearer.Replace(text, "Bearer <redacted>");
         text = KeyValue.Replace(text, m => m.Groups[1].Value + m.Groups[2].Value + "<redacted>");
         text = KeyLike.Replace(text, "<redacted>");
-        text = HomePath.Replace(text, m => m.Groups[1].Value + "<user>");
         var user = Environment.UserName;
         // Very short names would mask ordinary words, so only names of three or more letters are replaced.
         if (user.Length >= 3)
             text = Regex.Replace(text, $@"\b{Regex.Escape(user)}\b", "<user>", RegexOptions.IgnoreCase);
+        text = HomePath.Replace(text, m => m.Groups[1].Value + "<user>");
         return text;
     }
 }
