@@ -31,7 +31,7 @@ public sealed class HybridSpeakerDiarizationService : ISpeakerDiarizationService
     {
         // The ML path is skipped when channel attribution is requested explicitly or when no ML
         // diarizer was registered.
-        if (input.Strategy != DiarizationStrategy.ChannelAttribution && _ml is not null)
+        if (input.Strategy != DiarizationStrategy.ChannelOnly && _ml is not null)
         {
             try
             {
@@ -40,7 +40,7 @@ public sealed class HybridSpeakerDiarizationService : ISpeakerDiarizationService
                 var mlTurns = await _ml.DiarizeAsync(mixed, input.TotalDurationMs, input.SpeakerCount, progress, cancellationToken);
                 if (mlTurns.Count > 0)
                 {
-                    return new DiarizationResult(mlTurns, MlUsed: true, Fallback: null);
+                    return new DiarizationResult(mlTurns, MlUsed: true, Note: null);
                 }
 
                 _logger.LogInformation("ML diarizer returned no turns; falling back to channel attribution");
@@ -64,9 +64,9 @@ public sealed class HybridSpeakerDiarizationService : ISpeakerDiarizationService
             return new DiarizationResult(
                 [new SpeakerTurn(0, "Speaker", 0, input.TotalDurationMs, SpeakerOrigin.Assumed)],
                 MlUsed: false,
-                Fallback: "single-speaker-fallback");
+                Note: "single-speaker-fallback");
         }
 
-        return new DiarizationResult(turns, MlUsed: false, Fallback: null);
+        return new DiarizationResult(turns, MlUsed: false, Note: null);
     }
 }

@@ -108,8 +108,8 @@ public sealed class OnnxRuntimeSpeakerDiarizer : IMlSpeakerDiarizer, IDisposable
 
                 vectors.Add(embedding);
                 kept.Add(nodes[i]);
-                // Despite the list name, this holds a duration in milliseconds for each node.
-                minutes.Add(nodes[i].Intervals.Sum(iv => iv.EndMs - iv.StartMs));
+                // Despite the list name, this holds each node's speech duration in seconds.
+                minutes.Add(nodes[i].Intervals.Sum(iv => iv.EndSec - iv.StartSec));
                 progress?.Report(new LongFormProgress(0.7 + (0.25 * (i + 1) / nodes.Count), "diarize"));
             }
 
@@ -246,12 +246,12 @@ public sealed class OnnxRuntimeSpeakerDiarizer : IMlSpeakerDiarizer, IDisposable
     private static IReadOnlyList<SpeakerTurn> Reconstruct(IReadOnlyList<SpeakerNode> nodes, int[] labels)
     {
         // Every interval of a node inherits that node's cluster label.
-        var flat = new List<(double StartMs, double EndMs, int Cluster)>();
+        var flat = new List<(double StartSec, double EndSec, int Cluster)>();
         for (var i = 0; i < nodes.Count; i++)
         {
             foreach (var interval in nodes[i].Intervals)
             {
-                flat.Add((interval.StartMs, interval.EndMs, labels[i]));
+                flat.Add((interval.StartSec, interval.EndSec, labels[i]));
             }
         }
 

@@ -11,6 +11,6 @@ public static class SherpaSegmentMapper
         => segments
             .Where(s => s.EndSec > s.StartSec)
             .OrderBy(s => s.StartSec)
-            .Select(s => new SpeakerTurn(s.Speaker, $"Speaker {s.Speaker + 1}", s.StartSec * 1000d, s.EndSec * 1000d, SpeakerOrigin.Model))
+            .Select(s => new SpeakerTurn(s.Speaker, $"Speaker {s.Speaker + 1}", s.StartSec * 1000d, s.EndSec * 1000d, SpeakerOrigin.Clustered))
             .ToList();
 }

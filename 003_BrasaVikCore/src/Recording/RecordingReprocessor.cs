@@ -71,8 +71,8 @@ public sealed class RecordingReprocessor : IRecordingReprocessor
                 null,
                 null,
                 Workspace: null,
-                Diarize: true,
-                DiarizationStrategy: DiarizationStrategy.PerTrack,
+                DiarizationEnabled: true,
+                Strategy: DiarizationStrategy.ChannelOnly,
                 Mode: mode);
 
             var engine = await _engineFactory.GetServiceAsync(mode).ConfigureAwait(false);

@@ -201,7 +201,7 @@ public sealed class LocalLongFormTranscriptionService : ILongFormTranscriptionSe
             // the same speaker.
             turns = new[]
             {
-                new SpeakerTurn(0, "Speaker", 0.0, audioDurationMs, SpeakerOrigin.Speaker)
+                new SpeakerTurn(0, "Speaker", 0.0, audioDurationMs, SpeakerOrigin.Assumed)
             };
             mlUsed = false;
             diarNote = null;

@@ -16,14 +16,14 @@ public sealed class LongFormTranscriptionServiceFactory : ILongFormTranscription
     }
 
     public Task<ILongFormTranscriptionService> GetServiceAsync(
-        TranscriptionMode mode = TranscriptionMode.OnDevice)
+        TranscriptionMode mode = TranscriptionMode.Local)
     {
         // The cloud service is optional; asking for it without one registered throws here, not
         // when the factory is built.
         return Task.FromResult(mode switch
         {
-            TranscriptionMode.OnDevice => _local,
-            TranscriptionMode.CloudPlatform => _cloud ?? throw new NotSupportedException(
+            TranscriptionMode.Local => _local,
+            TranscriptionMode.Platform => _cloud ?? throw new NotSupportedException(
                 "Cloud (Platform) transcription is not configured. Add an OpenAI key in Settings."),
             _ => throw new ArgumentOutOfRangeException(nameof(mode), mode, null)
         });

@@ -17,9 +17,9 @@ public sealed record MeetingStartOptions(
 /// </summary>
 public sealed record LongFormRequest(
     IReadOnlyList<AudioTrack> Tracks,
-    string Language,
+    string? Language,
     Guid? OverrideModelId,
-    Workspace Workspace,
+    Workspace? Workspace,
     bool DiarizationEnabled = true,
     DiarizationStrategy Strategy = DiarizationStrategy.Hybrid,
     TranscriptionMode Mode = TranscriptionMode.Local,

@@ -10,5 +10,7 @@ public enum MeetingState
     Processing,
     Completed,
     Failed,
-    Canceled
+    Canceled,
+    Stopping,
+    Paused
 }

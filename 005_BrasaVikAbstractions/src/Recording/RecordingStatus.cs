@@ -9,5 +9,6 @@ public enum RecordingStatus
     Processing,
     Completed,
     Failed,
-    Canceled
+    Canceled,
+    Stopped
 }

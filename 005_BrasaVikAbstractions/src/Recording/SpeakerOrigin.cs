@@ -7,5 +7,6 @@ public enum SpeakerOrigin
 {
     Mic,
     System,
-    Clustered
+    Clustered,
+    Assumed
 }

@@ -272,8 +272,8 @@ public sealed partial class FileImportViewModel : ObservableObject
                     SelectedWorkspace?.Id,
                     DiarizationEnabled,
                     SelectedModel?.Id,
-                    ExpectedSpeakerCount: isCloud ? null : SelectedSpeakerCount?.Count,
-                    IsCloudModel: isCloud),
+                    SpeakerCount: isCloud ? null : SelectedSpeakerCount?.Count,
+                    UseCloudDiarization: isCloud),
                 progress,
                 _cts.Token).ConfigureAwait(true);
 

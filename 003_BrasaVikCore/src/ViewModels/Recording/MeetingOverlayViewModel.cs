@@ -237,7 +237,7 @@ public sealed partial class MeetingOverlayViewModel : ObservableObject, IDisposa
                     ErrorMessage = e.Error ?? "The meeting recording failed.";
                     break;
                 case MeetingState.Idle:
-                case MeetingState.Cancelled:
+                case MeetingState.Canceled:
                     StopTimer();
                     break;
             }
@@ -250,7 +250,7 @@ public sealed partial class MeetingOverlayViewModel : ObservableObject, IDisposa
         IsProcessing = state == MeetingState.Processing;
         // Processing is the only state besides Recording in which the start controls stay
         // unavailable.
-        IsReady = state is MeetingState.Idle or MeetingState.Completed or MeetingState.Failed or MeetingState.Cancelled;
+        IsReady = state is MeetingState.Idle or MeetingState.Completed or MeetingState.Failed or MeetingState.Canceled;
     }
 
     private void OnMicLevel(object? sender, float level) => _dispatch(() => MicLevel = level);

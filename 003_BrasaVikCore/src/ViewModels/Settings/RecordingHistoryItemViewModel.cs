@@ -21,14 +21,14 @@ public sealed partial class RecordingHistoryItemViewModel : ObservableObject, IH
     /// Every type other than LiveMeeting maps to FileImport, so history filtering treats unknown
     /// types as imports.
     /// </summary>
-    public HistoryItemKind Kind => Type == RecordingType.LiveMeeting
+    public HistoryItemKind Kind => Type == RecordingType.Meeting
         ? HistoryItemKind.LiveMeeting
         : HistoryItemKind.FileImport;
 
     /// <summary>
     /// Plain-text kind label.
     /// </summary>
-    public string Badge => Type == RecordingType.LiveMeeting ? "Live meeting" : "File import";
+    public string Badge => Type == RecordingType.Meeting ? "Live meeting" : "File import";
 
     /// <summary>
     /// Title is observable so it can change after creation, while the other fields are fixed by
