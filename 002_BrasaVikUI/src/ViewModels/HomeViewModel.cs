@@ -41,8 +41,8 @@ public partial class HomeViewModel : ViewModelBase
     [ObservableProperty] private string _wordsThisWeek = "0";
     [ObservableProperty] private string _timeSaved = "0m";
     [ObservableProperty] private string _timeSavedDetail = string.Empty;
-    [ObservableProperty] private string _streakValue = "0";
-    [ObservableProperty] private string _streakLabel = "days";
+    [ObservableProperty] private string _streakValue = "0 days";
+    [ObservableProperty] private string _streakLabel = "Streak";
     [ObservableProperty] private string _streakDetail = string.Empty;
 
     public bool HasLastMatchedApp => !string.IsNullOrEmpty(LastMatchedApp);
@@ -68,8 +68,7 @@ public partial class HomeViewModel : ViewModelBase
         WordsThisWeek = week.WordCount.ToString("N0");
         TimeSaved = FormatMinutes(week.TypingTimeSavedSeconds);
         TimeSavedDetail = $"{FormatMinutes(week.RecordingSeconds)} speaking this week";
-        StreakValue = streak.ToString();
-        StreakLabel = streak == 1 ? "day" : "days";
+        StreakValue = streak == 1 ? "1 day" : $"{streak} days";
         StreakDetail = streak > 0 ? "in a row" : "dictate today to start one";
 
         var recent = await _history.GetRecentAsync(3);
