@@ -33,12 +33,10 @@ public sealed class SystemInfoProvider(ILogger<SystemInfoProvider> logger) : ISy
         };
 
         // CPU model lookup can be slow (sysctl, /proc/cpuinfo)
-        diag.CpuModel = await GetCpuModelAsync(ct).ConfigureAwait(false);
-        diag.LogicalCores = Environment.ProcessorCount;
+        diag = diag with { CpuModel = await GetCpuModelAsync(ct).ConfigureAwait(false), LogicalCores = Environment.ProcessorCount };
 
         // Apply GPU/memory probe results
-        diag.GpuName = string.IsNullOrEmpty(mem.GpuName) ? null : mem.GpuName;
-        diag.GpuTotalMb = mem.GpuTotalMb;
+        diag = diag with { GpuName = string.IsNullOrEmpty(mem.GpuName) ? null : mem.GpuName, GpuTotalMb = mem.GpuTotalMb };
 
         return diag;
     }
