@@ -117,7 +117,7 @@ public sealed class CloudSyncStatusViewModel : ObservableObject, IDisposable
     public bool IsPrivacyModeIndeterminate =>
         !IsConverting
             && _snapshot.State == CloudSyncState.Paused
-            && _snapshot.PrivacyMode == SyncPrivacyMode.Standard;
+            && _snapshot.PrivacyMode == SyncPrivacyMode.Unknown;
 
     /// <summary>One-line status, localized.</summary>
     public string StatusText
