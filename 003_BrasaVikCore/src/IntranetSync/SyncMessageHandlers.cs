@@ -34,7 +34,7 @@ internal sealed class SyncMessageHandlers
         _logger = logger;
         // Shared WorkspaceChangeTracker for intranet mobile-push apply paths so
         // applied pushes propagate to cloud clients (Issue #3).
-        _changeTracker = new WorkspaceChangeTracker(workspaceRepository, versionTracker, logger, queueWriter: null);
+        _changeTracker = new WorkspaceChangeTracker(workspaceRepository, versionTracker, logger);
     }
 
     /// <summary>
@@ -340,7 +340,7 @@ internal sealed class SyncMessageHandlers
                         entry.Id.ToString()[..8]);
                     continue;
                 }
-                await _workspaceRepository.DeleteEntryAsync(entry.Id, atTime: deleteTime).ConfigureAwait(false);
+                await _workspaceRepository.DeleteEntryAsync(entry.Id, deletedAtUtc: deleteTime).ConfigureAwait(false);
                 await _changeTracker.TrackAndQueueAsync("workspace_entry", entry.Id.ToString(), "delete").ConfigureAwait(false);
             }
         }
@@ -365,7 +365,7 @@ internal sealed class SyncMessageHandlers
             if (localUpdated.HasValue && localUpdated.Value > deleteTime)
                 return false;
 
-            await _workspaceRepository.DeleteEntryAsync(guid, atTime: deleteTime).ConfigureAwait(false);
+            await _workspaceRepository.DeleteEntryAsync(guid, deletedAtUtc: deleteTime).ConfigureAwait(false);
             await _changeTracker.TrackAndQueueAsync("workspace_entry", entityId, "delete").ConfigureAwait(false);
         }
         _logger.LogInformation("Applied entry delete from mobile: {Id}", entityId[..Math.Min(8, entityId.Length)]);

@@ -61,10 +61,12 @@ public class OutboxTests : IDisposable
     {
         using var signal = new LocalChangeSignal(TimeSpan.FromMilliseconds(100));
         var count = 0;
-        signal.Changed += (_, _) => Interlocked.Increment(ref count);
+        var fired = new TaskCompletionSource();
+        signal.Changed += (_, _) => { Interlocked.Increment(ref count); fired.TrySetResult(); };
 
         for (var i = 0; i < 5; i++) signal.Raise();
-        await Task.Delay(500);
+        await fired.Task.WaitAsync(TimeSpan.FromSeconds(5));
+        await Task.Delay(300);
 
         Assert.Equal(1, count);
     }
