@@ -7,6 +7,7 @@ using BrasaVik.Core.Asr;
 using BrasaVik.Core.Services;
 using BrasaVik.Core.Sync;
 using BrasaVik.Shared.Sync;
+using BrasaVik.Shared.Api;
 using BrasaVik.Abstractions.Localization;
 using BrasaVik.Abstractions.Settings;
 
