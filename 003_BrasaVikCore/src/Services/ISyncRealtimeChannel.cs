@@ -3,7 +3,7 @@ namespace BrasaVik.Core.Services;
 /// <summary>
 /// Abstraction for the real-time sync channel (SignalR or a test implementation).
 /// </summary>
-internal interface ISyncRealtimeChannel
+public interface ISyncRealtimeChannel
 {
     /// <summary>
     /// Raised for each change notice received from the platform.

@@ -11,7 +11,7 @@ namespace BrasaVik.Core.Services;
 /// restarted — so resolution is deferred to the moment of each (re)connect
 /// rather than frozen at startup.
 /// </summary>
-internal sealed class SyncEndpointResolver
+public sealed class SyncEndpointResolver
 {
     private readonly ISettingsService _settingsService;
     private readonly IAiProviderService _aiProviderService;
@@ -71,4 +71,4 @@ internal sealed class SyncEndpointResolver
 }
 
 /// <summary>Immutable resolved connection target for the realtime channel.</summary>
-internal sealed record SyncEndpoint(Uri BaseUrl, string ApiKey, string? DeviceId);
+public sealed record SyncEndpoint(Uri BaseUrl, string ApiKey, string? DeviceId);

@@ -21,7 +21,7 @@ namespace BrasaVik.Core.Services;
 /// a fresh connection falls back to Server-Sent Events and then Long Polling.
 /// Transport fallback never restarts the sync engine.</para>
 /// </summary>
-internal sealed class SyncRealtimeChannel : ISyncRealtimeChannel, IAsyncDisposable
+public sealed class SyncRealtimeChannel : ISyncRealtimeChannel, IAsyncDisposable
 {
     /// <summary>
     /// Resolved again on every connect attempt, so sign-in, key rotation or an environment switch

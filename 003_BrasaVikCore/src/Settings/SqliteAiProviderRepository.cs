@@ -15,7 +15,7 @@ namespace BrasaVik.Core.Settings;
 /// <para>WAL mode requires exclusive access for writes. To prevent "database is locked" errors,
 /// all write operations use an application-level semaphore to serialize access.</para>
 /// </remarks>
-internal sealed class SqliteAiProviderRepository : IDisposable
+public sealed class SqliteAiProviderRepository : IDisposable
 {
     private readonly string _connectionString;
     private readonly ILocalChangeSignal _signal;

@@ -1,0 +1,137 @@
+using BrasaVik.Abstractions.Settings;
+using BrasaVik.Abstractions.Workspaces;
+using BrasaVik.Core.Services;
+using BrasaVik.Core.Settings;
+using BrasaVik.Core.Sync;
+using BrasaVik.Core.WakeWord;
+using BrasaVik.Core.Workspaces;
+using BrasaVik.Tests.Llm;
+using Microsoft.Extensions.Logging.Abstractions;
+
+namespace BrasaVik.Tests.Sync;
+
+public class SyncAgentTests : IAsyncLifetime
+{
+    private static readonly HttpClient Http = new();
+    private readonly string _dir = Directory.CreateTempSubdirectory("brasavik-syncagent-").FullName;
+    private SyncTestServer _server = null!;
+
+    public async Task InitializeAsync() => _server = await SyncTestServer.StartAsync();
+
+    public async Task DisposeAsync()
+    {
+        await _server.DisposeAsync();
+        Microsoft.Data.Sqlite.SqliteConnection.ClearAllPools();
+        Directory.Delete(_dir, recursive: true);
+    }
+
+    private sealed record Device(SyncAgent Agent, SqliteWorkspaceRepository Workspaces, WorkspaceChangeTracker Tracker,
+        CustomVocabularyService Vocabulary, MemoryUskProvider Usk, List<SyncCompletedEventArgs> Cycles)
+    {
+        public async Task<SyncCompletedEventArgs> SyncAsync()
+        {
+            await Agent.SyncAsync(true);
+            return Cycles[^1];
+        }
+
+        public async Task SaveWorkspaceAsync(Workspace workspace, bool create)
+        {
+            if (create) await Workspaces.CreateAsync(workspace);
+            else await Workspaces.UpdateAsync(workspace);
+            await Tracker.TrackAndQueueAsync("workspace", workspace.Id.ToString(), "upsert");
+        }
+    }
+
+    private async Task<Device> DeviceAsync(string name)
+    {
+        var dir = Directory.CreateDirectory(Path.Combine(_dir, name)).FullName;
+        var db = $"Data Source={Path.Combine(dir, "brasavik.db")}";
+        var settings = await SyncTestSettings.CreateAsync(Path.Combine(dir, "settings.json"), "user-1", cloudSync: true);
+        var endpoint = new SyncEndpointResolver(() => Task.FromResult<SyncEndpoint?>(new SyncEndpoint(_server.BaseUrl, "key-" + name, name)));
+        var usk = new MemoryUskProvider();
+        var workspaces = new SqliteWorkspaceRepository(db);
+        var vocabulary = new CustomVocabularyService(dir, NullLogger<CustomVocabularyService>.Instance);
+        var agent = new SyncAgent(workspaces, new SqliteAiProviderRepository(db),
+            new CommandMappingService(dir, null, NullLogger<CommandMappingService>.Instance),
+            new AppFavoritesService(dir, NullLogger<AppFavoritesService>.Instance), vocabulary,
+            new SyncedSettingsStore(Path.Combine(dir, "synced.json"), NullLogger<SyncedSettingsStore>.Instance), settings,
+            new SyncEncryptionService(usk, Fake<IAiProviderService>.Of(), NullLogger<SyncEncryptionService>.Instance),
+            new PrivateSyncKeyService(usk, settings, endpoint, () => Http, NullLogger<PrivateSyncKeyService>.Instance),
+            endpoint, NullSyncRealtimeChannel.Instance, () => Http, NullLogger<SyncAgent>.Instance);
+        var cycles = new List<SyncCompletedEventArgs>();
+        agent.SyncCompleted += (_, e) => cycles.Add(e);
+        return new Device(agent, workspaces, new WorkspaceChangeTracker(workspaces, null, NullLogger.Instance), vocabulary, usk, cycles);
+    }
+
+    [Fact]
+    public async Task A_change_made_on_one_device_arrives_on_the_other()
+    {
+        var a = await DeviceAsync("a");
+        var b = await DeviceAsync("b");
+        var workspace = new Workspace { Name = "Novel", Tags = ["fiction"] };
+        await a.SaveWorkspaceAsync(workspace, create: true);
+        await a.Vocabulary.AddAsync("Kubernetes", "manual");
+
+        var pushed = await a.SyncAsync();
+        var pulled = await b.SyncAsync();
+
+        Assert.True(pushed.Success && pulled.Success);
+        Assert.Equal(SyncCycleKind.Manual, pushed.CycleKind);
+        Assert.Equal(2, pushed.PushedChanges);
+        Assert.Equal(2, pulled.PulledChanges);
+        Assert.Equal(0, await a.Agent.CountPendingDesignatedChangesAsync());
+        var arrived = await b.Workspaces.GetByIdAsync(workspace.Id);
+        Assert.Equal(("Novel", "fiction"), (arrived?.Name, arrived?.Tags.Single()));
+        Assert.Contains(await b.Vocabulary.GetAllAsync(), w => w.Word == "kubernetes");
+    }
+
+    [Fact]
+    public async Task Conflicting_edits_converge_on_the_newer_one_whichever_pushes_first()
+    {
+        var a = await DeviceAsync("a");
+        var b = await DeviceAsync("b");
+        var start = DateTime.UtcNow.AddMinutes(-10);
+        var workspace = new Workspace { Name = "Shared", CreatedAtUtc = start, UpdatedAtUtc = start };
+        await a.SaveWorkspaceAsync(workspace, create: true);
+        await a.SyncAsync();
+        await b.SyncAsync();
+
+        await a.SaveWorkspaceAsync(new Workspace { Id = workspace.Id, Name = "older edit on A", CreatedAtUtc = start, UpdatedAtUtc = start.AddMinutes(1) }, create: false);
+        await b.SaveWorkspaceAsync(new Workspace { Id = workspace.Id, Name = "newer edit on B", CreatedAtUtc = start, UpdatedAtUtc = start.AddMinutes(2) }, create: false);
+        await b.SyncAsync();
+        var aCycle = await a.SyncAsync();
+        var bCycle = await b.SyncAsync();
+
+        Assert.Equal(1, aCycle.PulledChanges);
+        Assert.Equal(0, bCycle.PulledChanges);
+        Assert.Equal("newer edit on B", (await a.Workspaces.GetByIdAsync(workspace.Id))?.Name);
+        Assert.Equal("newer edit on B", (await b.Workspaces.GetByIdAsync(workspace.Id))?.Name);
+    }
+
+    [Fact]
+    public async Task Private_mode_holds_changes_without_a_key_and_pushes_only_ciphertext()
+    {
+        _server.Mode = "private";
+        var a = await DeviceAsync("a");
+        var b = await DeviceAsync("b");
+        var workspace = new Workspace { Name = "Secret plans" };
+        await a.SaveWorkspaceAsync(workspace, create: true);
+        await a.Vocabulary.AddAsync("Hushword", "manual");
+
+        var held = await a.SyncAsync();
+        Assert.Equal((2, SyncPrivacyMode.Private), (held.EncryptionPendingChanges, held.PrivacyMode));
+        Assert.Empty(_server.Stored);
+
+        var key = System.Security.Cryptography.RandomNumberGenerator.GetBytes(32);
+        await a.Usk.SetUskAsync(key);
+        Assert.Equal(2, (await a.SyncAsync()).PushedChanges);
+        Assert.Equal(2, _server.Stored.Count);
+        Assert.All(_server.Stored, c => Assert.True(c.Encrypted && c.Payload!.StartsWith("E1$", StringComparison.Ordinal)));
+        Assert.DoesNotContain(_server.Stored, c => c.Payload!.Contains("Secret") || c.Payload.Contains("hushword"));
+
+        Assert.Equal(2, (await b.SyncAsync()).UndecryptableChanges);
+        await b.Usk.SetUskAsync(key);
+        Assert.Equal(2, (await b.SyncAsync()).PulledChanges);
+        Assert.Equal("Secret plans", (await b.Workspaces.GetByIdAsync(workspace.Id))?.Name);
+    }
+}
