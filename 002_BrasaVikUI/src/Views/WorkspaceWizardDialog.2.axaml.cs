@@ -13,7 +13,6 @@ using Avalonia.Media;
 using Avalonia.Styling;
 using CommunityToolkit.Mvvm.ComponentModel;
 using BrasaVik.UI.Controls.AppPicker;
-using BrasaVik.Core.Models.Workspace;
 using BrasaVik.UI.Localization;
 using BrasaVik.UI.ViewModels.Settings;
 using BrasaVik.UI.Services;

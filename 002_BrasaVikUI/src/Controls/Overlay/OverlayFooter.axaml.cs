@@ -1,6 +1,5 @@
 using Avalonia.Controls;
 using Avalonia.Input;
-using BrasaVik.UI.Utilities;
 using BrasaVik.UI.ViewModels;
 
 namespace BrasaVik.UI.Controls.Overlay;

@@ -1,5 +1,4 @@
 using Avalonia.Controls;
-using BrasaVik.UI.Utilities;
 using BrasaVik.UI.ViewModels;
 
 namespace BrasaVik.UI.Controls.Overlay;

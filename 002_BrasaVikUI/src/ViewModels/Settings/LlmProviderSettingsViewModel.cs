@@ -10,7 +10,6 @@ using BrasaVik.Abstractions.Localization;
 using BrasaVik.Abstractions.Settings;
 using BrasaVik.Core.Account;
 using BrasaVik.Core.Services;
-using BrasaVik.UI.ViewModels.Setup.Services;
 using BrasaVik.UI.Services;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;

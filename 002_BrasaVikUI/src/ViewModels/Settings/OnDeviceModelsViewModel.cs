@@ -9,9 +9,7 @@ using System.Threading.Tasks;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using BrasaVik.Abstractions.Asr;
-using BrasaVik.Abstractions.LocalLlm;
 using BrasaVik.Abstractions.Localization;
-using BrasaVik.Abstractions.Shell;
 using BrasaVik.UI.Services;
 using Microsoft.Extensions.Logging;
 

@@ -121,6 +121,12 @@ public partial class RecordingsSettingsViewModel : ViewModelBase, ISettingsPage
     /// </summary>
     private RecordingSettings _snapshot = new();
 
+    public bool IsDirty => KeepAudio != _snapshot.KeepAudio || DiarizationEnabled != _snapshot.DiarizationEnabled
+        || (SelectedRetention?.Value ?? HistoryRetention.Forever) != _snapshot.RecordingRetention;
+
+    /// <summary>Not used: this page saves its own slice in SavePageAsync.</summary>
+    public Func<Task>? PersistAsync { get; set; }
+
     public async Task LoadAsync()
     {
         // ApplyFrom comes before TakeSnapshot, so loading stored values never leaves the page

@@ -1,28 +1,12 @@
 using Avalonia.Threading;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using BrasaVik.Abstractions.Licensing;
-using BrasaVik.Abstractions.Remote;
-using BrasaVik.Abstractions.Backup;
 using CommunityToolkit.Mvvm.Messaging;
-using BrasaVik.Core.Input;
-using BrasaVik.Abstractions.Alerts;
 using BrasaVik.Abstractions.WakeWord;
-using BrasaVik.Abstractions.NativeHost;
 using BrasaVik.Core.Audio;
-using BrasaVik.UI.Assets;
 using BrasaVik.UI.Services;
 using BrasaVik.UI.Views;
 using BrasaVik.Core.Localization;
-using BrasaVik.Abstractions.Log;
-using BrasaVik.Abstractions.Audio.Recording;
-using BrasaVik.Abstractions.Contract;
-using BrasaVik.Abstractions.Pipe;
-using BrasaVik.Abstractions.Session;
-using BrasaVik.Abstractions.WakeWord.Pipeline;
-using BrasaVik.Shared.Config;
-using BrasaVik.Shared.Telemetry;
-using BrasaVik.UI.ViewModels.Version;
 
 namespace BrasaVik.UI.ViewModels.Settings;
 

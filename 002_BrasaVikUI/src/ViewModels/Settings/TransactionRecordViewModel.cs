@@ -2,7 +2,6 @@ using System.Text;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using BrasaVik.Abstractions.Audio;
-using BrasaVik.Abstractions.Auth;
 using BrasaVik.Abstractions.History;
 using BrasaVik.Abstractions.Localization;
 using BrasaVik.Abstractions.Settings;

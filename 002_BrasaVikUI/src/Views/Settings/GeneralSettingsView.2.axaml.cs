@@ -7,6 +7,7 @@ using Avalonia.Input;
 using Avalonia.Layout;
 using BrasaVik.UI.Localization;
 using BrasaVik.UI.ViewModels.Settings;
+using Path = Avalonia.Controls.Shapes.Path;
 
 namespace BrasaVik.UI.Views.Settings;
 
@@ -52,7 +53,7 @@ public partial class GeneralSettingsView : UserControl
         }
     }
 
-    private static Control CreateBoundTextBlock(IBinding binding)
+    private static Control CreateBoundTextBlock(BindingBase binding)
     {
         var textBlock = new TextBlock();
         textBlock.Bind(TextBlock.TextProperty, binding);

@@ -13,7 +13,6 @@ using Avalonia.Layout;
 using Avalonia.Markup.Xaml.MarkupExtensions;
 using Avalonia.Media;
 using Avalonia.Styling;
-using BrasaVik.Core.Models.History;
 using BrasaVik.UI.Controls;
 using BrasaVik.UI.Localization;
 using BrasaVik.UI.ViewModels.Settings;

@@ -22,10 +22,10 @@ public partial class OnDeviceModelsView : global::Avalonia.Controls.UserControl
     /// result is wrapped in a Binding with that value as its Source, which gives every caller an
     /// IBinding to assign through the indexer syntax.
     /// </summary>
-    private static global::Avalonia.Data.IBinding Translate(string key, IServiceProvider serviceProvider)
+    private static global::Avalonia.Data.BindingBase Translate(string key, IServiceProvider serviceProvider)
     {
         var value = new TranslateExtension { Key = key }.ProvideValue(serviceProvider);
-        return value as global::Avalonia.Data.IBinding ?? new global::Avalonia.Data.Binding { Source = value };
+        return value as global::Avalonia.Data.BindingBase ?? new global::Avalonia.Data.Binding { Source = value };
     }
 
     /// <summary>

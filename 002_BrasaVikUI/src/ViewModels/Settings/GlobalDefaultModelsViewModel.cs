@@ -1,0 +1,5 @@
+namespace BrasaVik.UI.ViewModels.Settings;
+
+public partial class GlobalDefaultModelsViewModel : ViewModelBase
+{
+}
