@@ -31,9 +31,12 @@ public static class ApiEnvironmentConfig
     /// <summary>
     /// Whether a saved environment value may override the production environment.
     /// <see cref="Resolve"/> reads it at call time, so any saved value is ignored while
-    /// this is false.
+    /// this is false. It is true only while the environment variable <see cref="OverrideVariable"/> is "1"
+    /// (stubs/run-here.sh sets it to reach the local platform stand-in).
     /// </summary>
-    public static bool AllowEnvironmentOverride => false;
+    public static bool AllowEnvironmentOverride => Environment.GetEnvironmentVariable(OverrideVariable) == "1";
+
+    public const string OverrideVariable = "BRASAVIK_ALLOW_API_ENVIRONMENT";
 
     /// <summary>
     /// Resolves a saved environment string to an <see cref="ApiEnvironment"/>,

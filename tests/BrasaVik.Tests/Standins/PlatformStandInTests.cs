@@ -1,0 +1,88 @@
+using BrasaVik.Abstractions.Asr;
+using BrasaVik.Abstractions.Settings;
+using BrasaVik.Core.Account;
+using BrasaVik.Core.Asr;
+using BrasaVik.Core.Services;
+using BrasaVik.Tests.Asr;
+using Microsoft.AspNetCore.Builder;
+using Microsoft.Extensions.Logging.Abstractions;
+using PlatformStandIn;
+
+namespace BrasaVik.Tests.Standins;
+
+/// <summary>The platform stand-in on free 127.0.0.1 ports, with the program's own clients talking to it.</summary>
+public sealed class PlatformStandInTests : IAsyncLifetime
+{
+    private readonly TempPaths _paths = new();
+    private WebApplication _server = null!;
+    private Uri _base = null!;
+
+    public async Task InitializeAsync()
+    {
+        _server = StandIn.Create(0, 0, Path.Combine(_paths.AppDataDirectory, "platform"));
+        await _server.StartAsync();
+        _base = new Uri(_server.Urls.First());
+    }
+
+    public async Task DisposeAsync()
+    {
+        await _server.DisposeAsync();
+        _paths.Dispose();
+    }
+
+    /// <summary>Sends the platform client's requests (addressed to the production hosts) to the stand-in.</summary>
+    private sealed class ToStandIn(Uri target) : DelegatingHandler(new SocketsHttpHandler { AllowAutoRedirect = false }), IHttpClientFactory
+    {
+        public HttpClient CreateClient(string name) => new(this, disposeHandler: false);
+        protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken ct)
+        {
+            request.RequestUri = new UriBuilder(request.RequestUri!) { Scheme = target.Scheme, Host = target.Host, Port = target.Port }.Uri;
+            return base.SendAsync(request, ct);
+        }
+    }
+
+    [Fact]
+    public async Task Device_registration_browser_sign_in_and_trial_answer_free_and_a_licence_is_refused()
+    {
+        var settings = new AppSettings { PlatformAccount = new PlatformAccountSettings() };
+        var http = new ToStandIn(_base);
+        PlatformAuthService auth = null!;
+        // The "browser" enters an address on the sign-in page and follows its redirect back into the deep link.
+        auth = new PlatformAuthService(http, new FakeSettings(settings), new DeviceCredentialStore(new FakeCredentials([]), NullLogger<DeviceCredentialStore>.Instance),
+            NullLogger<PlatformAuthService>.Instance, url => Task.Run(async () =>
+            {
+                using var page = await http.CreateClient("browser").GetAsync(url + "&email=ada%40example.org");
+                await auth.HandleAuthCallbackAsync(page.Headers.Location!);
+            }));
+
+        Assert.Equal(DeviceRegistrationOutcome.Succeeded, (await auth.EnsureDeviceRegisteredAsync()).Outcome);
+        Assert.Equal(DeviceRegistrationOutcome.Succeeded, (await auth.EnsureDeviceRegisteredAsync()).Outcome);
+        Assert.Equal((false, 0m, 0m, null), await auth.GetTrialStatusAsync() is { } t ? (t.IsActive, t.AudioSecondsUsed, t.AudioSecondsLimit, t.TrialEndReason) : default);
+
+        var login = await auth.SignInAsync();
+        Assert.True(login.Success, login.ErrorMessage);
+        Assert.Equal(("ada@example.org", "free"), (login.Email, login.Tier));
+        Assert.True(await auth.TryLinkDeviceToAccountAsync());
+        Assert.Equal("free", await auth.SyncAccountAsync());
+        Assert.False(settings.PlatformAccount.HasActiveSubscription);
+
+        var licence = await auth.ActivateLicenseAsync(settings.PlatformAccount.RegisteredDeviceId!, "BV-ANY-KEY");
+        Assert.Equal((false, "Licence key not valid."), (licence.Success, licence.ErrorMessage));
+        Assert.Equal("free", PlanDisplayResolver.Resolve(settings.PlatformAccount, null).EffectiveTier);
+    }
+
+    [Fact]
+    public async Task Cloud_ASR_returns_the_pocketsphinx_transcript_of_spoken_words()
+    {
+        var settings = new AppSettings { AsrProvider = { Mode = AsrProviderMode.CloudApi, ApiBaseUrl = new Uri(_base, "openai/v1").ToString(), ModelName = "pocketsphinx-en-us" } };
+        var factory = new AsrServiceFactory(new FakeSettings(settings), new FakeCredentials(new() { ["asr_api_key"] = "byok-key" }),
+            new WhisperEngine(NullLogger<WhisperEngine>.Instance, new CpuPlatform()), null!, null!, NullLogger<CloudAsrService>.Instance);
+        var service = Assert.IsType<CloudAsrService>(await factory.GetServiceAsync());
+
+        // Half a second of silence either side, as a dictation has, lets the recogniser settle its normalisation.
+        var silence = new byte[16000];
+        byte[] pcm = [.. silence, .. AsrFixtures.SpokenPcm("see you tomorrow", _paths.AppDataDirectory), .. silence];
+
+        Assert.Equal("see you tomorrow", (await service.TranscribeAsync(pcm)).Text);
+    }
+}
