@@ -221,11 +221,11 @@ public sealed partial class SyncAgent : ISyncService
     private async Task PullCoreAsync(Cycle cycle, bool fromScratch, CancellationToken ct)
     {
         var marks = new Dictionary<string, long>();
-        var failing = new HashSet<(string, string)>();
+        var failing = new Dictionary<(string, string), SyncApplyFailure>();
         foreach (var type in EntityTypes)
         {
             marks[type] = fromScratch ? 0 : await _workspaces.GetSyncVersionAsync(type).ConfigureAwait(false);
-            foreach (var f in await _workspaces.GetSyncApplyFailuresAsync(type).ConfigureAwait(false)) failing.Add((f.EntityType, f.EntityId));
+            foreach (var f in await _workspaces.GetSyncApplyFailuresAsync(type).ConfigureAwait(false)) failing[(f.EntityType, f.EntityId)] = f;
         }
 
         var since = marks.Values.Min();
@@ -239,8 +239,11 @@ public sealed partial class SyncAgent : ISyncService
                          .OrderBy(c => Array.IndexOf(EntityTypes, c.EntityType)).ThenBy(c => c.Version))
             {
                 if (change.Version <= marks[change.EntityType] || stalled.Contains(change.EntityType)) continue;
+                // Own echoes and parked (quarantined) versions are passed over.
                 var own = change.OriginDeviceId is not null && change.OriginDeviceId == cycle.Endpoint.DeviceId;
-                if (!own && !await ApplyOneAsync(cycle, change, failing.Contains((change.EntityType, change.EntityId))).ConfigureAwait(false))
+                var failure = failing.GetValueOrDefault((change.EntityType, change.EntityId));
+                var parked = failure is { QuarantinedAtUtc: not null } && failure.Version == change.Version;
+                if (!own && !parked && !await ApplyOneAsync(cycle, change, failure is not null).ConfigureAwait(false))
                 {
                     stalled.Add(change.EntityType);
                     continue;

@@ -5,6 +5,7 @@ using BrasaVik.Core.Settings;
 using BrasaVik.Core.Sync;
 using BrasaVik.Core.WakeWord;
 using BrasaVik.Core.Workspaces;
+using BrasaVik.Shared.Sync;
 using BrasaVik.Tests.Llm;
 using Microsoft.Extensions.Logging.Abstractions;
 
@@ -26,11 +27,11 @@ public class SyncAgentTests : IAsyncLifetime
     }
 
     private sealed record Device(SyncAgent Agent, SqliteWorkspaceRepository Workspaces, WorkspaceChangeTracker Tracker,
-        CustomVocabularyService Vocabulary, MemoryUskProvider Usk, List<SyncCompletedEventArgs> Cycles)
+        CustomVocabularyService Vocabulary, MemoryUskProvider Usk, ISyncRealtimeChannel Realtime, List<SyncCompletedEventArgs> Cycles)
     {
         public async Task<SyncCompletedEventArgs> SyncAsync()
         {
-            await Agent.SyncAsync(true);
+            await Agent.SyncAsync(false);
             return Cycles[^1];
         }
 
@@ -42,13 +43,14 @@ public class SyncAgentTests : IAsyncLifetime
         }
     }
 
-    private async Task<Device> DeviceAsync(string name)
+    private async Task<Device> DeviceAsync(string name, bool realtime = false)
     {
         var dir = Directory.CreateDirectory(Path.Combine(_dir, name)).FullName;
         var db = $"Data Source={Path.Combine(dir, "brasavik.db")}";
         var settings = await SyncTestSettings.CreateAsync(Path.Combine(dir, "settings.json"), "user-1", cloudSync: true);
         var endpoint = new SyncEndpointResolver(() => Task.FromResult<SyncEndpoint?>(new SyncEndpoint(_server.BaseUrl, "key-" + name, name)));
         var usk = new MemoryUskProvider();
+        ISyncRealtimeChannel channel = realtime ? new SyncRealtimeChannel(endpoint, NullLogger<SyncRealtimeChannel>.Instance) : NullSyncRealtimeChannel.Instance;
         var workspaces = new SqliteWorkspaceRepository(db);
         var vocabulary = new CustomVocabularyService(dir, NullLogger<CustomVocabularyService>.Instance);
         var agent = new SyncAgent(workspaces, new SqliteAiProviderRepository(db),
@@ -57,10 +59,10 @@ public class SyncAgentTests : IAsyncLifetime
             new SyncedSettingsStore(Path.Combine(dir, "synced.json"), NullLogger<SyncedSettingsStore>.Instance), settings,
             new SyncEncryptionService(usk, Fake<IAiProviderService>.Of(), NullLogger<SyncEncryptionService>.Instance),
             new PrivateSyncKeyService(usk, settings, endpoint, () => Http, NullLogger<PrivateSyncKeyService>.Instance),
-            endpoint, NullSyncRealtimeChannel.Instance, () => Http, NullLogger<SyncAgent>.Instance);
+            endpoint, channel, () => Http, NullLogger<SyncAgent>.Instance);
         var cycles = new List<SyncCompletedEventArgs>();
         agent.SyncCompleted += (_, e) => cycles.Add(e);
-        return new Device(agent, workspaces, new WorkspaceChangeTracker(workspaces, null, NullLogger.Instance), vocabulary, usk, cycles);
+        return new Device(agent, workspaces, new WorkspaceChangeTracker(workspaces, null, NullLogger.Instance), vocabulary, usk, channel, cycles);
     }
 
     [Fact]
@@ -133,5 +135,40 @@ public class SyncAgentTests : IAsyncLifetime
         await b.Usk.SetUskAsync(key);
         Assert.Equal(2, (await b.SyncAsync()).PulledChanges);
         Assert.Equal("Secret plans", (await b.Workspaces.GetByIdAsync(workspace.Id))?.Name);
+    }
+
+    [Fact]
+    public async Task A_realtime_notice_from_another_device_pulls_its_change_without_a_cycle()
+    {
+        var a = await DeviceAsync("a");
+        var b = await DeviceAsync("b", realtime: true);
+        await b.SyncAsync();
+        var pulled = new TaskCompletionSource<SyncCompletedEventArgs>(TaskCreationOptions.RunContinuationsAsynchronously);
+        b.Agent.SyncCompleted += (_, e) => { if (e.PulledChanges > 0) pulled.TrySetResult(e); };
+        for (var i = 0; i < 200 && !b.Realtime.IsConnected; i++) await Task.Delay(50);
+        await a.Vocabulary.AddAsync("Nudged", "manual");
+        await a.SyncAsync();
+
+        Assert.Equal(SyncCycleKind.RegularPull, (await pulled.Task.WaitAsync(TimeSpan.FromSeconds(10))).CycleKind);
+        Assert.Contains(await b.Vocabulary.GetAllAsync(), w => w.Word == "nudged");
+        await b.Realtime.StopAsync();
+    }
+
+    [Fact]
+    public async Task A_change_that_keeps_failing_to_apply_is_retried_then_quarantined()
+    {
+        var b = await DeviceAsync("b");
+        var orphan = Guid.NewGuid().ToString();
+        var payload = $$"""{"workspaceId":"{{Guid.NewGuid()}}","entryType":"Text","title":"orphan","content":"","updatedAtUtc":"{{DateTime.UtcNow:O}}"}""";
+        _server.Stored.Add(new SyncChange("workspace_entry", orphan, "upsert", payload, DateTime.UtcNow, OriginDeviceId: "a", Version: 1));
+
+        var attempts = new List<SyncCompletedEventArgs>();
+        for (var i = 0; i < 4; i++) attempts.Add(await b.SyncAsync());
+        await b.Agent.SyncAsync(true);
+        Assert.Equal(0, b.Cycles[^1].QuarantinedChanges);
+
+        Assert.Equal([0, 0, 1, 0], attempts.Select(e => e.QuarantinedChanges));
+        Assert.Equal(orphan, attempts[2].QuarantinedDetails.Single().EntityId);
+        Assert.Equal(1, await b.Workspaces.GetSyncVersionAsync("workspace_entry"));
     }
 }

@@ -2,11 +2,17 @@ using BrasaVik.Shared.Sync;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Http;
+using Microsoft.AspNetCore.SignalR;
+using BrasaVik.Core.Services;
+using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
 
 namespace BrasaVik.Tests.Sync;
 
-/// <summary>Test-only platform sync host on 127.0.0.1: stores pushed changes in order and serves them back on pull.</summary>
+/// <summary>
+/// Test-only platform sync host on 127.0.0.1: stores pushed changes in order, serves them back on pull and
+/// announces each stored change on the <c>/hubs/sync</c> hub.
+/// </summary>
 internal sealed class SyncTestServer : IAsyncDisposable
 {
     private readonly WebApplication _app;
@@ -16,20 +22,24 @@ internal sealed class SyncTestServer : IAsyncDisposable
         var builder = WebApplication.CreateBuilder();
         builder.WebHost.UseUrls("http://127.0.0.1:0");
         builder.Logging.ClearProviders();
+        builder.Services.AddSignalR();
         _app = builder.Build();
-        _app.MapPost("/api/v1/sync/push", (SyncPushRequest request) =>
+        _app.MapHub<SyncHub>("/hubs/sync");
+        _app.MapPost("/api/v1/sync/push", async (SyncPushRequest request, IHubContext<SyncHub> hub) =>
         {
+            var results = new List<SyncPushResult>();
             lock (Stored)
             {
-                var results = new List<SyncPushResult>();
                 foreach (var change in request.Changes)
                 {
                     Stored.Add(change with { Version = Stored.Count + 1 });
                     results.Add(new SyncPushResult(SyncPushStatus.Accepted, Version: Stored.Count));
                 }
-
-                return new SyncPushResponse(results);
             }
+
+            foreach (var (change, result) in request.Changes.Zip(results))
+                await hub.Clients.All.SendAsync("SyncChanged", new SyncChangedNotification(change.EntityType, result.Version, change.OriginDeviceId ?? ""));
+            return new SyncPushResponse(results);
         });
         _app.MapGet("/api/v1/sync/pull", (long since, int limit) =>
         {
@@ -57,3 +67,5 @@ internal sealed class SyncTestServer : IAsyncDisposable
 
     public ValueTask DisposeAsync() => _app.DisposeAsync();
 }
+
+internal sealed class SyncHub : Hub;
