@@ -137,7 +137,7 @@ public partial class App : Application
     internal static string ThreadBreakdown(IReadOnlyList<ThreadCpuSample> top)
     {
         if (top.Count == 0) return "n/a";
-        var topList = string.Join(", ", top.Select(t => $"tid {t.ThreadId}: {t.CpuMs:F0}ms"));
+        var topList = string.Join(", ", top.Select(t => $"tid {t.NativeId}: {t.CpuMs:F0}ms"));
         return $"concentration={ThreadCpuTracker.Concentration(top):P0} top=[{topList}]";
     }
 
@@ -304,10 +304,10 @@ public partial class App : Application
                     _serviceProvider.GetRequiredService<IBalloonNotificationService>().Show(
                         new BalloonNotification(
                             Title: "Diagnostic test interrupted",
-                            Message: "Your last diagnostic test didn't finish. Send the partial report to support?",
+                            Subtitle: "Your last diagnostic test didn't finish. Send the partial report to support?",
                             IconData: null,
                             Severity: BalloonSeverity.Warning,
-                            Duration: TimeSpan.FromSeconds(30),
+                            AutoDismissAfter: TimeSpan.FromSeconds(30),
                             Actions: new[]
                             {
                                 new BalloonAction("Send report", () =>
@@ -680,7 +680,7 @@ public partial class App : Application
                 if (lifecycleManager is not null)
                 {
                     lifecycleManager.RecordActivity();
-                    await lifecycleManager.EnsureLoadedAsync(ManagedModelKind.Asr);
+                    await lifecycleManager.EnsureLoadedAsync(ManagedModelKind.Whisper);
                     await lifecycleManager.EnsureLoadedAsync(ManagedModelKind.Llm);
                     Serilog.Log.Information("Model warm-up triggered by user interaction");
                 }
@@ -741,9 +741,9 @@ public partial class App : Application
 
         await settingsService.SaveAsync(
             settings,
-            settingsSource: "System",
+            savedBy: "System",
             changeKind: SettingsChangeKind.All,
-            trigger: "ShowOnboardingAsync");
+            caller: "ShowOnboardingAsync");
     }
 
     private async Task TryUpdateBackendIndustryAsync(string? industry, string? customIndustry)
@@ -967,8 +967,8 @@ public partial class App : Application
                 // meeting recording, media playing while the wake word listens, or a benign
                 // wake-word decode load.
                 var pipelineState = Services?.GetService<IPipelineOrchestrator>()?.CurrentState;
-                var pipelineActive = pipelineState is PipelineState.Recording
-                                                   or PipelineState.Transcribing
+                var pipelineActive = pipelineState is PipelineState.Listening
+                                                   or PipelineState.Injecting
                                                    or PipelineState.Processing;
                 var transcribing = Services?.GetService<IFileImportTranscriptionService>()?.IsTranscribing == true;
                 var meetingState = Services?.GetService<IRecordingSessionManager>()?.State;
@@ -1017,12 +1017,12 @@ public partial class App : Application
                 var action = watchdog.Evaluate(cpuPercent, isIdle, now);
                 switch (action)
                 {
-                    case CpuWatchdog.Decision.LogHighCpu:
+                    case CpuWatchdog.Decision.Watching:
                         Serilog.Log.Warning(
                             "High CPU detected: {Cpu:F1}% ({Cores:F1}/{TotalCores} cores) — sustained {Sustained:F0}s while idle (restart at 15 min); threads: {Threads}",
                             cpuPercent, cpuPercent / 100.0, coreCount, watchdog.HighCpuDuration(now)?.TotalSeconds ?? 0, ThreadBreakdown(topThreads));
                         break;
-                    case CpuWatchdog.Decision.WedgeDetected:
+                    case CpuWatchdog.Decision.Restart:
                         Serilog.Log.Fatal(
                             "CPU has been above {Threshold}% while idle for 15 minutes — restarting app. Last sample {Cpu:F1}% ({Cores:F1}/{TotalCores} cores), wakeWordListening={Listening}, threads: {Threads}",
                             100.0, cpuPercent, cpuPercent / 100.0, coreCount, wakeWordListening, ThreadBreakdown(topThreads));
@@ -1659,9 +1659,9 @@ public partial class App : Application
             settings.SelectedAudioDeviceId = defaultDevice.Id;
             await settingsService.SaveAsync(
                 settings,
-                settingsSource: "System",
+                savedBy: "System",
                 changeKind: SettingsChangeKind.AudioDevice,
-                trigger: "PersistDefaultAudioDeviceIfMissingAsync");
+                caller: "PersistDefaultAudioDeviceIfMissingAsync");
             Serilog.Log.Information(
                 "First-launch: stored default audio device '{Name}' (id={Id})",
                 defaultDevice.Name, defaultDevice.Id);
@@ -1724,9 +1724,9 @@ public partial class App : Application
             if (changed)
                 await settingsService.SaveAsync(
                     settings,
-                    settingsSource: "System",
+                    savedBy: "System",
                     changeKind: SettingsChangeKind.ModelId,
-                    trigger: "PruneStaleOnDeviceModelIdsAsync");
+                    caller: "PruneStaleOnDeviceModelIdsAsync");
         }
         catch (Exception ex)
         {
@@ -1813,7 +1813,7 @@ public partial class App : Application
                         $"Daily limit reached — resets in {resetsIn}.",
                         null,
                         Severity: BalloonSeverity.Warning,
-                        Duration: TimeSpan.FromSeconds(8)));
+                        AutoDismissAfter: TimeSpan.FromSeconds(8)));
                 };
             }
 
@@ -1865,9 +1865,9 @@ public partial class App : Application
                     {
                         await settingsService.SaveAsync(
                             recSettings,
-                            settingsSource: "System",
+                            savedBy: "System",
                             changeKind: SettingsChangeKind.AccountInfo,
-                            trigger: "EnsureDeviceRegisteredAsync");
+                            caller: "EnsureDeviceRegisteredAsync");
                     }
                     break;
                 default:
@@ -2404,7 +2404,7 @@ public partial class App : Application
             // The memory probe runs before the dialog is built, and the figures it returns are
             // shown as they are.
             var memInfo = await SystemInfoProvider.ProbeMemoryGpuAsync(CancellationToken.None);
-            var modelTypeName = e.Model == ManagedModelKind.Asr ? "Speech Recognition" : "Language";
+            var modelTypeName = e.Model == ManagedModelKind.Whisper ? "Speech Recognition" : "Language";
             var modelSizeMb = e.ModelSizeBytes > 0 ? (double)e.ModelSizeBytes / (1024.0 * 1024.0) : 0.0;
             // The estimated need is 1.3 times the file size: a 4,000 MB model needs about 5,200
             // MB. A size of 0 means unknown and hides the size lines.

@@ -104,8 +104,8 @@ namespace BrasaVik.UI.Configuration
                 var capturePipeline = sp.GetService<IAudioCaptureDriver>();
                 return new PortAudioDeviceEnumerator(
                     sp.GetRequiredService<ILogger<PortAudioDeviceEnumerator>>(),
-                    capture: capturePipeline,
-                    isVolumeMeterRunning: () =>
+                    captureDriver: capturePipeline,
+                    isExternalStreamOpen: () =>
                     {
                         // The callback can run while the container is being torn down; a disposed
                         // provider then throws ObjectDisposedException, which is reported as "not
@@ -121,9 +121,9 @@ namespace BrasaVik.UI.Configuration
                         }
                         catch (ObjectDisposedException) { return false; }
                     },
-                    audioDeviceChangeNotifier: sp.GetService<IAudioDeviceChangeNotifier>(),
+                    deviceChangeNotifier: sp.GetService<IAudioDeviceChangeNotifier>(),
                     sleepWakeNotifier: sp.GetService<ISleepWakeNotifier>(),
-                    wakeWordServiceResolver: () =>
+                    wakeWordAccessor: () =>
                     {
                         // Same deferred lookup as above: returns null once the provider is
                         // disposed, so callers must already treat a missing wake-word service as
@@ -323,11 +323,11 @@ namespace BrasaVik.UI.Configuration
             // same singleton.
             services.AddSingleton<CommandMappingService>(sp => new CommandMappingService(
                 sp.GetRequiredService<IStoragePathResolver>().AppDataDirectory,
-                isToolAvailable: null,
+                vocabCheck: null,
                 logger: sp.GetRequiredService<ILogger<CommandMappingService>>(),
-                autoAppResolver: sp.GetRequiredService<IAutoAppResolver>(),
-                parameterizedCommandResolver: sp.GetRequiredService<IParameterizedCommandResolver>(),
-                localChangeSignal: sp.GetRequiredService<Core.Sync.ILocalChangeSignal>()));
+                autoResolver: sp.GetRequiredService<IAutoAppResolver>(),
+                paramResolver: sp.GetRequiredService<IParameterizedCommandResolver>(),
+                signal: sp.GetRequiredService<Core.Sync.ILocalChangeSignal>()));
             // Forwarding, as above; the interface and the concrete type must resolve to the same
             // mapping store.
             services.AddSingleton<ICommandMappingService>(sp => sp.GetRequiredService<CommandMappingService>());
@@ -560,7 +560,7 @@ namespace BrasaVik.UI.Configuration
                     sp.GetRequiredService<Abstractions.Settings.ISettingsService>(),
                     sp.GetRequiredService<Abstractions.Settings.IPreferredLanguageService>(),
                     sp.GetRequiredService<ILogger<Core.ViewModels.Recording.MeetingOverlayViewModel>>(),
-                    uiDispatch: action => Avalonia.Threading.Dispatcher.UIThread.Post(action)));
+                    dispatch: action => Avalonia.Threading.Dispatcher.UIThread.Post(action)));
 
             // Recordings settings sub-page ViewModel.
             services.AddTransient<ViewModels.Settings.RecordingsSettingsViewModel>();
@@ -770,16 +770,16 @@ namespace BrasaVik.UI.Configuration
             services.AddSingleton<Core.ViewModels.PersonalContextViewModel>(sp =>
                 new Core.ViewModels.PersonalContextViewModel(
                     sp.GetRequiredService<Core.Sync.ISyncedSettingsStore>(),
-                    uiDispatch: action => Avalonia.Threading.Dispatcher.UIThread.Post(action)));
+                    dispatch: action => Avalonia.Threading.Dispatcher.UIThread.Post(action)));
 
             // Global Vocabulary page.
             services.AddSingleton<Core.ViewModels.GlobalVocabularyViewModel>(sp =>
                 new Core.ViewModels.GlobalVocabularyViewModel(
                     sp.GetRequiredService<Core.Sync.ISyncedSettingsStore>(),
-                    uiDispatch: action => Avalonia.Threading.Dispatcher.UIThread.Post(action),
-                    platformModels: sp.GetRequiredService<Core.Services.PlatformModelCatalogService>(),
-                    aiProviders: sp.GetRequiredService<Abstractions.Settings.IAiProviderService>(),
-                    localization: sp.GetRequiredService<Abstractions.Localization.ILocalizationService>()));
+                    dispatch: action => Avalonia.Threading.Dispatcher.UIThread.Post(action),
+                    modelCatalog: sp.GetRequiredService<Core.Services.PlatformModelCatalogService>(),
+                    aiProviderService: sp.GetRequiredService<Abstractions.Settings.IAiProviderService>(),
+                    localizationService: sp.GetRequiredService<Abstractions.Localization.ILocalizationService>()));
         }
     }
 }

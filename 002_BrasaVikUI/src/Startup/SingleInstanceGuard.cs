@@ -18,7 +18,7 @@ public sealed class SingleInstanceGuard : IDisposable
     private readonly Socket _listener = new(AddressFamily.Unix, SocketType.Stream, ProtocolType.Unspecified);
 
     public event Action? ActivationRequested;
-    public event Action<string>? ProtocolUriReceived;
+    public event Action<Uri>? ProtocolUriReceived;
 
     private SingleInstanceGuard(FileStream lockFile)
     {
@@ -89,7 +89,8 @@ public sealed class SingleInstanceGuard : IDisposable
             {
                 var message = await reader.ReadToEndAsync();
                 if (message == "activate") ActivationRequested?.Invoke();
-                else if (message.StartsWith("uri ", StringComparison.Ordinal)) ProtocolUriReceived?.Invoke(message[4..]);
+                else if (message.StartsWith("uri ", StringComparison.Ordinal) && Uri.TryCreate(message[4..], UriKind.Absolute, out var uri))
+                    ProtocolUriReceived?.Invoke(uri);
             }
         }
     }

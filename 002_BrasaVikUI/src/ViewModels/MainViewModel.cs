@@ -678,7 +678,7 @@ public partial class MainViewModel : ViewModelBase
                     {
                         lifecycleManager.RecordActivity();
                         await lifecycleManager.EnsureLoadedAsync(ManagedModelKind.Whisper);
-                        await lifecycleManager.EnsureLoadedAsync(ManagedModelKind.Editor);
+                        await lifecycleManager.EnsureLoadedAsync(ManagedModelKind.Llm);
                     }
 
                     // Re-prime the audio path only while Idle — a hotkey toggle mid-capture
@@ -723,7 +723,7 @@ public partial class MainViewModel : ViewModelBase
 
             // The service is started only from NotInitialized and stopped only from Listening. A
             // Paused service is left as it is.
-            if (newEnabled && _wakeWordService.State == WakeWordState.NotInitialized)
+            if (newEnabled && _wakeWordService.State == WakeWordState.Stopped)
             {
                 if (!_wakeWordService.IsModelDownloaded())
                     await _wakeWordService.DownloadModelAsync();
@@ -820,7 +820,7 @@ public partial class MainViewModel : ViewModelBase
 
             // History action found nothing to paste: say so instead of showing the normal
             // success balloon, which would falsely imply text was injected.
-            if (substitution?.HadEmptyHistory == true)
+            if (substitution?.NoTranscript == true)
             {
                 _balloonService?.Show(new BalloonNotification(
                     "No previous text to insert", null, null, BalloonSeverity.Info,
@@ -974,6 +974,18 @@ public partial class MainViewModel : ViewModelBase
     }
 
     /// <summary>
+    /// Continuous commands: after an action the follow-up window opens, so the next command needs
+    /// no wake word, and the balloon announces it. It lasts as long as the quick-confirm window.
+    /// </summary>
+    private void ArmFollowUpWindowAfterAction()
+    {
+        if (!_continuousCommandsEnabled || _wakeWordService == null) return;
+        var seconds = Math.Clamp(_quickConfirmWindowSeconds, 1, 300);
+        _wakeWordService.OpenFollowUpCommandWindow(TimeSpan.FromSeconds(seconds));
+        ShowFollowUpBalloonIfEnabled(seconds, continuesOpenSession: false);
+    }
+
+    /// <summary>
     /// How long the follow-up heads-up stays in full form before collapsing.
     /// </summary>
     private static readonly TimeSpan FollowUpBalloonCollapseAfter = TimeSpan.FromSeconds(5);
@@ -1115,7 +1127,7 @@ public partial class MainViewModel : ViewModelBase
 
         switch (e.TriggerType)
         {
-            case WakeWordTriggerType.StartDictation:
+            case WakeWordTriggerType.Wake:
                 if (_pipelineOrchestrator.CurrentState == PipelineState.Idle)
                 {
                     _diag?.Mark("trigger_received", "wake_word");
@@ -1124,7 +1136,7 @@ public partial class MainViewModel : ViewModelBase
                 }
                 break;
 
-            case WakeWordTriggerType.CommandMode:
+            case WakeWordTriggerType.CommandModeActivate:
                 if (_pipelineOrchestrator.CurrentState == PipelineState.Idle)
                 {
                     _ = StartCommandModeAsync();
@@ -1134,7 +1146,7 @@ public partial class MainViewModel : ViewModelBase
 
             // A finish phrase that carries a mapped command throws away the dictation and runs the
             // command instead.
-            case WakeWordTriggerType.FinishDictation:
+            case WakeWordTriggerType.StopCutoff:
                 // A mapped command spoken in the same utterance wins over an active dictation session.
                 if (_voiceCommandsEnabled && e.MappedOutput != null)
                 {
@@ -1156,7 +1168,7 @@ public partial class MainViewModel : ViewModelBase
                 _ = StopRecordingAsync();
                 return;
 
-            case WakeWordTriggerType.FinishWithCommand:
+            case WakeWordTriggerType.Finish:
                 if (_pipelineOrchestrator.CurrentState == PipelineState.Listening)
                 {
                     _finishPhraseTruncateMs = e.EstimatedPhraseDurationMs;
@@ -1188,7 +1200,7 @@ public partial class MainViewModel : ViewModelBase
                 }
                 break;
 
-            case WakeWordTriggerType.CancelDictation:
+            case WakeWordTriggerType.Cancel:
                 if (_pipelineOrchestrator.CurrentState == PipelineState.Listening)
                 {
                     _logger.LogInformation("Cancel phrase detected — cancelling recording");
@@ -1197,7 +1209,7 @@ public partial class MainViewModel : ViewModelBase
                 }
                 break;
 
-            case WakeWordTriggerType.VoiceCommand:
+            case WakeWordTriggerType.Command:
                 if (!_voiceCommandsEnabled)
                 {
                     _logger.LogDebug("Voice command ignored (disabled in settings)");
@@ -1285,7 +1297,7 @@ public partial class MainViewModel : ViewModelBase
                 _ = Task.Run(SendQuickConfirmEnterAsync);
                 return;
 
-            case WakeWordTriggerType.StopDictation:
+            case WakeWordTriggerType.InjectionStopped:
                 // Stop typing — user says "stop" during or between injections
                 _logger.LogInformation("Injection stopped by voice: \"{Phrase}\"", e.Keyword);
                 return;
@@ -1413,7 +1425,7 @@ public partial class MainViewModel : ViewModelBase
                 _pipelineOrchestrator.CancelRecording();
                 return;
             }
-            UpdateTrayIcon(TrayIconState.Recording);
+            UpdateTrayIcon(TrayIconState.Listening);
         }
         catch (Exception ex)
         {
@@ -1479,7 +1491,7 @@ public partial class MainViewModel : ViewModelBase
                 _pipelineOrchestrator.CancelRecording();
                 return;
             }
-            UpdateTrayIcon(TrayIconState.Recording);
+            UpdateTrayIcon(TrayIconState.Listening);
         }
         catch (Exception ex)
         {
@@ -1510,7 +1522,7 @@ public partial class MainViewModel : ViewModelBase
             _pipelineOrchestrator.FinishPhraseTruncateMs = _finishPhraseTruncateMs;
             _finishPhraseTruncateMs = 0;
 
-            UpdateTrayIcon(TrayIconState.Transcribing);
+            UpdateTrayIcon(TrayIconState.Processing);
 
             var result = await _pipelineOrchestrator.StopRecordingAndProcessAsync();
             // The tray returns to Normal only after processing finishes. While it runs,
@@ -1631,7 +1643,7 @@ public partial class MainViewModel : ViewModelBase
     private void OnPipelineStateChanged(object? sender, PipelineStateChangedEventArgs e)
     {
         // Delivery is abortable with ESC.
-        if (e.NewState == PipelineState.Delivering)
+        if (e.NewState == PipelineState.Injecting)
         {
             // Esc is hooked again for the Delivering phase so typing can be stopped. The Idle
             // branch below releases it.
@@ -1762,8 +1774,8 @@ public partial class MainViewModel : ViewModelBase
             // Update tray icon to reflect new state
             var currentState = _pipelineOrchestrator.CurrentState switch
             {
-                PipelineState.Listening => TrayIconState.Recording,
-                PipelineState.Processing => TrayIconState.Transcribing,
+                PipelineState.Listening => TrayIconState.Listening,
+                PipelineState.Processing => TrayIconState.Processing,
                 _ => TrayIconState.Normal
             };
             UpdateTrayIcon(currentState);
@@ -1796,10 +1808,10 @@ public partial class MainViewModel : ViewModelBase
 
         return baseState switch
         {
-            TrayIconState.Normal => TrayIconState.NormalWide,
-            TrayIconState.Recording => TrayIconState.RecordingWide,
-            TrayIconState.Transcribing => TrayIconState.TranscribingWide,
-            TrayIconState.Error => TrayIconState.ErrorWide,
+            TrayIconState.Normal => TrayIconState.NormalWorkspace,
+            TrayIconState.Listening => TrayIconState.ListeningWorkspace,
+            TrayIconState.Processing => TrayIconState.ProcessingWorkspace,
+            TrayIconState.Error => TrayIconState.ErrorWorkspace,
             _ => baseState
         };
     }
@@ -1846,7 +1858,7 @@ public partial class MainViewModel : ViewModelBase
         {
             // Don't re-spam the balloon on every background-start attempt.
             // A user-chosen device going away is always shown. Once per session otherwise.
-            if (e.Source == AudioInputUnavailableSource.Background && _backgroundNoMicNoticeShown)
+            if (e.Source == AudioInputUnavailableSource.WakeWord && _backgroundNoMicNoticeShown)
             {
                 _logger.LogDebug("Suppressing background no-mic balloon (already shown; source={Source})", e.Source);
                 return;
@@ -1876,11 +1888,11 @@ public partial class MainViewModel : ViewModelBase
             string? title, body;
             switch (e.Availability)
             {
-                case MicrophoneAvailability.ZeroVolume:
+                case MicrophoneAvailability.Muted:
                     (title, body) = (_localization?.GetString("notifications.microphone.muted.title"),
                                      _localization?.GetString("notifications.microphone.muted.body"));
                     break;
-                case MicrophoneAvailability.LowVolume:
+                case MicrophoneAvailability.VolumeTooLow:
                     (title, body) = (_localization?.GetString("notifications.microphone.volumeLow.title"),
                                      _localization?.GetString("notifications.microphone.volumeLow.body"));
                     break;
@@ -1963,11 +1975,11 @@ public partial class MainViewModel : ViewModelBase
     {
         Avalonia.Threading.Dispatcher.UIThread.Post(() =>
         {
-            var title = e.Kind == ModelErrorKind.ASR
+            var title = e.Kind == ModelErrorKind.Asr
                 ? $"Speech model error: {e.ModelDisplayName}"
                 : $"Text model error: {e.ModelDisplayName}";
 
-            var message = e.Kind == ModelErrorKind.ASR
+            var message = e.Kind == ModelErrorKind.Asr
                 ? "Couldn't process your audio. Try switching to a different model."
                 : "Couldn't process your request. Try switching to a different model.";
 

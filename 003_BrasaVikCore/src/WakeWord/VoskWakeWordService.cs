@@ -334,7 +334,8 @@ public sealed class VoskWakeWordService : IWakeWordService, IWakeWordGrammarReco
             Keyword = hit.Phrase,
             CommandText = hit.Trigger is WakeWordTriggerType.Command or WakeWordTriggerType.QuickConfirm ? hit.Phrase : null,
             CommandName = hit.Mapping?.SpokenPhrase,
-            EstimatedPhraseDurationMs = durationMs,
+            MappedOutput = hit.Mapping is { } m ? new ResolvedMapping(m.ActionType, m.ActionParamsJson) : null,
+            EstimatedPhraseDurationMs = durationMs ?? 0,
         };
         // Raised off the audio thread so handlers may stop or pause the capture.
         _ = Task.Run(() => WakeWordDetected?.Invoke(this, args));

@@ -16,8 +16,8 @@ public class WakeWordDetectedEventArgs : EventArgs
     public string? CommandName { get; init; }
 
     /// <summary>The mapped action's output for a voice command, when one matched.</summary>
-    public string? MappedOutput { get; init; }
+    public ResolvedMapping? MappedOutput { get; init; }
 
-    /// <summary>How long the spoken phrase took, so the recording tail can be cut.</summary>
-    public int? EstimatedPhraseDurationMs { get; init; }
+    /// <summary>How long the spoken phrase took (0 when unknown), so the recording tail can be cut.</summary>
+    public int EstimatedPhraseDurationMs { get; init; }
 }

@@ -10,7 +10,7 @@ public class SingleInstanceGuardTests
         using var first = SingleInstanceGuard.TryAcquire();
         Assert.NotNull(first);
         Assert.Null(SingleInstanceGuard.TryAcquire());
-        var uri = new TaskCompletionSource<string>();
+        var uri = new TaskCompletionSource<Uri>();
         var activated = new TaskCompletionSource();
         first.ProtocolUriReceived += u => uri.TrySetResult(u);
         first.ActivationRequested += () => activated.TrySetResult();
@@ -18,7 +18,7 @@ public class SingleInstanceGuardTests
         SingleInstanceGuard.SendProtocolUriToExistingInstance("brasavik://auth/callback?code=42");
         SingleInstanceGuard.SendActivationToExistingInstance();
 
-        Assert.Equal("brasavik://auth/callback?code=42", await uri.Task.WaitAsync(TimeSpan.FromSeconds(5)));
+        Assert.Equal(new Uri("brasavik://auth/callback?code=42"), await uri.Task.WaitAsync(TimeSpan.FromSeconds(5)));
         await activated.Task.WaitAsync(TimeSpan.FromSeconds(5));
     }
 
