@@ -122,7 +122,7 @@ public partial class HotkeyRecorder : UserControl
         if (e.KeyModifiers.HasFlag(KeyModifiers.Control)) modifiers |= ModifierKeys.Control;
         if (e.KeyModifiers.HasFlag(KeyModifiers.Alt)) modifiers |= ModifierKeys.Alt;
         if (e.KeyModifiers.HasFlag(KeyModifiers.Shift)) modifiers |= ModifierKeys.Shift;
-        if (e.KeyModifiers.HasFlag(KeyModifiers.Meta)) modifiers |= ModifierKeys.Super;
+        if (e.KeyModifiers.HasFlag(KeyModifiers.Meta)) modifiers |= ModifierKeys.Meta;
 
         // Returns 0 for any key the mapping doesn't cover, and the recorder then stays active
         // without marking the event handled, so a later supported key can still complete the

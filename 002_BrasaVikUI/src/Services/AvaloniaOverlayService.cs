@@ -332,7 +332,7 @@ public class AvaloniaOverlayService : IOverlayService
             // state cannot overwrite the view model after HideInternal has already run. Any other
             // state is always applied, even while the window is hidden.
             _logger.LogInformation("Overlay state → {State} (window visible: {Visible})", state, _window?.IsVisible ?? false);
-            if (_viewModel != null && (_isVisible || state != OverlayState.Hidden))
+            if (_viewModel != null && (_isVisible || state != OverlayState.Ready))
                 _viewModel.CurrentState = state;
         });
     }

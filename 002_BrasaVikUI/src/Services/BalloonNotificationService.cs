@@ -87,14 +87,14 @@ public sealed class BalloonNotificationService : IBalloonNotificationService
                 // Decided before DismissInternal, because the handoff needs the card still on
                 // screen to choose between showing, deferring or dropping.
                 var handoff = _followUpHandoff.Decide(notification, OnScreenNotification);
-                if (handoff == FollowUpBalloonHandoffDecision.Defer)
+                if (handoff == FollowUpBalloonHandoffDecision.DeferBehindCard)
                 {
                     _logger.LogDebug(
                         "Follow-up balloon deferred behind \"{Visible}\" — it takes the window back when that card is dismissed",
                         OnScreenNotification?.Title);
                     return false;
                 }
-                if (handoff == FollowUpBalloonHandoffDecision.Drop)
+                if (handoff == FollowUpBalloonHandoffDecision.SkipRedundantFollowUp)
                 {
                     _logger.LogDebug(
                         "Redundant follow-up balloon skipped — one already holds the window (plan 075 §3.4)");

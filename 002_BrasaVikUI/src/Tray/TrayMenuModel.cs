@@ -69,7 +69,10 @@ public sealed class TrayMenuRow
 
 public enum TrayRowKind
 {
-    Item,
+    Header,
+    Action,
+    Check,
+    Radio,
     Separator,
     Submenu,
 }

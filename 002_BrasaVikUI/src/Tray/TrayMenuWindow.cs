@@ -191,7 +191,7 @@ public sealed class TrayMenuWindow : Window
             VerticalAlignment = VerticalAlignment.Center,
         };
 
-        if ((row.Kind == TrayRowKind.Toggle || row.Kind == TrayRowKind.Radio) && row.IsChecked)
+        if ((row.Kind == TrayRowKind.Check || row.Kind == TrayRowKind.Radio) && row.IsChecked)
         {
             var check = new TextBlock { Text = "✓", Foreground = AccentBrush, FontSize = 13, VerticalAlignment = VerticalAlignment.Center, HorizontalAlignment = HorizontalAlignment.Center };
             Grid.SetColumn(check, 0);

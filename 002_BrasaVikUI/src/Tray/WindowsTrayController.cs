@@ -85,7 +85,7 @@ public sealed class WindowsTrayController : IDisposable
             // A settings load failure at startup falls back to the plain icon instead of aborting
             // tray setup.
             var s = _settings.LoadSync();
-            UpdateIconState(s.Workspaces.SmartInjectionEnabled ? TrayIconState.SmartInjection : TrayIconState.Normal);
+            UpdateIconState(s.Workspaces.SmartInjectionEnabled ? TrayIconState.NormalWorkspace : TrayIconState.Normal);
         }
         catch
         {
@@ -118,10 +118,10 @@ public sealed class WindowsTrayController : IDisposable
 
     private string TooltipFor(TrayIconState state) => state switch
     {
-        TrayIconState.Recording or TrayIconState.RecordingSessionActive => _loc.GetString("tray.tooltip.listening"),
-        TrayIconState.Processing or TrayIconState.ProcessingSessionActive => _loc.GetString("tray.tooltip.processing"),
-        TrayIconState.Error or TrayIconState.ErrorSessionActive => _loc.GetString("tray.tooltip.error"),
-        TrayIconState.SmartInjection => _loc.GetString("tray.tooltip.smartInjection"),
+        TrayIconState.Listening or TrayIconState.ListeningWorkspace => _loc.GetString("tray.tooltip.listening"),
+        TrayIconState.Processing or TrayIconState.ProcessingWorkspace => _loc.GetString("tray.tooltip.processing"),
+        TrayIconState.Error or TrayIconState.ErrorWorkspace => _loc.GetString("tray.tooltip.error"),
+        TrayIconState.NormalWorkspace => _loc.GetString("tray.tooltip.smartInjection"),
         _ => _loc.GetString("tray.tooltip.normal"),
     };
 
@@ -142,19 +142,19 @@ public sealed class WindowsTrayController : IDisposable
                 var state = _orchestrator?.CurrentState ?? PipelineState.Idle;
                 var baseIcon = state switch
                 {
-                    PipelineState.Recording => TrayIconState.Recording,
+                    PipelineState.Listening => TrayIconState.Listening,
                     PipelineState.Processing => TrayIconState.Processing,
                     _ => TrayIconState.Normal,
                 };
-                // Smart injection swaps each base icon for its session variant, e.g. Recording
-                // becomes RecordingSessionActive; with it off the base icon is used unchanged.
+                // Smart injection swaps each base icon for its workspace variant, e.g. Listening
+                // becomes ListeningWorkspace; with it off the base icon is used unchanged.
                 var icon = e.Settings.Workspaces.SmartInjectionEnabled
                     ? baseIcon switch
                     {
-                        TrayIconState.Normal => TrayIconState.SmartInjection,
-                        TrayIconState.Recording => TrayIconState.RecordingSessionActive,
-                        TrayIconState.Processing => TrayIconState.ProcessingSessionActive,
-                        TrayIconState.Error => TrayIconState.ErrorSessionActive,
+                        TrayIconState.Normal => TrayIconState.NormalWorkspace,
+                        TrayIconState.Listening => TrayIconState.ListeningWorkspace,
+                        TrayIconState.Processing => TrayIconState.ProcessingWorkspace,
+                        TrayIconState.Error => TrayIconState.ErrorWorkspace,
                         _ => baseIcon,
                     }
                     : baseIcon;
@@ -206,7 +206,7 @@ public sealed class WindowsTrayController : IDisposable
     {
         // The throttle's turn is awaited before the time check, so concurrent core refreshes run
         // one at a time.
-        await _refreshThrottle.WaitTurnAsync();
+        using var turn = await _refreshThrottle.WaitTurnAsync();
         try
         {
             // Non-forced refreshes (device-change events, settings changes, device selection) are
@@ -270,9 +270,9 @@ public sealed class WindowsTrayController : IDisposable
 
         // Finalizing shows the processing label but, like Processing, leaves the record row
         // disabled; only Idle, Completed and Recording can toggle.
-        var recordLabel = state == PipelineState.Recording
+        var recordLabel = state == PipelineState.Listening
             ? _loc.GetString("tray.stopRecording")
-            : state is PipelineState.Processing or PipelineState.Finalizing
+            : state is PipelineState.Processing or PipelineState.Injecting
                 ? _loc.GetString("tray.processing")
                 : _loc.GetString("tray.startRecording");
         rows.Add(new TrayMenuRow
@@ -280,9 +280,9 @@ public sealed class WindowsTrayController : IDisposable
             Kind = TrayRowKind.Action,
             Id = "record",
             Label = recordLabel,
-            IconKey = state == PipelineState.Recording ? "stop" : "record",
+            IconKey = state == PipelineState.Listening ? "stop" : "record",
             Shortcut = GestureText(s.ActivationHotkey, Core.Settings.HotkeyDefaults.GetDefaultActivationHotkey()),
-            IsEnabled = state == PipelineState.Recording || state == PipelineState.Idle || state == PipelineState.Completed,
+            IsEnabled = state == PipelineState.Listening || state == PipelineState.Idle || state == PipelineState.Done,
             OnActivate = () => ToggleRecording(),
         });
 
@@ -428,7 +428,7 @@ public sealed class WindowsTrayController : IDisposable
             new() { Kind = TrayRowKind.Header, Label = _loc.GetString("tray.newlineSubmenu") },
             TrayMenuRow.Separator(),
             NewlineRow("enum.newlineMode.text",     NewlineMode.Text,        newline),
-            NewlineRow("enum.newlineMode.returnKey", NewlineMode.Return,     newline),
+            NewlineRow("enum.newlineMode.returnKey", NewlineMode.ReturnKey,     newline),
             NewlineRow("enum.newlineMode.shiftReturn", NewlineMode.ShiftReturn, newline),
             NewlineRow("enum.newlineMode.ctrlReturn",  NewlineMode.CtrlReturn,  newline),
         };
@@ -456,8 +456,8 @@ public sealed class WindowsTrayController : IDisposable
                     Id = "inject-clipboard",
                     Label = _loc.GetString("tray.injectionMode.clipboard"),
                     IconKey = "clipboard",
-                    IsChecked = current == TextInjectionMode.Clipboard,
-                    OnActivate = () => _ = SetInjectionModeAsync(TextInjectionMode.Clipboard),
+                    IsChecked = current == TextInjectionMode.ClipboardPaste,
+                    OnActivate = () => _ = SetInjectionModeAsync(TextInjectionMode.ClipboardPaste),
                 },
                 new TrayMenuRow
                 {
@@ -558,10 +558,10 @@ public sealed class WindowsTrayController : IDisposable
             switch (orchestrator.CurrentState)
             {
                 case PipelineState.Idle:
-                case PipelineState.Completed:
+                case PipelineState.Done:
                     vm.StartRecordingCommand.Execute(null);
                     break;
-                case PipelineState.Recording:
+                case PipelineState.Listening:
                     vm.StopRecordingCommand.Execute(null);
                     break;
             }
@@ -686,7 +686,12 @@ public sealed class WindowsTrayController : IDisposable
         var key = ConvertHotkeyKeyCode(effective.KeyCode);
         if (key is null)
             return null;
-        return new Avalonia.Input.KeyGesture(key.Value, effective.Modifiers);
+        var m = effective.Modifiers;
+        var mods = (m.HasFlag(ModifierKeys.Ctrl) ? Avalonia.Input.KeyModifiers.Control : 0)
+            | (m.HasFlag(ModifierKeys.Alt) ? Avalonia.Input.KeyModifiers.Alt : 0)
+            | (m.HasFlag(ModifierKeys.Shift) ? Avalonia.Input.KeyModifiers.Shift : 0)
+            | (m.HasFlag(ModifierKeys.Meta) ? Avalonia.Input.KeyModifiers.Meta : 0);
+        return new Avalonia.Input.KeyGesture(key.Value, mods);
     }
 
     private static Avalonia.Input.Key? ConvertHotkeyKeyCode(int keyCode)

@@ -21,7 +21,7 @@ public partial class ListeningOverlayViewModel : ViewModelBase
 
     // MARK: - Observable Properties
 
-    [ObservableProperty] private OverlayState _currentState = OverlayState.Idle;
+    [ObservableProperty] private OverlayState _currentState = OverlayState.Ready;
     [ObservableProperty] private string _stateText = "Preparing...";
     [ObservableProperty] private string _elapsedTimeText = "0:00";
     [ObservableProperty] private string _resultText = string.Empty;
@@ -70,7 +70,7 @@ public partial class ListeningOverlayViewModel : ViewModelBase
         IsVoicePulseActive = newValue == OverlayState.Listening;
         StateText = newValue switch
         {
-            OverlayState.Idle => "Preparing...",
+            OverlayState.Ready => "Preparing...",
             OverlayState.Listening => "Listening...",
             OverlayState.Processing => "Processing...",
             OverlayState.Done => "Done",
@@ -80,7 +80,7 @@ public partial class ListeningOverlayViewModel : ViewModelBase
 
         // Entering Idle arms a fresh one-shot timer; IsLongPreparing turns true only if the state
         // is still Idle after 600 ms, so short preparations never show the long-prepare hint.
-        if (newValue == OverlayState.Idle)
+        if (newValue == OverlayState.Ready)
         {
             _longPrepareTimer?.Stop();
             _longPrepareTimer = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(LongPrepareThresholdMs) };
@@ -89,7 +89,7 @@ public partial class ListeningOverlayViewModel : ViewModelBase
                 _longPrepareTimer.Stop();
                 // Re-checked here because the state may have left Idle between arming and the
                 // tick.
-                if (CurrentState == OverlayState.Idle)
+                if (CurrentState == OverlayState.Ready)
                     IsLongPreparing = true;
             };
             _longPrepareTimer.Start();
@@ -106,7 +106,7 @@ public partial class ListeningOverlayViewModel : ViewModelBase
     public bool IsListening => CurrentState == OverlayState.Listening;
     public bool IsDoneState => CurrentState == OverlayState.Done;
     public bool CanSend => CurrentState != OverlayState.Processing;
-    public bool IsCapsuleProgressDot => CurrentState is OverlayState.Idle or OverlayState.Processing or OverlayState.Error;
+    public bool IsCapsuleProgressDot => CurrentState is OverlayState.Ready or OverlayState.Processing or OverlayState.Error;
     public bool IsDeliveredState => CurrentState == OverlayState.Done && !IsCopyMode;
 
     partial void OnIsCopyModeChanged(bool value) => OnPropertyChanged(nameof(IsDeliveredState));
@@ -297,7 +297,7 @@ public partial class ListeningOverlayViewModel : ViewModelBase
         _longPrepareTimer?.Stop();
         _longPrepareTimer = null;
         IsLongPreparing = false;
-        CurrentState = OverlayState.Idle;
+        CurrentState = OverlayState.Ready;
         ElapsedTime = TimeSpan.Zero;
         ElapsedTimeText = "0:00";
         AudioLevel = 0;
@@ -342,7 +342,7 @@ public partial class ListeningOverlayViewModel : ViewModelBase
 
     public void Start()
     {
-        CurrentState = OverlayState.Idle;
+        CurrentState = OverlayState.Ready;
         _stopwatch.Restart();
         _durationTimer.Start();
         _waveformTimer.Start();
@@ -386,7 +386,7 @@ public partial class ListeningOverlayViewModel : ViewModelBase
 
         var bars = new float[WaveformBarCount];
 
-        if (CurrentState == OverlayState.Idle)
+        if (CurrentState == OverlayState.Ready)
         {
             // Wall-clock seconds drive the idle breathing animation, so its phase does not depend
             // on how many ticks have run.

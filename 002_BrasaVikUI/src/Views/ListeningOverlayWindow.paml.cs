@@ -16,6 +16,7 @@ using Avalonia.Styling;
 using BrasaVik.UI.Controls;
 using BrasaVik.UI.Controls.Overlay;
 using BrasaVik.UI.Localization;
+using Path = Avalonia.Controls.Shapes.Path;
 
 namespace BrasaVik.UI.Views {
     public partial class ListeningOverlayWindow : global::Avalonia.Controls.Window {

@@ -51,6 +51,24 @@ public sealed class DeviceRefreshThrottle
         }
     }
 
+    /// <summary>Non-forced refresh check: false while the last admitted refresh is within the quiet period.</summary>
+    public bool ShouldRefresh(DateTime nowUtc) => TryBegin(nowUtc);
+
+    private readonly SemaphoreSlim _turn = new(1, 1);
+
+    /// <summary>Waits until no other refresh runs; disposing the result ends this caller's turn.</summary>
+    public async Task<IDisposable> WaitTurnAsync()
+    {
+        await _turn.WaitAsync().ConfigureAwait(false);
+        return new Turn(_turn);
+    }
+
+    private sealed class Turn(SemaphoreSlim gate) : IDisposable
+    {
+        private int _done;
+        public void Dispose() { if (Interlocked.Exchange(ref _done, 1) == 0) gate.Release(); }
+    }
+
     /// <summary>Clears the quiet-period clock so the next refresh is always admitted.</summary>
     public void Reset()
     {

@@ -10,7 +10,9 @@ public enum BalloonSeverity
     Info,
     Success,
     Warning,
-    Error
+    Error,
+    /// <summary>A question for the user: choice buttons, or a text box when there are none.</summary>
+    NeedsInput
 }
 
 /// <summary>
