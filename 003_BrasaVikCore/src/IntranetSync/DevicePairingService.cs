@@ -58,9 +58,7 @@ public sealed class DevicePairingService : IDevicePairingService, IDisposable
         _instanceId = Convert.ToHexString(SHA256.HashData(machineBytes))[..16].ToLowerInvariant();
 
         // Use same database file as workspace repository
-        var appData = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "BrasaVik");
-        Directory.CreateDirectory(appData);
-        _connectionString = $"Data Source={Path.Combine(appData, "brasavik.db")}";
+        _connectionString = repository.ConnectionString;
     }
 
     public Task<PairingQrPayload> GeneratePairingQrAsync()

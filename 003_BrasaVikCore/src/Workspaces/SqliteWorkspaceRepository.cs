@@ -47,6 +47,8 @@ public sealed class SqliteWorkspaceRepository : IDisposable
 
     private const string OutboxSweepEntityType = "outbox_sweep";
 
+    internal string ConnectionString => _connectionString;
+
     /// <summary>
     /// Read with Interlocked so 64-bit reads are atomic on every platform. Callers capture it
     /// before a sync pass and hand it back to the *IfGeneration* writers.
