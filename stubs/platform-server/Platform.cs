@@ -58,7 +58,8 @@ static class Platform
                 ? Token(s, u.Id) : Store.Error(401, PlatformErrorCodes.InvalidCredentials, "E-mail or password is wrong."));
 
         app.MapGet("/v1/me", (HttpContext ctx) => s.UserOf(ctx) is { } u
-            ? Results.Ok(new MeResponse(u.Id, u.Email, u.DisplayName, "free", "free", "desktop", false, false, u.CreatedAt, u.CreatedAt, false, 0, "desktop", u.Industry))
+            ? Results.Ok(new MeResponse(u.Id, u.Email, u.DisplayName, "free", "free", "desktop", false, false, u.CreatedAt, u.CreatedAt,
+                s.Sync.GetValueOrDefault(u.Id)?.Envelope is not null, s.Sync.GetValueOrDefault(u.Id)?.UskVersion ?? 0, "desktop", u.Industry))
             : Unauthorized());
         app.MapMethods("/v1/platform/auth/me", ["PATCH"], (HttpContext ctx, Dictionary<string, string> body) =>
         {

@@ -29,6 +29,7 @@ namespace PlatformStandIn
             Platform.Map(app);
             Llm.Map(app);
             Asr.Map(app);
+            Sync.Map(app);
             return app;
         }
     }
@@ -53,6 +54,7 @@ namespace PlatformStandIn
         public ConcurrentDictionary<string, Device> Devices { get; } = new();
         public ConcurrentDictionary<string, (string Challenge, string RedirectUri, string UserId)> Codes { get; } = new();
         public ConcurrentDictionary<string, double> UsageSeconds { get; } = new();
+        public ConcurrentDictionary<string, SyncAccount> Sync { get; } = new();
 
         public static string NewKey(string prefix) => prefix + "_" + Convert.ToHexString(RandomNumberGenerator.GetBytes(16)).ToLowerInvariant();
 

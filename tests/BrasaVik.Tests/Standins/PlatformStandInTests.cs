@@ -1,9 +1,18 @@
+using System.Net.Http.Json;
 using BrasaVik.Abstractions.Asr;
 using BrasaVik.Abstractions.Settings;
+using BrasaVik.Abstractions.Workspaces;
 using BrasaVik.Core.Account;
 using BrasaVik.Core.Asr;
 using BrasaVik.Core.Services;
+using BrasaVik.Core.Settings;
+using BrasaVik.Core.Sync;
+using BrasaVik.Core.WakeWord;
+using BrasaVik.Core.Workspaces;
+using BrasaVik.Shared.Api;
 using BrasaVik.Tests.Asr;
+using BrasaVik.Tests.Llm;
+using BrasaVik.Tests.Sync;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.Extensions.Logging.Abstractions;
 using PlatformStandIn;
@@ -27,6 +36,7 @@ public sealed class PlatformStandInTests : IAsyncLifetime
     public async Task DisposeAsync()
     {
         await _server.DisposeAsync();
+        Microsoft.Data.Sqlite.SqliteConnection.ClearAllPools();
         _paths.Dispose();
     }
 
@@ -84,5 +94,46 @@ public sealed class PlatformStandInTests : IAsyncLifetime
         byte[] pcm = [.. silence, .. AsrFixtures.SpokenPcm("see you tomorrow", _paths.AppDataDirectory), .. silence];
 
         Assert.Equal("see you tomorrow", (await service.TranscribeAsync(pcm)).Text);
+    }
+
+    [Fact]
+    public async Task SyncAgent_pushes_on_one_device_and_the_other_pulls_it_when_the_hub_tells_it()
+    {
+        using var http = new HttpClient { BaseAddress = _base };
+        using var signup = await http.PostAsJsonAsync("/v1/auth/signup", new { email = "ada@example.org", password = "secret", displayName = "Ada" });
+        var token = (await signup.Content.ReadFromJsonAsync<AuthTokenResponse>())!.AccessToken;
+        var (a, aWorkspaces, _) = await SyncDeviceAsync("a", token);
+        var (b, bWorkspaces, bChannel) = await SyncDeviceAsync("b", token);
+        await b.SyncAsync(true);
+        for (var i = 0; i < 100 && !bChannel.IsConnected; i++) await Task.Delay(100);
+        Assert.True(bChannel.IsConnected);
+
+        var workspace = new Workspace { Name = "Novel", Tags = ["fiction"] };
+        await aWorkspaces.CreateAsync(workspace);
+        await new WorkspaceChangeTracker(aWorkspaces, null, NullLogger.Instance).TrackAndQueueAsync("workspace", workspace.Id.ToString(), "upsert");
+        await a.SyncAsync(true);
+
+        for (var i = 0; i < 100 && await bWorkspaces.GetByIdAsync(workspace.Id) is null; i++) await Task.Delay(100);
+        Assert.Equal(("Novel", "fiction"), (await bWorkspaces.GetByIdAsync(workspace.Id)) is { } w ? (w.Name, w.Tags.Single()) : default);
+        await bChannel.StopAsync();
+    }
+
+    private async Task<(SyncAgent, SqliteWorkspaceRepository, SyncRealtimeChannel)> SyncDeviceAsync(string name, string token)
+    {
+        var dir = Directory.CreateDirectory(Path.Combine(_paths.AppDataDirectory, name)).FullName;
+        var db = $"Data Source={Path.Combine(dir, "brasavik.db")}";
+        var settings = await SyncTestSettings.CreateAsync(Path.Combine(dir, "settings.json"), "ada", cloudSync: true);
+        var endpoint = new SyncEndpointResolver(() => Task.FromResult<SyncEndpoint?>(new SyncEndpoint(_base, token, name)));
+        var usk = new MemoryUskProvider();
+        var http = new HttpClient();
+        var workspaces = new SqliteWorkspaceRepository(db);
+        var channel = new SyncRealtimeChannel(endpoint, NullLogger<SyncRealtimeChannel>.Instance);
+        var agent = new SyncAgent(workspaces, new SqliteAiProviderRepository(db), new CommandMappingService(dir, null, NullLogger<CommandMappingService>.Instance),
+            new AppFavoritesService(dir, NullLogger<AppFavoritesService>.Instance), new CustomVocabularyService(dir, NullLogger<CustomVocabularyService>.Instance),
+            new SyncedSettingsStore(Path.Combine(dir, "synced.json"), NullLogger<SyncedSettingsStore>.Instance), settings,
+            new SyncEncryptionService(usk, Fake<IAiProviderService>.Of(), NullLogger<SyncEncryptionService>.Instance),
+            new PrivateSyncKeyService(usk, settings, endpoint, () => http, NullLogger<PrivateSyncKeyService>.Instance),
+            endpoint, channel, () => http, NullLogger<SyncAgent>.Instance);
+        return (agent, workspaces, channel);
     }
 }
