@@ -102,7 +102,7 @@ public sealed class PlatformStandInTests : IAsyncLifetime
         using var http = new HttpClient { BaseAddress = _base };
         using var signup = await http.PostAsJsonAsync("/v1/auth/signup", new { email = "ada@example.org", password = "secret", displayName = "Ada" });
         var token = (await signup.Content.ReadFromJsonAsync<AuthTokenResponse>())!.AccessToken;
-        var (a, aWorkspaces, _) = await SyncDeviceAsync("a", token);
+        var (a, aWorkspaces, aChannel) = await SyncDeviceAsync("a", token);
         var (b, bWorkspaces, bChannel) = await SyncDeviceAsync("b", token);
         await b.SyncAsync(true);
         for (var i = 0; i < 100 && !bChannel.IsConnected; i++) await Task.Delay(100);
@@ -115,7 +115,7 @@ public sealed class PlatformStandInTests : IAsyncLifetime
 
         for (var i = 0; i < 100 && await bWorkspaces.GetByIdAsync(workspace.Id) is null; i++) await Task.Delay(100);
         Assert.Equal(("Novel", "fiction"), (await bWorkspaces.GetByIdAsync(workspace.Id)) is { } w ? (w.Name, w.Tags.Single()) : default);
-        await bChannel.StopAsync();
+        await Task.WhenAll(aChannel.StopAsync(), bChannel.StopAsync());
     }
 
     private async Task<(SyncAgent, SqliteWorkspaceRepository, SyncRealtimeChannel)> SyncDeviceAsync(string name, string token)
