@@ -141,7 +141,7 @@ public partial class WorkspaceWizardDialog : Window
             Content = closeGlyph
         };
         nameScope.Register("CloseButton", closeButton);
-        closeButton.Bind(Button.CommandProperty, new Binding("CloseCommand"));
+        closeButton.Bind(Button.CommandProperty, new Binding("CancelCommand"));
         Translate(closeButton, ToolTip.TipProperty, "common.close");
 
         var titleBar = new Border
@@ -203,11 +203,11 @@ public partial class WorkspaceWizardDialog : Window
         Grid.SetColumn(actions, 2);
         // Back is shown or hidden through CanGoBack, not just enabled or disabled. On the first
         // step it takes up no room.
-        actions.Children.Add(CreateFooterButton("wizard.button.back", "BackCommand", "CanGoBack", 70, "btn-ghost"));
+        actions.Children.Add(CreateFooterButton("wizard.button.back", "GoBackCommand", "CanGoBack", 70, "btn-ghost"));
         // Skip and Next appear on every step except the last, and Create appears only on the last.
         // Exactly one primary action is visible at any time.
-        actions.Children.Add(CreateFooterButton("wizard.button.skip", "SkipCommand", "!IsLastStep", 70, "btn-ghost"));
-        actions.Children.Add(CreateFooterButton("wizard.button.next", "NextCommand", "!IsLastStep", 70, "btn-primary"));
+        actions.Children.Add(CreateFooterButton("wizard.button.skip", "SkipStepCommand", "!IsLastStep", 70, "btn-ghost"));
+        actions.Children.Add(CreateFooterButton("wizard.button.next", "NextStepCommand", "!IsLastStep", 70, "btn-primary"));
         actions.Children.Add(CreateFooterButton("wizard.button.create", "CreateCommand", "IsLastStep", 100, "btn-primary"));
 
         var footer = new Grid
@@ -241,10 +241,10 @@ public partial class WorkspaceWizardDialog : Window
             ItemTemplate = new FuncDataTemplate<object>((item, _) => CreateTriggerItem(item))
         };
         DockPanel.SetDock(list, Dock.Bottom);
-        list.Bind(ItemsControl.ItemsSourceProperty, new Binding("ActivationTriggers"));
+        list.Bind(ItemsControl.ItemsSourceProperty, new Binding("AllSelectedTags"));
         // The list is hidden entirely while there are no triggers, so its top margin does not
         // leave a gap above the footer.
-        list.Bind(Visual.IsVisibleProperty, new Binding("HasActivationTriggers"));
+        list.Bind(Visual.IsVisibleProperty, new Binding("HasSelectedTags"));
         return list;
     }
 
@@ -277,10 +277,10 @@ public partial class WorkspaceWizardDialog : Window
 
     private static StackPanel CreateSelectionSummary()
     {
-        var purposeChip = CreateSelectionChip("workspaces.wizard.purposeLabel", "SelectedPurpose");
+        var purposeChip = CreateSelectionChip("workspaces.wizard.purposeLabel", "SelectedPurposeItem");
         purposeChip.Bind(Visual.IsVisibleProperty, new Binding("SelectedPurpose") { Converter = ObjectConverters.IsNotNull });
 
-        var domainChip = CreateSelectionChip("workspaces.wizard.domainLabel", "SelectedDomain");
+        var domainChip = CreateSelectionChip("workspaces.wizard.domainLabel", "SelectedDomainItem");
         domainChip.Bind(Visual.IsVisibleProperty, new Binding("SelectedDomain") { Converter = ObjectConverters.IsNotNull });
 
         var purposeSkipped = CreateSkippedChip("workspaces.wizard.purposeSkipped");
@@ -323,7 +323,7 @@ public partial class WorkspaceWizardDialog : Window
         var value = new TextBlock { FontSize = 10, FontWeight = FontWeight.SemiBold, VerticalAlignment = VerticalAlignment.Center };
         // Reads the Label of whichever option object is selected. While the selection is null the
         // binding yields nothing, and the chip is hidden by its IsNotNull binding anyway.
-        value.Bind(TextBlock.TextProperty, new Binding(optionPath + ".Label"));
+        value.Bind(TextBlock.TextProperty, new Binding(optionPath + ".DisplayName"));
 
         var chip = new Border
         {
@@ -535,9 +535,9 @@ public partial class WorkspaceWizardDialog : Window
         urlInput.Classes.Add("field");
         Translate(urlInput, TextBox.PlaceholderTextProperty, "wizard.activation.website.placeholder");
         urlInput.Bind(TextBox.TextProperty, new Binding("WebsiteUrl"));
-        var fetchButton = CreateInlineButton("wizard.activation.website.fetch", "FetchWebsiteCommand", 1);
+        var fetchButton = CreateInlineButton("wizard.activation.website.fetch", "FetchWebsiteTitleCommand", 1);
         // Fetch cannot be started again while a fetch is still in progress.
-        fetchButton.Bind(InputElement.IsEnabledProperty, new Binding("!IsFetchingWebsite"));
+        fetchButton.Bind(InputElement.IsEnabledProperty, new Binding("!IsFetchingTitle"));
 
         var fetchedTitle = new TextBlock { FontSize = 11, Opacity = 0.7 };
         fetchedTitle.Bind(TextBlock.TextProperty, new Binding("FetchedWebsiteTitle"));
@@ -553,10 +553,10 @@ public partial class WorkspaceWizardDialog : Window
         var tagInput = new TextBox { FontSize = 12 };
         Grid.SetColumn(tagInput, 1);
         tagInput.Classes.Add("field");
-        tagInput.Bind(TextBox.TextProperty, new Binding("WebsiteTag"));
+        tagInput.Bind(TextBox.TextProperty, new Binding("WebsiteTagText"));
 
         // Column 2 is the last Auto column, after the label and the stretching tag box.
-        var addTagButton = CreateInlineButton("wizard.activation.website.addTag", "AddWebsiteCommand", 2);
+        var addTagButton = CreateInlineButton("wizard.activation.website.addTag", "AddWebsiteTagCommand", 2);
 
         var fetchResult = new StackPanel
         {
@@ -647,7 +647,7 @@ public partial class WorkspaceWizardDialog : Window
         // The translate extension may return either a binding or a plain value. A binding keeps
         // the text following language changes, so it is bound; anything else is set once.
         var value = new TranslateExtension { Key = key }.ProvideValue(new TranslationTarget(target, property));
-        if (value is IBinding binding)
+        if (value is BindingBase binding)
             target.Bind(property, binding);
         else
             target.SetValue(property, value);

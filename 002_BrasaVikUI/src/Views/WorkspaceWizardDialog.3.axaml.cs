@@ -56,7 +56,7 @@ public partial class WorkspaceWizardDialog : Window
         };
         // The clicked item is passed as the command parameter, so RemoveItemCommand receives the
         // item itself rather than an index.
-        remove.Bind(Button.CommandProperty, ItemsControlBinding("RemoveItemCommand"));
+        remove.Bind(Button.CommandProperty, ItemsControlBinding("RemoveTagCommand"));
         remove.Bind(Button.CommandParameterProperty, new Binding());
 
         border.Child = new StackPanel
@@ -104,7 +104,7 @@ public partial class WorkspaceWizardDialog : Window
         card.MinHeight = 52;
 
         var title = new TextBlock();
-        title.Bind(TextBlock.TextProperty, new Binding("Title"));
+        title.Bind(TextBlock.TextProperty, new Binding("DisplayName"));
         title.FontWeight = FontWeight.SemiBold;
         title.FontSize = 13;
 
@@ -134,6 +134,21 @@ public partial class WorkspaceWizardDialog : Window
         grid.SetValue(UniformGrid.ColumnsProperty, 3, BindingPriority.Template);
         return grid;
     });
+
+    private static Panel? CreateTriggerItemsPanel() => WrapItemsPanelTemplate.Build();
+    private static Control? CreateTriggerItem(object? item) => ChipItemTemplate.Build(item);
+    private static Panel? CreatePurposeItemsPanel() => TwoColumnItemsPanelTemplate.Build();
+    private static Panel? CreateDomainItemsPanel() => ThreeColumnItemsPanelTemplate.Build();
+    private static Control? CreatePurposeItem(object? item) => CreateOptionCard(item, "SelectPurposeCommand");
+    private static Control? CreateDomainItem(object? item) => CreateOptionCard(item, "SelectDomainCommand");
+
+    // The shared card template binds a placeholder command; each list points it at its own select command.
+    private static Control? CreateOptionCard(object? item, string command)
+    {
+        var card = OptionCardTemplate.Build(item);
+        card?.Bind(Button.CommandProperty, ItemsControlBinding(command));
+        return card;
+    }
 
     /// <summary>
     /// Each item's DataContext is the item itself, so commands are found on the nearest enclosing

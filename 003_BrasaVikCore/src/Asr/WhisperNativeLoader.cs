@@ -16,7 +16,7 @@ namespace BrasaVik.Core.Asr;
 ///   is present but the toolkit was installed after the driver.
 /// On Linux: provisioned CUDA runtime libraries are pre-loaded.
 /// </summary>
-internal static class WhisperNativeLoader
+public static class WhisperNativeLoader
 {
     #region DLL imports (macOS only)
 
@@ -242,7 +242,7 @@ internal static class WhisperNativeLoader
     /// Returns false if the driver is absent, which means there's no point attempting CUDA.
     /// Always false outside Windows.
     /// </summary>
-    internal static bool HasNvidiaDriver()
+    public static bool HasNvidiaDriver()
     {
         // nvcuda.dll is a Windows library, so every other OS reports no driver.
         if (!OperatingSystem.IsWindows())
@@ -283,7 +283,7 @@ internal static class WhisperNativeLoader
     /// Windows-only file-existence check for all three CUDA 12 DLLs; unlike the preload, cuBLASLt
     /// is required here.
     /// </summary>
-    internal static bool CanLoadCudaRuntime()
+    public static bool CanLoadCudaRuntime()
     {
         if (!OperatingSystem.IsWindows()) return false;
         try

@@ -32,6 +32,13 @@ public sealed class PlatformModelCatalogService : IPlatformModelCatalog
 
     public IReadOnlyList<PlatformModel> GetCachedModels() => _models;
 
+    public void InvalidateCache() => _fetchedAt = DateTime.MinValue;
+
+    public async Task<List<PlatformModel>> FetchAudioModelsAsync(CancellationToken ct = default) =>
+        (await FetchModelsAsync(null, false, ct)).Where(m => m.Type.ToLowerInvariant() is "audio" or "audio_refine" or "both").ToList();
+
+    public Task<List<PlatformModel>> FetchTextModelsAsync(CancellationToken ct = default) => FetchModelsAsync("text", false, ct);
+
     public async Task<List<PlatformModel>> FetchModelsAsync(string? type = null, bool forceRefresh = false, CancellationToken ct = default)
     {
         await _gate.WaitAsync(ct);

@@ -273,7 +273,7 @@ public partial class AccountSettingsViewModel : ViewModelBase, IDisposable
             cloudSyncController,
             loc,
             // Marshal observable updates onto the UI thread.
-            postOnUiThread: action => Dispatcher.UIThread.Post(action),
+            dispatch: action => Dispatcher.UIThread.Post(action),
             null,
             privateSyncCoordinator);
     }
@@ -287,12 +287,12 @@ public partial class AccountSettingsViewModel : ViewModelBase, IDisposable
         IsForceSyncing = true;
         try
         {
-            var result = await _cloudSyncController.ForceSyncAllAsync(trigger: "user");
+            var result = await _cloudSyncController.ForceSyncAllAsync(reason: "user");
             switch (result)
             {
                 // Anything other than Completed or NotRunning, including outcomes added later, is
                 // reported as a failure.
-                case ForceSyncOutcome.Completed:
+                case ForceSyncOutcome.Ran:
                     ShowSuccessToast(_loc.GetString("settings.account.sync.forceSyncDone"));
                     break;
                 case ForceSyncOutcome.NotRunning:

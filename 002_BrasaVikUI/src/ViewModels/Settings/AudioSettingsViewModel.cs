@@ -171,7 +171,7 @@ public partial class AudioSettingsViewModel : ViewModelBase, ISettingsPage
             {
                 MicrophoneAvailability.Ok => _loc.GetString("settings.audio.micStatus.ok"),
                 MicrophoneAvailability.Muted => _loc.GetString("settings.audio.micStatus.muted"),
-                MicrophoneAvailability.VolumeLow => _loc.GetString("settings.audio.micStatus.volumeLow"),
+                MicrophoneAvailability.VolumeTooLow => _loc.GetString("settings.audio.micStatus.volumeLow"),
                 _ => _loc.GetString("settings.audio.micStatus.unknown")
             };
 

@@ -110,7 +110,7 @@ public partial class ByokProviderSettingsViewModel : ViewModelBase, ISettingsPag
         vm.IsNew = true;
         vm.IsEditing = true;
         // Also set in CreateProviderItemViewModel; new providers default to text generation.
-        vm.DefaultCapability = ModelCapability.TextGeneration;
+        vm.DefaultCapability = ModelCapability.TextProcessing;
         Providers.Add(vm);
         OnPropertyChanged(nameof(IsDirty));
     }
@@ -131,7 +131,7 @@ public partial class ByokProviderSettingsViewModel : ViewModelBase, ISettingsPag
     {
         var vm = new CustomProviderItemViewModel
         {
-            DefaultCapability = ModelCapability.TextGeneration,
+            DefaultCapability = ModelCapability.TextProcessing,
             PresetOptions = BuildPresetOptions(),
         };
         // Handlers are async void; exceptions are caught inside the save and delete methods.

@@ -128,9 +128,9 @@ public partial class CustomProviderItemViewModel : ObservableObject
         // back to Text, though the guard above already rejects negatives.
         var capabilities = NewModelCapabilityIndex switch
         {
-            1 => ModelCapability.Audio,
+            1 => ModelCapability.SpeechRecognition,
             2 => ModelCapability.Both,
-            _ => ModelCapability.Text
+            _ => ModelCapability.TextProcessing
         };
 
         Models.Add(new ProviderModelLineItem
@@ -139,7 +139,7 @@ public partial class CustomProviderItemViewModel : ObservableObject
             DisplayName = modelId,
             Capabilities = capabilities,
             TemperatureText = NewModelTemperatureText.Trim(),
-            MaxAudioSeconds = capabilities.HasFlag(ModelCapability.Audio)
+            MaxAudioSeconds = capabilities.HasFlag(ModelCapability.SpeechRecognition)
                 ? BatchAudioChunker.GetDefaultMaxAudioSeconds(modelId)
                 : 30,
             MaxContextTokens = Math.Clamp(NewModelMaxContextTokens, 50_000, 1_000_000),

@@ -519,7 +519,7 @@ public partial class GeneralSettingsViewModel : ViewModelBase, ISettingsPage
         var isMac = RuntimeInformation.IsOSPlatform(OSPlatform.OSX);
         // The OptionEnter entry is listed only on macOS. On other platforms it is skipped.
         RebuildEnum(RdpNewlineModeItems, SelectedRdpNewlineMode, v => SelectedRdpNewlineModeItem = v,
-            isMac ? null : (Func<NewlineMode, bool>)(v => v == NewlineMode.OptionEnter));
+            isMac ? null : (Func<NewlineMode, bool>)(v => v == NewlineMode.CmdReturn));
 
         // The seven entries must stay in this order, because the index is cast to and from
         // HistoryRetention in LoadFrom and ToStorageSettings. Index 0 means no limit.
@@ -824,8 +824,8 @@ public partial class GeneralSettingsViewModel : ViewModelBase, ISettingsPage
         {
             // Transcription is unloaded before refinement. If the first unload fails, the second
             // one is not attempted.
-            await lifecycle.UnloadAsync(ManagedModelKind.Transcription);
-            await lifecycle.UnloadAsync(ManagedModelKind.Refinement);
+            await lifecycle.UnloadAsync(ManagedModelKind.Whisper);
+            await lifecycle.UnloadAsync(ManagedModelKind.Llm);
             ShowSuccessToast(_localizationService.GetString("settings.general.modelsUnloaded"));
         }
         catch (Exception ex)

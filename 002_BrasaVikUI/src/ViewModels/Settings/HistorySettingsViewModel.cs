@@ -256,7 +256,7 @@ public partial class HistorySettingsViewModel : ViewModelBase, IDisposable
         {
             // Recordings are not paged. Only the 100 most recent are loaded, while transactions
             // are paged.
-            var all = await _recordingHistory.GetRecentAsync(limit: 100);
+            var all = await _recordingHistory.GetRecentAsync(count: 100);
             _recordingRows.Clear();
             foreach (var s in all)
                 _recordingRows.Add(RecordingHistoryItemViewModel.From(s));
@@ -769,11 +769,12 @@ public partial class HistorySettingsViewModel : ViewModelBase, IDisposable
 
             var context = new RefinementContext(
                 ActiveAppName: metadata.ActiveAppName,
+                SelectedText: string.Empty,
                 WindowTitle: metadata.WindowTitle,
                 DictionaryHints: reprocessEntryHints,
-                ModelOverrideId: selectedModel.ModelId,
+                OverrideModelId: selectedModel.ModelId,
                 WorkspaceSystemPrompt: workspacePrompt,
-                WorkspaceContent: workspaceContent);
+                WorkspaceData: workspaceContent);
 
             var result = await _llmRefinementService.RefineAsync(
                 record.RawTranscription, context);
@@ -882,10 +883,11 @@ public partial class HistorySettingsViewModel : ViewModelBase, IDisposable
 
                 var context = new RefinementContext(
                     ActiveAppName: metadata.ActiveAppName,
+                    SelectedText: string.Empty,
                     WindowTitle: metadata.WindowTitle,
-                    Output: OutputMode.Prose,
+                    OutputMode: OutputMode.Prose,
                     DictionaryHints: dictionaryHints,
-                    WorkspaceContent: workspaceContent,
+                    WorkspaceData: workspaceContent,
                     WorkspaceSystemPrompt: workspacePrompt);
 
                 var resolver = new TonePresetResolver();

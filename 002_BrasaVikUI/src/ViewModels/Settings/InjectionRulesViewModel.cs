@@ -299,7 +299,7 @@ public partial class InjectionRulesViewModel : ObservableObject
             // The saved order is the on-screen order, and the first matching enabled rule wins, so
             // moving, inserting and removing rules changes priority.
             settings.TextInjectionRules = Rules.Select(r => r.Model).ToList();
-            await _settingsService.SaveAsync(settings, modifiedCategory: "InjectionRules",
+            await _settingsService.SaveAsync(settings, savedBy: "InjectionRules",
                 changeKind: SettingsChangeKind.InjectionRules, caller: nameof(PersistRulesAsync));
             // Clears the warning only after a successful save. A failure leaves the in-memory list
             // changed but unsaved until the next change saves the whole list again.

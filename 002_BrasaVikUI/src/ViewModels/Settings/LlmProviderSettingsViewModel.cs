@@ -541,7 +541,7 @@ public partial class LlmProviderSettingsViewModel : ViewModelBase, ISettingsPage
                 // This checks a flag bit, so models that are text-capable plus other capabilities
                 // also qualify.
                 var textModels = models
-                    .Where(m => (m.Capabilities & ModelCapability.Text) != 0)
+                    .Where(m => (m.Capabilities & ModelCapability.TextProcessing) != 0)
                     .ToList();
 
                 // Providers without any text model are left out of this page entirely.
@@ -588,13 +588,13 @@ public partial class LlmProviderSettingsViewModel : ViewModelBase, ISettingsPage
 
         // Built-in rule refinement is always available (no download, no key, no platform).
         items.Add(new ModelPickerItem(
-            modelId: BuiltInRefinement.ModelId,
-            displayName: _loc.GetString("settings.modelSelector.noTextModel"),
-            provider: _loc.GetString("settings.modelSelector.builtInGroup"),
-            isFavorite: false,
-            category: ModelCategory.Platform,
-            isAvailableHere: true,
-            description: _loc.GetString("settings.modelSelector.noTextModelHint")));
+            ModelId: BuiltInRefinement.ModelId,
+            DisplayName: _loc.GetString("settings.modelSelector.noTextModel"),
+            GroupName: _loc.GetString("settings.modelSelector.builtInGroup"),
+            IsLocal: false,
+            Category: ModelCategory.Platform,
+            IsDownloaded: true,
+            HintText: _loc.GetString("settings.modelSelector.noTextModelHint")));
 
         // Platform-served text models — fetched live from the API so the catalog always
         // matches what the server is actually returning right now. Falls through silently
@@ -625,21 +625,20 @@ public partial class LlmProviderSettingsViewModel : ViewModelBase, ISettingsPage
                     var synthId = db?.Id ?? OnDeviceModelId.ForPlatform(m.Id);
                     
                     items.Add(new ModelPickerItem(
-                        modelId: synthId,
-                        displayName: m.DisplayName,
-                        provider: m.Provider,
-                        isFavorite: false,
-                        category: ModelCategory.Platform,
-                        isAvailableHere: true,
-                        badgeText: null,
-                        description: null,
-                        speedRating: m.SpeedRating,
-                        accuracyRating: m.AccuracyRating,
-                        creator: m.Creator,
-                        needsDownload: false,
-                        tier: m.Tier,
-                        isTierEntitled: m.IsAvailable,
-                        maxContextTokens: db?.MaxContextTokens ?? m.MaxContextTokens));
+                        ModelId: synthId,
+                        DisplayName: m.DisplayName,
+                        GroupName: m.Provider,
+                        IsLocal: false,
+                        Category: ModelCategory.Platform,
+                        IsDownloaded: true,
+                        SizeDisplay: null,
+                        HintText: null,
+                        SpeedRating: m.Metadata?.SpeedRating ?? 0,
+                        AccuracyRating: m.Metadata?.AccuracyRating ?? 0,
+                        Creator: m.Creator,
+                        Tier: m.Tier,
+                        IsAvailable: m.IsAvailable,
+                        MaxContextTokens: db?.MaxContextTokens ?? m.MaxContextTokens));
                 }
             }
             catch (Exception ex)
@@ -658,21 +657,20 @@ public partial class LlmProviderSettingsViewModel : ViewModelBase, ISettingsPage
             {
                 _localModelIdToDisplayName[m.Id] = m.DisplayName;
                 items.Add(new ModelPickerItem(
-                    modelId: OnDeviceModelId.ForLlm(m.Id),
-                    displayName: m.DisplayName,
-                    provider: "LlamaSharp",
-                    isFavorite: true,
-                    category: ModelCategory.OnDevice,
-                    isAvailableHere: m.IsDownloaded,
-                    badgeText: FormatBytes(m.SizeBytes),
-                    description: null,
-                    speedRating: m.SpeedRating,
-                    accuracyRating: m.AccuracyRating,
-                    creator: null,
-                    needsDownload: false,
-                    tier: null,
-                    isTierEntitled: true,
-                    maxContextTokens: null));
+                    ModelId: OnDeviceModelId.ForLlm(m.Id),
+                    DisplayName: m.DisplayName,
+                    GroupName: "LlamaSharp",
+                    IsLocal: true,
+                    Category: ModelCategory.OnDevice,
+                    IsDownloaded: m.IsDownloaded,
+                    SizeDisplay: FormatBytes(m.SizeBytes),
+                    HintText: null,
+                    SpeedRating: m.SpeedRating,
+                    AccuracyRating: m.AccuracyRating,
+                    Creator: null,
+                    Tier: null,
+                    IsAvailable: true,
+                    MaxContextTokens: null));
             }
         }
         catch (Exception ex)
@@ -687,16 +685,16 @@ public partial class LlmProviderSettingsViewModel : ViewModelBase, ISettingsPage
         foreach (var provider in allProviders.Where(p => !p.IsBuiltIn))
         {
             var models = await _aiProviderService.GetModelsAsync(provider.Id);
-            foreach (var aiModel in models.Where(m => (m.Capabilities & ModelCapability.Text) != 0))
+            foreach (var aiModel in models.Where(m => (m.Capabilities & ModelCapability.TextProcessing) != 0))
             {
                 items.Add(new ModelPickerItem(
-                    modelId: aiModel.Id,
-                    displayName: aiModel.DisplayName,
-                    provider: provider.Name,
-                    isFavorite: false,
-                    category: ModelCategory.Byok,
-                    isAvailableHere: true,
-                    maxContextTokens: aiModel.MaxContextTokens));
+                    ModelId: aiModel.Id,
+                    DisplayName: aiModel.DisplayName,
+                    GroupName: provider.Name,
+                    IsLocal: false,
+                    Category: ModelCategory.Byok,
+                    IsDownloaded: true,
+                    MaxContextTokens: aiModel.MaxContextTokens));
             }
         }
 
@@ -732,7 +730,7 @@ public partial class LlmProviderSettingsViewModel : ViewModelBase, ISettingsPage
         vm.IsNew = true;
         vm.IsEditing = true;
         // A new row opens in edit mode and is kept in memory only until it is saved.
-        vm.DefaultCapability = ModelCapability.Text;
+        vm.DefaultCapability = ModelCapability.TextProcessing;
         CustomProviders.Add(vm);
     }
 
@@ -750,7 +748,7 @@ public partial class LlmProviderSettingsViewModel : ViewModelBase, ISettingsPage
     {
         var vm = new CustomProviderItemViewModel
         {
-            DefaultCapability = ModelCapability.Text,
+            DefaultCapability = ModelCapability.TextProcessing,
             PresetOptions = BuildLlmPresetOptions(),
         };
         // Senders are always the row that raised the event, so the cast holds for rows made here.

@@ -21,7 +21,7 @@ public partial class ProviderModelLineItem : ObservableObject
     private ModelCapability _capabilities;
 
     /// <summary>True when this line can serve audio transcription.</summary>
-    public bool IsAsrCapable => (Capabilities & ModelCapability.Audio) != 0;
+    public bool IsAsrCapable => (Capabilities & ModelCapability.SpeechRecognition) != 0;
 
     /// <summary>
     /// Bindable index into the (Text, Audio, Both) ComboBox. Kept in sync with Capabilities.
@@ -32,7 +32,7 @@ public partial class ProviderModelLineItem : ObservableObject
         // reads as index 0 (Text).
         get => Capabilities switch
         {
-            ModelCapability.Audio => 1,
+            ModelCapability.SpeechRecognition => 1,
             ModelCapability.Both => 2,
             _ => 0,
         };
@@ -42,9 +42,9 @@ public partial class ProviderModelLineItem : ObservableObject
             // Text.
             Capabilities = value switch
             {
-                1 => ModelCapability.Audio,
+                1 => ModelCapability.SpeechRecognition,
                 2 => ModelCapability.Both,
-                _ => ModelCapability.Text,
+                _ => ModelCapability.TextProcessing,
             };
             // These notifications are raised by hand because CapabilityIndex, ModelType and
             // IsAsrCapable are computed from Capabilities.

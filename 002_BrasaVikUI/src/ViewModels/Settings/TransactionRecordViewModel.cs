@@ -36,7 +36,7 @@ public partial class TransactionRecordViewModel : ObservableObject, IHistoryRow
     public Guid Id => _record.Id;
     public TransactionRecord Record => _record;
     public DateTime TimestampUtc => Record.TimestampUtc;
-    public HistoryItemKind Kind => HistoryItemKind.Transaction;
+    public HistoryItemKind Kind => HistoryItemKind.Dictation;
 
     // Display for the list header
     public string TimestampDisplay

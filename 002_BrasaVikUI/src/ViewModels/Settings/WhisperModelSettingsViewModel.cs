@@ -545,7 +545,7 @@ namespace BrasaVik.UI.ViewModels.Settings
                     // picks up the new runtime.
                     var lifecycle = App.Services?.GetService<BrasaVik.Abstractions.Services.IModelLifecycleManager>();
                     if (lifecycle is not null)
-                        await lifecycle.UnloadAsync(BrasaVik.Abstractions.Services.ManagedModelKind.AsrInference);
+                        await lifecycle.UnloadAsync(BrasaVik.Abstractions.Services.ManagedModelKind.Whisper);
                 }
                 _logger.LogInformation("GPU runtime installed (restart required: {Restart}, backend already loaded: {Loaded})",
                     IsGpuRestartRequired, WhisperEngine.LoadedLibrary ?? "none");
@@ -594,7 +594,7 @@ namespace BrasaVik.UI.ViewModels.Settings
                     var allModels = await _aiProviderService.GetModelsAsync(provider.Id);
                     // Only models flagged with the Asr capability count. Other capabilities on the
                     // same model do not exclude it.
-                    var asrModels = allModels.Where(m => m.Capabilities.HasFlag(ModelCapability.Asr)).ToList();
+                    var asrModels = allModels.Where(m => m.Capabilities.HasFlag(ModelCapability.SpeechRecognition)).ToList();
 
                     // Providers with no ASR models get no card on this page.
                     if (asrModels.Count == 0) continue; // Skip providers with no ASR models
@@ -672,15 +672,15 @@ namespace BrasaVik.UI.ViewModels.Settings
                             id,
                             pm.DisplayName,
                             pm.Provider,
-                            isManaged: false,
+                            IsLocal: false,
                             ModelCategory.Cloud,
-                            isDownloaded: true,
-                            speedRating: pm.SpeedRating,
-                            accuracyRating: pm.AccuracyRating,
-                            creator: pm.Creator,
-                            isAudioRefine: isAudioRefine,
-                            tier: pm.Tier,
-                            isAvailable: pm.IsAvailable));
+                            IsDownloaded: true,
+                            SpeedRating: pm.Metadata?.SpeedRating ?? 0,
+                            AccuracyRating: pm.Metadata?.AccuracyRating ?? 0,
+                            Creator: pm.Creator,
+                            SupportsRefinement: isAudioRefine,
+                            Tier: pm.Tier,
+                            IsAvailable: pm.IsAvailable));
                     }
                 }
                 catch (Exception ex)
@@ -714,16 +714,16 @@ namespace BrasaVik.UI.ViewModels.Settings
                     items.Add(new ModelPickerItem(
                         OnDeviceModelId.ForWhisper(m.Id),
                         displayName,
-                        modelKey: creator,
-                        isManaged: true,
-                        category: ModelCategory.OnDevice,
-                        isDownloaded: m.IsDownloaded,
-                        sizeOnDisk: FormatBytes(m.SizeBytes),
-                        recommendedLabel: isRecommended ? _loc.GetString("settings.modelSelector.recommended") : null,
-                        speedRating: m.Speed,
-                        accuracyRating: m.Accuracy,
-                        tier: m.Tier,
-                        isAvailable: true));
+                        GroupName: creator,
+                        IsLocal: true,
+                        Category: ModelCategory.OnDevice,
+                        IsDownloaded: m.IsDownloaded,
+                        SizeDisplay: FormatBytes(m.SizeBytes),
+                        HintText: isRecommended ? _loc.GetString("settings.modelSelector.recommended") : null,
+                        SpeedRating: m.Speed,
+                        AccuracyRating: m.Accuracy,
+                        Tier: m.Tier,
+                        IsAvailable: true));
                 }
             }
             catch (Exception ex)
@@ -738,11 +738,11 @@ namespace BrasaVik.UI.ViewModels.Settings
             foreach (var provider in allProviders.Where(p => !p.IsBuiltIn))
             {
                 var allModels = await _aiProviderService.GetModelsAsync(provider.Id);
-                foreach (var m in allModels.Where(m => m.Capabilities.HasFlag(ModelCapability.Asr)))
+                foreach (var m in allModels.Where(m => m.Capabilities.HasFlag(ModelCapability.SpeechRecognition)))
                 {
                     items.Add(new ModelPickerItem(
                         m.Id, m.DisplayName, provider.Name,
-                        isManaged: false, category: ModelCategory.Byok, isDownloaded: true));
+                        IsLocal: false, Category: ModelCategory.Byok, IsDownloaded: true));
                 }
             }
 
@@ -797,7 +797,7 @@ namespace BrasaVik.UI.ViewModels.Settings
             newVm.IsNew = true;
             newVm.IsEditing = true;
             // A new provider on this page starts with the ASR capability.
-            newVm.DefaultCapability = ModelCapability.Asr;  // Default to ASR for this page
+            newVm.DefaultCapability = ModelCapability.SpeechRecognition;  // Default to ASR for this page
             CustomProviders.Add(newVm);
         }
 
@@ -815,7 +815,7 @@ namespace BrasaVik.UI.ViewModels.Settings
         {
             var vm = new CustomProviderItemViewModel
             {
-                DefaultCapability = ModelCapability.Asr,  // Default capability for ASR providers
+                DefaultCapability = ModelCapability.SpeechRecognition,  // Default capability for ASR providers
                 PresetOptions = BuildAsrPresetOptions()  // ASR-specific preset options
             };
 

@@ -94,18 +94,18 @@ public partial class WorkspaceEntryItemViewModel : ObservableObject
 
     public string CategoryLabel => Category switch
     {
-        WorkspaceEntryCategory.Tone => "Tone",
-        WorkspaceEntryCategory.Style => "Style",
-        WorkspaceEntryCategory.Domain => "Domain",
+        WorkspaceEntryCategory.ToneAdjustment => "Tone",
+        WorkspaceEntryCategory.OutputStyle => "Style",
+        WorkspaceEntryCategory.DomainContext => "Domain",
         _ => "Custom"
     };
 
     public string CategoryColor => Category switch
     {
-        WorkspaceEntryCategory.Tone => "#64B5F6",
-        WorkspaceEntryCategory.Style => "#CE93D8",
-        WorkspaceEntryCategory.Domain => "#81C784",
-        WorkspaceEntryCategory.Custom => "#FFB74D",
+        WorkspaceEntryCategory.ToneAdjustment => "#64B5F6",
+        WorkspaceEntryCategory.OutputStyle => "#CE93D8",
+        WorkspaceEntryCategory.DomainContext => "#81C784",
+        WorkspaceEntryCategory.CustomInstruction => "#FFB74D",
         _ => "#90A4AE"
     };
 
@@ -114,10 +114,10 @@ public partial class WorkspaceEntryItemViewModel : ObservableObject
     /// </summary>
     public string CategoryBadgeBackground => Category switch
     {
-        WorkspaceEntryCategory.Tone => "#1A64B5F6",
-        WorkspaceEntryCategory.Style => "#1ACE93D8",
-        WorkspaceEntryCategory.Domain => "#1A81C784",
-        WorkspaceEntryCategory.Custom => "#1AFFB74D",
+        WorkspaceEntryCategory.ToneAdjustment => "#1A64B5F6",
+        WorkspaceEntryCategory.OutputStyle => "#1ACE93D8",
+        WorkspaceEntryCategory.DomainContext => "#1A81C784",
+        WorkspaceEntryCategory.CustomInstruction => "#1AFFB74D",
         _ => "#1A90A4AE"
     };
 

@@ -179,11 +179,11 @@ public partial class WorkspaceItemViewModel : ObservableObject
     /// entry's category or membership changes so that bindings re-read these lists.
     /// </summary>
     public IReadOnlyList<WorkspaceEntryItemViewModel> ToneStyleEntries =>
-        Entries.Where(e => e.Category is WorkspaceEntryCategory.Tone or WorkspaceEntryCategory.Style).ToList();
+        Entries.Where(e => e.Category is WorkspaceEntryCategory.ToneAdjustment or WorkspaceEntryCategory.OutputStyle).ToList();
     public IReadOnlyList<WorkspaceEntryItemViewModel> DomainEntries =>
-        Entries.Where(e => e.Category == WorkspaceEntryCategory.Domain).ToList();
+        Entries.Where(e => e.Category == WorkspaceEntryCategory.DomainContext).ToList();
     public IReadOnlyList<WorkspaceEntryItemViewModel> CustomEntries =>
-        Entries.Where(e => e.Category == WorkspaceEntryCategory.Custom).ToList();
+        Entries.Where(e => e.Category == WorkspaceEntryCategory.CustomInstruction).ToList();
 
     public bool HasToneStyleEntries => ToneStyleEntries.Count > 0;
     public bool HasDomainEntries => DomainEntries.Count > 0;

@@ -29,8 +29,8 @@ public partial class WizardOptionItem : CommunityToolkit.Mvvm.ComponentModel.Obs
 /// wizard's tag set.
 /// </summary>
 public record WorkspaceWizardResult(
-    WorkspacePurposePreset Purpose,
-    WorkspaceDomainPreset Domain,
+    WorkspacePurposePreset? Purpose,
+    WorkspaceDomainPreset? Domain,
     bool IsPinned,
     IReadOnlyList<string> Tags,
     bool IsCustom);

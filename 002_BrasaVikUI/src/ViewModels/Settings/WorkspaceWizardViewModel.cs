@@ -377,7 +377,7 @@ public partial class WorkspaceWizardViewModel : ObservableObject
             SelectedDomain,
             IsPinned,
             AllSelectedTags,
-            SwitchToCustom: false));
+            IsCustom: false));
     }
 
     [RelayCommand]
@@ -385,11 +385,11 @@ public partial class WorkspaceWizardViewModel : ObservableObject
     {
         // The result is returned via CloseRequested with a special flag.
         CloseRequested?.Invoke(new WorkspaceWizardResult(
-            SelectedPurpose: null,
-            SelectedDomain: null,
+            Purpose: null,
+            Domain: null,
             IsPinned: false,
-            SelectedTags: Array.Empty<string>(),
-            SwitchToCustom: true));
+            Tags: Array.Empty<string>(),
+            IsCustom: true));
     }
 
     [RelayCommand]

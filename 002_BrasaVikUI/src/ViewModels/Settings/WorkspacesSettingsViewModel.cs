@@ -406,7 +406,7 @@ public partial class WorkspacesSettingsViewModel : ViewModelBase, IDisposable
                         id, m.DisplayName, m.Provider,
                         false, ModelCategory.Platform,
                         true, null, null,
-                        m.SpeedRating, m.AccuracyRating, m.Creator,
+                        m.Metadata?.SpeedRating ?? 0, m.Metadata?.AccuracyRating ?? 0, m.Creator,
                         supportsRefinement));
                 }
             }
@@ -419,7 +419,7 @@ public partial class WorkspacesSettingsViewModel : ViewModelBase, IDisposable
         foreach (var provider in providers.Where(p => !p.IsBuiltIn))
         {
             var models = await _aiProviderService.GetModelsAsync(provider.Id);
-            foreach (var m in models.Where(m => m.Capabilities.HasFlag(ModelCapability.Audio)))
+            foreach (var m in models.Where(m => m.Capabilities.HasFlag(ModelCapability.SpeechRecognition)))
             {
                 var supportsRefinement = m.Capabilities.SupportsBuiltInRefinement();
                 AsrModelOptions.Add(new ModelPickerItem(m.Id, m.DisplayName, provider.Name,
@@ -467,7 +467,7 @@ public partial class WorkspacesSettingsViewModel : ViewModelBase, IDisposable
                         id, m.DisplayName, m.Provider,
                         false, ModelCategory.Platform,
                         true, null, null,
-                        m.SpeedRating, m.AccuracyRating, m.Creator));
+                        m.Metadata?.SpeedRating ?? 0, m.Metadata?.AccuracyRating ?? 0, m.Creator));
                 }
             }
             catch (Exception ex)
@@ -479,7 +479,7 @@ public partial class WorkspacesSettingsViewModel : ViewModelBase, IDisposable
         foreach (var provider in providers.Where(p => !p.IsBuiltIn))
         {
             var models = await _aiProviderService.GetModelsAsync(provider.Id);
-            foreach (var m in models.Where(m => m.Capabilities.HasFlag(ModelCapability.TextGeneration)))
+            foreach (var m in models.Where(m => m.Capabilities.HasFlag(ModelCapability.TextProcessing)))
             {
                 llmOptions.Add(new ModelPickerItem(m.Id, m.DisplayName, provider.Name,
                     false, ModelCategory.Byok));

@@ -9,6 +9,7 @@ using Avalonia.Layout;
 using Avalonia.Markup.Xaml.MarkupExtensions;
 using Avalonia.Media;
 using BrasaVik.UI.Localization;
+using Path = Avalonia.Controls.Shapes.Path;
 
 namespace BrasaVik.UI.Views.Settings
 {

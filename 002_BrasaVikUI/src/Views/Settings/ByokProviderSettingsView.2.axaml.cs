@@ -11,6 +11,7 @@ using Avalonia.Media;
 using Avalonia.Styling;
 using BrasaVik.UI.Localization;
 using BrasaVik.UI.ViewModels.Settings;
+using Path = Avalonia.Controls.Shapes.Path;
 
 namespace BrasaVik.UI.Views.Settings
 {
@@ -43,7 +44,7 @@ namespace BrasaVik.UI.Views.Settings
 
             // Deferred, so the brush is only built the first time "AmberSoftBrush" is looked up.
             // The banner reaches it by dynamic resource further down.
-            view.Resources.AddDeferred("AmberSoftBrush", BuildAmberSoftBrush);
+            ((ResourceDictionary)view.Resources).AddDeferred("AmberSoftBrush", _ => view.CreateAmberTintBrush());
 
             var proBadgeStyle = new Style(x => x.OfType<Border>().Class("pro-badge"));
             proBadgeStyle.Setters.Add(new Setter(Border.CornerRadiusProperty, Dynamic("RPill")));
@@ -163,7 +164,7 @@ namespace BrasaVik.UI.Views.Settings
 
             var providerList = new ItemsControl
             {
-                ItemTemplate = new FuncDataTemplate<CustomProviderItemViewModel>((_, _) => BuildCustomProviderItem(serviceProvider)),
+                ItemTemplate = new FuncDataTemplate<CustomProviderItemViewModel>((_, _) => (Control)XamlClosure_22.Build_2(serviceProvider)),
             };
             providerList.Bind(ItemsControl.ItemsSourceProperty, new Binding("CustomProviders"));
 

@@ -1,6 +1,7 @@
 using System;
 using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Input;
 using Avalonia.Controls.Documents;
 using Avalonia.Controls.Shapes;
 using Avalonia.Controls.Templates;
@@ -13,6 +14,7 @@ using Avalonia.Media;
 using BrasaVik.UI.Controls;
 using BrasaVik.UI.Localization;
 using BrasaVik.UI.ViewModels.Settings;
+using Path = Avalonia.Controls.Shapes.Path;
 
 namespace BrasaVik.UI.Views.Settings
 {
@@ -358,7 +360,7 @@ namespace BrasaVik.UI.Views.Settings
                 object value = new TranslateExtension { Key = key }.ProvideValue(services);
                 // A binding result is attached so the property follows the current language;
                 // anything else is set once and will not update.
-                if (value is IBinding binding)
+                if (value is BindingBase binding)
                 {
                     target.Bind(property, binding);
                 }

@@ -10,6 +10,7 @@ using Avalonia.Media;
 using BrasaVik.UI.Controls;
 using BrasaVik.UI.Localization;
 using BrasaVik.UI.ViewModels.Settings;
+using Path = Avalonia.Controls.Shapes.Path;
 #nullable disable
 namespace BrasaVik.UI.Views.Settings
 {
@@ -171,6 +172,8 @@ namespace BrasaVik.UI.Views.Settings
                 textBlock.FontSize = 12;
                 return textBlock;
             }
+
+            public static object Build_9(IServiceProvider serviceProvider) => Build_7(serviceProvider);
 
             /// <summary>
             /// Same localized text as the picker's item template, without the smaller font.

@@ -12,4 +12,6 @@ public partial class ByokProviderSettingsView : UserControl
         // Loads the paired .axaml layout; controls are null until this runs.
         InitializeComponent();
     }
+
+    private void InitializeComponent() => Populate(new LayoutTarget(this), this);
 }

@@ -46,7 +46,7 @@ namespace BrasaVik.UI.Views.Settings{
                     Padding = new Thickness(6, 2, 6, 2),
                 };
                 row.Classes.Add("cmd-row");
-                row.Bind(Visual.IsVisibleProperty, new Binding("IsVisible"));
+                row.Bind(Visual.IsVisibleProperty, new Binding("IsVisibleInSearch"));
 
                 var grid = new Grid
                 {
@@ -62,9 +62,9 @@ namespace BrasaVik.UI.Views.Settings{
                 };
                 grid.Children.Add(trigger);
                 Grid.SetColumn(trigger, 0);
-                trigger.Bind(TextBlock.TextProperty, new Binding("Trigger"));
+                trigger.Bind(TextBlock.TextProperty, new Binding("SpokenPhrase"));
                 BindResource(trigger, TextBlock.ForegroundProperty, "Ink");
-                trigger.Bind(ToolTip.TipProperty, new Binding("Trigger"));
+                trigger.Bind(ToolTip.TipProperty, new Binding("SpokenPhrase"));
 
                 var arrow = new TextBlock
                 {
@@ -103,7 +103,7 @@ namespace BrasaVik.UI.Views.Settings{
                     VerticalAlignment = VerticalAlignment.Center,
                 };
                 kindPanel.Children.Add(kindIcon);
-                kindIcon.Bind(TextBlock.TextProperty, new Binding("ActionKindIcon"));
+                kindIcon.Bind(TextBlock.TextProperty, new Binding("ActionTypeIcon"));
                 BindResource(kindIcon, TextBlock.ForegroundProperty, "Ink");
 
                 var kindLabel = new TextBlock
@@ -112,7 +112,7 @@ namespace BrasaVik.UI.Views.Settings{
                     VerticalAlignment = VerticalAlignment.Center,
                 };
                 kindPanel.Children.Add(kindLabel);
-                kindLabel.Bind(TextBlock.TextProperty, new Binding("ActionKindLabel"));
+                kindLabel.Bind(TextBlock.TextProperty, new Binding("ActionTypeLabel"));
                 BindResource(kindLabel, TextBlock.ForegroundProperty, "Ink");
 
                 var actionContent = new TextBlock
@@ -130,8 +130,8 @@ namespace BrasaVik.UI.Views.Settings{
                 actionContent.AddHandler(InputElement.TappedEvent, dialog.OnCopyActionContent, RoutingStrategies.Direct | RoutingStrategies.Bubble);
                 // The cursor only hints that copying is possible. The handler still receives taps
                 // even when CanCopy is false.
-                actionContent.Bind(InputElement.CursorProperty, new Binding("CanCopy") { Converter = CanCopyToCursor });
-                actionContent.Bind(TextBlock.TextProperty, new Binding("ActionContent"));
+                actionContent.Bind(InputElement.CursorProperty, new Binding("CanCopyContent") { Converter = CanCopyToCursor });
+                actionContent.Bind(TextBlock.TextProperty, new Binding("ActionPreview"));
                 BindResource(actionContent, TextBlock.ForegroundProperty, "InkMute");
                 actionContent.Bind(ToolTip.TipProperty, new Binding("ActionTooltip"));
 
@@ -149,13 +149,13 @@ namespace BrasaVik.UI.Views.Settings{
                 // single path that changes the mapping, so the view model decides whether the
                 // switch state changes.
                 enabledSwitch.Bind(ToggleSwitch.IsCheckedProperty, new Binding("IsEnabled") { Mode = BindingMode.OneWay });
-                BindDialogCommand(enabledSwitch, "ToggleMappingCommand");
+                BindDialogCommand(enabledSwitch, "ToggleMappingEnabledCommand");
 
-                var editButton = CreateRowIconButton(5, "settings.commandMappings.editMappingTooltip", "EditMappingCommand", "IconEdit", "icon", serviceProvider);
+                var editButton = CreateRowIconButton(5, "settings.commandMappings.editMappingTooltip", "StartEditMappingCommand", "IconEdit", "icon", serviceProvider);
                 editButton.Margin = new Thickness(2, 0, 2, 0);
                 grid.Children.Add(editButton);
 
-                var duplicateButton = CreateRowIconButton(6, "settings.commandMappings.duplicateMappingTooltip", "DuplicateMappingCommand", "IconCopy", "icon", serviceProvider);
+                var duplicateButton = CreateRowIconButton(6, "settings.commandMappings.duplicateMappingTooltip", "CloneMappingCommand", "IconCopy", "icon", serviceProvider);
                 duplicateButton.Margin = new Thickness(2, 0, 2, 0);
                 grid.Children.Add(duplicateButton);
 
@@ -180,7 +180,7 @@ namespace BrasaVik.UI.Views.Settings{
                 // changes or a fixed value. Each case needs a different way of assigning the
                 // tooltip.
                 var tip = new TranslateExtension { Key = tooltipKey }.ProvideValue(serviceProvider);
-                if (tip is IBinding tipBinding)
+                if (tip is BindingBase tipBinding)
                     button.Bind(ToolTip.TipProperty, tipBinding);
                 else
                     ToolTip.SetTip(button, tip);

@@ -297,6 +297,7 @@ public partial class CommandMappingsDialog : Window
             EditRequestAction = parentVm.StartFromTemplate,
         };
         await CommandTemplatesDialog.ShowAsync(owner, vm);
+        await parentVm.LoadAsync();
     }
 
     private void OnCloseClick(object? sender, RoutedEventArgs e) => Close();

@@ -21,6 +21,19 @@ namespace BrasaVik.UI.Views.Settings;
 /// </summary>
 public partial class CommandMappingsDialog : Window
 {
+    /// <summary>Mapping row template (XamlClosure_23.Build_5), which finds this dialog as its root object.</summary>
+    private Control BuildMappingItem() => (Control)XamlClosure_23.Build_5(new DialogRoot(this));
+
+    private static Task<string?> ShowTextPromptAsync(Window owner, string title, string placeholder) =>
+        PromptForTextAsync(placeholder, title, owner);
+
+    private sealed class DialogRoot(CommandMappingsDialog dialog) : IServiceProvider, IRootObjectProvider
+    {
+        public object RootObject => dialog;
+        public object IntermediateRootObject => dialog;
+        public object? GetService(Type serviceType) => serviceType == typeof(IRootObjectProvider) ? this : null;
+    }
+
     /// <summary>
     /// Builds the card for one mapping group: a header row with its actions and the list of its mappings.
     /// </summary>
@@ -44,7 +57,7 @@ public partial class CommandMappingsDialog : Window
         expandedIcon.Bind(Visual.IsVisibleProperty, new Binding("IsExpanded"));
         var collapsedIcon = CreateIcon("IconChevR", "icon");
         collapsedIcon.Bind(Visual.IsVisibleProperty, new Binding("!IsExpanded"));
-        var expandButton = CreateRowButton(0, "settings.commandMappings.toggleExpandTooltip", "ToggleGroupExpandedCommand",
+        var expandButton = CreateRowButton(0, "settings.commandMappings.toggleExpandTooltip", "ToggleGroupCommand",
             new Thickness(0, 0, 4, 0), new Panel { Children = { expandedIcon, collapsedIcon } });
         expandButton.Width = 22;
         expandButton.Height = 22;
@@ -70,7 +83,7 @@ public partial class CommandMappingsDialog : Window
             MinWidth = 120
         };
         renameBox.Classes.Add("field");
-        renameBox.Bind(TextBox.TextProperty, new Binding("RenameText"));
+        renameBox.Bind(TextBox.TextProperty, new Binding("EditName"));
         renameBox.Bind(Visual.IsVisibleProperty, new Binding("IsRenaming"));
 
         var namePanel = new Panel { Children = { nameText, renameBox } };
@@ -78,7 +91,7 @@ public partial class CommandMappingsDialog : Window
         header.Children.Add(namePanel);
 
         var countText = new TextBlock { FontSize = 10 };
-        countText.Bind(TextBlock.TextProperty, new Binding("CountLabel"));
+        countText.Bind(TextBlock.TextProperty, new Binding("Count"));
         countText.Bind(TextBlock.ForegroundProperty, countText.GetResourceObservable("InkMute"));
 
         var countBadge = new Border
@@ -185,7 +198,7 @@ public partial class CommandMappingsDialog : Window
         // ProvideValue is called with no service provider; the result may be a binding that
         // follows language changes or a plain value, and both cases are handled below.
         var value = new TranslateExtension { Key = key }.ProvideValue(null!);
-        if (value is IBinding binding)
+        if (value is BindingBase binding)
             control.Bind(property, binding);
         else
             control.SetValue(property, value);

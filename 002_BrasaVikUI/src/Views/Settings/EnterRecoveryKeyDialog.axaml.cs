@@ -71,7 +71,7 @@ public partial class EnterRecoveryKeyDialog : Window
             // second attempt.
             UnlockResult result = await _unlock(KeyInput.Text ?? string.Empty);
             Result = result;
-            if (result == UnlockResult.Unlocked)
+            if (result == UnlockResult.Success)
             {
                 Close();
                 return;
@@ -86,8 +86,8 @@ public partial class EnterRecoveryKeyDialog : Window
         {
             // Any thrown failure is recorded as Error so ShowAsync never reports null after an
             // attempt was made.
-            Result = UnlockResult.Error;
-            ShowError(PrivateSyncMessages.ForUnlockResult(UnlockResult.Error, _loc));
+            Result = UnlockResult.Unavailable;
+            ShowError(PrivateSyncMessages.ForUnlockResult(UnlockResult.Unavailable, _loc));
             KeyInput.IsEnabled = true;
             UnlockButton.IsEnabled = true;
         }

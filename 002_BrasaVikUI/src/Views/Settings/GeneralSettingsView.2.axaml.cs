@@ -39,20 +39,6 @@ public partial class GeneralSettingsView : UserControl
         InitializeComponent();
     }
 
-    // Click-to-focus on hotkey capture inputs.
-    private void OnHotkeyCaptureClick(object? sender, Avalonia.Interactivity.RoutedEventArgs e)
-    {
-        // Does nothing unless the button's parameter names a slot that has an editor in the
-        // current view model.
-        if (sender is Button button &&
-            button.CommandParameter is string slot &&
-            DataContext is GeneralSettingsViewModel viewModel &&
-            viewModel.HotkeySettings.HotkeyEditors.TryGetValue(slot, out var editor))
-        {
-            editor.FocusCommand.Execute(null);
-        }
-    }
-
     private static Control CreateBoundTextBlock(BindingBase binding)
     {
         var textBlock = new TextBlock();

@@ -14,6 +14,7 @@ using Avalonia.Media;
 using Avalonia.Styling;
 using BrasaVik.Core.ViewModels;
 using BrasaVik.UI.Localization;
+using Path = Avalonia.Controls.Shapes.Path;
 
 namespace BrasaVik.UI.Views.Settings;
 
@@ -157,7 +158,7 @@ public partial class GlobalVocabularySettingsView : UserControl
 
     private static Border CreateGlobalOffWarning(IServiceProvider services)
     {
-        var warning = CreateNotice("IsGlobalVocabularyOff", "Amber", new Thickness(14, 12, 14, 12));
+        var warning = CreateNotice("IsGlobalLayerOff", "Amber", new Thickness(14, 12, 14, 12));
 
         var grid = new Grid { ColumnDefinitions = new ColumnDefinitions("*,Auto"), ColumnSpacing = 12 };
         warning.Child = grid;
@@ -168,7 +169,7 @@ public partial class GlobalVocabularySettingsView : UserControl
 
         var goToPersonal = CreateButton("settings.vocabulary.goToPersonal", services, "btn", "btn-ghost", "btn-sm");
         Grid.SetColumn(goToPersonal, 1);
-        goToPersonal.Bind(Button.CommandProperty, new Binding("GoToPersonalCommand"));
+        goToPersonal.Bind(Button.CommandProperty, new Binding("GoToPersonalConfigCommand"));
         goToPersonal.VerticalAlignment = VerticalAlignment.Center;
         grid.Children.Add(goToPersonal);
 
@@ -214,11 +215,11 @@ public partial class GlobalVocabularySettingsView : UserControl
         headGrid.Children.Add(chevrons);
 
         var chevronDown = CreateIcon(16, "IconChevD", "InkMute", services);
-        chevronDown.Bind(Visual.IsVisibleProperty, new Binding("ShowHow"));
+        chevronDown.Bind(Visual.IsVisibleProperty, new Binding("IsHowItWorksExpanded"));
         chevrons.Children.Add(chevronDown);
 
         var chevronRight = CreateIcon(16, "IconChevR", "InkMute", services);
-        chevronRight.Bind(Visual.IsVisibleProperty, new Binding("!ShowHow"));
+        chevronRight.Bind(Visual.IsVisibleProperty, new Binding("!IsHowItWorksExpanded"));
         chevrons.Children.Add(chevronRight);
 
         // Row indexes 0–2 passed to the label and description helpers must stay within these three
@@ -229,7 +230,7 @@ public partial class GlobalVocabularySettingsView : UserControl
             RowDefinitions = new RowDefinitions("Auto,Auto,Auto"),
             Margin = new Thickness(14, 0, 14, 14)
         };
-        details.Bind(Visual.IsVisibleProperty, new Binding("ShowHow"));
+        details.Bind(Visual.IsVisibleProperty, new Binding("IsHowItWorksExpanded"));
         content.Children.Add(details);
 
         details.Children.Add(CreateHowLabel(0, "settings.vocabulary.localWhisper", new Thickness(0, 0, 12, 6), services));
@@ -279,8 +280,8 @@ public partial class GlobalVocabularySettingsView : UserControl
         // Exactly one of these two classes is on at any time, because the two bindings read the
         // same flag with opposite values. Add Entries is the primary button in table mode and
         // turns ghost while bulk editing.
-        addEntries.BindClass("btn-primary", new Binding("!IsBulkEditing"), null!);
-        addEntries.BindClass("btn-ghost", new Binding("IsBulkEditing"), null!);
+        addEntries.BindClass("btn-primary", new Binding("!IsBulkEditMode"), null!);
+        addEntries.BindClass("btn-ghost", new Binding("IsBulkEditMode"), null!);
         buttons.Children.Add(addEntries);
 
         var addDomain = CreateButton("settings.vocabulary.addDomain", services, "btn", "btn-ghost", "btn-sm");
@@ -291,18 +292,18 @@ public partial class GlobalVocabularySettingsView : UserControl
         // Bulk Edit, and the Apply and Back pair below it, are never visible together, because
         // they bind to the same IsBulkEditing flag with opposite values.
         var bulkEdit = CreateButton("settings.vocabulary.bulkEdit", services, "btn", "btn-ghost", "btn-sm");
-        bulkEdit.Bind(Button.CommandProperty, new Binding("BulkEditCommand"));
-        bulkEdit.Bind(Visual.IsVisibleProperty, new Binding("!IsBulkEditing"));
+        bulkEdit.Bind(Button.CommandProperty, new Binding("EnterBulkEditCommand"));
+        bulkEdit.Bind(Visual.IsVisibleProperty, new Binding("!IsBulkEditMode"));
         buttons.Children.Add(bulkEdit);
 
         var applyChanges = CreateButton("settings.vocabulary.applyChanges", services, "btn", "btn-primary", "btn-sm");
-        applyChanges.Bind(Button.CommandProperty, new Binding("ApplyBulkChangesCommand"));
-        applyChanges.Bind(Visual.IsVisibleProperty, new Binding("IsBulkEditing"));
+        applyChanges.Bind(Button.CommandProperty, new Binding("ApplyBulkEditCommand"));
+        applyChanges.Bind(Visual.IsVisibleProperty, new Binding("IsBulkEditMode"));
         buttons.Children.Add(applyChanges);
 
         var backToTable = CreateButton("settings.vocabulary.backToTable", services, "btn", "btn-ghost", "btn-sm");
-        backToTable.Bind(Button.CommandProperty, new Binding("BackToTableCommand"));
-        backToTable.Bind(Visual.IsVisibleProperty, new Binding("IsBulkEditing"));
+        backToTable.Bind(Button.CommandProperty, new Binding("ExitBulkEditCommand"));
+        backToTable.Bind(Visual.IsVisibleProperty, new Binding("IsBulkEditMode"));
         buttons.Children.Add(backToTable);
 
         toolbar.Children.Add(CreateCharCount(services));
@@ -338,7 +339,7 @@ public partial class GlobalVocabularySettingsView : UserControl
         // The count text comes from a binding and the suffix from a translation. Keeping them as
         // two Runs lets each update on its own.
         var countRun = new Run();
-        countRun.Bind(Run.TextProperty, new Binding("CharCountText"));
+        countRun.Bind(Run.TextProperty, new Binding("CharCount") { StringFormat = $"{{0}} / {GlobalVocabularyViewModel.CharLimit}" });
         // A new TextBlock is given an empty Inlines collection, so the null-forgiving operator is
         // used here.
         count.Inlines!.Add(countRun);
@@ -355,16 +356,16 @@ public partial class GlobalVocabularySettingsView : UserControl
         var table = new StackPanel { Spacing = 8 };
         // The table and the bulk editor bind visibility to the same flag with opposite values, so
         // exactly one of them is shown at a time.
-        table.Bind(Visual.IsVisibleProperty, new Binding("!IsBulkEditing"));
+        table.Bind(Visual.IsVisibleProperty, new Binding("!IsBulkEditMode"));
 
-        var bannerBorder = CreateNotice("HasPhraseListBanner", "Amber", new Thickness(12, 10, 12, 10));
+        var bannerBorder = CreateNotice("ShowPhraseListLimitBanner", "Amber", new Thickness(12, 10, 12, 10));
         // The message is registered under its name so that it can be looked up. Its text comes
         // from the view model, unlike the fixed translated notices.
-        bannerBorder.Child = CreateNamedMessage("PhraseListBanner", "PhraseListBannerText", nameScope);
+        bannerBorder.Child = CreateNamedMessage("PhraseListBanner", "PhraseListLimitBannerText", nameScope);
         table.Children.Add(bannerBorder);
 
         var rejectedBorder = CreateNotice("HasRejectedTerms", "Red", new Thickness(12, 10, 12, 10));
-        rejectedBorder.Child = CreateNamedMessage("RejectedTermsMessage", "RejectedTermsText", nameScope);
+        rejectedBorder.Child = CreateNamedMessage("RejectedTermsMessage", "RejectedTermsMessage", nameScope);
         table.Children.Add(rejectedBorder);
 
         // The header column widths must match the grid built by CreateVocabularyRow, or the header
@@ -393,7 +394,7 @@ public partial class GlobalVocabularySettingsView : UserControl
         {
             ItemTemplate = new FuncDataTemplate<VocabularyRowViewModel>((_, _) => CreateVocabularyRow())
         };
-        rows.Bind(ItemsControl.ItemsSourceProperty, new Binding("Rows"));
+        rows.Bind(ItemsControl.ItemsSourceProperty, new Binding("Entries"));
         table.Children.Add(rows);
 
         var empty = new TextBlock
@@ -406,7 +407,7 @@ public partial class GlobalVocabularySettingsView : UserControl
         SetTranslated(empty, TextBlock.TextProperty, "settings.vocabulary.empty", services);
         // The "!" operator turns Count into a boolean, so zero rows shows the empty hint and any
         // rows hide it.
-        empty.Bind(Visual.IsVisibleProperty, new Binding("!Rows.Count"));
+        empty.Bind(Visual.IsVisibleProperty, new Binding("!Entries.Count"));
         table.Children.Add(empty);
 
         return table;
@@ -415,7 +416,7 @@ public partial class GlobalVocabularySettingsView : UserControl
     private static StackPanel CreateBulkEditor(IServiceProvider services)
     {
         var bulk = new StackPanel { Spacing = 8 };
-        bulk.Bind(Visual.IsVisibleProperty, new Binding("IsBulkEditing"));
+        bulk.Bind(Visual.IsVisibleProperty, new Binding("IsBulkEditMode"));
 
         var format = new TextBlock { TextWrapping = TextWrapping.Wrap, Opacity = 0.6, FontSize = 11 };
         SetTranslated(format, TextBlock.TextProperty, "settings.vocabulary.bulkFormat", services);
@@ -433,7 +434,7 @@ public partial class GlobalVocabularySettingsView : UserControl
             FontFamily = new FontFamily("Cascadia Mono")
         };
         editor.Classes.Add("field");
-        editor.Bind(TextBox.TextProperty, new Binding("BulkText"));
+        editor.Bind(TextBox.TextProperty, new Binding("BulkEditText"));
         bulk.Children.Add(editor);
 
         return bulk;
@@ -545,7 +546,7 @@ public partial class GlobalVocabularySettingsView : UserControl
     private static void SetTranslated(AvaloniaObject target, AvaloniaProperty property, string key, IServiceProvider services)
     {
         object value = new TranslateExtension { Key = key }.ProvideValue(services);
-        if (value is IBinding binding)
+        if (value is BindingBase binding)
             target.Bind(property, binding);
         else
             target.SetValue(property, value);

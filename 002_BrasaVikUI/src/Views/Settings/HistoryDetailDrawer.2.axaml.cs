@@ -374,7 +374,7 @@ public partial class HistoryDetailDrawer : Avalonia.Controls.UserControl
         var workspacePicker = new FlyoutPicker
         {
             [!FlyoutPicker.ItemsSourceProperty] = new Binding("ReprocessWorkspaceOptions"),
-            [!FlyoutPicker.SelectedItemProperty] = new Binding("SelectedReprocessWorkspace"),
+            [!FlyoutPicker.SelectedItemProperty] = new Binding("SelectedReprocessWorkspaceOption"),
             HorizontalAlignment = HorizontalAlignment.Stretch,
             ItemTemplate = new FuncDataTemplate<ReprocessWorkspaceOption>((_, _) => BuildWorkspaceOptionItem()),
             SelectedItemTemplate = new FuncDataTemplate<ReprocessWorkspaceOption>((_, _) => BuildSelectedWorkspaceOptionItem())
@@ -629,7 +629,7 @@ public partial class HistoryDetailDrawer : Avalonia.Controls.UserControl
         // for every service. If it hands back a binding, the text is bound and follows language
         // changes; any other value is set once and stays fixed.
         var value = new TranslateExtension { Key = key }.ProvideValue(NoServices);
-        if (value is IBinding binding)
+        if (value is BindingBase binding)
             target.Bind(property, binding);
         else
             target.SetValue(property, value);

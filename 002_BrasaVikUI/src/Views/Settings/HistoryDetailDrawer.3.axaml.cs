@@ -1,5 +1,6 @@
 using System;
 using Avalonia.Controls;
+using Avalonia.Data;
 using Avalonia.Input.Platform;
 using Avalonia.Interactivity;
 using Avalonia.Markup.Xaml;
@@ -8,6 +9,10 @@ namespace BrasaVik.UI.Views.Settings;
 
 public partial class HistoryDetailDrawer : UserControl
 {
+    // Workspace picker rows and the picked value show the option's DisplayName.
+    private static Control BuildWorkspaceOptionItem() => new TextBlock { [!TextBlock.TextProperty] = new Binding("DisplayName") };
+    private static Control BuildSelectedWorkspaceOptionItem() => BuildWorkspaceOptionItem();
+
     private async void OnCopyIconClick(object? sender, RoutedEventArgs e)
     {
         // Handles taps anywhere in the pane, so only buttons styled "copy-icon" that carry

@@ -633,7 +633,7 @@ public partial class HistorySettingsView : UserControl
     private static void SetTranslation(AvaloniaObject target, AvaloniaProperty property, string key, IServiceProvider serviceProvider)
     {
         var value = new TranslateExtension { Key = key }.ProvideValue(serviceProvider);
-        if (value is IBinding binding)
+        if (value is BindingBase binding)
             target.Bind(property, binding);
         else
             target.SetValue(property, value);

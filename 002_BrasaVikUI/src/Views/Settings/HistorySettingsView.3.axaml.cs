@@ -13,6 +13,7 @@ using BrasaVik.UI.Services;
 using BrasaVik.UI.ViewModels.Settings;
 using Microsoft.Extensions.DependencyInjection;
 using Serilog;
+using Path = Avalonia.Controls.Shapes.Path;
 namespace BrasaVik.UI.Views.Settings;
 public partial class HistorySettingsView : UserControl
 {
@@ -255,7 +256,7 @@ public partial class HistorySettingsView : UserControl
         // The translation may come back as a live binding, which follows language changes, or as a
         // fixed value; each case needs a different way of applying it to the property.
         var value = new TranslateExtension { Key = key }.ProvideValue(serviceProvider);
-        if (value is IBinding binding)
+        if (value is BindingBase binding)
             target.Bind(property, binding);
         else
             target.SetValue(property, value);

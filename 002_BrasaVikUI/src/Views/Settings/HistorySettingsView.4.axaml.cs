@@ -6,6 +6,7 @@ using Avalonia.Data.Converters;
 using Avalonia.Layout;
 using Avalonia.Media;
 using BrasaVik.Abstractions.Recording;
+using Path = Avalonia.Controls.Shapes.Path;
 
 namespace BrasaVik.UI.Views.Settings;
 
@@ -86,7 +87,7 @@ public partial class HistorySettingsView : UserControl
         filmIcon.Bind(Visual.IsVisibleProperty, new Binding("Type")
         {
             Converter = ObjectConverters.Equal,
-            ConverterParameter = RecordingType.Video
+            ConverterParameter = RecordingType.Meeting
         });
         mediaCanvas.Children.Add(filmIcon);
 
@@ -99,7 +100,7 @@ public partial class HistorySettingsView : UserControl
         fileIcon.Bind(Visual.IsVisibleProperty, new Binding("Type")
         {
             Converter = ObjectConverters.Equal,
-            ConverterParameter = RecordingType.Audio
+            ConverterParameter = RecordingType.FileImport
         });
         mediaCanvas.Children.Add(fileIcon);
 

@@ -5,6 +5,7 @@ using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.VisualTree;
 using BrasaVik.UI.ViewModels.Settings;
+using Avalonia.Input.Platform;
 
 namespace BrasaVik.UI.Views.Settings;
 

@@ -21,6 +21,7 @@ using BrasaVik.UI.Controls;
 using BrasaVik.UI.Controls.AppPicker;
 using BrasaVik.UI.Localization;
 using BrasaVik.UI.ViewModels.Settings;
+using Path = Avalonia.Controls.Shapes.Path;
 
 namespace BrasaVik.UI.Views.Settings
 {

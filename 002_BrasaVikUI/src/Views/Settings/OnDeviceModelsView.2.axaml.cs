@@ -1,5 +1,6 @@
 using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Input;
 using Avalonia.Controls.Primitives;
 using Avalonia.Controls.Shapes;
 using Avalonia.Controls.Templates;
@@ -11,6 +12,7 @@ using Avalonia.Styling;
 using BrasaVik.UI.Controls;
 using BrasaVik.UI.Localization;
 using BrasaVik.UI.ViewModels.Settings;
+using Path = Avalonia.Controls.Shapes.Path;
 
 namespace BrasaVik.UI.Views.Settings
 {
@@ -22,7 +24,7 @@ namespace BrasaVik.UI.Views.Settings
         /// </summary>
         private void InitializeComponent()
         {
-            Resources.Add("AmberSoftBrush", BuildAmberSoftBrush());
+            Resources.Add("AmberSoftBrush", BuildAmberTintBrush());
 
             Styles.Add(new Style(x => x.OfType<Button>().Class("btn-icon").Class("row-action"))
             {
@@ -385,7 +387,7 @@ namespace BrasaVik.UI.Views.Settings
 
             var sttModelList = new ItemsControl
             {
-                ItemTemplate = new FuncDataTemplate<WhisperModelItemViewModel>((_, _) => BuildWhisperModelItem()),
+                ItemTemplate = new FuncDataTemplate<WhisperModelItemViewModel>((_, _) => BuildModelRowCard(new LayoutTarget(this))),
             };
             sttModelList.Bind(ItemsControl.ItemsSourceProperty, new Binding("SttModels"));
             sttSection.Children.Add(sttModelList);
@@ -397,7 +399,7 @@ namespace BrasaVik.UI.Views.Settings
 
             var llmModelList = new ItemsControl
             {
-                ItemTemplate = new FuncDataTemplate<LlmModelItemViewModel>((_, _) => BuildLlmModelItem()),
+                ItemTemplate = new FuncDataTemplate<LlmModelItemViewModel>((_, _) => BuildModelRowCard(new LayoutTarget(this))),
             };
             llmModelList.Bind(ItemsControl.ItemsSourceProperty, new Binding("LlmModels"));
             llmSection.Children.Add(llmModelList);
@@ -502,7 +504,7 @@ namespace BrasaVik.UI.Views.Settings
         private static void Translate(AvaloniaObject target, AvaloniaProperty property, string key)
         {
             var value = new TranslateExtension { Key = key }.ProvideValue(null!);
-            if (value is IBinding binding)
+            if (value is BindingBase binding)
                 target.Bind(property, binding);
             else
                 target.SetValue(property, value);

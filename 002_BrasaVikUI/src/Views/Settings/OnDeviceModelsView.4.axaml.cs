@@ -247,7 +247,7 @@ public partial class OnDeviceModelsView : global::Avalonia.Controls.UserControl
                                         // text shown here. The small font size of 8 is chosen for
                                         // that converted text, not for ordinary digits.
                                         [!global::Avalonia.Controls.TextBlock.TextProperty] = new global::Avalonia.Data.Binding("Name.SpeedRating") {
-                                            Converter = global::BrasaVik.UI.ViewModels.Settings.RatingDotsConverter.Instance
+                                            Converter = global::BrasaVik.UI.Converters.RatingDotsConverter.Instance
                                         },
                                         [!global::Avalonia.Controls.TextBlock.ForegroundProperty] = new global::Avalonia.Markup.Xaml.MarkupExtensions.DynamicResourceExtension {
                                             ResourceKey = "Blue"
@@ -271,7 +271,7 @@ public partial class OnDeviceModelsView : global::Avalonia.Controls.UserControl
                                     },
                                     new global::Avalonia.Controls.TextBlock() {
                                         [!global::Avalonia.Controls.TextBlock.TextProperty] = new global::Avalonia.Data.Binding("Name.RelativeAccuracyRating") {
-                                            Converter = global::BrasaVik.UI.ViewModels.Settings.RatingDotsConverter.Instance
+                                            Converter = global::BrasaVik.UI.Converters.RatingDotsConverter.Instance
                                         },
                                         [!global::Avalonia.Controls.TextBlock.ForegroundProperty] = new global::Avalonia.Markup.Xaml.MarkupExtensions.DynamicResourceExtension {
                                             ResourceKey = "Green"

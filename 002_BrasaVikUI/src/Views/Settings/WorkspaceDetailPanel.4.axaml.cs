@@ -14,6 +14,7 @@ using BrasaVik.UI.Controls;
 using BrasaVik.UI.Localization;
 using BrasaVik.UI.ViewModels;
 using BrasaVik.UI.ViewModels.Settings;
+using Path = Avalonia.Controls.Shapes.Path;
 namespace BrasaVik.UI.Views.Settings;
 
 public partial class WorkspaceDetailPanel : UserControl
@@ -55,7 +56,7 @@ public partial class WorkspaceDetailPanel : UserControl
 
         var badgeText = new TextBlock { FontSize = 9, FontWeight = FontWeight.SemiBold };
         badgeText.Bind(TextBlock.TextProperty, new Binding("CategoryLabel"));
-        badgeText.Bind(TextBlock.ForegroundProperty, new Binding("AccentBrush"));
+        badgeText.Bind(TextBlock.ForegroundProperty, new Binding("CategoryColor"));
         var badge = new Border
         {
             CornerRadius = new CornerRadius(3),
@@ -64,7 +65,7 @@ public partial class WorkspaceDetailPanel : UserControl
             VerticalAlignment = VerticalAlignment.Center,
             Child = badgeText
         };
-        badge.Bind(Border.BackgroundProperty, new Binding("AccentBackground"));
+        badge.Bind(Border.BackgroundProperty, new Binding("CategoryBadgeBackground"));
         header.Children.Add(badge);
 
         var title = new TextBlock
@@ -76,13 +77,13 @@ public partial class WorkspaceDetailPanel : UserControl
         };
         Grid.SetColumn(title, 1);
         title.Bind(TextBlock.TextProperty, new Binding("Title"));
-        title.Bind(TextBlock.ForegroundProperty, new Binding("AccentBrush"));
+        title.Bind(TextBlock.ForegroundProperty, new Binding("CategoryColor"));
         header.Children.Add(title);
 
         var editButton = new Button { Content = CreateIcon("icon", "IconEdit") };
         Grid.SetColumn(editButton, 2);
         editButton.Classes.Add("entry-icon");
-        editButton.Bind(Button.CommandProperty, SettingsCommand("EditEntryCommand"));
+        editButton.Bind(Button.CommandProperty, SettingsCommand("ToggleEditEntryCommand"));
         // An empty Binding passes the entry's own DataContext as the parameter, so the shared
         // command knows which entry was clicked.
         editButton.Bind(Button.CommandParameterProperty, new Binding());
@@ -179,8 +180,8 @@ public partial class WorkspaceDetailPanel : UserControl
             ItemTemplate = new FuncDataTemplate<CategoryPickerItem>((_, _) => BuildCategoryPickerItem()),
             SelectedItemTemplate = new FuncDataTemplate<CategoryPickerItem>((_, _) => BuildCategoryPickerSelectedItem())
         };
-        picker.Bind(FlyoutPicker.ItemsSourceProperty, new Binding("CategoryOptions"));
-        picker.Bind(FlyoutPicker.SelectedItemProperty, new Binding("SelectedCategory"));
+        picker.Bind(FlyoutPicker.ItemsSourceProperty, new Binding("CategoryPickerItems"));
+        picker.Bind(FlyoutPicker.SelectedItemProperty, new Binding("SelectedCategoryItem"));
         categoryRow.Children.Add(picker);
 
         var activeSwitch = new ToggleSwitch
@@ -232,11 +233,15 @@ public partial class WorkspaceDetailPanel : UserControl
 
         var actions = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8 };
         actions.Children.Add(CreateActionButton("settings.workspaces.entry.save", "SaveEntryCommand"));
-        actions.Children.Add(CreateActionButton("common.cancel", "CancelEditCommand"));
+        actions.Children.Add(CreateActionButton("common.cancel", "CancelEditEntryCommand"));
         form.Children.Add(actions);
 
         return editor;
     }
+
+    // Category picker rows and the picked value show the item's DisplayName.
+    private static Control BuildCategoryPickerItem() => new TextBlock { [!TextBlock.TextProperty] = new Binding(nameof(CategoryPickerItem.DisplayName)) };
+    private static Control BuildCategoryPickerSelectedItem() => BuildCategoryPickerItem();
 
     private Button CreateActionButton(string contentKey, string commandName)
     {

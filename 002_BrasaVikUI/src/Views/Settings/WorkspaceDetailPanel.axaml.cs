@@ -1,6 +1,7 @@
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.ApplicationLifetimes;
+using Avalonia.Controls.Templates;
 using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.Platform.Storage;
@@ -23,6 +24,8 @@ public partial class WorkspaceDetailPanel : UserControl
     public WorkspaceDetailPanel()
     {
         InitializeComponent();
+        foreach (var list in new[] { ToneStyleEntriesList, DomainEntriesList, CustomEntriesList })
+            list.ItemTemplate = new FuncDataTemplate<WorkspaceEntryItemViewModel>((_, _) => BuildWorkspaceEntry());
 
         var header = this.FindControl<Grid>("DetailPanelHeader");
         if (header is not null)
@@ -496,9 +499,9 @@ public partial class WorkspaceDetailPanel : UserControl
         {
             // The blank entry is added only if the command currently allows the Domain category,
             // so the item can do nothing when clicked.
-            if (vm.AddTextEntryWithCategoryCommand.CanExecute(WorkspaceEntryCategory.Domain))
+            if (vm.AddTextEntryWithCategoryCommand.CanExecute(WorkspaceEntryCategory.DomainContext))
             {
-                vm.AddTextEntryWithCategoryCommand.Execute(WorkspaceEntryCategory.Domain);
+                vm.AddTextEntryWithCategoryCommand.Execute(WorkspaceEntryCategory.DomainContext);
             }
         };
         flyout.Items.Add(blankItem);
