@@ -203,7 +203,7 @@ public sealed partial class SyncAgent : ISyncService
         catch (Exception ex) when (ex is not OperationCanceledException || !ct.IsCancellationRequested)
         {
             _logger.LogWarning("Sync cycle failed: {Error}", ex.Message);
-            cycle ??= new Cycle(new SyncEndpoint(new Uri("http://127.0.0.1/"), "", null));
+            if (cycle is null) return new SyncCompletedEventArgs { CycleKind = kind ?? SyncCycleKind.RegularPull, ErrorMessage = ex.Message };
             cycle.Error = ex.Message;
             return cycle.ToArgs(kind ?? SyncCycleKind.RegularPull);
         }

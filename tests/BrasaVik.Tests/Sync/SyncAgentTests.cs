@@ -100,7 +100,8 @@ public class SyncAgentTests : IAsyncLifetime
 
         await a.SaveWorkspaceAsync(new Workspace { Id = workspace.Id, Name = "older edit on A", CreatedAtUtc = start, UpdatedAtUtc = start.AddMinutes(1) }, create: false);
         await b.SaveWorkspaceAsync(new Workspace { Id = workspace.Id, Name = "newer edit on B", CreatedAtUtc = start, UpdatedAtUtc = start.AddMinutes(2) }, create: false);
-        await b.SyncAsync();
+        await ((ISyncService)b.Agent).SyncAsync(new SyncCycleRequest(SyncTrigger.Regular));
+        Assert.Equal(SyncCycleKind.RegularPull, b.Cycles[^1].CycleKind);
         var aCycle = await a.SyncAsync();
         var bCycle = await b.SyncAsync();
 
