@@ -272,6 +272,16 @@ public partial class WakeWordScheduleViewModel : ObservableObject
         Saved = true;
     }
 
+    /// <summary>Gives a day its own hours, starting from the default ones.</summary>
+    [RelayCommand]
+    private void CustomizeDay(DayScheduleRow? day)
+    {
+        if (day == null) return;
+        day.StartTime = DefaultStartTime;
+        day.EndTime = DefaultEndTime;
+        day.IsCustom = true;
+    }
+
     [RelayCommand]
     private void ResetDay(DayScheduleRow? day)
     {

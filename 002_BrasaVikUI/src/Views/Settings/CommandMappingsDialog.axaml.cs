@@ -1,6 +1,7 @@
 using System.Runtime.InteropServices;
 using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Controls.Templates;
 using Avalonia.Input;
 using Avalonia.Input.Platform;
 using Avalonia.Interactivity;
@@ -59,6 +60,8 @@ public partial class CommandMappingsDialog : Window
     {
         InitializeComponent();
         SetupTitleBar();
+        GroupsList.ItemTemplate = new FuncDataTemplate<CommandMappingGroupViewModel>((_, _) => BuildGroupCard());
+        UngroupedList.ItemTemplate = new FuncDataTemplate<CommandMappingItemViewModel>((_, _) => BuildMappingItem());
 
         Opened += (_, _) =>
         {

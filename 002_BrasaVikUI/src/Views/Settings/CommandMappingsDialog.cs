@@ -24,6 +24,23 @@ public partial class CommandMappingsDialog : Window
     /// <summary>Mapping row template (XamlClosure_23.Build_5), which finds this dialog as its root object.</summary>
     private Control BuildMappingItem() => (Control)XamlClosure_23.Build_5(new DialogRoot(this));
 
+    // Escape leaves the edit form first, and closes the dialog only when no edit is open.
+    private void OnDialogKeyDown(object? sender, KeyEventArgs e)
+    {
+        if (e.Key != Key.Escape) return;
+        if (DataContext is CommandMappingsViewModel { IsEditing: true } vm) vm.CancelEditCommand.Execute(null);
+        else Close();
+        e.Handled = true;
+    }
+
+    // Escape in the search box clears the search instead of closing the dialog.
+    private void OnSearchBoxKeyDown(object? sender, KeyEventArgs e)
+    {
+        if (e.Key != Key.Escape || DataContext is not CommandMappingsViewModel { HasSearchQuery: true } vm) return;
+        vm.SearchQuery = "";
+        e.Handled = true;
+    }
+
     private static Task<string?> ShowTextPromptAsync(Window owner, string title, string placeholder) =>
         PromptForTextAsync(placeholder, title, owner);
 

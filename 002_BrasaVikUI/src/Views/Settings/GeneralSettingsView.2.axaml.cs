@@ -16,22 +16,22 @@ public partial class GeneralSettingsView : UserControl
     /// <summary>
     /// Empty bindings show the item itself, for lists of plain values.
     /// </summary>
-    internal static readonly IDataTemplate ValueItemTemplate =
+    public static readonly IDataTemplate ValueItemTemplate =
         new FuncDataTemplate<object>((_, _) => CreateBoundTextBlock(new Binding()));
 
-    internal static readonly IDataTemplate AlternateValueItemTemplate =
+    public static readonly IDataTemplate AlternateValueItemTemplate =
         new FuncDataTemplate<object>((_, _) => CreateBoundTextBlock(new Binding()));
 
-    internal static readonly IDataTemplate DisplayNameItemTemplate =
+    public static readonly IDataTemplate DisplayNameItemTemplate =
         new FuncDataTemplate<object>((_, _) => CreateBoundTextBlock(new Binding("DisplayName")));
 
-    internal static readonly IDataTemplate AlternateDisplayNameItemTemplate =
+    public static readonly IDataTemplate AlternateDisplayNameItemTemplate =
         new FuncDataTemplate<object>((_, _) => CreateBoundTextBlock(new Binding("DisplayName")));
 
-    internal static readonly IDataTemplate LanguageRowTemplate =
+    public static readonly IDataTemplate LanguageRowTemplate =
         new FuncDataTemplate<object>((_, _) => CreateLanguageRow());
 
-    internal static readonly IDataTemplate ReflectedDisplayNameItemTemplate =
+    public static readonly IDataTemplate ReflectedDisplayNameItemTemplate =
         new FuncDataTemplate<object>((_, _) => CreateBoundTextBlock(new Binding("DisplayName")));
 
     public GeneralSettingsView()
