@@ -468,9 +468,16 @@ public partial class PipelineOrchestrator
     /// <summary>
     /// Injects into the app captured at start. When injection reports no target the result goes
     /// to the overlay's copy mode instead; an abort (Esc during typing) stops without copy mode.
+    /// A diagnostic self-test that suppresses injection gets nothing typed.
     /// </summary>
     private async Task DeliverAsync(string text, AppSettings settings, AppContext? appContext)
     {
+        if (_diag?.SuppressInjection == true)
+        {
+            _logger.LogInformation("Diagnostic self-test: injection suppressed");
+            await _overlayService.HideAsync();
+            return;
+        }
         string memoryKey = GetMemoryKey(appContext);
         char? charBefore = appContext?.CharBeforeCursor;
         if (charBefore == null && _lastInjectedChar.TryGetValue(memoryKey, out var last)

@@ -6,5 +6,7 @@ namespace BrasaVik.Abstractions.Diagnostics;
 public interface IDiagnosticTimeline
 {
     bool IsArmed { get; }
+    /// <summary>True while a self-test wants its transcription kept out of the focused app.</summary>
+    bool SuppressInjection { get; }
     void Mark(string name, string? detail = null);
 }

@@ -2,7 +2,9 @@ using System.Net;
 using System.Text;
 using BrasaVik.Abstractions.Settings;
 using BrasaVik.Core.Services;
+using BrasaVik.Core.Settings;
 using BrasaVik.Tests.Asr;
+using BrasaVik.Tests.Pipeline;
 using Microsoft.Extensions.Logging.Abstractions;
 
 namespace BrasaVik.Tests.Account;
@@ -46,5 +48,29 @@ public sealed class PlatformModelCatalogTests
         fail = true;
         Assert.Equal(2, (await catalog.FetchModelsAsync(forceRefresh: true)).Count);
         Assert.Equal(8000, catalog.GetCachedModels()[1].MaxContextTokens);
+    }
+
+    [Fact]
+    public async Task Catalog_sync_writes_built_in_models_with_their_tier_and_type_and_drops_stale_ones()
+    {
+        var db = Path.Combine(Path.GetTempPath(), $"bv-models-{Guid.NewGuid():N}.db");
+        try
+        {
+            var service = new AiProviderService(new SqliteAiProviderRepository($"Data Source={db};Pooling=False"), new FakeSettings(new AppSettings()),
+                new ApiKeyEncryptionService(Fake<ISecureCredentialStore>.New().Obj, NullLogger<ApiKeyEncryptionService>.Instance), NullLogger<AiProviderService>.Instance);
+            var builtIn = new AiProvider { Name = "BrasaVik", ApiBaseUrl = "http://127.0.0.1:9/v1", IsBuiltIn = true };
+            await service.CreateProviderAsync(builtIn);
+            await service.CreateModelAsync(new AiModel { ProviderId = builtIn.Id, ModelId = "retired", DisplayName = "Old" });
+            var catalog = new PlatformModelCatalogService(new RouteHandler(_ => (HttpStatusCode.OK, Models)),
+                new FakeSettings(new AppSettings()), NullLogger<PlatformModelCatalogService>.Instance);
+
+            await service.SyncBuiltInModelsFromCatalogAsync((await catalog.FetchModelsAsync())
+                .Select(m => (m.Id, m.DisplayName, m.Provider, m.Tier, m.Type, m.MaxAudioSeconds, m.MaxContextTokens)).ToList());
+
+            var models = (await service.GetModelsAsync(builtIn.Id)).OrderBy(m => m.ModelId)
+                .Select(m => (m.ModelId, m.Tier, m.Capabilities, m.MaxAudioSeconds)).ToList();
+            Assert.Equal([("asr-pro", "pro", ModelCapability.SpeechRecognition, (int?)600), ("txt-free", "free", ModelCapability.TextProcessing, null)], models);
+        }
+        finally { File.Delete(db); }
     }
 }

@@ -9,6 +9,7 @@ using BrasaVik.Abstractions.Services;
 using BrasaVik.Abstractions.Settings;
 using BrasaVik.Abstractions.SystemIntegration;
 using BrasaVik.Core.Asr;
+using BrasaVik.Core.Diagnostics;
 using BrasaVik.Core.History;
 using BrasaVik.Core.Pipeline;
 using Microsoft.Extensions.Logging.Abstractions;
@@ -67,6 +68,7 @@ public sealed class PipelineStopTests : IDisposable
     private readonly PipelineOrchestrator _pipeline;
     private readonly List<string> _blocked = new();
     private readonly List<TransactionRecord> _completed = new();
+    private readonly DictationDiagnosticSession _diag;
 
     public PipelineStopTests()
     {
@@ -81,11 +83,13 @@ public sealed class PipelineStopTests : IDisposable
         _inject.Fake.On["InjectTextAsync"] = _ => Task.FromResult(true);
         var (resolver, paths) = Fake<IStoragePathResolver>.New();
         paths.On["ResolveRecordingPath"] = a => Path.Combine(_recordings, (string)a[0]!);
+        paths.On["get_AppDataDirectory"] = _ => _recordings;
+        _diag = new DictationDiagnosticSession(resolver, NullLogger<DictationDiagnosticSession>.Instance);
         var saver = new BrasaVik.Core.Audio.AudioRecordingSaver(resolver, NullLogger<BrasaVik.Core.Audio.AudioRecordingSaver>.Instance);
         _history = new TransactionHistoryService(NullLogger<TransactionHistoryService>.Instance, null, null, new SqliteHistoryRepository(_db));
         _pipeline = new PipelineOrchestrator(_capture.Obj, _factory.Obj, _llm.Obj, _inject.Obj, _overlay.Obj, _settingsService.Obj,
             NullLogger<PipelineOrchestrator>.Instance, NullLoggerFactory.Instance, new PipelineDebugCapture(NullLogger<PipelineDebugCapture>.Instance),
-            recordingSaver: saver, trialUsageService: _trial.Obj, historyService: _history);
+            recordingSaver: saver, trialUsageService: _trial.Obj, historyService: _history, diagTimeline: _diag);
         _history.SubscribeTo(_pipeline);
         _pipeline.TierGateBlocked += (_, reason) => _blocked.Add(reason);
         _pipeline.TransactionCompleted += (_, e) => _completed.Add(e.Record);
@@ -140,6 +144,21 @@ public sealed class PipelineStopTests : IDisposable
         Assert.Equal("hello world", record.RawTranscription);
         Assert.Equal(1, record.Metadata.LlmCallCount);
         Assert.Equal(PipelineState.Idle, _pipeline.CurrentState);
+    }
+
+    [Fact]
+    public async Task Self_test_suppressing_injection_types_nothing_but_captures_the_transcription()
+    {
+        Assert.True(_diag.TryArm("test", _pipeline, null));
+        _diag.SetSuppressInjection(true);
+        _diag.BeginExpectTranscription();
+
+        Assert.Equal("Hello, world.", await RunAsync());
+
+        Assert.Equal(0, _inject.Fake.Count("InjectTextAsync"));
+        Assert.Equal(0, _overlay.Fake.Count("ShowCopyableResultAsync"));
+        Assert.Equal("hello world", _diag.EndExpectTranscription());
+        _diag.Disarm("completed");
     }
 
     [Fact]
