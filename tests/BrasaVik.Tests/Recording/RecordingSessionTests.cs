@@ -156,6 +156,10 @@ public sealed class RecordingSessionTests : IDisposable
         // The kept audio is the mixed 16 kHz WAV, which the decoder reads back at the recorded length.
         var audio = await _decoder.DecodeToPcm16kMonoAsync(_paths.ResolveRecordingPath(detail.Session.AudioFilePath!));
         Assert.InRange(audio.Length / 32000.0, detail.Session.DurationSec - 0.2, detail.Session.DurationSec + 0.2);
+        // History's re-transcription reads that WAV back through the long-form engine.
+        await new RecordingReprocessor(_engines, _decoder, _history, _paths, NullLogger<RecordingReprocessor>.Instance)
+            .ReprocessAsync(id, TranscriptionMode.Local);
+        Assert.NotEmpty((await _history.GetDetailAsync(id))!.Segments);
     }
 
     [Fact]
