@@ -57,7 +57,7 @@ namespace BrasaVik.UI.Views.Settings
                     VerticalAlignment = VerticalAlignment.Center,
                     TextTrimming = TextTrimming.CharacterEllipsis
                 };
-                title.Bind(TextBlock.TextProperty, new Binding("Name"));
+                title.Bind(TextBlock.TextProperty, new Binding("Title"));
                 BindResource(title, TextBlock.ForegroundProperty, "Ink");
                 titleRow.Children.Add(title);
 
@@ -88,7 +88,7 @@ namespace BrasaVik.UI.Views.Settings
                     VerticalAlignment = VerticalAlignment.Center,
                     TextTrimming = TextTrimming.CharacterEllipsis
                 };
-                processText.Bind(TextBlock.TextProperty, new Binding("ProcessName"));
+                processText.Bind(TextBlock.TextProperty, new Binding("AppIdentifier"));
                 BindResource(processText, TextBlock.FontFamilyProperty, "MonoFont");
                 BindResource(processText, TextBlock.ForegroundProperty, "InkMute");
                 detailRow.Children.Add(processText);
@@ -111,7 +111,7 @@ namespace BrasaVik.UI.Views.Settings
                     VerticalAlignment = VerticalAlignment.Center,
                     TextTrimming = TextTrimming.CharacterEllipsis
                 };
-                windowTitleText.Bind(TextBlock.TextProperty, new Binding("WindowTitle"));
+                windowTitleText.Bind(TextBlock.TextProperty, new Binding("WindowTitleContains"));
                 windowTitleText.Bind(Visual.IsVisibleProperty, new Binding("HasWindowTitle"));
                 BindResource(windowTitleText, TextBlock.FontFamilyProperty, "MonoFont");
                 BindResource(windowTitleText, TextBlock.ForegroundProperty, "Blue");
@@ -150,20 +150,20 @@ namespace BrasaVik.UI.Views.Settings
                 // rule. A flip reaches the rule only through ToggleEnabledCommand, with the rule
                 // as parameter.
                 enabledSwitch.Bind(ToggleButton.IsCheckedProperty, new Binding("IsEnabled") { Mode = BindingMode.OneWay });
-                enabledSwitch.Bind(Button.CommandProperty, WindowCommand("ToggleEnabledCommand"));
+                enabledSwitch.Bind(Button.CommandProperty, WindowCommand("ToggleRuleEnabledCommand"));
                 // An empty Binding passes the row's own DataContext, so the window-level command
                 // learns which rule was toggled.
                 enabledSwitch.Bind(Button.CommandParameterProperty, new Binding());
                 SetOrBind(enabledSwitch, ToolTip.TipProperty, Translate("settings.injectionRules.enabledTooltip", serviceProvider));
                 grid.Children.Add(enabledSwitch);
 
-                grid.Children.Add(CreateIconButton(3, "settings.injectionRules.moveUpTooltip", "MoveUpCommand", "IconChevU", "icon", new Thickness(2, 0, 2, 0), serviceProvider));
-                grid.Children.Add(CreateIconButton(4, "settings.injectionRules.moveDownTooltip", "MoveDownCommand", "IconChevD", "icon", new Thickness(2, 0, 2, 0), serviceProvider));
-                grid.Children.Add(CreateIconButton(5, "settings.injectionRules.editTooltip", "EditCommand", "IconEdit", "icon", new Thickness(2, 0, 2, 0), serviceProvider));
-                grid.Children.Add(CreateIconButton(6, "settings.injectionRules.duplicateTooltip", "DuplicateCommand", "IconCopy", "icon", new Thickness(2, 0, 2, 0), serviceProvider));
+                grid.Children.Add(CreateIconButton(3, "settings.injectionRules.moveUpTooltip", "MoveRuleUpCommand", "IconChevU", "icon", new Thickness(2, 0, 2, 0), serviceProvider));
+                grid.Children.Add(CreateIconButton(4, "settings.injectionRules.moveDownTooltip", "MoveRuleDownCommand", "IconChevD", "icon", new Thickness(2, 0, 2, 0), serviceProvider));
+                grid.Children.Add(CreateIconButton(5, "settings.injectionRules.editTooltip", "StartEditRuleCommand", "IconEdit", "icon", new Thickness(2, 0, 2, 0), serviceProvider));
+                grid.Children.Add(CreateIconButton(6, "settings.injectionRules.duplicateTooltip", "DuplicateRuleCommand", "IconCopy", "icon", new Thickness(2, 0, 2, 0), serviceProvider));
                 // Passing null leaves the delete button's margin to whatever the "row-icon" style
                 // gives it, unlike the other buttons, which get explicit 2-unit side gaps.
-                grid.Children.Add(CreateIconButton(7, "settings.injectionRules.deleteTooltip", "DeleteCommand", "IconTrash", "icon-danger", null, serviceProvider));
+                grid.Children.Add(CreateIconButton(7, "settings.injectionRules.deleteTooltip", "DeleteRuleCommand", "IconTrash", "icon-danger", null, serviceProvider));
 
                 return card;
             }

@@ -138,7 +138,7 @@ namespace BrasaVik.UI.Views.Settings
             addButton.Classes.Add("btn-sm");
             // The "!" negates the bound value. Adding is enabled only while IsProRequired is
             // false, the reverse of the banner's visibility below.
-            addButton.Bind(InputElement.IsEnabledProperty, new Binding("!IsProRequired"));
+            addButton.Bind(InputElement.IsEnabledProperty, new Binding("!IsLocked"));
             // The tooltip is set whether or not the button is disabled, so it is always present
             // alongside the disabled state.
             SetTranslated(addButton, ToolTip.TipProperty, "settings.byok.addProviderProTooltip");
@@ -157,7 +157,7 @@ namespace BrasaVik.UI.Views.Settings
                 Padding = new Thickness(13, 10, 13, 10),
                 Child = bannerText,
             };
-            proBanner.Bind(Visual.IsVisibleProperty, new Binding("IsProRequired"));
+            proBanner.Bind(Visual.IsVisibleProperty, new Binding("IsLocked"));
             proBanner.Bind(Border.BackgroundProperty, Dynamic("AmberSoftBrush"));
             proBanner.Bind(Border.BorderBrushProperty, Dynamic("Amber"));
             proBanner.Bind(Border.CornerRadiusProperty, Dynamic("RField"));
@@ -166,7 +166,7 @@ namespace BrasaVik.UI.Views.Settings
             {
                 ItemTemplate = new FuncDataTemplate<CustomProviderItemViewModel>((_, _) => (Control)XamlClosure_22.Build_2(serviceProvider)),
             };
-            providerList.Bind(ItemsControl.ItemsSourceProperty, new Binding("CustomProviders"));
+            providerList.Bind(ItemsControl.ItemsSourceProperty, new Binding("Providers"));
 
             var content = new StackPanel { Spacing = 12, Margin = new Thickness(22, 20, 22, 18) };
             content.Children.Add(header);

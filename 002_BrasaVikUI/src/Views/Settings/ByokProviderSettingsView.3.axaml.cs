@@ -170,7 +170,7 @@ namespace BrasaVik.UI.Views.Settings
                 testButton.Bind(InputElement.IsEnabledProperty, new Binding("!IsTesting"));
                 buttons.Children.Add(testButton);
                 buttons.Children.Add(CreateTextButton("common.save", "btn-primary", "SaveCommand", services));
-                buttons.Children.Add(CreateTextButton("common.cancel", "btn-ghost", "CancelEditCommand", services));
+                buttons.Children.Add(CreateTextButton("common.cancel", "btn-ghost", "CancelCommand", services));
                 form.Children.Add(buttons);
 
                 var testResult = new TextBlock();
@@ -179,7 +179,7 @@ namespace BrasaVik.UI.Views.Settings
                 // "success" class so styles can tell a pass from a failure.
                 testResult.Bind(Visual.IsVisibleProperty, new Binding("TestResult") { Converter = StringConverters.IsNotNullOrEmpty });
                 testResult.Classes.Add("test-result");
-                testResult.BindClass("success", new Binding("TestSucceeded"), null);
+                testResult.BindClass("success", new Binding("TestSuccess"), null);
                 form.Children.Add(testResult);
 
                 card.Child = form;
@@ -217,7 +217,7 @@ namespace BrasaVik.UI.Views.Settings
                     Margin = new Thickness(0, 6, 0, 0)
                 };
 
-                var modelName = CreateFieldTextBox("NewModelName", "settings.provider.modelPlaceholder", services);
+                var modelName = CreateFieldTextBox("NewModelId", "settings.provider.modelPlaceholder", services);
                 Grid.SetColumn(modelName, 0);
                 newModel.Children.Add(modelName);
 
@@ -247,7 +247,7 @@ namespace BrasaVik.UI.Views.Settings
                     Margin = new Thickness(4, 0, 4, 0)
                 };
                 Grid.SetColumn(tokenLimit, 2);
-                tokenLimit.Bind(NumericUpDown.ValueProperty, new Binding("NewModelTokenLimit"));
+                tokenLimit.Bind(NumericUpDown.ValueProperty, new Binding("NewModelMaxContextTokens"));
                 newModel.Children.Add(tokenLimit);
 
                 var modelTemperature = CreateFieldTextBox("NewModelTemperatureText", "settings.provider.temperaturePlaceholder", services);

@@ -76,7 +76,7 @@ namespace BrasaVik.UI.Views.Settings
                 var contextWindowInput = new NumericUpDown();
                 grid.Children.Add(contextWindowInput);
                 Grid.SetColumn(contextWindowInput, 2);
-                contextWindowInput.Bind(NumericUpDown.ValueProperty, new Binding("ContextWindow"));
+                contextWindowInput.Bind(NumericUpDown.ValueProperty, new Binding("MaxContextTokens"));
                 // Range is 50,000 to 1,000,000 in steps of 5,000; "N0" shows whole numbers with
                 // group separators, e.g. 128000 appears as "128,000" in an English culture.
                 contextWindowInput.Minimum = 50000m;
@@ -95,7 +95,7 @@ namespace BrasaVik.UI.Views.Settings
                 Grid.SetColumn(temperatureBox, 3);
                 // Temperature is edited as free text rather than a numeric spinner, so any parsing
                 // or range checking depends on the bound property.
-                temperatureBox.Bind(TextBox.TextProperty, new Binding("Temperature"));
+                temperatureBox.Bind(TextBox.TextProperty, new Binding("TemperatureText"));
                 temperatureBox.Classes.Add("field");
                 var translateExtension = new TranslateExtension();
                 translateExtension.Key = "settings.provider.temperaturePlaceholder";

@@ -194,7 +194,7 @@ public partial class HistoryDetailDrawer : Avalonia.Controls.UserControl
         var closeButton = new Button
         {
             Classes = { "drawer-close" },
-            [!Button.CommandProperty] = new Binding("CloseDetailCommand"),
+            [!Button.CommandProperty] = new Binding("CloseDrawerCommand"),
             Content = new Viewbox
             {
                 Width = 15,
@@ -236,7 +236,7 @@ public partial class HistoryDetailDrawer : Avalonia.Controls.UserControl
         {
             Spacing = 18,
             Margin = new Thickness(20, 16, 20, 16),
-            [!DataContextProperty] = new Binding("SelectedEntry")
+            [!DataContextProperty] = new Binding("SelectedDetailRecord")
         };
 
         details.Children.Add(new StackPanel
@@ -261,13 +261,13 @@ public partial class HistoryDetailDrawer : Avalonia.Controls.UserControl
         details.Children.Add(new StackPanel
         {
             Spacing = 8,
-            [!Visual.IsVisibleProperty] = new Binding("HasRawText"),
+            [!Visual.IsVisibleProperty] = new Binding("ShowRawTranscription"),
             Children =
             {
                 CopyableLabel("history.detail.rawTranscription", "RawText"),
                 TextPanel(new TextBlock
                 {
-                    [!TextBlock.TextProperty] = new Binding("RawText"),
+                    [!TextBlock.TextProperty] = new Binding("RawTranscription"),
                     TextWrapping = TextWrapping.Wrap,
                     LineHeight = 19,
                     FontSize = 12,
@@ -284,7 +284,7 @@ public partial class HistoryDetailDrawer : Avalonia.Controls.UserControl
         speechSection.Children.Add(SectionLabel("history.detail.speechRecognition"));
         speechSection.Children.Add(new TextBlock
         {
-            [!TextBlock.TextProperty] = new Binding("DetailAsrModel"),
+            [!TextBlock.TextProperty] = new Binding("DrawerAsrModelName"),
             FontSize = 12,
             [!TextBlock.ForegroundProperty] = Res("InkMute")
         });
@@ -295,7 +295,7 @@ public partial class HistoryDetailDrawer : Avalonia.Controls.UserControl
         processingSection.Children.Add(SectionLabel("history.detail.textProcessing"));
         processingSection.Children.Add(new TextBlock
         {
-            [!TextBlock.TextProperty] = new Binding("DetailLlmModel"),
+            [!TextBlock.TextProperty] = new Binding("DrawerLlmModelName"),
             FontSize = 12,
             [!TextBlock.ForegroundProperty] = Res("InkMute")
         });
@@ -343,8 +343,8 @@ public partial class HistoryDetailDrawer : Avalonia.Controls.UserControl
 
         var warning = new TextBlock
         {
-            [!TextBlock.TextProperty] = new Binding("WarningText"),
-            [!Visual.IsVisibleProperty] = new Binding("HasWarning"),
+            [!TextBlock.TextProperty] = new Binding("DeadAirWarning"),
+            [!Visual.IsVisibleProperty] = new Binding("HasDeadAir"),
             FontSize = 12,
             TextWrapping = TextWrapping.Wrap,
             [!TextBlock.ForegroundProperty] = Res("StatusWarningBrush")
@@ -400,10 +400,10 @@ public partial class HistoryDetailDrawer : Avalonia.Controls.UserControl
         AsrModelSelector = new ModelSelector
         {
             Name = "AsrModelSelector",
-            [!ModelSelector.ItemsSourceProperty] = new Binding("AsrModelOptions"),
+            [!ModelSelector.ItemsSourceProperty] = new Binding("AvailableAsrModels"),
             [!ModelSelector.IsProTierProperty] = new Binding("IsProTier"),
             [!ModelSelector.IsTrialProProperty] = new Binding("IsTrialPro"),
-            [!InputElement.IsEnabledProperty] = new Binding("SelectedEntry.CanReprocessAudio")
+            [!InputElement.IsEnabledProperty] = new Binding("SelectedDetailRecord.CanReprocessAsr")
         };
         Translate(AsrModelSelector, ModelSelector.WatermarkProperty, "history.detail.reprocessAudioPlaceholder");
         // It is registered in the control's name scope so that lookups by name find it. The scope
@@ -413,10 +413,10 @@ public partial class HistoryDetailDrawer : Avalonia.Controls.UserControl
         LlmModelSelector = new ModelSelector
         {
             Name = "LlmModelSelector",
-            [!ModelSelector.ItemsSourceProperty] = new Binding("LlmModelOptions"),
+            [!ModelSelector.ItemsSourceProperty] = new Binding("AvailableTextModels"),
             [!ModelSelector.IsProTierProperty] = new Binding("IsProTier"),
             [!ModelSelector.IsTrialProProperty] = new Binding("IsTrialPro"),
-            [!InputElement.IsEnabledProperty] = new Binding("SelectedEntry.CanReprocessText")
+            [!InputElement.IsEnabledProperty] = new Binding("SelectedDetailRecord.CanReprocess")
         };
         Translate(LlmModelSelector, ModelSelector.WatermarkProperty, "history.detail.reprocessTextPlaceholder");
         nameScope.Register("LlmModelSelector", LlmModelSelector);
@@ -433,7 +433,7 @@ public partial class HistoryDetailDrawer : Avalonia.Controls.UserControl
         {
             FontSize = 10,
             [!TextBlock.ForegroundProperty] = Res("InkMute"),
-            [!Visual.IsVisibleProperty] = new Binding("SelectedEntry.IsReprocessing")
+            [!Visual.IsVisibleProperty] = new Binding("SelectedDetailRecord.IsReprocessing")
         };
         Translate(indicator, TextBlock.TextProperty, "history.detail.reprocessingIndicator");
         section.Children.Add(indicator);
@@ -457,8 +457,8 @@ public partial class HistoryDetailDrawer : Avalonia.Controls.UserControl
         var playButton = new Button
         {
             Classes = { "drawer-action" },
-            [!Visual.IsVisibleProperty] = new Binding("SelectedEntry.HasAudio"),
-            [!Button.CommandProperty] = new Binding("SelectedEntry.PlayAudioCommand"),
+            [!Visual.IsVisibleProperty] = new Binding("SelectedDetailRecord.HasAudio"),
+            [!Button.CommandProperty] = new Binding("SelectedDetailRecord.TogglePlaybackCommand"),
             Content = new Panel
             {
                 Width = 15,
@@ -471,7 +471,7 @@ public partial class HistoryDetailDrawer : Avalonia.Controls.UserControl
                         // square below takes its place.
                         Width = 15,
                         Height = 15,
-                        [!Visual.IsVisibleProperty] = new Binding("SelectedEntry.IsPlaying") { Converter = BoolConverters.Not },
+                        [!Visual.IsVisibleProperty] = new Binding("SelectedDetailRecord.IsPlaying") { Converter = BoolConverters.Not },
                         Child = new Canvas
                         {
                             Width = 24,
@@ -490,7 +490,7 @@ public partial class HistoryDetailDrawer : Avalonia.Controls.UserControl
                     },
                     new Border
                     {
-                        [!Visual.IsVisibleProperty] = new Binding("SelectedEntry.IsPlaying"),
+                        [!Visual.IsVisibleProperty] = new Binding("SelectedDetailRecord.IsPlaying"),
                         Width = 12,
                         Height = 12,
                         CornerRadius = new CornerRadius(2),

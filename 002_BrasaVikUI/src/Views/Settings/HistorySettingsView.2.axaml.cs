@@ -64,7 +64,7 @@ public partial class HistorySettingsView : UserControl
         title.Inlines.Add(" ");
         // Smaller mono text in the faint ink keeps the count visually secondary to the title.
         var countRun = new Run { FontSize = 13 };
-        countRun.Bind(Run.TextProperty, new Binding("CountLabel"));
+        countRun.Bind(Run.TextProperty, new Binding("TotalCountDisplay"));
         BindResource(countRun, TextElement.FontFamilyProperty, "MonoFont");
         BindResource(countRun, TextElement.ForegroundProperty, "InkFaint");
         title.Inlines.Add(countRun);
@@ -184,7 +184,7 @@ public partial class HistorySettingsView : UserControl
 
         // History entries
         var items = new ItemsControl();
-        items.Bind(ItemsControl.ItemsSourceProperty, new Binding("Items"));
+        items.Bind(ItemsControl.ItemsSourceProperty, new Binding("MergedItems"));
         items.Bind(Visual.IsVisibleProperty, new Binding("!IsEmpty"));
         // Items of two view model types share one list; each type picks its own card template. The
         // first matching template wins, so a type deriving from both would use the transaction
@@ -209,22 +209,22 @@ public partial class HistorySettingsView : UserControl
 
         var previousButton = new Button();
         previousButton.Classes.Add("btn-icon");
-        previousButton.Bind(Button.CommandProperty, new Binding("PreviousPageCommand"));
-        previousButton.Bind(InputElement.IsEnabledProperty, new Binding("CanGoPrevious"));
+        previousButton.Bind(Button.CommandProperty, new Binding("GoToPreviousPageCommand"));
+        previousButton.Bind(InputElement.IsEnabledProperty, new Binding("HasPreviousPage"));
         SetTranslation(previousButton, ToolTip.TipProperty, "settings.historyView.previousPage.tooltip", serviceProvider);
         previousButton.Content = CreateIcon("IconChevL", 16);
         pager.Children.Add(previousButton);
 
         var pageLabel = new TextBlock { VerticalAlignment = VerticalAlignment.Center, FontSize = 12 };
-        pageLabel.Bind(TextBlock.TextProperty, new Binding("PageLabel"));
+        pageLabel.Bind(TextBlock.TextProperty, new Binding("PageDisplay"));
         pageLabel.Classes.Add("mono");
         BindResource(pageLabel, TextBlock.ForegroundProperty, "InkMute");
         pager.Children.Add(pageLabel);
 
         var nextButton = new Button();
         nextButton.Classes.Add("btn-icon");
-        nextButton.Bind(Button.CommandProperty, new Binding("NextPageCommand"));
-        nextButton.Bind(InputElement.IsEnabledProperty, new Binding("CanGoNext"));
+        nextButton.Bind(Button.CommandProperty, new Binding("GoToNextPageCommand"));
+        nextButton.Bind(InputElement.IsEnabledProperty, new Binding("HasNextPage"));
         SetTranslation(nextButton, ToolTip.TipProperty, "settings.historyView.nextPage.tooltip", serviceProvider);
         nextButton.Content = CreateIcon("IconChevR", 16);
         pager.Children.Add(nextButton);
@@ -265,7 +265,7 @@ public partial class HistorySettingsView : UserControl
         BindResource(viewerPanel, Border.BorderBrushProperty, "Line");
         // The viewer shows only while a transcript is selected; a null SelectedTranscript hides
         // it.
-        viewerPanel.Bind(Visual.IsVisibleProperty, new Binding("SelectedTranscript") { Converter = ObjectConverters.IsNotNull });
+        viewerPanel.Bind(Visual.IsVisibleProperty, new Binding("SelectedViewer") { Converter = ObjectConverters.IsNotNull });
         root.Children.Add(viewerPanel);
 
         var viewerDock = new DockPanel { Margin = new Thickness(12) };
@@ -277,13 +277,13 @@ public partial class HistorySettingsView : UserControl
         closeButton.Classes.Add("btn-ghost");
         closeButton.Classes.Add("btn-sm");
         SetTranslation(closeButton, ContentControl.ContentProperty, "common.close", serviceProvider);
-        closeButton.Bind(Button.CommandProperty, new Binding("CloseTranscriptCommand"));
+        closeButton.Bind(Button.CommandProperty, new Binding("CloseViewerCommand"));
         viewerDock.Children.Add(closeButton);
 
         var transcriptViewer = new TranscriptViewerView();
         // The viewer gets the selected transcript as its DataContext, so closing it is done by
         // clearing that property.
-        transcriptViewer.Bind(StyledElement.DataContextProperty, new Binding("SelectedTranscript"));
+        transcriptViewer.Bind(StyledElement.DataContextProperty, new Binding("SelectedViewer"));
         viewerDock.Children.Add(transcriptViewer);
 
         // The scope must be attached before Complete; elements registered after Complete would

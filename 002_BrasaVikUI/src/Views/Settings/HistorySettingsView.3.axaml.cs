@@ -57,7 +57,7 @@ public partial class HistorySettingsView : UserControl
 
         var copyAllItem = new MenuItem();
         BindTranslation(copyAllItem, MenuItem.HeaderProperty, "settings.history.copyAllRecordInfo", serviceProvider);
-        copyAllItem.Bind(MenuItem.CommandProperty, new Binding("CopyAllRecordInfoCommand"));
+        copyAllItem.Bind(MenuItem.CommandProperty, new Binding("CopyAllMetadataCommand"));
         contextMenu.Items.Add(copyAllItem);
 
         var grid = new Grid
@@ -80,13 +80,13 @@ public partial class HistorySettingsView : UserControl
             Orientation = Orientation.Horizontal,
             Spacing = 6
         };
-        statusRow.Bind(Visual.IsVisibleProperty, new Binding("ShowStatusRow"));
+        statusRow.Bind(Visual.IsVisibleProperty, new Binding("ShowStatusBadge"));
         content.Children.Add(statusRow);
 
         var statusChip = new Border();
         statusChip.Classes.Add("chip");
         var statusText = new TextBlock();
-        statusText.Bind(TextBlock.TextProperty, new Binding("StatusText"));
+        statusText.Bind(TextBlock.TextProperty, new Binding("StatusBadgeText"));
         statusChip.Child = statusText;
         statusRow.Children.Add(statusChip);
 
@@ -122,8 +122,8 @@ public partial class HistorySettingsView : UserControl
         retryButton.Classes.Add("btn-ghost");
         retryButton.Classes.Add("btn-sm");
         BindTranslation(retryButton, ContentControl.ContentProperty, "settings.historyView.retryTranscription", serviceProvider);
-        retryButton.Bind(Visual.IsVisibleProperty, new Binding("CanRetry"));
-        retryButton.Bind(Button.CommandProperty, CreateViewModelBinding("RetryTranscriptionCommand"));
+        retryButton.Bind(Visual.IsVisibleProperty, new Binding("IsFailedUpload"));
+        retryButton.Bind(Button.CommandProperty, CreateViewModelBinding("RetryUploadCommand"));
         // An empty binding passes the card's own DataContext, the record item, so the shared
         // view-model command knows which record to retry.
         retryButton.Bind(Button.CommandParameterProperty, new Binding());
@@ -134,8 +134,8 @@ public partial class HistorySettingsView : UserControl
             FontSize = 11,
             TextWrapping = TextWrapping.Wrap
         };
-        warningText.Bind(TextBlock.TextProperty, new Binding("ErrorMessage"));
-        warningText.Bind(Visual.IsVisibleProperty, new Binding("HasError"));
+        warningText.Bind(TextBlock.TextProperty, new Binding("LastErrorMessage"));
+        warningText.Bind(Visual.IsVisibleProperty, new Binding("IsFailedUpload"));
         warningText.Bind(TextBlock.ForegroundProperty, warningText.GetResourceObservable("StatusWarningBrush"));
         content.Children.Add(warningText);
 
@@ -180,7 +180,7 @@ public partial class HistorySettingsView : UserControl
             FontSize = 11,
             VerticalAlignment = VerticalAlignment.Center
         };
-        timestampText.Bind(TextBlock.TextProperty, new Binding("TimestampText"));
+        timestampText.Bind(TextBlock.TextProperty, new Binding("TimestampDisplay"));
         timestampText.Classes.Add("mono");
         timestampText.Bind(TextBlock.ForegroundProperty, timestampText.GetResourceObservable("InkFaint"));
         footer.Children.Add(timestampText);
@@ -205,7 +205,7 @@ public partial class HistorySettingsView : UserControl
         Grid.SetColumn(detailButton, 1);
         detailButton.Classes.Add("info-icon");
         BindTranslation(detailButton, ToolTip.TipProperty, "settings.historyView.viewDetailTooltip", serviceProvider);
-        detailButton.Bind(Button.CommandProperty, CreateViewModelBinding("ViewDetailCommand"));
+        detailButton.Bind(Button.CommandProperty, CreateViewModelBinding("OpenDrawerCommand"));
         // Passes the record item to the page-level ViewDetailCommand, as the retry button does.
         detailButton.Bind(Button.CommandParameterProperty, new Binding());
         grid.Children.Add(detailButton);

@@ -23,7 +23,7 @@ public partial class HistorySettingsView : UserControl
         // The command lives on the list's view model rather than on the entry, so it is found
         // through the nearest ItemsControl ancestor's DataContext; used outside an ItemsControl,
         // the binding finds no command.
-        cardButton.Bind(Button.CommandProperty, new Binding("DataContext.ReplayCommand")
+        cardButton.Bind(Button.CommandProperty, new Binding("DataContext.OpenRowCommand")
         {
             RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor)
             {
@@ -127,7 +127,7 @@ public partial class HistorySettingsView : UserControl
             TextWrapping = TextWrapping.Wrap,
             VerticalAlignment = VerticalAlignment.Center
         };
-        projectName.Bind(TextBlock.TextProperty, new Binding("ProjectName"));
+        projectName.Bind(TextBlock.TextProperty, new Binding("Title"));
         // A resource observable rather than a one-time lookup, so the colour follows theme
         // changes.
         projectName.Bind(TextBlock.ForegroundProperty, projectName.GetResourceObservable("Ink"));
@@ -139,7 +139,7 @@ public partial class HistorySettingsView : UserControl
         };
         typeChip.Classes.Add("chip");
         var typeText = new TextBlock();
-        typeText.Bind(TextBlock.TextProperty, new Binding("TypeText"));
+        typeText.Bind(TextBlock.TextProperty, new Binding("Badge"));
         typeChip.Child = typeText;
         titleRow.Children.Add(typeChip);
 
@@ -148,7 +148,7 @@ public partial class HistorySettingsView : UserControl
             FontSize = 11.5,
             TextWrapping = TextWrapping.Wrap
         };
-        meta.Bind(TextBlock.TextProperty, new Binding("Meta"));
+        meta.Bind(TextBlock.TextProperty, new Binding("Subtitle"));
         meta.Classes.Add("mono");
         meta.Bind(TextBlock.ForegroundProperty, meta.GetResourceObservable("InkFaint"));
         details.Children.Add(meta);

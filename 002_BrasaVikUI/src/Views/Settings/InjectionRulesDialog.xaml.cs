@@ -258,7 +258,7 @@ namespace BrasaVik.UI.Views.Settings
             var addButton = new Button { HorizontalAlignment = HorizontalAlignment.Left };
             Translate(addButton, ContentControl.ContentProperty, "settings.injectionRules.addRule", services);
             addButton.Classes.AddRange(new[] { "btn", "btn-primary", "btn-sm" });
-            addButton.Bind(Button.CommandProperty, new Binding("AddRuleCommand"));
+            addButton.Bind(Button.CommandProperty, new Binding("StartAddRuleCommand"));
             footer.Children.Add(addButton);
 
             // Both close buttons, the one in the title bar and the one in the footer, share the
@@ -359,7 +359,7 @@ namespace BrasaVik.UI.Views.Settings
             };
             // The notice is shown by the IsInfoNoticeVisible flag, not by whether InfoNoticeText
             // has content.
-            notice.Bind(IsVisibleProperty, new Binding("IsInfoNoticeVisible"));
+            notice.Bind(IsVisibleProperty, new Binding("IsBypassedByGlobalMode"));
             BindResource(notice, Border.BackgroundProperty, "BgSunk");
             BindResource(notice, Border.BorderBrushProperty, "Amber");
             BindResource(notice, Border.CornerRadiusProperty, "RField");
@@ -380,7 +380,7 @@ namespace BrasaVik.UI.Views.Settings
 
             var noticeText = new TextBlock { FontSize = 12, TextWrapping = TextWrapping.Wrap };
             Grid.SetColumn(noticeText, 1);
-            noticeText.Bind(TextBlock.TextProperty, new Binding("InfoNoticeText"));
+            noticeText.Bind(TextBlock.TextProperty, new Binding("BypassMessage"));
             BindResource(noticeText, TextBlock.ForegroundProperty, "Amber");
             noticeGrid.Children.Add(noticeText);
             header.Children.Add(notice);
@@ -393,7 +393,7 @@ namespace BrasaVik.UI.Views.Settings
             };
             // The error box shows only when ErrorMessage is neither null nor empty. Clearing the
             // message hides the whole box.
-            error.Bind(IsVisibleProperty, new Binding("ErrorMessage") { Converter = StringConverters.IsNotNullOrEmpty });
+            error.Bind(IsVisibleProperty, new Binding("PersistError") { Converter = StringConverters.IsNotNullOrEmpty });
             BindResource(error, Border.BackgroundProperty, "BgSunk");
             BindResource(error, Border.BorderBrushProperty, "Red");
             BindResource(error, Border.CornerRadiusProperty, "RField");
@@ -413,7 +413,7 @@ namespace BrasaVik.UI.Views.Settings
 
             var errorText = new TextBlock { FontSize = 12, TextWrapping = TextWrapping.Wrap };
             Grid.SetColumn(errorText, 1);
-            errorText.Bind(TextBlock.TextProperty, new Binding("ErrorMessage"));
+            errorText.Bind(TextBlock.TextProperty, new Binding("PersistError"));
             BindResource(errorText, TextBlock.ForegroundProperty, "Red");
             errorGrid.Children.Add(errorText);
             header.Children.Add(error);
@@ -451,7 +451,7 @@ namespace BrasaVik.UI.Views.Settings
             Translate(emptyState, TextBlock.TextProperty, "settings.injectionRules.emptyState", services);
             // The empty-state text follows IsEmpty, a separate view-model flag, rather than the
             // item count of Rules.
-            emptyState.Bind(IsVisibleProperty, new Binding("IsEmpty"));
+            emptyState.Bind(IsVisibleProperty, new Binding("HasNoRules"));
             BindResource(emptyState, TextBlock.ForegroundProperty, "InkFaint");
             listPanel.Children.Add(emptyState);
 
@@ -516,7 +516,7 @@ namespace BrasaVik.UI.Views.Settings
             var windowTitleCell = new StackPanel { Spacing = 2, Margin = new Thickness(0, 0, 0, 8) };
             Grid.SetRow(windowTitleCell, 2);
             Grid.SetColumn(windowTitleCell, 1);
-            windowTitleCell.Children.Add(CreateField("EditWindowTitle", "settings.injectionRules.windowTitlePlaceholder", services));
+            windowTitleCell.Children.Add(CreateField("EditWindowTitleContains", "settings.injectionRules.windowTitlePlaceholder", services));
             windowTitleCell.Children.Add(CreateHint("settings.injectionRules.info.titleAvailability", services));
             fields.Children.Add(windowTitleCell);
 
@@ -530,8 +530,8 @@ namespace BrasaVik.UI.Views.Settings
             };
             Grid.SetRow(modeCell, 3);
             Grid.SetColumn(modeCell, 1);
-            modeCell.Children.Add(CreateModeOption("IsEditModeClipboardPaste", "SetModeClipboardPasteCommand", "enum.textInjectionMode.clipboardPaste", services));
-            modeCell.Children.Add(CreateModeOption("IsEditModeSendKeys", "SetModeSendKeysCommand", "enum.textInjectionMode.sendKeys", services));
+            modeCell.Children.Add(CreateModeOption("IsEditModeClipboardPaste", "SetEditModeClipboardPasteCommand", "enum.textInjectionMode.clipboardPaste", services));
+            modeCell.Children.Add(CreateModeOption("IsEditModeSendKeys", "SetEditModeSendKeysCommand", "enum.textInjectionMode.sendKeys", services));
             fields.Children.Add(modeCell);
 
             fields.Children.Add(CreateFieldLabel("settings.injectionRules.enabledLabel", 4, false, services));
@@ -539,7 +539,7 @@ namespace BrasaVik.UI.Views.Settings
             var enabledCheck = new CheckBox();
             Grid.SetRow(enabledCheck, 4);
             Grid.SetColumn(enabledCheck, 1);
-            enabledCheck.Bind(ToggleButton.IsCheckedProperty, new Binding("EditEnabled"));
+            enabledCheck.Bind(ToggleButton.IsCheckedProperty, new Binding("EditIsEnabled"));
             Translate(enabledCheck, ContentControl.ContentProperty, "settings.injectionRules.enabledCheckbox", services);
             fields.Children.Add(enabledCheck);
 
@@ -550,7 +550,7 @@ namespace BrasaVik.UI.Views.Settings
             var pickerSection = new StackPanel { Spacing = 4 };
             // The running-app picker section shows only when IsAppPickerVisible is true. The
             // separator above stays visible either way.
-            pickerSection.Bind(IsVisibleProperty, new Binding("IsAppPickerVisible"));
+            pickerSection.Bind(IsVisibleProperty, new Binding("HasAppPicker"));
             content.Children.Add(pickerSection);
 
             var pickerTitle = new TextBlock { FontSize = 13, FontWeight = FontWeight.SemiBold };
@@ -563,14 +563,14 @@ namespace BrasaVik.UI.Views.Settings
             var appPicker = new AppPickerControl();
             // The picker gets its own DataContext from the AppPicker property instead of
             // inheriting the dialog's view model.
-            appPicker.Bind(DataContextProperty, new Binding("AppPicker"));
+            appPicker.Bind(DataContextProperty, new Binding("AppPickerVm"));
             pickerSection.Children.Add(appPicker);
 
             var validationText = new TextBlock { FontSize = 11, TextWrapping = TextWrapping.Wrap };
-            validationText.Bind(TextBlock.TextProperty, new Binding("EditValidationError"));
+            validationText.Bind(TextBlock.TextProperty, new Binding("ValidationError"));
             // The validation line is hidden while EditValidationError is null or empty, so it
             // takes no space.
-            validationText.Bind(IsVisibleProperty, new Binding("EditValidationError") { Converter = StringConverters.IsNotNullOrEmpty });
+            validationText.Bind(IsVisibleProperty, new Binding("ValidationError") { Converter = StringConverters.IsNotNullOrEmpty });
             BindResource(validationText, TextBlock.ForegroundProperty, "Red");
             content.Children.Add(validationText);
 
@@ -595,7 +595,7 @@ namespace BrasaVik.UI.Views.Settings
             };
             Translate(saveButton, ContentControl.ContentProperty, "common.save", services);
             saveButton.Classes.AddRange(new[] { "btn", "btn-primary", "btn-sm" });
-            saveButton.Bind(Button.CommandProperty, new Binding("SaveEditCommand"));
+            saveButton.Bind(Button.CommandProperty, new Binding("SaveRuleCommand"));
             actions.Children.Add(saveButton);
 
             return form;

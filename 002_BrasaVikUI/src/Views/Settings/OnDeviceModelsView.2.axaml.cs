@@ -81,14 +81,14 @@ namespace BrasaVik.UI.Views.Settings
 
             var cancelButton = new Button { Classes = { "btn", "btn-ghost", "btn-sm" } };
             Translate(cancelButton, ContentControl.ContentProperty, "common.cancel");
-            cancelButton.Bind(Button.CommandProperty, new Binding("CancelCommand"));
-            cancelButton.Bind(Visual.IsVisibleProperty, new Binding("HasChanges"));
+            cancelButton.Bind(Button.CommandProperty, new Binding("CancelPageCommand"));
+            cancelButton.Bind(Visual.IsVisibleProperty, new Binding("IsDirty"));
             footer.Children.Add(cancelButton);
 
             var saveButton = new Button { Classes = { "btn", "btn-primary", "btn-sm" } };
             Translate(saveButton, ContentControl.ContentProperty, "common.save");
-            saveButton.Bind(Button.CommandProperty, new Binding("SaveCommand"));
-            saveButton.Bind(InputElement.IsEnabledProperty, new Binding("HasChanges"));
+            saveButton.Bind(Button.CommandProperty, new Binding("SavePageCommand"));
+            saveButton.Bind(InputElement.IsEnabledProperty, new Binding("IsDirty"));
             footer.Children.Add(saveButton);
 
             var scrollViewer = new ScrollViewer();
@@ -107,7 +107,7 @@ namespace BrasaVik.UI.Views.Settings
                 BorderThickness = new Thickness(1),
                 Padding = new Thickness(13, 10, 13, 10),
             };
-            proBanner.Bind(Visual.IsVisibleProperty, new Binding("ProRequirementBannerVisible"));
+            proBanner.Bind(Visual.IsVisibleProperty, new Binding("IsLocked"));
             BindResource(proBanner, Border.BackgroundProperty, "AmberSoftBrush");
             BindResource(proBanner, Border.BorderBrushProperty, "Amber");
             BindResource(proBanner, Border.CornerRadiusProperty, "RField");
@@ -156,7 +156,7 @@ namespace BrasaVik.UI.Views.Settings
                 FontSize = 12.5,
                 VerticalAlignment = VerticalAlignment.Center,
             };
-            storageValue.Bind(TextBlock.TextProperty, new Binding("TotalSizeText"));
+            storageValue.Bind(TextBlock.TextProperty, new Binding("TotalStorageDisplay"));
             BindResource(storageValue, TextBlock.ForegroundProperty, "Ink");
             storagePanel.Children.Add(storageValue);
             body.Children.Add(storageBorder);
@@ -172,7 +172,7 @@ namespace BrasaVik.UI.Views.Settings
                 VerticalAlignment = VerticalAlignment.Center,
                 Content = CreateIcon(16, "icon-action", "IconSync"),
             };
-            refreshButton.Bind(Button.CommandProperty, new Binding("RefreshModelsCommand"));
+            refreshButton.Bind(Button.CommandProperty, new Binding("RefreshAllCommand"));
             Translate(refreshButton, ToolTip.TipProperty, "common.refresh");
             sttHeader.Children.Add(refreshButton);
             sttSection.Children.Add(sttHeader);
@@ -183,7 +183,7 @@ namespace BrasaVik.UI.Views.Settings
                 BorderThickness = new Thickness(1),
                 Padding = new Thickness(13, 10, 13, 10),
             };
-            noGpuBorder.Bind(Visual.IsVisibleProperty, new Binding("IsGpuUnavailable"));
+            noGpuBorder.Bind(Visual.IsVisibleProperty, new Binding("IsGpuAccelerationUnavailable"));
             BindResource(noGpuBorder, Border.BackgroundProperty, "AmberSoftBrush");
             BindResource(noGpuBorder, Border.BorderBrushProperty, "Amber");
             BindResource(noGpuBorder, Border.CornerRadiusProperty, "RField");
@@ -232,7 +232,7 @@ namespace BrasaVik.UI.Views.Settings
                 Spacing = 4,
                 Margin = new Thickness(0, 0, 0, 4),
             };
-            gpuSection.Bind(Visual.IsVisibleProperty, new Binding("ShowGpuSettings"));
+            gpuSection.Bind(Visual.IsVisibleProperty, new Binding("IsGpuDictationSupported"));
             sttSection.Children.Add(gpuSection);
 
             var accelerationCard = new Border
@@ -244,8 +244,8 @@ namespace BrasaVik.UI.Views.Settings
             Translate(accelerationRow, SettingsRow.HeaderProperty, "settings.onDeviceModels.gpuAcceleration.header");
             Translate(accelerationRow, SettingsRow.DescriptionProperty, "settings.onDeviceModels.gpuAcceleration.description");
             var accelerationToggle = new ToggleSwitch();
-            accelerationToggle.Bind(ToggleButton.IsCheckedProperty, new Binding("UseGpuAcceleration"));
-            accelerationToggle.Bind(InputElement.IsEnabledProperty, new Binding("IsGpuAvailable"));
+            accelerationToggle.Bind(ToggleButton.IsCheckedProperty, new Binding("UseGpuForDictation"));
+            accelerationToggle.Bind(InputElement.IsEnabledProperty, new Binding("IsGpuToggleEnabled"));
             Translate(accelerationToggle, ToggleSwitch.OnContentProperty, "common.on");
             Translate(accelerationToggle, ToggleSwitch.OffContentProperty, "common.off");
             accelerationRow.Content = accelerationToggle;
@@ -258,7 +258,7 @@ namespace BrasaVik.UI.Views.Settings
                 TextWrapping = TextWrapping.Wrap,
                 Margin = new Thickness(2, 0, 0, 0),
             };
-            gpuUnavailableHint.Bind(Visual.IsVisibleProperty, new Binding("IsGpuUnavailable"));
+            gpuUnavailableHint.Bind(Visual.IsVisibleProperty, new Binding("IsGpuAccelerationUnavailable"));
             Translate(gpuUnavailableHint, TextBlock.TextProperty, "settings.onDeviceModels.gpuUnavailableHint");
             BindResource(gpuUnavailableHint, TextBlock.ForegroundProperty, "InkFaint");
             gpuSection.Children.Add(gpuUnavailableHint);
@@ -269,7 +269,7 @@ namespace BrasaVik.UI.Views.Settings
                 Classes = { "card-v2" },
                 Padding = new Thickness(14, 12, 14, 12),
             };
-            runtimeCard.Bind(Visual.IsVisibleProperty, new Binding("ShowGpuRuntimeDownload"));
+            runtimeCard.Bind(Visual.IsVisibleProperty, new Binding("IsGpuRuntimeDownloadable"));
             var runtimePanel = new StackPanel { Spacing = 10 };
             runtimeCard.Child = runtimePanel;
 
@@ -294,7 +294,7 @@ namespace BrasaVik.UI.Views.Settings
                 FontSize = 11.5,
                 HorizontalAlignment = HorizontalAlignment.Right,
             };
-            runtimeSizeText.Bind(TextBlock.TextProperty, new Binding("GpuRuntimeSizeText"));
+            runtimeSizeText.Bind(TextBlock.TextProperty, new Binding("GpuRuntimeSize"));
             BindResource(runtimeSizeText, TextBlock.ForegroundProperty, "InkFaint");
             runtimeActions.Children.Add(runtimeSizeText);
             runtimePanel.Children.Add(runtimeRow);
@@ -304,7 +304,7 @@ namespace BrasaVik.UI.Views.Settings
                 CornerRadius = new CornerRadius(6),
                 Padding = new Thickness(10, 8, 10, 8),
             };
-            suggestionBorder.Bind(Visual.IsVisibleProperty, new Binding("ShowGpuRuntimeSuggestion"));
+            suggestionBorder.Bind(Visual.IsVisibleProperty, new Binding("IsGpuRuntimeSuggested"));
             BindResource(suggestionBorder, Border.BackgroundProperty, "AccentSoft");
             var suggestionGrid = new Grid { ColumnDefinitions = new ColumnDefinitions("*,Auto") };
             suggestionBorder.Child = suggestionGrid;
@@ -348,7 +348,7 @@ namespace BrasaVik.UI.Views.Settings
                 Maximum = 100,
                 Height = 6,
             };
-            downloadProgress.Bind(RangeBase.ValueProperty, new Binding("GpuRuntimeDownloadProgress"));
+            downloadProgress.Bind(RangeBase.ValueProperty, new Binding("GpuRuntimeProgress"));
             downloadingPanel.Children.Add(downloadProgress);
             gpuSection.Children.Add(downloadingPanel);
 
@@ -369,7 +369,7 @@ namespace BrasaVik.UI.Views.Settings
                 TextWrapping = TextWrapping.Wrap,
                 Margin = new Thickness(2, 0, 0, 0),
             };
-            restartText.Bind(Visual.IsVisibleProperty, new Binding("IsRestartRequired"));
+            restartText.Bind(Visual.IsVisibleProperty, new Binding("IsGpuRestartRequired"));
             Translate(restartText, TextBlock.TextProperty, "settings.onDeviceModels.gpuRuntime.restartRequired");
             BindResource(restartText, TextBlock.ForegroundProperty, "Amber");
             gpuSection.Children.Add(restartText);
@@ -381,7 +381,7 @@ namespace BrasaVik.UI.Views.Settings
                 Margin = new Thickness(2, 0, 0, 0),
             };
             errorText.Bind(Visual.IsVisibleProperty, new Binding("HasGpuRuntimeError"));
-            errorText.Bind(TextBlock.TextProperty, new Binding("GpuRuntimeErrorText"));
+            errorText.Bind(TextBlock.TextProperty, new Binding("GpuRuntimeError"));
             BindResource(errorText, TextBlock.ForegroundProperty, "Amber");
             gpuSection.Children.Add(errorText);
 
@@ -389,7 +389,7 @@ namespace BrasaVik.UI.Views.Settings
             {
                 ItemTemplate = new FuncDataTemplate<WhisperModelItemViewModel>((_, _) => BuildModelRowCard(new LayoutTarget(this))),
             };
-            sttModelList.Bind(ItemsControl.ItemsSourceProperty, new Binding("SttModels"));
+            sttModelList.Bind(ItemsControl.ItemsSourceProperty, new Binding("WhisperModels"));
             sttSection.Children.Add(sttModelList);
 
             // Text processing section
@@ -399,7 +399,7 @@ namespace BrasaVik.UI.Views.Settings
 
             var llmModelList = new ItemsControl
             {
-                ItemTemplate = new FuncDataTemplate<LlmModelItemViewModel>((_, _) => BuildModelRowCard(new LayoutTarget(this))),
+                ItemTemplate = new FuncDataTemplate<LlmModelItemViewModel>((_, _) => BuildModelRowCard(new LayoutTarget(this), llm: true)),
             };
             llmModelList.Bind(ItemsControl.ItemsSourceProperty, new Binding("LlmModels"));
             llmSection.Children.Add(llmModelList);
@@ -431,7 +431,7 @@ namespace BrasaVik.UI.Views.Settings
                 HorizontalAlignment = HorizontalAlignment.Left,
                 FormatString = "N0",
             };
-            contextSize.Bind(NumericUpDown.ValueProperty, new Binding("LlmMaxContextSize"));
+            contextSize.Bind(NumericUpDown.ValueProperty, new Binding("LocalContextSize"));
             contextPanel.Children.Add(contextSize);
 
             var contextWarning = new TextBlock { FontSize = 11 };

@@ -35,7 +35,7 @@ public partial class OnDeviceModelsView : global::Avalonia.Controls.UserControl
     /// Every path is bound by string, so a rename on the view model fails silently at runtime
     /// instead of at build time.
     /// </summary>
-    private static global::Avalonia.Controls.Border BuildModelRowCard(IServiceProvider serviceProvider)
+    private static global::Avalonia.Controls.Border BuildModelRowCard(IServiceProvider serviceProvider, bool llm = false)
         => new global::Avalonia.Controls.Border() {
             Classes = {
                 "card-v2"
@@ -79,12 +79,12 @@ public partial class OnDeviceModelsView : global::Avalonia.Controls.UserControl
                                 // in-use badge in the same place on every card. The tooltip binds
                                 // the same value so the full name can still be read when it is cut
                                 // short.
-                                [!global::Avalonia.Controls.TextBlock.TextProperty] = new global::Avalonia.Data.Binding("Name.DisplayName"),
+                                [!global::Avalonia.Controls.TextBlock.TextProperty] = new global::Avalonia.Data.Binding("Info.DisplayName"),
                                 FontWeight = global::Avalonia.Media.FontWeight.SemiBold,
                                 [!global::Avalonia.Controls.TextBlock.ForegroundProperty] = new global::Avalonia.Markup.Xaml.MarkupExtensions.DynamicResourceExtension {
                                     ResourceKey = "Ink"
                                 },
-                                [!global::Avalonia.Controls.ToolTip.TipProperty] = new global::Avalonia.Data.Binding("Name.DisplayName"),
+                                [!global::Avalonia.Controls.ToolTip.TipProperty] = new global::Avalonia.Data.Binding("Info.DisplayName"),
                                 Width = 180,
                                 TextTrimming = global::Avalonia.Media.TextTrimming.CharacterEllipsis,
                                 VerticalAlignment = global::Avalonia.Layout.VerticalAlignment.Center
@@ -94,14 +94,14 @@ public partial class OnDeviceModelsView : global::Avalonia.Controls.UserControl
                                     "chip"
                                 },
                                 Child = new global::Avalonia.Controls.TextBlock() {
-                                    [!global::Avalonia.Controls.TextBlock.TextProperty] = new global::Avalonia.Data.Binding("SizeLabel")
+                                    [!global::Avalonia.Controls.TextBlock.TextProperty] = new global::Avalonia.Data.Binding("SizeDisplay")
                                 }
                             },
                             new global::Avalonia.Controls.Border() {
                                 Classes = {
                                     "in-use-pill"
                                 },
-                                [!global::Avalonia.Visual.IsVisibleProperty] = new global::Avalonia.Data.Binding("ShowInUseBadge"),
+                                [!global::Avalonia.Visual.IsVisibleProperty] = new global::Avalonia.Data.Binding("IsActive"),
                                 [!global::Avalonia.Controls.ToolTip.TipProperty] = Translate("settings.aiModels.inUse.globalDefault", serviceProvider),
                                 Child = new global::Avalonia.Controls.TextBlock() {
                                     [!global::Avalonia.Controls.TextBlock.TextProperty] = Translate("settings.aiModels.inUse", serviceProvider)
@@ -122,8 +122,8 @@ public partial class OnDeviceModelsView : global::Avalonia.Controls.UserControl
                                 // a second download from being started while one is running and
                                 // keeps the button from jumping away mid-download.
                                 [!global::Avalonia.Controls.Button.CommandProperty] = new global::Avalonia.Data.Binding("DownloadCommand"),
-                                [!global::Avalonia.Visual.IsVisibleProperty] = new global::Avalonia.Data.Binding("!IsAvailable"),
-                                [!global::Avalonia.Input.InputElement.IsEnabledProperty] = new global::Avalonia.Data.Binding("IsIdle"),
+                                [!global::Avalonia.Visual.IsVisibleProperty] = new global::Avalonia.Data.Binding("!IsDownloaded"),
+                                [!global::Avalonia.Input.InputElement.IsEnabledProperty] = new global::Avalonia.Data.Binding("IsDownloadEnabled"),
                                 Classes = {
                                     "btn",
                                     "btn-ghost",
@@ -175,8 +175,8 @@ public partial class OnDeviceModelsView : global::Avalonia.Controls.UserControl
                                 [!global::Avalonia.Visual.IsVisibleProperty] = new global::Avalonia.Data.MultiBinding() {
                                     Converter = global::Avalonia.Data.Converters.BoolConverters.And,
                                     Bindings = {
-                                        new global::Avalonia.Data.Binding("IsAvailable"),
-                                        new global::Avalonia.Data.Binding("!ShowInUseBadge")
+                                        new global::Avalonia.Data.Binding("IsDownloaded"),
+                                        new global::Avalonia.Data.Binding("!IsActive")
                                     }
                                 },
                                 Classes = {
@@ -211,7 +211,7 @@ public partial class OnDeviceModelsView : global::Avalonia.Controls.UserControl
                     new global::Avalonia.Controls.TextBlock() {
                         [global::Avalonia.Controls.Grid.RowProperty] = 1,
                         [global::Avalonia.Controls.Grid.ColumnSpanProperty] = 2,
-                        [!global::Avalonia.Controls.TextBlock.TextProperty] = new global::Avalonia.Data.Binding("Name.Description"),
+                        [!global::Avalonia.Controls.TextBlock.TextProperty] = new global::Avalonia.Data.Binding("Info.Description"),
                         [!global::Avalonia.Controls.TextBlock.ForegroundProperty] = new global::Avalonia.Markup.Xaml.MarkupExtensions.DynamicResourceExtension {
                             ResourceKey = "InkMute"
                         },
@@ -246,7 +246,7 @@ public partial class OnDeviceModelsView : global::Avalonia.Controls.UserControl
                                         // RatingDotsConverter turns the numeric rating into the
                                         // text shown here. The small font size of 8 is chosen for
                                         // that converted text, not for ordinary digits.
-                                        [!global::Avalonia.Controls.TextBlock.TextProperty] = new global::Avalonia.Data.Binding("Name.SpeedRating") {
+                                        [!global::Avalonia.Controls.TextBlock.TextProperty] = new global::Avalonia.Data.Binding(llm ? "Info.SpeedRating" : "Info.Speed") {
                                             Converter = global::BrasaVik.UI.Converters.RatingDotsConverter.Instance
                                         },
                                         [!global::Avalonia.Controls.TextBlock.ForegroundProperty] = new global::Avalonia.Markup.Xaml.MarkupExtensions.DynamicResourceExtension {
@@ -270,7 +270,7 @@ public partial class OnDeviceModelsView : global::Avalonia.Controls.UserControl
                                         Width = 62
                                     },
                                     new global::Avalonia.Controls.TextBlock() {
-                                        [!global::Avalonia.Controls.TextBlock.TextProperty] = new global::Avalonia.Data.Binding("Name.RelativeAccuracyRating") {
+                                        [!global::Avalonia.Controls.TextBlock.TextProperty] = new global::Avalonia.Data.Binding(llm ? "Info.AccuracyRating" : "Info.Accuracy") {
                                             Converter = global::BrasaVik.UI.Converters.RatingDotsConverter.Instance
                                         },
                                         [!global::Avalonia.Controls.TextBlock.ForegroundProperty] = new global::Avalonia.Markup.Xaml.MarkupExtensions.DynamicResourceExtension {
