@@ -4,6 +4,10 @@ namespace BrasaVik.Tests.UI;
 
 public class SingleInstanceGuardTests
 {
+    // A runtime directory of its own, so a running program or another test run holds no lock here.
+    static SingleInstanceGuardTests() =>
+        Environment.SetEnvironmentVariable("XDG_RUNTIME_DIR", Directory.CreateTempSubdirectory("brasavik-run").FullName);
+
     [Fact]
     public async Task A_second_instance_relays_activation_and_protocol_uri_to_the_first()
     {

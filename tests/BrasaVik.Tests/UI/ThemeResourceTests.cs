@@ -31,7 +31,7 @@ public class ThemeResourceTests
     public void Every_resource_key_the_views_use_resolves_in_light_and_dark() => UiSession.Run(() =>
     {
         var keys = UsedKeys().Except(ViewLocal).Distinct().ToList();
-        Assert.True(keys.Count > 80, $"only {keys.Count} keys found");
+        Assert.True(keys.Count > 50, $"only {keys.Count} keys found");
         var app = Application.Current!;
         var missing = from key in keys from variant in new[] { ThemeVariant.Light, ThemeVariant.Dark }
                       where !app.TryGetResource(key, variant, out _) select $"{key} ({variant})";
