@@ -13,9 +13,12 @@ static class Asr
 
     public static void Map(WebApplication app)
     {
+        var s = app.Services.GetRequiredService<Store>();
         foreach (var prefix in new[] { "/v1", "/openai/v1" })
-            app.MapPost(prefix + "/audio/transcriptions", async (IFormFile file, [Microsoft.AspNetCore.Mvc.FromForm] string? response_format) =>
+            app.MapPost(prefix + "/audio/transcriptions", async (HttpContext ctx, IFormFile file, [Microsoft.AspNetCore.Mvc.FromForm] string? response_format) =>
             {
+                // The platform's own path takes only its keys; a custom provider's takes any.
+                if (prefix == "/v1" && s.Owner(ctx) is null) return Store.Error(401, BrasaVik.Shared.Api.PlatformErrorCodes.TokenInvalid, "Unknown or missing key.");
                 var path = Path.GetTempFileName();
                 try
                 {

@@ -25,8 +25,9 @@ static class Llm
             return Results.Empty;
         });
         foreach (var prefix in new[] { "/v1", "/openai/v1" })
-            app.MapPost(prefix + "/chat/completions", (JsonElement body) =>
+            app.MapPost(prefix + "/chat/completions", (HttpContext ctx, JsonElement body) =>
             {
+                if (prefix == "/v1" && s.Owner(ctx) is null) return Store.Error(401, PlatformErrorCodes.TokenInvalid, "Unknown or missing key.");
                 var user = body.GetProperty("messages").EnumerateArray().LastOrDefault(m => m.GetProperty("role").GetString() == "user");
                 var text = user.ValueKind == JsonValueKind.Object ? user.GetProperty("content").ToString() : "";
                 return Results.Ok(new

@@ -4,6 +4,7 @@ using BrasaVik.Abstractions.Settings;
 using BrasaVik.Abstractions.Workspaces;
 using BrasaVik.Core.Account;
 using BrasaVik.Core.Asr;
+using BrasaVik.Core.Configuration;
 using BrasaVik.Core.Services;
 using BrasaVik.Core.Settings;
 using BrasaVik.Core.Sync;
@@ -79,6 +80,22 @@ public sealed class PlatformStandInTests : IAsyncLifetime
         var licence = await auth.ActivateLicenseAsync(settings.PlatformAccount.RegisteredDeviceId!, "BV-ANY-KEY");
         Assert.Equal((false, "Licence key not valid."), (licence.Success, licence.ErrorMessage));
         Assert.Equal("free", PlanDisplayResolver.Resolve(settings.PlatformAccount, null).EffectiveTier);
+    }
+
+    [Fact]
+    public void A_saved_Local_environment_counts_only_while_the_override_variable_is_on()
+    {
+        Assert.Equal(ApiEnvironment.Production, ApiEnvironmentConfig.Resolve("Local"));
+        Environment.SetEnvironmentVariable(ApiEnvironmentConfig.OverrideVariable, "1");
+        try
+        {
+            Assert.Equal((ApiEnvironment.Local, "http://localhost:41951"), (ApiEnvironmentConfig.Resolve("Local"), ApiEnvironmentConfig.GetApiBaseUrl(ApiEnvironmentConfig.Resolve("local"))));
+            Assert.Equal(ApiEnvironment.Production, ApiEnvironmentConfig.Resolve(null));
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable(ApiEnvironmentConfig.OverrideVariable, null);
+        }
     }
 
     [Fact]
