@@ -62,6 +62,8 @@ public partial class ListeningOverlayViewModel : ViewModelBase
     partial void OnCurrentStateChanged(OverlayState oldValue, OverlayState newValue)
     {
         OnPropertyChanged(nameof(IsListening));
+        OnPropertyChanged(nameof(IsPreparing));
+        OnPropertyChanged(nameof(IsProcessing));
         OnPropertyChanged(nameof(IsDoneState));
         OnPropertyChanged(nameof(IsCapsuleProgressDot));
         OnPropertyChanged(nameof(IsDeliveredState));
@@ -104,6 +106,8 @@ public partial class ListeningOverlayViewModel : ViewModelBase
     }
 
     public bool IsListening => CurrentState == OverlayState.Listening;
+    public bool IsPreparing => CurrentState == OverlayState.Ready;
+    public bool IsProcessing => CurrentState == OverlayState.Processing;
     public bool IsDoneState => CurrentState == OverlayState.Done;
     public bool CanSend => CurrentState != OverlayState.Processing;
     public bool IsCapsuleProgressDot => CurrentState is OverlayState.Ready or OverlayState.Processing or OverlayState.Error;

@@ -243,7 +243,7 @@ namespace BrasaVik.UI.Views {
             };
             // The panel layout is shown only while IsPanelVisible is true. BuildCapsuleLayout uses
             // IsCapsuleVisible for the other layout.
-            panelBorder.Bind(Visual.IsVisibleProperty, new Binding("IsPanelVisible"));
+            panelBorder.Bind(Visual.IsVisibleProperty, new Binding("IsClassicStyle"));
             BindResource(sp, panelBorder, Border.BackgroundProperty, "BgElev");
             BindResource(sp, panelBorder, Border.BorderBrushProperty, "LineStrong");
             BindResource(sp, panelBorder, Border.BoxShadowProperty, "ShadowOverlay");
@@ -317,7 +317,7 @@ namespace BrasaVik.UI.Views {
             // waveform toggle on IsShowingResult, so exactly one of the two shows at a time.
             var centerGrid = new Grid();
             Grid.SetColumn(centerGrid, 1);
-            centerGrid.Bind(Visual.IsVisibleProperty, new Binding("!HasError"));
+            centerGrid.Bind(Visual.IsVisibleProperty, new Binding("!IsCopyMode"));
             headerGrid.Children.Add(centerGrid);
 
             // MaxHeight 56 keeps streaming text to a few lines. The vertical bar is hidden rather
@@ -330,7 +330,7 @@ namespace BrasaVik.UI.Views {
                 VerticalScrollBarVisibility = ScrollBarVisibility.Hidden,
             };
             nameScope.Register("StreamingScroller", streamingScroller);
-            streamingScroller.Bind(Visual.IsVisibleProperty, new Binding("IsShowingResult"));
+            streamingScroller.Bind(Visual.IsVisibleProperty, new Binding("HasResult"));
             var streamingText = new TextBlock {
                 FontSize = 13,
                 TextWrapping = TextWrapping.Wrap,
@@ -343,9 +343,9 @@ namespace BrasaVik.UI.Views {
             centerGrid.Children.Add(streamingScroller);
 
             var waveform = new WaveformBar { Height = 30 };
-            waveform.Bind(WaveformBar.WaveformDataProperty, new Binding("WaveformData"));
-            waveform.Bind(WaveformBar.BarStateProperty, new Binding("OverlayState"));
-            waveform.Bind(Visual.IsVisibleProperty, new Binding("!IsShowingResult"));
+            waveform.Bind(WaveformBar.WaveformDataProperty, new Binding("WaveformBars"));
+            waveform.Bind(WaveformBar.BarStateProperty, new Binding("CurrentState"));
+            waveform.Bind(Visual.IsVisibleProperty, new Binding("!HasResult"));
             // When IsLongPreparing is set, the waveform fades from 1 to 0.25 over 400 ms.
             // FillMode.Forward holds the final value, and the setter keeps it at 0.25 after the
             // animation ends.
@@ -403,18 +403,18 @@ namespace BrasaVik.UI.Views {
             };
             Grid.SetColumn(sendIconButton, 2);
             sendIconButton.Classes.Add("overlay-icon-btn");
-            sendIconButton.Bind(Button.CommandProperty, new Binding("ConfirmCommand"));
+            sendIconButton.Bind(Button.CommandProperty, new Binding("SendCommand"));
             SetTranslated(sp, sendIconButton, ToolTip.TipProperty, "overlay.sendTooltip");
             // The send icon hides once a result is shown, so confirming from the header is only
             // offered while recording or preparing.
-            sendIconButton.Bind(Visual.IsVisibleProperty, new Binding("!IsShowingResult"));
+            sendIconButton.Bind(Visual.IsVisibleProperty, new Binding("!HasResult"));
             sendIconButton.Content = CreateCircleIcon(sp, "InkMute", "M12,17 L12,8 M8,12 L12,7 L16,12", "Ink", true);
             headerGrid.Children.Add(sendIconButton);
 
             // Row 2: pickers and status
             var statusDock = new DockPanel { Margin = new Thickness(16, 6, 16, 0) };
             Grid.SetRow(statusDock, 2);
-            statusDock.Bind(Visual.IsVisibleProperty, new Binding("!HasError"));
+            statusDock.Bind(Visual.IsVisibleProperty, new Binding("!IsCopyMode"));
             grid.Children.Add(statusDock);
 
             var pickers = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 4 };
@@ -429,15 +429,15 @@ namespace BrasaVik.UI.Views {
             statusDock.Children.Add(statusStack);
 
             var statusText = new TextBlock { FontSize = 12, VerticalAlignment = VerticalAlignment.Center };
-            statusText.Bind(TextBlock.TextProperty, new Binding("StatusText"));
+            statusText.Bind(TextBlock.TextProperty, new Binding("StateText"));
             BindResource(sp, statusText, TextBlock.ForegroundProperty, "InkMute");
             statusText.Bind(Visual.IsVisibleProperty, new Binding("!IsLongPreparing"));
             statusStack.Children.Add(statusText);
 
             var timerText = new TextBlock { FontSize = 12, VerticalAlignment = VerticalAlignment.Center };
-            timerText.Bind(TextBlock.TextProperty, new Binding("RecordingTimerText"));
+            timerText.Bind(TextBlock.TextProperty, new Binding("ElapsedTimeText"));
             BindResource(sp, timerText, TextBlock.ForegroundProperty, "InkFaint");
-            timerText.Bind(Visual.IsVisibleProperty, new Binding("!IsShowingResult"));
+            timerText.Bind(Visual.IsVisibleProperty, new Binding("!HasResult"));
             statusStack.Children.Add(timerText);
 
             // Row 3: notice
@@ -450,7 +450,7 @@ namespace BrasaVik.UI.Views {
             var transcriptSeparator = new Border { Height = 1, Margin = new Thickness(16, 6, 16, 0) };
             Grid.SetRow(transcriptSeparator, 5);
             BindResource(sp, transcriptSeparator, Border.BackgroundProperty, "LineStrong");
-            transcriptSeparator.Bind(Visual.IsVisibleProperty, new Binding("HasLiveTranscript"));
+            transcriptSeparator.Bind(Visual.IsVisibleProperty, new Binding("HasLiveTranscription"));
             grid.Children.Add(transcriptSeparator);
 
             // Row 6: live transcript
@@ -463,7 +463,7 @@ namespace BrasaVik.UI.Views {
             };
             Grid.SetRow(liveTranscriptScroller, 6);
             nameScope.Register("LiveTranscriptScroller", liveTranscriptScroller);
-            liveTranscriptScroller.Bind(Visual.IsVisibleProperty, new Binding("HasLiveTranscript"));
+            liveTranscriptScroller.Bind(Visual.IsVisibleProperty, new Binding("HasLiveTranscription"));
             liveTranscriptScroller.Content = new OverlayLiveTranscript();
             grid.Children.Add(liveTranscriptScroller);
 
@@ -472,7 +472,7 @@ namespace BrasaVik.UI.Views {
             Grid.SetRow(copyModePanel, 7);
             // The copy-mode panel takes the place of the header centre and the status row. It is
             // visible exactly when HasError is true, and those elements are hidden by !HasError.
-            copyModePanel.Bind(Visual.IsVisibleProperty, new Binding("HasError"));
+            copyModePanel.Bind(Visual.IsVisibleProperty, new Binding("IsCopyMode"));
             grid.Children.Add(copyModePanel);
 
             return panelBorder;
@@ -489,7 +489,7 @@ namespace BrasaVik.UI.Views {
                 ClipToBounds = true,
                 Padding = new Thickness(18, 16, 18, 16),
             };
-            capsuleBorder.Bind(Visual.IsVisibleProperty, new Binding("IsCapsuleVisible"));
+            capsuleBorder.Bind(Visual.IsVisibleProperty, new Binding("IsCapsuleStyle"));
             BindResource(sp, capsuleBorder, Border.BackgroundProperty, "BgElev");
             BindResource(sp, capsuleBorder, Border.BorderBrushProperty, "LineStrong");
             BindResource(sp, capsuleBorder, Border.BoxShadowProperty, "ShadowOverlay");
@@ -513,7 +513,7 @@ namespace BrasaVik.UI.Views {
 
             var languagePicker = new OverlayLanguagePicker { VerticalAlignment = VerticalAlignment.Center };
             Grid.SetColumn(languagePicker, 0);
-            languagePicker.Bind(Visual.IsVisibleProperty, new Binding("!HasError"));
+            languagePicker.Bind(Visual.IsVisibleProperty, new Binding("!IsCopyMode"));
             actionsGrid.Children.Add(languagePicker);
 
             var actionButtons = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8 };
@@ -524,8 +524,8 @@ namespace BrasaVik.UI.Views {
             stopInjectButton.Classes.Add("capsule-btn");
             stopInjectButton.Classes.Add("capsule-btn-primary");
             SetTranslated(sp, stopInjectButton, ContentControl.ContentProperty, "overlay.stopInject");
-            stopInjectButton.Bind(Button.CommandProperty, new Binding("ConfirmCommand"));
-            stopInjectButton.Bind(Visual.IsVisibleProperty, new Binding("!IsShowingResult"));
+            stopInjectButton.Bind(Button.CommandProperty, new Binding("SendCommand"));
+            stopInjectButton.Bind(Visual.IsVisibleProperty, new Binding("!HasResult"));
             actionButtons.Children.Add(stopInjectButton);
 
             var cancelButton = new Button();
@@ -571,8 +571,8 @@ namespace BrasaVik.UI.Views {
 
             var recordingDot = new Ellipse { Width = 11, Height = 11 };
             BindResource(sp, recordingDot, Shape.FillProperty, "Coral");
-            recordingDot.Bind(Visual.IsVisibleProperty, new Binding("IsRecording"));
-            recordingDot.BindClass("voice-pulse", new Binding("IsVoiceActive"), null);
+            recordingDot.Bind(Visual.IsVisibleProperty, new Binding("IsListening"));
+            recordingDot.BindClass("voice-pulse", new Binding("IsVoicePulseActive"), null);
             dots.Children.Add(recordingDot);
 
             var preparingDot = new Ellipse { Width = 9, Height = 9 };
@@ -590,7 +590,7 @@ namespace BrasaVik.UI.Views {
                 FontWeight = FontWeight.SemiBold,
                 VerticalAlignment = VerticalAlignment.Center,
             };
-            statusText.Bind(TextBlock.TextProperty, new Binding("StatusText"));
+            statusText.Bind(TextBlock.TextProperty, new Binding("StateText"));
             BindResource(sp, statusText, TextBlock.ForegroundProperty, "Ink");
             stateStack.Children.Add(statusText);
 
@@ -605,17 +605,17 @@ namespace BrasaVik.UI.Views {
             headerRight.Children.Add(new OverlayWorkspacePicker { VerticalAlignment = VerticalAlignment.Center });
 
             var timerText = new TextBlock { FontSize = 12, VerticalAlignment = VerticalAlignment.Center };
-            timerText.Bind(TextBlock.TextProperty, new Binding("RecordingTimerText"));
+            timerText.Bind(TextBlock.TextProperty, new Binding("ElapsedTimeText"));
             BindResource(sp, timerText, TextBlock.FontFamilyProperty, "MonoFont");
             BindResource(sp, timerText, TextBlock.ForegroundProperty, "InkFaint");
-            timerText.Bind(Visual.IsVisibleProperty, new Binding("!IsShowingResult"));
+            timerText.Bind(Visual.IsVisibleProperty, new Binding("!HasResult"));
             headerRight.Children.Add(timerText);
 
             // Waveform
             var waveform = new WaveformBar { Height = 34 };
-            waveform.Bind(WaveformBar.WaveformDataProperty, new Binding("WaveformData"));
-            waveform.Bind(WaveformBar.BarStateProperty, new Binding("OverlayState"));
-            waveform.Bind(Visual.IsVisibleProperty, new Binding("!IsShowingResult"));
+            waveform.Bind(WaveformBar.WaveformDataProperty, new Binding("WaveformBars"));
+            waveform.Bind(WaveformBar.BarStateProperty, new Binding("CurrentState"));
+            waveform.Bind(Visual.IsVisibleProperty, new Binding("!HasResult"));
             body.Children.Add(waveform);
 
             // Notice
@@ -628,7 +628,7 @@ namespace BrasaVik.UI.Views {
                 Padding = new Thickness(14, 12, 14, 12),
                 MinHeight = 60,
             };
-            card.Bind(Visual.IsVisibleProperty, new Binding("!HasError"));
+            card.Bind(Visual.IsVisibleProperty, new Binding("!IsCopyMode"));
             BindResource(sp, card, Border.BackgroundProperty, "BgSunk");
             BindResource(sp, card, Border.BorderBrushProperty, "Line");
             // The card shows the result while IsShowingResult is true. Otherwise it shows the live
@@ -646,7 +646,7 @@ namespace BrasaVik.UI.Views {
                 VerticalScrollBarVisibility = ScrollBarVisibility.Auto,
             };
             nameScope.Register("CapsuleResultScroller", resultScroller);
-            resultScroller.Bind(Visual.IsVisibleProperty, new Binding("IsShowingResult"));
+            resultScroller.Bind(Visual.IsVisibleProperty, new Binding("HasResult"));
             var resultText = new TextBlock {
                 FontSize = 14.5,
                 LineHeight = 21,
@@ -658,7 +658,7 @@ namespace BrasaVik.UI.Views {
             cardPanel.Children.Add(resultScroller);
 
             var livePanel = new Panel();
-            livePanel.Bind(Visual.IsVisibleProperty, new Binding("!IsShowingResult"));
+            livePanel.Bind(Visual.IsVisibleProperty, new Binding("!HasResult"));
             cardPanel.Children.Add(livePanel);
 
             var liveTranscriptScroller = new ScrollViewer {
@@ -668,19 +668,19 @@ namespace BrasaVik.UI.Views {
                 VerticalScrollBarVisibility = ScrollBarVisibility.Auto,
             };
             nameScope.Register("CapsuleLiveTranscriptScroller", liveTranscriptScroller);
-            liveTranscriptScroller.Bind(Visual.IsVisibleProperty, new Binding("HasLiveTranscript"));
+            liveTranscriptScroller.Bind(Visual.IsVisibleProperty, new Binding("HasLiveTranscription"));
             liveTranscriptScroller.Content = new OverlayLiveTranscript();
             livePanel.Children.Add(liveTranscriptScroller);
 
             var placeholderText = new TextBlock { FontSize = 14, VerticalAlignment = VerticalAlignment.Center };
-            placeholderText.Bind(TextBlock.TextProperty, new Binding("StatusText"));
+            placeholderText.Bind(TextBlock.TextProperty, new Binding("StateText"));
             BindResource(sp, placeholderText, TextBlock.ForegroundProperty, "InkFaint");
-            placeholderText.Bind(Visual.IsVisibleProperty, new Binding("!HasLiveTranscript"));
+            placeholderText.Bind(Visual.IsVisibleProperty, new Binding("!HasLiveTranscription"));
             livePanel.Children.Add(placeholderText);
 
             // Delivered confirmation
             var deliveredStack = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8 };
-            deliveredStack.Bind(Visual.IsVisibleProperty, new Binding("IsDelivered"));
+            deliveredStack.Bind(Visual.IsVisibleProperty, new Binding("IsDeliveredState"));
             body.Children.Add(deliveredStack);
 
             var checkIcon = new Viewbox { Width = 15, Height = 15, VerticalAlignment = VerticalAlignment.Center };
@@ -705,7 +705,7 @@ namespace BrasaVik.UI.Views {
 
             // Copy mode panel
             var copyModePanel = new OverlayCopyModePanel { Margin = new Thickness(0, 2, 0, 0) };
-            copyModePanel.Bind(Visual.IsVisibleProperty, new Binding("HasError"));
+            copyModePanel.Bind(Visual.IsVisibleProperty, new Binding("IsCopyMode"));
             body.Children.Add(copyModePanel);
 
             return capsuleBorder;
@@ -721,9 +721,9 @@ namespace BrasaVik.UI.Views {
                 FontSize = fontSize,
                 TextTrimming = TextTrimming.CharacterEllipsis,
             };
-            notice.Bind(TextBlock.TextProperty, new Binding("NoticeText"));
-            notice.Bind(Visual.IsVisibleProperty, new Binding("NoticeText") { Converter = StringConverters.IsNotNullOrEmpty });
-            notice.BindClass("warn", new Binding("IsNoticeWarning"), null);
+            notice.Bind(TextBlock.TextProperty, new Binding("ResolvedWorkspaceText"));
+            notice.Bind(Visual.IsVisibleProperty, new Binding("ResolvedWorkspaceText") { Converter = StringConverters.IsNotNullOrEmpty });
+            notice.BindClass("warn", new Binding("IsWorkspaceWarning"), null);
             notice.Styles.Add(new Style(x => x.OfType<TextBlock>()) {
                 Setters = {
                     new Setter(TextBlock.ForegroundProperty, DynamicResource(sp, "Green")),
