@@ -1,0 +1,81 @@
+using System.Diagnostics;
+using Avalonia;
+using Avalonia.Threading;
+using BrasaVik.Abstractions.Settings;
+using BrasaVik.Tests.Linux;
+using BrasaVik.UI;
+using BrasaVik.UI.ViewModels;
+using Microsoft.Extensions.DependencyInjection;
+
+namespace BrasaVik.Tests.UI;
+
+public class ProgramStartTests
+{
+    [Fact]
+    public Task App_builds_its_services_and_opens_the_settings_window() => UiSession.RunAsync(async () =>
+    {
+        var app = (App)Application.Current!;
+        Assert.NotNull(UiSession.Services.GetService<ISettingsService>());
+        app.ShowSettingsWindow();
+        for (var i = 0; i < 200 && !app.IsSettingsWindowVisible; i++) { Dispatcher.UIThread.RunJobs(); await Task.Delay(50); }
+        Assert.True(app.IsSettingsWindowVisible);
+        Assert.True(UiSession.Services.GetRequiredService<SettingsViewModel>().IsHomeSelected);
+    });
+}
+
+/// <summary>The built program on the X display: its window appears, and a second start hands its URI over and exits.</summary>
+[Collection("X11")]
+public class ProgramProcessStartTests
+{
+    private static Process Start(string home, params string[] args)
+    {
+        var psi = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardError = true };
+        // The program as built next to this test build (same configuration).
+        var config = new DirectoryInfo(AppContext.BaseDirectory).Parent!.Name;
+        psi.ArgumentList.Add(Path.Combine(UiSession.RepoRoot, "002_BrasaVikUI", "bin", config, "net10.0", "BrasaVik.dll"));
+        foreach (var a in args) psi.ArgumentList.Add(a);
+        foreach (var (name, dir) in new[] { ("HOME", ""), ("XDG_CONFIG_HOME", ".config"), ("XDG_DATA_HOME", ".local/share"), ("XDG_RUNTIME_DIR", "run") })
+            psi.Environment[name] = Directory.CreateDirectory(Path.Combine(home, dir)).FullName;
+        var p = Process.Start(psi)!;
+        p.OutputDataReceived += (_, _) => { };
+        p.ErrorDataReceived += (_, _) => { };
+        p.BeginOutputReadLine();
+        p.BeginErrorReadLine();
+        return p;
+    }
+
+    [Fact]
+    public async Task The_program_shows_its_window_and_a_second_start_relays_the_uri()
+    {
+        var home = Directory.CreateTempSubdirectory("brasavik-start").FullName;
+        using var first = Start(home);
+        try
+        {
+            var found = false;
+            for (var i = 0; i < 120 && !found && !first.HasExited; i++)
+            {
+                await Task.Delay(500);
+                using var search = Process.Start(new ProcessStartInfo("xdotool", "search --onlyvisible --name ^BrasaVik$") { RedirectStandardOutput = true })!;
+                found = (await search.StandardOutput.ReadToEndAsync()).Trim().Length > 0;
+            }
+            Assert.True(found, "the settings window did not appear");
+
+            // A link the program does not route: the first instance logs it (at warning level, which the log keeps).
+            using var second = Start(home, "brasavik://open/relay-check");
+            Assert.True(second.WaitForExit(30_000));
+            Assert.Equal(0, second.ExitCode);
+            var log = Path.Combine(home, ".config", "BrasaVik", "logs");
+            string text = "";
+            for (var i = 0; i < 40 && !text.Contains("brasavik://open/relay-check"); i++)
+            {
+                await Task.Delay(250);
+                text = string.Join("\n", Directory.GetFiles(log).Select(f => { using var s = new FileStream(f, FileMode.Open, FileAccess.Read, FileShare.ReadWrite); return new StreamReader(s).ReadToEnd(); }));
+            }
+            Assert.Matches("Received unrecognized deep link URI: \"?brasavik://open/relay-check", text);
+        }
+        finally
+        {
+            if (!first.HasExited) first.Kill(true);
+        }
+    }
+}
