@@ -862,7 +862,7 @@ public partial class SettingsViewModel : ViewModelBase
 
         // Notify model lifecycle manager of settings change (LLM, ASR, model memory or storage), so backends
         // detect provider mode changes and adopt the new backend (e.g., Local → BYOP)
-        if ((changeKind & (SettingsChangeKind.LlmProvider | SettingsChangeKind.Provider | SettingsChangeKind.ModelMemory | SettingsChangeKind.Storage)) != 0)
+        if ((changeKind & (SettingsChangeKind.LlmProvider | SettingsChangeKind.Provider | SettingsChangeKind.ModelMemory | SettingsChangeKind.Storage | SettingsChangeKind.ModelLifecycle)) != 0)
         {
             var lifecycleManager = App.Services.GetService<IModelLifecycleManager>();
             if (lifecycleManager != null)

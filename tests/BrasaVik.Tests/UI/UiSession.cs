@@ -22,7 +22,7 @@ public static class UiSession
 
     public static void Run(Action action) => Session.Value.Dispatch(action, CancellationToken.None).GetAwaiter().GetResult();
 
-    public static Task RunAsync(Func<Task> action) => Session.Value.Dispatch(action, CancellationToken.None);
+    public static Task RunAsync(Func<Task> action) => Session.Value.Dispatch(async () => { await action(); return 0; }, CancellationToken.None);
 
     public static IServiceProvider Services => App.Services!;
 
