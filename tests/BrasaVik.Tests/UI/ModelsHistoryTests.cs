@@ -1,5 +1,8 @@
 using System.Reflection;
 using Avalonia;
+using Avalonia.Automation.Peers;
+using Avalonia.Automation.Provider;
+using Avalonia.Controls;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
 using BrasaVik.Abstractions.Services;
@@ -15,7 +18,7 @@ namespace BrasaVik.Tests.UI;
 public class ModelsHistoryTests
 {
     /// <summary>Opens the settings window on a tab and returns its view model once the page is shown.</summary>
-    internal static async Task<(SettingsViewModel Vm, Avalonia.Controls.Window Window)> OpenTabAsync(int tab)
+    internal static async Task<(SettingsViewModel Vm, Window Window)> OpenTabAsync(int tab)
     {
         var app = (App)Application.Current!;
         app.ShowSettingsWindow();
@@ -23,8 +26,28 @@ public class ModelsHistoryTests
         var vm = UiSession.Services.GetRequiredService<SettingsViewModel>();
         vm.SelectTabCommand.Execute(tab);
         Dispatcher.UIThread.RunJobs();
-        var window = typeof(App).GetField("_settingsWindow", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(app) as Avalonia.Controls.Window;
+        var window = typeof(App).GetField("_settingsWindow", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(app) as Window;
         return (vm, window!);
+    }
+
+    /// <summary>Clicks the button in <paramref name="root"/> bound to <paramref name="command"/> through its automation peer.</summary>
+    internal static void Click(Visual root, System.Windows.Input.ICommand command)
+    {
+        var button = root.GetVisualDescendants().OfType<Button>().First(b => b.Command == command && b.IsEffectivelyVisible);
+        ((IInvokeProvider)ControlAutomationPeer.CreatePeerForElement(button)).Invoke();
+        Dispatcher.UIThread.RunJobs();
+    }
+
+    /// <summary>Sets the account tier the way the account sync stores it.</summary>
+    internal static async Task SetTierAsync(string tier, string source)
+    {
+        var settings = UiSession.Services.GetRequiredService<ISettingsService>();
+        var s = await settings.LoadAsync();
+        s.PlatformAccount ??= new PlatformAccountSettings();
+        s.PlatformAccount.Tier = tier;
+        s.PlatformAccount.TierSource = source;
+        await settings.SaveAsync(s, "Test", SettingsChangeKind.AccountInfo);
+        await Until(() => UiSession.Services.GetRequiredService<WhisperModelSettingsViewModel>().IsProTier == (tier == "pro"));
     }
 
     internal static async Task Until(Func<bool> done)
@@ -55,5 +78,60 @@ public class ModelsHistoryTests
         Assert.NotNull(saved.SelectedAsrModelId);
         Assert.Equal(saved.SelectedAsrModelId, loaded?.SelectedAsrModelId);
         Assert.False(page.HasChanges);
+    });
+
+    [Fact]
+    public Task Adding_a_custom_provider_stores_its_key_encrypted_and_lists_it() => UiSession.RunAsync(async () =>
+    {
+        await SetTierAsync("pro", "subscription");
+        var (vm, window) = await OpenTabAsync(2);
+        vm.AiModelsSubTabIndex = 2;
+        Dispatcher.UIThread.RunJobs();
+        var view = window.GetVisualDescendants().OfType<ByokProviderSettingsView>().Single();
+        var page = (ByokProviderSettingsViewModel)view.DataContext!;
+        Click(view, page.AddProviderCommand);
+        var item = page.Providers.Single(p => p.IsNew);
+        item.Name = "Local LLM";
+        item.ApiBaseUrl = "http://127.0.0.1:9/v1";
+        item.ApiKey = "sk-test-123";
+        item.NewModelId = "tiny-chat";
+        item.NewModelType = "Text";
+        Dispatcher.UIThread.RunJobs();
+        Click(view, item.AddModelCommand);
+        Click(view, item.SaveCommand);
+        await Until(() => !item.IsEditing);
+
+        var providers = UiSession.Services.GetRequiredService<IAiProviderService>();
+        var stored = await providers.GetProviderAsync(item.Id);
+        Assert.Equal("Local LLM", stored?.Name);
+        Assert.DoesNotContain("sk-test-123", stored!.Extras);
+        Assert.Contains("encryptedApiKey", stored.Extras);
+        Assert.Equal("sk-test-123", await providers.GetApiKeyAsync(item.Id));
+        Assert.Equal(["tiny-chat"], (await providers.GetModelsAsync(item.Id)).Select(m => m.ModelId));
+        await page.LoadProvidersAsync();
+        Dispatcher.UIThread.RunJobs();
+        Assert.Contains(page.Providers, p => p.Id == item.Id && p.ApiKey == "sk-test-123");
+        Assert.Contains(view.GetVisualDescendants().OfType<TextBlock>(), t => t.Text == "Local LLM" && t.IsEffectivelyVisible);
+        await SetTierAsync("free", "free");
+    });
+
+    [Fact]
+    public Task Custom_providers_and_their_models_stay_locked_on_the_free_tier() => UiSession.RunAsync(async () =>
+    {
+        await SetTierAsync("free", "free");
+        var (vm, window) = await OpenTabAsync(2);
+        vm.AiModelsSubTabIndex = 2;
+        Dispatcher.UIThread.RunJobs();
+        var view = window.GetVisualDescendants().OfType<ByokProviderSettingsView>().Single();
+        var page = (ByokProviderSettingsViewModel)view.DataContext!;
+        Assert.True(page.IsLocked);
+        var add = view.GetVisualDescendants().OfType<Button>().First(b => b.Command == page.AddProviderCommand);
+        Assert.False(add.IsEffectivelyEnabled);
+
+        var defaults = vm.GlobalDefaults;
+        var byok = new ModelPickerItem(Guid.NewGuid(), "Custom", "Vendor", false, ModelCategory.Byok);
+        var before = defaults.SelectedTextModel;
+        defaults.SelectedTextModel = byok;
+        Assert.Equal(before, defaults.SelectedTextModel);
     });
 }

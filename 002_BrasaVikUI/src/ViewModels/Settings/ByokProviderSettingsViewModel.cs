@@ -40,6 +40,13 @@ public partial class ByokProviderSettingsViewModel : ViewModelBase, ISettingsPag
         _llm = llm;
         _loc = localizationService;
         _logger = logger;
+        // The tier lives on the Whisper page; a tier change re-evaluates the lock here.
+        _whisper.PropertyChanged += (_, e) =>
+        {
+            if (e.PropertyName is not (nameof(IsProTier) or nameof(IsTrialPro))) return;
+            OnPropertyChanged(e.PropertyName);
+            OnPropertyChanged(nameof(IsLocked));
+        };
     }
 
     // ── Snapshot / Dirty ────────────────────────────────────────────────────
