@@ -5,11 +5,13 @@ using Avalonia.Automation.Provider;
 using Avalonia.Controls;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
+using BrasaVik.Abstractions.History;
 using BrasaVik.Abstractions.Services;
 using BrasaVik.Abstractions.Settings;
 using BrasaVik.UI;
 using BrasaVik.UI.ViewModels;
 using BrasaVik.UI.ViewModels.Settings;
+using BrasaVik.UI.Views;
 using BrasaVik.UI.Views.Settings;
 using Microsoft.Extensions.DependencyInjection;
 
@@ -133,5 +135,54 @@ public class ModelsHistoryTests
         var before = defaults.SelectedTextModel;
         defaults.SelectedTextModel = byok;
         Assert.Equal(before, defaults.SelectedTextModel);
+    });
+
+    private static IEnumerable<string?> Shown(Visual root, string marker) =>
+        root.GetVisualDescendants().OfType<TextBlock>().Where(t => t.IsEffectivelyVisible && t.Text?.Contains(marker) == true).Select(t => t.Text).Distinct();
+
+    [Fact]
+    public Task History_lists_pages_searches_and_deletes_stored_transactions() => UiSession.RunAsync(async () =>
+    {
+        var history = UiSession.Services.GetRequiredService<ITransactionHistoryService>();
+        var marker = "hist" + Guid.NewGuid().ToString("N")[..6];
+        var start = DateTime.UtcNow.AddMinutes(1);
+        for (var i = 0; i < 25; i++)
+            await history.SaveAsync(new TransactionRecord { TimestampUtc = start.AddSeconds(i), RawTranscription = $"raw {marker} {i:00}", FinalContent = $"{marker} note {i:00}" });
+        var (vm, window) = await OpenTabAsync(3);
+        var page = vm.History;
+        var view = window.GetVisualDescendants().OfType<HistorySettingsView>().Single();
+        await Until(() => Shown(view, marker).Any());
+
+        // Newest first, twenty to a page.
+        Assert.Equal(Enumerable.Range(5, 20).Reverse().Select(i => $"{marker} note {i:00}"), Shown(view, marker + " note"));
+        Click(view, page.GoToNextPageCommand);
+        await Until(() => page.CurrentPage == 2);
+        Assert.Equal(["04", "03", "02", "01", "00"], Shown(view, marker + " note").Take(5).Select(t => t![^2..]));
+
+        Click(view, page.GoToPreviousPageCommand);
+        await Until(() => page.CurrentPage == 1);
+        view.GetVisualDescendants().OfType<TextBox>().Single(t => t.IsEffectivelyVisible).Text = $"{marker} note 17";
+        Dispatcher.UIThread.RunJobs();
+        Assert.Equal([$"{marker} note 17"], Shown(view, marker + " note"));
+
+        // Delete from the detail drawer, confirming the dialog.
+        var row = page.FilteredRecords.Single();
+        var detail = view.GetVisualDescendants().OfType<Button>().First(b => b.Command == page.OpenDrawerCommand && b.CommandParameter == row);
+        ((IInvokeProvider)ControlAutomationPeer.CreatePeerForElement(detail)).Invoke();
+        await Until(() => page.IsDrawerOpen);
+        var drawerView = view.GetVisualDescendants().OfType<HistoryDetailDrawer>().Single();
+        drawerView.UpdateLayout();
+        var delete = drawerView.GetVisualDescendants().OfType<Button>().First(b => b.Classes.Contains("delete-icon") && b.IsEffectivelyVisible);
+        ((IInvokeProvider)ControlAutomationPeer.CreatePeerForElement(delete)).Invoke();
+        await Until(() => window.OwnedWindows.OfType<ConfirmationDialog>().Any());
+        var dialog = window.OwnedWindows.OfType<ConfirmationDialog>().Single();
+        ((IInvokeProvider)ControlAutomationPeer.CreatePeerForElement(dialog.FindControl<Button>("ConfirmButton")!)).Invoke();
+        await Until(() => !page.IsDrawerOpen);
+        Assert.DoesNotContain(await history.GetRecentAsync(100), r => r.Id == row.Id);
+        Assert.Empty(Shown(view, marker + " note"));
+        page.SearchText = "";
+        Dispatcher.UIThread.RunJobs();
+        Assert.Equal(Enumerable.Range(4, 21).Reverse().Where(i => i != 17).Select(i => $"{marker} note {i:00}"), Shown(view, marker + " note"));
+        Assert.Equal(24, (await history.SearchAsync(marker, 100)).Count);
     });
 }
