@@ -22,7 +22,8 @@ public static class UiSession
 
     public static void Run(Action action) => Session.Value.Dispatch(action, CancellationToken.None).GetAwaiter().GetResult();
 
-    public static Task RunAsync(Func<Task> action) => Session.Value.Dispatch(action, CancellationToken.None);
+    // Through Func<Task<T>>: the Func<T> overload would hand back the inner task unawaited.
+    public static Task RunAsync(Func<Task> action) => Session.Value.Dispatch(async () => { await action(); return 0; }, CancellationToken.None);
 
     public static IServiceProvider Services => App.Services!;
 
