@@ -182,11 +182,6 @@ public partial class WorkspacesSettingsViewModel : ViewModelBase, IDisposable
             return;
 
         IsGlobalLayerExpanded = false;
-        // The entries load is deliberately not awaited, so the pickers below are set at once while
-        // entries arrive later. That method takes the dirty-tracking snapshot only after the
-        // entries are added.
-        _ = LoadEntriesForWorkspaceAsync(newValue);
-
         // A stored language code with no matching option, and a null code, both fall back to index
         // 0. Index 0 is always the Auto item, because the constructor adds it first.
         SelectedWorkspaceLanguage = newValue.PreferredLanguage is not null
@@ -206,6 +201,11 @@ public partial class WorkspacesSettingsViewModel : ViewModelBase, IDisposable
                            ?? AsrModelOptions.FirstOrDefault();
         SelectedTextModel = TextModelOptions.FirstOrDefault(m => m.ModelId == newValue.PreferredTextModelId)
                             ?? TextModelOptions.FirstOrDefault();
+
+        // The entries load is deliberately not awaited; it takes the dirty-tracking snapshot once the
+        // entries are added. It starts after the pickers above wrote back into the workspace, because a
+        // load that finishes at once would otherwise snapshot before them and leave the workspace dirty.
+        _ = LoadEntriesForWorkspaceAsync(newValue);
     }
 
     /// <summary>
