@@ -22,6 +22,7 @@ public partial class HandsFreeSettingsViewModel : ViewModelBase
     private readonly ISettingsService _settings;
     private readonly ICommandMappingService _mappings;
     private readonly ILogger<HandsFreeSettingsViewModel> _logger;
+    private readonly IWakeWordService? _wakeWord;
     private WakeWordSettings _snapshot = new();
 
     [ObservableProperty] [NotifyPropertyChangedFor(nameof(IsDirty))] private bool _wakeWordEnabled;
@@ -36,11 +37,13 @@ public partial class HandsFreeSettingsViewModel : ViewModelBase
     [ObservableProperty] [NotifyPropertyChangedFor(nameof(IsDirty))] private WakeWordSchedule _schedule = new();
     [ObservableProperty] [NotifyPropertyChangedFor(nameof(IsCommandsLocked))] private bool _isProTier;
 
-    public HandsFreeSettingsViewModel(ISettingsService settings, ICommandMappingService mappings, ILogger<HandsFreeSettingsViewModel> logger)
+    public HandsFreeSettingsViewModel(ISettingsService settings, ICommandMappingService mappings, ILogger<HandsFreeSettingsViewModel> logger,
+        IWakeWordService? wakeWord = null)
     {
         _settings = settings;
         _mappings = mappings;
         _logger = logger;
+        _wakeWord = wakeWord;
     }
 
     public bool IsCommandsLocked => !IsProTier;
@@ -124,6 +127,11 @@ public partial class HandsFreeSettingsViewModel : ViewModelBase
         _snapshot = w;
         RevertToSnapshot();
         OnPropertyChanged(nameof(IsDirty));
+        // The wake word listens from the moment hands-free is saved on, and stops when it is saved off.
+        if (_wakeWord is null) return;
+        if (w.Enabled && _wakeWord.State == WakeWordState.Stopped) await _wakeWord.StartAsync(settings.SelectedAudioDeviceId);
+        else if (!w.Enabled && _wakeWord.State == WakeWordState.Listening) await _wakeWord.StopAsync();
+        else if (w.Enabled) await _wakeWord.RefreshAsync();
     }
 
     [RelayCommand]

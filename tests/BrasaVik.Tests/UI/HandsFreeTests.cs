@@ -1,0 +1,239 @@
+using Avalonia;
+using Avalonia.Automation.Peers;
+using Avalonia.Automation.Provider;
+using Avalonia.Controls;
+using Avalonia.Interactivity;
+using Avalonia.Threading;
+using Avalonia.VisualTree;
+using BrasaVik.Abstractions.Asr;
+using BrasaVik.Abstractions.Audio;
+using BrasaVik.Abstractions.Context;
+using BrasaVik.Abstractions.Llm;
+using BrasaVik.Abstractions.Services;
+using BrasaVik.Abstractions.Settings;
+using BrasaVik.Abstractions.SystemIntegration;
+using BrasaVik.Abstractions.WakeWord;
+using BrasaVik.Core.Asr;
+using BrasaVik.Core.Pipeline;
+using BrasaVik.Core.WakeWord;
+using BrasaVik.Tests.Audio;
+using BrasaVik.Tests.Pipeline;
+using BrasaVik.UI;
+using BrasaVik.UI.ViewModels;
+using BrasaVik.UI.ViewModels.Settings;
+using BrasaVik.UI.Views;
+using BrasaVik.UI.Views.Settings;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Logging.Abstractions;
+
+namespace BrasaVik.Tests.UI;
+
+/// <summary>Windows the program opens, as they open (class handler on Window's opened event).</summary>
+public sealed class OpenedWindows : IDisposable
+{
+    private readonly List<Window> _opened = [];
+    private readonly IDisposable _handler;
+
+    public OpenedWindows() => _handler = Window.WindowOpenedEvent.AddClassHandler<Window>((w, _) => _opened.Add(w));
+
+    public async Task<T> WaitAsync<T>(Func<T, bool>? match = null) where T : Window
+    {
+        for (var i = 0; i < 400; i++)
+        {
+            Dispatcher.UIThread.RunJobs();
+            if (_opened.OfType<T>().LastOrDefault(w => match?.Invoke(w) ?? true) is { } w) return w;
+            await Task.Delay(25);
+        }
+        throw new TimeoutException($"no {typeof(T).Name} opened");
+    }
+
+    public void Dispose()
+    {
+        _handler.Dispose();
+        foreach (var w in _opened.Where(w => w.IsVisible)) w.Close();
+    }
+
+    public static async Task UntilAsync(Func<bool> done, int seconds = 20)
+    {
+        for (var end = DateTime.UtcNow.AddSeconds(seconds); !done() && DateTime.UtcNow < end;)
+        {
+            Dispatcher.UIThread.RunJobs();
+            await Task.Delay(25);
+        }
+        Assert.True(done());
+    }
+
+    public static void Click(Control root, Func<Button, bool> match)
+    {
+        var button = root.GetVisualDescendants().OfType<Button>().First(match);
+        ((IInvokeProvider)ControlAutomationPeer.CreatePeerForElement(button)).Invoke();
+        Dispatcher.UIThread.RunJobs();
+    }
+
+    public static string Texts(Control root) =>
+        string.Join("\n", root.GetVisualDescendants().OfType<TextBlock>().Where(t => t.IsEffectivelyVisible).Select(t => t.Text));
+}
+
+[Collection("AlsaMic")]
+public class HandsFreeTests(AlsaMicFixture mic)
+{
+    private static async Task<AppSettings> SetAsync(Action<AppSettings> change)
+    {
+        var settings = UiSession.Services.GetRequiredService<ISettingsService>();
+        var s = await settings.LoadAsync();
+        change(s);
+        await settings.SaveAsync(s);
+        return s;
+    }
+
+    [Fact]
+    public Task Turning_hands_free_on_saves_it_and_starts_the_wake_word() => UiSession.RunAsync(async () =>
+    {
+        _ = mic;
+        var sp = UiSession.Services;
+        // The pocketsphinx model stands as the Vosk model (README).
+        var models = Directory.CreateDirectory(sp.GetRequiredService<IStoragePathResolver>().ModelsDirectory).FullName;
+        var link = Path.Combine(models, VoskModelManager.ModelDirName);
+        if (!Directory.Exists(link)) Directory.CreateSymbolicLink(link, "/usr/share/pocketsphinx/model/en-us");
+        await SetAsync(s => s.WakeWord.Enabled = false);
+        var wake = sp.GetRequiredService<IWakeWordService>();
+        var vm = sp.GetRequiredService<HandsFreeSettingsViewModel>();
+        await vm.LoadAsync();
+        var window = new Window { Content = new HandsFreeSettingsView { DataContext = vm } };
+        window.Show();
+        try
+        {
+            var toggle = window.GetVisualDescendants().OfType<ToggleSwitch>().First();
+            ((IToggleProvider)ControlAutomationPeer.CreatePeerForElement(toggle)).Toggle();
+            Assert.True(vm.IsDirty);
+            OpenedWindows.Click(window, b => b.Command == vm.SaveCommand);
+            await OpenedWindows.UntilAsync(() => wake.State == WakeWordState.Listening);
+            Assert.True((await sp.GetRequiredService<ISettingsService>().LoadAsync()).WakeWord.Enabled);
+            Assert.False(vm.IsDirty);
+
+            ((IToggleProvider)ControlAutomationPeer.CreatePeerForElement(toggle)).Toggle();
+            OpenedWindows.Click(window, b => b.Command == vm.SaveCommand);
+            await OpenedWindows.UntilAsync(() => wake.State == WakeWordState.Stopped);
+            Assert.False((await sp.GetRequiredService<ISettingsService>().LoadAsync()).WakeWord.Enabled);
+        }
+        finally
+        {
+            window.Close();
+            await wake.StopAsync();
+        }
+    });
+}
+
+public class CommandMappingsGateTests
+{
+    [Fact]
+    public Task Free_tier_gets_the_pro_required_gate_and_the_mappings_stay_locked() => UiSession.RunAsync(async () =>
+    {
+        var sp = UiSession.Services;
+        var settings = sp.GetRequiredService<ISettingsService>();
+        var s = await settings.LoadAsync();
+        s.PlatformAccount = new PlatformAccountSettings { Tier = "free" };
+        await settings.SaveAsync(s);
+        var mappings = sp.GetRequiredService<ICommandMappingService>();
+        var before = (await mappings.GetMappingsAsync()).Count;
+        using var windows = new OpenedWindows();
+
+        // The tray's "Manage voice commands" on the free tier: the settings window on Hands-free, and the gate.
+        ((App)Application.Current!).ShowVoiceCommandsManager();
+        var gate = await windows.WaitAsync<ConfirmationDialog>();
+        Assert.Contains("Pro required", gate.Title + OpenedWindows.Texts(gate));
+        Assert.True(sp.GetRequiredService<SettingsViewModel>().IsHandsFreeSelected);
+        gate.Close();
+
+        // The page's own button opens the mappings dialog read-only.
+        var page = await windows.WaitAsync<SettingsWindow>();
+        var handsFree = sp.GetRequiredService<HandsFreeSettingsViewModel>();
+        Assert.True(handsFree.IsCommandsLocked);
+        handsFree.ManageCommandMappingsCommand.Execute(null);
+        var dialog = await windows.WaitAsync<CommandMappingsDialog>();
+        var vm = (CommandMappingsViewModel)dialog.DataContext!;
+        Assert.Contains("Voice commands need Pro.", OpenedWindows.Texts(dialog));
+        Assert.All(dialog.GetVisualDescendants().OfType<Button>().Where(b => b.Command == vm.StartAddMappingCommand || b.Command == vm.AddGroupCommand),
+            b => Assert.False(b.IsEffectivelyEnabled));
+        vm.StartAddMappingCommand.Execute(null);
+        Assert.False(vm.IsEditing);
+        Assert.Contains("Pro", vm.ValidationError);
+        Assert.Equal(before, (await mappings.GetMappingsAsync()).Count);
+        dialog.Close();
+        _ = page;
+    });
+}
+
+public class InjectionRulesTests
+{
+    [Fact]
+    public Task An_added_app_rule_is_saved_and_the_injection_uses_its_mode() => UiSession.RunAsync(async () =>
+    {
+        var sp = UiSession.Services;
+        var settings = sp.GetRequiredService<ISettingsService>();
+        var s = await settings.LoadAsync();
+        s.TextInjectionMode = TextInjectionMode.Auto;
+        s.TextInjectionRules = [];
+        await settings.SaveAsync(s);
+        using var windows = new OpenedWindows();
+
+        var general = sp.GetRequiredService<GeneralSettingsViewModel>();
+        var closed = general.ManageInjectionRulesCommand.ExecuteAsync(null);
+        var dialog = await windows.WaitAsync<InjectionRulesDialog>();
+        var vm = (InjectionRulesViewModel)dialog.DataContext!;
+        OpenedWindows.Click(dialog, b => b.Command == vm.StartAddRuleCommand);
+        var form = dialog.GetVisualDescendants().OfType<Border>().First(b => b.Name == "EditFormPanel");
+        Assert.True(form.IsEffectivelyVisible);
+        form.GetVisualDescendants().OfType<TextBox>().First().Text = "gedit";
+        OpenedWindows.Click(form, b => b is RadioButton && b.Command == vm.SetEditModeClipboardPasteCommand);
+        OpenedWindows.Click(form, b => b.Command == vm.SaveRuleCommand);
+        await OpenedWindows.UntilAsync(() => settings.LoadSync().TextInjectionRules?.Count == 1);
+        var rule = settings.LoadSync().TextInjectionRules![0];
+        Assert.Equal(("gedit", TextInjectionMode.ClipboardPaste, true), (rule.AppIdentifier, rule.Mode, rule.IsEnabled));
+        dialog.Close();
+        await closed;
+        Assert.Equal(1, general.InjectionRuleCount);
+
+        // The pipeline's delivery reads the saved rules: text for gedit is injected with the rule's mode.
+        var mode = await InjectedModeAsync(settings, "gedit");
+        Assert.Equal(TextInjectionMode.ClipboardPaste, mode);
+        Assert.Equal(TextInjectionMode.Auto, await InjectedModeAsync(settings, "xterm"));
+    });
+
+    private static async Task<TextInjectionMode?> InjectedModeAsync(ISettingsService settings, string process)
+    {
+        var capture = Fake<IAudioCaptureService>.New();
+        var factory = Fake<IAsrServiceFactory>.New();
+        var asr = Fake<IAsrService>.New();
+        var inject = Fake<ITextInjectionService>.New();
+        var context = Fake<IContextHarvester>.New();
+        EventHandler<AudioDataEventArgs>? audio = null;
+        capture.Fake.On["add_AudioDataAvailable"] = a => { audio = (EventHandler<AudioDataEventArgs>)a[0]!; return null; };
+        factory.Fake.On["GetServiceAsync"] = _ => Task.FromResult(asr.Obj);
+        asr.Fake.On["TranscribeAsync"] = _ => Task.FromResult(new TranscriptionResult("hello world", "en", TimeSpan.FromSeconds(1)));
+        inject.Fake.On["InjectTextAsync"] = _ => Task.FromResult(true);
+        context.Fake.On["GetCurrentContextAsync"] = _ => Task.FromResult(new BrasaVik.Abstractions.Context.AppContext(process, "doc", "", process, "text"));
+        var s = await settings.LoadAsync();
+        var (ai, sounds) = (s.AiRefinementEnabled, s.SoundEffectsEnabled);
+        s.AiRefinementEnabled = false;
+        s.SoundEffectsEnabled = false;
+        await settings.SaveAsync(s);
+        using var pipeline = new PipelineOrchestrator(capture.Obj, factory.Obj, Fake<ILlmRefinementService>.New().Obj, inject.Obj,
+            Fake<IOverlayService>.New().Obj, settings, NullLogger<PipelineOrchestrator>.Instance, NullLoggerFactory.Instance,
+            new PipelineDebugCapture(NullLogger<PipelineDebugCapture>.Instance), contextHarvester: context.Obj);
+        try
+        {
+            await pipeline.StartRecordingAsync();
+            for (var i = 0; i < 10; i++)
+                audio!(null, new AudioDataEventArgs { PcmData = Enumerable.Range(0, 3200).Select(j => (byte)(j % 7 * 30)).ToArray(), Timestamp = TimeSpan.FromMilliseconds(i * 100) });
+            await pipeline.StopRecordingAndProcessAsync();
+        }
+        finally
+        {
+            s.AiRefinementEnabled = ai;
+            s.SoundEffectsEnabled = sounds;
+            await settings.SaveAsync(s);
+        }
+        return (TextInjectionMode?)inject.Fake.Calls.Single(c => c.Name == "InjectTextAsync").Args[4];
+    }
+}
