@@ -183,6 +183,9 @@ public class ModelsHistoryTests
         page.SearchText = "";
         Dispatcher.UIThread.RunJobs();
         Assert.Equal(Enumerable.Range(4, 21).Reverse().Where(i => i != 17).Select(i => $"{marker} note {i:00}"), Shown(view, marker + " note"));
-        Assert.Equal(24, (await history.SearchAsync(marker, 100)).Count);
+        var left = await history.SearchAsync(marker, 100);
+        Assert.Equal(24, left.Count);
+        // The records lie in the future; they go, so other pages' "most recent" stay as they were.
+        foreach (var r in left) await history.DeleteAsync(r.Id);
     });
 }
