@@ -339,7 +339,7 @@ public partial class GlobalVocabularySettingsView : UserControl
         // The count text comes from a binding and the suffix from a translation. Keeping them as
         // two Runs lets each update on its own.
         var countRun = new Run();
-        countRun.Bind(Run.TextProperty, new Binding("CharCount") { StringFormat = $"{{0}} / {GlobalVocabularyViewModel.CharLimit}" });
+        countRun.Bind(Run.TextProperty, new Binding("CharCount") { StringFormat = $"{{0}} / {GlobalVocabularyViewModel.CharLimit} " });
         // A new TextBlock is given an empty Inlines collection, so the null-forgiving operator is
         // used here.
         count.Inlines!.Add(countRun);
