@@ -7,13 +7,18 @@ using BrasaVik.Abstractions.SystemIntegration;
 using BrasaVik.UI.Controls;
 using BrasaVik.UI.Views;
 using BrasaVik.UI.Views.Settings;
+using Avalonia.Headless;
+using BrasaVik.Platform.Linux.Services;
+using BrasaVik.Tests.Audio;
+using BrasaVik.UI.ViewModels;
 using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Logging.Abstractions;
 
 namespace BrasaVik.Tests.UI;
 
 public class ConfigPagesTests
 {
-    private static async Task<SettingsWindow> OpenConfigAsync(int subTab)
+    internal static async Task<SettingsWindow> OpenConfigAsync(int subTab)
     {
         var window = await SettingsUi.OpenAsync();
         SettingsUi.Click(SettingsUi.NavEntry(window, "Configuration"));
@@ -23,7 +28,7 @@ public class ConfigPagesTests
     }
 
     // Answers the confirmation dialog the window opens over itself.
-    private static async Task ConfirmAsync(SettingsWindow window)
+    internal static async Task ConfirmAsync(SettingsWindow window)
     {
         await SettingsUi.PumpUntil(() => window.OwnedWindows.OfType<ConfirmationDialog>().Any());
         SettingsUi.Click(window.OwnedWindows.OfType<ConfirmationDialog>().Single().FindControl<Button>("ConfirmButton")!);
@@ -53,5 +58,84 @@ public class ConfigPagesTests
         Assert.False(general.IsDirty);
         Assert.Equal(!stored, box.IsChecked);
         Assert.Equal(!stored, (await settings.LoadAsync()).SmartSpaceInjectionEnabled);
+    });
+}
+
+/// <summary>The Hotkeys page against the program's X11 hotkey service (on the X11 collection's display).</summary>
+[Collection("X11")]
+public class HotkeyPageTests
+{
+    // Another X client: it cannot grab a combination the program holds.
+    private static async Task<bool> HeldByTheProgram(ModifierKeys modifiers, int key)
+    {
+        using var other = new X11GlobalHotkeyService(NullLogger<X11GlobalHotkeyService>.Instance);
+        return !await other.RegisterHotkeyAsync(9, modifiers, key);
+    }
+
+    [Fact]
+    public Task Recording_a_hotkey_re_registers_it_and_a_conflicting_one_is_refused() => UiSession.RunAsync(async () =>
+    {
+        var hotkeys = UiSession.Services.GetRequiredService<IGlobalHotkeyService>();
+        try
+        {
+            // The program's start: MainViewModel registers the saved hotkeys and follows settings changes.
+            await UiSession.Services.GetRequiredService<MainViewModel>().InitializeAsync();
+            var window = await ConfigPagesTests.OpenConfigAsync(1);
+            var vm = SettingsUi.Vm.Hotkey;
+            var page = SettingsUi.Find<HotkeySettingsView>(window);
+            const ModifierKeys ctrlShift = ModifierKeys.Ctrl | ModifierKeys.Shift;
+            async Task RecordAndSave(PhysicalKey key, int keyCode)
+            {
+                SettingsUi.Click(SettingsUi.ButtonFor(page, vm.StartRecordingCommand));
+                Assert.True(page.FindControl<HotkeyRecorder>("ActivationRecorder")!.IsActive);
+                window.KeyPressQwerty(key, RawInputModifiers.Control | RawInputModifiers.Shift);
+                Dispatcher.UIThread.RunJobs();
+                Assert.Equal((ctrlShift, keyCode), (vm.Modifiers, vm.KeyCode));
+                SettingsUi.Click(SettingsUi.ButtonFor(page, vm.SavePageCommand));
+                await SettingsUi.PumpUntil(() => !vm.IsDirty);
+                var saved = (await UiSession.Services.GetRequiredService<ISettingsService>().LoadAsync()).ActivationHotkey;
+                Assert.Equal((ctrlShift, keyCode), (saved.Modifiers, saved.KeyCode));
+                // MainViewModel re-registers on the settings change (off the UI thread).
+                await SettingsUi.PumpUntil(() => false, 1500);
+            }
+            await RecordAndSave(PhysicalKey.J, 'J');
+            Assert.True(await HeldByTheProgram(ctrlShift, 'J'));
+            await RecordAndSave(PhysicalKey.U, 'U');
+            Assert.True(await HeldByTheProgram(ctrlShift, 'U'));
+            Assert.False(await HeldByTheProgram(ctrlShift, 'J'));
+
+            // Ctrl+C is the desktop's Copy: refused, the recorded combination stays and the page says why.
+            SettingsUi.Click(SettingsUi.ButtonFor(page, vm.StartRecordingCommand));
+            window.KeyPressQwerty(PhysicalKey.C, RawInputModifiers.Control);
+            Dispatcher.UIThread.RunJobs();
+            Assert.False(vm.IsRecording);
+            Assert.Equal((ctrlShift, 'U'), (vm.Modifiers, vm.KeyCode));
+            Assert.False(vm.IsDirty);
+            Assert.Contains(page.GetVisualDescendants().OfType<TextBlock>(), t => t.IsEffectivelyVisible && t.Text == vm.ConflictWarning && t.Text!.Contains("Copy"));
+        }
+        finally
+        {
+            // The X11 collection's display goes away after its tests; the program's connection must not outlive it.
+            hotkeys.Dispose();
+        }
+    });
+}
+
+[Collection("AlsaMic")]
+public class AudioPageTests(AlsaMicFixture mic)
+{
+    [Fact]
+    public Task Audio_page_lists_the_capture_devices() => UiSession.RunAsync(async () =>
+    {
+        _ = mic;
+        var window = await ConfigPagesTests.OpenConfigAsync(2);
+        var vm = SettingsUi.Vm.Audio;
+        var page = SettingsUi.Find<AudioSettingsView>(window);
+        SettingsUi.Click(SettingsUi.ButtonFor(page, vm.RefreshDevicesCommand));
+        await SettingsUi.PumpUntil(() => vm.AvailableDevices.Count > 0);
+        Assert.NotEmpty(vm.AvailableDevices);
+        var picker = SettingsUi.Find<FlyoutPicker>(page, p => p.ItemsSource == vm.AvailableDevices);
+        Assert.Contains(picker.SelectedItem, vm.AvailableDevices);
+        Assert.Contains(picker.GetVisualDescendants().OfType<TextBlock>(), t => t.Text == vm.SelectedDevice!.Name);
     });
 }

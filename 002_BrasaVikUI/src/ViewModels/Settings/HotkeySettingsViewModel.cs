@@ -472,10 +472,24 @@ public partial class HotkeySettingsViewModel : ViewModelBase, ISettingsPage
     }
 
     /// <summary>
+    /// A captured combination that conflicts is refused: recording stops with the previous
+    /// combination kept, and the warning names what it conflicts with.
+    /// </summary>
+    private bool IsRefused(ModifierKeys modifiers, int keyCode, Action stopRecording, Action<string> warn)
+    {
+        if (!_conflictDetector.HasConflict(modifiers, keyCode, out var conflict))
+            return false;
+        stopRecording();
+        warn(_loc.GetString("status.conflictsWith", conflict));
+        return true;
+    }
+
+    /// <summary>
     /// Called when a key combination is captured from the hotkey recorder view.
     /// </summary>
     public void OnKeyCombinationCaptured(ModifierKeys modifiers, int keyCode)
     {
+        if (IsRefused(modifiers, keyCode, StopRecording, w => ConflictWarning = w)) return;
         Modifiers = modifiers;
         KeyCode = keyCode;
         // The key name comes from GetKeyName, so keys it does not map show as "Key" followed by
@@ -516,6 +530,7 @@ public partial class HotkeySettingsViewModel : ViewModelBase, ISettingsPage
 
     public void OnSecondaryKeyCombinationCaptured(ModifierKeys modifiers, int keyCode)
     {
+        if (IsRefused(modifiers, keyCode, StopSecondaryRecording, w => SecondaryConflictWarning = w)) return;
         SecondaryModifiers = modifiers;
         SecondaryKeyCode = keyCode;
         SecondaryDisplayName = BuildDisplayName(modifiers, keyCode);
@@ -605,6 +620,7 @@ public partial class HotkeySettingsViewModel : ViewModelBase, ISettingsPage
 
     public void OnCommandKeyCombinationCaptured(ModifierKeys modifiers, int keyCode)
     {
+        if (IsRefused(modifiers, keyCode, StopCommandRecording, w => CommandConflictWarning = w)) return;
         CommandModifiers = modifiers;
         CommandKeyCode = keyCode;
         CommandHotkeyDisplayName = HotkeyDefaults.GetModifierDisplayName(modifiers) + "+" + GetKeyName(keyCode);
@@ -696,6 +712,7 @@ public partial class HotkeySettingsViewModel : ViewModelBase, ISettingsPage
 
     public void OnSmartInjectionKeyCombinationCaptured(ModifierKeys modifiers, int keyCode)
     {
+        if (IsRefused(modifiers, keyCode, StopSmartInjectionRecording, w => SmartInjectionConflictWarning = w)) return;
         SmartInjectionModifiers = modifiers;
         SmartInjectionKeyCode = keyCode;
         SmartInjectionDisplayName = HotkeyDefaults.GetModifierDisplayName(modifiers) + "+" + GetKeyName(keyCode);
@@ -771,6 +788,7 @@ public partial class HotkeySettingsViewModel : ViewModelBase, ISettingsPage
 
     public void OnAiRefinementKeyCombinationCaptured(ModifierKeys modifiers, int keyCode)
     {
+        if (IsRefused(modifiers, keyCode, StopAiRefinementRecording, w => AiRefinementConflictWarning = w)) return;
         AiRefinementModifiers = modifiers;
         AiRefinementKeyCode = keyCode;
         AiRefinementDisplayName = BuildDisplayName(modifiers, keyCode);
@@ -844,6 +862,7 @@ public partial class HotkeySettingsViewModel : ViewModelBase, ISettingsPage
 
     public void OnHandsFreeKeyCombinationCaptured(ModifierKeys modifiers, int keyCode)
     {
+        if (IsRefused(modifiers, keyCode, StopHandsFreeRecording, w => HandsFreeConflictWarning = w)) return;
         HandsFreeModifiers = modifiers;
         HandsFreeKeyCode = keyCode;
         HandsFreeDisplayName = BuildDisplayName(modifiers, keyCode);
