@@ -41,7 +41,7 @@ public class ModelSelector : FlyoutPicker
 
     public event EventHandler<ModelDownloadEventArgs>? DownloadRequested;
 
-    private static bool NeedsPro(ModelPickerItem m) => m.Category is ModelCategory.Platform or ModelCategory.Byok && !m.IsLocal;
+    private static bool NeedsPro(ModelPickerItem m) => m.Category is ModelCategory.Platform or ModelCategory.Cloud or ModelCategory.Byok && !m.IsLocal;
     private bool IsLocked(ModelPickerItem m) => NeedsPro(m) && !IsProTier && !IsTrialPro;
 
     protected override async void OnItemChosen(object item)

@@ -4,5 +4,5 @@ namespace BrasaVik.UI;
 public static class LogPaths
 {
     public static string LogDirectory { get; } =
-        Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "BrasaVik", "logs");
+        Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.Create), "BrasaVik", "logs");
 }
