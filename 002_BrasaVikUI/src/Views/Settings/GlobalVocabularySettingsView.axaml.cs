@@ -23,10 +23,8 @@ public partial class GlobalVocabularySettingsView : UserControl
         DataContextChanged += OnDataContextChanged;
     }
 
-    // The open settings window owns the dialogs opened from this page.
-    private static SettingsWindow? OwnerWindow
-        => (Application.Current?.ApplicationLifetime as IClassicDesktopStyleApplicationLifetime)
-            ?.Windows.OfType<SettingsWindow>().FirstOrDefault();
+    // The settings window this page is shown in owns the dialogs opened from it.
+    private SettingsWindow? OwnerWindow => TopLevel.GetTopLevel(this) as SettingsWindow;
 
     private void OnDataContextChanged(object? sender, System.EventArgs e)
     {
