@@ -8,6 +8,7 @@ using BrasaVik.UI.Controls;
 using BrasaVik.UI.Views;
 using BrasaVik.UI.Views.Settings;
 using Avalonia.Headless;
+using Avalonia.Input.Platform;
 using BrasaVik.Platform.Linux.Services;
 using BrasaVik.Tests.Audio;
 using BrasaVik.UI.ViewModels;
@@ -137,5 +138,44 @@ public class AudioPageTests(AlsaMicFixture mic)
         var picker = SettingsUi.Find<FlyoutPicker>(page, p => p.ItemsSource == vm.AvailableDevices);
         Assert.Contains(picker.SelectedItem, vm.AvailableDevices);
         Assert.Contains(picker.GetVisualDescendants().OfType<TextBlock>(), t => t.Text == vm.SelectedDevice!.Name);
+    });
+}
+
+public class AccountPageTests
+{
+    [Fact]
+    public Task Account_page_shows_the_device_and_the_licence_server_refusal_leaves_the_free_tier() => UiSession.RunAsync(async () =>
+    {
+        var settings = UiSession.Services.GetRequiredService<ISettingsService>();
+        var s = await settings.LoadAsync();
+        s.PlatformAccount ??= new PlatformAccountSettings();
+        s.PlatformAccount.RegisteredDeviceId = "dev_7f3a9c";
+        s.CloudSyncEnabled = false;
+        await settings.SaveAsync(s, "Test", SettingsChangeKind.All);
+
+        var window = await SettingsUi.OpenAsync();
+        SettingsUi.Click(SettingsUi.NavEntry(window, "Account"));
+        var vm = SettingsUi.Vm.Account;
+        var page = SettingsUi.Find<AccountSettingsView>(window);
+        await SettingsUi.PumpUntil(() => vm.DeviceId == "dev_7f3a9c");
+        string Texts() => string.Join("\n", page.GetVisualDescendants().OfType<TextBlock>().Where(t => t.IsEffectivelyVisible).Select(t => t.Text));
+        Assert.Contains("INS_7F3A9C", Texts());
+        Assert.True(SettingsUi.Find<Button>(page, b => b.Command == vm.SignInCommand).IsEffectivelyVisible);
+
+        SettingsUi.Click(SettingsUi.ButtonFor(page, vm.CopyDeviceIdCommand));
+        await SettingsUi.PumpUntil(() => vm.ShowDeviceIdCopied);
+        Assert.Equal("INS_7F3A9C", await window.Clipboard!.TryGetTextAsync());
+
+        // A key typed into the page goes to the licence server, which refuses: the tier stays free.
+        var free = vm.TierDisplay;
+        SettingsUi.Find<TextBox>(page, t => t.PlaceholderText == "XXXX-XXXX-XXXX-XXXX").Text = "ABCD-EFGH-IJKL-MNOP";
+        SettingsUi.Click(SettingsUi.ButtonFor(page, vm.ActivateLicenseCommand));
+        await SettingsUi.PumpUntil(() => !vm.IsActivatingLicense && vm.LicenseMessage != "", 30_000);
+        Assert.True(vm.IsLicenseError);
+        Assert.False(vm.IsLicenseActivated);
+        Assert.Equal(free, vm.TierDisplay);
+        Assert.Contains(vm.LicenseMessage, Texts());
+        Assert.Equal("free", (await settings.LoadAsync()).PlatformAccount!.TierSource);
+        SettingsUi.Click(SettingsUi.NavEntry(window, "Home"));
     });
 }
