@@ -28,12 +28,15 @@ public class ConfigPagesTests
         return window;
     }
 
-    // Answers the confirmation dialog the window opens over itself.
+    // Answers the confirmation dialog the window opens over itself (dimmed while it is open).
     internal static async Task ConfirmAsync(SettingsWindow window)
     {
+        var dimming = window.FindControl<Border>("DimmingOverlay")!;
         await SettingsUi.PumpUntil(() => window.OwnedWindows.OfType<ConfirmationDialog>().Any());
+        Assert.True(dimming.IsVisible);
         SettingsUi.Click(window.OwnedWindows.OfType<ConfirmationDialog>().Single().FindControl<Button>("ConfirmButton")!);
-        await SettingsUi.PumpUntil(() => !window.OwnedWindows.Any());
+        await SettingsUi.PumpUntil(() => !window.OwnedWindows.Any() && !dimming.IsVisible);
+        Assert.False(dimming.IsVisible);
     }
 
     [Fact]
@@ -59,6 +62,52 @@ public class ConfigPagesTests
         Assert.False(general.IsDirty);
         Assert.Equal(!stored, box.IsChecked);
         Assert.Equal(!stored, (await settings.LoadAsync()).SmartSpaceInjectionEnabled);
+    });
+
+    [Fact]
+    public Task Recordings_page_saves_its_slice_and_cancel_restores() => UiSession.RunAsync(async () =>
+    {
+        var window = await OpenConfigAsync(5);
+        var settings = UiSession.Services.GetRequiredService<ISettingsService>();
+        var vm = SettingsUi.Vm.Recordings;
+        var page = SettingsUi.Find<RecordingsSettingsView>(window);
+        await SettingsUi.PumpUntil(() => false, 300);
+        var stored = (await settings.LoadAsync()).Recording.KeepAudio;
+        var box = SettingsUi.Find<CheckBox>(page);
+        Assert.Equal(stored, box.IsChecked);
+
+        SettingsUi.Click(box);
+        SettingsUi.Click(SettingsUi.ButtonFor(page, vm.SavePageCommand));
+        await SettingsUi.PumpUntil(() => !vm.IsDirty);
+        Assert.Equal(!stored, (await settings.LoadAsync()).Recording.KeepAudio);
+
+        SettingsUi.Click(box);
+        SettingsUi.Click(SettingsUi.ButtonFor(page, vm.CancelPageCommand));
+        await ConfirmAsync(window);
+        Assert.Equal(!stored, box.IsChecked);
+        Assert.Equal(!stored, (await settings.LoadAsync()).Recording.KeepAudio);
+    });
+
+    [Fact]
+    public Task Personal_page_saves_the_context_and_cancel_restores() => UiSession.RunAsync(async () =>
+    {
+        var window = await OpenConfigAsync(4);
+        var store = UiSession.Services.GetRequiredService<BrasaVik.Core.Sync.ISyncedSettingsStore>();
+        var vm = SettingsUi.Vm.PersonalContext;
+        var page = SettingsUi.Find<PersonalContextSettingsView>(window);
+        var text = SettingsUi.Find<TextBox>(page, t => t.AcceptsReturn);
+        var context = $"I write release notes for BrasaVik ({Guid.NewGuid():N})";
+
+        text.Text = context;
+        SettingsUi.Click(SettingsUi.ButtonFor(page, vm.SaveCommand));
+        await SettingsUi.PumpUntil(() => !vm.IsDirty);
+        Assert.Equal(context, (await store.LoadAsync()).PersonalContext);
+
+        text.Text = "draft that is thrown away";
+        SettingsUi.Click(SettingsUi.ButtonFor(page, vm.CancelCommand));
+        await ConfirmAsync(window);
+        Assert.Equal(context, text.Text);
+        Assert.Equal(context, (await store.LoadAsync()).PersonalContext);
     });
 }
 

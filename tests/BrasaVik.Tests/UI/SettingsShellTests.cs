@@ -101,6 +101,25 @@ public class SettingsShellTests
         SettingsUi.Click(SettingsUi.NavEntry(window, "Home"));
     });
 
+    [Fact]
+    public Task Leaving_a_page_with_unsaved_changes_asks_and_discards_them() => UiSession.RunAsync(async () =>
+    {
+        var window = await ConfigPagesTests.OpenConfigAsync(0);
+        var vm = SettingsUi.Vm;
+        var box = SettingsUi.Find<CheckBox>(SettingsUi.Find<GeneralSettingsView>(window), c => c.Content as string == "Team dictionary");
+        var before = box.IsChecked;
+        SettingsUi.Click(box);
+        Assert.True(vm.General.IsDirty);
+
+        SettingsUi.Click(SettingsUi.NavEntry(window, "History"));
+        await ConfigPagesTests.ConfirmAsync(window);
+        await SettingsUi.PumpUntil(() => vm.IsHistorySelected);
+        Assert.True(vm.IsHistorySelected);
+        Assert.False(vm.General.IsDirty);
+        Assert.Equal(before, box.IsChecked);
+        SettingsUi.Click(SettingsUi.NavEntry(window, "Home"));
+    });
+
     private static TransactionRecord Dictation(string text, DateTime whenUtc, string app) => new()
     {
         TimestampUtc = whenUtc, RawTranscription = text, FinalContent = text, TotalDurationSeconds = 2,
