@@ -20,10 +20,18 @@ public static class UiSession
 
     public static AppBuilder BuildAvaloniaApp() => AppBuilder.Configure<App>().UseHeadless(new AvaloniaHeadlessPlatformOptions()).WithInterFont();
 
-    public static void Run(Action action) => Session.Value.Dispatch(action, CancellationToken.None).GetAwaiter().GetResult();
+    // Test classes run in parallel, and an async test yields the UI thread at each await: one test at a time holds the gate.
+    private static readonly SemaphoreSlim Gate = new(1, 1);
+
+    public static void Run(Action action) => RunAsync(() => { action(); return Task.CompletedTask; }).GetAwaiter().GetResult();
 
     // Through Func<Task<T>>: the Func<T> overload would hand back the inner task unawaited.
-    public static Task RunAsync(Func<Task> action) => Session.Value.Dispatch(async () => { await action(); return 0; }, CancellationToken.None);
+    public static Task RunAsync(Func<Task> action) => Session.Value.Dispatch(async () =>
+    {
+        await Gate.WaitAsync();
+        try { await action(); } finally { Gate.Release(); }
+        return 0;
+    }, CancellationToken.None);
 
     public static IServiceProvider Services => App.Services!;
 
