@@ -153,6 +153,10 @@ public class SettingsShellTests
         Assert.Contains(after.WordCount.ToString("N0"), texts);
         Assert.Contains("five six seven", texts);
         Assert.Contains("Kate", texts);
+        // "View all" under the recent dictations opens History.
+        SettingsUi.Click(SettingsUi.Find<Button>(home, b => b.Command == SettingsUi.Vm.Home.NavigateCommand && b.CommandParameter as string == "3"));
+        Assert.True(SettingsUi.Vm.IsHistorySelected);
+        SettingsUi.Click(SettingsUi.NavEntry(window, "Home"));
     });
 
     [Fact]
