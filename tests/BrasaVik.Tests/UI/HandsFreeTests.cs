@@ -2,6 +2,8 @@ using Avalonia;
 using Avalonia.Automation.Peers;
 using Avalonia.Automation.Provider;
 using Avalonia.Controls;
+using Avalonia.Headless;
+using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
@@ -122,6 +124,48 @@ public class HandsFreeTests(AlsaMicFixture mic)
             await wake.StopAsync();
         }
     });
+
+    [Fact]
+    public Task The_page_edits_the_schedule_and_adds_a_favourite_through_its_dialogs() => UiSession.RunAsync(async () =>
+    {
+        var sp = UiSession.Services;
+        var settings = sp.GetRequiredService<ISettingsService>();
+        var vm = sp.GetRequiredService<HandsFreeSettingsViewModel>();
+        await vm.LoadAsync();
+        using var windows = new OpenedWindows();
+        var window = new Window { Content = new HandsFreeSettingsView { DataContext = vm } };
+        window.Show();
+        vm.WakeWordEnabled = true;
+        Dispatcher.UIThread.RunJobs();
+
+        OpenedWindows.Click(window, b => b.Command == vm.EditScheduleCommand);
+        var schedule = await windows.WaitAsync<WakeWordScheduleDialog>();
+        var days = (WakeWordScheduleViewModel)schedule.DataContext!;
+        days.DefaultStartTime = "07:30";
+        days.Days.Single(d => d.Day == DayOfWeek.Sunday).IsEnabled = false;
+        OpenedWindows.Click(schedule, b => b.Command == days.SaveCommand);
+        await OpenedWindows.UntilAsync(() => vm.IsDirty);
+        await vm.SaveCommand.ExecuteAsync(null);
+        var saved = (await settings.LoadAsync()).WakeWord.Schedule;
+        Assert.Equal("07:30", saved.DefaultStartTime);
+        Assert.False(saved.DayOverrides[(int)DayOfWeek.Sunday].Enabled);
+        Assert.False(saved.DayOverrides.ContainsKey((int)DayOfWeek.Monday));
+
+        OpenedWindows.Click(window, b => b.Command == vm.ManageFavoritesCommand);
+        var favourites = await windows.WaitAsync<FavoritesManagementDialog>();
+        var fav = (VoiceFavoritesViewModel)favourites.DataContext!;
+        fav.ShowAddFavoriteCommand.Execute(null);
+        fav.SetAddModeManualCommand.Execute(null);
+        fav.ManualAppIdentifier = "gedit";
+        fav.ManualAppName = "Text Editor";
+        await fav.ConfirmAddCommand.ExecuteAsync(null);
+        Assert.Contains(await sp.GetRequiredService<IAppFavoritesService>().GetAllAsync(), f => f.AppIdentifier == "gedit");
+        Assert.Contains(fav.Favorites, f => f.DisplayName == "Text Editor");
+        favourites.Close();
+        vm.WakeWordEnabled = false;
+        await vm.SaveCommand.ExecuteAsync(null);
+        window.Close();
+    });
 }
 
 public class CommandMappingsGateTests
@@ -149,7 +193,8 @@ public class CommandMappingsGateTests
         var page = await windows.WaitAsync<SettingsWindow>();
         var handsFree = sp.GetRequiredService<HandsFreeSettingsViewModel>();
         Assert.True(handsFree.IsCommandsLocked);
-        handsFree.ManageCommandMappingsCommand.Execute(null);
+        await OpenedWindows.UntilAsync(() => page.GetVisualDescendants().OfType<Button>().Any(b => b.Command == handsFree.ManageCommandMappingsCommand && b.IsEffectivelyVisible));
+        OpenedWindows.Click(page, b => b.Command == handsFree.ManageCommandMappingsCommand && b.IsEffectivelyVisible);
         var dialog = await windows.WaitAsync<CommandMappingsDialog>();
         var vm = (CommandMappingsViewModel)dialog.DataContext!;
         Assert.Contains("Voice commands need Pro.", OpenedWindows.Texts(dialog));
@@ -160,7 +205,6 @@ public class CommandMappingsGateTests
         Assert.Contains("Pro", vm.ValidationError);
         Assert.Equal(before, (await mappings.GetMappingsAsync()).Count);
         dialog.Close();
-        _ = page;
     });
 }
 
@@ -185,7 +229,10 @@ public class InjectionRulesTests
         var form = dialog.GetVisualDescendants().OfType<Border>().First(b => b.Name == "EditFormPanel");
         Assert.True(form.IsEffectivelyVisible);
         form.GetVisualDescendants().OfType<TextBox>().First().Text = "gedit";
-        OpenedWindows.Click(form, b => b is RadioButton && b.Command == vm.SetEditModeClipboardPasteCommand);
+        var paste = form.GetVisualDescendants().OfType<RadioButton>().First(b => b.Command == vm.SetEditModeClipboardPasteCommand);
+        dialog.MouseDown(paste.TranslatePoint(new Point(4, 4), dialog)!.Value, MouseButton.Left);
+        dialog.MouseUp(paste.TranslatePoint(new Point(4, 4), dialog)!.Value, MouseButton.Left);
+        Assert.True(vm.IsEditModeClipboardPaste);
         OpenedWindows.Click(form, b => b.Command == vm.SaveRuleCommand);
         await OpenedWindows.UntilAsync(() => settings.LoadSync().TextInjectionRules?.Count == 1);
         var rule = settings.LoadSync().TextInjectionRules![0];

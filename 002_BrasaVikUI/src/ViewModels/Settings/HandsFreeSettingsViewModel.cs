@@ -137,7 +137,10 @@ public partial class HandsFreeSettingsViewModel : ViewModelBase
     [RelayCommand]
     private Task CancelAsync() => RevertIfDirtyAsync();
 
-    private static Window? OwnerWindow() =>
+    /// <summary>The window showing the page (set by the view when it loads); dialogs open over it.</summary>
+    public Window? HostWindow { get; set; }
+
+    private Window? OwnerWindow() => HostWindow is { IsVisible: true } ? HostWindow :
         Application.Current?.ApplicationLifetime is IClassicDesktopStyleApplicationLifetime { Windows: var windows }
             ? windows.FirstOrDefault(w => w.IsActive) ?? windows.FirstOrDefault(w => w.IsVisible)
             : null;

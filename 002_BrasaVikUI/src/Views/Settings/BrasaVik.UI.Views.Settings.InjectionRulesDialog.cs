@@ -185,7 +185,7 @@ namespace BrasaVik.UI.Views.Settings
 
                 var icon = new Path();
                 icon.Classes.Add(iconClass);
-                SetOrBind(icon, Path.DataProperty, new StaticResourceExtension(iconKey).ProvideValue(serviceProvider));
+                BindResource(icon, Path.DataProperty, iconKey);
 
                 // The icon path is laid out on a 24×24 canvas, and the 13×13 Viewbox scales it by
                 // 13/24 ≈ 0.54. Changing either size changes the rendered icon scale.

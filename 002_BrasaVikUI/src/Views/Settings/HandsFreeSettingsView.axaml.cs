@@ -11,5 +11,9 @@ public partial class HandsFreeSettingsView : UserControl
     {
         // Must run first; controls from markup don't exist until it does.
         InitializeComponent();
+        Loaded += (_, _) =>
+        {
+            if (DataContext is ViewModels.Settings.HandsFreeSettingsViewModel vm) vm.HostWindow = TopLevel.GetTopLevel(this) as Window;
+        };
     }
 }
