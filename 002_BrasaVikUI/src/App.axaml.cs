@@ -726,11 +726,19 @@ public partial class App : Application
         settingsService ??= _serviceProvider!.GetRequiredService<ISettingsService>();
 
         var vm = _serviceProvider!.GetRequiredService<OnboardingViewModel>();
+        await vm.LoadModelsAsync((await settingsService.LoadAsync()).SelectedAsrModelId);
         var window = new OnboardingWindow(vm);
         var completed = await window.ShowAndWaitAsync();
 
         var settings = await settingsService.LoadAsync();
         settings.HasCompletedOnboarding = true;
+        // The speech model picked on the model step becomes the dictation model.
+        if (completed && vm.SelectedSpeechModelId is { } asrId)
+        {
+            settings.SelectedAsrModelId = asrId;
+            if (Enum.TryParse<WhisperModelSize>(asrId, true, out var size)) settings.WhisperModel = size;
+            settings.ActiveSpeechRecognitionModelId = ViewModels.Settings.OnDeviceModelId.ForWhisper(asrId);
+        }
 
         if (completed)
         {

@@ -438,7 +438,8 @@ namespace BrasaVik.UI.Configuration
             // Onboarding ViewModel — a new instance per resolve.
             services.AddTransient<ViewModels.Onboarding.OnboardingViewModel>(sp =>
                 new ViewModels.Onboarding.OnboardingViewModel(
-                    sp.GetService<BrasaVik.Abstractions.SystemIntegration.IPermissionCheckService>()));
+                    sp.GetService<BrasaVik.Abstractions.SystemIntegration.IPermissionCheckService>(),
+                    sp.GetService<BrasaVik.Abstractions.Asr.IAsrModelManager>()));
 
             // ─── Platform track: Settings sync ───
             services.AddSingleton<BrasaVik.Abstractions.Settings.IUskProvider, Core.Services.KeychainUskProvider>();

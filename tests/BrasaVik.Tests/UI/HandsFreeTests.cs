@@ -18,6 +18,7 @@ using BrasaVik.Abstractions.WakeWord;
 using BrasaVik.Core.Asr;
 using BrasaVik.Core.Pipeline;
 using BrasaVik.Core.WakeWord;
+using BrasaVik.Tests.Asr;
 using BrasaVik.Tests.Audio;
 using BrasaVik.Tests.Pipeline;
 using BrasaVik.UI;
@@ -260,27 +261,15 @@ public class InjectionRulesTests
         asr.Fake.On["TranscribeAsync"] = _ => Task.FromResult(new TranscriptionResult("hello world", "en", TimeSpan.FromSeconds(1)));
         inject.Fake.On["InjectTextAsync"] = _ => Task.FromResult(true);
         context.Fake.On["GetCurrentContextAsync"] = _ => Task.FromResult(new BrasaVik.Abstractions.Context.AppContext(process, "doc", "", process, "text"));
-        var s = await settings.LoadAsync();
-        var (ai, sounds) = (s.AiRefinementEnabled, s.SoundEffectsEnabled);
-        s.AiRefinementEnabled = false;
-        s.SoundEffectsEnabled = false;
-        await settings.SaveAsync(s);
+        // A clean dictation setup carrying the rules as the program saved them.
+        var saved = new AppSettings { AiRefinementEnabled = false, SoundEffectsEnabled = false, TextInjectionRules = (await settings.LoadAsync()).TextInjectionRules };
         using var pipeline = new PipelineOrchestrator(capture.Obj, factory.Obj, Fake<ILlmRefinementService>.New().Obj, inject.Obj,
-            Fake<IOverlayService>.New().Obj, settings, NullLogger<PipelineOrchestrator>.Instance, NullLoggerFactory.Instance,
+            Fake<IOverlayService>.New().Obj, new FakeSettings(saved), NullLogger<PipelineOrchestrator>.Instance, NullLoggerFactory.Instance,
             new PipelineDebugCapture(NullLogger<PipelineDebugCapture>.Instance), contextHarvester: context.Obj);
-        try
-        {
-            await pipeline.StartRecordingAsync();
-            for (var i = 0; i < 10; i++)
-                audio!(null, new AudioDataEventArgs { PcmData = Enumerable.Range(0, 3200).Select(j => (byte)(j % 7 * 30)).ToArray(), Timestamp = TimeSpan.FromMilliseconds(i * 100) });
-            await pipeline.StopRecordingAndProcessAsync();
-        }
-        finally
-        {
-            s.AiRefinementEnabled = ai;
-            s.SoundEffectsEnabled = sounds;
-            await settings.SaveAsync(s);
-        }
+        await pipeline.StartRecordingAsync();
+        for (var i = 0; i < 10; i++)
+            audio!(null, new AudioDataEventArgs { PcmData = Enumerable.Range(0, 3200).Select(j => (byte)(j % 7 * 30)).ToArray(), Timestamp = TimeSpan.FromMilliseconds(i * 100) });
+        await pipeline.StopRecordingAndProcessAsync();
         return (TextInjectionMode?)inject.Fake.Calls.Single(c => c.Name == "InjectTextAsync").Args[4];
     }
 }

@@ -4,6 +4,7 @@ using System.Text.Json;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.VisualTree;
+using BrasaVik.Abstractions.Asr;
 using BrasaVik.Abstractions.Diagnostics;
 using BrasaVik.Abstractions.Recording;
 using BrasaVik.Abstractions.Settings;
@@ -133,5 +134,52 @@ public class FileImportTests
         var history = sp.GetRequiredService<SettingsViewModel>();
         await OpenedWindows.UntilAsync(() => history.IsHistorySelected
             && history.History.MergedItems.OfType<BrasaVik.Core.ViewModels.Settings.RecordingHistoryItemViewModel>().Any(r => r.SessionId == vm.CompletedSessionId), 30);
+    });
+}
+
+public class OnboardingTests
+{
+    [Fact]
+    public Task Onboarding_runs_from_welcome_to_ready_and_saves_the_picked_model() => UiSession.RunAsync(async () =>
+    {
+        var sp = UiSession.Services;
+        var app = (App)Application.Current!;
+        var settings = sp.GetRequiredService<ISettingsService>();
+        var before = await settings.LoadAsync();
+        before.SelectedAsrModelId = null;
+        before.WhisperModel = WhisperModelSize.Medium;
+        await settings.SaveAsync(before);
+        app.ShowSettingsWindow();
+        await OpenedWindows.UntilAsync(() => app.IsSettingsWindowVisible);
+        using var windows = new OpenedWindows();
+
+        // Settings ➔ General "Run onboarding again" clears the flag and opens the wizard.
+        await sp.GetRequiredService<BrasaVik.UI.ViewModels.Settings.GeneralSettingsViewModel>().RerunOnboardingCommand.ExecuteAsync(null);
+        Assert.False(settings.LoadSync().HasCompletedOnboarding);
+        var wizard = await windows.WaitAsync<BrasaVik.UI.Views.Onboarding.OnboardingWindow>();
+        var vm = (BrasaVik.UI.ViewModels.Onboarding.OnboardingViewModel)wizard.DataContext!;
+        void Next() => OpenedWindows.Click(wizard, b => b.Name == "NextButton");
+
+        Next();
+        Assert.Equal(1, vm.StepIndex);
+        var industry = vm.IndustryOptions.First(i => i.Key != "other");
+        OpenedWindows.Click(wizard, b => b.IsEffectivelyVisible && Equals(b.Tag, industry.Key));
+        Assert.Equal((industry.Key, 2), (vm.SelectedIndustry, vm.StepIndex));
+        OpenedWindows.Click(wizard, b => b.Name == "BackButton");
+        Assert.Equal(1, vm.StepIndex);
+        Next(); Next(); Next();
+        Assert.Equal(4, vm.StepIndex);
+        var picker = wizard.GetVisualDescendants().OfType<ComboBox>().Single(c => c.IsEffectivelyVisible);
+        // Only free-tier models are offered here (Pro models are picked in Settings).
+        Assert.All(vm.SpeechModels, m => Assert.Equal("free", m.Tier));
+        picker.SelectedItem = vm.SpeechModels.Single(m => m.Id == "small");
+        Assert.Equal("small", vm.SelectedSpeechModelId);
+        Next();
+        Assert.Equal(5, vm.StepIndex);
+        Next();
+        await OpenedWindows.UntilAsync(() => !wizard.IsVisible && settings.LoadSync().HasCompletedOnboarding);
+        var saved = settings.LoadSync();
+        Assert.Equal(("small", WhisperModelSize.Small), (saved.SelectedAsrModelId, saved.WhisperModel));
+        Assert.Equal(BrasaVik.UI.ViewModels.Settings.OnDeviceModelId.ForWhisper("small"), saved.ActiveSpeechRecognitionModelId);
     });
 }

@@ -1,3 +1,5 @@
+using System.Collections.ObjectModel;
+using BrasaVik.Abstractions.Asr;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using BrasaVik.Abstractions.Workspaces;
@@ -112,9 +114,24 @@ public partial class OnboardingViewModel : ObservableObject
     /// With no service passed, both permission commands do nothing and the permission flags stay
     /// false.
     /// </summary>
-    public OnboardingViewModel(IPermissionCheckService? perms = null)
+    public OnboardingViewModel(IPermissionCheckService? perms = null, IAsrModelManager? asrModels = null)
     {
         _perms = perms;
+        _asrModels = asrModels;
+    }
+
+    private readonly IAsrModelManager? _asrModels;
+
+    /// <summary>On-device speech models of the free tier offered on the model step (Pro models are picked in Settings).</summary>
+    public ObservableCollection<AsrModelInfo> SpeechModels { get; } = [];
+
+    public async Task LoadModelsAsync(string? currentId)
+    {
+        if (_asrModels is null) return;
+        SpeechModels.Clear();
+        foreach (var m in (await _asrModels.GetAllModelsAsync()).Where(m => m.Tier == "free"))
+            SpeechModels.Add(m);
+        SelectedSpeechModelId = SpeechModels.FirstOrDefault(m => m.Id == currentId)?.Id ?? SpeechModels.FirstOrDefault(m => m.IsDownloaded)?.Id;
     }
 
     /// <summary>Raised when the user clicks "Get started" on step 6.</summary>
