@@ -49,7 +49,8 @@ public class ModelsHistoryTests
         s.PlatformAccount.Tier = tier;
         s.PlatformAccount.TierSource = source;
         await settings.SaveAsync(s, "Test", SettingsChangeKind.AccountInfo);
-        await Until(() => UiSession.Services.GetRequiredService<WhisperModelSettingsViewModel>().IsProTier == (tier == "pro"));
+        var whisper = UiSession.Services.GetRequiredService<WhisperModelSettingsViewModel>();
+        await Until(() => (whisper.IsProTier || whisper.IsTrialPro) == (tier == "pro"));
     }
 
     internal static async Task Until(Func<bool> done)
@@ -135,6 +136,31 @@ public class ModelsHistoryTests
         var before = defaults.SelectedTextModel;
         defaults.SelectedTextModel = byok;
         Assert.Equal(before, defaults.SelectedTextModel);
+    });
+
+    [Theory]
+    [InlineData("free", "free", false)]
+    [InlineData("pro", "trial", true)]
+    public Task On_device_models_beyond_the_free_ones_download_only_with_pro_or_trial(string tier, string source, bool unlocked) => UiSession.RunAsync(async () =>
+    {
+        await SetTierAsync(tier, source);
+        var (vm, window) = await OpenTabAsync(2);
+        vm.AiModelsSubTabIndex = 1;
+        Dispatcher.UIThread.RunJobs();
+        var view = window.GetVisualDescendants().OfType<OnDeviceModelsView>().Single();
+        var page = (OnDeviceModelsViewModel)view.DataContext!;
+        await page.RefreshAllCommand.ExecuteAsync(null);
+        await Until(() => page.WhisperModels.Count > 0);
+        view.UpdateLayout();
+        Assert.Equal(!unlocked, page.IsLocked);
+        foreach (var m in page.WhisperModels.Where(m => !m.IsDownloaded))
+        {
+            var download = view.GetVisualDescendants().OfType<Button>().Single(b => b.DataContext == m && b.Command == m.DownloadCommand);
+            Assert.Equal(unlocked || m.Info.Tier == "free", download.IsEffectivelyEnabled);
+        }
+        Assert.Contains(page.WhisperModels, m => m.Info.Tier == "free");
+        Assert.Contains(page.WhisperModels, m => m.Info.Tier != "free");
+        await SetTierAsync("free", "free");
     });
 
     private static IEnumerable<string?> Shown(Visual root, string marker) =>

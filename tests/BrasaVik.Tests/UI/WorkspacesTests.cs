@@ -89,6 +89,16 @@ public class WorkspacesTests
         Assert.Empty(window.OwnedWindows.OfType<WorkspaceWizardDialog>());
         Assert.Equal(5, (await Service.GetAllWorkspacesAsync()).Count);
         Assert.Equal(5, page.Workspaces.Count);
+
+        // On the Pro trial the same click opens the wizard; cancelling it creates nothing.
+        await SetTierAsync("pro", "trial");
+        Click(window, page.CreateWorkspaceCommand);
+        await Until(() => window.OwnedWindows.OfType<WorkspaceWizardDialog>().Any());
+        var wizard = window.OwnedWindows.OfType<WorkspaceWizardDialog>().Single();
+        Click(wizard, ((WorkspaceWizardViewModel)wizard.DataContext!).CancelCommand);
+        await Until(() => !wizard.IsVisible);
+        Assert.Equal(5, (await Service.GetAllWorkspacesAsync()).Count);
+        await SetTierAsync("free", "free");
     });
 
     [Fact]
