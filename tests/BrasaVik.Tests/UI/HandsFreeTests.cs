@@ -193,6 +193,7 @@ public class CommandMappingsGateTests
         // The page's own button opens the mappings dialog read-only.
         var page = await windows.WaitAsync<SettingsWindow>();
         var handsFree = sp.GetRequiredService<HandsFreeSettingsViewModel>();
+        await handsFree.LoadAsync();
         Assert.True(handsFree.IsCommandsLocked);
         await OpenedWindows.UntilAsync(() => page.GetVisualDescendants().OfType<Button>().Any(b => b.Command == handsFree.ManageCommandMappingsCommand && b.IsEffectivelyVisible));
         OpenedWindows.Click(page, b => b.Command == handsFree.ManageCommandMappingsCommand && b.IsEffectivelyVisible);
@@ -206,6 +207,52 @@ public class CommandMappingsGateTests
         Assert.Contains("Pro", vm.ValidationError);
         Assert.Equal(before, (await mappings.GetMappingsAsync()).Count);
         dialog.Close();
+    });
+}
+
+public class CommandTemplatesTests
+{
+    [Fact]
+    public Task Pro_adds_a_template_from_the_mappings_dialog_as_a_voice_command() => UiSession.RunAsync(async () =>
+    {
+        var sp = UiSession.Services;
+        var settings = sp.GetRequiredService<ISettingsService>();
+        var s = await settings.LoadAsync();
+        var account = s.PlatformAccount;
+        s.PlatformAccount = new PlatformAccountSettings { Tier = "pro" };
+        await settings.SaveAsync(s);
+        using var windows = new OpenedWindows();
+        try
+        {
+            var page = sp.GetRequiredService<HandsFreeSettingsViewModel>();
+            await page.LoadAsync();
+            var window = new Window { Content = new HandsFreeSettingsView { DataContext = page } };
+            window.Show();
+            Dispatcher.UIThread.RunJobs();
+            OpenedWindows.Click(window, b => b.Command == page.ManageCommandMappingsCommand);
+            var dialog = await windows.WaitAsync<CommandMappingsDialog>();
+            var mappingsVm = (CommandMappingsViewModel)dialog.DataContext!;
+            Assert.False(mappingsVm.IsCommandsLocked);
+            OpenedWindows.Click(dialog, b => b.Command == mappingsVm.OpenTemplatesCommand);
+            var templates = await windows.WaitAsync<CommandTemplatesDialog>();
+            var vm = (CommandTemplatesViewModel)templates.DataContext!;
+            await OpenedWindows.UntilAsync(() => vm.FilteredTemplates.Any(r => !r.HasConflict && r.SuggestedGroup.Length > 0));
+            var row = vm.FilteredTemplates.First(r => !r.HasConflict && r.SuggestedGroup.Length > 0);
+            await vm.AddTemplateCommand.ExecuteAsync(row);
+            Assert.True(row.HasConflict);
+            var mappings = sp.GetRequiredService<ICommandMappingService>();
+            var added = Assert.Single(await mappings.GetMappingsAsync(), m => m.SpokenPhrase == row.SpokenPhrase);
+            Assert.Equal(row.SuggestedGroup, (await mappings.GetGroupsAsync()).Single(g => g.Id == added.GroupId).Name);
+            templates.Close();
+            await OpenedWindows.UntilAsync(() => mappingsVm.Groups.Any(g => g.Mappings.Any(m => m.SpokenPhrase == row.SpokenPhrase)));
+            dialog.Close();
+            window.Close();
+        }
+        finally
+        {
+            s.PlatformAccount = account;
+            await settings.SaveAsync(s);
+        }
     });
 }
 
