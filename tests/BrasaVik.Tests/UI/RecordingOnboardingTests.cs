@@ -183,3 +183,36 @@ public class OnboardingTests
         Assert.Equal(BrasaVik.UI.ViewModels.Settings.OnDeviceModelId.ForWhisper("small"), saved.ActiveSpeechRecognitionModelId);
     });
 }
+
+[Collection("AlsaMic")]
+public class MeetingOverlayTests(BrasaVik.Tests.Audio.AlsaMicFixture mic)
+{
+    [Fact]
+    public Task The_meeting_overlay_records_stops_and_the_meeting_lands_in_history() => UiSession.RunAsync(async () =>
+    {
+        var sp = UiSession.Services;
+        var settings = sp.GetRequiredService<ISettingsService>();
+        var s = await settings.LoadAsync();
+        s.SelectedAsrModelId = "small";
+        await settings.SaveAsync(s);
+        var model = Path.Combine(sp.GetRequiredService<IStoragePathResolver>().ModelsDirectory, "ggml-small.bin");
+        if (!File.Exists(model)) AsrFixtures.WriteTinyWhisperModel(model);
+        using var windows = new OpenedWindows();
+
+        sp.GetRequiredService<IMeetingUiLauncher>().ShowMeetingOverlay();
+        var window = await windows.WaitAsync<MeetingOverlayWindow>();
+        var vm = (MeetingOverlayViewModel)window.DataContext!;
+        await OpenedWindows.UntilAsync(() => vm.IsReady && vm.SelectedModel is not null);
+        OpenedWindows.Click(window, b => b.Command == vm.StartCommand);
+        await OpenedWindows.UntilAsync(() => vm.IsRecording, 30);
+        Assert.Null(vm.ErrorMessage);
+        mic.Speak(BrasaVik.Tests.Audio.AlsaMicFixture.Speech("Let us review the budget before the next meeting."));
+        await Task.Delay(4000);
+        OpenedWindows.Click(window, b => b.Command == vm.StopCommand && b.IsEffectivelyVisible);
+        await OpenedWindows.UntilAsync(() => !window.IsVisible, 120);
+        Assert.Null(vm.ErrorMessage);
+        var meeting = (await sp.GetRequiredService<IRecordingHistoryService>().GetRecentAsync()).First();
+        Assert.Equal((RecordingType.Meeting, RecordingStatus.Completed), (meeting.Type, meeting.Status));
+        Assert.InRange(meeting.DurationSec, 3, 60);
+    });
+}
