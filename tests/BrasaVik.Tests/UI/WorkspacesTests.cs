@@ -6,6 +6,7 @@ using Avalonia.Headless;
 using Avalonia.Input;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
+using BrasaVik.Abstractions.Localization;
 using BrasaVik.Abstractions.Settings;
 using BrasaVik.Abstractions.Workspaces;
 using BrasaVik.Core.Sync;
@@ -102,7 +103,7 @@ public class WorkspacesTests
     });
 
     [Fact]
-    public Task Editing_an_entry_in_the_detail_panel_persists_it() => UiSession.RunAsync(async () =>
+    public Task Editing_an_entry_and_picking_an_app_tag_in_the_detail_panel_persist() => UiSession.RunAsync(async () =>
     {
         var (vm, window) = await OpenTabAsync(1);
         var page = vm.Workspaces;
@@ -138,6 +139,21 @@ public class WorkspacesTests
         Service.InvalidateCaches();
         Assert.Equal("End with kind regards, Ana.", (await Service.GetEntriesAsync(workspace.Id)).Single().Content);
         Assert.False(page.SelectedWorkspace.IsDirty);
+
+        // The tag picker adds an app trigger to the workspace; saving the workspace stores it.
+        Invoke(panel.GetVisualDescendants().OfType<Button>().First(b => b.Content as string == UiSession.Services.GetRequiredService<ILocalizationService>().GetString("settings.workspaces.tags.picker.title")));
+        await Until(() => window.OwnedWindows.OfType<TagPickerDialog>().Any());
+        var picker = window.OwnedWindows.OfType<TagPickerDialog>().Single();
+        var tvm = (WorkspaceWizardViewModel)picker.DataContext!;
+        picker.UpdateLayout();
+        var addApp = picker.GetVisualDescendants().OfType<Button>().First(b => b.Command == tvm.AddManualAppCommand);
+        ((Panel)addApp.Parent!).Children.OfType<TextBox>().Single().Text = "kate";
+        Invoke(addApp);
+        Invoke(picker.GetVisualDescendants().OfType<Button>().First(b => b.Classes.Contains("btn-primary") && b.IsEffectivelyVisible));
+        await Until(() => !picker.IsVisible);
+        Assert.Equal("kate", page.SelectedWorkspace.TagsText);
+        await page.SaveSelectedWorkspaceCommand.ExecuteAsync(null);
+        Assert.Equal(["kate"], (await Service.GetWorkspaceAsync(workspace.Id)).Tags);
     });
 
     [Fact]
