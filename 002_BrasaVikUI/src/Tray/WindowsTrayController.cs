@@ -31,7 +31,7 @@ public sealed class WindowsTrayController : IDisposable
     private readonly IAudioDeviceChangeNotifier? _deviceNotifier;
     private readonly BrasaVik.Core.Services.MeetingTrayController? _meetingTray;
 
-    private WindowsTrayIconHost? _host;
+    private ITrayIconHost? _host;
     private TrayMenuWindow? _popup;
     private EventHandler? _devicesChangedHandler;
     private IReadOnlyList<AudioDevice> _devices = Array.Empty<AudioDevice>();
@@ -63,7 +63,9 @@ public sealed class WindowsTrayController : IDisposable
     /// <summary>Install the native tray icon + custom popup menu. Call once on startup.</summary>
     public void Start()
     {
-        _host = new WindowsTrayIconHost(AppContext.BaseDirectory);
+        _host = OperatingSystem.IsWindows()
+            ? new WindowsTrayIconHost(AppContext.BaseDirectory)
+            : new AvaloniaTrayIconHost(() => _sp.GetService<ICursorPositionProvider>()?.GetCursorPosition() ?? (0, 0));
         _host.RightClicked += (x, y) => Dispatcher.UIThread.Post(() => ShowMenu(x, y));
         _host.DoubleClicked += () => Dispatcher.UIThread.Post(_showSettings);
         // Refresh devices on cursor hover.
@@ -229,7 +231,8 @@ public sealed class WindowsTrayController : IDisposable
     // Menu construction
     // ------------------------------------------------------------------
 
-    private void ShowMenu(int x, int y)
+    /// <summary>Opens the tray menu at a screen point (physical pixels), as a click on the icon does.</summary>
+    public TrayMenuWindow ShowMenu(int x, int y)
     {
         // Opening the menu clears the throttle first, so a right-click always triggers a fresh
         // enumeration even right after a hover refresh.
@@ -249,6 +252,7 @@ public sealed class WindowsTrayController : IDisposable
         };
         _popup = win;
         win.ShowAtCursor(x, y);
+        return win;
     }
 
     private TrayMenuModel BuildModel()
@@ -392,7 +396,7 @@ public sealed class WindowsTrayController : IDisposable
 
         // ASK-62: offer a one-click "Restart as administrator" only when the process
         // is NOT already elevated — elevated there's nothing to restart this way.
-        if (!IsProcessElevated())
+        if (OperatingSystem.IsWindows() && !IsProcessElevated())
         {
             rows.Add(TrayMenuRow.Separator());
             rows.Add(new TrayMenuRow

@@ -1380,6 +1380,12 @@ public partial class MainViewModel : ViewModelBase
             _logger.LogWarning("Subscribe: skipped — pipeline does not implement IPipelineAudioReceiver");
             return false;
         }
+        // With no open wake-word stream there is no audio to share; the pipeline opens its own capture.
+        if (!_wakeWordService.IsStreamOpen)
+        {
+            _logger.LogDebug("Subscribe: skipped — wake-word stream not open");
+            return false;
+        }
 
         return await _wakeWordService.TryBeginPipelineSubscriptionAsync(
             receiver, seedPreSpeech, SubscribeCaptureWaitTimeout);

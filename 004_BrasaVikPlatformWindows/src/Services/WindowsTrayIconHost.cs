@@ -11,7 +11,7 @@ namespace BrasaVik.Platform.Windows.Services;
 /// falling back to the Normal icon and then the stock application icon; the icon is re-added when
 /// Explorer restarts.
 /// </summary>
-public sealed class WindowsTrayIconHost : IDisposable
+public sealed class WindowsTrayIconHost : ITrayIconHost
 {
     private const uint NIM_ADD = 0, NIM_MODIFY = 1, NIM_DELETE = 2, NIF_MESSAGE = 1, NIF_ICON = 2, NIF_TIP = 4;
     private const uint WM_APP_TRAY = 0x8001, WM_MOUSEMOVE = 0x0200, WM_LBUTTONDBLCLK = 0x0203, WM_RBUTTONUP = 0x0205;

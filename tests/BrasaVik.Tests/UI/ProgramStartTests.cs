@@ -27,9 +27,12 @@ public class ProgramStartTests
 [Collection("X11")]
 public class ProgramProcessStartTests
 {
-    private static Process Start(string home, params string[] args)
+    internal static Process Start(string home, params string[] args) => Start(home, new Dictionary<string, string>(), args);
+
+    internal static Process Start(string home, Dictionary<string, string> env, params string[] args)
     {
         var psi = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardError = true };
+        foreach (var (name, value) in env) psi.Environment[name] = value;
         // The program as built next to this test build (same configuration).
         var config = new DirectoryInfo(AppContext.BaseDirectory).Parent!.Name;
         psi.ArgumentList.Add(Path.Combine(UiSession.RepoRoot, "002_BrasaVikUI", "bin", config, "net10.0", "BrasaVik.dll"));
