@@ -1,0 +1,322 @@
+using Avalonia;
+using Avalonia.Automation.Peers;
+using Avalonia.Automation.Provider;
+using Avalonia.Controls;
+using Avalonia.Headless;
+using Avalonia.Input;
+using Avalonia.Interactivity;
+using Avalonia.Threading;
+using Avalonia.VisualTree;
+using BrasaVik.Abstractions.Asr;
+using BrasaVik.Abstractions.Audio;
+using BrasaVik.Abstractions.Context;
+using BrasaVik.Abstractions.Llm;
+using BrasaVik.Abstractions.Services;
+using BrasaVik.Abstractions.Settings;
+using BrasaVik.Abstractions.SystemIntegration;
+using BrasaVik.Abstractions.WakeWord;
+using BrasaVik.Core.Asr;
+using BrasaVik.Core.Pipeline;
+using BrasaVik.Core.WakeWord;
+using BrasaVik.Tests.Asr;
+using BrasaVik.Tests.Audio;
+using BrasaVik.Tests.Pipeline;
+using BrasaVik.UI;
+using BrasaVik.UI.ViewModels;
+using BrasaVik.UI.ViewModels.Settings;
+using BrasaVik.UI.Views;
+using BrasaVik.UI.Views.Settings;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Logging.Abstractions;
+
+namespace BrasaVik.Tests.UI;
+
+/// <summary>Windows the program opens, as they open (class handler on Window's opened event).</summary>
+public sealed class OpenedWindows : IDisposable
+{
+    private readonly List<Window> _opened = [];
+    private readonly IDisposable _handler;
+
+    public OpenedWindows() => _handler = Window.WindowOpenedEvent.AddClassHandler<Window>((w, _) => _opened.Add(w));
+
+    public async Task<T> WaitAsync<T>(Func<T, bool>? match = null) where T : Window
+    {
+        for (var i = 0; i < 400; i++)
+        {
+            Dispatcher.UIThread.RunJobs();
+            if (_opened.OfType<T>().LastOrDefault(w => match?.Invoke(w) ?? true) is { } w) return w;
+            await Task.Delay(25);
+        }
+        throw new TimeoutException($"no {typeof(T).Name} opened");
+    }
+
+    public void Dispose()
+    {
+        _handler.Dispose();
+        foreach (var w in _opened.Where(w => w.IsVisible)) w.Close();
+    }
+
+    public static async Task UntilAsync(Func<bool> done, int seconds = 20)
+    {
+        for (var end = DateTime.UtcNow.AddSeconds(seconds); !done() && DateTime.UtcNow < end;)
+        {
+            Dispatcher.UIThread.RunJobs();
+            await Task.Delay(25);
+        }
+        Assert.True(done());
+    }
+
+    public static void Click(Control root, Func<Button, bool> match)
+    {
+        var button = root.GetVisualDescendants().OfType<Button>().First(match);
+        ((IInvokeProvider)ControlAutomationPeer.CreatePeerForElement(button)).Invoke();
+        Dispatcher.UIThread.RunJobs();
+    }
+
+    public static string Texts(Control root) =>
+        string.Join("\n", root.GetVisualDescendants().OfType<TextBlock>().Where(t => t.IsEffectivelyVisible).Select(t => t.Text));
+}
+
+[Collection("AlsaMic")]
+public class HandsFreeTests(AlsaMicFixture mic)
+{
+    private static async Task<AppSettings> SetAsync(Action<AppSettings> change)
+    {
+        var settings = UiSession.Services.GetRequiredService<ISettingsService>();
+        var s = await settings.LoadAsync();
+        change(s);
+        await settings.SaveAsync(s);
+        return s;
+    }
+
+    [Fact]
+    public Task Turning_hands_free_on_saves_it_and_starts_the_wake_word() => UiSession.RunAsync(async () =>
+    {
+        _ = mic;
+        var sp = UiSession.Services;
+        // The pocketsphinx model stands as the Vosk model (README).
+        var models = Directory.CreateDirectory(sp.GetRequiredService<IStoragePathResolver>().ModelsDirectory).FullName;
+        var link = Path.Combine(models, VoskModelManager.ModelDirName);
+        if (!Directory.Exists(link)) Directory.CreateSymbolicLink(link, "/usr/share/pocketsphinx/model/en-us");
+        await SetAsync(s => s.WakeWord.Enabled = false);
+        var wake = sp.GetRequiredService<IWakeWordService>();
+        var vm = sp.GetRequiredService<HandsFreeSettingsViewModel>();
+        await vm.LoadAsync();
+        var window = new Window { Content = new HandsFreeSettingsView { DataContext = vm } };
+        window.Show();
+        try
+        {
+            var toggle = window.GetVisualDescendants().OfType<ToggleSwitch>().First();
+            ((IToggleProvider)ControlAutomationPeer.CreatePeerForElement(toggle)).Toggle();
+            Assert.True(vm.IsDirty);
+            OpenedWindows.Click(window, b => b.Command == vm.SaveCommand);
+            await OpenedWindows.UntilAsync(() => wake.State == WakeWordState.Listening);
+            Assert.True((await sp.GetRequiredService<ISettingsService>().LoadAsync()).WakeWord.Enabled);
+            Assert.False(vm.IsDirty);
+
+            ((IToggleProvider)ControlAutomationPeer.CreatePeerForElement(toggle)).Toggle();
+            OpenedWindows.Click(window, b => b.Command == vm.SaveCommand);
+            await OpenedWindows.UntilAsync(() => wake.State == WakeWordState.Stopped);
+            Assert.False((await sp.GetRequiredService<ISettingsService>().LoadAsync()).WakeWord.Enabled);
+        }
+        finally
+        {
+            window.Close();
+            await wake.StopAsync();
+        }
+    });
+
+    [Fact]
+    public Task The_page_edits_the_schedule_and_adds_a_favourite_through_its_dialogs() => UiSession.RunAsync(async () =>
+    {
+        var sp = UiSession.Services;
+        var settings = sp.GetRequiredService<ISettingsService>();
+        var vm = sp.GetRequiredService<HandsFreeSettingsViewModel>();
+        await vm.LoadAsync();
+        using var windows = new OpenedWindows();
+        var window = new Window { Content = new HandsFreeSettingsView { DataContext = vm } };
+        window.Show();
+        vm.WakeWordEnabled = true;
+        Dispatcher.UIThread.RunJobs();
+
+        OpenedWindows.Click(window, b => b.Command == vm.EditScheduleCommand);
+        var schedule = await windows.WaitAsync<WakeWordScheduleDialog>();
+        var days = (WakeWordScheduleViewModel)schedule.DataContext!;
+        days.DefaultStartTime = "07:30";
+        days.Days.Single(d => d.Day == DayOfWeek.Sunday).IsEnabled = false;
+        OpenedWindows.Click(schedule, b => b.Command == days.SaveCommand);
+        await OpenedWindows.UntilAsync(() => vm.IsDirty);
+        await vm.SaveCommand.ExecuteAsync(null);
+        var saved = (await settings.LoadAsync()).WakeWord.Schedule;
+        Assert.Equal("07:30", saved.DefaultStartTime);
+        Assert.False(saved.DayOverrides[(int)DayOfWeek.Sunday].Enabled);
+        Assert.False(saved.DayOverrides.ContainsKey((int)DayOfWeek.Monday));
+
+        OpenedWindows.Click(window, b => b.Command == vm.ManageFavoritesCommand);
+        var favourites = await windows.WaitAsync<FavoritesManagementDialog>();
+        var fav = (VoiceFavoritesViewModel)favourites.DataContext!;
+        fav.ShowAddFavoriteCommand.Execute(null);
+        fav.SetAddModeManualCommand.Execute(null);
+        fav.ManualAppIdentifier = "gedit";
+        fav.ManualAppName = "Text Editor";
+        await fav.ConfirmAddCommand.ExecuteAsync(null);
+        Assert.Contains(await sp.GetRequiredService<IAppFavoritesService>().GetAllAsync(), f => f.AppIdentifier == "gedit");
+        Assert.Contains(fav.Favorites, f => f.DisplayName == "Text Editor");
+        favourites.Close();
+        vm.WakeWordEnabled = false;
+        await vm.SaveCommand.ExecuteAsync(null);
+        window.Close();
+    });
+}
+
+public class CommandMappingsGateTests
+{
+    [Fact]
+    public Task Free_tier_gets_the_pro_required_gate_and_the_mappings_stay_locked() => UiSession.RunAsync(async () =>
+    {
+        var sp = UiSession.Services;
+        var settings = sp.GetRequiredService<ISettingsService>();
+        var s = await settings.LoadAsync();
+        s.PlatformAccount = new PlatformAccountSettings { Tier = "free" };
+        await settings.SaveAsync(s);
+        var mappings = sp.GetRequiredService<ICommandMappingService>();
+        var before = (await mappings.GetMappingsAsync()).Count;
+        using var windows = new OpenedWindows();
+
+        // The tray's "Manage voice commands" on the free tier: the settings window on Hands-free, and the gate.
+        ((App)Application.Current!).ShowVoiceCommandsManager();
+        var gate = await windows.WaitAsync<ConfirmationDialog>();
+        Assert.Contains("Pro required", gate.Title + OpenedWindows.Texts(gate));
+        Assert.True(sp.GetRequiredService<SettingsViewModel>().IsHandsFreeSelected);
+        gate.Close();
+
+        // The page's own button opens the mappings dialog read-only.
+        var page = await windows.WaitAsync<SettingsWindow>();
+        var handsFree = sp.GetRequiredService<HandsFreeSettingsViewModel>();
+        await handsFree.LoadAsync();
+        Assert.True(handsFree.IsCommandsLocked);
+        await OpenedWindows.UntilAsync(() => page.GetVisualDescendants().OfType<Button>().Any(b => b.Command == handsFree.ManageCommandMappingsCommand && b.IsEffectivelyVisible));
+        OpenedWindows.Click(page, b => b.Command == handsFree.ManageCommandMappingsCommand && b.IsEffectivelyVisible);
+        var dialog = await windows.WaitAsync<CommandMappingsDialog>();
+        var vm = (CommandMappingsViewModel)dialog.DataContext!;
+        Assert.Contains("Voice commands need Pro.", OpenedWindows.Texts(dialog));
+        Assert.All(dialog.GetVisualDescendants().OfType<Button>().Where(b => b.Command == vm.StartAddMappingCommand || b.Command == vm.AddGroupCommand),
+            b => Assert.False(b.IsEffectivelyEnabled));
+        vm.StartAddMappingCommand.Execute(null);
+        Assert.False(vm.IsEditing);
+        Assert.Contains("Pro", vm.ValidationError);
+        Assert.Equal(before, (await mappings.GetMappingsAsync()).Count);
+        dialog.Close();
+    });
+}
+
+public class CommandTemplatesTests
+{
+    [Fact]
+    public Task Pro_adds_a_template_from_the_mappings_dialog_as_a_voice_command() => UiSession.RunAsync(async () =>
+    {
+        var sp = UiSession.Services;
+        var settings = sp.GetRequiredService<ISettingsService>();
+        var s = await settings.LoadAsync();
+        var account = s.PlatformAccount;
+        s.PlatformAccount = new PlatformAccountSettings { Tier = "pro" };
+        await settings.SaveAsync(s);
+        using var windows = new OpenedWindows();
+        try
+        {
+            var page = sp.GetRequiredService<HandsFreeSettingsViewModel>();
+            await page.LoadAsync();
+            var window = new Window { Content = new HandsFreeSettingsView { DataContext = page } };
+            window.Show();
+            Dispatcher.UIThread.RunJobs();
+            OpenedWindows.Click(window, b => b.Command == page.ManageCommandMappingsCommand);
+            var dialog = await windows.WaitAsync<CommandMappingsDialog>();
+            var mappingsVm = (CommandMappingsViewModel)dialog.DataContext!;
+            Assert.False(mappingsVm.IsCommandsLocked);
+            OpenedWindows.Click(dialog, b => b.Command == mappingsVm.OpenTemplatesCommand);
+            var templates = await windows.WaitAsync<CommandTemplatesDialog>();
+            var vm = (CommandTemplatesViewModel)templates.DataContext!;
+            await OpenedWindows.UntilAsync(() => vm.FilteredTemplates.Any(r => !r.HasConflict && r.SuggestedGroup.Length > 0));
+            var row = vm.FilteredTemplates.First(r => !r.HasConflict && r.SuggestedGroup.Length > 0);
+            await vm.AddTemplateCommand.ExecuteAsync(row);
+            Assert.True(row.HasConflict);
+            var mappings = sp.GetRequiredService<ICommandMappingService>();
+            var added = Assert.Single(await mappings.GetMappingsAsync(), m => m.SpokenPhrase == row.SpokenPhrase);
+            Assert.Equal(row.SuggestedGroup, (await mappings.GetGroupsAsync()).Single(g => g.Id == added.GroupId).Name);
+            templates.Close();
+            await OpenedWindows.UntilAsync(() => mappingsVm.Groups.Any(g => g.Mappings.Any(m => m.SpokenPhrase == row.SpokenPhrase)));
+            dialog.Close();
+            window.Close();
+        }
+        finally
+        {
+            s.PlatformAccount = account;
+            await settings.SaveAsync(s);
+        }
+    });
+}
+
+public class InjectionRulesTests
+{
+    [Fact]
+    public Task An_added_app_rule_is_saved_and_the_injection_uses_its_mode() => UiSession.RunAsync(async () =>
+    {
+        var sp = UiSession.Services;
+        var settings = sp.GetRequiredService<ISettingsService>();
+        var s = await settings.LoadAsync();
+        s.TextInjectionMode = TextInjectionMode.Auto;
+        s.TextInjectionRules = [];
+        await settings.SaveAsync(s);
+        using var windows = new OpenedWindows();
+
+        var general = sp.GetRequiredService<GeneralSettingsViewModel>();
+        var closed = general.ManageInjectionRulesCommand.ExecuteAsync(null);
+        var dialog = await windows.WaitAsync<InjectionRulesDialog>();
+        var vm = (InjectionRulesViewModel)dialog.DataContext!;
+        OpenedWindows.Click(dialog, b => b.Command == vm.StartAddRuleCommand);
+        var form = dialog.GetVisualDescendants().OfType<Border>().First(b => b.Name == "EditFormPanel");
+        Assert.True(form.IsEffectivelyVisible);
+        form.GetVisualDescendants().OfType<TextBox>().First().Text = "gedit";
+        var paste = form.GetVisualDescendants().OfType<RadioButton>().First(b => b.Command == vm.SetEditModeClipboardPasteCommand);
+        dialog.MouseDown(paste.TranslatePoint(new Point(4, 4), dialog)!.Value, MouseButton.Left);
+        dialog.MouseUp(paste.TranslatePoint(new Point(4, 4), dialog)!.Value, MouseButton.Left);
+        Assert.True(vm.IsEditModeClipboardPaste);
+        OpenedWindows.Click(form, b => b.Command == vm.SaveRuleCommand);
+        await OpenedWindows.UntilAsync(() => settings.LoadSync().TextInjectionRules?.Count == 1);
+        var rule = settings.LoadSync().TextInjectionRules![0];
+        Assert.Equal(("gedit", TextInjectionMode.ClipboardPaste, true), (rule.AppIdentifier, rule.Mode, rule.IsEnabled));
+        dialog.Close();
+        await closed;
+        Assert.Equal(1, general.InjectionRuleCount);
+
+        // The pipeline's delivery reads the saved rules: text for gedit is injected with the rule's mode.
+        var mode = await InjectedModeAsync(settings, "gedit");
+        Assert.Equal(TextInjectionMode.ClipboardPaste, mode);
+        Assert.Equal(TextInjectionMode.Auto, await InjectedModeAsync(settings, "xterm"));
+    });
+
+    private static async Task<TextInjectionMode?> InjectedModeAsync(ISettingsService settings, string process)
+    {
+        var capture = Fake<IAudioCaptureService>.New();
+        var factory = Fake<IAsrServiceFactory>.New();
+        var asr = Fake<IAsrService>.New();
+        var inject = Fake<ITextInjectionService>.New();
+        var context = Fake<IContextHarvester>.New();
+        EventHandler<AudioDataEventArgs>? audio = null;
+        capture.Fake.On["add_AudioDataAvailable"] = a => { audio = (EventHandler<AudioDataEventArgs>)a[0]!; return null; };
+        factory.Fake.On["GetServiceAsync"] = _ => Task.FromResult(asr.Obj);
+        asr.Fake.On["TranscribeAsync"] = _ => Task.FromResult(new TranscriptionResult("hello world", "en", TimeSpan.FromSeconds(1)));
+        inject.Fake.On["InjectTextAsync"] = _ => Task.FromResult(true);
+        context.Fake.On["GetCurrentContextAsync"] = _ => Task.FromResult(new BrasaVik.Abstractions.Context.AppContext(process, "doc", "", process, "text"));
+        // A clean dictation setup carrying the rules as the program saved them.
+        var saved = new AppSettings { AiRefinementEnabled = false, SoundEffectsEnabled = false, TextInjectionRules = (await settings.LoadAsync()).TextInjectionRules };
+        using var pipeline = new PipelineOrchestrator(capture.Obj, factory.Obj, Fake<ILlmRefinementService>.New().Obj, inject.Obj,
+            Fake<IOverlayService>.New().Obj, new FakeSettings(saved), NullLogger<PipelineOrchestrator>.Instance, NullLoggerFactory.Instance,
+            new PipelineDebugCapture(NullLogger<PipelineDebugCapture>.Instance), contextHarvester: context.Obj);
+        await pipeline.StartRecordingAsync();
+        for (var i = 0; i < 10; i++)
+            audio!(null, new AudioDataEventArgs { PcmData = Enumerable.Range(0, 3200).Select(j => (byte)(j % 7 * 30)).ToArray(), Timestamp = TimeSpan.FromMilliseconds(i * 100) });
+        await pipeline.StopRecordingAndProcessAsync();
+        return (TextInjectionMode?)inject.Fake.Calls.Single(c => c.Name == "InjectTextAsync").Args[4];
+    }
+}
