@@ -66,7 +66,7 @@ public class OverlayTrayTests
         using var tray = new WindowsTrayController(UiSession.Services, () => { opened++; app.ShowSettingsWindow(); }, () => { }, () => quits++, () => { });
         tray.Start();
 
-        // Each row is clicked where it shows in a freshly opened menu; a leaf row closes the menu.
+        // Each row is pressed where it shows in a freshly opened menu (rows act on press); a leaf row closes the menu.
         void Click(string key)
         {
             var menu = tray.ShowMenu(100, 100);
@@ -74,7 +74,6 @@ public class OverlayTrayTests
             var label = menu.GetVisualDescendants().OfType<TextBlock>().Single(t => t.Text == loc.GetString(key));
             var at = label.TranslatePoint(new Point(label.Bounds.Width / 2, label.Bounds.Height / 2), menu)!.Value;
             menu.MouseDown(at, MouseButton.Left);
-            menu.MouseUp(at, MouseButton.Left);
             Dispatcher.UIThread.RunJobs();
             Assert.False(menu.IsVisible);
         }
