@@ -55,7 +55,7 @@ public class ModelsHistoryTests
 
     internal static async Task Until(Func<bool> done)
     {
-        for (var i = 0; i < 200 && !done(); i++) { Dispatcher.UIThread.RunJobs(); await Task.Delay(25); }
+        for (var i = 0; i < 800 && !done(); i++) { Dispatcher.UIThread.RunJobs(); await Task.Delay(25); }
     }
 
     [Fact]

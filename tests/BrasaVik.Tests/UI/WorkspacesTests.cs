@@ -170,7 +170,7 @@ public class WorkspacesTests
         view.UpdateLayout();
 
         // "Add entries" opens the dialog; its submission (Core's VocabularyAddSubmission) adds the accepted terms.
-        var add = view.GetVisualDescendants().OfType<Button>().First(b => b.Classes.Contains("btn-primary") && b.IsEffectivelyVisible);
+        var add = view.GetVisualDescendants().OfType<Button>().First(b => b.Content as string == UiSession.Services.GetRequiredService<ILocalizationService>().GetString("settings.vocabulary.addEntries"));
         Invoke(add);
         await Until(() => window.OwnedWindows.OfType<AddVocabularyDialog>().Any());
         var dialog = window.OwnedWindows.OfType<AddVocabularyDialog>().Single();
