@@ -24,6 +24,7 @@ public sealed class VoskWakeWordService : IWakeWordService, IWakeWordGrammarReco
     private const int SampleRate = 16000;
     private const int PreSpeechBytes = SampleRate * 2 * 3 / 2; // 1.5 s
     private const float RmsGate = 0.004f;
+    private const int DeadStreamBytes = SampleRate * 2 * 3; // 3 s of all-zero samples
 
     private readonly ILogger _logger;
     private readonly ISettingsService _settings;
@@ -32,6 +33,10 @@ public sealed class VoskWakeWordService : IWakeWordService, IWakeWordGrammarReco
     private readonly IVadService? _vad;
     private readonly IMediaPlaybackMonitor? _media;
     private readonly IAudioDeviceChangeNotifier? _deviceChanges;
+    private readonly IInjectionAbortService? _injectionAbort;
+    private readonly DeadStreamDetector _deadStream = new(DeadStreamBytes);
+    private int _deadRestarts;
+    private DateTime _deadReopenedUtc;
     private readonly object _recLock = new();
     private readonly byte[] _ring = new byte[PreSpeechBytes];
     private int _ringPos;
@@ -42,6 +47,7 @@ public sealed class VoskWakeWordService : IWakeWordService, IWakeWordGrammarReco
     private string? _deviceId;
     private WakeWordSettings _config = new();
     private IReadOnlyList<CommandMapping> _mappings = [];
+    private IReadOnlyList<string> _paramWords = [];
     private string? _quickPhrase;
     private DateTime? _quickDeadline;
     private Timer? _followUpTimer;
@@ -65,6 +71,7 @@ public sealed class VoskWakeWordService : IWakeWordService, IWakeWordGrammarReco
         _vad = vad;
         _media = media;
         _deviceChanges = deviceChanges;
+        _injectionAbort = injectionAbort;
         ModelStatus = modelManager.IsModelDownloaded() ? WakeWordModelStatus.Ready : WakeWordModelStatus.NotDownloaded;
         if (_vad != null) _vad.StateChanged += OnVadStateChanged;
         if (_media != null) _media.PlaybackChanged += OnPlaybackChanged;
@@ -189,9 +196,35 @@ public sealed class VoskWakeWordService : IWakeWordService, IWakeWordGrammarReco
     private async Task OpenCaptureAsync(CancellationToken ct)
     {
         var capture = new WakeWordAudioCapture(_logger);
-        capture.AudioDataAvailable += (_, pcm) => FeedAudio(pcm);
+        capture.AudioDataAvailable += (_, pcm) => { FeedAudio(pcm); WatchForDeadStream(capture, pcm.Span); };
         await capture.StartAsync(_deviceId ?? "", ct).ConfigureAwait(false);
         _capture = capture;
+    }
+
+    /// <summary>
+    /// A stream that delivered real audio and then only zero samples is reopened once; if it is still dead
+    /// after that, the detector is disarmed until real audio returns, so a dead device does not restart-loop.
+    /// The first second after a reopen is not counted as real audio: an opening stream may start with a click.
+    /// </summary>
+    private void WatchForDeadStream(WakeWordAudioCapture capture, ReadOnlySpan<byte> pcm)
+    {
+        bool live = pcm.ContainsAnyExcept((byte)0);
+        if (live && DateTime.UtcNow - _deadReopenedUtc > TimeSpan.FromSeconds(1)) _deadRestarts = 0;
+        if (!_deadStream.Add(pcm.Length, live ? 1 : 0, capture.ResolvedDeviceKey)) return;
+        if (_deadRestarts++ > 0)
+        {
+            _deadStream.Disarm();
+            _logger.LogWarning("Wake word microphone still delivers only silence after reopening; waiting for real audio");
+            return;
+        }
+        _deadStream.Reset();
+        _deadReopenedUtc = DateTime.UtcNow;
+        _logger.LogWarning("Wake word microphone stream is dead (all-zero audio); reopening it");
+        _ = Task.Run(async () =>
+        {
+            try { await ApplyInputDeviceAsync(_deviceId ?? "").ConfigureAwait(false); }
+            catch (Exception ex) { _logger.LogWarning(ex, "Wake word could not reopen the dead microphone stream"); }
+        });
     }
 
     private async Task CloseCaptureAsync()
@@ -215,9 +248,15 @@ public sealed class VoskWakeWordService : IWakeWordService, IWakeWordGrammarReco
     private async Task LoadConfigAsync()
     {
         _config = (await _settings.LoadAsync().ConfigureAwait(false)).WakeWord;
-        _mappings = _config.VoiceCommandsEnabled && _commands != null
-            ? (await _commands.GetMappingsAsync().ConfigureAwait(false)).Where(m => m.IsEnabled && !m.IsParameterized).ToList()
+        var enabled = _config.VoiceCommandsEnabled && _commands != null
+            ? (await _commands.GetMappingsAsync().ConfigureAwait(false)).Where(m => m.IsEnabled).ToList()
             : [];
+        _mappings = enabled.Where(m => !m.IsParameterized).ToList();
+        // Parameterised phrases ("volume {level}") enter the grammar as single words: their literal words
+        // and the number words a spoken value is made of; the mapping service resolves what was heard.
+        var parameterized = enabled.Where(m => m.IsParameterized).ToList();
+        _paramWords = parameterized.Count == 0 ? [] :
+            [.. new ParameterizedCommandResolver().GetLiteralWords(parameterized).Concat(SpokenValueNormalizer.GetConversionWords()).Select(Norm)];
         RebuildRecognizer();
     }
 
@@ -239,7 +278,7 @@ public sealed class VoskWakeWordService : IWakeWordService, IWakeWordGrammarReco
     private void RebuildRecognizer()
     {
         if (_model == null) return;
-        var grammar = JsonSerializer.Serialize(Phrases().Select(p => p.Phrase).Where(p => p.Length > 0).Distinct().Append("[unk]"));
+        var grammar = JsonSerializer.Serialize(Phrases().Select(p => p.Phrase).Concat(_paramWords).Where(p => p.Length > 0).Distinct().Append("[unk]"));
         var recognizer = new VoskRecognizer(_model, SampleRate, grammar);
         recognizer.SetWords(true);
         lock (_recLock)
@@ -318,11 +357,24 @@ public sealed class VoskWakeWordService : IWakeWordService, IWakeWordGrammarReco
             : null;
         if (_quickDeadline < DateTime.UtcNow) CloseQuickConfirmWindow();
         var hit = Phrases().Where(p => p.Phrase.Length > 0 && $" {text} ".Contains($" {p.Phrase} ")).OrderByDescending(p => p.Phrase.Length).FirstOrDefault();
+        ResolvedMapping? resolved = null;
+        if (hit.Phrase == null && _paramWords.Count > 0 && _commands!.HasParameterizedPrefix(text) && _commands.ResolveCommand(text) is { } r)
+        {
+            hit = (text, WakeWordTriggerType.Command, null);
+            resolved = r;
+        }
         if (hit.Phrase == null)
         {
             if (FollowUpDeadlineUtc != null && !_config.VoiceCommandsEnabled) VoiceCommandsSettingDisabled?.Invoke(this, EventArgs.Empty);
             // Part of the wake phrase without the whole of it: a near miss the UI may report.
             else if (Norm(_config.WakeKeyword).Split(' ').Any(w => $" {text} ".Contains($" {w} "))) WakeWordVerificationFailed?.Invoke(this, EventArgs.Empty);
+            return;
+        }
+        if (hit.Trigger == WakeWordTriggerType.Command && _injectionAbort?.IsInjecting == true)
+        {
+            // A command heard while text is being typed is not run; it is reported as refused.
+            _logger.LogInformation("Command phrase '{Phrase}' heard during an injection; refused", hit.Phrase);
+            Raise(new WakeWordDetectedEventArgs { TriggerType = WakeWordTriggerType.InjectionStopped, Keyword = hit.Phrase, CommandText = hit.Phrase });
             return;
         }
         if (hit.Trigger == WakeWordTriggerType.QuickConfirm) CloseQuickConfirmWindow();
@@ -334,12 +386,14 @@ public sealed class VoskWakeWordService : IWakeWordService, IWakeWordGrammarReco
             Keyword = hit.Phrase,
             CommandText = hit.Trigger is WakeWordTriggerType.Command or WakeWordTriggerType.QuickConfirm ? hit.Phrase : null,
             CommandName = hit.Mapping?.SpokenPhrase,
-            MappedOutput = hit.Mapping is { } m ? new ResolvedMapping(m.ActionType, m.ActionParamsJson) : null,
+            MappedOutput = hit.Mapping is { } m ? new ResolvedMapping(m.ActionType, m.ActionParamsJson) : resolved,
             EstimatedPhraseDurationMs = durationMs ?? 0,
         };
-        // Raised off the audio thread so handlers may stop or pause the capture.
-        _ = Task.Run(() => WakeWordDetected?.Invoke(this, args));
+        Raise(args);
     }
+
+    // Raised off the audio thread so handlers may stop or pause the capture.
+    private void Raise(WakeWordDetectedEventArgs args) => _ = Task.Run(() => WakeWordDetected?.Invoke(this, args));
 
     public string? RecognizeWithGrammar(byte[] pcmAudio, int offset, int count, string grammar)
     {

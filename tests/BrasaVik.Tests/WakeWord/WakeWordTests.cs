@@ -1,10 +1,12 @@
 using System.Collections.Concurrent;
 using BrasaVik.Abstractions.Settings;
+using BrasaVik.Abstractions.SystemIntegration;
 using BrasaVik.Abstractions.WakeWord;
 using BrasaVik.Core.WakeWord;
 using BrasaVik.Tests.Asr;
 using BrasaVik.Tests.Audio;
 using BrasaVik.Tests.Llm;
+using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Logging.Abstractions;
 
 namespace BrasaVik.Tests.WakeWord;
@@ -12,7 +14,16 @@ namespace BrasaVik.Tests.WakeWord;
 [Collection("AlsaMic")]
 public class VoskWakeWordServiceTests(AlsaMicFixture mic)
 {
-    private async Task<(VoskWakeWordService Service, ConcurrentQueue<WakeWordDetectedEventArgs> Heard)> StartAsync()
+    private sealed class ListLog : ILogger<VoskWakeWordService>
+    {
+        public ConcurrentQueue<string> Lines { get; } = new();
+        public IDisposable? BeginScope<TState>(TState state) where TState : notnull => null;
+        public bool IsEnabled(LogLevel level) => true;
+        public void Log<TState>(LogLevel level, EventId id, TState state, Exception? ex, Func<TState, Exception?, string> format) => Lines.Enqueue(format(state, ex));
+    }
+
+    private async Task<(VoskWakeWordService Service, ConcurrentQueue<WakeWordDetectedEventArgs> Heard)> StartAsync(
+        ICommandMappingService? commands = null, IInjectionAbortService? injection = null, ILogger<VoskWakeWordService>? log = null)
     {
         var models = Directory.CreateDirectory(Path.Combine(mic.Dir, "models")).FullName;
         var link = Path.Combine(models, VoskModelManager.ModelDirName);
@@ -21,8 +32,9 @@ public class VoskWakeWordServiceTests(AlsaMicFixture mic)
         settings.WakeWord.Enabled = true;
         settings.WakeWord.WakeKeyword = "hey computer";
         settings.WakeWord.FinishKeyword = "thank you computer";
-        var service = new VoskWakeWordService(NullLogger<VoskWakeWordService>.Instance, new FakeSettings(settings),
-            new VoskModelManager(models), NullLoggerFactory.Instance);
+        settings.WakeWord.VoiceCommandsEnabled = commands != null;
+        var service = new VoskWakeWordService(log ?? NullLogger<VoskWakeWordService>.Instance, new FakeSettings(settings),
+            new VoskModelManager(models), NullLoggerFactory.Instance, commands: commands, injectionAbort: injection);
         var heard = new ConcurrentQueue<WakeWordDetectedEventArgs>();
         service.WakeWordDetected += (_, e) => heard.Enqueue(e);
         await service.StartAsync();
@@ -53,6 +65,42 @@ public class VoskWakeWordServiceTests(AlsaMicFixture mic)
         Assert.Equal(WakeWordTriggerType.Finish, finish.TriggerType);
         await service.StopAsync();
         Assert.Equal(WakeWordState.Stopped, service.State);
+    }
+
+    [Fact]
+    public async Task Parameterised_command_carries_its_value_and_is_refused_during_an_injection()
+    {
+        var commands = new CommandMappingService(Path.Combine(mic.Dir, $"cmd-{Guid.NewGuid():N}"), null,
+            NullLogger<CommandMappingService>.Instance, paramResolver: new ParameterizedCommandResolver());
+        await commands.AddMappingAsync(new CommandMapping { SpokenPhrase = "zoom {level}", ActionType = CommandActionType.SendKeys, ActionParamsJson = "{\"Text\":\"{level}\"}" });
+        bool injecting = false;
+        var (service, heard) = await StartAsync(commands, Fake<IInjectionAbortService>.Of((m, _) => m.Name == "get_IsInjecting" ? injecting : null));
+        using var _ = service;
+
+        mic.Speak(AlsaMicFixture.Speech("Zoom fifty."));
+        await WaitAsync(() => !heard.IsEmpty, 30);
+        Assert.True(heard.TryDequeue(out var command), "the command was not heard");
+        Assert.Equal((WakeWordTriggerType.Command, "{\"Text\":\"50\"}"), (command.TriggerType, command.MappedOutput?.ActionParamsJson));
+
+        injecting = true;
+        mic.Speak(AlsaMicFixture.Speech("Zoom fifty."));
+        await WaitAsync(() => !heard.IsEmpty, 30);
+        Assert.True(heard.TryDequeue(out var refused), "the command was not heard");
+        Assert.Equal((WakeWordTriggerType.InjectionStopped, "zoom fifty", null), (refused.TriggerType, refused.CommandText, refused.MappedOutput));
+    }
+
+    [Fact]
+    public async Task Dead_stream_is_reopened_once_without_looping()
+    {
+        var log = new ListLog();
+        var (service, _) = await StartAsync(log: log);
+        using var _ = service;
+        mic.Speak(AlsaMicFixture.Speech("Good morning."));   // real audio arms the detector; the stand-in then sends zeros
+        await WaitAsync(() => log.Lines.Any(l => l.Contains("after reopening")), 30);
+        await Task.Delay(4000);
+        Assert.Single(log.Lines, l => l.Contains("stream is dead"));
+        Assert.True(service.IsStreamOpen);
+        Assert.Equal(WakeWordState.Listening, service.State);
     }
 
     [Fact]
