@@ -1,0 +1,181 @@
+using Avalonia.Controls;
+using Avalonia.Input;
+using Avalonia.Threading;
+using Avalonia.VisualTree;
+using BrasaVik.Abstractions.Settings;
+using BrasaVik.Abstractions.SystemIntegration;
+using BrasaVik.UI.Controls;
+using BrasaVik.UI.Views;
+using BrasaVik.UI.Views.Settings;
+using Avalonia.Headless;
+using Avalonia.Input.Platform;
+using BrasaVik.Platform.Linux.Services;
+using BrasaVik.Tests.Audio;
+using BrasaVik.UI.ViewModels;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Logging.Abstractions;
+
+namespace BrasaVik.Tests.UI;
+
+public class ConfigPagesTests
+{
+    internal static async Task<SettingsWindow> OpenConfigAsync(int subTab)
+    {
+        var window = await SettingsUi.OpenAsync();
+        SettingsUi.Click(SettingsUi.NavEntry(window, "Configuration"));
+        SettingsUi.Vm.ConfigurationSubTabIndex = subTab;
+        await SettingsUi.PumpUntil(() => false, 300);
+        return window;
+    }
+
+    // Answers the confirmation dialog the window opens over itself.
+    internal static async Task ConfirmAsync(SettingsWindow window)
+    {
+        await SettingsUi.PumpUntil(() => window.OwnedWindows.OfType<ConfirmationDialog>().Any());
+        SettingsUi.Click(window.OwnedWindows.OfType<ConfirmationDialog>().Single().FindControl<Button>("ConfirmButton")!);
+        await SettingsUi.PumpUntil(() => !window.OwnedWindows.Any());
+    }
+
+    [Fact]
+    public Task General_page_saves_through_the_settings_service_and_cancel_restores() => UiSession.RunAsync(async () =>
+    {
+        var window = await OpenConfigAsync(0);
+        var settings = UiSession.Services.GetRequiredService<ISettingsService>();
+        var general = SettingsUi.Vm.General;
+        var page = SettingsUi.Find<GeneralSettingsView>(window);
+        var stored = (await settings.LoadAsync()).SmartSpaceInjectionEnabled;
+        var box = SettingsUi.Find<CheckBox>(page, c => c.Content as string == "Smart spacing");
+
+        SettingsUi.Click(box);
+        Assert.True(general.IsDirty);
+        SettingsUi.Click(SettingsUi.ButtonFor(page, general.SavePageCommand));
+        await SettingsUi.PumpUntil(() => !general.IsDirty);
+        Assert.Equal(!stored, (await settings.LoadAsync()).SmartSpaceInjectionEnabled);
+
+        SettingsUi.Click(box);
+        Assert.Equal(stored, box.IsChecked);
+        SettingsUi.Click(SettingsUi.ButtonFor(page, general.CancelPageCommand));
+        await ConfirmAsync(window);
+        Assert.False(general.IsDirty);
+        Assert.Equal(!stored, box.IsChecked);
+        Assert.Equal(!stored, (await settings.LoadAsync()).SmartSpaceInjectionEnabled);
+    });
+}
+
+/// <summary>The Hotkeys page against the program's X11 hotkey service (on the X11 collection's display).</summary>
+[Collection("X11")]
+public class HotkeyPageTests
+{
+    // Another X client: it cannot grab a combination the program holds.
+    private static async Task<bool> HeldByTheProgram(ModifierKeys modifiers, int key)
+    {
+        using var other = new X11GlobalHotkeyService(NullLogger<X11GlobalHotkeyService>.Instance);
+        return !await other.RegisterHotkeyAsync(9, modifiers, key);
+    }
+
+    [Fact]
+    public Task Recording_a_hotkey_re_registers_it_and_a_conflicting_one_is_refused() => UiSession.RunAsync(async () =>
+    {
+        var hotkeys = UiSession.Services.GetRequiredService<IGlobalHotkeyService>();
+        try
+        {
+            // The program's start: MainViewModel registers the saved hotkeys and follows settings changes.
+            await UiSession.Services.GetRequiredService<MainViewModel>().InitializeAsync();
+            var window = await ConfigPagesTests.OpenConfigAsync(1);
+            var vm = SettingsUi.Vm.Hotkey;
+            var page = SettingsUi.Find<HotkeySettingsView>(window);
+            const ModifierKeys ctrlShift = ModifierKeys.Ctrl | ModifierKeys.Shift;
+            async Task RecordAndSave(PhysicalKey key, int keyCode)
+            {
+                SettingsUi.Click(SettingsUi.ButtonFor(page, vm.StartRecordingCommand));
+                Assert.True(page.FindControl<HotkeyRecorder>("ActivationRecorder")!.IsActive);
+                window.KeyPressQwerty(key, RawInputModifiers.Control | RawInputModifiers.Shift);
+                Dispatcher.UIThread.RunJobs();
+                Assert.Equal((ctrlShift, keyCode), (vm.Modifiers, vm.KeyCode));
+                SettingsUi.Click(SettingsUi.ButtonFor(page, vm.SavePageCommand));
+                await SettingsUi.PumpUntil(() => !vm.IsDirty);
+                var saved = (await UiSession.Services.GetRequiredService<ISettingsService>().LoadAsync()).ActivationHotkey;
+                Assert.Equal((ctrlShift, keyCode), (saved.Modifiers, saved.KeyCode));
+                // MainViewModel re-registers on the settings change (off the UI thread).
+                await SettingsUi.PumpUntil(() => false, 1500);
+            }
+            await RecordAndSave(PhysicalKey.J, 'J');
+            Assert.True(await HeldByTheProgram(ctrlShift, 'J'));
+            await RecordAndSave(PhysicalKey.U, 'U');
+            Assert.True(await HeldByTheProgram(ctrlShift, 'U'));
+            Assert.False(await HeldByTheProgram(ctrlShift, 'J'));
+
+            // Ctrl+C is the desktop's Copy: refused, the recorded combination stays and the page says why.
+            SettingsUi.Click(SettingsUi.ButtonFor(page, vm.StartRecordingCommand));
+            window.KeyPressQwerty(PhysicalKey.C, RawInputModifiers.Control);
+            Dispatcher.UIThread.RunJobs();
+            Assert.False(vm.IsRecording);
+            Assert.Equal((ctrlShift, 'U'), (vm.Modifiers, vm.KeyCode));
+            Assert.False(vm.IsDirty);
+            Assert.Contains(page.GetVisualDescendants().OfType<TextBlock>(), t => t.IsEffectivelyVisible && t.Text == vm.ConflictWarning && t.Text!.Contains("Copy"));
+        }
+        finally
+        {
+            // The X11 collection's display goes away after its tests; the program's connection must not outlive it.
+            hotkeys.Dispose();
+        }
+    });
+}
+
+[Collection("AlsaMic")]
+public class AudioPageTests(AlsaMicFixture mic)
+{
+    [Fact]
+    public Task Audio_page_lists_the_capture_devices() => UiSession.RunAsync(async () =>
+    {
+        _ = mic;
+        var window = await ConfigPagesTests.OpenConfigAsync(2);
+        var vm = SettingsUi.Vm.Audio;
+        var page = SettingsUi.Find<AudioSettingsView>(window);
+        SettingsUi.Click(SettingsUi.ButtonFor(page, vm.RefreshDevicesCommand));
+        await SettingsUi.PumpUntil(() => vm.AvailableDevices.Count > 0);
+        Assert.NotEmpty(vm.AvailableDevices);
+        var picker = SettingsUi.Find<FlyoutPicker>(page, p => p.ItemsSource == vm.AvailableDevices);
+        Assert.Contains(picker.SelectedItem, vm.AvailableDevices);
+        Assert.Contains(picker.GetVisualDescendants().OfType<TextBlock>(), t => t.Text == vm.SelectedDevice!.Name);
+    });
+}
+
+public class AccountPageTests
+{
+    [Fact]
+    public Task Account_page_shows_the_device_and_the_licence_server_refusal_leaves_the_free_tier() => UiSession.RunAsync(async () =>
+    {
+        var settings = UiSession.Services.GetRequiredService<ISettingsService>();
+        var s = await settings.LoadAsync();
+        s.PlatformAccount ??= new PlatformAccountSettings();
+        s.PlatformAccount.RegisteredDeviceId = "dev_7f3a9c";
+        s.CloudSyncEnabled = false;
+        await settings.SaveAsync(s, "Test", SettingsChangeKind.All);
+
+        var window = await SettingsUi.OpenAsync();
+        SettingsUi.Click(SettingsUi.NavEntry(window, "Account"));
+        var vm = SettingsUi.Vm.Account;
+        var page = SettingsUi.Find<AccountSettingsView>(window);
+        await SettingsUi.PumpUntil(() => vm.DeviceId == "dev_7f3a9c");
+        string Texts() => string.Join("\n", page.GetVisualDescendants().OfType<TextBlock>().Where(t => t.IsEffectivelyVisible).Select(t => t.Text));
+        Assert.Contains("INS_7F3A9C", Texts());
+        Assert.True(SettingsUi.Find<Button>(page, b => b.Command == vm.SignInCommand).IsEffectivelyVisible);
+
+        SettingsUi.Click(SettingsUi.ButtonFor(page, vm.CopyDeviceIdCommand));
+        await SettingsUi.PumpUntil(() => vm.ShowDeviceIdCopied);
+        Assert.Equal("INS_7F3A9C", await window.Clipboard!.TryGetTextAsync());
+
+        // A key typed into the page goes to the licence server, which refuses: the tier stays free.
+        var free = vm.TierDisplay;
+        SettingsUi.Find<TextBox>(page, t => t.PlaceholderText == "XXXX-XXXX-XXXX-XXXX").Text = "ABCD-EFGH-IJKL-MNOP";
+        SettingsUi.Click(SettingsUi.ButtonFor(page, vm.ActivateLicenseCommand));
+        await SettingsUi.PumpUntil(() => !vm.IsActivatingLicense && vm.LicenseMessage != "", 30_000);
+        Assert.True(vm.IsLicenseError);
+        Assert.False(vm.IsLicenseActivated);
+        Assert.Equal(free, vm.TierDisplay);
+        Assert.Contains(vm.LicenseMessage, Texts());
+        Assert.Equal("free", (await settings.LoadAsync()).PlatformAccount!.TierSource);
+        SettingsUi.Click(SettingsUi.NavEntry(window, "Home"));
+    });
+}
