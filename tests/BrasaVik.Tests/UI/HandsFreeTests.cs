@@ -169,6 +169,8 @@ public class HandsFreeTests(AlsaMicFixture mic)
     });
 }
 
+// Starts PortAudio (settings warm-up, audio checks): only once the ALSA microphone stand-in is set up.
+[Collection("AlsaMic")]
 public class CommandMappingsGateTests
 {
     [Fact]
@@ -210,6 +212,8 @@ public class CommandMappingsGateTests
     });
 }
 
+// Starts PortAudio (settings warm-up, audio checks): only once the ALSA microphone stand-in is set up.
+[Collection("AlsaMic")]
 public class CommandTemplatesTests
 {
     [Fact]

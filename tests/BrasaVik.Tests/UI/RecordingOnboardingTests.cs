@@ -48,6 +48,8 @@ public class CommandResultWindowTests
     });
 }
 
+// Starts PortAudio (settings warm-up, audio checks): only once the ALSA microphone stand-in is set up.
+[Collection("AlsaMic")]
 public class DiagnosticReportDialogTests
 {
     /// <summary>The platform's diagnostics endpoint as an in-process handler: keeps the upload and answers a reference.</summary>
@@ -97,6 +99,8 @@ public class DiagnosticReportDialogTests
     });
 }
 
+// Starts PortAudio (settings warm-up, audio checks): only once the ALSA microphone stand-in is set up.
+[Collection("AlsaMic")]
 public class FileImportTests
 {
     [Fact]
@@ -137,6 +141,8 @@ public class FileImportTests
     });
 }
 
+// Starts PortAudio (settings warm-up, audio checks): only once the ALSA microphone stand-in is set up.
+[Collection("AlsaMic")]
 public class OnboardingTests
 {
     [Fact]
