@@ -187,6 +187,16 @@ public class AudioPageTests(AlsaMicFixture mic)
         var picker = SettingsUi.Find<FlyoutPicker>(page, p => p.ItemsSource == vm.AvailableDevices);
         Assert.Contains(picker.SelectedItem, vm.AvailableDevices);
         Assert.Contains(picker.GetVisualDescendants().OfType<TextBlock>(), t => t.Text == vm.SelectedDevice!.Name);
+
+        // Whisper mode on the page, saved through SettingsViewModel's Audio slice.
+        var settings = UiSession.Services.GetRequiredService<ISettingsService>();
+        var stored = (await settings.LoadAsync()).WhisperModeEnabled;
+        var header = UiSession.Services.GetRequiredService<BrasaVik.Abstractions.Localization.ILocalizationService>().GetString("settings.audio.whisperMode");
+        SettingsUi.Click(SettingsUi.Find<SettingsRow>(page, r => r.Header == header).GetVisualDescendants().OfType<ToggleSwitch>().Single());
+        Assert.True(vm.IsDirty);
+        SettingsUi.Click(SettingsUi.ButtonFor(page, vm.SavePageCommand));
+        await SettingsUi.PumpUntil(() => !vm.IsDirty);
+        Assert.Equal(!stored, (await settings.LoadAsync()).WhisperModeEnabled);
     });
 }
 
