@@ -22,7 +22,7 @@ public class ConfigPagesTests
     internal static async Task<SettingsWindow> OpenConfigAsync(int subTab)
     {
         var window = await SettingsUi.OpenAsync();
-        SettingsUi.Click(SettingsUi.NavEntry(window, "Configuration"));
+        await SettingsUi.GoAsync(window, "Configuration");
         SettingsUi.Vm.ConfigurationSubTabIndex = subTab;
         await SettingsUi.PumpUntil(() => false, 300);
         return window;
@@ -34,8 +34,9 @@ public class ConfigPagesTests
         var dimming = window.FindControl<Border>("DimmingOverlay")!;
         await SettingsUi.PumpUntil(() => window.OwnedWindows.OfType<ConfirmationDialog>().Any());
         Assert.True(dimming.IsVisible);
-        SettingsUi.Click(window.OwnedWindows.OfType<ConfirmationDialog>().Single().FindControl<Button>("ConfirmButton")!);
-        await SettingsUi.PumpUntil(() => !window.OwnedWindows.Any() && !dimming.IsVisible);
+        var ask = window.OwnedWindows.OfType<ConfirmationDialog>().Last();
+        SettingsUi.Click(ask.FindControl<Button>("ConfirmButton")!);
+        await SettingsUi.PumpUntil(() => !ask.IsVisible && !dimming.IsVisible);
         Assert.False(dimming.IsVisible);
     }
 
@@ -213,7 +214,7 @@ public class AccountPageTests
         await settings.SaveAsync(s, "Test", SettingsChangeKind.All);
 
         var window = await SettingsUi.OpenAsync();
-        SettingsUi.Click(SettingsUi.NavEntry(window, "Account"));
+        await SettingsUi.GoAsync(window, "Account");
         var vm = SettingsUi.Vm.Account;
         var page = SettingsUi.Find<AccountSettingsView>(window);
         await SettingsUi.PumpUntil(() => vm.DeviceId == "dev_7f3a9c");
@@ -235,6 +236,6 @@ public class AccountPageTests
         Assert.Equal(free, vm.TierDisplay);
         Assert.Contains(vm.LicenseMessage, Texts());
         Assert.Equal("free", (await settings.LoadAsync()).PlatformAccount!.TierSource);
-        SettingsUi.Click(SettingsUi.NavEntry(window, "Home"));
+        await SettingsUi.GoAsync(window, "Home");
     });
 }

@@ -49,6 +49,18 @@ public static class SettingsUi
 
     public static Button ButtonFor(Visual root, System.Windows.Input.ICommand command) => Find<Button>(root, b => b.Command == command);
 
+    /// <summary>Clicks a navigation entry; unsaved changes another test left behind are discarded when asked.</summary>
+    public static async Task GoAsync(SettingsWindow window, string tip)
+    {
+        Click(NavEntry(window, tip));
+        await PumpUntil(() => false, 100);
+        if (window.OwnedWindows.OfType<ConfirmationDialog>().FirstOrDefault() is { } ask)
+        {
+            Click(ask.FindControl<Button>("ConfirmButton")!);
+            await PumpUntil(() => !ask.IsVisible, 2000);
+        }
+    }
+
     public static Control NavEntry(Visual window, string tip)
         => Find<Control>(window, c => c is Button or ToggleButton && ToolTip.GetTip(c) as string == tip && c.Classes.Contains("nav-item"));
 }
@@ -68,7 +80,7 @@ public class SettingsShellTests
         };
         foreach (var (tip, page) in pages)
         {
-            SettingsUi.Click(SettingsUi.NavEntry(window, tip));
+            await SettingsUi.GoAsync(window, tip);
             await SettingsUi.PumpUntil(() => false, 200);
             var shown = window.GetVisualDescendants().OfType<UserControl>().Where(c => c.IsEffectivelyVisible && pages.Any(p => p.Page == c.GetType())).ToList();
             Assert.Equal([page], shown.Select(c => c.GetType()));
@@ -82,7 +94,7 @@ public class SettingsShellTests
     {
         var window = await SettingsUi.OpenAsync();
         var vm = SettingsUi.Vm;
-        SettingsUi.Click(SettingsUi.NavEntry(window, "Configuration"));
+        await SettingsUi.GoAsync(window, "Configuration");
         vm.ConfigurationSubTabIndex = 2;
         vm.IsNavCollapsed = true;
         var hidden = 0;
@@ -98,7 +110,7 @@ public class SettingsShellTests
         Assert.True(SettingsUi.Find<AudioSettingsView>(window).IsEffectivelyVisible);
         Assert.Equal(48, SettingsUi.Find<Panel>(window, p => p.Name == "ContentHost").Margin.Left);
         vm.IsNavCollapsed = false;
-        SettingsUi.Click(SettingsUi.NavEntry(window, "Home"));
+        await SettingsUi.GoAsync(window, "Home");
     });
 
     [Fact]
@@ -117,7 +129,7 @@ public class SettingsShellTests
         Assert.True(vm.IsHistorySelected);
         Assert.False(vm.General.IsDirty);
         Assert.Equal(before, box.IsChecked);
-        SettingsUi.Click(SettingsUi.NavEntry(window, "Home"));
+        await SettingsUi.GoAsync(window, "Home");
     });
 
     private static TransactionRecord Dictation(string text, DateTime whenUtc, string app) => new()
@@ -144,8 +156,8 @@ public class SettingsShellTests
         Assert.Equal(before.DictationCount + 2, after.DictationCount);
         Assert.Equal(before.WordCount + 7, after.WordCount);
 
-        SettingsUi.Click(SettingsUi.NavEntry(window, "Workspaces"));
-        SettingsUi.Click(SettingsUi.NavEntry(window, "Home"));
+        await SettingsUi.GoAsync(window, "Workspaces");
+        await SettingsUi.GoAsync(window, "Home");
         var home = SettingsUi.Find<HomeView>(window);
         await SettingsUi.PumpUntil(() => SettingsUi.Vm.Home.SessionCount == after.DictationCount.ToString("N0"));
         var texts = home.GetVisualDescendants().OfType<TextBlock>().Where(t => t.IsEffectivelyVisible).Select(t => t.Text).ToList();
@@ -156,7 +168,7 @@ public class SettingsShellTests
         // "View all" under the recent dictations opens History.
         SettingsUi.Click(SettingsUi.Find<Button>(home, b => b.Command == SettingsUi.Vm.Home.NavigateCommand && b.CommandParameter as string == "3"));
         Assert.True(SettingsUi.Vm.IsHistorySelected);
-        SettingsUi.Click(SettingsUi.NavEntry(window, "Home"));
+        await SettingsUi.GoAsync(window, "Home");
     });
 
     [Fact]

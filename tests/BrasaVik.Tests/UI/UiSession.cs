@@ -20,10 +20,19 @@ public static class UiSession
 
     public static AppBuilder BuildAvaloniaApp() => AppBuilder.Configure<App>().UseHeadless(new AvaloniaHeadlessPlatformOptions()).WithInterFont();
 
-    public static void Run(Action action) => Session.Value.Dispatch(action, CancellationToken.None).GetAwaiter().GetResult();
+    private static readonly SemaphoreSlim Turn = new(1, 1);
 
-    // Through Func<Task<T>>: the Func<T> overload would hand back the inner task unawaited.
-    public static Task RunAsync(Func<Task> action) => Session.Value.Dispatch(async () => { await action(); return 0; }, CancellationToken.None);
+    public static void Run(Action action) => RunAsync(() => { action(); return Task.CompletedTask; }).GetAwaiter().GetResult();
+
+    // One test at a time: at an await another test's body would otherwise run in between, on the same
+    // settings. Through Func<Task<T>>: the Func<T> overload would hand back the inner task unawaited.
+    public static Task RunAsync(Func<Task> action) => Session.Value.Dispatch(async () =>
+    {
+        await Turn.WaitAsync();
+        try { await action(); }
+        finally { Turn.Release(); }
+        return 0;
+    }, CancellationToken.None);
 
     public static IServiceProvider Services => App.Services!;
 
