@@ -20,17 +20,16 @@ public static class UiSession
 
     public static AppBuilder BuildAvaloniaApp() => AppBuilder.Configure<App>().UseHeadless(new AvaloniaHeadlessPlatformOptions()).WithInterFont();
 
-    private static readonly SemaphoreSlim Turn = new(1, 1);
+    // Test classes run in parallel, and an async test yields the UI thread at each await: one test at a time holds the gate.
+    private static readonly SemaphoreSlim Gate = new(1, 1);
 
     public static void Run(Action action) => RunAsync(() => { action(); return Task.CompletedTask; }).GetAwaiter().GetResult();
 
-    // One test at a time: at an await another test's body would otherwise run in between, on the same
-    // settings. Through Func<Task<T>>: the Func<T> overload would hand back the inner task unawaited.
+    // Through Func<Task<T>>: the Func<T> overload would hand back the inner task unawaited.
     public static Task RunAsync(Func<Task> action) => Session.Value.Dispatch(async () =>
     {
-        await Turn.WaitAsync();
-        try { await action(); }
-        finally { Turn.Release(); }
+        await Gate.WaitAsync();
+        try { await action(); } finally { Gate.Release(); }
         return 0;
     }, CancellationToken.None);
 
