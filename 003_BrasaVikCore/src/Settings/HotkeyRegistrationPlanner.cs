@@ -23,7 +23,17 @@ public static class HotkeyRegistrationPlanner
                 registrations.Add(new PlannedHotkey(id, name, hotkey.DisplayName, hotkey.Modifiers, hotkey.KeyCode));
         }
 
-        Add(HotkeyIds.Activation, "Activation", settings.ActivationHotkey);
+        // An activation chord never recorded (key code 0) is the default one, as the Hotkeys page shows it.
+        var activation = settings.ActivationHotkey;
+        if (activation is not { KeyCode: > 0 })
+            activation = new HotkeySettings
+            {
+                DisplayName = HotkeyDefaults.GetDefaultActivationHotkey().DisplayName,
+                Modifiers = HotkeyDefaults.GetDefaultActivationHotkey().Modifiers,
+                KeyCode = HotkeyDefaults.GetDefaultActivationHotkey().KeyCode,
+                Enabled = activation?.Enabled ?? true,
+            };
+        Add(HotkeyIds.Activation, "Activation", activation);
         Add(HotkeyIds.SecondaryActivation, "Secondary activation", settings.SecondaryActivationHotkey);
         Add(HotkeyIds.CommandMode, "Command mode", settings.CommandModeHotkey);
         Add(HotkeyIds.SmartInjectionToggle, "Smart injection toggle", settings.SmartInjectionToggleHotkey);

@@ -25,18 +25,21 @@ public sealed class AlsaMicFixture : IDisposable
     [DllImport("libc")] private static extern int mkfifo(string path, uint mode);
 
     private const int Chunk = 3200; // 100 ms
-    private readonly ConcurrentQueue<byte[]> _queue = new();
-    private readonly FileStream _fifo;
-    private volatile bool _stop;
+    private static readonly ConcurrentQueue<byte[]> Queue = new();
+    private static readonly string SharedDir = Directory.CreateTempSubdirectory("brasavik-audio").FullName;
+    private static FileStream? _fifo;
 
-    public string Dir { get; } = Directory.CreateTempSubdirectory("brasavik-audio").FullName;
+    public string Dir => SharedDir;
 
-    public AlsaMicFixture()
+    // ALSA reads its configuration once per process, so the stand-in is set up when the test assembly loads,
+    // before any test (a UI page too) can start PortAudio.
+    [System.Runtime.CompilerServices.ModuleInitializer]
+    internal static void StartMicrophone()
     {
         var repo = AppContext.BaseDirectory;
         while (!File.Exists(Path.Combine(repo, "stubs/alsa/asound.conf"))) repo = Path.GetDirectoryName(repo)!;
-        var fifo = Path.Combine(Dir, "mic.raw");
-        Assert.Equal(0, mkfifo(fifo, 0x180));
+        var fifo = Path.Combine(SharedDir, "mic.raw");
+        if (mkfifo(fifo, 0x180) != 0) return;
         setenv("ALSA_CONFIG_PATH", "/usr/share/alsa/alsa.conf:" + Path.Combine(repo, "stubs/alsa/asound.conf"), 1);
         setenv("BRASAVIK_MIC_RAW", fifo, 1);
         _fifo = new FileStream(fifo, FileMode.Open, FileAccess.ReadWrite, FileShare.ReadWrite, 1);
@@ -61,26 +64,22 @@ public sealed class AlsaMicFixture : IDisposable
         {
             var c = new byte[Chunk];
             Array.Copy(pcm, i, c, 0, Math.Min(Chunk, pcm.Length - i));
-            _queue.Enqueue(c);
+            Queue.Enqueue(c);
         }
     }
 
-    private void Feed()
+    private static void Feed()
     {
         var silence = new byte[Chunk];
-        while (!_stop)
+        while (true)
         {
-            _fifo.Write(_queue.TryDequeue(out var c) ? c : silence);
+            _fifo!.Write(Queue.TryDequeue(out var c) ? c : silence);
             _fifo.Flush();
             Thread.Sleep(100);
         }
     }
 
-    public void Dispose()
-    {
-        _stop = true;
-        Directory.Delete(Dir, true);
-    }
+    public void Dispose() => Queue.Clear();
 }
 
 [Collection("AlsaMic")]
