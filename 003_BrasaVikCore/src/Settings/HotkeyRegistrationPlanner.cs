@@ -26,13 +26,11 @@ public static class HotkeyRegistrationPlanner
         // An activation chord never recorded (key code 0) is the default one, as the Hotkeys page shows it.
         var activation = settings.ActivationHotkey;
         if (activation is not { KeyCode: > 0 })
-            activation = new HotkeySettings
-            {
-                DisplayName = HotkeyDefaults.GetDefaultActivationHotkey().DisplayName,
-                Modifiers = HotkeyDefaults.GetDefaultActivationHotkey().Modifiers,
-                KeyCode = HotkeyDefaults.GetDefaultActivationHotkey().KeyCode,
-                Enabled = activation?.Enabled ?? true,
-            };
+        {
+            var enabled = activation?.Enabled ?? true;
+            activation = HotkeyDefaults.GetDefaultActivationHotkey();
+            activation.Enabled = enabled;
+        }
         Add(HotkeyIds.Activation, "Activation", activation);
         Add(HotkeyIds.SecondaryActivation, "Secondary activation", settings.SecondaryActivationHotkey);
         Add(HotkeyIds.CommandMode, "Command mode", settings.CommandModeHotkey);

@@ -37,8 +37,7 @@ public class ProgramProcessStartTests
         var config = new DirectoryInfo(AppContext.BaseDirectory).Parent!.Name;
         psi.ArgumentList.Add(Path.Combine(UiSession.RepoRoot, "002_BrasaVikUI", "bin", config, "net10.0", "BrasaVik.dll"));
         foreach (var a in args) psi.ArgumentList.Add(a);
-        foreach (var (name, dir) in new[] { ("HOME", ""), ("XDG_CONFIG_HOME", ".config"), ("XDG_DATA_HOME", ".local/share"), ("XDG_RUNTIME_DIR", "run") })
-            psi.Environment[name] = Directory.CreateDirectory(Path.Combine(home, dir)).FullName;
+        foreach (var (name, dir) in UiSession.HomeVariables(home)) psi.Environment[name] = dir;
         var p = Process.Start(psi)!;
         p.OutputDataReceived += (_, _) => { };
         p.ErrorDataReceived += (_, _) => { };

@@ -13,10 +13,14 @@ public static class UiSession
     private static readonly Lazy<HeadlessUnitTestSession> Session = new(() =>
     {
         var home = Directory.CreateTempSubdirectory("brasavik-home").FullName;
-        foreach (var (name, dir) in new[] { ("HOME", ""), ("XDG_CONFIG_HOME", ".config"), ("XDG_DATA_HOME", ".local/share"), ("XDG_RUNTIME_DIR", "run") })
-            Environment.SetEnvironmentVariable(name, Directory.CreateDirectory(Path.Combine(home, dir)).FullName);
+        foreach (var (name, dir) in HomeVariables(home)) Environment.SetEnvironmentVariable(name, dir);
         return HeadlessUnitTestSession.StartNew(typeof(UiSession));
     });
+
+    /// <summary>HOME and the XDG folders of a home of its own under <paramref name="home"/>, created.</summary>
+    public static IEnumerable<(string Name, string Dir)> HomeVariables(string home) =>
+        new[] { ("HOME", ""), ("XDG_CONFIG_HOME", ".config"), ("XDG_DATA_HOME", ".local/share"), ("XDG_RUNTIME_DIR", "run") }
+            .Select(v => (v.Item1, Directory.CreateDirectory(Path.Combine(home, v.Item2)).FullName));
 
     public static AppBuilder BuildAvaloniaApp() => AppBuilder.Configure<App>().UseHeadless(new AvaloniaHeadlessPlatformOptions()).WithInterFont();
 
