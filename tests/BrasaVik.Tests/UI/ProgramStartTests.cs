@@ -9,6 +9,7 @@ using Microsoft.Extensions.DependencyInjection;
 
 namespace BrasaVik.Tests.UI;
 
+[Collection("AlsaMic")] // showing the settings window warms the audio path, which reads the microphone stand-in
 public class ProgramStartTests
 {
     [Fact]
