@@ -1,9 +1,11 @@
 #!/usr/bin/env bash
-# Stands in for a desktop with a microphone and the vendor platform: runs the program here.
+# Stands in for a desktop (display, tray) with a microphone and the vendor platform: runs the program here.
 #   bash stubs/run-here.sh            Xvfb + openbox when there is no $DISPLAY, the microphone FIFO (stubs/alsa),
 #                                     the platform stand-in on 127.0.0.1:41951 (web :41952), the models that can
 #                                     be had, then `dotnet run --project 002_BrasaVikUI` pointed at the stand-ins.
 #   bash stubs/run-here.sh say TEXT   speaks TEXT (espeak-ng) into the running program's microphone.
+#   bash stubs/run-here.sh tray       clicks the program's tray icon (the tray stand-in, stubs/tray-host): its menu opens.
+# The subcommands find the running session in $XDG_RUNTIME_DIR/brasavik-here (`. .../env` gives its DISPLAY and bus).
 # Custom OpenAI-compatible providers: base URL http://127.0.0.1:41951/openai/v1 (any key).
 set -euo pipefail
 root="$(cd "$(dirname "$0")/.." && pwd)"
@@ -14,6 +16,10 @@ if [ "${1:-}" = say ]; then
   espeak-ng --stdout "${*:2}" | sox -t wav - -r 16000 -c 1 -b 16 -e signed-integer -t raw "$run/say.tmp"
   mv "$run/say.tmp" "$run/say.raw"
   exit 0
+fi
+if [ "${1:-}" = tray ]; then
+  . "$run/env"
+  exec /usr/bin/python3 "$root/stubs/tray-host/status-notifier.py" activate
 fi
 
 pids=()
@@ -26,6 +32,15 @@ if [ -z "${DISPLAY:-}" ]; then
   for _ in $(seq 50); do [ -e "/tmp/.X11-unix/X$n" ] && break; sleep 0.1; done
   openbox >"$run/openbox.log" 2>&1 & pids+=($!)
 fi
+# The tray: a session bus when there is none, and the status-notifier stand-in (Debian's python3 with python3-gi).
+if [ -z "${DBUS_SESSION_BUS_ADDRESS:-}" ]; then
+  export DBUS_SESSION_BUS_ADDRESS="unix:path=$run/bus"
+  rm -f "$run/bus"
+  dbus-daemon --session --nofork --address="$DBUS_SESSION_BUS_ADDRESS" >"$run/dbus.log" 2>&1 & pids+=($!)
+  for _ in $(seq 50); do [ -S "$run/bus" ] && break; sleep 0.1; done
+fi
+/usr/bin/python3 "$root/stubs/tray-host/status-notifier.py" >"$run/tray.log" 2>&1 & pids+=($!)
+printf 'export DISPLAY=%q DBUS_SESSION_BUS_ADDRESS=%q\n' "$DISPLAY" "$DBUS_SESSION_BUS_ADDRESS" >"$run/env"
 
 # Microphone: ALSA's default capture reads this FIFO, fed at 32000 bytes/s with silence or what `say` left.
 export ALSA_CONFIG_PATH="/usr/share/alsa/alsa.conf:$root/stubs/alsa/asound.conf" BRASAVIK_MIC_RAW="$run/mic.raw"
