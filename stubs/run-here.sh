@@ -1,10 +1,12 @@
 #!/usr/bin/env bash
-# Stands in for a desktop (display, tray) with a microphone and the vendor platform: runs the program here.
+# Stands in for a desktop (display, tray, browser) with a microphone and the vendor platform: runs the program here.
 #   bash stubs/run-here.sh            Xvfb + openbox when there is no $DISPLAY, the microphone FIFO (stubs/alsa),
 #                                     the platform stand-in on 127.0.0.1:41951 (web :41952), the models that can
 #                                     be had, then `dotnet run --project 002_BrasaVikUI` pointed at the stand-ins.
 #   bash stubs/run-here.sh say TEXT   speaks TEXT (espeak-ng) into the running program's microphone.
 #   bash stubs/run-here.sh tray       clicks the program's tray icon (the tray stand-in, stubs/tray-host): its menu opens.
+#   bash stubs/run-here.sh signin EMAIL  signs in as EMAIL on the sign-in page the program last opened (stubs/xdg-open
+#                                     records it) and hands the callback link to the program by a second start.
 # The subcommands find the running session in $XDG_RUNTIME_DIR/brasavik-here (`. .../env` gives its DISPLAY and bus).
 # Custom OpenAI-compatible providers: base URL http://127.0.0.1:41951/openai/v1 (any key).
 set -euo pipefail
@@ -20,6 +22,14 @@ fi
 if [ "${1:-}" = tray ]; then
   . "$run/env"
   exec /usr/bin/python3 "$root/stubs/tray-host/status-notifier.py" activate
+fi
+if [ "${1:-}" = signin ]; then
+  # What the user does in the browser: enters EMAIL on the stand-in's sign-in page and submits it; the page answers
+  # with the brasavik:// callback link, which the desktop hands to the program by starting it a second time.
+  url=$(grep '/auth/desktop?' "$run/opened" | tail -1) || { echo "no sign-in page was opened (Account > Sign in)" >&2; exit 1; }
+  link=$(curl -sfG "$url" --data-urlencode "email=${2:?usage: run-here.sh signin EMAIL}" -o /dev/null -w '%{redirect_url}')
+  echo "$link"
+  exec dotnet run --no-build --project "$root/002_BrasaVikUI" -- "$link"
 fi
 
 pids=()
@@ -79,4 +89,7 @@ s["PlatformAccount"] = dict(s.get("PlatformAccount") or {}, ApiEnvironment="Loca
 json.dump(s, open(p, "w"), indent=2)
 EOF
 export BRASAVIK_ALLOW_API_ENVIRONMENT=1
+# The browser: the xdg-open stand-in records the URLs the program opens.
+export PATH="$root/stubs/xdg-open:$PATH"
+: >"$run/opened"
 dotnet run --project "$root/002_BrasaVikUI"
