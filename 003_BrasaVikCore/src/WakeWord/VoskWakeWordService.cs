@@ -16,7 +16,8 @@ namespace BrasaVik.Core.WakeWord;
 
 /// <summary>
 /// Listens on the microphone (<see cref="WakeWordAudioCapture"/>) with a recognizer restricted to the configured
-/// phrases (wake, finish, cancel, stop, quick-confirm and voice commands) and raises <see cref="WakeWordDetected"/>.
+/// phrases (wake, finish, cancel, stop, quick-confirm and voice commands, with the words of the app favourites and
+/// the custom vocabulary) and raises <see cref="WakeWordDetected"/>.
 /// While a dictation holds a pipeline subscription, the same audio is handed to it.
 /// </summary>
 public sealed class VoskWakeWordService : IWakeWordService, IWakeWordGrammarRecognizer
@@ -30,6 +31,8 @@ public sealed class VoskWakeWordService : IWakeWordService, IWakeWordGrammarReco
     private readonly ISettingsService _settings;
     private readonly VoskModelManager _modelManager;
     private readonly ICommandMappingService? _commands;
+    private readonly IAppFavoritesService? _favorites;
+    private readonly ICustomVocabularyService? _vocabulary;
     private readonly IVadService? _vad;
     private readonly IMediaPlaybackMonitor? _media;
     private readonly IAudioDeviceChangeNotifier? _deviceChanges;
@@ -48,6 +51,7 @@ public sealed class VoskWakeWordService : IWakeWordService, IWakeWordGrammarReco
     private WakeWordSettings _config = new();
     private IReadOnlyList<CommandMapping> _mappings = [];
     private IReadOnlyList<string> _paramWords = [];
+    private IReadOnlyList<string> _vocabWords = [];
     private string? _quickPhrase;
     private DateTime? _quickDeadline;
     private Timer? _followUpTimer;
@@ -68,6 +72,8 @@ public sealed class VoskWakeWordService : IWakeWordService, IWakeWordGrammarReco
         _settings = settings;
         _modelManager = modelManager;
         _commands = commands;
+        _favorites = favorites;
+        _vocabulary = vocabulary;
         _vad = vad;
         _media = media;
         _deviceChanges = deviceChanges;
@@ -77,6 +83,8 @@ public sealed class VoskWakeWordService : IWakeWordService, IWakeWordGrammarReco
         if (_media != null) _media.PlaybackChanged += OnPlaybackChanged;
         if (_deviceChanges != null) _deviceChanges.DevicesChanged += OnDevicesChanged;
         if (_commands != null) _commands.MappingsChanged += OnMappingsChanged;
+        if (_favorites != null) _favorites.FavoritesChanged += OnMappingsChanged;
+        if (_vocabulary != null) _vocabulary.VocabularyChanged += OnMappingsChanged;
     }
 
     public WakeWordState State { get; private set; } = WakeWordState.Stopped;
@@ -251,12 +259,19 @@ public sealed class VoskWakeWordService : IWakeWordService, IWakeWordGrammarReco
         var enabled = _config.VoiceCommandsEnabled && _commands != null
             ? (await _commands.GetMappingsAsync().ConfigureAwait(false)).Where(m => m.IsEnabled).ToList()
             : [];
-        _mappings = enabled.Where(m => !m.IsParameterized).ToList();
-        // Parameterised phrases ("volume {level}") enter the grammar as single words: their literal words
-        // and the number words a spoken value is made of; the mapping service resolves what was heard.
-        var parameterized = enabled.Where(m => m.IsParameterized).ToList();
+        // Parameterised phrases ("volume {level}") and "open app" phrases whose app is chosen by name (their
+        // parameters name the "auto" app, as the mapping service sorts them) enter the grammar as single words:
+        // their literal words and the number words a spoken value is made of; the mapping service resolves what
+        // was heard, an app name against the favourites.
+        var parameterized = enabled.Where(m => m.IsParameterized || m.ActionParamsJson.Contains("\"auto\"", StringComparison.OrdinalIgnoreCase)).ToList();
+        _mappings = enabled.Except(parameterized).ToList();
         _paramWords = parameterized.Count == 0 ? [] :
             [.. new ParameterizedCommandResolver().GetLiteralWords(parameterized).Concat(SpokenValueNormalizer.GetConversionWords()).Select(Norm)];
+        // The words of the favourites' names and aliases and the custom vocabulary are in the grammar as single words.
+        var words = new List<string>();
+        if (_favorites != null) words.AddRange(await _favorites.GetGrammarWordsAsync().ConfigureAwait(false));
+        if (_vocabulary != null) words.AddRange(await _vocabulary.GetGrammarWordsAsync().ConfigureAwait(false));
+        _vocabWords = [.. words.Select(Norm)];
         RebuildRecognizer();
     }
 
@@ -278,7 +293,8 @@ public sealed class VoskWakeWordService : IWakeWordService, IWakeWordGrammarReco
     private void RebuildRecognizer()
     {
         if (_model == null) return;
-        var grammar = JsonSerializer.Serialize(Phrases().Select(p => p.Phrase).Concat(_paramWords).Where(p => p.Length > 0).Distinct().Append("[unk]"));
+        var grammar = JsonSerializer.Serialize(Phrases().Select(p => p.Phrase).Concat(_paramWords).Concat(_vocabWords).Where(p => p.Length > 0).Distinct().Append("[unk]"));
+        _logger.LogDebug("Wake word grammar: {Grammar}", grammar);
         var recognizer = new VoskRecognizer(_model, SampleRate, grammar);
         recognizer.SetWords(true);
         lock (_recLock)
@@ -511,6 +527,8 @@ public sealed class VoskWakeWordService : IWakeWordService, IWakeWordGrammarReco
         if (_media != null) _media.PlaybackChanged -= OnPlaybackChanged;
         if (_deviceChanges != null) _deviceChanges.DevicesChanged -= OnDevicesChanged;
         if (_commands != null) _commands.MappingsChanged -= OnMappingsChanged;
+        if (_favorites != null) _favorites.FavoritesChanged -= OnMappingsChanged;
+        if (_vocabulary != null) _vocabulary.VocabularyChanged -= OnMappingsChanged;
         _followUpTimer?.Dispose();
         CloseCaptureAsync().GetAwaiter().GetResult();
         lock (_recLock)

@@ -1,3 +1,5 @@
+using System.Collections.Concurrent;
+using System.Windows.Input;
 using Avalonia;
 using Avalonia.Automation.Peers;
 using Avalonia.Automation.Provider;
@@ -89,15 +91,20 @@ public class HandsFreeTests(AlsaMicFixture mic)
         return s;
     }
 
+    // The pocketsphinx model stands as the Vosk model (README).
+    private static void LinkVoskModel()
+    {
+        var models = Directory.CreateDirectory(UiSession.Services.GetRequiredService<IStoragePathResolver>().ModelsDirectory).FullName;
+        var link = Path.Combine(models, VoskModelManager.ModelDirName);
+        if (!Directory.Exists(link)) Directory.CreateSymbolicLink(link, "/usr/share/pocketsphinx/model/en-us");
+    }
+
     [Fact]
     public Task Turning_hands_free_on_saves_it_and_starts_the_wake_word() => UiSession.RunAsync(async () =>
     {
         _ = mic;
         var sp = UiSession.Services;
-        // The pocketsphinx model stands as the Vosk model (README).
-        var models = Directory.CreateDirectory(sp.GetRequiredService<IStoragePathResolver>().ModelsDirectory).FullName;
-        var link = Path.Combine(models, VoskModelManager.ModelDirName);
-        if (!Directory.Exists(link)) Directory.CreateSymbolicLink(link, "/usr/share/pocketsphinx/model/en-us");
+        LinkVoskModel();
         await SetAsync(s => s.WakeWord.Enabled = false);
         var wake = sp.GetRequiredService<IWakeWordService>();
         var vm = sp.GetRequiredService<HandsFreeSettingsViewModel>();
@@ -142,15 +149,23 @@ public class HandsFreeTests(AlsaMicFixture mic)
         OpenedWindows.Click(window, b => b.Command == vm.EditScheduleCommand);
         var schedule = await windows.WaitAsync<WakeWordScheduleDialog>();
         var days = (WakeWordScheduleViewModel)schedule.DataContext!;
-        days.DefaultStartTime = "07:30";
+        days.DefaultStartTime = "10:00";
+        days.DefaultEndTime = "16:00";
         days.Days.Single(d => d.Day == DayOfWeek.Sunday).IsEnabled = false;
-        OpenedWindows.Click(schedule, b => b.Command == days.SaveCommand);
+        OpenedWindows.Click(schedule, b => b.Content as string == "Save");
         await OpenedWindows.UntilAsync(() => vm.IsDirty);
         await vm.SaveCommand.ExecuteAsync(null);
         var saved = (await settings.LoadAsync()).WakeWord.Schedule;
-        Assert.Equal("07:30", saved.DefaultStartTime);
+        Assert.True(saved.Enabled);
+        Assert.Equal(("10:00", "16:00"), (saved.DefaultStartTime, saved.DefaultEndTime));
         Assert.False(saved.DayOverrides[(int)DayOfWeek.Sunday].Enabled);
         Assert.False(saved.DayOverrides.ContainsKey((int)DayOfWeek.Monday));
+        // Read back: the dialog opens again on the saved hours.
+        OpenedWindows.Click(window, b => b.Command == vm.EditScheduleCommand);
+        var again = await windows.WaitAsync<WakeWordScheduleDialog>(d => d != schedule);
+        var read = (WakeWordScheduleViewModel)again.DataContext!;
+        Assert.Equal(("10:00", "16:00", false), (read.DefaultStartTime, read.DefaultEndTime, read.Days.Single(d => d.Day == DayOfWeek.Sunday).IsEnabled));
+        again.Close();
 
         OpenedWindows.Click(window, b => b.Command == vm.ManageFavoritesCommand);
         var favourites = await windows.WaitAsync<FavoritesManagementDialog>();
@@ -164,9 +179,79 @@ public class HandsFreeTests(AlsaMicFixture mic)
         Assert.Contains(fav.Favorites, f => f.DisplayName == "Text Editor");
         favourites.Close();
         vm.WakeWordEnabled = false;
+        vm.Schedule = new WakeWordSchedule();   // no schedule pauses the other tests' wake word
         await vm.SaveCommand.ExecuteAsync(null);
         window.Close();
     });
+
+    [Fact]
+    public Task A_favourite_and_a_custom_word_added_on_the_page_reach_the_wake_word_grammar() => UiSession.RunAsync(async () =>
+    {
+        var sp = UiSession.Services;
+        LinkVoskModel();
+        await SetAsync(s => s.WakeWord.VoiceCommandsEnabled = true);
+        var mappings = sp.GetRequiredService<ICommandMappingService>();
+        // "open <app>" (an app chosen by name: the "auto" app) and "type <text>".
+        await mappings.AddMappingAsync(new CommandMapping { SpokenPhrase = "open", ActionType = CommandActionType.OpenApp, ActionParamsJson = "{\"AppIdentifier\":\"auto\"}" });
+        await mappings.AddMappingAsync(new CommandMapping { SpokenPhrase = "type {text}", ActionType = CommandActionType.SendKeys, ActionParamsJson = "{\"Text\":\"{text}\"}", IsParameterized = true });
+        var wake = sp.GetRequiredService<IWakeWordService>();
+        await wake.StartAsync();
+        var heard = new ConcurrentQueue<WakeWordDetectedEventArgs>();
+        EventHandler<WakeWordDetectedEventArgs> onHeard = (_, e) => { if (e.TriggerType == WakeWordTriggerType.Command) heard.Enqueue(e); };
+        wake.WakeWordDetected += onHeard;
+        var page = sp.GetRequiredService<HandsFreeSettingsViewModel>();
+        await page.LoadAsync();
+        using var windows = new OpenedWindows();
+        var window = new Window { Content = new HandsFreeSettingsView { DataContext = page } };
+        window.Show();
+        page.WakeWordEnabled = true;
+        Dispatcher.UIThread.RunJobs();
+        try
+        {
+            // A favourite added on the page ("true": nothing happens if the program opens it) and a word added in
+            // the custom vocabulary section's dialog.
+            OpenedWindows.Click(window, b => b.Command == page.ManageFavoritesCommand);
+            var favourites = await windows.WaitAsync<FavoritesManagementDialog>();
+            var fav = (VoiceFavoritesViewModel)favourites.DataContext!;
+            fav.ShowAddFavoriteCommand.Execute(null);
+            fav.SetAddModeManualCommand.Execute(null);
+            (fav.ManualAppIdentifier, fav.ManualAppName) = ("true", "Calculator");
+            await fav.ConfirmAddCommand.ExecuteAsync(null);
+            favourites.Close();
+            Assert.Same(page.CustomVocabulary, window.GetVisualDescendants().OfType<CustomVocabularySection>().Single().DataContext);
+            page.CustomVocabulary!.ManageVocabularyCommand.Execute(null);   // the section's "Manage"
+            var vocabulary = await windows.WaitAsync<VocabularyManagementDialog>();
+            page.CustomVocabulary!.InputText = "umbrella";
+            OpenedWindows.Click(vocabulary, b => b.Command == page.CustomVocabulary.AddWordsCommand);
+            await OpenedWindows.UntilAsync(() => page.CustomVocabulary.Entries.Any(e => e.Word == "umbrella"));
+            vocabulary.Close();
+
+            Assert.Contains("\"AppIdentifier\":\"true\"", (await HearAsync("Open calculator.", heard))?.MappedOutput?.ActionParamsJson);
+            Assert.Equal("{\"Text\":\"umbrella\"}", (await HearAsync("Type umbrella.", heard))?.MappedOutput?.ActionParamsJson);
+        }
+        finally
+        {
+            window.Close();
+            await page.CancelCommand.ExecuteAsync(null);
+            wake.WakeWordDetected -= onHeard;
+            await wake.StopAsync();
+            foreach (var m in (await mappings.GetMappingsAsync()).Where(m => m.SpokenPhrase is "open" or "type {text}"))
+                await mappings.DeleteMappingAsync(m.Id);
+            await SetAsync(s => s.WakeWord.VoiceCommandsEnabled = false);
+        }
+    });
+
+    /// <summary>Says the phrase up to three times until a command is heard: under load the stand-in may drop a word.</summary>
+    private async Task<WakeWordDetectedEventArgs?> HearAsync(string text, ConcurrentQueue<WakeWordDetectedEventArgs> heard)
+    {
+        heard.Clear();
+        for (int i = 0; i < 3 && heard.IsEmpty; i++)
+        {
+            mic.Speak(AlsaMicFixture.Speech(text));
+            for (var end = DateTime.UtcNow.AddSeconds(12); heard.IsEmpty && DateTime.UtcNow < end;) await Task.Delay(200);
+        }
+        return heard.TryDequeue(out var e) ? e : null;
+    }
 }
 
 // Starts PortAudio (settings warm-up, audio checks): only once the ALSA microphone stand-in is set up.
@@ -202,8 +287,8 @@ public class CommandMappingsGateTests
         var dialog = await windows.WaitAsync<CommandMappingsDialog>();
         var vm = (CommandMappingsViewModel)dialog.DataContext!;
         Assert.Contains("Voice commands need Pro.", OpenedWindows.Texts(dialog));
-        Assert.All(dialog.GetVisualDescendants().OfType<Button>().Where(b => b.Command == vm.StartAddMappingCommand || b.Command == vm.AddGroupCommand),
-            b => Assert.False(b.IsEffectivelyEnabled));
+        Assert.All(new ICommand[] { vm.StartAddMappingCommand, vm.AddGroupCommand, vm.ImportBundleCommand, vm.ExportBundleCommand },
+            c => Assert.False(dialog.GetVisualDescendants().OfType<Button>().First(b => b.Command == c).IsEffectivelyEnabled));
         vm.StartAddMappingCommand.Execute(null);
         Assert.False(vm.IsEditing);
         Assert.Contains("Pro", vm.ValidationError);
@@ -256,6 +341,58 @@ public class CommandTemplatesTests
         {
             s.PlatformAccount = account;
             await settings.SaveAsync(s);
+        }
+    });
+}
+
+// Starts PortAudio (settings warm-up, audio checks): only once the ALSA microphone stand-in is set up.
+[Collection("AlsaMic")]
+public class VoiceCommandBundleTests
+{
+    [Fact]
+    public Task Pro_exports_a_bundle_and_its_import_adds_the_commands_back() => UiSession.RunAsync(async () =>
+    {
+        var sp = UiSession.Services;
+        var settings = sp.GetRequiredService<ISettingsService>();
+        var s = await settings.LoadAsync();
+        var account = s.PlatformAccount;
+        s.PlatformAccount = new PlatformAccountSettings { Tier = "pro" };
+        await settings.SaveAsync(s);
+        var mappings = sp.GetRequiredService<ICommandMappingService>();
+        await mappings.AddMappingAsync(new CommandMapping { SpokenPhrase = "bundle round trip", ActionType = CommandActionType.KeyCombo, ActionParamsJson = "{\"Key\":\"b\",\"Modifiers\":[\"Ctrl\"]}" });
+        var file = Path.Combine(Directory.CreateTempSubdirectory().FullName, "voice-commands.json");
+        using var windows = new OpenedWindows();
+        try
+        {
+            var page = sp.GetRequiredService<HandsFreeSettingsViewModel>();
+            await page.LoadAsync();
+            var window = new Window { Content = new HandsFreeSettingsView { DataContext = page } };
+            window.Show();
+            Dispatcher.UIThread.RunJobs();
+            OpenedWindows.Click(window, b => b.Command == page.ManageCommandMappingsCommand);
+            var dialog = await windows.WaitAsync<CommandMappingsDialog>();
+            var vm = (CommandMappingsViewModel)dialog.DataContext!;
+            vm.PickBundleFileAction = _ => Task.FromResult<string?>(file);   // the desktop's file pickers answer with the test's file
+            OpenedWindows.Click(dialog, b => b.Command == vm.ExportBundleCommand);
+            await OpenedWindows.UntilAsync(() => !vm.ExportBundleCommand.IsRunning);
+            Assert.Contains("bundle round trip", File.ReadAllText(file));
+            await mappings.DeleteMappingAsync((await mappings.GetMappingsAsync()).Single(m => m.SpokenPhrase == "bundle round trip").Id);
+
+            OpenedWindows.Click(dialog, b => b.Command == vm.ImportBundleCommand);
+            var selection = await windows.WaitAsync<ImportSelectionDialog>();
+            OpenedWindows.Click(selection, b => b.Name == "ImportButton");
+            await OpenedWindows.UntilAsync(() => !vm.ImportBundleCommand.IsRunning);
+            Assert.Single(await mappings.GetMappingsAsync(), m => m.SpokenPhrase == "bundle round trip");
+            Assert.Contains(vm.UngroupedMappings, m => m.SpokenPhrase == "bundle round trip");
+            dialog.Close();
+            window.Close();
+        }
+        finally
+        {
+            s.PlatformAccount = account;
+            await settings.SaveAsync(s);
+            foreach (var m in (await mappings.GetMappingsAsync()).Where(m => m.SpokenPhrase == "bundle round trip"))
+                await mappings.DeleteMappingAsync(m.Id);
         }
     });
 }

@@ -179,6 +179,18 @@ public partial class CommandMappingsViewModel : ObservableObject
     /// </summary>
     public Action<string>? ToastAction { get; set; }
 
+    /// <summary>
+    /// Set by the dialog host. Asks for a voice-command bundle file to write (true) or to read (false);
+    /// returns its path, or null when cancelled.
+    /// </summary>
+    public Func<bool, Task<string?>>? PickBundleFileAction { get; set; }
+
+    /// <summary>
+    /// Set by the dialog host. Shows what a bundle holds (preview, file name) and returns what to import,
+    /// or null when cancelled.
+    /// </summary>
+    public Func<BundlePreview, string, Task<BundleImportSelection?>>? ImportSelectionAction { get; set; }
+
     /// <summary>Wake name for placeholder hint text.</summary>
     public string WakeNameForHint { get; }
 
@@ -716,6 +728,51 @@ public partial class CommandMappingsViewModel : ObservableObject
         // The templates dialog may add mappings without going through this VM, so the lists are
         // reloaded from the service afterwards.
         await LoadAsync();
+    }
+
+    /// <summary>Writes the commands, favourites and custom vocabulary to a bundle file (locked like add/edit).</summary>
+    [RelayCommand]
+    private async Task ExportBundleAsync()
+    {
+        if (IsCommandsLocked || PickBundleFileAction is null || App.Services.GetService<IVoiceCommandBundleService>() is not { } bundles) return;
+        if (await PickBundleFileAction(true) is not { } path) return;
+        try
+        {
+            await bundles.ExportAsync(path);
+            ToastAction?.Invoke($"Exported to {Path.GetFileName(path)}");
+        }
+        catch (Exception ex)
+        {
+            _logger.LogError(ex, "Failed to export voice commands");
+            ToastAction?.Invoke("Export failed.");
+        }
+    }
+
+    /// <summary>Imports what the user picks from a bundle file; existing phrases, apps and words are kept.</summary>
+    [RelayCommand]
+    private async Task ImportBundleAsync()
+    {
+        if (IsCommandsLocked || PickBundleFileAction is null || ImportSelectionAction is null
+            || App.Services.GetService<IVoiceCommandBundleService>() is not { } bundles) return;
+        if (await PickBundleFileAction(false) is not { } path) return;
+        try
+        {
+            var preview = await bundles.ReadPreviewAsync(path);
+            if (!preview.Valid)
+            {
+                ToastAction?.Invoke(preview.Warnings.FirstOrDefault() ?? "Not a voice-command bundle.");
+                return;
+            }
+            if (await ImportSelectionAction(preview, Path.GetFileName(path)) is not { } selection) return;
+            var summary = await bundles.ImportAsync(path, selection, BundleConflictMode.Skip);
+            await LoadAsync();
+            ToastAction?.Invoke($"Imported {summary.MappingsAdded} commands, {summary.FavoritesAdded} apps, {summary.VocabularyAdded} words");
+        }
+        catch (Exception ex)
+        {
+            _logger.LogError(ex, "Failed to import voice commands");
+            ToastAction?.Invoke("Import failed.");
+        }
     }
 
     /// <summary>

@@ -151,9 +151,18 @@ public partial class HandsFreeSettingsViewModel : ViewModelBase
         if (OwnerWindow() is not { } owner) return;
         var vm = new WakeWordScheduleViewModel();
         vm.LoadFrom(Schedule);
+        // Saving the dialog puts its hours in force (it has no switch of its own).
         if (await WakeWordScheduleDialog.ShowAsync(owner, vm))
-            Schedule = vm.ToSchedule(Schedule.Enabled);
+            Schedule = vm.ToSchedule(vm.Saved);
     }
+
+    private CustomVocabularyViewModel? _customVocabulary;
+
+    /// <summary>The custom wake-word vocabulary section on the page ("Manage" opens its dialog).</summary>
+    public CustomVocabularyViewModel? CustomVocabulary => _customVocabulary ??=
+        App.Services is { } sp && sp.GetService<ICustomVocabularyService>() is { } vocabulary
+            ? new CustomVocabularyViewModel(vocabulary, sp.GetRequiredService<IGrammarBudgetService>(), sp.GetRequiredService<ILogger<CustomVocabularyViewModel>>())
+            : null;
 
     [RelayCommand]
     private async Task ManageFavoritesAsync()

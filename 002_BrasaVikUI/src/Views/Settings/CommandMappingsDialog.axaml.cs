@@ -5,6 +5,7 @@ using Avalonia.Controls.Templates;
 using Avalonia.Input;
 using Avalonia.Input.Platform;
 using Avalonia.Interactivity;
+using Avalonia.Platform.Storage;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
 using CommunityToolkit.Mvvm.Input;
@@ -139,6 +140,8 @@ public partial class CommandMappingsDialog : Window
         vm.PromptAction = (title, placeholder) => ShowTextPromptAsync(dialog, title, placeholder);
         vm.OpenTemplatesAction = () => OpenTemplatesAsync(dialog, vm);
         vm.ToastAction = dialog.ShowToast;
+        vm.PickBundleFileAction = save => PickBundleFileAsync(dialog, save);
+        vm.ImportSelectionAction = async (preview, fileName) => await ImportSelectionDialog.ShowAsync(dialog, preview, fileName);
 
         // The instance is registered before Show so a second ShowStandalone call during opening
         // reuses it instead of creating another window.
@@ -301,6 +304,18 @@ public partial class CommandMappingsDialog : Window
         };
         await CommandTemplatesDialog.ShowAsync(owner, vm);
         await parentVm.LoadAsync();
+    }
+
+    /// <summary>The save (export) or open (import) file picker for a voice-command bundle; null when cancelled.</summary>
+    private static async Task<string?> PickBundleFileAsync(Window owner, bool save)
+    {
+        var types = new[] { new FilePickerFileType("Voice command bundle") { Patterns = ["*.json"] }, FilePickerFileTypes.All };
+        var file = save
+            ? await owner.StorageProvider.SaveFilePickerAsync(new FilePickerSaveOptions
+                { Title = "Export voice commands", SuggestedFileName = "voice-commands.json", DefaultExtension = "json", FileTypeChoices = types })
+            : (await owner.StorageProvider.OpenFilePickerAsync(new FilePickerOpenOptions
+                { Title = "Import voice commands", FileTypeFilter = types })).FirstOrDefault();
+        return file?.TryGetLocalPath();
     }
 
     private void OnCloseClick(object? sender, RoutedEventArgs e) => Close();

@@ -19,14 +19,18 @@ public partial class WakeWordScheduleDialog : Window
     {
         var dlg = new WakeWordScheduleDialog { DataContext = vm };
         await dlg.ShowDialog(owner);
-        // The result comes only from vm.Saved, which SaveCommand is expected to set; both buttons
-        // just close, so closing the window any other way returns whatever Saved already holds.
+        // The result comes only from vm.Saved, which SaveCommand sets; closing the window any other
+        // way returns whatever Saved already holds.
         return vm.Saved;
     }
 
     /// <summary>
-    /// Closing is left to the view while the bound SaveCommand does the saving.
+    /// Runs SaveCommand before closing: the result is read as soon as the window closes.
     /// </summary>
-    private void OnSaveClick(object? sender, RoutedEventArgs e) => Close();
+    private void OnSaveClick(object? sender, RoutedEventArgs e)
+    {
+        (DataContext as WakeWordScheduleViewModel)?.SaveCommand.Execute(null);
+        Close();
+    }
     private void OnCancelClick(object? sender, RoutedEventArgs e) => Close();
 }
