@@ -6,6 +6,7 @@ using System.Threading.Tasks;
 using BrasaVik.Abstractions.History;
 using BrasaVik.Abstractions.Settings;
 using BrasaVik.Abstractions.Statistics;
+using BrasaVik.Core.Settings;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 
@@ -53,9 +54,10 @@ public partial class HomeViewModel : ViewModelBase
         var now = DateTime.Now;
         GreetingLabel = now.Hour < 12 ? "Good morning" : now.Hour < 18 ? "Good afternoon" : "Good evening";
         var s = await _settings.LoadAsync();
-        var hk = s.ActivationHotkey;
-        IsActivationEnabled = hk.Enabled && !string.IsNullOrEmpty(hk.DisplayName);
-        HotkeyKeys = hk.DisplayName.Split('+', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
+        // The chord that is registered: an unset one is its default.
+        var hk = HotkeyRegistrationPlanner.Build(s).Registrations.FirstOrDefault(r => r.Id == HotkeyIds.Activation);
+        IsActivationEnabled = hk.Id != 0 && !string.IsNullOrEmpty(hk.DisplayName);
+        HotkeyKeys = (hk.DisplayName ?? string.Empty).Split('+', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
         HotkeySuffix = IsActivationEnabled ? "to start dictating" : string.Empty;
         IsWakeWordEnabled = s.WakeWord.Enabled;
         WakeWord = s.WakeWord.WakeKeyword;

@@ -95,6 +95,15 @@ public partial class PipelineOrchestrator
             };
 
             var workspace = _streamingWorkspace ?? await LoadResolvedWorkspaceAsync();
+            // A workspace picked in the overlay while recording is the one this dictation uses.
+            if (_overlayService.SelectedWorkspaceIdOverride is Guid chosenId && chosenId != workspace?.Id)
+            {
+                _resolvedWorkspaceId = chosenId;
+                workspace = await LoadResolvedWorkspaceAsync();
+                _streamingWorkspaceData = null;
+                _overrideAsrModelId = workspace?.PreferredAsrModelId;
+                _overrideTextModelId = workspace?.PreferredTextModelId;
+            }
             metadata.MatchedWorkspaceId = workspace?.Id;
             metadata.MatchedWorkspaceName = workspace?.Name;
 
@@ -466,16 +475,17 @@ public partial class PipelineOrchestrator
     }
 
     /// <summary>
-    /// Injects into the app captured at start. When injection reports no target the result goes
-    /// to the overlay's copy mode instead; an abort (Esc during typing) stops without copy mode.
+    /// Injects into the app captured at start: hiding the overlay gives that window the focus back
+    /// first. When injection reports no target (or an elevated one) the result goes to the
+    /// overlay's copy mode instead; an abort (Esc during typing) stops without copy mode.
     /// A diagnostic self-test that suppresses injection gets nothing typed.
     /// </summary>
     private async Task DeliverAsync(string text, AppSettings settings, AppContext? appContext)
     {
+        await _overlayService.HideAsync();
         if (_diag?.SuppressInjection == true)
         {
             _logger.LogInformation("Diagnostic self-test: injection suppressed");
-            await _overlayService.HideAsync();
             return;
         }
         string memoryKey = GetMemoryKey(appContext);
@@ -496,6 +506,10 @@ public partial class PipelineOrchestrator
         try
         {
             _diag?.Mark("inject_start");
+            if (_elevationProbe?.Classify() is { Level: ForegroundElevation.Elevated } target)
+            {
+                throw new ElevatedTargetInjectionException(target);
+            }
             injected = await _textInjectionService.InjectTextAsync(toInject, IsRemoteDesktopApp(process), process,
                 resolvedMode: rule?.Mode ?? settings.TextInjectionMode, cancellationToken: abortToken);
             _diag?.Mark("inject_done");
@@ -504,8 +518,12 @@ public partial class PipelineOrchestrator
         {
             LastInjectionAborted = true;
             _logger.LogInformation("Injection aborted by the user");
-            await _overlayService.HideAsync();
             return;
+        }
+        catch (ElevatedTargetInjectionException elevated)
+        {
+            _eventAggregator?.Publish(new ElevatedTargetEncounteredEvent(elevated.Target));
+            injected = false;
         }
         finally
         {
@@ -515,7 +533,6 @@ public partial class PipelineOrchestrator
         if (injected)
         {
             _lastInjectedChar[memoryKey] = (toInject[^1], DateTime.UtcNow.Ticks);
-            await _overlayService.HideAsync();
             return;
         }
 

@@ -72,6 +72,7 @@ public partial class PipelineOrchestrator : IPipelineOrchestrator, IPipelineAudi
     private readonly IInjectionAbortService? _injectionAbortService;
     private readonly MicrophoneReadinessChecker? _micReadiness;
     private readonly IDiagnosticTimeline? _diag;
+    private readonly IForegroundElevationProbe? _elevationProbe;
 
     public bool LastInjectionAborted { get; private set; }
     private bool _diagFirstFrameMarked;
@@ -270,9 +271,11 @@ public partial class PipelineOrchestrator : IPipelineOrchestrator, IPipelineAudi
         IInjectionAbortService? injectionAbortService = null,
         MicrophoneReadinessChecker? micReadiness = null,
         TimeProvider? timeProvider = null,
-        IPreferredLanguageService? preferredLanguageService = null)
+        IPreferredLanguageService? preferredLanguageService = null,
+        IForegroundElevationProbe? elevationProbe = null)
     {
         _preferredLanguageService = preferredLanguageService;
+        _elevationProbe = elevationProbe;
         _aiProviderService = aiProviderService;
         _watchdog = watchdog;
         _diag = diagTimeline;

@@ -10,33 +10,31 @@ public readonly record struct PlannedHotkey(int Id, string Name, string DisplayN
 public sealed record HotkeyRegistrationPlan(IReadOnlyList<PlannedHotkey> Registrations, IReadOnlyList<PlannedHotkey> ElevatedActivationWatch);
 
 /// <summary>
-/// Turns the saved hotkey settings into the registration list; disabled or unset chords are skipped.
+/// Turns the saved hotkey settings into the registration list; unset chords take their defaults, disabled ones are skipped.
 /// </summary>
 public static class HotkeyRegistrationPlanner
 {
     public static HotkeyRegistrationPlan Build(AppSettings settings)
     {
         var registrations = new List<PlannedHotkey>();
-        void Add(int id, string name, HotkeySettings? hotkey)
+        void Add(int id, string name, HotkeySettings? hotkey, HotkeySettings? fallback = null)
         {
+            // A chord never recorded (key code 0) is its default one, as the Hotkeys page shows it.
+            if (fallback != null && hotkey is not { KeyCode: > 0 })
+            {
+                fallback.Enabled = hotkey?.Enabled ?? true;
+                hotkey = fallback;
+            }
             if (hotkey is { Enabled: true, KeyCode: > 0 })
                 registrations.Add(new PlannedHotkey(id, name, hotkey.DisplayName, hotkey.Modifiers, hotkey.KeyCode));
         }
 
-        // An activation chord never recorded (key code 0) is the default one, as the Hotkeys page shows it.
-        var activation = settings.ActivationHotkey;
-        if (activation is not { KeyCode: > 0 })
-        {
-            var enabled = activation?.Enabled ?? true;
-            activation = HotkeyDefaults.GetDefaultActivationHotkey();
-            activation.Enabled = enabled;
-        }
-        Add(HotkeyIds.Activation, "Activation", activation);
-        Add(HotkeyIds.SecondaryActivation, "Secondary activation", settings.SecondaryActivationHotkey);
-        Add(HotkeyIds.CommandMode, "Command mode", settings.CommandModeHotkey);
+        Add(HotkeyIds.Activation, "Activation", settings.ActivationHotkey, HotkeyDefaults.GetDefaultActivationHotkey());
+        Add(HotkeyIds.SecondaryActivation, "Secondary activation", settings.SecondaryActivationHotkey, HotkeyDefaults.GetDefaultSecondaryActivationHotkey());
+        Add(HotkeyIds.CommandMode, "Command mode", settings.CommandModeHotkey, HotkeyDefaults.GetDefaultCommandModeHotkey());
         Add(HotkeyIds.SmartInjectionToggle, "Smart injection toggle", settings.SmartInjectionToggleHotkey);
-        Add(HotkeyIds.AiRefinementToggle, "AI refinement toggle", settings.AiRefinementToggleHotkey);
-        Add(HotkeyIds.HandsFreeToggle, "Hands-free toggle", settings.HandsFreeToggleHotkey);
+        Add(HotkeyIds.AiRefinementToggle, "AI refinement toggle", settings.AiRefinementToggleHotkey, HotkeyDefaults.GetDefaultAiRefinementToggleHotkey());
+        Add(HotkeyIds.HandsFreeToggle, "Hands-free toggle", settings.HandsFreeToggleHotkey, HotkeyDefaults.GetDefaultHandsFreeToggleHotkey());
         return new HotkeyRegistrationPlan(registrations,
             registrations.Where(r => r.Id is HotkeyIds.Activation or HotkeyIds.SecondaryActivation).ToList());
     }

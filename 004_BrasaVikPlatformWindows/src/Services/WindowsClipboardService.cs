@@ -46,6 +46,36 @@ public class WindowsClipboardService : IClipboardService
     [DllImport("kernel32.dll")]
     private static extern nuint GlobalSize(nint hMem);
 
+    [DllImport("user32.dll", CharSet = CharSet.Unicode)]
+    private static extern nint CreateWindowEx(uint exStyle, string className, string? windowName, uint style, int x, int y, int w, int h, nint parent, nint menu, nint instance, nint param);
+
+    [DllImport("user32.dll")]
+    private static extern int GetMessage(out MSG msg, nint hWnd, uint filterMin, uint filterMax);
+
+    [DllImport("user32.dll")]
+    private static extern nint DispatchMessage(ref MSG msg);
+
+    [StructLayout(LayoutKind.Sequential)]
+    private struct MSG { public nint hwnd; public uint message; public nint wParam, lParam; public uint time; public int x, y; }
+
+    private const nint HWND_MESSAGE = -3;
+
+    /// <summary>
+    /// The clipboard's owner: opened with no owner window, EmptyClipboard leaves the clipboard ownerless and
+    /// SetClipboardData fails. A message-only window on a thread of its own, whose loop answers what the
+    /// clipboard sends its owner.
+    /// </summary>
+    private static readonly Lazy<nint> Owner = new(() =>
+    {
+        var created = new TaskCompletionSource<nint>();
+        new Thread(() =>
+        {
+            created.SetResult(CreateWindowEx(0, "STATIC", null, 0, 0, 0, 0, 0, HWND_MESSAGE, 0, 0, 0));
+            while (GetMessage(out var msg, 0, 0, 0) > 0) DispatchMessage(ref msg);
+        }) { IsBackground = true, Name = "Clipboard owner" }.Start();
+        return created.Task.Result;
+    });
+
     private readonly ILogger<WindowsClipboardService> _logger;
 
     public WindowsClipboardService(ILogger<WindowsClipboardService> logger)
@@ -65,10 +95,10 @@ public class WindowsClipboardService : IClipboardService
 
     public Task SetTextAsync(string text, bool excludeFromHistory = false)
     {
-        WithClipboard(() =>
+        var set = WithClipboard(() =>
         {
             EmptyClipboard();
-            SetData(CF_UNICODETEXT, Encoding.Unicode.GetBytes(text + "\0"));
+            if (!SetData(CF_UNICODETEXT, Encoding.Unicode.GetBytes(text + "\0"))) return false;
             if (excludeFromHistory)
             {
                 SetData(RegisterClipboardFormat("ExcludeClipboardContentFromMonitorProcessing"), new byte[4]);
@@ -77,6 +107,8 @@ public class WindowsClipboardService : IClipboardService
             }
             return true;
         });
+        // A paste after a failed set would put the old clipboard contents into the target.
+        if (!set) throw new InvalidOperationException("Clipboard: the text could not be set");
         return Task.CompletedTask;
     }
 
@@ -101,29 +133,29 @@ public class WindowsClipboardService : IClipboardService
         return Task.FromResult(string.IsNullOrEmpty(text) ? null : text);
     }
 
-    private static void SetData(uint format, byte[] data)
+    private static bool SetData(uint format, byte[] data)
     {
         var handle = GlobalAlloc(GMEM_MOVEABLE, (nuint)data.Length);
         var ptr = GlobalLock(handle);
         Marshal.Copy(data, 0, ptr, data.Length);
         GlobalUnlock(handle);
         // The clipboard owns the memory once SetClipboardData succeeds.
-        SetClipboardData(format, handle);
+        return SetClipboardData(format, handle) != 0;
     }
 
     /// <summary>Another process may hold the clipboard for a moment, so opening is retried briefly.</summary>
-    private void WithClipboard(Func<bool> action)
+    private bool WithClipboard(Func<bool> action)
     {
         for (var attempt = 0; attempt < 10; attempt++)
         {
-            if (OpenClipboard(0))
+            if (OpenClipboard(Owner.Value))
             {
-                try { action(); }
+                try { return action(); }
                 finally { CloseClipboard(); }
-                return;
             }
             Thread.Sleep(20);
         }
         _logger.LogWarning("Clipboard: could not open the clipboard (held by another process)");
+        return false;
     }
 }

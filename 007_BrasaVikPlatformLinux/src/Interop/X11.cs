@@ -105,6 +105,17 @@ internal static unsafe class X11
         return focus > 1 ? focus : 0;
     }
 
+    /// <summary>
+    /// Whether typed input has a window to go to: the X input focus is not none, the root window (the desktop) or the
+    /// window manager's own window, where it parks the focus when no client has it.
+    /// </summary>
+    public static bool HasFocusTarget(nint dpy)
+    {
+        var root = XDefaultRootWindow(dpy);
+        XGetInputFocus(dpy, out var focus, out _);
+        return focus > 1 && focus != root && !(GetCardinals(dpy, root, "_NET_SUPPORTING_WM_CHECK") is [var wm, ..] && wm == focus);
+    }
+
     /// <summary>Walks up from a (possibly inner) window to the first ancestor carrying the property.</summary>
     public static nint FindWithProperty(nint dpy, nint window, string property)
     {

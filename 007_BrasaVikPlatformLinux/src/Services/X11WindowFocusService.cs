@@ -6,7 +6,7 @@ namespace BrasaVik.Platform.Linux.Services;
 
 /// <summary>
 /// Remembers the focused X window before the overlay takes the focus and gives it back afterwards
-/// (xdotool windowactivate under a window manager, plain input focus without one).
+/// (xdotool windowactivate under a window manager, plain input focus without one or for the desktop).
 /// </summary>
 public class X11WindowFocusService : IWindowFocusService
 {
@@ -21,8 +21,13 @@ public class X11WindowFocusService : IWindowFocusService
     {
         var window = Interlocked.Exchange(ref _captured, 0);
         if (window == 0) return;
-        var hasWm = X11.WithDisplay(d => X11.GetCardinals(d, X11.XDefaultRootWindow(d), "_NET_SUPPORTING_WM_CHECK") is not null, false);
-        var r = Cli.Run("xdotool", hasWm ? "windowactivate" : "windowfocus", "--sync", window.ToString());
+        var wm = X11.WithDisplay(d => X11.GetCardinals(d, X11.XDefaultRootWindow(d), "_NET_SUPPORTING_WM_CHECK") is [var w, ..] ? w : 0, (nint)0);
+        // A client window is activated through the window manager. The manager's own window (where it keeps the focus
+        // while no client has it: the desktop) gets the plain input focus back, else the manager would focus a client.
+        // This runs on the UI thread: no xdotool --sync, which waits up to 15 s for a focus the window manager does
+        // not give. The focus gets a short, bounded moment to arrive before text injection.
+        var r = Cli.Run("xdotool", wm != 0 && wm != window ? "windowactivate" : "windowfocus", window.ToString());
+        for (var i = 0; i < 20 && X11.WithDisplay(X11.ActiveWindow, (nint)0) != window; i++) Thread.Sleep(10);
         if (r.ExitCode != 0) _logger.LogWarning("Could not give the focus back to window {Window}", window);
     }
 }

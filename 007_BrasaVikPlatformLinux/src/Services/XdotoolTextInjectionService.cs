@@ -30,6 +30,8 @@ public class XdotoolTextInjectionService : ITextInjectionService
         bool avoidClipboard = false, TextInjectionMode? resolvedMode = null, CancellationToken cancellationToken = default)
     {
         if (string.IsNullOrEmpty(text)) return true;
+        // Nothing has the focus (the desktop): no target, and the caller offers the text to copy instead.
+        if (!X11.WithDisplay(X11.HasFocusTarget, false)) return false;
         try
         {
             if (avoidClipboard || resolvedMode == TextInjectionMode.SendKeys)

@@ -117,6 +117,24 @@ public class X11PlatformTests
     }
 
     [Fact]
+    public async Task With_the_desktop_focused_injection_finds_no_target()
+    {
+        var (overlay, window, _) = await OpenXevAsync("brasavik-overlay-over-desktop");
+        try
+        {
+            Run("xdotool", "windowfocus", "--sync", Regex.Match(Run("xwininfo", "-root"), @"Window id: (0x[0-9a-f]+)").Groups[1].Value);
+            var focus = new X11WindowFocusService(NullLogger<X11WindowFocusService>.Instance);
+            focus.CaptureCurrentWindow();
+            Run("xdotool", "windowfocus", "--sync", window);
+            focus.RestoreCapturedWindow();
+
+            var injector = new XdotoolTextInjectionService(new XclipClipboardService(), NullLogger<XdotoolTextInjectionService>.Instance);
+            Assert.False(await injector.InjectTextAsync("nowhere to go"));
+        }
+        finally { overlay.Kill(); }
+    }
+
+    [Fact]
     public async Task Clipboard_round_trips_text_and_backup()
     {
         var clipboard = new XclipClipboardService();

@@ -36,6 +36,18 @@ public class SettingsTests : IDisposable
     }
 
     [Fact]
+    public void Hotkeys_never_recorded_register_as_their_defaults_unless_switched_off()
+    {
+        var settings = NewSettings().LoadSync();
+        settings.HandsFreeToggleHotkey.Enabled = false;
+
+        var plan = HotkeyRegistrationPlanner.Build(settings);
+
+        Assert.Equal(["Ctrl+Shift+Space", "Ctrl+Alt+Space", "Ctrl+Shift+K", "Ctrl+Shift+R"], plan.Registrations.Select(r => r.DisplayName));
+        Assert.Equal([(int)' ', ' ', 'K', 'R'], plan.Registrations.Select(r => r.KeyCode));
+    }
+
+    [Fact]
     public void Loaded_copies_are_independent_until_saved()
     {
         var service = NewSettings();

@@ -31,6 +31,8 @@ public class DictationEndToEndTests
     private static string ReadLogs(string home) => string.Join("\n", Directory.GetFiles(Path.Combine(home, ".config", "BrasaVik", "logs"))
         .Select(f => { using var s = new FileStream(f, FileMode.Open, FileAccess.Read, FileShare.ReadWrite); return new StreamReader(s).ReadToEnd(); }));
 
+    private static int Count(string log, string line) => log.Split(line).Length - 1;
+
     private static async Task Until(Func<bool> done, int seconds, string what)
     {
         for (var i = 0; i < seconds * 4 && !done(); i++) await Task.Delay(250);
@@ -38,7 +40,7 @@ public class DictationEndToEndTests
     }
 
     [Fact]
-    public async Task Hotkey_dictation_types_the_transcript_into_the_focused_window()
+    public async Task Hotkey_dictations_type_their_transcripts_into_the_focused_window()
     {
         var home = Directory.CreateTempSubdirectory("brasavik-dictation").FullName;
         var config = Directory.CreateDirectory(Path.Combine(home, ".config", "BrasaVik")).FullName;
@@ -65,6 +67,10 @@ public class DictationEndToEndTests
         }) { IsBackground = true };
         feeder.Start();
 
+        // A window manager, as on a desktop: it gives the listening overlay the focus.
+        var wm = Process.Start("openbox");
+        await Until(() => Run("xprop", "-root", "_NET_SUPPORTING_WM_CHECK").Contains("window id"), 20, "no window manager");
+
         // The window that gets the text: it prints its whole content on every change.
         var target = Process.Start(new ProcessStartInfo("wish") { RedirectStandardInput = true, RedirectStandardOutput = true })!;
         var typed = "";
@@ -84,36 +90,42 @@ public class DictationEndToEndTests
             // VAD and noise-suppression models can't be had here: skip their download as a user would.
             var consent = "";
             await Until(() => (consent = Run("xdotool", "search", "--onlyvisible", "--name", "^Download Required Models$")) != "" || program.HasExited, 120, "no model consent dialog");
-            Run("xdotool", "windowfocus", "--sync", consent.Split('\n')[0]);
+            Run("xdotool", "windowactivate", "--sync", consent.Split('\n')[0]);
             Run("xdotool", "key", "Tab", "space");
             await Until(() => ReadLogs(home).Contains("Registered Activation hotkey: Ctrl+Shift+Space"), 60, "the activation hotkey was not registered");
 
             var window = "";
             await Until(() => (window = Run("xdotool", "search", "--name", "^brasavik-dictation-target$")) != "", 20, "no target window");
-            Run("xdotool", "windowfocus", "--sync", window);
-            Run("xdotool", "key", "ctrl+shift+space");
-            await Until(() => ReadLogs(home).Contains("Overlay state → \"Listening\""), 30, "the overlay did not show recording");
-            var pcm = AlsaMicFixture.Speech("Please write down this short dictation test.");
-            Array.Resize(ref pcm, (pcm.Length + 3199) / 3200 * 3200);
-            foreach (var chunk in pcm.Chunk(3200)) speech.Enqueue(chunk);
-            await Until(() => speech.IsEmpty, 30, "the microphone did not take the speech");
-            await Task.Delay(500);
-            Run("xdotool", "key", "ctrl+shift+space");
-            await Until(() => ReadLogs(home).Contains("Overlay state → \"Processing\""), 30, "the overlay did not show processing");
-            await Until(() => ReadLogs(home).Contains("Recording processed"), 240, "the recording was not processed");
+            // Twice in a row: the overlay has the focus while it listens, and gives it back before the text goes in.
+            for (var run = 1; run <= 2; run++)
+            {
+                Run("xdotool", "windowactivate", "--sync", window);
+                var before = typed;
+                Run("xdotool", "key", "ctrl+shift+space");
+                await Until(() => Count(ReadLogs(home), "Overlay state → \"Listening\"") == run, 30, "the overlay did not show recording");
+                var pcm = AlsaMicFixture.Speech("Please write down this short dictation test.");
+                Array.Resize(ref pcm, (pcm.Length + 3199) / 3200 * 3200);
+                foreach (var chunk in pcm.Chunk(3200)) speech.Enqueue(chunk);
+                await Until(() => speech.IsEmpty, 30, "the microphone did not take the speech");
+                await Task.Delay(500);
+                Run("xdotool", "key", "ctrl+shift+space");
+                await Until(() => Count(ReadLogs(home), "Overlay state → \"Processing\"") == run, 30, "the overlay did not show processing");
+                await Until(() => Count(ReadLogs(home), "Recording processed") == run, 240, "the recording was not processed");
 
-            var record = await new SqliteHistoryRepository(Path.Combine(config, "brasavik.db")).GetLatestAsync();
-            Assert.NotNull(record);
-            Assert.NotEmpty(record.FinalContent);
-            await Until(() => typed == record.FinalContent, 10, $"typed \"{typed}\", stored \"{record.FinalContent}\"");
-            var log = ReadLogs(home);
-            Assert.True(log.IndexOf("Overlay state → \"Listening\"", StringComparison.Ordinal) < log.IndexOf("Overlay state → \"Processing\"", StringComparison.Ordinal));
+                var record = await new SqliteHistoryRepository(Path.Combine(config, "brasavik.db")).GetLatestAsync();
+                Assert.NotNull(record);
+                Assert.NotEmpty(record.FinalContent);
+                // A space may join the second text to the first (smart spacing).
+                await Until(() => typed.StartsWith(before) && typed[before.Length..].TrimStart() == record.FinalContent, 10,
+                    $"run {run}: typed \"{typed}\", stored \"{record.FinalContent}\"");
+            }
         }
         finally
         {
             stop = true;
             if (!program.HasExited) program.Kill(true);
             target.Kill();
+            wm.Kill();
         }
     }
 }
