@@ -21,7 +21,7 @@ public class LinuxDeepLinkHandler : IDeepLinkHandler
     {
         try
         {
-            var dir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "applications");
+            var dir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.Create), "applications");
             Directory.CreateDirectory(dir);
             var exe = Environment.ProcessPath ?? "brasavik";
             File.WriteAllText(Path.Combine(dir, DesktopFile),

@@ -7,6 +7,7 @@ using BrasaVik.Abstractions.SystemIntegration;
 using BrasaVik.UI.Controls;
 using BrasaVik.UI.Views;
 using BrasaVik.UI.Views.Settings;
+using BrasaVik.UI.Views.Notifications;
 using Avalonia.Headless;
 using Avalonia.Input.Platform;
 using BrasaVik.Platform.Linux.Services;
@@ -76,11 +77,18 @@ public class ConfigPagesTests
         var stored = (await settings.LoadAsync()).Recording.KeepAudio;
         var box = SettingsUi.Find<CheckBox>(page);
         Assert.Equal(stored, box.IsChecked);
+        // The row shows its title and description beside the editor.
+        var row = SettingsUi.Find<SettingsRow>(page, r => r.GetVisualDescendants().Contains(box));
+        Assert.NotNull(SettingsUi.Find<TextBlock>(row, t => t.Text == "Keep audio"));
+        Assert.NotNull(SettingsUi.Find<TextBlock>(row, t => t.Text?.StartsWith("Keep the audio file") == true));
 
         SettingsUi.Click(box);
         SettingsUi.Click(SettingsUi.ButtonFor(page, vm.SavePageCommand));
         await SettingsUi.PumpUntil(() => !vm.IsDirty);
         Assert.Equal(!stored, (await settings.LoadAsync()).Recording.KeepAudio);
+        // Saving raises a toast, shown in the settings window.
+        await SettingsUi.PumpUntil(() => window.GetVisualDescendants().OfType<TextBlock>().Any(t => t.IsEffectivelyVisible && t.Text == "Recording settings saved"));
+        Assert.Contains(SettingsUi.Find<ToastHostView>(window).GetVisualDescendants().OfType<TextBlock>(), t => t.Text == "Recording settings saved");
 
         SettingsUi.Click(box);
         SettingsUi.Click(SettingsUi.ButtonFor(page, vm.CancelPageCommand));

@@ -3,6 +3,7 @@ using Avalonia;
 using Avalonia.Automation.Peers;
 using Avalonia.Automation.Provider;
 using Avalonia.Controls;
+using Avalonia.Input.Platform;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
 using BrasaVik.Abstractions.History;
@@ -174,7 +175,8 @@ public class ModelsHistoryTests
         var marker = "hist" + Guid.NewGuid().ToString("N")[..6];
         var start = DateTime.UtcNow.AddMinutes(1);
         for (var i = 0; i < 25; i++)
-            await history.SaveAsync(new TransactionRecord { TimestampUtc = start.AddSeconds(i), RawTranscription = $"raw {marker} {i:00}", FinalContent = $"{marker} note {i:00}" });
+            await history.SaveAsync(new TransactionRecord { TimestampUtc = start.AddSeconds(i), RawTranscription = $"raw {marker} {i:00}", FinalContent = $"{marker} note {i:00}",
+                TotalDurationSeconds = 4.2, Metadata = { MatchedWorkspaceName = "Email" } });
         var (vm, window) = await OpenTabAsync(3);
         var page = vm.History;
         var view = window.GetVisualDescendants().OfType<HistorySettingsView>().Single();
@@ -199,6 +201,11 @@ public class ModelsHistoryTests
         await Until(() => page.IsDrawerOpen);
         var drawerView = view.GetVisualDescendants().OfType<HistoryDetailDrawer>().Single();
         drawerView.UpdateLayout();
+        // The drawer shows the entry's workspace, time and duration, and its first copy button copies the final text.
+        foreach (var meta in new[] { "Email", row.TimestampDisplay, "4.2s" }) Assert.Contains(meta, Shown(drawerView, meta));
+        ((IInvokeProvider)ControlAutomationPeer.CreatePeerForElement(drawerView.GetVisualDescendants().OfType<Button>().First(b => b.Classes.Contains("copy-icon")))).Invoke();
+        Dispatcher.UIThread.RunJobs();
+        Assert.Equal($"{marker} note 17", await window.Clipboard!.TryGetTextAsync());
         var delete = drawerView.GetVisualDescendants().OfType<Button>().First(b => b.Classes.Contains("delete-icon") && b.IsEffectivelyVisible);
         ((IInvokeProvider)ControlAutomationPeer.CreatePeerForElement(delete)).Invoke();
         await Until(() => window.OwnedWindows.OfType<ConfirmationDialog>().Any());

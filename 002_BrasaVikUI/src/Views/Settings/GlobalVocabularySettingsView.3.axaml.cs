@@ -47,13 +47,13 @@ public partial class GlobalVocabularySettingsView : UserControl
             var path = new Avalonia.Controls.Shapes.Path { Width = 14, Height = 14, Stretch = Stretch.Uniform, StrokeThickness = 2 };
             path.Bind(Avalonia.Controls.Shapes.Path.DataProperty, this.GetResourceObservable(icon));
             BindResource(path, Avalonia.Controls.Shapes.Shape.StrokeProperty, "InkMute");
-            var button = new Button { Content = path, Classes = { "btn", "btn-sm", "btn-ghost" } };
+            var button = new Button { Content = path, Classes = { "row-icon" } };
             button.Bind(Button.CommandProperty, new Binding("DataContext." + command) { Source = this });
             button.Bind(Button.CommandParameterProperty, new Binding());
             button.Bind(IsEnabledProperty, new Binding(enabled));
             actions.Children.Add(button);
         }
-        var delete = new Button { Content = "✕", Classes = { "btn", "btn-sm", "btn-danger" } };
+        var delete = new Button { Content = "✕", Classes = { "row-icon", "btn-danger" } };
         delete.Bind(Button.TagProperty, new Binding());
         delete.Click += OnRemoveTermClicked;
         actions.Children.Add(delete);

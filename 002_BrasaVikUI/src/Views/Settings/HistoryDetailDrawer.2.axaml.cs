@@ -244,7 +244,7 @@ public partial class HistoryDetailDrawer : Avalonia.Controls.UserControl
             Spacing = 8,
             Children =
             {
-                CopyableLabel("history.detail.finalText", "FinalText"),
+                CopyableLabel("history.detail.finalText", "CopyableFinalText"),
                 TextPanel(new TextBlock
                 {
                     [!TextBlock.TextProperty] = new Binding("DisplayText"),
@@ -264,7 +264,7 @@ public partial class HistoryDetailDrawer : Avalonia.Controls.UserControl
             [!Visual.IsVisibleProperty] = new Binding("ShowRawTranscription"),
             Children =
             {
-                CopyableLabel("history.detail.rawTranscription", "RawText"),
+                CopyableLabel("history.detail.rawTranscription", "RawTranscription"),
                 TextPanel(new TextBlock
                 {
                     [!TextBlock.TextProperty] = new Binding("RawTranscription"),
@@ -328,18 +328,18 @@ public partial class HistoryDetailDrawer : Avalonia.Controls.UserControl
         windowValue.TextWrapping = TextWrapping.Wrap;
         grid.Children.Add(windowValue);
 
-        grid.Children.Add(MetaKey("history.detail.workspace", 2, "WorkspaceName"));
-        var workspaceValue = MetaValue("WorkspaceName", 2, true);
+        grid.Children.Add(MetaKey("history.detail.workspace", 2, "MatchedWorkspaceName"));
+        var workspaceValue = MetaValue("MatchedWorkspaceName", 2, true);
         workspaceValue[!TextBlock.ForegroundProperty] = Res("AccentText");
         grid.Children.Add(workspaceValue);
 
         // Time and duration have no visibility path, so these rows always show, even when their
         // text is empty.
         grid.Children.Add(MetaKey("history.detail.time", 3, null));
-        grid.Children.Add(MetaValue("TimeText", 3, false));
+        grid.Children.Add(MetaValue("TimestampDisplay", 3, false));
 
         grid.Children.Add(MetaKey("history.detail.duration", 4, null));
-        grid.Children.Add(MetaValue("DurationText", 4, false));
+        grid.Children.Add(MetaValue("TotalDurationDisplay", 4, false));
 
         var warning = new TextBlock
         {
@@ -530,7 +530,7 @@ public partial class HistoryDetailDrawer : Avalonia.Controls.UserControl
     private DockPanel CopyableLabel(string labelKey, string copyPath)
     {
         // The button's Tag holds the value at copyPath, read from the selected entry. For example,
-        // "FinalText" gives the entry's final text.
+        // "CopyableFinalText" gives the entry's final text.
         var copyButton = new Button
         {
             Classes = { "copy-icon" },
