@@ -7,7 +7,7 @@ set +e
 dotnet test tests/BrasaVik.Tests --no-build -nologo -v q 2>&1 | tee /tmp/brasavik-test.log
 rc=${PIPESTATUS[0]}
 set -e
-line=$(grep -E "Failed: +[0-9]+, Passed: +[0-9]+" /tmp/brasavik-test.log | tail -1)
+line=$(grep -aE "Failed: +[0-9]+, Passed: +[0-9]+" /tmp/brasavik-test.log | tail -1)
 passed=$(echo "$line" | sed -E 's/.*Passed: +([0-9]+).*/\1/'); failed=$(echo "$line" | sed -E 's/.*Failed: +([0-9]+).*/\1/')
 echo "tests: ${passed:-0} passed, ${failed:-0} failed"
 exit $rc
