@@ -477,6 +477,13 @@ public partial class MainViewModel : ViewModelBase
                 .Select(m => (m.Id, m.DisplayName, m.Provider, m.Tier, m.Type, m.MaxAudioSeconds, m.MaxContextTokens))
                 .ToList();
 
+            // Without the built-in provider nothing is stored; the provider takes the catalog when it is created.
+            if (await _aiProviderService.GetBuiltInProviderAsync() is null)
+            {
+                _logger.LogInformation("Startup model catalog sync stored nothing: no built-in platform provider yet");
+                return;
+            }
+
             await _aiProviderService.SyncBuiltInModelsFromCatalogAsync(models);
             _logger.LogInformation("Startup model catalog sync complete: {Count} models synced", models.Count);
         }

@@ -144,7 +144,8 @@ public sealed class CloudSyncController : ICloudSyncController, IDisposable
     {
         if (e.CycleKind == SyncCycleKind.Skipped) return;
         var now = DateTime.UtcNow;
-        var state = e.NotConfigured ? CloudSyncState.Initializing
+        // Not configured (no platform key yet) is not running, not "Syncing…".
+        var state = e.NotConfigured ? CloudSyncState.Disabled
             : e.AuthenticationExpired ? CloudSyncState.AuthExpired
             : e.DeviceLinkPending ? CloudSyncState.Linking
             : !e.Success ? CloudSyncState.ServerUnreachable

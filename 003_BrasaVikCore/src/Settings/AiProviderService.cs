@@ -214,6 +214,10 @@ public class AiProviderService : IAiProviderService, IDisposable
             _logger.LogInformation("Created built-in BrasaVik Platform provider {ProviderId}", provider.Id);
 
             existing = provider;
+            // A new provider takes the platform catalog at once, so its models resolve before the next catalog sync.
+            if (_catalogService != null)
+                await SyncBuiltInModelsFromCatalogAsync((await _catalogService.FetchModelsAsync())
+                    .Select(m => (m.Id, m.DisplayName, m.Provider, m.Tier, m.Type, m.MaxAudioSeconds, m.MaxContextTokens)).ToList());
         }
 
         InvalidateCaches();

@@ -5,6 +5,7 @@ using BrasaVik.Core.Account;
 using BrasaVik.Core.Services;
 using BrasaVik.Core.Settings;
 using BrasaVik.Tests.Asr;
+using BrasaVik.Tests.Pipeline;
 using Microsoft.Extensions.Logging.Abstractions;
 
 namespace BrasaVik.Tests.Account;
@@ -15,7 +16,7 @@ public sealed class PlatformAccountTests
     private readonly DeviceCredentialStore _store = new(new FakeCredentials([]), NullLogger<DeviceCredentialStore>.Instance);
 
     private PlatformAuthService Auth(RouteHandler http) =>
-        new(http, new FakeSettings(_settings), _store, NullLogger<PlatformAuthService>.Instance);
+        new(http, new FakeSettings(_settings), _store, Fake<IAiProviderService>.New().Obj, NullLogger<PlatformAuthService>.Instance);
 
     [Fact]
     public async Task Registration_stores_the_device_credential_and_a_rejected_one_asks_for_recovery()

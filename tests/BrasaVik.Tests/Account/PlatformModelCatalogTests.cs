@@ -4,7 +4,7 @@ using BrasaVik.Abstractions.Settings;
 using BrasaVik.Core.Services;
 using BrasaVik.Core.Settings;
 using BrasaVik.Tests.Asr;
-using BrasaVik.Tests.Pipeline;
+using BrasaVik.Tests.Sync;
 using Microsoft.Extensions.Logging.Abstractions;
 
 namespace BrasaVik.Tests.Account;
@@ -51,25 +51,34 @@ public sealed class PlatformModelCatalogTests
     }
 
     [Fact]
-    public async Task Catalog_sync_writes_built_in_models_with_their_tier_and_type_and_drops_stale_ones()
+    public async Task Device_registration_makes_the_built_in_provider_with_the_catalog_models_and_a_later_sync_drops_stale_ones()
     {
         var db = Path.Combine(Path.GetTempPath(), $"bv-models-{Guid.NewGuid():N}.db");
         try
         {
-            var service = new AiProviderService(new SqliteAiProviderRepository($"Data Source={db};Pooling=False"), new FakeSettings(new AppSettings()),
-                new ApiKeyEncryptionService(Fake<ISecureCredentialStore>.New().Obj, NullLogger<ApiKeyEncryptionService>.Instance), NullLogger<AiProviderService>.Instance);
-            var builtIn = new AiProvider { Name = "BrasaVik", ApiBaseUrl = "http://127.0.0.1:9/v1", IsBuiltIn = true };
-            await service.CreateProviderAsync(builtIn);
-            await service.CreateModelAsync(new AiModel { ProviderId = builtIn.Id, ModelId = "retired", DisplayName = "Old" });
-            var catalog = new PlatformModelCatalogService(new RouteHandler(_ => (HttpStatusCode.OK, Models)),
-                new FakeSettings(new AppSettings()), NullLogger<PlatformModelCatalogService>.Instance);
+            var models = Models;
+            var http = new RouteHandler(r => r.RequestUri!.AbsolutePath switch
+            {
+                "/v1/devices/register" => (HttpStatusCode.OK, """{"deviceId":"dev-1","deviceApiKey":"dk-1"}"""),
+                "/v1/models/active" => (HttpStatusCode.OK, Active),
+                _ => (HttpStatusCode.OK, models)
+            });
+            var settings = new FakeSettings(new AppSettings());
+            var platform = ProgramPlatform.Create(db, settings, http);
+            var catalog = new PlatformModelCatalogService(http, settings, NullLogger<PlatformModelCatalogService>.Instance);
+            platform.Providers.SetCatalogService(catalog);
 
-            await service.SyncBuiltInModelsFromCatalogAsync((await catalog.FetchModelsAsync())
-                .Select(m => (m.Id, m.DisplayName, m.Provider, m.Tier, m.Type, m.MaxAudioSeconds, m.MaxContextTokens)).ToList());
+            Assert.Equal(DeviceRegistrationOutcome.Succeeded, (await platform.Auth.EnsureDeviceRegisteredAsync()).Outcome);
+            var builtIn = (await platform.Providers.GetBuiltInProviderAsync())!;
+            Assert.Equal("dk-1", await platform.Providers.GetApiKeyAsync(builtIn.Id));
+            Assert.Equal([("asr-pro", "pro", ModelCapability.SpeechRecognition, (int?)600), ("txt-free", "free", ModelCapability.TextProcessing, null)],
+                (await platform.Providers.GetModelsAsync(builtIn.Id)).OrderBy(m => m.ModelId).Select(m => (m.ModelId, m.Tier, m.Capabilities, m.MaxAudioSeconds)));
 
-            var models = (await service.GetModelsAsync(builtIn.Id)).OrderBy(m => m.ModelId)
-                .Select(m => (m.ModelId, m.Tier, m.Capabilities, m.MaxAudioSeconds)).ToList();
-            Assert.Equal([("asr-pro", "pro", ModelCapability.SpeechRecognition, (int?)600), ("txt-free", "free", ModelCapability.TextProcessing, null)], models);
+            // A later catalog sync, after the platform replaced the speech model.
+            models = Models.Replace("\"asr-pro\"", "\"asr-next\"");
+            await platform.Providers.SyncBuiltInModelsFromCatalogAsync([.. (await catalog.FetchModelsAsync(forceRefresh: true))
+                .Select(m => (m.Id, m.DisplayName, m.Provider, m.Tier, m.Type, m.MaxAudioSeconds, m.MaxContextTokens))]);
+            Assert.Equal(["asr-next", "txt-free"], (await platform.Providers.GetModelsAsync(builtIn.Id)).Select(m => m.ModelId).Order());
         }
         finally { File.Delete(db); }
     }

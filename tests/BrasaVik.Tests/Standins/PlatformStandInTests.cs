@@ -41,30 +41,11 @@ public sealed class PlatformStandInTests : IAsyncLifetime
         _paths.Dispose();
     }
 
-    /// <summary>Sends the platform client's requests (addressed to the production hosts) to the stand-in.</summary>
-    private sealed class ToStandIn(Uri target) : DelegatingHandler(new SocketsHttpHandler { AllowAutoRedirect = false }), IHttpClientFactory
-    {
-        public HttpClient CreateClient(string name) => new(this, disposeHandler: false);
-        protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken ct)
-        {
-            request.RequestUri = new UriBuilder(request.RequestUri!) { Scheme = target.Scheme, Host = target.Host, Port = target.Port }.Uri;
-            return base.SendAsync(request, ct);
-        }
-    }
-
     [Fact]
     public async Task Device_registration_browser_sign_in_and_trial_answer_free_and_a_licence_is_refused()
     {
         var settings = new AppSettings { PlatformAccount = new PlatformAccountSettings() };
-        var http = new ToStandIn(_base);
-        PlatformAuthService auth = null!;
-        // The "browser" enters an address on the sign-in page and follows its redirect back into the deep link.
-        auth = new PlatformAuthService(http, new FakeSettings(settings), new DeviceCredentialStore(new FakeCredentials([]), NullLogger<DeviceCredentialStore>.Instance),
-            NullLogger<PlatformAuthService>.Instance, url => Task.Run(async () =>
-            {
-                using var page = await http.CreateClient("browser").GetAsync(url + "&email=ada%40example.org");
-                await auth.HandleAuthCallbackAsync(page.Headers.Location!);
-            }));
+        var auth = ProgramPlatform.Create(Path.Combine(_paths.AppDataDirectory, "brasavik.db"), new FakeSettings(settings), new ToServer(_base)).Auth;
 
         Assert.Equal(DeviceRegistrationOutcome.Succeeded, (await auth.EnsureDeviceRegisteredAsync()).Outcome);
         Assert.Equal(DeviceRegistrationOutcome.Succeeded, (await auth.EnsureDeviceRegisteredAsync()).Outcome);
@@ -116,11 +97,9 @@ public sealed class PlatformStandInTests : IAsyncLifetime
     [Fact]
     public async Task SyncAgent_pushes_on_one_device_and_the_other_pulls_it_when_the_hub_tells_it()
     {
-        using var http = new HttpClient { BaseAddress = _base };
-        using var signup = await http.PostAsJsonAsync("/v1/auth/signup", new { email = "ada@example.org", password = "secret", displayName = "Ada" });
-        var token = (await signup.Content.ReadFromJsonAsync<AuthTokenResponse>())!.AccessToken;
-        var (a, aWorkspaces, aChannel) = await SyncDeviceAsync("a", token);
-        var (b, bWorkspaces, bChannel) = await SyncDeviceAsync("b", token);
+        // Both devices sign into one account; the sign-in makes each one's built-in provider, which sync reads.
+        var (a, aWorkspaces, aChannel) = await SyncDeviceAsync("a");
+        var (b, bWorkspaces, bChannel) = await SyncDeviceAsync("b");
         await b.SyncAsync(true);
         for (var i = 0; i < 100 && !bChannel.IsConnected; i++) await Task.Delay(100);
         Assert.True(bChannel.IsConnected);
@@ -135,16 +114,19 @@ public sealed class PlatformStandInTests : IAsyncLifetime
         await Task.WhenAll(aChannel.StopAsync(), bChannel.StopAsync());
     }
 
-    private async Task<(SyncAgent, SqliteWorkspaceRepository, SyncRealtimeChannel)> SyncDeviceAsync(string name, string token)
+    private async Task<(SyncAgent, SqliteWorkspaceRepository, SyncRealtimeChannel)> SyncDeviceAsync(string name)
     {
         var dir = Directory.CreateDirectory(Path.Combine(_paths.AppDataDirectory, name)).FullName;
         var db = $"Data Source={Path.Combine(dir, "brasavik.db")}";
-        var settings = await SyncTestSettings.CreateAsync(Path.Combine(dir, "settings.json"), "ada", cloudSync: true);
-        var endpoint = new SyncEndpointResolver(() => Task.FromResult<SyncEndpoint?>(new SyncEndpoint(_base, token, name)));
+        var settings = await SyncTestSettings.CreateAsync(Path.Combine(dir, "settings.json"), null, cloudSync: true);
+        var standIn = new ToServer(_base);
+        var platform = ProgramPlatform.Create(Path.Combine(dir, "brasavik.db"), settings, standIn);
+        Assert.True((await platform.Auth.SignInAsync()).Success);
+        var endpoint = platform.Endpoint;
         var usk = new MemoryUskProvider();
-        var http = new HttpClient();
+        var http = standIn.CreateClient("sync");
         var workspaces = new SqliteWorkspaceRepository(db);
-        var channel = new SyncRealtimeChannel(endpoint, NullLogger<SyncRealtimeChannel>.Instance);
+        var channel = new SyncRealtimeChannel(platform.At(_base), NullLogger<SyncRealtimeChannel>.Instance);
         var agent = new SyncAgent(workspaces, new SqliteAiProviderRepository(db), new CommandMappingService(dir, null, NullLogger<CommandMappingService>.Instance),
             new AppFavoritesService(dir, NullLogger<AppFavoritesService>.Instance), new CustomVocabularyService(dir, NullLogger<CustomVocabularyService>.Instance),
             new SyncedSettingsStore(Path.Combine(dir, "synced.json"), NullLogger<SyncedSettingsStore>.Instance), settings,

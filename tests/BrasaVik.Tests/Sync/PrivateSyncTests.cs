@@ -2,11 +2,12 @@ using System.Net;
 using System.Net.Http.Json;
 using BrasaVik.Abstractions.Settings;
 using BrasaVik.Core.Services;
+using BrasaVik.Tests.Llm;
 using Microsoft.Extensions.Logging.Abstractions;
 
 namespace BrasaVik.Tests.Sync;
 
-/// <summary>The platform's key escrow as the key service sees it over HTTP.</summary>
+/// <summary>The platform's device registration and key escrow as the program sees them over HTTP.</summary>
 internal sealed class FakeKeyEscrow : HttpMessageHandler
 {
     public string Mode { get; private set; } = "standard";
@@ -21,6 +22,8 @@ internal sealed class FakeKeyEscrow : HttpMessageHandler
         var path = request.RequestUri!.AbsolutePath;
         switch (request.Method.Method, path)
         {
+            case ("POST", "/v1/devices/register"):
+                return new HttpResponseMessage(HttpStatusCode.OK) { Content = JsonContent.Create(new { deviceId = "dev-" + Guid.NewGuid(), deviceApiKey = "dk-" + Guid.NewGuid() }) };
             case ("GET", "/api/v1/sync/keys"):
                 return new HttpResponseMessage(HttpStatusCode.OK) { Content = JsonContent.Create(new { mode = Mode, uskVersion = Version, envelope = _envelope }) };
             case ("PUT", "/api/v1/sync/keys/pending"):
@@ -58,7 +61,7 @@ public class PrivateSyncTests : IDisposable
     {
         var settings = await SyncTestSettings.CreateAsync(Path.Combine(_dir, name + ".json"), "user-1", cloudSync: true);
         var usk = new MemoryUskProvider();
-        var endpoint = new SyncEndpointResolver(() => Task.FromResult<SyncEndpoint?>(new SyncEndpoint(new Uri("http://127.0.0.1:9/"), "device-key", name)));
+        var endpoint = (await ProgramPlatform.RegisterAsync(Path.Combine(_dir, name + ".db"), settings, new StubHttpClientFactory(_escrow))).Endpoint;
         var keys = new PrivateSyncKeyService(usk, settings, endpoint, () => new HttpClient(_escrow, disposeHandler: false), NullLogger<PrivateSyncKeyService>.Instance);
         return (keys, usk, settings);
     }

@@ -13,11 +13,11 @@ namespace BrasaVik.Tests.Sync;
 
 public class SyncAgentTests : IAsyncLifetime
 {
-    private static readonly HttpClient Http = new();
     private readonly string _dir = Directory.CreateTempSubdirectory("brasavik-syncagent-").FullName;
     private SyncTestServer _server = null!;
+    private ToServer _platform = null!;
 
-    public async Task InitializeAsync() => _server = await SyncTestServer.StartAsync();
+    public async Task InitializeAsync() => _platform = new ToServer((_server = await SyncTestServer.StartAsync()).BaseUrl);
 
     public async Task DisposeAsync()
     {
@@ -48,9 +48,11 @@ public class SyncAgentTests : IAsyncLifetime
         var dir = Directory.CreateDirectory(Path.Combine(_dir, name)).FullName;
         var db = $"Data Source={Path.Combine(dir, "brasavik.db")}";
         var settings = await SyncTestSettings.CreateAsync(Path.Combine(dir, "settings.json"), "user-1", cloudSync: true);
-        var endpoint = new SyncEndpointResolver(() => Task.FromResult<SyncEndpoint?>(new SyncEndpoint(_server.BaseUrl, "key-" + name, name)));
+        var platform = await ProgramPlatform.RegisterAsync(Path.Combine(dir, "brasavik.db"), settings, _platform);
+        var endpoint = platform.Endpoint;
         var usk = new MemoryUskProvider();
-        ISyncRealtimeChannel channel = realtime ? new SyncRealtimeChannel(endpoint, NullLogger<SyncRealtimeChannel>.Instance) : NullSyncRealtimeChannel.Instance;
+        var http = _platform.CreateClient("sync");
+        ISyncRealtimeChannel channel = realtime ? new SyncRealtimeChannel(platform.At(_server.BaseUrl), NullLogger<SyncRealtimeChannel>.Instance) : NullSyncRealtimeChannel.Instance;
         var workspaces = new SqliteWorkspaceRepository(db);
         var vocabulary = new CustomVocabularyService(dir, NullLogger<CustomVocabularyService>.Instance);
         var agent = new SyncAgent(workspaces, new SqliteAiProviderRepository(db),
@@ -58,8 +60,8 @@ public class SyncAgentTests : IAsyncLifetime
             new AppFavoritesService(dir, NullLogger<AppFavoritesService>.Instance), vocabulary,
             new SyncedSettingsStore(Path.Combine(dir, "synced.json"), NullLogger<SyncedSettingsStore>.Instance), settings,
             new SyncEncryptionService(usk, Fake<IAiProviderService>.Of(), NullLogger<SyncEncryptionService>.Instance),
-            new PrivateSyncKeyService(usk, settings, endpoint, () => Http, NullLogger<PrivateSyncKeyService>.Instance),
-            endpoint, channel, () => Http, NullLogger<SyncAgent>.Instance);
+            new PrivateSyncKeyService(usk, settings, endpoint, () => http, NullLogger<PrivateSyncKeyService>.Instance),
+            endpoint, channel, () => http, NullLogger<SyncAgent>.Instance);
         var cycles = new List<SyncCompletedEventArgs>();
         agent.SyncCompleted += (_, e) => cycles.Add(e);
         return new Device(agent, workspaces, new WorkspaceChangeTracker(workspaces, null, NullLogger.Instance), vocabulary, usk, channel, cycles);

@@ -10,8 +10,8 @@ using Microsoft.Extensions.Logging;
 namespace BrasaVik.Tests.Sync;
 
 /// <summary>
-/// Test-only platform sync host on 127.0.0.1: stores pushed changes in order, serves them back on pull and
-/// announces each stored change on the <c>/hubs/sync</c> hub.
+/// Test-only platform sync host on 127.0.0.1: registers devices, stores pushed changes in order, serves them back on
+/// pull and announces each stored change on the <c>/hubs/sync</c> hub.
 /// </summary>
 internal sealed class SyncTestServer : IAsyncDisposable
 {
@@ -52,6 +52,7 @@ internal sealed class SyncTestServer : IAsyncDisposable
         });
         _app.MapGet("/api/v1/sync/keys", () => Mode == "private" ? Results.Ok(new { mode = Mode, uskVersion = 1 }) : Results.NotFound());
         _app.MapGet("/api/v1/sync/settings", () => Results.NotFound());
+        _app.MapPost("/v1/devices/register", () => new { deviceId = "dev-" + Guid.NewGuid().ToString("N"), deviceApiKey = "dk-" + Guid.NewGuid().ToString("N") });
     }
 
     public List<SyncChange> Stored { get; } = [];

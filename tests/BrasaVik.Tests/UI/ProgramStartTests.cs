@@ -2,10 +2,14 @@ using System.Diagnostics;
 using Avalonia;
 using Avalonia.Threading;
 using BrasaVik.Abstractions.Settings;
+using BrasaVik.Core.Configuration;
+using BrasaVik.Core.Settings;
 using BrasaVik.Tests.Linux;
 using BrasaVik.UI;
 using BrasaVik.UI.ViewModels;
 using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Logging.Abstractions;
+using PlatformStandIn;
 
 namespace BrasaVik.Tests.UI;
 
@@ -80,5 +84,50 @@ public class ProgramProcessStartTests
         {
             if (!first.HasExited) first.Kill(true);
         }
+    }
+
+    [Fact]
+    public async Task A_started_program_stores_the_built_in_provider_and_the_catalog_models()
+    {
+        var home = Directory.CreateTempSubdirectory("brasavik-provider").FullName;
+        var config = Directory.CreateDirectory(Path.Combine(home, ".config", "BrasaVik")).FullName;
+        var settings = new AppSettings { HasCompletedOnboarding = true, PlatformAccount = new PlatformAccountSettings { ApiEnvironment = "Local" } };
+        settings.AudioProcessing.DeepFilterEnabled = false;
+        new JsonSettingsService(NullLogger<JsonSettingsService>.Instance, Path.Combine(config, "settings.json")).SaveSync(settings);
+        // The stand-in where the Local environment's fixed address points.
+        await using var standIn = StandIn.Create(41951, 0, Path.Combine(home, "platform"));
+        await standIn.StartAsync();
+        using var program = Start(home, new Dictionary<string, string> { [ApiEnvironmentConfig.OverrideVariable] = "1" });
+        try
+        {
+            // Silero VAD can't be had here: skip its download as a user would.
+            var consent = "";
+            for (var i = 0; i < 240 && (consent = RunX("search --onlyvisible --name ^Download.Required.Models$")) == "" && !program.HasExited; i++) await Task.Delay(500);
+            RunX($"windowfocus --sync {consent.Split('\n')[0]}");
+            RunX("key Tab space");
+
+            var providers = new SqliteAiProviderRepository($"Data Source={Path.Combine(config, "brasavik.db")};Pooling=False");
+            IReadOnlyList<AiModel> models = [];
+            for (var i = 0; i < 240 && models.Count < 2; i++)
+            {
+                await Task.Delay(500);
+                try { models = await providers.GetAllModelsAsync(); } catch (Microsoft.Data.Sqlite.SqliteException) { }
+            }
+            var builtIn = Assert.Single(await providers.GetAllProvidersAsync(), p => p.IsBuiltIn);
+            Assert.Equal("http://localhost:41951/v1", builtIn.ApiBaseUrl);
+            Assert.Equal(["echo", "pocketsphinx-en-us"], models.Where(m => m.ProviderId == builtIn.Id).Select(m => m.ModelId).Order());
+        }
+        finally
+        {
+            if (!program.HasExited) program.Kill(true);
+        }
+    }
+
+    private static string RunX(string args)
+    {
+        using var p = Process.Start(new ProcessStartInfo("xdotool", args) { RedirectStandardOutput = true })!;
+        var output = p.StandardOutput.ReadToEnd().Trim();
+        p.WaitForExit();
+        return output;
     }
 }

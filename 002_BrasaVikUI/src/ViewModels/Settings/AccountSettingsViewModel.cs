@@ -292,9 +292,11 @@ public partial class AccountSettingsViewModel : ViewModelBase, IDisposable
             {
                 // Anything other than Completed or NotRunning, including outcomes added later, is
                 // reported as a failure.
-                case ForceSyncOutcome.Ran:
+                // A cycle that ran and failed is still Ran: its outcome is in the controller's status.
+                case ForceSyncOutcome.Ran when _cloudSyncController.Status is { LastSuccessUtc: { } done } status && done == status.LastAttemptUtc:
                     ShowSuccessToast(_loc.GetString("settings.account.sync.forceSyncDone"));
                     break;
+                case ForceSyncOutcome.Ran when _cloudSyncController.Status.State == CloudSyncState.Disabled:
                 case ForceSyncOutcome.NotRunning:
                     ShowErrorToast(_loc.GetString("settings.account.sync.forceSyncNotRunning"));
                     break;
