@@ -2,15 +2,19 @@ using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.Templates;
 using Avalonia.Layout;
+using Microsoft.Extensions.DependencyInjection;
+using BrasaVik.Abstractions.Localization;
 using BrasaVik.Abstractions.Settings;
+using BrasaVik.UI.Services;
 using BrasaVik.UI.ViewModels.Settings;
 
 namespace BrasaVik.UI.Controls;
 
 /// <summary>
-/// Model picker: cloud and BYOK models need Pro (or the Pro trial) and carry a PRO badge otherwise;
-/// retired models cannot be picked; a local model that is not downloaded yet is picked only after a
-/// <see cref="DownloadRequested"/> handler completes <see cref="ModelDownloadEventArgs.Completion"/> with true.
+/// Model picker: what the pipeline's tier gate refuses needs Pro (or the Pro trial) and carries a PRO badge
+/// otherwise (<see cref="NeedsPro"/>); retired models cannot be picked; a local model that is not downloaded yet is
+/// picked only after a <see cref="DownloadRequested"/> handler completes <see cref="ModelDownloadEventArgs.Completion"/>
+/// with true, and a failed download shows as the On-device tab shows it.
 /// </summary>
 public class ModelSelector : FlyoutPicker
 {
@@ -41,7 +45,13 @@ public class ModelSelector : FlyoutPicker
 
     public event EventHandler<ModelDownloadEventArgs>? DownloadRequested;
 
-    private static bool NeedsPro(ModelPickerItem m) => m.Category is ModelCategory.Platform or ModelCategory.Cloud or ModelCategory.Byok && !m.IsLocal;
+    /// <summary>
+    /// The rule of PipelineOrchestrator.CheckModelTierGateAsync: custom-provider models and models whose catalog tier is
+    /// not "free" need Pro or the trial; an on-device model not downloaded yet follows the On-device tab's download lock.
+    /// "No text model" has no tier and is always usable.
+    /// </summary>
+    internal static bool NeedsPro(ModelPickerItem m) => m.Category == ModelCategory.Byok
+        || (m.Tier is { } tier ? tier != "free" : m.IsLocal && !m.IsDownloaded);
     private bool IsLocked(ModelPickerItem m) => NeedsPro(m) && !IsProTier && !IsTrialPro;
 
     protected override async void OnItemChosen(object item)
@@ -53,7 +63,13 @@ public class ModelSelector : FlyoutPicker
             var args = new ModelDownloadEventArgs(m, new Progress<float>(p => _progress.Value = p));
             _progress.IsVisible = true;
             handler(this, args);
-            var ok = await args.Completion.Task;
+            bool ok;
+            try { ok = await args.Completion.Task; }
+            catch (Exception ex)
+            {
+                ok = false;
+                App.Services?.GetService<IToastService>()?.ShowError(App.Services.GetRequiredService<ILocalizationService>().GetString("status.downloadFailed", ex.Message));
+            }
             _progress.IsVisible = false;
             if (!ok) return;
         }

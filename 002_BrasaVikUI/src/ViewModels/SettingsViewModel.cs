@@ -314,6 +314,10 @@ public partial class SettingsViewModel : ViewModelBase
 
     private AppSettings _originalSettings = new();
 
+    // The sections the pages loaded by LoadSettingsAsync show and save.
+    private static readonly IReadOnlySet<string> PageSections = Core.Settings.JsonSettingsService.SectionsOf(SettingsChangeKind.Hotkeys | SettingsChangeKind.Audio
+        | SettingsChangeKind.General | SettingsChangeKind.ModelLifecycle | SettingsChangeKind.Workspaces);
+
     public string AppVersion { get; } = "v" + (typeof(SettingsViewModel).Assembly.GetName().Version?.ToString(3) ?? "0.0.0");
 
     public SettingsViewModel(
@@ -422,6 +426,15 @@ public partial class SettingsViewModel : ViewModelBase
                 // Events that arrive before the first load finishes are ignored. LoadSettingsAsync
                 // will read the latest state anyway.
                 if (!_isLoaded) return;
+                // A change made elsewhere to what a page shows (onboarding, tray and hotkey toggles) reloads
+                // it unless it holds unsaved edits, so the page shows and saves the current settings.
+                if (e.HasChanges(SettingsChangeKind.WakeWord) && e.SavedBy != "HandsFree" && !HandsFree.IsDirty)
+                    await HandsFree.LoadAsync();
+                if (e.SavedBy != "User" && PageSections.Overlaps(Core.Settings.JsonSettingsService.SectionsOf(e.ChangeKind)) && !HasAnyDirtyPage())
+                {
+                    await LoadSettingsAsync();
+                    return;
+                }
                 bool handled = false;
                 // Sync GeneralSettingsViewModel after preferred languages are persisted
                 if (e.HasChanges(SettingsChangeKind.PreferredLanguages) && !General.IsDirty)
@@ -520,7 +533,7 @@ public partial class SettingsViewModel : ViewModelBase
             {
                 LlmProvider.ActiveTextModel = LlmProvider.AvailableTextModels.FirstOrDefault(m => m.ModelId == textModelId)
                     ?? FindAdminDefaultTextModel()
-                    ?? LlmProvider.AvailableTextModels.FirstOrDefault(m => m.Category == ModelCategory.Platform);
+                    ?? LlmProvider.AvailableTextModels.FirstOrDefault(m => m.Category == ModelCategory.Platform && CanUse(m));
             }
             else if (_originalSettings.LlmProvider.Mode == Abstractions.Llm.LlmProviderMode.Local &&
                      !string.IsNullOrEmpty(_originalSettings.LlmProvider.ActiveLocalModelId))
@@ -530,7 +543,7 @@ public partial class SettingsViewModel : ViewModelBase
             else
             {
                 LlmProvider.ActiveTextModel = FindAdminDefaultTextModel()
-                    ?? LlmProvider.AvailableTextModels.FirstOrDefault(m => m.Category == ModelCategory.Platform);
+                    ?? LlmProvider.AvailableTextModels.FirstOrDefault(m => m.Category == ModelCategory.Platform && CanUse(m));
             }
 
             // The ASR model follows the same chain as the text model: saved ID, admin default,
@@ -539,7 +552,7 @@ public partial class SettingsViewModel : ViewModelBase
             {
                 WhisperModel.ActiveAsrModel = WhisperModel.AvailableAsrModels.FirstOrDefault(m => m.ModelId == asrModelId)
                     ?? FindAdminDefaultAudioModel()
-                    ?? WhisperModel.AvailableAsrModels.FirstOrDefault(m => m.Category == ModelCategory.Platform);
+                    ?? WhisperModel.AvailableAsrModels.FirstOrDefault(m => m.Category == ModelCategory.Platform && CanUse(m));
             }
             else if (_originalSettings.AsrProvider.Mode == AsrProviderMode.Local &&
                      !string.IsNullOrEmpty(_originalSettings.SelectedAsrModelId))
@@ -549,7 +562,7 @@ public partial class SettingsViewModel : ViewModelBase
             else
             {
                 WhisperModel.ActiveAsrModel = FindAdminDefaultAudioModel()
-                    ?? WhisperModel.AvailableAsrModels.FirstOrDefault(m => m.Category == ModelCategory.Platform);
+                    ?? WhisperModel.AvailableAsrModels.FirstOrDefault(m => m.Category == ModelCategory.Platform && CanUse(m));
             }
 
             
@@ -653,24 +666,24 @@ public partial class SettingsViewModel : ViewModelBase
                 {
                     LlmProvider.ActiveTextModel = LlmProvider.AvailableTextModels.FirstOrDefault(m => m.ModelId == textId)
                         ?? FindAdminDefaultTextModel()
-                        ?? LlmProvider.AvailableTextModels.FirstOrDefault(m => m.Category == ModelCategory.Platform);
+                        ?? LlmProvider.AvailableTextModels.FirstOrDefault(m => m.Category == ModelCategory.Platform && CanUse(m));
                 }
                 else if (LlmProvider.ActiveTextModel == null)
                 {
                     LlmProvider.ActiveTextModel = FindAdminDefaultTextModel()
-                        ?? LlmProvider.AvailableTextModels.FirstOrDefault(m => m.Category == ModelCategory.Platform);
+                        ?? LlmProvider.AvailableTextModels.FirstOrDefault(m => m.Category == ModelCategory.Platform && CanUse(m));
                 }
 
                 if (_originalSettings.ActiveSpeechRecognitionModelId is { } asrId)
                 {
                     WhisperModel.ActiveAsrModel = WhisperModel.AvailableAsrModels.FirstOrDefault(m => m.ModelId == asrId)
                         ?? FindAdminDefaultAudioModel()
-                        ?? WhisperModel.AvailableAsrModels.FirstOrDefault(m => m.Category == ModelCategory.Platform);
+                        ?? WhisperModel.AvailableAsrModels.FirstOrDefault(m => m.Category == ModelCategory.Platform && CanUse(m));
                 }
                 else if (WhisperModel.ActiveAsrModel == null)
                 {
                     WhisperModel.ActiveAsrModel = FindAdminDefaultAudioModel()
-                        ?? WhisperModel.AvailableAsrModels.FirstOrDefault(m => m.Category == ModelCategory.Platform);
+                        ?? WhisperModel.AvailableAsrModels.FirstOrDefault(m => m.Category == ModelCategory.Platform && CanUse(m));
                 }
 
                 _logger.LogInformation("Retry restore: ActiveTextModel={Text}, ActiveAsrModel={Asr}",
@@ -692,6 +705,9 @@ public partial class SettingsViewModel : ViewModelBase
         _logger.LogWarning("Platform models still unavailable after {Max} retries — user may need to reopen settings", delays.Length);
     }
 
+    // A fallback pick is never a model the user can't use (the picker's tier rule).
+    private bool CanUse(ModelPickerItem m) => !Controls.ModelSelector.NeedsPro(m) || WhisperModel.IsProTier || WhisperModel.IsTrialPro;
+
     private ModelPickerItem? FindAdminDefaultTextModel()
     {
         var catalog = App.Services.GetService<PlatformModelCatalogService>();
@@ -701,7 +717,7 @@ public partial class SettingsViewModel : ViewModelBase
         // Catalog defaults are plain platform IDs. They are mapped to the same GUID form as the
         // picker items before comparison.
         var defaultGuid = OnDeviceModelId.ForPlatform(adminDefault);
-        return LlmProvider.AvailableTextModels.FirstOrDefault(m => m.ModelId == defaultGuid);
+        return LlmProvider.AvailableTextModels.FirstOrDefault(m => m.ModelId == defaultGuid && CanUse(m));
     }
 
     private ModelPickerItem? FindAdminDefaultAudioModel()
@@ -709,7 +725,7 @@ public partial class SettingsViewModel : ViewModelBase
         var catalog = App.Services.GetService<PlatformModelCatalogService>();
         if (catalog?.DefaultAudioModelId is not { } adminDefault) return null;
         var defaultGuid = OnDeviceModelId.ForPlatform(adminDefault);
-        return WhisperModel.AvailableAsrModels.FirstOrDefault(m => m.ModelId == defaultGuid);
+        return WhisperModel.AvailableAsrModels.FirstOrDefault(m => m.ModelId == defaultGuid && CanUse(m));
     }
 
     /// <summary>Populates all sub-VM state into the given AppSettings object.</summary>
@@ -803,7 +819,11 @@ public partial class SettingsViewModel : ViewModelBase
         ApplyAllVmState(settings);
         // The environment switch runs before the save, so a successful switch is written in the
         // same SaveAsync call.
+        var environment = settings.PlatformAccount?.ApiEnvironment;
         await ApplySelectedEnvironmentAsync(settings);
+        // A switch rewrites the account, which the page's own kind does not write.
+        if (settings.PlatformAccount?.ApiEnvironment != environment)
+            changeKind |= SettingsChangeKind.AccountInfo;
 
         if (changeKind.HasFlag(SettingsChangeKind.TieredModels))
         {

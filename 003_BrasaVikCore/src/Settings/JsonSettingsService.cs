@@ -10,7 +10,9 @@ namespace BrasaVik.Core.Settings;
 /// <summary>
 /// Settings kept as one JSON file in %AppData%/BrasaVik. A missing or unreadable file gives the
 /// defaults; every load hands out a fresh copy of the cached snapshot, so a caller that edits its
-/// copy changes nothing until it saves. Saves write a temp file and rename it over the old one.
+/// copy changes nothing until it saves. A save writes only the sections its change kind names (see
+/// <see cref="SectionsOf"/>) over the current settings, <see cref="SettingsChangeKind.All"/> the whole copy.
+/// Saves write a temp file and rename it over the old one.
 /// </summary>
 public sealed class JsonSettingsService : ISettingsService
 {
@@ -19,6 +21,43 @@ public sealed class JsonSettingsService : ISettingsService
         WriteIndented = true,
         Converters = { new JsonStringEnumConverter() },
     };
+
+    // The part of AppSettings each change kind names: what the page or caller saving with it owns.
+    private static readonly (SettingsChangeKind Kind, string[] Properties)[] Sections =
+    [
+        (SettingsChangeKind.Hotkeys, [nameof(AppSettings.ActivationHotkey), nameof(AppSettings.SecondaryActivationHotkey), nameof(AppSettings.CommandModeHotkey),
+            nameof(AppSettings.AiRefinementToggleHotkey), nameof(AppSettings.HandsFreeToggleHotkey), nameof(AppSettings.SmartInjectionToggleHotkey)]),
+        (SettingsChangeKind.Audio, [nameof(AppSettings.SelectedAudioDeviceId), nameof(AppSettings.SoundEffectsEnabled), nameof(AppSettings.WhisperModeEnabled),
+            nameof(AppSettings.AudioProcessing), nameof(AppSettings.DictationMode), nameof(AppSettings.SilenceTimeoutSeconds), nameof(AppSettings.MaxRecordingDurationSeconds)]),
+        (SettingsChangeKind.General, [nameof(AppSettings.PrivacyTier), nameof(AppSettings.OverlayPosition), nameof(AppSettings.BalloonPosition), nameof(AppSettings.OverlayStyle),
+            nameof(AppSettings.TextInjectionMode), nameof(AppSettings.RdpNewlineMode), nameof(AppSettings.AiRefinementEnabled), nameof(AppSettings.SmartSpaceInjectionEnabled),
+            nameof(AppSettings.TeamDictionaryEnabled), nameof(AppSettings.DebugLoggingEnabled), nameof(AppSettings.VerbosePromptLoggingEnabled), nameof(AppSettings.AutoStartEnabled),
+            nameof(AppSettings.StartMinimized), nameof(AppSettings.ModelMemory), nameof(AppSettings.Storage), nameof(AppSettings.DefaultLanguage), nameof(AppSettings.UiLanguage),
+            nameof(AppSettings.Theme)]),
+        (SettingsChangeKind.LlmProvider | SettingsChangeKind.TieredModels | SettingsChangeKind.ModelLifecycle | SettingsChangeKind.ModelId,
+            [nameof(AppSettings.LlmProvider), nameof(AppSettings.ActiveTextProcessingModelId)]),
+        (SettingsChangeKind.WhisperModel | SettingsChangeKind.Provider | SettingsChangeKind.ModelLifecycle | SettingsChangeKind.ModelId,
+            [nameof(AppSettings.AsrProvider), nameof(AppSettings.WhisperModel), nameof(AppSettings.SelectedAsrModelId), nameof(AppSettings.UseGpuForDictation),
+            nameof(AppSettings.ActiveSpeechRecognitionModelId)]),
+        (SettingsChangeKind.AdminApplied, [nameof(AppSettings.ActiveSpeechRecognitionModelId)]),
+        (SettingsChangeKind.Workspaces, [nameof(AppSettings.Workspaces)]),
+        (SettingsChangeKind.ModelMemory, [nameof(AppSettings.ModelMemory)]),
+        (SettingsChangeKind.Storage, [nameof(AppSettings.Storage)]),
+        (SettingsChangeKind.UiLanguage, [nameof(AppSettings.UiLanguage)]),
+        (SettingsChangeKind.IntranetSync, [nameof(AppSettings.IntranetSyncEnabled), nameof(AppSettings.IntranetSyncAutoStart)]),
+        (SettingsChangeKind.CloudSync, [nameof(AppSettings.CloudSyncEnabled), nameof(AppSettings.PendingSyncConversions), nameof(AppSettings.PlatformAccount)]),
+        (SettingsChangeKind.AccountInfo, [nameof(AppSettings.PlatformAccount)]),
+        (SettingsChangeKind.WakeWord, [nameof(AppSettings.WakeWord)]),
+        (SettingsChangeKind.AudioDevice, [nameof(AppSettings.SelectedAudioDeviceId)]),
+        (SettingsChangeKind.Dictation, [nameof(AppSettings.AiRefinementEnabled), nameof(AppSettings.DictationMode)]),
+        (SettingsChangeKind.Factory, [nameof(AppSettings.AudioProcessing)]),
+        (SettingsChangeKind.InjectionRules, [nameof(AppSettings.TextInjectionRules)]),
+        (SettingsChangeKind.Transcription, [nameof(AppSettings.WhisperModeEnabled), nameof(AppSettings.TextInjectionMode), nameof(AppSettings.RdpNewlineMode)]),
+    ];
+
+    /// <summary>The AppSettings properties a save of <paramref name="kind"/> writes.</summary>
+    public static IReadOnlySet<string> SectionsOf(SettingsChangeKind kind) =>
+        Sections.Where(s => (kind & s.Kind) != 0).SelectMany(s => s.Properties).ToHashSet();
 
     private readonly string _filePath;
     private readonly ILogger<JsonSettingsService> _logger;
@@ -54,6 +93,13 @@ public sealed class JsonSettingsService : ISettingsService
     {
         lock (_gate)
         {
+            if (changeKind != SettingsChangeKind.All)
+            {
+                var current = JsonSerializer.Deserialize<AppSettings>(_snapshot ??= ReadFile(), JsonOptions)!;
+                foreach (var property in SectionsOf(changeKind).Select(name => typeof(AppSettings).GetProperty(name)!))
+                    property.SetValue(current, property.GetValue(settings));
+                settings = current;
+            }
             var meta = settings.Metadata ??= new SettingsMetadata();
             meta.SaveCount++;
             meta.LastSavedBy = savedBy;

@@ -25,9 +25,9 @@ public class SettingsTests : IDisposable
         settings.UiLanguage = "de";
         settings.Storage.HistoryRetention = HistoryRetention.SixMonths;
 
-        await service.SaveAsync(settings, "Test", SettingsChangeKind.UiLanguage);
+        await service.SaveAsync(settings, "Test", SettingsChangeKind.UiLanguage | SettingsChangeKind.Storage);
 
-        Assert.Equal(SettingsChangeKind.UiLanguage, raised!.ChangeKind);
+        Assert.Equal(SettingsChangeKind.UiLanguage | SettingsChangeKind.Storage, raised!.ChangeKind);
         Assert.Equal("Test", raised.SavedBy);
         var reloaded = NewSettings().LoadSync();
         Assert.Equal("de", reloaded.UiLanguage);

@@ -32,7 +32,7 @@ public class CloudSyncControllerTests : IDisposable
         var active = NextState(controller, CloudSyncState.Active);
         var current = await settings.LoadAsync();
         current.PlatformAccount = new PlatformAccountSettings { UserId = "user-1" };
-        await settings.SaveAsync(current, "Test", SettingsChangeKind.None);
+        await settings.SaveAsync(current, "Test", SettingsChangeKind.AccountInfo);
         auth.RaiseAuthChanged();
         var snapshot = await active;
         Assert.NotNull(snapshot.LastSuccessUtc);

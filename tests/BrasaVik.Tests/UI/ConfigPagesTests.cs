@@ -2,6 +2,7 @@ using Avalonia.Controls;
 using Avalonia.Input;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
+using BrasaVik.Abstractions.Llm;
 using BrasaVik.Abstractions.Settings;
 using BrasaVik.Abstractions.SystemIntegration;
 using BrasaVik.UI.Controls;
@@ -63,6 +64,46 @@ public class ConfigPagesTests
         Assert.False(general.IsDirty);
         Assert.Equal(!stored, box.IsChecked);
         Assert.Equal(!stored, (await settings.LoadAsync()).SmartSpaceInjectionEnabled);
+    });
+
+    [Fact]
+    public Task Saving_General_leaves_the_speech_text_and_device_settings_as_they_are() => UiSession.RunAsync(async () =>
+    {
+        var window = await OpenConfigAsync(0);
+        var service = UiSession.Services.GetRequiredService<ISettingsService>();
+        var original = await service.LoadAsync();
+        var general = SettingsUi.Vm.General;
+        var page = SettingsUi.Find<GeneralSettingsView>(window);
+        SettingsUi.Click(SettingsUi.Find<CheckBox>(page, c => c.Content as string == "Start minimized"));
+        // Meanwhile another part of the program sets them (the page, holding an unsaved edit, is not reloaded).
+        var settings = await service.LoadAsync();
+        settings.AsrProvider.Mode = AsrProviderMode.Local;
+        (settings.SelectedAsrModelId, settings.ActiveSpeechRecognitionModelId) = ("base", Guid.NewGuid());
+        (settings.LlmProvider.Mode, settings.ActiveTextProcessingModelId) = (LlmProviderMode.Local, null);
+        settings.SelectedAudioDeviceId = "bv-test-device";
+        await service.SaveAsync(settings, "System", SettingsChangeKind.All);
+
+        SettingsUi.Click(SettingsUi.ButtonFor(page, general.SavePageCommand));
+        await SettingsUi.PumpUntil(() => !general.IsDirty);
+        var saved = await service.LoadAsync();
+        Assert.Equal((AsrProviderMode.Local, "base", settings.ActiveSpeechRecognitionModelId, LlmProviderMode.Local, (Guid?)null, "bv-test-device", !original.StartMinimized),
+            (saved.AsrProvider.Mode, saved.SelectedAsrModelId, saved.ActiveSpeechRecognitionModelId, saved.LlmProvider.Mode, saved.ActiveTextProcessingModelId,
+                saved.SelectedAudioDeviceId, saved.StartMinimized));
+        await service.SaveAsync(original, "Test", SettingsChangeKind.All);
+    });
+
+    [Fact]
+    public Task The_General_page_shows_AI_refinement_toggled_by_its_hotkey() => UiSession.RunAsync(async () =>
+    {
+        await OpenConfigAsync(0);
+        var general = SettingsUi.Vm.General;
+        var shown = general.AiRefinementEnabled;
+        var main = UiSession.Services.GetRequiredService<MainViewModel>();
+        await main.ToggleAiRefinementAsync();
+        await SettingsUi.PumpUntil(() => general.AiRefinementEnabled != shown && !general.IsDirty);
+        Assert.Equal((!shown, false), (general.AiRefinementEnabled, general.IsDirty));
+        await main.ToggleAiRefinementAsync();
+        await SettingsUi.PumpUntil(() => general.AiRefinementEnabled == shown && !general.IsDirty);
     });
 
     [Fact]

@@ -39,7 +39,7 @@ public class PickerTests
     [Fact]
     public void ModelSelector_downloads_a_local_model_before_selecting_it() => UiSession.Run(() =>
     {
-        var local = new ModelPickerItem(Guid.NewGuid(), "Whisper Small", "Local", true, ModelCategory.OnDevice, IsDownloaded: false);
+        var local = new ModelPickerItem(Guid.NewGuid(), "Whisper Small", "Local", true, ModelCategory.OnDevice, IsDownloaded: false, Tier: "free");
         var selector = new ModelSelector { ItemsSource = new[] { local } };
         ModelDownloadEventArgs? request = null;
         selector.DownloadRequested += (_, e) => request = e;
@@ -51,15 +51,18 @@ public class PickerTests
         Assert.Same(local, selector.SelectedItem);
     });
 
+    // The pipeline's tier gate: a free account uses platform models of the catalog's free tier; other tiers and custom
+    // providers need Pro or the trial.
     [Theory]
-    [InlineData(false, false, false)]
-    [InlineData(false, true, true)]
-    [InlineData(true, false, true)]
-    public void ModelSelector_lets_only_pro_or_trial_pick_cloud_models(bool pro, bool trial, bool picked) => UiSession.Run(() =>
+    [InlineData(ModelCategory.Cloud, "free", false, false, true)]
+    [InlineData(ModelCategory.Platform, "pro", false, false, false)]
+    [InlineData(ModelCategory.Platform, "pro", false, true, true)]
+    [InlineData(ModelCategory.Byok, null, false, false, false)]
+    public void ModelSelector_locks_what_the_tier_gate_refuses(ModelCategory category, string? tier, bool pro, bool trial, bool picked) => UiSession.Run(() =>
     {
-        var cloud = new ModelPickerItem(Guid.NewGuid(), "Cloud", "Vendor", false, ModelCategory.Platform);
-        var selector = new ModelSelector { ItemsSource = new[] { cloud }, IsProTier = pro, IsTrialPro = trial };
-        Pick(selector, cloud);
-        Assert.Equal(picked ? cloud : null, selector.SelectedItem);
+        var model = new ModelPickerItem(Guid.NewGuid(), "Model", "Vendor", false, category, Tier: tier);
+        var selector = new ModelSelector { ItemsSource = new[] { model }, IsProTier = pro, IsTrialPro = trial };
+        Pick(selector, model);
+        Assert.Equal(picked ? model : null, selector.SelectedItem);
     });
 }

@@ -54,7 +54,7 @@ public partial class HandsFreeSettingsViewModel : ViewModelBase
         || FinishKeyword != _snapshot.FinishKeyword || CancelKeyword != _snapshot.CancelKeyword
         || Math.Abs(Sensitivity - _snapshot.Sensitivity) > 0.001 || IdleAutoDisableEnabled != _snapshot.IdleAutoDisableEnabled
         || IdleTimeoutMinutes != _snapshot.IdleTimeoutMinutes || SleepAutoDisableEnabled != _snapshot.SleepAutoDisableEnabled
-        || VoiceCommandsEnabled != _snapshot.VoiceCommandsEnabled || !ReferenceEquals(Schedule, _snapshot.Schedule);
+        || VoiceCommandsEnabled != (_snapshot.VoiceCommandsEnabled && IsProTier) || !ReferenceEquals(Schedule, _snapshot.Schedule);
 
     public async Task LoadAsync()
     {
