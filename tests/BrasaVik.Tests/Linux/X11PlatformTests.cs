@@ -36,14 +36,15 @@ public class X11Collection : ICollectionFixture<XDisplayFixture>;
 [Collection("X11")]
 public class X11PlatformTests
 {
-    private static string Run(string file, params string[] args)
+    /// <summary>Runs an X tool and returns its output, trimmed.</summary>
+    internal static string Run(string file, params string[] args)
     {
         var psi = new ProcessStartInfo(file) { RedirectStandardOutput = true };
         foreach (var a in args) psi.ArgumentList.Add(a);
         using var p = Process.Start(psi)!;
         var output = p.StandardOutput.ReadToEnd();
         p.WaitForExit();
-        return output;
+        return output.Trim();
     }
 
     [Fact]

@@ -5,6 +5,7 @@ using BrasaVik.Core.History;
 using BrasaVik.Core.Settings;
 using BrasaVik.Tests.Audio;
 using Microsoft.Extensions.Logging.Abstractions;
+using static BrasaVik.Tests.Linux.X11PlatformTests;
 
 namespace BrasaVik.Tests.UI;
 
@@ -17,16 +18,6 @@ namespace BrasaVik.Tests.UI;
 public class DictationEndToEndTests
 {
     [DllImport("libc")] private static extern int mkfifo(string path, uint mode);
-
-    private static string Run(string file, params string[] args)
-    {
-        var psi = new ProcessStartInfo(file) { RedirectStandardOutput = true };
-        foreach (var a in args) psi.ArgumentList.Add(a);
-        using var p = Process.Start(psi)!;
-        var output = p.StandardOutput.ReadToEnd();
-        p.WaitForExit();
-        return output.Trim();
-    }
 
     private static string ReadLogs(string home) => string.Join("\n", Directory.GetFiles(Path.Combine(home, ".config", "BrasaVik", "logs"))
         .Select(f => { using var s = new FileStream(f, FileMode.Open, FileAccess.Read, FileShare.ReadWrite); return new StreamReader(s).ReadToEnd(); }));

@@ -301,8 +301,8 @@ public class CommandMappingsGateTests
 [Collection("AlsaMic")]
 public class CommandTemplatesTests
 {
-    [Fact]
-    public Task Pro_adds_a_template_from_the_mappings_dialog_as_a_voice_command() => UiSession.RunAsync(async () =>
+    /// <summary>On a Pro account (set by the test, restored after), opens the Hands-free page's mappings dialog and runs <paramref name="body"/> on it.</summary>
+    internal static async Task WithProMappingsDialogAsync(Func<OpenedWindows, CommandMappingsDialog, CommandMappingsViewModel, Task> body)
     {
         var sp = UiSession.Services;
         var settings = sp.GetRequiredService<ISettingsService>();
@@ -320,7 +320,21 @@ public class CommandTemplatesTests
             Dispatcher.UIThread.RunJobs();
             OpenedWindows.Click(window, b => b.Command == page.ManageCommandMappingsCommand);
             var dialog = await windows.WaitAsync<CommandMappingsDialog>();
-            var mappingsVm = (CommandMappingsViewModel)dialog.DataContext!;
+            await body(windows, dialog, (CommandMappingsViewModel)dialog.DataContext!);
+            dialog.Close();
+            window.Close();
+        }
+        finally
+        {
+            s.PlatformAccount = account;
+            await settings.SaveAsync(s);
+        }
+    }
+
+    [Fact]
+    public Task Pro_adds_a_template_from_the_mappings_dialog_as_a_voice_command() => UiSession.RunAsync(() =>
+        WithProMappingsDialogAsync(async (windows, dialog, mappingsVm) =>
+        {
             Assert.False(mappingsVm.IsCommandsLocked);
             OpenedWindows.Click(dialog, b => b.Command == mappingsVm.OpenTemplatesCommand);
             var templates = await windows.WaitAsync<CommandTemplatesDialog>();
@@ -329,20 +343,12 @@ public class CommandTemplatesTests
             var row = vm.FilteredTemplates.First(r => !r.HasConflict && r.SuggestedGroup.Length > 0);
             await vm.AddTemplateCommand.ExecuteAsync(row);
             Assert.True(row.HasConflict);
-            var mappings = sp.GetRequiredService<ICommandMappingService>();
+            var mappings = UiSession.Services.GetRequiredService<ICommandMappingService>();
             var added = Assert.Single(await mappings.GetMappingsAsync(), m => m.SpokenPhrase == row.SpokenPhrase);
             Assert.Equal(row.SuggestedGroup, (await mappings.GetGroupsAsync()).Single(g => g.Id == added.GroupId).Name);
             templates.Close();
             await OpenedWindows.UntilAsync(() => mappingsVm.Groups.Any(g => g.Mappings.Any(m => m.SpokenPhrase == row.SpokenPhrase)));
-            dialog.Close();
-            window.Close();
-        }
-        finally
-        {
-            s.PlatformAccount = account;
-            await settings.SaveAsync(s);
-        }
-    });
+        }));
 }
 
 // Starts PortAudio (settings warm-up, audio checks): only once the ALSA microphone stand-in is set up.
@@ -350,51 +356,33 @@ public class CommandTemplatesTests
 public class VoiceCommandBundleTests
 {
     [Fact]
-    public Task Pro_exports_a_bundle_and_its_import_adds_the_commands_back() => UiSession.RunAsync(async () =>
-    {
-        var sp = UiSession.Services;
-        var settings = sp.GetRequiredService<ISettingsService>();
-        var s = await settings.LoadAsync();
-        var account = s.PlatformAccount;
-        s.PlatformAccount = new PlatformAccountSettings { Tier = "pro" };
-        await settings.SaveAsync(s);
-        var mappings = sp.GetRequiredService<ICommandMappingService>();
-        await mappings.AddMappingAsync(new CommandMapping { SpokenPhrase = "bundle round trip", ActionType = CommandActionType.KeyCombo, ActionParamsJson = "{\"Key\":\"b\",\"Modifiers\":[\"Ctrl\"]}" });
-        var file = Path.Combine(Directory.CreateTempSubdirectory().FullName, "voice-commands.json");
-        using var windows = new OpenedWindows();
-        try
+    public Task Pro_exports_a_bundle_and_its_import_adds_the_commands_back() => UiSession.RunAsync(() =>
+        CommandTemplatesTests.WithProMappingsDialogAsync(async (windows, dialog, vm) =>
         {
-            var page = sp.GetRequiredService<HandsFreeSettingsViewModel>();
-            await page.LoadAsync();
-            var window = new Window { Content = new HandsFreeSettingsView { DataContext = page } };
-            window.Show();
-            Dispatcher.UIThread.RunJobs();
-            OpenedWindows.Click(window, b => b.Command == page.ManageCommandMappingsCommand);
-            var dialog = await windows.WaitAsync<CommandMappingsDialog>();
-            var vm = (CommandMappingsViewModel)dialog.DataContext!;
-            vm.PickBundleFileAction = _ => Task.FromResult<string?>(file);   // the desktop's file pickers answer with the test's file
-            OpenedWindows.Click(dialog, b => b.Command == vm.ExportBundleCommand);
-            await OpenedWindows.UntilAsync(() => !vm.ExportBundleCommand.IsRunning);
-            Assert.Contains("bundle round trip", File.ReadAllText(file));
-            await mappings.DeleteMappingAsync((await mappings.GetMappingsAsync()).Single(m => m.SpokenPhrase == "bundle round trip").Id);
+            var mappings = UiSession.Services.GetRequiredService<ICommandMappingService>();
+            await mappings.AddMappingAsync(new CommandMapping { SpokenPhrase = "bundle round trip", ActionType = CommandActionType.KeyCombo, ActionParamsJson = "{\"Key\":\"b\",\"Modifiers\":[\"Ctrl\"]}" });
+            var file = Path.Combine(Directory.CreateTempSubdirectory().FullName, "voice-commands.json");
+            try
+            {
+                vm.PickBundleFileAction = _ => Task.FromResult<string?>(file);   // the desktop's file pickers answer with the test's file
+                OpenedWindows.Click(dialog, b => b.Command == vm.ExportBundleCommand);
+                await OpenedWindows.UntilAsync(() => !vm.ExportBundleCommand.IsRunning);
+                Assert.Contains("bundle round trip", File.ReadAllText(file));
+                await mappings.DeleteMappingAsync((await mappings.GetMappingsAsync()).Single(m => m.SpokenPhrase == "bundle round trip").Id);
 
-            OpenedWindows.Click(dialog, b => b.Command == vm.ImportBundleCommand);
-            var selection = await windows.WaitAsync<ImportSelectionDialog>();
-            OpenedWindows.Click(selection, b => b.Name == "ImportButton");
-            await OpenedWindows.UntilAsync(() => !vm.ImportBundleCommand.IsRunning);
-            Assert.Single(await mappings.GetMappingsAsync(), m => m.SpokenPhrase == "bundle round trip");
-            Assert.Contains(vm.UngroupedMappings, m => m.SpokenPhrase == "bundle round trip");
-            dialog.Close();
-            window.Close();
-        }
-        finally
-        {
-            s.PlatformAccount = account;
-            await settings.SaveAsync(s);
-            foreach (var m in (await mappings.GetMappingsAsync()).Where(m => m.SpokenPhrase == "bundle round trip"))
-                await mappings.DeleteMappingAsync(m.Id);
-        }
-    });
+                OpenedWindows.Click(dialog, b => b.Command == vm.ImportBundleCommand);
+                var selection = await windows.WaitAsync<ImportSelectionDialog>();
+                OpenedWindows.Click(selection, b => b.Name == "ImportButton");
+                await OpenedWindows.UntilAsync(() => !vm.ImportBundleCommand.IsRunning);
+                Assert.Single(await mappings.GetMappingsAsync(), m => m.SpokenPhrase == "bundle round trip");
+                Assert.Contains(vm.UngroupedMappings, m => m.SpokenPhrase == "bundle round trip");
+            }
+            finally
+            {
+                foreach (var m in (await mappings.GetMappingsAsync()).Where(m => m.SpokenPhrase == "bundle round trip"))
+                    await mappings.DeleteMappingAsync(m.Id);
+            }
+        }));
 }
 
 public class InjectionRulesTests
