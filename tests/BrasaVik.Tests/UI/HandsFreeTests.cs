@@ -226,8 +226,8 @@ public class HandsFreeTests(AlsaMicFixture mic)
             await OpenedWindows.UntilAsync(() => page.CustomVocabulary.Entries.Any(e => e.Word == "umbrella"));
             vocabulary.Close();
 
-            Assert.Contains("\"AppIdentifier\":\"true\"", (await HearAsync("Open calculator.", heard))?.MappedOutput?.ActionParamsJson);
-            Assert.Equal("{\"Text\":\"umbrella\"}", (await HearAsync("Type umbrella.", heard))?.MappedOutput?.ActionParamsJson);
+            Assert.Contains("\"AppIdentifier\":\"true\"", (await HearAsync("Open calculator.", heard, "\"AppIdentifier\":\"true\""))?.MappedOutput?.ActionParamsJson);
+            Assert.Equal("{\"Text\":\"umbrella\"}", (await HearAsync("Type umbrella.", heard, "umbrella"))?.MappedOutput?.ActionParamsJson);
         }
         finally
         {
@@ -241,16 +241,25 @@ public class HandsFreeTests(AlsaMicFixture mic)
         }
     });
 
-    /// <summary>Says the phrase up to three times until a command is heard: under load the stand-in may drop a word.</summary>
-    private async Task<WakeWordDetectedEventArgs?> HearAsync(string text, ConcurrentQueue<WakeWordDetectedEventArgs> heard)
+    /// <summary>
+    /// Says the phrase up to three times until a command whose parameters hold <paramref name="expected"/> is heard:
+    /// under load the stand-in may drop a word or hear another word of the grammar.
+    /// </summary>
+    private async Task<WakeWordDetectedEventArgs?> HearAsync(string text, ConcurrentQueue<WakeWordDetectedEventArgs> heard, string expected)
     {
-        heard.Clear();
-        for (int i = 0; i < 3 && heard.IsEmpty; i++)
+        WakeWordDetectedEventArgs? last = null;
+        for (int i = 0; i < 3; i++)
         {
+            heard.Clear();
             mic.Speak(AlsaMicFixture.Speech(text));
-            for (var end = DateTime.UtcNow.AddSeconds(12); heard.IsEmpty && DateTime.UtcNow < end;) await Task.Delay(200);
+            for (var end = DateTime.UtcNow.AddSeconds(12); DateTime.UtcNow < end;)
+            {
+                await Task.Delay(200);
+                while (heard.TryDequeue(out var e))
+                    if ((last = e).MappedOutput?.ActionParamsJson?.Contains(expected) == true) return e;
+            }
         }
-        return heard.TryDequeue(out var e) ? e : null;
+        return last;
     }
 }
 

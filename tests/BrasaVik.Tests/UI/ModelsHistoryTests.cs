@@ -18,7 +18,7 @@ using Microsoft.Extensions.DependencyInjection;
 
 namespace BrasaVik.Tests.UI;
 
-[Collection("AlsaMic")] // showing the settings window warms the audio path, which reads the microphone stand-in
+[Collection("AlsaMic")]
 public class ModelsHistoryTests
 {
     /// <summary>Opens the settings window on a tab and returns its view model once the page is shown.</summary>

@@ -13,7 +13,7 @@ using PlatformStandIn;
 
 namespace BrasaVik.Tests.UI;
 
-[Collection("AlsaMic")] // showing the settings window warms the audio path, which reads the microphone stand-in
+[Collection("AlsaMic")]
 public class ProgramStartTests
 {
     [Fact]

@@ -65,7 +65,7 @@ public static class SettingsUi
         => Find<Control>(window, c => c is Button or ToggleButton && ToolTip.GetTip(c) as string == tip && c.Classes.Contains("nav-item"));
 }
 
-[Collection("AlsaMic")] // showing the settings window warms the audio path, which reads the microphone stand-in
+[Collection("AlsaMic")]
 public class SettingsShellTests
 {
     [Fact]

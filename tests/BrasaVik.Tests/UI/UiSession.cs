@@ -1,6 +1,9 @@
 using Avalonia;
 using Avalonia.Headless;
+using BrasaVik.Abstractions.Settings;
+using BrasaVik.Core.Settings;
 using BrasaVik.UI;
+using Microsoft.Extensions.Logging.Abstractions;
 
 namespace BrasaVik.Tests.UI;
 
@@ -14,6 +17,11 @@ public static class UiSession
     {
         var home = Directory.CreateTempSubdirectory("brasavik-home").FullName;
         foreach (var (name, dir) in HomeVariables(home)) Environment.SetEnvironmentVariable(name, dir);
+        // No audio warm-up (DeepFilterNet off): it would read the shared microphone stand-in while a test of
+        // another collection is speaking into it.
+        var settings = new AppSettings();
+        settings.AudioProcessing.DeepFilterEnabled = false;
+        new JsonSettingsService(NullLogger<JsonSettingsService>.Instance, Path.Combine(home, ".config", "BrasaVik", "settings.json")).SaveSync(settings);
         return HeadlessUnitTestSession.StartNew(typeof(UiSession));
     });
 

@@ -176,8 +176,20 @@ public class WorkspacesTests
         var dialog = window.OwnedWindows.OfType<AddVocabularyDialog>().Single();
         dialog.FindControl<TextBox>("TermsInput")!.Text = "Kubernetes\nPostgres=PostgreSQL\n" + new string('x', 60) + "\nGrafana";
         Invoke(dialog.FindControl<Button>("AddButton")!);
+        // The page shows the rows first, then saves them: the store is read until the save has landed.
+        async Task<string[]> Stored(string[] want)
+        {
+            string[] terms = [];
+            for (var i = 0; i < 400 && !terms.SequenceEqual(want); i++)
+            {
+                Dispatcher.UIThread.RunJobs();
+                await Task.Delay(25);
+                terms = [.. (await store.LoadAsync()).CustomVocabulary.Select(e => e.Term)];
+            }
+            return terms;
+        }
         await Until(() => page.Entries.Count == 3);
-        Assert.Equal(["Kubernetes", "Postgres", "Grafana"], (await store.LoadAsync()).CustomVocabulary.Select(e => e.Term));
+        Assert.Equal(["Kubernetes", "Postgres", "Grafana"], await Stored(["Kubernetes", "Postgres", "Grafana"]));
         Assert.Equal("PostgreSQL", (await store.LoadAsync()).CustomVocabulary[1].Replacement);
         Assert.True(page.HasRejectedTerms);
 
@@ -189,7 +201,7 @@ public class WorkspacesTests
         var kubernetes = page.Entries.Single(e => e.Term == "Kubernetes");
         Invoke(view.GetVisualDescendants().OfType<Button>().First(b => b.Command == page.MoveDownCommand && b.CommandParameter == kubernetes));
         await Until(() => page.Entries[2] == kubernetes);
-        Assert.Equal(["Grafana", "Postgres", "Kubernetes"], (await store.LoadAsync()).CustomVocabulary.Select(e => e.Term));
+        Assert.Equal(["Grafana", "Postgres", "Kubernetes"], await Stored(["Grafana", "Postgres", "Kubernetes"]));
         await page.LoadAsync();
         Assert.Equal(["Grafana", "Postgres", "Kubernetes"], page.Entries.Select(e => e.Term));
     });
