@@ -4,7 +4,7 @@ set -euo pipefail
 cd "$(dirname "$0")/.."
 dotnet build BrasaVik.sln -nologo -v q -clp:NoSummary
 set +e
-dotnet test tests/BrasaVik.Tests --no-build -nologo -v q 2>&1 | tee /tmp/brasavik-test.log
+dotnet test tests/BrasaVik.Tests --no-build -nologo 2>&1 | tee /tmp/brasavik-test.log
 rc=${PIPESTATUS[0]}
 set -e
 line=$(grep -aE "Failed: +[0-9]+, Passed: +[0-9]+" /tmp/brasavik-test.log | tail -1)

@@ -1,7 +1,8 @@
 # Stands in for a downloaded Whisper ggml model: writes a tiny multilingual model with random weights in the
 # legacy ggml layout whisper.cpp loads, so Whisper.net really loads and decodes (the words it returns mean nothing).
 # Usage: python3 make-tiny-model.py OUT.bin
-import os, random, struct, sys
+# The weights come from a fixed seed, so every model written is the same and decodes the same audio the same way.
+import random, struct, sys
 
 N_VOCAB, AUDIO_CTX, STATE, HEADS, LAYERS, TEXT_CTX, MELS = 51865, 1500, 64, 1, 1, 448, 80
 F32, F16 = 0, 1
@@ -9,7 +10,7 @@ F32, F16 = 0, 1
 
 def f16(n, exp=9):
     # random bytes, high byte keeps sign and 2 mantissa bits, exponent exp..exp+2 (exp 9: |w| about 0.016..0.12)
-    data = bytearray(os.urandom(2 * n))
+    data = bytearray(random.randbytes(2 * n))
     data[1::2] = data[1::2].translate(bytes((b & 0x83) | ((exp + (b >> 2) % 3) << 2) for b in range(256)))
     return bytes(data)
 
@@ -42,6 +43,7 @@ def block(out, p, cross=False):
                 tensor(out, f'{p}{a}.{part}.bias', [STATE], F32)
 
 
+random.seed(1)
 with open(sys.argv[1], 'wb') as out:
     out.write(struct.pack('<I11i', 0x67676d6c, N_VOCAB, AUDIO_CTX, STATE, HEADS, LAYERS,
                           TEXT_CTX, STATE, HEADS, LAYERS, MELS, F16))
