@@ -91,6 +91,17 @@ public class HandsFreeTests(AlsaMicFixture mic)
         return s;
     }
 
+    /// <summary>The program's Hands-free page, loaded, shown in a window of its own.</summary>
+    internal static async Task<(HandsFreeSettingsViewModel Page, Window Window)> ShowPageAsync()
+    {
+        var page = UiSession.Services.GetRequiredService<HandsFreeSettingsViewModel>();
+        await page.LoadAsync();
+        var window = new Window { Content = new HandsFreeSettingsView { DataContext = page } };
+        window.Show();
+        Dispatcher.UIThread.RunJobs();
+        return (page, window);
+    }
+
     // The pocketsphinx model stands as the Vosk model (README).
     private static void LinkVoskModel()
     {
@@ -107,10 +118,7 @@ public class HandsFreeTests(AlsaMicFixture mic)
         LinkVoskModel();
         await SetAsync(s => s.WakeWord.Enabled = false);
         var wake = sp.GetRequiredService<IWakeWordService>();
-        var vm = sp.GetRequiredService<HandsFreeSettingsViewModel>();
-        await vm.LoadAsync();
-        var window = new Window { Content = new HandsFreeSettingsView { DataContext = vm } };
-        window.Show();
+        var (vm, window) = await ShowPageAsync();
         try
         {
             var toggle = window.GetVisualDescendants().OfType<ToggleSwitch>().First();
@@ -138,11 +146,8 @@ public class HandsFreeTests(AlsaMicFixture mic)
     {
         var sp = UiSession.Services;
         var settings = sp.GetRequiredService<ISettingsService>();
-        var vm = sp.GetRequiredService<HandsFreeSettingsViewModel>();
-        await vm.LoadAsync();
         using var windows = new OpenedWindows();
-        var window = new Window { Content = new HandsFreeSettingsView { DataContext = vm } };
-        window.Show();
+        var (vm, window) = await ShowPageAsync();
         vm.WakeWordEnabled = true;
         Dispatcher.UIThread.RunJobs();
 
@@ -199,11 +204,8 @@ public class HandsFreeTests(AlsaMicFixture mic)
         var heard = new ConcurrentQueue<WakeWordDetectedEventArgs>();
         EventHandler<WakeWordDetectedEventArgs> onHeard = (_, e) => { if (e.TriggerType == WakeWordTriggerType.Command) heard.Enqueue(e); };
         wake.WakeWordDetected += onHeard;
-        var page = sp.GetRequiredService<HandsFreeSettingsViewModel>();
-        await page.LoadAsync();
         using var windows = new OpenedWindows();
-        var window = new Window { Content = new HandsFreeSettingsView { DataContext = page } };
-        window.Show();
+        var (page, window) = await ShowPageAsync();
         page.WakeWordEnabled = true;
         Dispatcher.UIThread.RunJobs();
         try
@@ -263,7 +265,7 @@ public class HandsFreeTests(AlsaMicFixture mic)
     }
 }
 
-// Starts PortAudio (settings warm-up, audio checks): only once the ALSA microphone stand-in is set up.
+// Starts PortAudio (audio checks): only once the ALSA microphone stand-in is set up.
 [Collection("AlsaMic")]
 public class CommandMappingsGateTests
 {
@@ -306,7 +308,7 @@ public class CommandMappingsGateTests
     });
 }
 
-// Starts PortAudio (settings warm-up, audio checks): only once the ALSA microphone stand-in is set up.
+// Starts PortAudio (audio checks): only once the ALSA microphone stand-in is set up.
 [Collection("AlsaMic")]
 public class CommandTemplatesTests
 {
@@ -322,11 +324,7 @@ public class CommandTemplatesTests
         using var windows = new OpenedWindows();
         try
         {
-            var page = sp.GetRequiredService<HandsFreeSettingsViewModel>();
-            await page.LoadAsync();
-            var window = new Window { Content = new HandsFreeSettingsView { DataContext = page } };
-            window.Show();
-            Dispatcher.UIThread.RunJobs();
+            var (page, window) = await HandsFreeTests.ShowPageAsync();
             OpenedWindows.Click(window, b => b.Command == page.ManageCommandMappingsCommand);
             var dialog = await windows.WaitAsync<CommandMappingsDialog>();
             await body(windows, dialog, (CommandMappingsViewModel)dialog.DataContext!);
@@ -360,7 +358,7 @@ public class CommandTemplatesTests
         }));
 }
 
-// Starts PortAudio (settings warm-up, audio checks): only once the ALSA microphone stand-in is set up.
+// Starts PortAudio (audio checks): only once the ALSA microphone stand-in is set up.
 [Collection("AlsaMic")]
 public class VoiceCommandBundleTests
 {

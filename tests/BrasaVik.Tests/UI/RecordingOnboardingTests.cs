@@ -48,7 +48,7 @@ public class CommandResultWindowTests
     });
 }
 
-// Starts PortAudio (settings warm-up, audio checks): only once the ALSA microphone stand-in is set up.
+// Starts PortAudio (audio checks): only once the ALSA microphone stand-in is set up.
 [Collection("AlsaMic")]
 public class DiagnosticReportDialogTests
 {
@@ -99,7 +99,7 @@ public class DiagnosticReportDialogTests
     });
 }
 
-// Starts PortAudio (settings warm-up, audio checks): only once the ALSA microphone stand-in is set up.
+// Starts PortAudio (audio checks): only once the ALSA microphone stand-in is set up.
 [Collection("AlsaMic")]
 public class FileImportTests
 {
@@ -141,7 +141,7 @@ public class FileImportTests
     });
 }
 
-// Starts PortAudio (settings warm-up, audio checks): only once the ALSA microphone stand-in is set up.
+// Starts PortAudio (audio checks): only once the ALSA microphone stand-in is set up.
 [Collection("AlsaMic")]
 public class OnboardingTests
 {
