@@ -312,6 +312,25 @@ public sealed class DevicePairingService : IDevicePairingService, IDisposable
         return count > 0;
     }
 
+    public async Task RecordDeviceSyncAsync(string token)
+    {
+        ArgumentException.ThrowIfNullOrWhiteSpace(token);
+        await _writeSemaphore.WaitAsync();
+        try
+        {
+            await using var connection = await OpenConnectionAsync();
+            await using var cmd = connection.CreateCommand();
+            cmd.CommandText = "UPDATE paired_devices SET last_sync_at = @at WHERE auth_token_hash = @hash AND is_revoked = 0;";
+            cmd.Parameters.AddWithValue("@at", DateTime.UtcNow.ToString("O"));
+            cmd.Parameters.AddWithValue("@hash", HashToken(token));
+            await cmd.ExecuteNonQueryAsync();
+        }
+        finally
+        {
+            _writeSemaphore.Release();
+        }
+    }
+
     /// <summary>
     /// This disposes the keypairs of any attempts still pending, since no request will ever
     /// complete them.

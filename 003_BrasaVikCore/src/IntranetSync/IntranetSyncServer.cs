@@ -200,6 +200,7 @@ public sealed class IntranetSyncServer : IIntranetSyncServer, IDisposable
                         await WebSocketSyncProtocol.SendErrorAsync(client.Ws, $"Unknown message type: {type}", ct).ConfigureAwait(false);
                         break;
                 }
+                if (activity is "pull" or "push") await _pairing.RecordDeviceSyncAsync(client.Token).ConfigureAwait(false);
             }
         }
         finally

@@ -2,6 +2,7 @@ using System.Net;
 using System.Net.Http.Headers;
 using System.Net.Http.Json;
 using BrasaVik.Abstractions.Settings;
+using BrasaVik.Abstractions.Workspaces;
 using BrasaVik.Core.Settings;
 using BrasaVik.Core.Sync;
 using BrasaVik.Core.WakeWord;
@@ -32,6 +33,7 @@ public sealed partial class SyncAgent : ISyncService
         ["workspace", "command_mapping_group", "app_favorite", "ai_provider", "workspace_entry", "command_mapping", "recognition_word", "ai_model"];
 
     private readonly SqliteWorkspaceRepository _workspaces;
+    private readonly IWorkspaceService _workspaceService;
     private readonly SqliteAiProviderRepository _providers;
     private readonly CommandMappingService _commands;
     private readonly AppFavoritesService _favorites;
@@ -49,19 +51,20 @@ public sealed partial class SyncAgent : ISyncService
     private int _realtimeStarted;
     private volatile string? _deviceId;
 
-    public SyncAgent(SqliteWorkspaceRepository workspaces, SqliteAiProviderRepository providers, CommandMappingService commands,
+    public SyncAgent(SqliteWorkspaceRepository workspaces, IWorkspaceService workspaceService, SqliteAiProviderRepository providers, CommandMappingService commands,
         AppFavoritesService favorites, CustomVocabularyService vocabulary, ISyncedSettingsStore syncedSettings,
         ISettingsService settings, ISyncEncryptionService encryption, IPrivateSyncKeyService keys,
         SyncEndpointResolver endpoint, ISyncRealtimeChannel realtime, IHttpClientFactory httpFactory, ILogger<SyncAgent> logger)
-        : this(workspaces, providers, commands, favorites, vocabulary, syncedSettings, settings, encryption, keys, endpoint, realtime,
+        : this(workspaces, workspaceService, providers, commands, favorites, vocabulary, syncedSettings, settings, encryption, keys, endpoint, realtime,
             () => httpFactory.CreateClient("BrasaVikPlatform"), logger) { }
 
-    internal SyncAgent(SqliteWorkspaceRepository workspaces, SqliteAiProviderRepository providers, CommandMappingService commands,
+    internal SyncAgent(SqliteWorkspaceRepository workspaces, IWorkspaceService workspaceService, SqliteAiProviderRepository providers, CommandMappingService commands,
         AppFavoritesService favorites, CustomVocabularyService vocabulary, ISyncedSettingsStore syncedSettings,
         ISettingsService settings, ISyncEncryptionService encryption, IPrivateSyncKeyService keys,
         SyncEndpointResolver endpoint, ISyncRealtimeChannel realtime, Func<HttpClient> http, ILogger<SyncAgent> logger)
     {
         _workspaces = workspaces;
+        _workspaceService = workspaceService;
         _providers = providers;
         _commands = commands;
         _favorites = favorites;
@@ -207,6 +210,12 @@ public sealed partial class SyncAgent : ISyncService
             cycle.Error = ex.Message;
             return cycle.ToArgs(kind ?? SyncCycleKind.RegularPull);
         }
+        finally
+        {
+            // The Workspaces page and the LAN clients hear of workspace rows a pull wrote, even when the cycle failed later.
+            if (cycle is { WorkspaceChanges.Count: > 0 })
+                await _workspaceService.NotifyExternalChangesAppliedAsync("cloud sync", cycle.WorkspaceChanges).ConfigureAwait(false);
+        }
     }
 
     private async Task<Cycle?> BeginAsync(bool readMode, CancellationToken ct)
@@ -279,7 +288,12 @@ public sealed partial class SyncAgent : ISyncService
 
         try
         {
-            if (await ApplyAsync(change, payload).ConfigureAwait(false)) cycle.Pulled++;
+            if (await ApplyAsync(change, payload).ConfigureAwait(false))
+            {
+                cycle.Pulled++;
+                if (change.EntityType is "workspace" or "workspace_entry")
+                    cycle.WorkspaceChanges.Add(new ExternalSyncChange(change.EntityType, change.EntityId, change.ChangeType));
+            }
             if (hadFailure) await _workspaces.ClearSyncApplyFailureAsync(change.EntityType, change.EntityId).ConfigureAwait(false);
             return true;
         }
@@ -411,6 +425,7 @@ public sealed partial class SyncAgent : ISyncService
         public string? Error { get; set; }
         public List<SyncEntityIssue> Rejected { get; } = [];
         public List<SyncEntityIssue> Quarantined { get; } = [];
+        public List<ExternalSyncChange> WorkspaceChanges { get; } = [];
 
         public SyncCompletedEventArgs ToArgs(SyncCycleKind kind) => new()
         {

@@ -16,4 +16,7 @@ public interface IDevicePairingService
     Task RevokeDeviceAsync(string deviceId);
     Task<string?> GetSharedSecretForDeviceAsync(string deviceId);
     Task<bool> ValidateDeviceTokenAsync(string token);
+
+    /// <summary>Stamps the device holding this token as synced now (its "Last sync" time).</summary>
+    Task RecordDeviceSyncAsync(string token);
 }

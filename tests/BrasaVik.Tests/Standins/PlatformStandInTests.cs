@@ -127,7 +127,8 @@ public sealed class PlatformStandInTests : IAsyncLifetime
         var http = standIn.CreateClient("sync");
         var workspaces = new SqliteWorkspaceRepository(db);
         var channel = new SyncRealtimeChannel(platform.At(_base), NullLogger<SyncRealtimeChannel>.Instance);
-        var agent = new SyncAgent(workspaces, new SqliteAiProviderRepository(db), new CommandMappingService(dir, null, NullLogger<CommandMappingService>.Instance),
+        var agent = new SyncAgent(workspaces, new WorkspaceService(workspaces, new WorkspaceContentExtractor(), NullLogger<WorkspaceService>.Instance),
+            new SqliteAiProviderRepository(db), new CommandMappingService(dir, null, NullLogger<CommandMappingService>.Instance),
             new AppFavoritesService(dir, NullLogger<AppFavoritesService>.Instance), new CustomVocabularyService(dir, NullLogger<CustomVocabularyService>.Instance),
             new SyncedSettingsStore(Path.Combine(dir, "synced.json"), NullLogger<SyncedSettingsStore>.Instance), settings,
             new SyncEncryptionService(usk, Fake<IAiProviderService>.Of(), NullLogger<SyncEncryptionService>.Instance),

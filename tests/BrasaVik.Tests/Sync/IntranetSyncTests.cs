@@ -68,6 +68,19 @@ public class IntranetSyncTests : IAsyncLifetime
     }
 
     [Fact]
+    public async Task A_paired_device_that_pulls_shows_its_last_sync_time()
+    {
+        var (ws, _) = await PairAsync();
+        Assert.Null(Assert.Single(await _pairing.GetPairedDevicesAsync()).LastSyncAtUtc);
+
+        await RequestAsync(ws, new { type = "pull_changes", entityType = "workspace", sinceVersion = 0 });
+
+        DateTime? last = null;
+        for (var i = 0; i < 100 && last is null; i++, await Task.Delay(50)) last = Assert.Single(await _pairing.GetPairedDevicesAsync()).LastSyncAtUtc;
+        Assert.InRange(last!.Value, DateTime.UtcNow.AddMinutes(-1), DateTime.UtcNow);
+    }
+
+    [Fact]
     public async Task An_unpaired_or_revoked_device_is_refused()
     {
         using var stranger = await ConnectAsync();

@@ -26,7 +26,7 @@ public class SyncAgentTests : IAsyncLifetime
         Directory.Delete(_dir, recursive: true);
     }
 
-    private sealed record Device(SyncAgent Agent, SqliteWorkspaceRepository Workspaces, WorkspaceChangeTracker Tracker,
+    private sealed record Device(SyncAgent Agent, SqliteWorkspaceRepository Workspaces, WorkspaceService Service, WorkspaceChangeTracker Tracker,
         CustomVocabularyService Vocabulary, MemoryUskProvider Usk, ISyncRealtimeChannel Realtime, List<SyncCompletedEventArgs> Cycles)
     {
         public async Task<SyncCompletedEventArgs> SyncAsync()
@@ -54,8 +54,9 @@ public class SyncAgentTests : IAsyncLifetime
         var http = _platform.CreateClient("sync");
         ISyncRealtimeChannel channel = realtime ? new SyncRealtimeChannel(platform.At(_server.BaseUrl), NullLogger<SyncRealtimeChannel>.Instance) : NullSyncRealtimeChannel.Instance;
         var workspaces = new SqliteWorkspaceRepository(db);
+        var service = new WorkspaceService(workspaces, new WorkspaceContentExtractor(), NullLogger<WorkspaceService>.Instance);
         var vocabulary = new CustomVocabularyService(dir, NullLogger<CustomVocabularyService>.Instance);
-        var agent = new SyncAgent(workspaces, new SqliteAiProviderRepository(db),
+        var agent = new SyncAgent(workspaces, service, new SqliteAiProviderRepository(db),
             new CommandMappingService(dir, null, NullLogger<CommandMappingService>.Instance),
             new AppFavoritesService(dir, NullLogger<AppFavoritesService>.Instance), vocabulary,
             new SyncedSettingsStore(Path.Combine(dir, "synced.json"), NullLogger<SyncedSettingsStore>.Instance), settings,
@@ -64,7 +65,7 @@ public class SyncAgentTests : IAsyncLifetime
             endpoint, channel, () => http, NullLogger<SyncAgent>.Instance);
         var cycles = new List<SyncCompletedEventArgs>();
         agent.SyncCompleted += (_, e) => cycles.Add(e);
-        return new Device(agent, workspaces, new WorkspaceChangeTracker(workspaces, null, NullLogger.Instance), vocabulary, usk, channel, cycles);
+        return new Device(agent, workspaces, service, new WorkspaceChangeTracker(workspaces, null, NullLogger.Instance), vocabulary, usk, channel, cycles);
     }
 
     [Fact]
@@ -87,6 +88,28 @@ public class SyncAgentTests : IAsyncLifetime
         var arrived = await b.Workspaces.GetByIdAsync(workspace.Id);
         Assert.Equal(("Novel", "fiction"), (arrived?.Name, arrived?.Tags.Single()));
         Assert.Contains(await b.Vocabulary.GetAllAsync(), w => w.Word == "kubernetes");
+    }
+
+    [Fact]
+    public async Task Workspaces_added_and_deleted_elsewhere_reach_WorkspaceService_lists_with_one_WorkspacesChanged()
+    {
+        var a = await DeviceAsync("a");
+        var b = await DeviceAsync("b");
+        var old = new Workspace { Name = "Old" };
+        await a.Service.CreateWorkspaceAsync(old);
+        await a.SyncAsync();
+        await b.SyncAsync();
+        Assert.Equal(["Old"], (await b.Service.GetAllWorkspacesAsync()).Select(w => w.Name)); // fills the cache
+        var raised = 0;
+        b.Service.WorkspacesChanged += (_, _) => raised++;
+
+        await a.Service.CreateWorkspaceAsync(new Workspace { Name = "Orchard Five" });
+        await a.Service.DeleteWorkspaceAsync(old.Id);
+        await a.SyncAsync();
+        await b.SyncAsync();
+
+        Assert.Equal(1, raised);
+        Assert.Equal(["Orchard Five"], (await b.Service.GetAllWorkspacesAsync()).Select(w => w.Name));
     }
 
     [Fact]

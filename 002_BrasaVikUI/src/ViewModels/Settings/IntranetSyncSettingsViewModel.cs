@@ -249,8 +249,8 @@ public partial class IntranetSyncSettingsViewModel : ViewModelBase
         // 在 UI 线程刷新设备列表
         Dispatcher.UIThread.Post(async () =>
         {
-            // Only "paired" events change the device list; all other actions are ignored.
-            if (e.Action == "paired")
+            // A pairing adds a row; a pull or push changes the row's last sync time.
+            if (e.Action is "paired" or "pull" or "push")
             {
                 await RefreshPairedDevicesAsync();
             }
