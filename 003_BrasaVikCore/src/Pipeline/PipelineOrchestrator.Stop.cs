@@ -166,7 +166,7 @@ public partial class PipelineOrchestrator
             try
             {
                 finalText = isCommandMode && _commandModeService != null
-                    ? await RunCommandAsync(text, selectedText, appContext, metadata, token)
+                    ? await RunCommandAsync(text, selectedText, settings, appContext, metadata, token)
                     : await RefineAsync(text, settings, workspace, appContext, metadata, token);
             }
             finally
@@ -428,7 +428,7 @@ public partial class PipelineOrchestrator
             var result = await _llmRefinementService.RefineAsync(text, context, token);
             metadata.LlmCallCount = 1;
             metadata.LlmDurationSeconds = result.ProcessingTime.TotalSeconds;
-            metadata.LlmModel = result.IsRawFallback ? null : (context.OverrideModelId ?? settings.ActiveTextProcessingModelId)?.ToString();
+            metadata.LlmModel = result.IsRawFallback ? null : await LlmModelNameAsync(context.OverrideModelId ?? settings.ActiveTextProcessingModelId);
             if (result.IsRawFallback && result.FailedModelDisplayName != null)
             {
                 _eventAggregator?.Publish(new ModelErrorEvent(ModelErrorKind.Llm, result.FailedModelDisplayName, context.OverrideModelId.HasValue, _resolvedWorkspaceId));
@@ -455,7 +455,12 @@ public partial class PipelineOrchestrator
         }
     }
 
-    private async Task<string> RunCommandAsync(string instruction, string selectedText, AppContext? appContext,
+    /// <summary>History names the text model from "provider/model"; the id stays when the model is gone.</summary>
+    private async Task<string?> LlmModelNameAsync(Guid? modelId) =>
+        modelId is { } id && _aiProviderService is not null && await _aiProviderService.ResolveModelAsync(id) is { } model
+            ? $"{model.ProviderName}/{model.ModelApiId}" : modelId?.ToString();
+
+    private async Task<string> RunCommandAsync(string instruction, string selectedText, AppSettings settings, AppContext? appContext,
         TransactionMetadata metadata, CancellationToken token)
     {
         var context = new RefinementContext(appContext?.ActiveAppName ?? string.Empty, selectedText, appContext?.WindowTitle,
@@ -465,6 +470,7 @@ public partial class PipelineOrchestrator
             var result = await _commandModeService!.ExecuteAsync(instruction, selectedText, context, token);
             metadata.LlmCallCount = 1;
             metadata.LlmDurationSeconds = result.ProcessingTime.TotalSeconds;
+            metadata.LlmModel = result.IsRawFallback ? null : await LlmModelNameAsync(context.OverrideModelId ?? settings.ActiveTextProcessingModelId);
             return result.RefinedText;
         }
         catch (PlatformQuotaExceededException quota)
@@ -497,7 +503,8 @@ public partial class PipelineOrchestrator
         }
         string toInject = settings.SmartSpaceInjectionEnabled ? PrependSpaceIfNeeded(text, charBefore) : text;
         string? process = appContext?.BundleIdOrProcessName;
-        var rule = settings.TextInjectionRules?.FirstOrDefault(r => r.IsEnabled && !string.IsNullOrEmpty(process)
+        // Only Auto lets per-app rules take effect; a fixed global mode overrides them all.
+        var rule = settings.TextInjectionMode != TextInjectionMode.Auto ? null : settings.TextInjectionRules?.FirstOrDefault(r => r.IsEnabled && !string.IsNullOrEmpty(process)
             && process.Contains(r.AppIdentifier, StringComparison.OrdinalIgnoreCase)
             && (r.WindowTitleContains == null || (appContext!.WindowTitle ?? "").Contains(r.WindowTitleContains, StringComparison.OrdinalIgnoreCase)));
 

@@ -1,4 +1,5 @@
 using BrasaVik.Abstractions.Recording;
+using BrasaVik.Abstractions.Settings;
 using BrasaVik.Abstractions.Transcription;
 using BrasaVik.Abstractions.Workspaces;
 using Microsoft.Extensions.Logging;
@@ -16,16 +17,19 @@ public sealed class FileImportTranscriptionService : IFileImportTranscriptionSer
     private readonly IMediaDecoder _decoder;
     private readonly ILongFormTranscriptionServiceFactory _engines;
     private readonly IRecordingHistoryService _history;
+    private readonly ISettingsService _settings;
     private readonly ILogger<FileImportTranscriptionService> _logger;
     private readonly IWorkspaceService? _workspaces;
     private int _running;
 
     public FileImportTranscriptionService(IMediaDecoder decoder, ILongFormTranscriptionServiceFactory engines,
-        IRecordingHistoryService history, ILogger<FileImportTranscriptionService> logger, IWorkspaceService? workspaces = null)
+        IRecordingHistoryService history, ISettingsService settings, ILogger<FileImportTranscriptionService> logger,
+        IWorkspaceService? workspaces = null)
     {
         _decoder = decoder;
         _engines = engines;
         _history = history;
+        _settings = settings;
         _logger = logger;
         _workspaces = workspaces;
     }
@@ -61,8 +65,10 @@ public sealed class FileImportTranscriptionService : IFileImportTranscriptionSer
             var pcm = await _decoder.DecodeToPcm16kMonoAsync(filePath, cancellationToken).ConfigureAwait(false);
             var workspace = options.WorkspaceId is Guid wid && _workspaces is not null
                 ? await _workspaces.GetWorkspaceAsync(wid).ConfigureAwait(false) : null;
+            // As for meetings, "Tell speakers apart" off in Recordings settings turns diarization off.
+            var diarize = options.DiarizationEnabled && (await _settings.LoadAsync().ConfigureAwait(false)).Recording.DiarizationEnabled;
             var request = new LongFormRequest([new AudioTrack(pcm, SpeakerOrigin.System, Path.GetFileName(filePath))],
-                options.Language, options.OverrideModelId, workspace, options.DiarizationEnabled,
+                options.Language, options.OverrideModelId, workspace, diarize,
                 DiarizationStrategy.Hybrid, mode, options.SpeakerCount);
             var engine = await _engines.GetServiceAsync(mode).ConfigureAwait(false);
             var result = await engine.TranscribeAsync(request, progress, cancellationToken).ConfigureAwait(false);

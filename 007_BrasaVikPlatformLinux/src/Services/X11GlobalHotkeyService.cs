@@ -36,8 +36,12 @@ public sealed unsafe class X11GlobalHotkeyService : IGlobalHotkeyService
                 return false;
             }
             var mask = ToMask(modifiers);
-            var ok = Grab(xkey, ignoreModifiers ? [X11.AnyModifier] : LockVariants(mask));
-            if (ok) _hotkeys[hotkeyId] = (modifiers, keyCode, ignoreModifiers, xkey, mask);
+            var any = ignoreModifiers;
+            var ok = Grab(xkey, any ? [X11.AnyModifier] : LockVariants(mask));
+            // The server refuses AnyModifier when another client grabs the key with some modifier (openbox does
+            // for Esc); the key is then grabbed as the other hotkeys are.
+            if (!ok && any && Grab(xkey, LockVariants(mask))) (ok, any) = (true, false);
+            if (ok) _hotkeys[hotkeyId] = (modifiers, keyCode, any, xkey, mask);
             else _logger.LogWarning("Hotkey {Id} ({Mods}+{Key}) is grabbed by another client", hotkeyId, modifiers, keyCode);
             return ok;
         });

@@ -2,6 +2,7 @@ using System.Net;
 using System.Reflection;
 using BrasaVik.Abstractions.Asr;
 using BrasaVik.Abstractions.Audio;
+using BrasaVik.Abstractions.Context;
 using BrasaVik.Abstractions.History;
 using BrasaVik.Abstractions.Llm;
 using BrasaVik.Abstractions.Pipeline;
@@ -13,6 +14,7 @@ using BrasaVik.Core.Diagnostics;
 using BrasaVik.Core.History;
 using BrasaVik.Core.Pipeline;
 using Microsoft.Extensions.Logging.Abstractions;
+using AppContext = BrasaVik.Abstractions.Context.AppContext;
 
 namespace BrasaVik.Tests.Pipeline;
 
@@ -61,6 +63,7 @@ public sealed class PipelineStopTests : IDisposable
     private readonly (IOverlayService Obj, Fake<IOverlayService> Fake) _overlay = Fake<IOverlayService>.New();
     private readonly (ISettingsService Obj, Fake<ISettingsService> Fake) _settingsService = Fake<ISettingsService>.New();
     private readonly (ITrialUsageService Obj, Fake<ITrialUsageService> Fake) _trial = Fake<ITrialUsageService>.New();
+    private readonly (IContextHarvester Obj, Fake<IContextHarvester> Fake) _harvester = Fake<IContextHarvester>.New();
     private readonly string _db = Path.Combine(Path.GetTempPath(), $"brasavik-pipeline-{Guid.NewGuid():N}.db");
     private readonly TransactionHistoryService _history;
     private readonly string _recordings = Path.Combine(Path.GetTempPath(), $"brasavik-rec-{Guid.NewGuid():N}");
@@ -89,7 +92,7 @@ public sealed class PipelineStopTests : IDisposable
         _history = new TransactionHistoryService(NullLogger<TransactionHistoryService>.Instance, null, null, new SqliteHistoryRepository(_db));
         _pipeline = new PipelineOrchestrator(_capture.Obj, _factory.Obj, _llm.Obj, _inject.Obj, _overlay.Obj, _settingsService.Obj,
             NullLogger<PipelineOrchestrator>.Instance, NullLoggerFactory.Instance, new PipelineDebugCapture(NullLogger<PipelineDebugCapture>.Instance),
-            recordingSaver: saver, trialUsageService: _trial.Obj, historyService: _history, diagTimeline: _diag);
+            recordingSaver: saver, trialUsageService: _trial.Obj, historyService: _history, diagTimeline: _diag, contextHarvester: _harvester.Obj);
         _history.SubscribeTo(_pipeline);
         _pipeline.TierGateBlocked += (_, reason) => _blocked.Add(reason);
         _pipeline.TransactionCompleted += (_, e) => _completed.Add(e.Record);
@@ -249,6 +252,21 @@ public sealed class PipelineStopTests : IDisposable
         Assert.Equal("Hello, world.", text);
         Assert.Equal("Hello, world.", _overlay.Fake.Calls.Single(c => c.Name == "ShowCopyableResultAsync").Args[0]);
         Assert.Single(_completed);
+    }
+
+    [Fact]
+    public async Task An_app_rule_sets_the_insertion_mode_only_under_the_automatic_global_mode()
+    {
+        _harvester.Fake.On["GetCurrentContextAsync"] = _ => Task.FromResult(new AppContext("Tk", "Notes", "", "wish", ""));
+        _settings.TextInjectionRules = [new InjectionRule { AppIdentifier = "wish", Mode = TextInjectionMode.SendKeys }];
+
+        _settings.TextInjectionMode = TextInjectionMode.ClipboardPaste;
+        await RunAsync();
+        _settings.TextInjectionMode = TextInjectionMode.Auto;
+        await RunAsync();
+
+        Assert.Equal([TextInjectionMode.ClipboardPaste, TextInjectionMode.SendKeys],
+            _inject.Fake.Calls.Where(c => c.Name == "InjectTextAsync").Select(c => (TextInjectionMode?)c.Args[4]));
     }
 
     [Fact]

@@ -49,7 +49,7 @@ public sealed class RecordingSessionTests : IDisposable
         _paths.Dispose();
     }
 
-    private FileImportTranscriptionService Import() => new(_decoder, _engines, _history, NullLogger<FileImportTranscriptionService>.Instance);
+    private FileImportTranscriptionService Import() => new(_decoder, _engines, _history, new FakeSettings(_settings), NullLogger<FileImportTranscriptionService>.Instance);
 
     private sealed class CancelOn(string phase, CancellationTokenSource cts) : IProgress<LongFormProgress>
     {
@@ -79,6 +79,18 @@ public sealed class RecordingSessionTests : IDisposable
         Assert.Single(detail.Speakers);
         Assert.Equal(["decode", "prompt", "transcribe", "diarize", "done"], phases.Distinct().Where(p => p != "download"));
         Assert.False(import.IsTranscribing);
+    }
+
+    [Fact]
+    public async Task Import_is_not_diarized_when_telling_speakers_apart_is_off_in_settings()
+    {
+        var wav = Path.Combine(_paths.AppDataDirectory, "z.wav");
+        AsrFixtures.Run("espeak-ng", $"-w \"{wav}\" \"Hello there.\"");
+        _settings.Recording.DiarizationEnabled = false;
+
+        var id = await Import().ImportAsync(wav, new FileImportOptions(DiarizationEnabled: true));
+
+        Assert.Equal(SpeakerOrigin.Assumed, Assert.Single((await _history.GetDetailAsync(id))!.Speakers).Origin);
     }
 
     private sealed class SyncProgress(Action<LongFormProgress> report) : IProgress<LongFormProgress>
