@@ -41,6 +41,8 @@ public sealed class VoskWakeWordService : IWakeWordService, IWakeWordGrammarReco
     private int _deadRestarts;
     private DateTime _deadReopenedUtc;
     private readonly object _recLock = new();
+    private readonly SemaphoreSlim _configLock = new(1, 1);
+    private string? _grammar;
     private readonly byte[] _ring = new byte[PreSpeechBytes];
     private int _ringPos;
     private bool _ringFull;
@@ -253,7 +255,16 @@ public sealed class VoskWakeWordService : IWakeWordService, IWakeWordGrammarReco
 
     public Task RefreshAsync() => LoadConfigAsync();
 
+    // One load at a time: a load that read the lists before a change must not build its recognizer after the
+    // load that change started, or the grammar would lack the change.
     private async Task LoadConfigAsync()
+    {
+        await _configLock.WaitAsync().ConfigureAwait(false);
+        try { await LoadConfigCoreAsync().ConfigureAwait(false); }
+        finally { _configLock.Release(); }
+    }
+
+    private async Task LoadConfigCoreAsync()
     {
         _config = (await _settings.LoadAsync().ConfigureAwait(false)).WakeWord;
         var enabled = _config.VoiceCommandsEnabled && _commands != null
@@ -294,6 +305,16 @@ public sealed class VoskWakeWordService : IWakeWordService, IWakeWordGrammarReco
     {
         if (_model == null) return;
         var grammar = JsonSerializer.Serialize(Phrases().Select(p => p.Phrase).Concat(_paramWords).Concat(_vocabWords).Where(p => p.Length > 0).Distinct().Append("[unk]"));
+        lock (_recLock)
+        {
+            // An unchanged grammar keeps its recognizer, and what it has adapted to of the microphone; it only
+            // starts a new utterance.
+            if (_recognizer != null && grammar == _grammar)
+            {
+                _recognizer.Reset();
+                return;
+            }
+        }
         _logger.LogDebug("Wake word grammar: {Grammar}", grammar);
         var recognizer = new VoskRecognizer(_model, SampleRate, grammar);
         recognizer.SetWords(true);
@@ -301,6 +322,7 @@ public sealed class VoskWakeWordService : IWakeWordService, IWakeWordGrammarReco
         {
             _recognizer?.Dispose();
             _recognizer = recognizer;
+            _grammar = grammar;
         }
     }
 

@@ -23,7 +23,8 @@ public class VoskWakeWordServiceTests(AlsaMicFixture mic)
     }
 
     private async Task<(VoskWakeWordService Service, ConcurrentQueue<WakeWordDetectedEventArgs> Heard)> StartAsync(
-        ICommandMappingService? commands = null, IInjectionAbortService? injection = null, ILogger<VoskWakeWordService>? log = null)
+        ICommandMappingService? commands = null, IInjectionAbortService? injection = null, ILogger<VoskWakeWordService>? log = null,
+        ICustomVocabularyService? vocabulary = null)
     {
         var models = Directory.CreateDirectory(Path.Combine(mic.Dir, "models")).FullName;
         var link = Path.Combine(models, VoskModelManager.ModelDirName);
@@ -34,7 +35,7 @@ public class VoskWakeWordServiceTests(AlsaMicFixture mic)
         settings.WakeWord.FinishKeyword = "thank you computer";
         settings.WakeWord.VoiceCommandsEnabled = commands != null;
         var service = new VoskWakeWordService(log ?? NullLogger<VoskWakeWordService>.Instance, new FakeSettings(settings),
-            new VoskModelManager(models), NullLoggerFactory.Instance, commands: commands, injectionAbort: injection);
+            new VoskModelManager(models), NullLoggerFactory.Instance, commands: commands, vocabulary: vocabulary, injectionAbort: injection);
         var heard = new ConcurrentQueue<WakeWordDetectedEventArgs>();
         service.WakeWordDetected += (_, e) => heard.Enqueue(e);
         await service.StartAsync();
@@ -114,6 +115,40 @@ public class VoskWakeWordServiceTests(AlsaMicFixture mic)
         Assert.Single(log.Lines, l => l.Contains("stream is dead"));
         Assert.True(service.IsStreamOpen);
         Assert.Equal(WakeWordState.Listening, service.State);
+    }
+
+    [Fact]
+    public async Task A_word_added_while_an_earlier_change_loads_is_in_the_last_grammar_built_which_a_refresh_keeps()
+    {
+        // The vocabulary's second read (the first change's load, which sees "window") answers only once "umbrella"
+        // was added and the vocabulary changed again.
+        var words = new HashSet<string> { "window" };
+        var hold = new TaskCompletionSource();
+        EventHandler? changed = null;
+        int reads = 0;
+        var vocabulary = Fake<ICustomVocabularyService>.Of((m, a) => m.Name switch
+        {
+            "add_VocabularyChanged" => changed += (EventHandler)a[0]!,
+            "GetGrammarWordsAsync" => ++reads switch
+            {
+                1 => Task.FromResult<IReadOnlySet<string>>(new HashSet<string>()),
+                2 => hold.Task.ContinueWith(_ => (IReadOnlySet<string>)new HashSet<string> { "window" }),
+                _ => Task.FromResult<IReadOnlySet<string>>(words.ToHashSet())
+            },
+            _ => null
+        });
+        var log = new ListLog();
+        var (service, _) = await StartAsync(log: log, vocabulary: vocabulary);
+        using var _ = service;
+        changed!(vocabulary, EventArgs.Empty);
+        words.Add("umbrella");
+        changed(vocabulary, EventArgs.Empty);
+        hold.SetResult();
+        await WaitAsync(() => log.Lines.Count(l => l.StartsWith("Wake word grammar")) == 3, 10);
+        Assert.Contains("umbrella", log.Lines.Last(l => l.StartsWith("Wake word grammar")));
+        // A refresh with nothing changed (as after each command) keeps the recognizer: no grammar is built.
+        await service.RefreshAsync();
+        Assert.Equal(3, log.Lines.Count(l => l.StartsWith("Wake word grammar")));
     }
 
     [Fact]
