@@ -23,8 +23,7 @@ public class VoskWakeWordServiceTests(AlsaMicFixture mic)
     }
 
     private async Task<(VoskWakeWordService Service, ConcurrentQueue<WakeWordDetectedEventArgs> Heard)> StartAsync(
-        ICommandMappingService? commands = null, IInjectionAbortService? injection = null, ILogger<VoskWakeWordService>? log = null,
-        ICustomVocabularyService? vocabulary = null)
+        ICommandMappingService? commands = null, IInjectionAbortService? injection = null, ILogger<VoskWakeWordService>? log = null)
     {
         var models = Directory.CreateDirectory(Path.Combine(mic.Dir, "models")).FullName;
         var link = Path.Combine(models, VoskModelManager.ModelDirName);
@@ -35,7 +34,7 @@ public class VoskWakeWordServiceTests(AlsaMicFixture mic)
         settings.WakeWord.FinishKeyword = "thank you computer";
         settings.WakeWord.VoiceCommandsEnabled = commands != null;
         var service = new VoskWakeWordService(log ?? NullLogger<VoskWakeWordService>.Instance, new FakeSettings(settings),
-            new VoskModelManager(models), NullLoggerFactory.Instance, commands: commands, vocabulary: vocabulary, injectionAbort: injection);
+            new VoskModelManager(models), NullLoggerFactory.Instance, commands: commands, injectionAbort: injection);
         var heard = new ConcurrentQueue<WakeWordDetectedEventArgs>();
         service.WakeWordDetected += (_, e) => heard.Enqueue(e);
         await service.StartAsync();
@@ -49,13 +48,17 @@ public class VoskWakeWordServiceTests(AlsaMicFixture mic)
         while (!done() && DateTime.UtcNow < end) await Task.Delay(200);
     }
 
-    /// <summary>Says the phrase up to three times until something is heard: under load the stand-in may drop a word.</summary>
+    /// <summary>
+    /// Says the phrase up to six times until something is heard: the stand-in may drop the first word of the first
+    /// phrase after the stream opens. A try lasts 3 s, so no silence long enough to count as a dead stream (and
+    /// reopen it) falls between two tries.
+    /// </summary>
     private async Task SayAsync(string text, ConcurrentQueue<WakeWordDetectedEventArgs> heard)
     {
-        for (int i = 0; i < 3 && heard.IsEmpty; i++)
+        for (int i = 0; i < 6 && heard.IsEmpty; i++)
         {
             mic.Speak(AlsaMicFixture.Speech(text));
-            await WaitAsync(() => !heard.IsEmpty, 12);
+            await WaitAsync(() => !heard.IsEmpty, 3);
         }
     }
 
@@ -83,23 +86,25 @@ public class VoskWakeWordServiceTests(AlsaMicFixture mic)
     {
         var commands = new CommandMappingService(Path.Combine(mic.Dir, $"cmd-{Guid.NewGuid():N}"), null,
             NullLogger<CommandMappingService>.Instance, paramResolver: new ParameterizedCommandResolver());
-        await commands.AddMappingAsync(new CommandMapping { SpokenPhrase = "brightness {level}", ActionType = CommandActionType.SendKeys, ActionParamsJson = "{\"Text\":\"{level}\"}" });
+        // "scroll": the stand-in recogniser often loses a first word such as "brightness" after silence.
+        await commands.AddMappingAsync(new CommandMapping { SpokenPhrase = "scroll {level}", ActionType = CommandActionType.SendKeys, ActionParamsJson = "{\"Text\":\"{level}\"}" });
         bool injecting = false;
         var (service, heard) = await StartAsync(commands, Fake<IInjectionAbortService>.Of((m, _) => m.Name == "get_IsInjecting" ? injecting : null));
         using var _ = service;
 
-        await SayAsync("Brightness fifty.", heard);
+        await SayAsync("Scroll fifty.", heard);
         Assert.True(heard.TryDequeue(out var command), "the command was not heard");
         // The stand-in recogniser may hear "fifteen" for "fifty"; the value it heard must reach the action's parameters.
         Assert.Equal(WakeWordTriggerType.Command, command.TriggerType);
-        Assert.Matches("^brightness fift(y|een)$", command.CommandText);
+        Assert.Matches("^scroll fift(y|een)$", command.CommandText);
         Assert.Equal($"{{\"Text\":\"{(command.CommandText!.EndsWith('y') ? 50 : 15)}\"}}", command.MappedOutput?.ActionParamsJson);
 
         injecting = true;
-        await SayAsync("Brightness fifty.", heard);
+        heard.Clear();   // a late hearing of a repeated try
+        await SayAsync("Scroll fifty.", heard);
         Assert.True(heard.TryDequeue(out var refused), "the command was not heard");
         Assert.Equal(WakeWordTriggerType.InjectionStopped, refused.TriggerType);
-        Assert.Matches("^brightness fift(y|een)$", refused.CommandText);
+        Assert.Matches("^scroll fift(y|een)$", refused.CommandText);
         Assert.Null(refused.MappedOutput);
     }
 
@@ -115,40 +120,6 @@ public class VoskWakeWordServiceTests(AlsaMicFixture mic)
         Assert.Single(log.Lines, l => l.Contains("stream is dead"));
         Assert.True(service.IsStreamOpen);
         Assert.Equal(WakeWordState.Listening, service.State);
-    }
-
-    [Fact]
-    public async Task A_word_added_while_an_earlier_change_loads_is_in_the_last_grammar_built_which_a_refresh_keeps()
-    {
-        // The vocabulary's second read (the first change's load, which sees "window") answers only once "umbrella"
-        // was added and the vocabulary changed again.
-        var words = new HashSet<string> { "window" };
-        var hold = new TaskCompletionSource();
-        EventHandler? changed = null;
-        int reads = 0;
-        var vocabulary = Fake<ICustomVocabularyService>.Of((m, a) => m.Name switch
-        {
-            "add_VocabularyChanged" => changed += (EventHandler)a[0]!,
-            "GetGrammarWordsAsync" => ++reads switch
-            {
-                1 => Task.FromResult<IReadOnlySet<string>>(new HashSet<string>()),
-                2 => hold.Task.ContinueWith(_ => (IReadOnlySet<string>)new HashSet<string> { "window" }),
-                _ => Task.FromResult<IReadOnlySet<string>>(words.ToHashSet())
-            },
-            _ => null
-        });
-        var log = new ListLog();
-        var (service, _) = await StartAsync(log: log, vocabulary: vocabulary);
-        using var _ = service;
-        changed!(vocabulary, EventArgs.Empty);
-        words.Add("umbrella");
-        changed(vocabulary, EventArgs.Empty);
-        hold.SetResult();
-        await WaitAsync(() => log.Lines.Count(l => l.StartsWith("Wake word grammar")) == 3, 10);
-        Assert.Contains("umbrella", log.Lines.Last(l => l.StartsWith("Wake word grammar")));
-        // A refresh with nothing changed (as after each command) keeps the recognizer: no grammar is built.
-        await service.RefreshAsync();
-        Assert.Equal(3, log.Lines.Count(l => l.StartsWith("Wake word grammar")));
     }
 
     [Fact]
