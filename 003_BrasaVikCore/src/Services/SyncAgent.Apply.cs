@@ -111,6 +111,18 @@ public sealed partial class SyncAgent
         return true;
     }
 
+    // Paired LAN devices pull what changed after their last version, so a pulled row is counted as a local edit is;
+    // a model's LAN id is its local row id, while sync names it by its natural key.
+    private async Task BumpIntranetVersionAsync(SyncChange change)
+    {
+        var id = change.EntityId;
+        if (change.EntityType == "workspace") await _versions.IncrementWorkspaceVersionAsync(id).ConfigureAwait(false);
+        else if (change.EntityType == "workspace_entry") await _versions.IncrementEntryVersionAsync(id).ConfigureAwait(false);
+        else if (change.EntityType == "ai_provider") await _versions.IncrementProviderVersionAsync(id).ConfigureAwait(false);
+        else if (change.EntityType == "ai_model" && await _providers.FindModelRowIdAsync(id).ConfigureAwait(false) is { } rowId)
+            await _versions.IncrementModelVersionAsync(rowId).ConfigureAwait(false);
+    }
+
     // The outbox payloads stamp their row time under several spellings; the queue time is the fallback.
     private static DateTime ChangeTime(PendingChange row)
     {

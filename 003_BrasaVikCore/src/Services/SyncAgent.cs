@@ -3,6 +3,7 @@ using System.Net.Http.Headers;
 using System.Net.Http.Json;
 using BrasaVik.Abstractions.Settings;
 using BrasaVik.Abstractions.Workspaces;
+using BrasaVik.Core.IntranetSync;
 using BrasaVik.Core.Settings;
 using BrasaVik.Core.Sync;
 using BrasaVik.Core.WakeWord;
@@ -34,6 +35,7 @@ public sealed partial class SyncAgent : ISyncService
 
     private readonly SqliteWorkspaceRepository _workspaces;
     private readonly IWorkspaceService _workspaceService;
+    private readonly IntranetVersionTracker _versions;
     private readonly SqliteAiProviderRepository _providers;
     private readonly CommandMappingService _commands;
     private readonly AppFavoritesService _favorites;
@@ -51,20 +53,21 @@ public sealed partial class SyncAgent : ISyncService
     private int _realtimeStarted;
     private volatile string? _deviceId;
 
-    public SyncAgent(SqliteWorkspaceRepository workspaces, IWorkspaceService workspaceService, SqliteAiProviderRepository providers, CommandMappingService commands,
+    public SyncAgent(SqliteWorkspaceRepository workspaces, IWorkspaceService workspaceService, IntranetVersionTracker versions, SqliteAiProviderRepository providers, CommandMappingService commands,
         AppFavoritesService favorites, CustomVocabularyService vocabulary, ISyncedSettingsStore syncedSettings,
         ISettingsService settings, ISyncEncryptionService encryption, IPrivateSyncKeyService keys,
         SyncEndpointResolver endpoint, ISyncRealtimeChannel realtime, IHttpClientFactory httpFactory, ILogger<SyncAgent> logger)
-        : this(workspaces, workspaceService, providers, commands, favorites, vocabulary, syncedSettings, settings, encryption, keys, endpoint, realtime,
+        : this(workspaces, workspaceService, versions, providers, commands, favorites, vocabulary, syncedSettings, settings, encryption, keys, endpoint, realtime,
             () => httpFactory.CreateClient("BrasaVikPlatform"), logger) { }
 
-    internal SyncAgent(SqliteWorkspaceRepository workspaces, IWorkspaceService workspaceService, SqliteAiProviderRepository providers, CommandMappingService commands,
+    internal SyncAgent(SqliteWorkspaceRepository workspaces, IWorkspaceService workspaceService, IntranetVersionTracker versions, SqliteAiProviderRepository providers, CommandMappingService commands,
         AppFavoritesService favorites, CustomVocabularyService vocabulary, ISyncedSettingsStore syncedSettings,
         ISettingsService settings, ISyncEncryptionService encryption, IPrivateSyncKeyService keys,
         SyncEndpointResolver endpoint, ISyncRealtimeChannel realtime, Func<HttpClient> http, ILogger<SyncAgent> logger)
     {
         _workspaces = workspaces;
         _workspaceService = workspaceService;
+        _versions = versions;
         _providers = providers;
         _commands = commands;
         _favorites = favorites;
@@ -291,6 +294,7 @@ public sealed partial class SyncAgent : ISyncService
             if (await ApplyAsync(change, payload).ConfigureAwait(false))
             {
                 cycle.Pulled++;
+                await BumpIntranetVersionAsync(change).ConfigureAwait(false);
                 if (change.EntityType is "workspace" or "workspace_entry")
                     cycle.WorkspaceChanges.Add(new ExternalSyncChange(change.EntityType, change.EntityId, change.ChangeType));
             }

@@ -1274,6 +1274,13 @@ public sealed class SqliteAiProviderRepository : IDisposable
         return true;
     }
 
+    /// <summary>The local row id of the model a sync entity id names, deleted rows included.</summary>
+    internal async Task<string?> FindModelRowIdAsync(string entityId)
+    {
+        using var connection = await OpenConnectionAsync();
+        return (await FindModelByDerivedIdAsync(connection, null, entityId))?.Id;
+    }
+
     internal async Task<string?> TryBuildModelSweepPayloadAsync(string entityId)
     {
         using var connection = await OpenConnectionAsync();

@@ -5,6 +5,7 @@ using BrasaVik.Abstractions.Workspaces;
 using BrasaVik.Core.Account;
 using BrasaVik.Core.Asr;
 using BrasaVik.Core.Configuration;
+using BrasaVik.Core.IntranetSync;
 using BrasaVik.Core.Services;
 using BrasaVik.Core.Settings;
 using BrasaVik.Core.Sync;
@@ -128,7 +129,7 @@ public sealed class PlatformStandInTests : IAsyncLifetime
         var workspaces = new SqliteWorkspaceRepository(db);
         var channel = new SyncRealtimeChannel(platform.At(_base), NullLogger<SyncRealtimeChannel>.Instance);
         var agent = new SyncAgent(workspaces, new WorkspaceService(workspaces, new WorkspaceContentExtractor(), NullLogger<WorkspaceService>.Instance),
-            new SqliteAiProviderRepository(db), new CommandMappingService(dir, null, NullLogger<CommandMappingService>.Instance),
+            new IntranetVersionTracker(db), new SqliteAiProviderRepository(db), new CommandMappingService(dir, null, NullLogger<CommandMappingService>.Instance),
             new AppFavoritesService(dir, NullLogger<AppFavoritesService>.Instance), new CustomVocabularyService(dir, NullLogger<CustomVocabularyService>.Instance),
             new SyncedSettingsStore(Path.Combine(dir, "synced.json"), NullLogger<SyncedSettingsStore>.Instance), settings,
             new SyncEncryptionService(usk, Fake<IAiProviderService>.Of(), NullLogger<SyncEncryptionService>.Instance),

@@ -1,5 +1,6 @@
 using BrasaVik.Abstractions.Settings;
 using BrasaVik.Abstractions.Workspaces;
+using BrasaVik.Core.IntranetSync;
 using BrasaVik.Core.Services;
 using BrasaVik.Core.Settings;
 using BrasaVik.Core.Sync;
@@ -27,7 +28,8 @@ public class SyncAgentTests : IAsyncLifetime
     }
 
     private sealed record Device(SyncAgent Agent, SqliteWorkspaceRepository Workspaces, WorkspaceService Service, WorkspaceChangeTracker Tracker,
-        CustomVocabularyService Vocabulary, MemoryUskProvider Usk, ISyncRealtimeChannel Realtime, List<SyncCompletedEventArgs> Cycles)
+        CustomVocabularyService Vocabulary, MemoryUskProvider Usk, ISyncRealtimeChannel Realtime, List<SyncCompletedEventArgs> Cycles,
+        IntranetVersionTracker Versions)
     {
         public async Task<SyncCompletedEventArgs> SyncAsync()
         {
@@ -54,9 +56,10 @@ public class SyncAgentTests : IAsyncLifetime
         var http = _platform.CreateClient("sync");
         ISyncRealtimeChannel channel = realtime ? new SyncRealtimeChannel(platform.At(_server.BaseUrl), NullLogger<SyncRealtimeChannel>.Instance) : NullSyncRealtimeChannel.Instance;
         var workspaces = new SqliteWorkspaceRepository(db);
-        var service = new WorkspaceService(workspaces, new WorkspaceContentExtractor(), NullLogger<WorkspaceService>.Instance);
+        var versions = new IntranetVersionTracker(db);
+        var service = new WorkspaceService(workspaces, new WorkspaceContentExtractor(), NullLogger<WorkspaceService>.Instance, versions);
         var vocabulary = new CustomVocabularyService(dir, NullLogger<CustomVocabularyService>.Instance);
-        var agent = new SyncAgent(workspaces, service, new SqliteAiProviderRepository(db),
+        var agent = new SyncAgent(workspaces, service, versions, new SqliteAiProviderRepository(db),
             new CommandMappingService(dir, null, NullLogger<CommandMappingService>.Instance),
             new AppFavoritesService(dir, NullLogger<AppFavoritesService>.Instance), vocabulary,
             new SyncedSettingsStore(Path.Combine(dir, "synced.json"), NullLogger<SyncedSettingsStore>.Instance), settings,
@@ -65,7 +68,7 @@ public class SyncAgentTests : IAsyncLifetime
             endpoint, channel, () => http, NullLogger<SyncAgent>.Instance);
         var cycles = new List<SyncCompletedEventArgs>();
         agent.SyncCompleted += (_, e) => cycles.Add(e);
-        return new Device(agent, workspaces, service, new WorkspaceChangeTracker(workspaces, null, NullLogger.Instance), vocabulary, usk, channel, cycles);
+        return new Device(agent, workspaces, service, new WorkspaceChangeTracker(workspaces, null, NullLogger.Instance), vocabulary, usk, channel, cycles, versions);
     }
 
     [Fact]
@@ -110,6 +113,21 @@ public class SyncAgentTests : IAsyncLifetime
 
         Assert.Equal(1, raised);
         Assert.Equal(["Orchard Five"], (await b.Service.GetAllWorkspacesAsync()).Select(w => w.Name));
+    }
+
+    [Fact]
+    public async Task A_pulled_workspace_gets_a_LAN_version_after_the_ones_paired_devices_have_seen()
+    {
+        var a = await DeviceAsync("a");
+        var b = await DeviceAsync("b");
+        await b.Service.CreateWorkspaceAsync(new Workspace { Name = "Own" });
+        var seen = await b.Versions.GetMaxVersionAsync("workspace");
+
+        await a.Service.CreateWorkspaceAsync(new Workspace { Name = "Larch Gamma" });
+        await a.SyncAsync();
+        await b.SyncAsync();
+
+        Assert.Equal(["Larch Gamma"], (await b.Versions.GetWorkspaceChangesSinceAsync(seen)).Select(r => r["name"]));
     }
 
     [Fact]
