@@ -35,6 +35,7 @@ internal static class HIServices
 
     /// <summary>Whether this process currently holds the Accessibility (AXIsProcessTrusted) permission.</summary>
     [DllImport(HIServicesLib)]
+    [return: MarshalAs(UnmanagedType.I1)]
     internal static extern bool AXIsProcessTrusted();
 
     /// <summary>Performs an accessibility action on an element.</summary>
@@ -46,6 +47,7 @@ internal static class HIServices
     /// left unset.
     /// </summary>
     [DllImport(HIServicesLib)]
+    [return: MarshalAs(UnmanagedType.I1)]
     internal static extern bool AXValueGetValue(nint value, int type, out CFRange range);
 
     // ---- CoreFoundation String bridge ----
@@ -61,6 +63,7 @@ internal static class HIServices
     /// is too small or the conversion fails.
     /// </summary>
     [DllImport(CoreFoundationLib)]
+    [return: MarshalAs(UnmanagedType.I1)]
     internal static extern bool CFStringGetCString(nint theString, nint buffer, long bufferSize, uint encoding);
 
     [DllImport(CoreFoundationLib)]
