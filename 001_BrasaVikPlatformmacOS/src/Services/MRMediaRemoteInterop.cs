@@ -85,6 +85,7 @@ internal sealed class MRMediaRemoteInterop : IDisposable
 
     private nint _mediaRemoteHandle;
     private nint _notificationName;
+    private nint _observerToken;
     private bool _registered;
     /// <summary>
     /// Volatile because the notification callback can run on another thread while Dispose sets it.
@@ -172,11 +173,12 @@ internal sealed class MRMediaRemoteInterop : IDisposable
             return;
         }
 
-        // Registered with a zero observer pointer; Dispose passes the same zero pointer and name
-        // so the removal matches.
+        // Registered with a unique non-null observer pointer; Dispose passes the same pointer and
+        // name so the removal matches.
+        _observerToken = Marshal.AllocHGlobal(1);
         CFNotificationCenterAddObserver(
             nc,
-            nint.Zero,
+            _observerToken,
             _callbackDelegate,
             _notificationName,
             nint.Zero,
@@ -261,7 +263,7 @@ internal sealed class MRMediaRemoteInterop : IDisposable
                 {
                     CFNotificationCenterRemoveObserver(
                         nc,
-                        nint.Zero,
+                        _observerToken,
                         _notificationName,
                         nint.Zero);
                 }
@@ -272,6 +274,12 @@ internal sealed class MRMediaRemoteInterop : IDisposable
             }
 
             _registered = false;
+        }
+
+        if (_observerToken != nint.Zero)
+        {
+            Marshal.FreeHGlobal(_observerToken);
+            _observerToken = nint.Zero;
         }
 
         // Released only after the observer that references it has been removed.
