@@ -170,11 +170,11 @@ public sealed class MacOSAppManagementService : IAppManagementService
             return;
         }
 
-        // pkill matches its pattern against process names, so it only reaches processes whose name
-        // matches the identifier. Its exit status is not checked.
+        // pkill -x requires the whole process name to match, so it only reaches processes whose
+        // name is exactly the identifier. Its exit status is not checked.
         var psi = new System.Diagnostics.ProcessStartInfo("pkill")
         {
-            ArgumentList = { "-9", appIdentifier },
+            ArgumentList = { "-9", "-x", appIdentifier },
             RedirectStandardOutput = true,
             RedirectStandardError = true,
             UseShellExecute = false,
