@@ -72,7 +72,13 @@ public class MacOSInstalledAppService : IInstalledAppService
             {
                 // The map is filled only by a previous quick or full scan. Without one, every
                 // lookup falls back to scanning the application folders.
-                if (_bundleIdToPath.TryGetValue(bundleIdOrProcessName, out var appPath))
+                string? appPath;
+                lock (_bundleIdToPath)
+                {
+                    _bundleIdToPath.TryGetValue(bundleIdOrProcessName, out appPath);
+                }
+
+                if (appPath is not null)
                 {
                     // Use NSWorkspace for known bundle paths
                     return GetIconViaNSWorkspace(appPath);
@@ -158,7 +164,10 @@ public class MacOSInstalledAppService : IInstalledAppService
 
                         if (bundleId is not null)
                         {
-                            _bundleIdToPath.TryAdd(bundleId, appDir);
+                            lock (_bundleIdToPath)
+                            {
+                                _bundleIdToPath.TryAdd(bundleId, appDir);
+                            }
                         }
 
                         // Icons are left null here to keep the scan fast; callers load them later
@@ -360,9 +369,9 @@ public class MacOSInstalledAppService : IInstalledAppService
     private List<AppInfo> DiscoverInstalledApps()
     {
         var appPaths = RunProcess("mdfind", "kMDItemContentType == 'com.apple.application-bundle'");
-        // RunProcess returns null only when the process fails to run; an empty result list does
-        // not trigger the directory scan.
-        if (appPaths is null)
+        // RunProcess returns null when the process fails to run; that or an empty result list
+        // triggers the directory scan.
+        if (appPaths is null || appPaths.Count == 0)
         {
             _logger.LogDebug("mdfind returned no results, falling back to directory scan");
             appPaths = FallbackDirectoryScan();
@@ -407,7 +416,10 @@ public class MacOSInstalledAppService : IInstalledAppService
             {
                 // TryAdd keeps the first path recorded for a bundle id; later scans never replace
                 // it.
-                _bundleIdToPath.TryAdd(bundleId, path);
+                lock (_bundleIdToPath)
+                {
+                    _bundleIdToPath.TryAdd(bundleId, path);
+                }
             }
 
             result.Add(new AppInfo(name, bundleId, icon));
@@ -853,7 +865,7 @@ public class MacOSInstalledAppService : IInstalledAppService
     }
 
     /// <summary>
-    /// Used only when mdfind cannot be run. Unlike the quick scan it does not include the user's
+    /// Used only when mdfind cannot be run or returns nothing. Unlike the quick scan it does not include the user's
     /// own Applications folder.
     /// </summary>
     private static List<string>? FallbackDirectoryScan()
