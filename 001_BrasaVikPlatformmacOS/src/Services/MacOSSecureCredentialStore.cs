@@ -172,7 +172,7 @@ public class MacOSSecureCredentialStore : ISecureCredentialStore
 
             // Output is trimmed, so a value with surrounding whitespace reads back changed. That
             // makes the verification in WriteToKeychain fail and sends the value to the file.
-            var output = process.StandardOutput.ReadToEnd().Trim();
+            var outputTask = process.StandardOutput.ReadToEndAsync();
             // Waits at most 5000 ms. On timeout the process is killed and the lookup reports
             // Unavailable.
             if (!process.WaitForExit(5000))
@@ -180,6 +180,7 @@ public class MacOSSecureCredentialStore : ISecureCredentialStore
                 try { process.Kill(); } catch { }
                 return CredentialLookup.Unavailable;
             }
+            var output = outputTask.Result.Trim();
 
             // Exit 0 with empty output is neither Found nor 44, so it falls through to
             // Unavailable.
@@ -340,11 +341,11 @@ public class MacOSSecureCredentialStore : ISecureCredentialStore
                 try
                 {
                     var json = await File.ReadAllTextAsync(_fallbackPath);
-                    // An existing file that cannot be read or parsed is replaced by a dictionary
+                    // An existing file that cannot be parsed is replaced by a dictionary
                     // holding only this key, so its other entries are dropped.
                     dict = JsonSerializer.Deserialize<Dictionary<string, string>>(json) ?? new();
                 }
-                catch { }
+                catch (JsonException) { }
             }
 
             dict[key] = value;
