@@ -111,8 +111,8 @@ public class AvaloniaOverlayService : IOverlayService
     {
         await Dispatcher.UIThread.InvokeAsync(() =>
         {
-            // Incremented on every show. Its only use here is in the log line written by
-            // EnsureFocusedAndCaptured.
+            // Incremented on every show. Used in the log line written by EnsureFocusedAndCaptured
+            // and to skip a delayed copy-mode dismiss left over from an earlier session.
             _showGeneration++;
             _showTimestamp = DateTime.UtcNow;
             EnsureWindowCreated();
@@ -565,13 +565,19 @@ public class AvaloniaOverlayService : IOverlayService
                     _logger.LogInformation("Copied {Length} chars to clipboard from copy mode", text.Length);
 
                     // Brief visual feedback then dismiss
+                    var generation = _showGeneration;
                     _ = Task.Run(async () =>
                     {
                         // The 2000 ms delay gives a brief visual confirmation before the overlay
-                        // closes. The dismiss still happens even if the user has already closed
-                        // the overlay, because HideInternal is idempotent.
+                        // closes. The dismiss is skipped if a new session has been shown since;
+                        // otherwise it is safe even if the overlay is already closed, because
+                        // HideInternal is idempotent.
                         await Task.Delay(2000);
-                        await Dispatcher.UIThread.InvokeAsync(() => HideInternal());
+                        await Dispatcher.UIThread.InvokeAsync(() =>
+                        {
+                            if (_showGeneration == generation)
+                                HideInternal();
+                        });
                     });
                 }
                 catch (Exception ex)
