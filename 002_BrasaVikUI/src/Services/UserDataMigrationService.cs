@@ -27,6 +27,12 @@ internal static class UserDataMigrationService
     private const string MarkerFileName = ".migrated-from-voxink";
 
     /// <summary>
+    /// Present in the destination root while a copy is running, so an interrupted copy is
+    /// resumed rather than taken for user content.
+    /// </summary>
+    private const string InProgressFileName = ".migrating-from-voxink";
+
+    /// <summary>
     /// Synchronous — runs at main() entry before <c>SettingsManager.Initialize()</c>
     /// because the migrated state must be on disk *before* BrasaVik reads it.
     /// </summary>
@@ -39,6 +45,7 @@ internal static class UserDataMigrationService
             var oldDir  = ResolveRoot("VoxInk");
             var newDir  = ResolveRoot("BrasaVik");
             var marker  = Path.Combine(newDir, MarkerFileName);
+            var inProgress = Path.Combine(newDir, InProgressFileName);
 
             // Already migrated in a prior run — no-op.
             if (File.Exists(marker))
@@ -50,7 +57,7 @@ internal static class UserDataMigrationService
 
             // BrasaVik already has user data — first-ever run, but BrasaVik
             // is also a downgrade-to-VoxInk-and-back path. Don't overwrite.
-            if (Directory.Exists(newDir) && HasUserContent(newDir))
+            if (Directory.Exists(newDir) && !File.Exists(inProgress) && HasUserContent(newDir))
             {
                 // Needed even though newDir exists here, keeping the marker write independent of
                 // the branch that got us here.
@@ -65,8 +72,10 @@ internal static class UserDataMigrationService
             // The marker is written only after the copy finishes, so a crash mid-copy leaves no
             // marker and the next launch retries, with existing files kept by CopyDirectory.
             Directory.CreateDirectory(newDir);
+            File.WriteAllText(inProgress, $"Started from {oldDir} on {DateTimeOffset.UtcNow:O}\n");
             CopyDirectory(oldDir, newDir);
             File.WriteAllText(marker, $"Migrated from {oldDir} on {DateTimeOffset.UtcNow:O}\n");
+            File.Delete(inProgress);
             log?.Invoke($"User-data migrated: {oldDir} -> {newDir}");
         }
         catch (Exception ex)
