@@ -114,6 +114,7 @@ public class AvaloniaOverlayService : IOverlayService
             // Incremented on every show. Used in the log line written by EnsureFocusedAndCaptured
             // and to skip a delayed copy-mode dismiss left over from an earlier session.
             _showGeneration++;
+            _watchdog?.NotifyPhaseExited(WatchdogPhase.CopyMode);
             _showTimestamp = DateTime.UtcNow;
             EnsureWindowCreated();
             // The view model is reset on every show, so the previous session's transcript and
@@ -213,6 +214,7 @@ public class AvaloniaOverlayService : IOverlayService
 
         _window.Hide();
         _watchdog?.NotifyPhaseExited(WatchdogPhase.OverlayVisible);
+        _watchdog?.NotifyPhaseExited(WatchdogPhase.CopyMode);
 
         // Restore focus to the previously active app
         if (RuntimeInformation.IsOSPlatform(OSPlatform.OSX))

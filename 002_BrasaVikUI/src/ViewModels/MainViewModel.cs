@@ -1730,7 +1730,7 @@ public partial class MainViewModel : ViewModelBase
         var overlay = _overlayService;
         // The copy-mode phase is reported to the watchdog so a lingering overlay is eventually
         // hidden.
-        if (overlay?.IsVisible == true && !overlay.IsCopyMode)
+        if (overlay?.IsVisible == true && overlay.IsCopyMode)
         {
             _watchdog?.NotifyPhaseEntered(WatchdogPhase.CopyMode);
         }
