@@ -612,6 +612,20 @@ public partial class AudioSettingsViewModel : ViewModelBase, ISettingsPage
                 SelectedDevice = AvailableDevices.FirstOrDefault(d => d.Id == _pendingDeviceId);
                 _pendingDeviceId = null;
             }
+            else if (SelectedDevice is not null)
+            {
+                // Finding the selection again is no user choice, so the preferred id is kept.
+                var selectedId = SelectedDevice.Id;
+                _isAutoFallback = true;
+                try
+                {
+                    SelectedDevice = AvailableDevices.FirstOrDefault(d => d.Id == selectedId);
+                }
+                finally
+                {
+                    _isAutoFallback = false;
+                }
+            }
 
             if (SelectedDevice is null && AvailableDevices.Count > 0)
             {
