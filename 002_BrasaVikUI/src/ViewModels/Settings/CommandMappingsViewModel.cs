@@ -1100,8 +1100,10 @@ public partial class CommandMappingsViewModel : ObservableObject
         AppPickerVm?.Reset();
         _pendingSelection = null;
         // Changing the mode triggers OnAppSelectionModeChanged, which writes the identifier fields
-        // again. That handler only runs when the value actually changes.
+        // again. That handler only runs when the value actually changes, and the picker reset
+        // above may have blanked the identifier, so the auto sentinel is written here as well.
         AppSelectionMode = 0;
+        EditAppIdentifier = "auto";
         EditUrl = "";
         EditFilePath = "";
     }
