@@ -376,6 +376,9 @@ public partial class GeneralSettingsViewModel : ViewModelBase, ISettingsPage
 
     public void RevertToSnapshot()
     {
+        var debugLoggingChanged = DebugLoggingEnabled != _snapshot.DebugLoggingEnabled;
+        var autoStartChanged = AutoStartEnabled != _snapshot.AutoStartEnabled;
+
         // While this flag is set, the change handlers still raise IsDirty but skip their side
         // effects: changing the UI language, applying the theme, switching the log level and
         // registering auto-start.
@@ -416,6 +419,23 @@ public partial class GeneralSettingsViewModel : ViewModelBase, ISettingsPage
             _localizationService.SetLanguage(AvailableUiLanguages[_snapshot.UiLanguageIndex].Code);
 
         ThemeApplier.Apply(IndexToTheme(_snapshot.ThemeIndex));
+
+        // The log level and auto-start registration are restored only when they had been toggled.
+        if (debugLoggingChanged)
+            App.LogLevelSwitch.MinimumLevel = _snapshot.DebugLoggingEnabled ? LogEventLevel.Debug : LogEventLevel.Warning;
+
+        if (autoStartChanged)
+        {
+            try
+            {
+                AutoStartHelper.SetAutoStart(_snapshot.AutoStartEnabled);
+            }
+            catch (Exception ex)
+            {
+                App.Services.GetService<ILogger<GeneralSettingsViewModel>>()?.LogWarning(ex, "Failed to update auto-start registration");
+                ShowErrorToast(_localizationService.GetString("status.autoStartFailed", ex.Message));
+            }
+        }
 
         // The localized combo items are re-selected from the restored enum values. Without this
         // the combo boxes would keep showing the reverted choice.
