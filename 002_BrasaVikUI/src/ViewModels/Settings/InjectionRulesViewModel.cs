@@ -25,6 +25,7 @@ public partial class InjectionRulesViewModel : ObservableObject
     private readonly ISettingsService _settingsService;
     private readonly ILocalizationService _localization;
     private readonly ILogger<InjectionRulesViewModel> _logger;
+    private bool _loadFailed;
 
     /// <summary>
     /// Asks the user to confirm a destructive action (delete rule).
@@ -278,9 +279,11 @@ public partial class InjectionRulesViewModel : ObservableObject
             foreach (var rule in stored)
                 Rules.Add(CreateItem(rule));
             ApplyGlobalMode(settings.TextInjectionMode);
+            _loadFailed = false;
         }
         catch (Exception ex)
         {
+            _loadFailed = true;
             _logger.LogError(ex, "Failed to load injection rules");
         }
 
@@ -291,6 +294,12 @@ public partial class InjectionRulesViewModel : ObservableObject
 
     private async Task PersistRulesAsync()
     {
+        // The on-screen list may be empty or partial after a failed load, so it is not saved.
+        if (_loadFailed)
+        {
+            PersistError = _localization.GetString("settings.injectionRules.validation.saveFailed");
+            return;
+        }
         try
         {
             // Reloads the settings fresh and replaces only TextInjectionRules, so fields changed
