@@ -157,8 +157,20 @@ public partial class LlmProviderSettingsViewModel : ViewModelBase, ISettingsPage
         // and it becomes empty when nothing is stored.
         _ = Task.Run(async () =>
         {
-            var storedKey = await _credentialStore.GetCredentialAsync("llm_api_key");
-            ApiKey = storedKey ?? string.Empty;
+            try
+            {
+                var storedKey = await _credentialStore.GetCredentialAsync("llm_api_key");
+                Dispatcher.UIThread.Post(() =>
+                {
+                    ApiKey = storedKey ?? string.Empty;
+                    _snapshot = _snapshot with { ApiKey = ApiKey };
+                    OnPropertyChanged(nameof(IsDirty));
+                });
+            }
+            catch (Exception ex)
+            {
+                _logger.LogError(ex, "Failed to load stored LLM API key");
+            }
         });
 
         // Local rows are loaded only in Local mode. API mode leaves LocalModels as it was.
