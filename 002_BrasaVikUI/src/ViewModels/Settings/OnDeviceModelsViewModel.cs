@@ -273,10 +273,10 @@ public partial class OnDeviceModelsViewModel : ViewModelBase, ISettingsPage
         // If the deleted model was the global ASR default, auto-switch to another downloaded
         // Whisper model — else warn that no default remains.
         var active = _whisper.ActiveAsrModel;
-        // The match is a case-insensitive substring of the active model's DisplayName, not an id
-        // comparison. An id that is contained in another model's name will match that model too.
+        // The match compares the active model's id with the deleted model's OnDeviceModelId, so
+        // only the exact model matches.
         if (active != null && active.IsLocal
-            && active.DisplayName.Contains(deleted.Info.Id, StringComparison.OrdinalIgnoreCase))
+            && active.ModelId == OnDeviceModelId.ForWhisper(deleted.Info.Id))
         {
             // This takes the first downloaded model in collection order, excluding the deleted one
             // in case its IsDownloaded has not been cleared yet.
@@ -314,10 +314,9 @@ public partial class OnDeviceModelsViewModel : ViewModelBase, ISettingsPage
         // If the deleted model was the global text default, auto-switch to another downloaded
         // local LLM — else warn.
         var active = _llm.ActiveTextModel;
-        // For LLMs the deleted model's DisplayName is the substring matched, rather than its Id as
-        // for Whisper.
+        // For LLMs the deleted model's OnDeviceModelId is built from its Id, as the tooltip does.
         if (active != null && active.IsLocal
-            && active.DisplayName.Contains(deleted.Info.DisplayName, StringComparison.OrdinalIgnoreCase))
+            && active.ModelId == OnDeviceModelId.ForLlm(deleted.Info.Id))
         {
             var newDefault = LlmModels.FirstOrDefault(m => m.IsDownloaded && m != deleted);
             if (newDefault != null)
