@@ -160,7 +160,17 @@ public partial class PrivateSyncSectionViewModel : ViewModelBase
             return;
         }
 
-        var succeeded = value ? await EnableAsync() : await DisableAsync();
+        bool succeeded;
+        try
+        {
+            succeeded = value ? await EnableAsync() : await DisableAsync();
+        }
+        catch (Exception ex)
+        {
+            _logger.LogError(ex, "Private sync toggle change failed");
+            succeeded = false;
+        }
+
         if (!succeeded)
         {
             // Restoring silently keeps this rollback from starting the opposite conversion.
