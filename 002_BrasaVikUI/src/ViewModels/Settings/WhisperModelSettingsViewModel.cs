@@ -973,6 +973,7 @@ namespace BrasaVik.UI.ViewModels.Settings
                 if (Enum.TryParse<WhisperModelSize>(info.Id, ignoreCase: true, out var size))
                 {
                     SelectedModelSize = size;
+                    SelectedAsrModelStringId = info.Id;
                     foreach (var m in Models)
                         m.IsActive = m.WhisperSize == size;
                 }
