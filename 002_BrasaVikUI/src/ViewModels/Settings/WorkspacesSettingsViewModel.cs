@@ -911,7 +911,16 @@ public partial class WorkspacesSettingsViewModel : ViewModelBase, IDisposable
                     // MoveHere strips the clashing tags from the other workspaces and saves them
                     // before this workspace is saved. A later failure leaves those removals in
                     // place.
-                    await RemoveConflictingTagsFromOtherWorkspacesAsync(SelectedWorkspace.Id, conflicts);
+                    try
+                    {
+                        await RemoveConflictingTagsFromOtherWorkspacesAsync(SelectedWorkspace.Id, conflicts);
+                    }
+                    catch (Exception ex)
+                    {
+                        _logger.LogError(ex, "Failed to save workspace");
+                        ShowErrorToast(_loc.GetString("status.workspaces.saveFailed"));
+                        return;
+                    }
                     break;
             }
         }
@@ -1332,6 +1341,7 @@ public partial class WorkspacesSettingsViewModel : ViewModelBase, IDisposable
         var vm = CreateEntryViewModel(entry, isEditing: true);
         vm.IsNew = true;
         vm.DirtyChanged = SelectedWorkspace.NotifyDirtyChanged;
+        vm.CategoryGroupChanged = SelectedWorkspace.NotifyCategoryEntriesChanged;
         SelectedWorkspace.Entries.Add(vm);
         SelectedWorkspace.NotifyEditingChanged();
 
@@ -1356,6 +1366,7 @@ public partial class WorkspacesSettingsViewModel : ViewModelBase, IDisposable
         var vm = CreateEntryViewModel(entry, isEditing: true);
         vm.IsNew = true;
         vm.DirtyChanged = SelectedWorkspace.NotifyDirtyChanged;
+        vm.CategoryGroupChanged = SelectedWorkspace.NotifyCategoryEntriesChanged;
         SelectedWorkspace.Entries.Add(vm);
         SelectedWorkspace.NotifyEditingChanged();
 
