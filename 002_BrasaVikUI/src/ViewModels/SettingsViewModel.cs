@@ -244,16 +244,18 @@ public partial class SettingsViewModel : ViewModelBase
                     showAdvanced = settingsWindow.LastPointerModifiers.HasFlag(modifier);
                 }
                 General.SetAdvancedVisible(showAdvanced);
-                // General is reloaded from disk and re-snapshotted on each visit. Anything
-                // persisted elsewhere shows up without marking the page dirty.
-                RefreshGeneralAsync();
+                // General is reloaded from disk and re-snapshotted on each visit unless it has
+                // unsaved edits. Anything persisted elsewhere shows up without marking the page dirty.
+                if (!General.IsDirty)
+                    RefreshGeneralAsync();
                 return;
             }
             case 3:
                 IntranetSync.LoadAsync();
                 return;
             case 5:
-                Recordings.LoadAsync();
+                if (!Recordings.IsDirty)
+                    Recordings.LoadAsync();
                 return;
         }
     }
