@@ -100,8 +100,11 @@ public partial class UsageStatisticsDialogViewModel : ViewModelBase
         // Assigning these raises OnCustomFromChanged and OnCustomToChanged, which load stats; the
         // first assignment returns early because CustomTo is still null, so only the second one
         // loads. Existing values are kept when reopening the custom row.
+        var hadRange = CustomFrom.HasValue && CustomTo.HasValue;
         CustomFrom ??= DateTime.Today.AddDays(-29);
         CustomTo ??= DateTime.Today;
+        if (hadRange)
+            _ = ApplyCustomRangeAsync();
     }
 
     private void UpdatePresetActiveStates(int activeIndex)
