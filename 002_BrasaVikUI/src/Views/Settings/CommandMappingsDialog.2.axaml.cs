@@ -26,9 +26,9 @@ namespace BrasaVik.UI.Views.Settings
                 FontSize = 12d,
             };
 
-            // StringFormat "{{0}}" escapes the braces, so an item "name" is shown as "{name}", the
+            // StringFormat "{{{0}}}" wraps the item in escaped braces, so an item "name" is shown as "{name}", the
             // token the button inserts.
-            button.Bind(ContentControl.ContentProperty, new Binding { StringFormat = "{{0}}" });
+            button.Bind(ContentControl.ContentProperty, new Binding { StringFormat = "{{{0}}}" });
             // The button's own DataContext is the item, so the command is looked up on the hosting
             // Window's DataContext instead.
             button.Bind(Button.CommandProperty, new Binding("DataContext.InsertPlaceholderCommand")
