@@ -37,11 +37,21 @@ public partial class EnterRecoveryKeyDialog : Window
         KeyInput.Focus();
     }
 
-    /// <summary>Shows the dialog centered on the owner (modal) and returns the result (null if no attempt was made).</summary>
+    /// <summary>Shows the dialog centered on the owner (modal), or as a standalone window without an owner, and returns the result (null if no attempt was made).</summary>
     public static async Task<UnlockResult?> ShowAsync(Window? owner, Func<string, Task<UnlockResult>> unlock)
     {
         var dialog = new EnterRecoveryKeyDialog(unlock);
-        await dialog.ShowDialog(owner);
+        if (owner != null)
+        {
+            await dialog.ShowDialog(owner);
+        }
+        else
+        {
+            var closed = new TaskCompletionSource<bool>();
+            dialog.Closed += (_, _) => closed.TrySetResult(true);
+            dialog.Show();
+            await closed.Task;
+        }
         return dialog.Result;
     }
 
