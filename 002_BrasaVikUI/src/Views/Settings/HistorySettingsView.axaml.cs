@@ -198,7 +198,7 @@ public partial class HistorySettingsView : UserControl
         if (e.Source is not Visual visual) return;
         // The text to copy comes from the Tag of the nearest Button at or above the click source;
         // a missing or empty Tag copies nothing.
-        if (visual.FindAncestorOfType<Button>()?.Tag as string is not { Length: > 0 } text) return;
+        if (visual.FindAncestorOfType<Button>(includeSelf: true)?.Tag as string is not { Length: > 0 } text) return;
 
         var clipboard = TopLevel.GetTopLevel(this)?.Clipboard;
         if (clipboard is not null)
