@@ -33,7 +33,17 @@ public partial class RecoveryKeyDialog : Window
     public static async Task<bool> ShowAsync(Window? owner, string recoveryKey)
     {
         var dialog = new RecoveryKeyDialog(recoveryKey);
-        await dialog.ShowDialog(owner);
+        if (owner is null)
+        {
+            var closed = new TaskCompletionSource<bool>();
+            dialog.Closed += (_, _) => closed.TrySetResult(true);
+            dialog.Show();
+            await closed.Task;
+        }
+        else
+        {
+            await dialog.ShowDialog(owner);
+        }
         // Stays false when the window closes through Cancel, Escape or any path other than
         // Confirm.
         return dialog.IsConfirmed;
