@@ -390,9 +390,10 @@ public class WhisperEngine : IAsrService, IDisposable, ITimestampedAsrService
         // The processor is disposed before the factory that created it.
         _processor?.Dispose();
         _processor = null;
-        // Clearing the prompt makes the next transcription after a reload rebuild its processor
-        // whenever a prompt is supplied.
+        // Clearing the prompt and language makes the next transcription after a reload rebuild
+        // its processor.
         _lastPrompt = null;
+        _lastLanguage = null;
         _factory?.Dispose();
         _factory = null;
         _isInitialized = false;
