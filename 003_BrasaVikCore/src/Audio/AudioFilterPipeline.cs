@@ -36,7 +36,7 @@ public sealed class AudioFilterPipeline : IAudioFilterPipeline
 
         _deepFilterNetFilter = new DeepFilterNetFilter(deepFilterModelManager, deepFilterLogger);
 
-        var ordered = new List<IAudioFilter>();
+        var ordered = new List<IAudioFilter> { _lowpassFilter, _deepFilterNetFilter };
         if (platformFilters != null)
             ordered.AddRange(platformFilters);
         _filters = ordered.ToArray();
@@ -50,8 +50,8 @@ public sealed class AudioFilterPipeline : IAudioFilterPipeline
 
         var settings = _settingsService.LoadSync();
 
-        // These settings are applied to filter instances that are not in _filters, so they change
-        // what is logged or run only through other references.
+        // These settings are applied to filter instances held in _filters before they are
+        // initialized.
         _lowpassFilter.IsEnabled = settings.AudioProcessing.LowpassFilterEnabled;
 
         _deepFilterNetFilter.IsEnabled = settings.AudioProcessing.DeepFilterEnabled;
