@@ -26,6 +26,14 @@ public sealed class AudioPlaybackService : IAudioPlaybackService
     private PortAudioSharp.Stream? _outputStream;
     private readonly object _lock = new();
     /// <summary>
+    /// Serializes completion handling against the start of a new playback.
+    /// </summary>
+    private readonly object _finishLock = new();
+    /// <summary>
+    /// Incremented whenever new samples are installed; completion requests from an earlier playback are ignored.
+    /// </summary>
+    private int _playGeneration;
+    /// <summary>
     /// Set before stream teardown so the finished callback and the poller treat the stop as
     /// intentional, not a device failure.
     /// </summary>
@@ -83,16 +91,21 @@ public sealed class AudioPlaybackService : IAudioPlaybackService
                 return Task.CompletedTask;
             }
 
-            lock (_lock)
+            int generation;
+            lock (_finishLock)
             {
-                _pcmSamples = samples;
-                _playbackPosition = 0;
-                _stopRequested = false;
-            }
+                lock (_lock)
+                {
+                    _pcmSamples = samples;
+                    _playbackPosition = 0;
+                    _stopRequested = false;
+                    generation = ++_playGeneration;
+                }
 
-            // The guard is reset only after the new samples are in place, so a late finish from
-            // the old stream already hit the cleared guard.
-            _finishedGuard = 0;
+                // The guard is reset only after the new samples are in place; a late finish from
+                // the old stream carries the old generation and is ignored.
+                _finishedGuard = 0;
+            }
             IsPlaying = true;
 
             // 출력 스트림 생성 및 시작 (log-and-retry on transient errors)
@@ -121,7 +134,7 @@ public sealed class AudioPlaybackService : IAudioPlaybackService
                             if (IsPlaying && !_stopRequested)
                             {
                                 _logger.LogWarning("PortAudio output stream finished unexpectedly (device interrupted?)");
-                                _ = Task.Run(OnPlaybackFinished);
+                                _ = Task.Run(() => FinishPlayback(generation));
                             }
                         });
                         stream.Start();
@@ -179,7 +192,7 @@ public sealed class AudioPlaybackService : IAudioPlaybackService
                         if (s != null && !s.IsActive && IsPlaying && !_stopRequested)
                         {
                             _logger.LogWarning("Output stream became inactive — triggering cleanup");
-                            _ = Task.Run(OnPlaybackFinished);
+                            _ = Task.Run(() => FinishPlayback(generation));
                             break;
                         }
                     }
@@ -245,6 +258,7 @@ public sealed class AudioPlaybackService : IAudioPlaybackService
         var count = (int)frameCount;
         float[]? samples;
         int pos;
+        int generation;
 
         // Samples and position are read together so a concurrent cleanup can't pair a new array
         // with an old position.
@@ -252,6 +266,7 @@ public sealed class AudioPlaybackService : IAudioPlaybackService
         {
             samples = _pcmSamples;
             pos = _playbackPosition;
+            generation = _playGeneration;
         }
 
         // With no samples or a stop, it writes a silent buffer and ends the stream.
@@ -287,7 +302,7 @@ public sealed class AudioPlaybackService : IAudioPlaybackService
         if (toCopy < count)
         {
             // PortAudio 콜백 스레드에서 직접 정지하면 데드락 발생 가능하므로 별도 스레드 실행
-            _ = Task.Run(OnPlaybackFinished);
+            _ = Task.Run(() => FinishPlayback(generation));
             return StreamCallbackResult.Complete;
         }
 
@@ -305,6 +320,18 @@ public sealed class AudioPlaybackService : IAudioPlaybackService
         CleanupStream();
         _logger.LogDebug("Playback completed (natural end)");
         PlaybackCompleted?.Invoke();
+    }
+
+    /// <summary>
+    /// Runs the shared completion only while the given playback is still the current one.
+    /// </summary>
+    private void FinishPlayback(int generation)
+    {
+        lock (_finishLock)
+        {
+            if (generation != _playGeneration) return;
+            OnPlaybackFinished();
+        }
     }
 
     /// <summary>
