@@ -44,7 +44,6 @@ public sealed class DeepFilterNetFilter : IAudioFilter, IDisposable
     private double _downsampleOffset;
 
     public float Strength { get; set; } = 1.0f;
-    private float[] _dryBuffer = Array.Empty<float>();
 
     public string Name => "DeepFilterNet";
     public bool IsEnabled { get; set; }
@@ -117,7 +116,6 @@ public sealed class DeepFilterNetFilter : IAudioFilter, IDisposable
         // Buffers are sized for about 100 ms of device audio; larger blocks grow them on demand
         // via EnsureCapacity.
         var outputSamplesPerDevice = sampleRate / 10;
-        _dryBuffer = new float[outputSamplesPerDevice * 2];
 
         // E.g. 16 kHz: 1600 / (1/3) = 4800 upsampled samples plus one frame and one spare.
         var accumCapacity = (int)(outputSamplesPerDevice / _upsampleRatio) + _frameLength + 1;
@@ -146,15 +144,6 @@ public sealed class DeepFilterNetFilter : IAudioFilter, IDisposable
     {
         if (!IsEnabled || _dfState == IntPtr.Zero) return;
 
-        // Below full strength the untouched input is kept so it can be blended back after
-        // filtering.
-        bool needsMix = Strength < 0.999f;
-        if (needsMix)
-        {
-            EnsureCapacity(ref _dryBuffer, count);
-            Array.Copy(samples, 0, _dryBuffer, 0, count);
-        }
-
         if (!_needsResample)
         {
             ProcessDirect(samples, count);
@@ -175,6 +164,7 @@ public sealed class DeepFilterNetFilter : IAudioFilter, IDisposable
                 Array.Copy(_inputAccum, 0, _inputFrame, 0, _frameLength);
                 // Unlike ProcessDirect, the SNR result is not checked on this path.
                 DeepFilterInterop.ProcessFrame(_dfState, _inputFrame, _outputFrame);
+                MixDryIntoFrame();
 
                 EnsureCapacity(ref _outputAccum, _outputAccumPos + _frameLength);
                 Array.Copy(_outputFrame, 0, _outputAccum, _outputAccumPos, _frameLength);
@@ -231,14 +221,19 @@ public sealed class DeepFilterNetFilter : IAudioFilter, IDisposable
                 samples[i] = 0;
         }
 
-        // Apply dry/wet mix
-        if (needsMix)
-        {
-            var s = Strength;
-            var invS = 1.0f - s;
-            for (int i = 0; i < count; i++)
-                samples[i] = samples[i] * s + _dryBuffer[i] * invS;
-        }
+    }
+
+    /// <summary>
+    /// Below full strength the untouched input frame is blended into the filtered frame, so both
+    /// share the same buffering delay.
+    /// </summary>
+    private void MixDryIntoFrame()
+    {
+        var s = Strength;
+        if (s >= 0.999f) return;
+        var invS = 1.0f - s;
+        for (int i = 0; i < _frameLength; i++)
+            _outputFrame[i] = _outputFrame[i] * s + _inputFrame[i] * invS;
     }
 
     public void Reset()
@@ -306,6 +301,7 @@ public sealed class DeepFilterNetFilter : IAudioFilter, IDisposable
             }
             else
                 _consecutiveErrors = 0;
+            MixDryIntoFrame();
 
             EnsureCapacity(ref _outputAccum, _outputAccumPos + _frameLength);
             Array.Copy(_outputFrame, 0, _outputAccum, _outputAccumPos, _frameLength);
@@ -381,9 +377,9 @@ public sealed class DeepFilterNetFilter : IAudioFilter, IDisposable
     private static int Resample(float[] input, int inputLength, float[] output, double ratio, ref double offset)
     {
         if (inputLength == 0) return 0;
-        // offset is the fractional start position carried over from the last call; it may be
-        // negative when the previous step ended before the input ran out.
-        var outputCount = (int)((inputLength - offset) / ratio);
+        // offset is the fractional start position carried over from the last call; every position
+        // before the end of the input is produced, so it stays between 0 and ratio.
+        var outputCount = (int)Math.Ceiling((inputLength - offset) / ratio);
         if (outputCount <= 0) return 0;
         if (outputCount > output.Length)
             outputCount = output.Length;
