@@ -527,9 +527,9 @@ public class PortAudioDeviceEnumerator : IAudioDeviceEnumerator, IDisposable
             PortAudioInterop.HasOpenStreams)
         {
             _logger.LogDebug("ForceReinitialize skipped — audio capture, wake-word, or sound-effect/playback stream is active; using cached device list");
-            // Initialize still runs so an uninitialized library is usable; an exception here means
-            // it was already initialized.
-            try { PortAudio.Initialize(); } catch { /* already initialized */ }
+            // Initialize only when the library is not yet initialized, so it is usable without
+            // adding a reference per call.
+            try { EnsureInitializedUnsafe(); } catch { /* already initialized */ }
             return false;
         }
 
