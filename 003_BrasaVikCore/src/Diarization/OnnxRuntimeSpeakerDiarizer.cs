@@ -284,10 +284,17 @@ public sealed class OnnxRuntimeSpeakerDiarizer : IMlSpeakerDiarizer, IDisposable
             }
 
             _disposed = true;
+            // A run in progress still uses the engines; its finally block releases them.
+            if (!_runGate.Wait(0))
+            {
+                return;
+            }
+
             _segmenter?.Dispose();
             _embedder?.Dispose();
             _segmenter = null;
             _embedder = null;
+            _runGate.Release();
         }
     }
 }
