@@ -93,6 +93,9 @@ internal sealed class SyncMessageHandlers
         // LWW filtering: if client sent its local record timestamps, skip changes
         // where the client's local copy is at least as new as what the server would send.
         var rawCount = changes.Count;
+        var rawMaxVersion = rawCount > 0
+            ? changes.Max(c => c.TryGetValue("intranet_version", out var v) && v is long lv ? lv : 0L)
+            : sinceVersion;
         if (localTimestamps != null && localTimestamps.Count > 0)
         {
             changes = FilterByLocalTimestamps(changes, localTimestamps);
@@ -106,11 +109,11 @@ internal sealed class SyncMessageHandlers
             ? changes.Max(c => c.TryGetValue("intranet_version", out var v) && v is long lv ? lv : 0L)
             : sinceVersion;
 
-        // If all changes were LWW-filtered, re-query the true max version in DB so the
+        // If all changes were LWW-filtered, use the max version of the fetched changes so the
         // cursor still advances past entries the client already has.
         if (changes.Count == 0 && rawCount > 0)
         {
-            maxVersion = await _versionTracker.GetMaxVersionAsync(entityType).ConfigureAwait(false);
+            maxVersion = rawMaxVersion;
         }
 
         _logger.LogInformation("[IntranetSync] Sending {Count} {EntityType} changes (v{Since}→v{Max})",
