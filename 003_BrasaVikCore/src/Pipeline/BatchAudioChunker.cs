@@ -118,10 +118,11 @@ public static class BatchAudioChunker
                 if (num4 < 64000 && list.Count > 0)
                 {
                     AudioChunk audioChunk = list[^1];
-                    int num5 = audioChunk.Length + num4;
+                    int num6 = hasLeadingOverlap ? Math.Clamp(audioChunk.Length - Math.Max(audioChunk.Length - 16000, 64000), 0, num4) : 0;
+                    int num5 = audioChunk.Length + num4 - num6;
                     byte[] array = ArrayPool<byte>.Shared.Rent(num5);
                     Buffer.BlockCopy(audioChunk.PcmData, 0, array, 0, audioChunk.Length);
-                    Buffer.BlockCopy(pcmAudio, num3, array, audioChunk.Length, num4);
+                    Buffer.BlockCopy(pcmAudio, num3 + num6, array, audioChunk.Length, num4 - num6);
                     audioChunk.Dispose();
                     list[^1] = new AudioChunk
                     {
@@ -359,7 +360,7 @@ public static class BatchAudioChunker
             if (left.HasValue && string.Equals(item.Normalized, left.Value.Normalized, StringComparison.OrdinalIgnoreCase))
             {
                 num++;
-                if (num >= 2)
+                if (num >= 3)
                 {
                     num2++;
                     continue;
@@ -402,7 +403,7 @@ public static class BatchAudioChunker
             if (text2 != null && string.Equals(item.Normalized, text2, StringComparison.OrdinalIgnoreCase))
             {
                 num++;
-                if (num >= 2)
+                if (num >= 3)
                 {
                     return true;
                 }
