@@ -1167,10 +1167,14 @@ public partial class PipelineOrchestrator : IPipelineOrchestrator, IPipelineAudi
             }
 
             // The flag is set just before the start. If the start is rejected inside
-            // StartRecordingAsync, the flag stays set until a cancel or the next session clears
-            // it.
+            // StartRecordingAsync, the pipeline is still Idle and the flag is cleared here.
             _isCommandMode = true;
             await StartRecordingAsync();
+            if (_currentState == PipelineState.Idle)
+            {
+                _isCommandMode = false;
+                _capturedSelectedText = null;
+            }
         }
         catch (Exception ex)
         {
@@ -1407,7 +1411,11 @@ public partial class PipelineOrchestrator : IPipelineOrchestrator, IPipelineAudi
                     _logger.LogWarning(ex, "Failed to dispose streaming coordinator during cancel");
                 }
 
-                TransitionState(PipelineState.Idle);
+                // A cleanup that outlived the watchdog leaves a newer session's state alone.
+                if (_currentState == PipelineState.Cancelled)
+                {
+                    TransitionState(PipelineState.Idle);
+                }
                 _logger.LogInformation("Recording cancelled");
             }
         });
@@ -1593,7 +1601,11 @@ public partial class PipelineOrchestrator : IPipelineOrchestrator, IPipelineAudi
 
         try
         {
-            await cleanupTask.ConfigureAwait(false);
+            await cleanupTask.WaitAsync(CancelCleanupWatchdogTimeout).ConfigureAwait(false);
+        }
+        catch (TimeoutException)
+        {
+            _logger.LogWarning("Pending cancel cleanup still running after {Timeout}s; continuing", CancelCleanupWatchdogTimeout.TotalSeconds);
         }
         catch (Exception ex)
         {
@@ -2242,7 +2254,7 @@ public partial class PipelineOrchestrator : IPipelineOrchestrator, IPipelineAudi
         float[] floatSamples = ConvertPcm16ToFloat(e.PcmData.Span, out int sampleCount);
         _vadService?.ProcessAudioFrame(new ReadOnlySpan<float>(floatSamples, 0, sampleCount));
 
-        if (!_fallbackCalibrated && !(_vadService?.IsCalibrated ?? false))
+        if ((!_fallbackCalibrated || _fallbackNeedsPostAdaptation) && !(_vadService?.IsCalibrated ?? false))
         {
             RunFallbackCalibration(floatSamples, sampleCount);
         }
@@ -2395,9 +2407,12 @@ public partial class PipelineOrchestrator : IPipelineOrchestrator, IPipelineAudi
         // A zero sampleCount makes this 0/0, which is NaN, and the NaN is then stored in the list.
         // Callers only pass frames produced from non-empty PCM.
         float frameRms = (float)Math.Sqrt(sumSquares / sampleCount);
-        _fallbackCalibrationRmsValues.Add(frameRms);
+        if (!_fallbackCalibrated)
+        {
+            _fallbackCalibrationRmsValues.Add(frameRms);
+        }
 
-        if (_fallbackCalibrationRmsValues.Count >= FallbackCalibrationFrames)
+        if (!_fallbackCalibrated && _fallbackCalibrationRmsValues.Count >= FallbackCalibrationFrames)
         {
             // Sorting ascending and keeping the lower half drops frames that already held speech,
             // so a word spoken early does not inflate the noise estimate. For example, with 30
