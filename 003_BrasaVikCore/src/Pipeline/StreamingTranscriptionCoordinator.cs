@@ -34,6 +34,7 @@ public class StreamingTranscriptionCoordinator : IAsyncDisposable
     private volatile string? _lastPreviewText;
     private float _previewRmsThreshold = MinPreviewRmsThreshold;
     private CancellationTokenSource? _draftConfirmCts;
+    private readonly SemaphoreSlim _asrGate = new(1, 1);
     private const int DraftConfirmDelayMs = 2500;
     private const int MinSegmentBytes = 16000;
     private const int MinPreviewSnapshotBytes = 48000;
@@ -282,7 +283,15 @@ public class StreamingTranscriptionCoordinator : IAsyncDisposable
             {
                 try
                 {
-                    await TranscribeSegmentAsync(segment);
+                    await _asrGate.WaitAsync(_sessionToken).ConfigureAwait(false);
+                    try
+                    {
+                        await TranscribeSegmentAsync(segment);
+                    }
+                    finally
+                    {
+                        _asrGate.Release();
+                    }
                 }
                 catch (OperationCanceledException)
                 {
@@ -952,13 +961,23 @@ public class StreamingTranscriptionCoordinator : IAsyncDisposable
                     spacingSw.Restart();
                     firstPreviewFired = true;
 
-                    var asrService = await _asrServiceFactory.GetServiceAsync()
-                        .ConfigureAwait(false);
-                    var previewSw = Stopwatch.StartNew();
-                    var result = await asrService.TranscribeAsync(
-                        snapshot, BuildPrompt(), _language, _vocabularyKeywords, _languages, ct)
-                        .ConfigureAwait(false);
-                    previewSw.Stop();
+                    await _asrGate.WaitAsync(ct).ConfigureAwait(false);
+                    TranscriptionResult result;
+                    var previewSw = new Stopwatch();
+                    try
+                    {
+                        var asrService = await _asrServiceFactory.GetServiceAsync()
+                            .ConfigureAwait(false);
+                        previewSw.Start();
+                        result = await asrService.TranscribeAsync(
+                            snapshot, BuildPrompt(), _language, _vocabularyKeywords, _languages, ct)
+                            .ConfigureAwait(false);
+                        previewSw.Stop();
+                    }
+                    finally
+                    {
+                        _asrGate.Release();
+                    }
                     Interlocked.Increment(ref _asrCallCount);
                     Interlocked.Increment(ref _asrPreviewCallCount);
                     _totalAsrDuration += previewSw.Elapsed;
