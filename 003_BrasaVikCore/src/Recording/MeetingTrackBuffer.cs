@@ -54,13 +54,13 @@ public sealed class MeetingTrackBuffer : IDisposable
             try
             {
                 // Restrict the folder to its owner so other local users cannot read captured
-                // audio; file systems without Unix modes make this throw, and then the default
-                // mode stays.
+                // audio; this throws when the folder belongs to another user or the file system
+                // has no Unix modes, and then a fresh owner-only folder is used instead.
                 File.SetUnixFileMode(directory, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
             }
             catch
             {
-                // best-effort
+                directory = Directory.CreateTempSubdirectory("brasavik-meeting-").FullName;
             }
         }
 
