@@ -460,9 +460,9 @@ public sealed class ModelLifecycleManager : IModelLifecycleManager, IDisposable
         }
         else
         {
-            // Returns without unloading when the LLM mode is not Local, so ReloadSettingsAsync's
-            // switch-away unload and idle unload apply only while Local is still set at call time.
-            if (!IsLlmLocal()) return;
+            // Returns early when the LLM mode is not Local only if nothing is loaded, so
+            // ReloadSettingsAsync's switch-away unload still releases a loaded local model.
+            if (!IsLlmLocal() && !_llamaService.IsInitialized) return;
             await _llmLock.WaitAsync();
             try
             {
