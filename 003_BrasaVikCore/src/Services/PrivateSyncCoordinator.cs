@@ -343,9 +343,9 @@ public sealed class PrivateSyncCoordinator : IPrivateSyncCoordinator, IDisposabl
 
             if (!committed)
             {
-                // When the key service returns false, the marker is cleared directly, with no
-                // re-dirty sweep in between.
-                await ClearMarkerAsync(accountId).ConfigureAwait(false);
+                // When the key service returns false, the abandon re-queues every designated
+                // entity and clears the marker only if that sweep completes.
+                await AbandonAsync(accountId, SyncConversionDirection.ToPrivate, ct).ConfigureAwait(false);
                 return new PrivateSyncConversionResult(PrivateSyncConversionOutcome.KeyRejected);
             }
 
