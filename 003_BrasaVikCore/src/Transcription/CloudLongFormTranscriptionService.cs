@@ -178,9 +178,9 @@ public sealed class CloudLongFormTranscriptionService : ILongFormTranscriptionSe
 
         using var response = await _http.SendAsync(
             requestMessage, HttpCompletionOption.ResponseHeadersRead, backstop.Token).ConfigureAwait(false);
-        // Headers-read mode means the body is read here, under the caller's token only rather than
-        // the linked backstop token.
-        var body = await response.Content.ReadAsStringAsync(cancellationToken).ConfigureAwait(false);
+        // Headers-read mode means the body is read here, under the linked backstop token so the
+        // per-request ceiling also covers the body.
+        var body = await response.Content.ReadAsStringAsync(backstop.Token).ConfigureAwait(false);
 
         if (!response.IsSuccessStatusCode)
         {
