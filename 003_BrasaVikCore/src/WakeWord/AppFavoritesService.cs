@@ -26,6 +26,7 @@ public sealed class AppFavoritesService : IAppFavoritesService, IDisposable
     /// </summary>
     private readonly SemaphoreSlim _writeSemaphore = new(1, 1);
     private volatile bool _initialized;
+    private volatile bool _cacheLoaded;
 
     private List<AppFavorite> _cache = [];
     private volatile HashSet<string> _grammarWordsCache = new(StringComparer.OrdinalIgnoreCase);
@@ -353,10 +354,9 @@ public sealed class AppFavoritesService : IAppFavoritesService, IDisposable
             using (var readCmd = conn.CreateCommand())
             {
                 readCmd.Transaction = transaction;
-                // This read does not filter on deleted_at, so aliases on a tombstoned row are
-                // updated and enqueued as an "upsert" as well. For an unknown id both values stay
+                // This read skips tombstoned rows. For an unknown or deleted id both values stay
                 // null, the UPDATE touches nothing, and nothing is enqueued.
-                readCmd.CommandText = "SELECT app_identifier, display_name FROM app_favorites WHERE id = @id;";
+                readCmd.CommandText = "SELECT app_identifier, display_name FROM app_favorites WHERE id = @id AND deleted_at IS NULL;";
                 readCmd.Parameters.AddWithValue("@id", id);
                 await using var reader = await readCmd.ExecuteReaderAsync();
                 if (await reader.ReadAsync())
@@ -374,7 +374,7 @@ public sealed class AppFavoritesService : IAppFavoritesService, IDisposable
             using (var readCmd = conn.CreateCommand())
             {
                 readCmd.Transaction = transaction;
-                readCmd.CommandText = "UPDATE app_favorites SET aliases = @aliases, updated_at = @updatedAt WHERE id = @id;";
+                readCmd.CommandText = "UPDATE app_favorites SET aliases = @aliases, updated_at = @updatedAt WHERE id = @id AND deleted_at IS NULL;";
                 readCmd.Parameters.AddWithValue("@id", id);
                 readCmd.Parameters.AddWithValue("@updatedAt", now.ToString("O"));
                 readCmd.Parameters.AddWithValue("@aliases", JsonSerializer.Serialize(aliases));
@@ -406,10 +406,10 @@ public sealed class AppFavoritesService : IAppFavoritesService, IDisposable
 
     public async Task<IReadOnlySet<string>> GetGrammarWordsAsync()
     {
-        // Once initialized, this returns the last built set without touching the database. On a
+        // Once the cache is loaded, this returns the last built set without touching the database. On a
         // load failure it logs a warning and returns the previous, possibly empty, set instead of
         // throwing.
-        if (!_initialized)
+        if (!_cacheLoaded)
         {
             try
             {
@@ -455,6 +455,7 @@ public sealed class AppFavoritesService : IAppFavoritesService, IDisposable
         // GetAllAsync keeps its contents.
         _cache = result;
         RebuildGrammarWords();
+        _cacheLoaded = true;
     }
 
     /// <summary>
