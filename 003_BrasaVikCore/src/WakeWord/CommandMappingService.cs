@@ -27,6 +27,7 @@ public sealed partial class CommandMappingService : ICommandMappingService, IDis
     private readonly SemaphoreSlim _writeSemaphore = new(1, 1);
 
     private volatile bool _initialized;
+    private volatile bool _cacheLoaded;
     private List<CommandMapping> _mappings = [];
     private List<CommandMappingGroup> _groups = [];
     private volatile Dictionary<string, CommandMapping> _lookup = new(StringComparer.OrdinalIgnoreCase);
@@ -231,6 +232,7 @@ public sealed partial class CommandMappingService : ICommandMappingService, IDis
         _groups = await ReadGroupsFromDbAsync(connection);
         _mappings = await ReadMappingsFromDbAsync(connection);
         RebuildLookup();
+        _cacheLoaded = true;
     }
 
     private static async Task<List<CommandMappingGroup>> ReadGroupsFromDbAsync(SqliteConnection connection)
@@ -397,7 +399,7 @@ public sealed partial class CommandMappingService : ICommandMappingService, IDis
     {
         // Only the first read loads the cache. Later reads return the copy refreshed by each
         // write.
-        if (!_initialized)
+        if (!_cacheLoaded)
         {
             await using var connection = await OpenConnectionAsync();
             await LoadCacheAsync(connection);
@@ -641,7 +643,7 @@ public sealed partial class CommandMappingService : ICommandMappingService, IDis
 
     public async Task<IReadOnlyList<CommandMapping>> GetMappingsAsync()
     {
-        if (!_initialized)
+        if (!_cacheLoaded)
         {
             await using var connection = await OpenConnectionAsync();
             await LoadCacheAsync(connection);
@@ -966,7 +968,7 @@ public sealed partial class CommandMappingService : ICommandMappingService, IDis
 
         // This is a sync-over-async load on the first call. A load failure is logged, and the call
         // falls through to an empty lookup that returns null.
-        if (!_initialized)
+        if (!_cacheLoaded)
         {
             try
             {
@@ -1085,7 +1087,7 @@ public sealed partial class CommandMappingService : ICommandMappingService, IDis
     {
         // An empty lookup also forces a reload, so a device with no exact mappings reloads on
         // every call.
-        if (!_initialized || _lookup.Count == 0)
+        if (!_cacheLoaded || _lookup.Count == 0)
         {
             try
             {
