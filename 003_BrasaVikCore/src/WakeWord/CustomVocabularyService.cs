@@ -18,6 +18,7 @@ public sealed class CustomVocabularyService : ICustomVocabularyService, IDisposa
     private readonly ILocalChangeSignal _signal;
     private readonly SemaphoreSlim _writeSemaphore = new(1, 1);
     private volatile bool _initialized;
+    private volatile bool _cacheLoaded;
     private List<CustomVocabularyEntry> _cache = new();
     private volatile HashSet<string> _grammarWordsCache = new(StringComparer.OrdinalIgnoreCase);
     private const string ManualSource = "manual";
@@ -181,6 +182,7 @@ public sealed class CustomVocabularyService : ICustomVocabularyService, IDisposa
             return 0;
         }
 
+        int rows;
         await _writeSemaphore.WaitAsync();
         try
         {
@@ -188,7 +190,6 @@ public sealed class CustomVocabularyService : ICustomVocabularyService, IDisposa
             using var transaction = conn.BeginTransaction();
 
             var now = DateTime.UtcNow;
-            int rows;
             using (var cmd = conn.CreateCommand())
             {
                 cmd.Transaction = transaction;
@@ -232,15 +233,19 @@ public sealed class CustomVocabularyService : ICustomVocabularyService, IDisposa
             if (rows > 0)
             {
                 _logger.LogInformation("Added custom vocabulary word '{Word}' (source: {Source}).", trimmed, source);
-                VocabularyChanged?.Invoke(this, EventArgs.Empty);
             }
-
-            return rows;
         }
         finally
         {
             _writeSemaphore.Release();
         }
+
+        if (rows > 0)
+        {
+            VocabularyChanged?.Invoke(this, EventArgs.Empty);
+        }
+
+        return rows;
     }
 
     /// <inheritdoc />
@@ -393,7 +398,7 @@ public sealed class CustomVocabularyService : ICustomVocabularyService, IDisposa
     {
         // Only the first call loads from the database; afterwards the cache is kept current by
         // each write. A load failure is logged and the current, possibly empty, set is returned.
-        if (!_initialized)
+        if (!_cacheLoaded)
         {
             try
             {
@@ -439,6 +444,7 @@ public sealed class CustomVocabularyService : ICustomVocabularyService, IDisposa
         _cache = result;
         // Ignoring case here matches the NOCASE collation of the word column.
         _grammarWordsCache = new HashSet<string>(result.Select(r => r.Word), StringComparer.OrdinalIgnoreCase);
+        _cacheLoaded = true;
     }
 
     /// <summary>Releases managed resources.</summary>
