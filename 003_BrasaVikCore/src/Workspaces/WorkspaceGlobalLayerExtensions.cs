@@ -109,8 +109,8 @@ public static class WorkspaceGlobalLayerExtensions
         return mode switch
         {
             "off" => VocabularyComposition.WorkspaceOnly,
-            "on" => globalEligible
-                ? VocabularyComposition.ForcedGlobalPlusWorkspace : VocabularyComposition.GlobalOnly,
+            "on" => cloudAllowed
+                ? VocabularyComposition.ForcedGlobalPlusWorkspace : VocabularyComposition.WorkspaceOnly,
             _ => globalEligible
                 ? VocabularyComposition.WorkspacePlusGlobal : VocabularyComposition.WorkspaceOnly,
         };
