@@ -21,6 +21,8 @@ public class WorkspaceService : IWorkspaceService, IDisposable
     private readonly IIntranetSyncServer? _syncServer;
     private volatile IReadOnlyList<Workspace>? _cachedAllWorkspaces;
     private volatile IReadOnlyList<Workspace>? _cachedActiveWorkspaces;
+    private readonly object _cacheLock = new();
+    private int _cacheGeneration;
 
     public event EventHandler? WorkspacesChanged;
 
@@ -58,8 +60,12 @@ public class WorkspaceService : IWorkspaceService, IDisposable
 
     public void InvalidateCaches()
     {
-        _cachedAllWorkspaces = null;
-        _cachedActiveWorkspaces = null;
+        lock (_cacheLock)
+        {
+            _cacheGeneration++;
+            _cachedAllWorkspaces = null;
+            _cachedActiveWorkspaces = null;
+        }
     }
 
     public void NotifyExternalChangesApplied(string source)
@@ -90,8 +96,13 @@ public class WorkspaceService : IWorkspaceService, IDisposable
             return cached;
 
         _logger.LogDebug("Retrieving all workspaces");
+        var generation = Volatile.Read(ref _cacheGeneration);
         var result = await _repository.GetAllAsync();
-        _cachedAllWorkspaces = result;
+        lock (_cacheLock)
+        {
+            if (generation == _cacheGeneration)
+                _cachedAllWorkspaces = result;
+        }
         return result;
     }
 
@@ -324,9 +335,13 @@ public class WorkspaceService : IWorkspaceService, IDisposable
     {
         // The active list is shared with GetActiveWorkspacesAsync, so matching uses the same
         // cached snapshot until the next invalidation.
+        var generation = Volatile.Read(ref _cacheGeneration);
         var workspaces = _cachedActiveWorkspaces ?? await _repository.GetActiveAsync();
-        if (_cachedActiveWorkspaces is null)
-            _cachedActiveWorkspaces = workspaces;
+        lock (_cacheLock)
+        {
+            if (_cachedActiveWorkspaces is null && generation == _cacheGeneration)
+                _cachedActiveWorkspaces = workspaces;
+        }
 
         var match = WorkspaceMatchingEngine.FindBestMatch(workspaces, windowTitle, appName, bundleId);
 
@@ -503,8 +518,13 @@ public class WorkspaceService : IWorkspaceService, IDisposable
             return cached;
 
         _logger.LogDebug("Retrieving active workspaces");
+        var generation = Volatile.Read(ref _cacheGeneration);
         var result = await _repository.GetActiveAsync();
-        _cachedActiveWorkspaces = result;
+        lock (_cacheLock)
+        {
+            if (generation == _cacheGeneration)
+                _cachedActiveWorkspaces = result;
+        }
         return result;
     }
 
