@@ -45,6 +45,10 @@ public class WindowsSoundEffectService : ISoundEffectService, IDisposable
     // Dispose flag - accessed atomically.
     private volatile bool _disposed;
 
+    // Number of cue streams currently open by this service.
+    // Accessed under PortAudioInterop.SyncRoot.
+    private int _activeCues;
+
     private const int SampleRate = 44100;
     /// <summary>
     /// 150 ms at 44100 Hz gives 44100 * 150 / 1000 = 6615 silent samples added after every cue.
@@ -181,6 +185,7 @@ public class WindowsSoundEffectService : ISoundEffectService, IDisposable
                 // Track this stream so any in-flight cue also counts
                 // toward the capture/playback guard's open-stream tally.
                 PortAudioInterop.RegisterOpenStream();
+                _activeCues++;
             }
 
             // Wait OUTSIDE of the lock — the audio thread drives the callback.
@@ -210,6 +215,12 @@ public class WindowsSoundEffectService : ISoundEffectService, IDisposable
                     // stream, so teardown must not run a second time.
                     try { GC.SuppressFinalize(stream); } catch { /* no-op */ }
                     PortAudioInterop.UnregisterOpenStream();
+                    // The last cue to close after Dispose performs the deferred Terminate.
+                    if (--_activeCues == 0 && _disposed && _paInitialized)
+                    {
+                        _paInitialized = false;
+                        try { PortAudio.Terminate(); } catch { /* Ignore shutdown errors. */ }
+                    }
                 }
             }
             // Disposed only after Stop, so the finished callback cannot call Set on a disposed
@@ -726,7 +737,8 @@ public class WindowsSoundEffectService : ISoundEffectService, IDisposable
         {
             // Terminate runs only if this service's own Initialize succeeded, which keeps calls
             // paired with the ones shared by other services.
-            if (_paInitialized)
+            // While cues are still open, the last one to close terminates instead.
+            if (_paInitialized && _activeCues == 0)
             {
                 _paInitialized = false;
                 try
