@@ -363,6 +363,7 @@ public sealed class MacOSAudioDeviceResetter : IAudioDeviceResetter
     private static extern int CFStringGetLength(IntPtr theString);
 
     [DllImport(CoreFoundationLib)]
+    [return: MarshalAs(UnmanagedType.I1)]
     private static extern bool CFStringGetCString(
         IntPtr theString, [Out] byte[] buffer, int bufferSize, uint encoding);
 

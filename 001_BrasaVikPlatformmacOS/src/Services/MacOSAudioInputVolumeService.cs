@@ -164,6 +164,7 @@ public sealed class MacOSAudioInputVolumeService : IAudioInputVolumeService, IMi
     private static extern int CFStringGetLength(nint theString);
 
     [DllImport(CoreFoundationLib, EntryPoint = "CFStringGetCString")]
+    [return: MarshalAs(UnmanagedType.I1)]
     private static extern bool CFStringGetCString(nint theString, [Out] byte[] buffer, int bufferSize, uint encoding);
 
     [DllImport(CoreFoundationLib, EntryPoint = "CFRelease")]

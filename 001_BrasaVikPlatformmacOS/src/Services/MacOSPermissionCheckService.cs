@@ -106,6 +106,7 @@ public class MacOSPermissionCheckService : IPermissionCheckService
 
     [DllImport("/System/Library/Frameworks/ApplicationServices.framework/ApplicationServices",
         EntryPoint = "AXIsProcessTrusted")]
+    [return: MarshalAs(UnmanagedType.I1)]
     private static extern bool AXIsProcessTrusted();
 
     /// <inheritdoc/>
