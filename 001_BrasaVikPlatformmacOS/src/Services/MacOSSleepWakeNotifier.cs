@@ -141,6 +141,7 @@ public sealed class MacOSSleepWakeNotifier : ISleepWakeNotifier, IDisposable
     /// </summary>
     private static MacOSSleepWakeNotifier? _instance;
     private bool _screenNotificationsRegistered;
+    private nint _observerToken;
     private readonly ILogger<MacOSSleepWakeNotifier> _logger;
     private readonly IOServiceInterestCallback _callbackDelegate;
 
@@ -307,13 +308,14 @@ public sealed class MacOSSleepWakeNotifier : ISleepWakeNotifier, IDisposable
             var lockName = CFStringCreateWithCString(nint.Zero, "com.apple.screenIsLocked", 0x08000100);
             var unlockName = CFStringCreateWithCString(nint.Zero, "com.apple.screenIsUnlocked", 0x08000100);
 
-            // The zero observer here is the same value RemoveScreenLockNotifications passes when
-            // removing. The callbacks are static readonly delegates, so they stay reachable while
-            // registered.
-            CFNotificationCenterAddObserver(center, nint.Zero,
+            // The non-null observer token here is the value RemoveScreenLockNotifications passes
+            // when removing. The callbacks are static readonly delegates, so they stay reachable
+            // while registered.
+            _observerToken = Marshal.AllocHGlobal(1);
+            CFNotificationCenterAddObserver(center, _observerToken,
                 ScreenLockCallbackDelegate, lockName, nint.Zero,
                 CFNotificationSuspensionBehaviorDeliverImmediately);
-            CFNotificationCenterAddObserver(center, nint.Zero,
+            CFNotificationCenterAddObserver(center, _observerToken,
                 ScreenUnlockCallbackDelegate, unlockName, nint.Zero,
                 CFNotificationSuspensionBehaviorDeliverImmediately);
 
@@ -381,10 +383,13 @@ public sealed class MacOSSleepWakeNotifier : ISleepWakeNotifier, IDisposable
             var center = CFNotificationCenterGetDistributedCenter();
             if (center != nint.Zero)
             {
-                // Removes the registrations made with a zero observer, which covers both the lock
-                // and unlock entries.
-                CFNotificationCenterRemoveEveryObserver(center, nint.Zero);
+                // Removes the registrations made with the observer token, which covers both the
+                // lock and unlock entries.
+                CFNotificationCenterRemoveEveryObserver(center, _observerToken);
             }
+
+            Marshal.FreeHGlobal(_observerToken);
+            _observerToken = nint.Zero;
         }
         catch (Exception ex)
         {
