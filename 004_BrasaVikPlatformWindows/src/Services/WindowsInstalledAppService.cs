@@ -57,8 +57,10 @@ public class WindowsInstalledAppService : IInstalledAppService
     {
         try
         {
-            if (!_exePaths.TryGetValue(bundleIdOrProcessName, out var path))
-                path = RunningExePath(bundleIdOrProcessName);
+            string? path;
+            lock (_exePaths)
+                _exePaths.TryGetValue(bundleIdOrProcessName, out path);
+            path ??= RunningExePath(bundleIdOrProcessName);
             return path is null ? null : IconPng(path);
         }
         catch (Exception ex)
@@ -90,7 +92,8 @@ public class WindowsInstalledAppService : IInstalledAppService
         var apps = new List<AppInfo>();
         foreach (var (id, path) in exes)
         {
-            _exePaths[id] = path;
+            lock (_exePaths)
+                _exePaths[id] = path;
             var description = FileVersionInfo.GetVersionInfo(path).FileDescription;
             apps.Add(new AppInfo(string.IsNullOrWhiteSpace(description) ? id : description.Trim(), id, withIcons ? IconPng(path) ?? [] : []));
         }
