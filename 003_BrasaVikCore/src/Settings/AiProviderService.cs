@@ -27,6 +27,8 @@ public class AiProviderService : IAiProviderService, IDisposable
 
     private volatile IReadOnlyList<AiProvider>? _cachedProviders;
     private volatile IReadOnlyList<AiModel>? _cachedModels;
+    private readonly object _cacheLock = new();
+    private int _cacheGeneration;
 
     internal AiProviderService(
         SqliteAiProviderRepository repository,
@@ -57,8 +59,12 @@ public class AiProviderService : IAiProviderService, IDisposable
 
     private void InvalidateCaches()
     {
-        _cachedProviders = null;
-        _cachedModels = null;
+        lock (_cacheLock)
+        {
+            _cacheGeneration++;
+            _cachedProviders = null;
+            _cachedModels = null;
+        }
     }
 
     #region IAiProviderService — Provider CRUD
@@ -69,8 +75,13 @@ public class AiProviderService : IAiProviderService, IDisposable
         // and the return cannot yield null.
         var cached = _cachedProviders;
         if (cached is not null) return cached;
+        var generation = Volatile.Read(ref _cacheGeneration);
         var result = await _repository.GetAllProvidersAsync();
-        _cachedProviders = result;
+        lock (_cacheLock)
+        {
+            if (generation == _cacheGeneration)
+                _cachedProviders = result;
+        }
         return result;
     }
 
@@ -134,8 +145,13 @@ public class AiProviderService : IAiProviderService, IDisposable
     {
         var cached = _cachedModels;
         if (cached is not null) return cached;
+        var generation = Volatile.Read(ref _cacheGeneration);
         var result = await _repository.GetAllModelsAsync();
-        _cachedModels = result;
+        lock (_cacheLock)
+        {
+            if (generation == _cacheGeneration)
+                _cachedModels = result;
+        }
         return result;
     }
 
