@@ -56,8 +56,18 @@ public partial class UsageStatisticsDialog : Window
         // A new view model per open gives fresh totals each time.
         var viewModel = new UsageStatisticsDialogViewModel(statsService, localization);
         var dialog = new UsageStatisticsDialog { DataContext = viewModel };
-        // Completes only when the dialog closes.
-        await dialog.ShowDialog(owner);
+        // Completes only when the dialog closes; without an owner it opens as a standalone window.
+        if (owner is null)
+        {
+            var closed = new TaskCompletionSource<bool>();
+            dialog.Closed += (_, _) => closed.TrySetResult(true);
+            dialog.Show();
+            await closed.Task;
+        }
+        else
+        {
+            await dialog.ShowDialog(owner);
+        }
     }
 
     private void OnCloseClick(object? sender, RoutedEventArgs e)
