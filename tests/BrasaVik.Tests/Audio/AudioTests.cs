@@ -233,6 +233,20 @@ public class AudioTests(AlsaMicFixture mic)
     }
 
     [Fact]
+    public void Filter_pipeline_with_default_settings_runs_the_lowpass()
+    {
+        using var pipeline = new AudioFilterPipeline(new BrasaVik.Tests.Asr.FakeSettings(new AppSettings()), NullLogger<AudioFilterPipeline>.Instance,
+            new DeepFilterModelManager(new Paths(mic.Dir), NullLogger<DeepFilterModelManager>.Instance), NullLogger<DeepFilterNetFilter>.Instance, []);
+        pipeline.Initialize(16000);
+        var tone = Enumerable.Range(0, 16000).Select(i => 0.5f * MathF.Sin(2 * MathF.PI * 7900 * i / 16000f)).ToArray();
+
+        pipeline.ProcessInPlace(tone, tone.Length);
+
+        var energy = tone.Skip(1600).Average(x => x * x);
+        Assert.True(energy < 0.125 / 10, $"mean square {energy}");
+    }
+
+    [Fact]
     public async Task Enumeration_lists_the_stand_in_microphone()
     {
         using var enumerator = new PortAudioDeviceEnumerator(NullLogger<PortAudioDeviceEnumerator>.Instance);

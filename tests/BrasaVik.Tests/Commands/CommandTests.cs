@@ -168,6 +168,24 @@ public sealed class CommandTests : IDisposable
     }
 
     [Fact]
+    public async Task Caches_load_when_another_method_opened_the_first_connection()
+    {
+        var stored = Services("warm");
+        await stored.Mappings.AddMappingAsync(Mapping("save it", CommandActionType.SendKeys, """{"Text":"s"}"""));
+        await stored.Vocabulary.AddAsync("Brasavik", "manual");
+        await stored.Favorites.AddAsync("org.gnome.gedit", "Gedit");
+
+        var (mappings, favorites, vocabulary) = Services("warm");
+        await mappings.GetMappingsByGroupAsync(null);
+        await vocabulary.TryResolveWordTombstoneUpdatedAtAsync("x");
+        await favorites.TryResolveFavoriteTombstoneUpdatedAtAsync("x");
+
+        Assert.NotNull(mappings.ResolveCommand("save it"));
+        Assert.Contains("Brasavik", await vocabulary.GetGrammarWordsAsync());
+        Assert.Contains("gedit", await favorites.GetGrammarWordsAsync());
+    }
+
+    [Fact]
     public async Task App_executors_refuse_system_processes()
     {
         var apps = new FakeApps("csrss.exe");

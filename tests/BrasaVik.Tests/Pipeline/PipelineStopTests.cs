@@ -216,6 +216,21 @@ public sealed class PipelineStopTests : IDisposable
     }
 
     [Fact]
+    public async Task A_refused_command_start_leaves_the_next_dictation_a_normal_one()
+    {
+        _settings.PlatformAccount = new PlatformAccountSettings { Tier = "pro", TierSource = "trial" };
+        _trial.Fake.On["CheckGateAsync"] = _ => Task.FromResult(TrialUsageGateResult.TrialExhausted);
+        await _pipeline.StartCommandModeAsync();
+        Assert.Equal(PipelineState.Idle, _pipeline.CurrentState);
+        _trial.Fake.On["CheckGateAsync"] = _ => Task.FromResult(TrialUsageGateResult.Allowed);
+
+        Assert.Equal("Hello, world.", await RunAsync());
+
+        Assert.Equal("Hello, world.", _inject.Fake.Calls.Single(c => c.Name == "InjectTextAsync").Args[0]);
+        Assert.False(Assert.Single(_completed).Metadata.WasCommandMode);
+    }
+
+    [Fact]
     public async Task Trial_expired_by_the_cloud_is_refused_without_local_fallback()
     {
         _settings.PlatformAccount = new PlatformAccountSettings { Tier = "pro", TierSource = "trial" };
@@ -281,6 +296,20 @@ public sealed class PipelineStopTests : IDisposable
 
         Assert.Equal("2h 0m", Assert.Single(announced));
         Assert.Equal(1, _llm.Fake.Count("RefineAsync"));
+    }
+
+    [Fact]
+    public void Chunker_keeps_a_sentence_said_twice_and_merges_a_short_tail_without_repeating_audio()
+    {
+        const string twice = "Please go on. Please go on. Stop right here.";
+        Assert.Equal(twice, BatchAudioChunker.CollapseHallucinationLoops(twice));
+        var pcm = new byte[100000];
+        for (int i = 0; i < pcm.Length / 2; i++) BitConverter.TryWriteBytes(pcm.AsSpan(2 * i), (short)(i / 20 % 2 == 0 ? 20000 : -20000));
+
+        var chunks = BatchAudioChunker.Split(pcm, maxAudioSeconds: 3);
+
+        Assert.Equal(pcm, Assert.Single(chunks).Span.ToArray());
+        chunks.ForEach(c => c.Dispose());
     }
 
     private async Task<string> RunAsync()

@@ -2,6 +2,8 @@ using System.Text.Json;
 using BrasaVik.Abstractions.Audio;
 using BrasaVik.Abstractions.Llm;
 using BrasaVik.Abstractions.Statistics;
+using BrasaVik.Abstractions.Workspaces;
+using BrasaVik.Core.Workspaces;
 using BrasaVik.Shared.Asr;
 using BrasaVik.Shared.Sync;
 
@@ -42,6 +44,16 @@ public class SharedRulesTests
         Assert.NotEqual(SyncNaturalKey.ForAiModel("ab", "c"), SyncNaturalKey.ForAiModel("a", "bc"));
         Assert.NotEqual(SyncNaturalKey.ForAppFavorite("App"), SyncNaturalKey.ForAppFavorite("app"));
         Assert.Throws<ArgumentException>(() => SyncNaturalKey.ForCommandMappingGroup(" "));
+    }
+
+    [Fact]
+    public void Workspace_vocabulary_on_forces_global_terms_unless_cloud_forbids_them()
+    {
+        var workspace = new Workspace { Metadata = new() { ["globalLayer.vocabulary"] = "on" } };
+        Assert.Equal(VocabularyComposition.ForcedGlobalPlusWorkspace,
+            workspace.ResolveVocabularyComposition(new SyncedSettingsData { GlobalLayerMaster = false }, isCloudAsr: false));
+        Assert.Equal(VocabularyComposition.WorkspaceOnly,
+            workspace.ResolveVocabularyComposition(new SyncedSettingsData { GlobalLayerMaster = true, CustomVocabularyCloud = false }, isCloudAsr: true));
     }
 
     [Theory]

@@ -110,6 +110,19 @@ public class PrivateSyncTests : IDisposable
     }
 
     [Fact]
+    public async Task A_rejected_key_commit_requeues_the_converted_content()
+    {
+        var device = await DeviceAsync("first");
+        var sync = new FakeSyncService();
+        using var coordinator = new PrivateSyncCoordinator(device.Settings, sync, device.Keys, new FakeAuth(), NullLogger<PrivateSyncCoordinator>.Instance);
+
+        // No pending key was put, so the escrow refuses the commit.
+        Assert.Equal(PrivateSyncConversionOutcome.KeyRejected, (await coordinator.EnableAsync()).Outcome);
+        Assert.Equal(3, sync.Pending);
+        Assert.Equal("standard", _escrow.Mode);
+    }
+
+    [Fact]
     public async Task Enabling_with_cloud_sync_off_changes_nothing()
     {
         var device = await DeviceAsync("first");
