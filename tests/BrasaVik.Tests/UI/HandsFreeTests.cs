@@ -356,6 +356,21 @@ public class CommandTemplatesTests
             templates.Close();
             await OpenedWindows.UntilAsync(() => mappingsVm.Groups.Any(g => g.Mappings.Any(m => m.SpokenPhrase == row.SpokenPhrase)));
         }));
+
+    [Fact]
+    public Task Adding_a_mapping_while_the_app_mode_is_already_auto_targets_the_focused_app() => UiSession.RunAsync(() =>
+        WithProMappingsDialogAsync((windows, dialog, vm) =>
+        {
+            // The user switches modes back to "Focused app" and cancels before adding a command.
+            OpenedWindows.Click(dialog, b => b.Command == vm.StartAddMappingCommand);
+            vm.SetAppModeSelectCommand.Execute(null);
+            vm.SetAppModeAutoCommand.Execute(null);
+            OpenedWindows.Click(dialog, b => b.Command == vm.CancelEditCommand);
+            OpenedWindows.Click(dialog, b => b.Command == vm.StartAddMappingCommand);
+            Assert.Equal((0, "auto"), (vm.AppSelectionMode, vm.EditAppIdentifier));
+            OpenedWindows.Click(dialog, b => b.Command == vm.CancelEditCommand);
+            return Task.CompletedTask;
+        }));
 }
 
 // Starts PortAudio (audio checks): only once the ALSA microphone stand-in is set up.

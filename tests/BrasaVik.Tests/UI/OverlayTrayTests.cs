@@ -57,6 +57,22 @@ public class OverlayTrayTests
     });
 
     [Fact]
+    public Task A_session_shown_right_after_a_copy_stays_visible() => UiSession.RunAsync(async () =>
+    {
+        var overlay = UiSession.Services.GetRequiredService<IOverlayService>();
+        var window = await Opened<ListeningOverlayWindow>(() => overlay.ShowCopyableResultAsync("copied before dictating"));
+        Invoke(window.GetVisualDescendants().OfType<OverlayCopyModePanel>().First(p => p.IsVisible).GetVisualDescendants().OfType<Button>().Single());
+        var clipboard = UiSession.Services.GetRequiredService<IClipboardService>();
+        for (var i = 0; i < 40 && await clipboard.GetTextAsync() != "copied before dictating"; i++) { Dispatcher.UIThread.RunJobs(); await Task.Delay(50); }
+        await overlay.ShowAsync();
+        // Past the copy's 2 s delayed dismiss.
+        for (var i = 0; i < 60; i++) { Dispatcher.UIThread.RunJobs(); await Task.Delay(50); }
+        Assert.True(overlay.IsVisible);
+        await overlay.HideAsync();
+        await Until(() => !overlay.IsVisible);
+    });
+
+    [Fact]
     public Task Tray_rows_open_settings_toggle_ai_refinement_and_request_quit() => UiSession.RunAsync(async () =>
     {
         var app = (App)Application.Current!;

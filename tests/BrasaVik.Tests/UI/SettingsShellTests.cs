@@ -133,6 +133,22 @@ public class SettingsShellTests
         await SettingsUi.GoAsync(window, "Home");
     });
 
+    [Fact]
+    public Task An_unsaved_General_edit_survives_switching_configuration_sub_tabs() => UiSession.RunAsync(async () =>
+    {
+        var window = await ConfigPagesTests.OpenConfigAsync(0);
+        var vm = SettingsUi.Vm;
+        var before = vm.General.TeamDictionaryEnabled;
+        SettingsUi.Click(SettingsUi.Find<CheckBox>(SettingsUi.Find<GeneralSettingsView>(window), c => c.Content as string == "Team dictionary"));
+        vm.ConfigurationSubTabIndex = 2;
+        await SettingsUi.PumpUntil(() => false, 300);
+        vm.ConfigurationSubTabIndex = 0;
+        await SettingsUi.PumpUntil(() => false, 300);
+        Assert.True(vm.General.IsDirty);
+        Assert.Equal(!before, vm.General.TeamDictionaryEnabled);
+        await SettingsUi.GoAsync(window, "Home");
+    });
+
     private static TransactionRecord Dictation(string text, DateTime whenUtc, string app) => new()
     {
         TimestampUtc = whenUtc, RawTranscription = text, FinalContent = text, TotalDurationSeconds = 2,
