@@ -8,7 +8,7 @@ namespace BrasaVik.UI.Converters;
 /// passed in <see cref="Convert(object?, Type, object?, CultureInfo)"/>'s
 /// <c>parameter</c> argument (string form, e.g. <c>"540"</c>).
 ///
-/// Phase 132 — used by SetupWindow's HamburgerNav to toggle expand↔collapse
+/// Used by SetupWindow's HamburgerNav to toggle expand↔collapse
 /// at a width breakpoint. Avalonia XAML has no built-in width-trigger; this
 /// is the standard converter shape.
 ///

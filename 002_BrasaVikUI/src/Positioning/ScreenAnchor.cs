@@ -4,7 +4,7 @@ using BrasaVik.Abstractions.Settings;
 namespace BrasaVik.UI.Positioning;
 
 /// <summary>
-/// Phase 36 I1 — shared 3×3 grid anchor resolver for transient windows.
+/// Shared 3×3 grid anchor resolver for transient windows.
 /// Returns the top-left pixel coordinate at which a window of a given
 /// size should be placed on a screen's working area so that the window
 /// sits at the requested 3×3 anchor with <paramref name="marginPx"/>

@@ -2,7 +2,7 @@ namespace BrasaVik.UI.Services;
 
 /// <summary>
 /// One-shot copy of <c>%APPDATA%\VoxInk\</c> → <c>%APPDATA%\BrasaVik\</c>
-/// on first launch — Phase 123 D4 rebrand preserves the user's existing
+/// on first launch — the rebrand preserves the user's existing
 /// transcriptions, custom models, custom dictionaries, and snippets.
 ///
 /// <para>

@@ -6,7 +6,7 @@ using BrasaVik.Abstractions.Diagnostics;
 namespace BrasaVik.UI.Services;
 
 /// <summary>
-/// Phase 165 / Epic #186 — implements <see cref="IVerboseLogWindow"/>.
+/// Implements <see cref="IVerboseLogWindow"/>.
 /// Lets a diagnostic window temporarily de-filter the global Serilog
 /// minimum level (down to <see cref="LogEventLevel.Debug"/>) and
 /// subscribe to a side-channel sink that streams formatted log lines

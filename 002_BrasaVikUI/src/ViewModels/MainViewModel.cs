@@ -29,7 +29,7 @@ namespace BrasaVik.UI.ViewModels;
 
 /// <summary>
 /// Main view model for BrasaVik application
-/// SE-4: Extracted from MainWindow.axaml.cs - handles all recording orchestration
+/// Extracted from MainWindow.axaml.cs - handles all recording orchestration
 /// </summary>
 public partial class MainViewModel : ViewModelBase
 {
@@ -60,7 +60,7 @@ public partial class MainViewModel : ViewModelBase
     private readonly IPermissionCheckService? _permissionCheckService;
     private ISystemTrayService? _trayService;
 
-    // SE-1: Extracted settings cache - reduces settings load frequency on hot paths
+    // Extracted settings cache - reduces settings load frequency on hot paths
     private volatile bool _smartInjectionEnabled;
     private volatile bool _voiceCommandsEnabled;
     private volatile bool _continuousRecordingAfterWake;
@@ -261,7 +261,7 @@ public partial class MainViewModel : ViewModelBase
                 App.LogLevelSwitch.MinimumLevel = Serilog.Events.LogEventLevel.Debug;
             }
 
-            // SE-1: Cache settings for hot paths
+            // Cache settings for hot paths
             CacheSynchronousSettings(settings);
 
             // Subscribe to pipeline events
@@ -298,7 +298,7 @@ public partial class MainViewModel : ViewModelBase
             {
                 try
                 {
-                    // SE-2: Always update cache on any change
+                    // Always update cache on any change
                     CacheSynchronousSettings(e.Settings);
 
                     if (e.HasChanges(SettingsChangeKind.Hotkeys))
@@ -380,7 +380,7 @@ public partial class MainViewModel : ViewModelBase
     }
 
     /// <summary>
-    /// SE-1: Cache frequently-accessed settings to avoid excessive disk I/O on hot paths
+    /// Cache frequently-accessed settings to avoid excessive disk I/O on hot paths
     /// </summary>
     private void CacheSynchronousSettings(AppSettings settings)
     {
@@ -1223,7 +1223,7 @@ public partial class MainViewModel : ViewModelBase
                     return;
                 }
 
-                // SE-3: Prefer MappedOutput — covers built-in patterns AND user mappings.
+                // Prefer MappedOutput — covers built-in patterns AND user mappings.
                 // Per spec §3.4/§14.5: voice commands work in any state — no Listening gate.
                 if (e.MappedOutput != null)
                 {
@@ -1722,7 +1722,7 @@ public partial class MainViewModel : ViewModelBase
             }
         }
 
-        // SE-1 / SE-3: always ensure ESC hotkey is unregistered on ANY path back to Idle
+        // Always ensure ESC hotkey is unregistered on ANY path back to Idle
         // (normal finish, cancel, silence detect, or throttle).
         _hotkeyService.UnregisterHotkeyAsync(CancelRecordingHotkeyId);
 
@@ -1779,7 +1779,7 @@ public partial class MainViewModel : ViewModelBase
             settings.Workspaces.SmartInjectionEnabled = !settings.Workspaces.SmartInjectionEnabled;
             // The cache is updated before the save, so the tray below already reflects the new
             // value.
-            _smartInjectionEnabled = settings.Workspaces.SmartInjectionEnabled; // SE-2: Update cache
+            _smartInjectionEnabled = settings.Workspaces.SmartInjectionEnabled; // Update cache
             await _settingsService.SaveAsync(settings, "HotkeyToggle", SettingsChangeKind.Workspaces, "ToggleSmartInjectionAsync");
 
             _logger.LogInformation("Smart injection toggled to {Enabled} via hotkey", settings.Workspaces.SmartInjectionEnabled);

@@ -33,7 +33,7 @@ internal sealed class SyncMessageHandlers
         _connectionString = connectionString;
         _logger = logger;
         // Shared WorkspaceChangeTracker for intranet mobile-push apply paths so
-        // applied pushes propagate to cloud clients (Issue #3).
+        // applied pushes propagate to cloud clients.
         _changeTracker = new WorkspaceChangeTracker(workspaceRepository, versionTracker, logger);
     }
 
@@ -266,7 +266,7 @@ internal sealed class SyncMessageHandlers
                         };
                         applied = upsertApplied;
 
-                        // Issue #3: after applying to the server's own tables, track and
+                        // After applying to the server's own tables, track and
                         // queue the change so it propagates beyond this server.
                         if (applied)
                         {
@@ -378,7 +378,7 @@ internal sealed class SyncMessageHandlers
     /// <summary>
     /// Drops a stale <see cref="BuiltInRefinement.ModelId"/> sentinel from a workspace
     /// <c>metadata</c> JSON blob before the push upsert is applied, so the stale value
-    /// never reaches the desktop database (Issue #335).
+    /// never reaches the desktop database.
     /// </summary>
     private static string? NormalizeLegacyWorkspaceTextModelSentinel(string? metadataJson)
     {
@@ -420,7 +420,7 @@ internal sealed class SyncMessageHandlers
         var hasTags = payload.TryGetProperty("tags", out var tagsEl) && (tagsEl.ValueKind != JsonValueKind.Array || tagsEl.GetArrayLength() > 0);
         var tags = GetJsonFieldAsString(payload, "tags") ?? "[]";
         var vocabularies = GetJsonFieldAsString(payload, "vocabularies") ?? "[]";
-        // Issue #335 defense: strip any stale sentinel from incoming metadata before persisting.
+        // Strip any stale sentinel from incoming metadata before persisting.
         var metadata = NormalizeLegacyWorkspaceTextModelSentinel(GetJsonFieldAsString(payload, "metadata"));
         var createdAt = payload.TryGetProperty("created_at", out var c) ? c.GetString() : updatedAt.ToString("O");
 

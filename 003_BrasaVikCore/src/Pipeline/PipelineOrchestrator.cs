@@ -97,8 +97,8 @@ public partial class PipelineOrchestrator : IPipelineOrchestrator, IPipelineAudi
     private Action<byte[]>? _segmentReadyHandler;
     private List<byte[]>? _streamingSessionAudio;    // accumulates segments during recording; nulled on any cancel path
     private Abstractions.Workspaces.Workspace? _streamingWorkspace;  // resolved at startup for streaming transaction metadata
-    private string? _streamingWorkspaceData;         // #90: workspace LLM context, kept for the streaming retry
-    private List<byte[]>? _streamingSegmentsForRetry; // #90: stop-snapshot of streaming segments for clean retry save
+    private string? _streamingWorkspaceData;         // workspace LLM context, kept for the streaming retry
+    private List<byte[]>? _streamingSegmentsForRetry; // stop-snapshot of streaming segments for clean retry save
     private byte[]? _streamingTailForRetry;
     private PipelineState _currentState;
     private CancellationTokenSource? _processingCts;
@@ -1242,7 +1242,7 @@ public partial class PipelineOrchestrator : IPipelineOrchestrator, IPipelineAudi
                 {
                     _pendingRecord.Metadata.AudioFilePath = path;
                 }
-                _logger.LogInformation("#90: re-saved full streaming audio ({Bytes} bytes) for retry -> {Path}", fullAudio.Length, path);
+                _logger.LogInformation("Re-saved full streaming audio ({Bytes} bytes) for retry -> {Path}", fullAudio.Length, path);
             }
         }
         catch (Exception ex)

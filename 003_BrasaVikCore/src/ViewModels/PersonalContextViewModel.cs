@@ -6,7 +6,7 @@ using BrasaVik.Shared.Sync;
 namespace BrasaVik.Core.ViewModels;
 
 /// <summary>
-/// View-model backing the personal-context window (GH#880): the free-form personal context,
+/// View-model backing the personal-context window: the free-form personal context,
 /// its 2000-char cap, and the global-layer on/off toggle.
 ///
 /// Unsaved edits are discarded only after an explicit window-local confirmation. The
@@ -19,7 +19,7 @@ public partial class PersonalContextViewModel : ObservableObject
     private readonly Action<Action> _dispatch;
 
     /// <summary>
-    /// Per-field cap on the personal context (GH#880).
+    /// Per-field cap on the personal context.
     /// </summary>
     public const int MaxContextLength = 2000;
 
@@ -41,14 +41,14 @@ public partial class PersonalContextViewModel : ObservableObject
 
     /// <summary>
     /// A failed save is surfaced here so the window stays open with the draft intact and
-    /// offers <see cref="SaveCommand"/> again (GH#880 AC5).
+    /// offers <see cref="SaveCommand"/> again.
     /// </summary>
     [ObservableProperty]
     private bool _saveFailed;
 
     /// <summary>
     /// Set when a just-saved value carries a credential-shaped secret the sync scan refuses
-    /// to push (GH#880 AC"saved-but-refused-secret"): the save is retained locally, but no
+    /// to push: the save is retained locally, but no
     /// other device will receive it. NOT a save failure; the window shows a distinct notice.
     /// Refreshed on load (reopen) as well as on every save.
     /// </summary>
@@ -136,7 +136,7 @@ public partial class PersonalContextViewModel : ObservableObject
             var data = await _store.LoadAsync();
             data.GlobalLayerMaster = GlobalLayerMaster;
             data.PersonalContext = PersonalContext;
-            // Opt in to cloud sync for both the personal context and the custom vocabulary (GH#880).
+            // Opt in to cloud sync for both the personal context and the custom vocabulary.
             data.PersonalContextCloud = true;
             data.CustomVocabularyCloud = true;
             await _store.SaveAsync(data);
@@ -144,13 +144,12 @@ public partial class PersonalContextViewModel : ObservableObject
             // The snapshot is taken only after the store write returns, so a throwing save leaves
             // IsDirty true and the draft retryable.
             TakeSnapshot();
-            // Scan exactly what was saved for secrets the sync refuses to push (GH#880 AC).
+            // Scan exactly what was saved for secrets the sync refuses to push.
             SyncRefusedSecret = SyncSecretScanner.FindSecretFields(data).Count > 0;
         }
         catch (Exception)
         {
-            // The window stays open with the draft intact; SaveCommand is offered again
-            // (GH#880 AC5).
+            // The window stays open with the draft intact; SaveCommand is offered again.
             SaveFailed = true;
         }
     }

@@ -4,7 +4,7 @@ using BrasaVik.Abstractions.Settings;
 namespace BrasaVik.Core.ViewModels;
 
 /// <summary>
-/// Localised user-facing copy for the GH#880 Personal Sync privacy authority (session unlock and
+/// Localised user-facing copy for the Personal Sync privacy authority (session unlock and
 /// enable/disable conversion), so every surface reports the same outcome with the same wording.
 /// Only fixed catalog strings — never an engine-supplied reason, which may carry
 /// user/network-derived text.

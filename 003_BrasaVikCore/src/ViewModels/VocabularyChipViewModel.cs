@@ -7,7 +7,7 @@ namespace BrasaVik.Core.ViewModels;
 /// (<see cref="WorkspaceVocabularyChipEditor"/>). Not an <see cref="CommunityToolkit.Mvvm.ComponentModel.ObservableObject"/> —
 /// a chip's text never changes in place; editing is remove-and-re-add, which keeps the
 /// editor's "the view-model's <c>CustomVocabulary</c> text is the single source of truth"
-/// invariant (#817) trivially true at the chip level.
+/// invariant trivially true at the chip level.
 /// </summary>
 public sealed class VocabularyChipViewModel
 {
@@ -23,8 +23,8 @@ public sealed class VocabularyChipViewModel
     public string Text { get; }
 
     /// <summary>
-    /// True when this term fails the <see cref="VocabularyTermValidation"/> length check (GH#710)
-    /// — the view paints such a chip with the error brush, per GH#817.
+    /// True when this term fails the <see cref="VocabularyTermValidation"/> length check
+    /// — the view paints such a chip with the error brush.
     /// Computed eagerly at construction; a chip's text is immutable, so this never goes
     /// stale.
     /// </summary>

@@ -6,9 +6,9 @@ namespace BrasaVik.Core.ViewModels;
 
 /// <summary>
 /// One row of the dedicated vocabulary editor: a <see cref="VocabEntry"/> with an editable term and
-/// replacement (GH#880). <see cref="ToEntry"/> is the row's current value to persist. The
-/// <c>changed</c> callback runs on every draft edit so the window can act on intentional edits
-/// (GH#881). The row also carries display state (position, effectiveness, move availability) set
+/// replacement. <see cref="ToEntry"/> is the row's current value to persist. The
+/// <c>changed</c> callback runs on every draft edit so the window can act on intentional edits.
+/// The row also carries display state (position, effectiveness, move availability) set
 /// by the window.
 /// </summary>
 public sealed partial class VocabularyRowViewModel : ObservableObject
@@ -40,7 +40,7 @@ public sealed partial class VocabularyRowViewModel : ObservableObject
 
     /// <summary>
     /// True when this row's <b>current draft</b> (trimmed term+replacement, matching the save
-    /// path) fails <see cref="VocabularyTermValidation.IsValid"/> (GH#880) — such a row cannot be
+    /// path) fails <see cref="VocabularyTermValidation.IsValid"/> — such a row cannot be
     /// committed.
     /// Recomputed on every draft edit (term OR replacement).
     /// </summary>
@@ -58,14 +58,14 @@ public sealed partial class VocabularyRowViewModel : ObservableObject
     }
 
     /// <summary>
-    /// The last value that satisfied the save cap — the restore target for a refused draft
-    /// (GH#880). A defensive copy.
+    /// The last value that satisfied the save cap — the restore target for a refused draft.
+    /// A defensive copy.
     /// </summary>
     public VocabEntry CommittedEntry => new() { Term = _committed.Term, Replacement = _committed.Replacement };
 
     /// <summary>
     /// The entry to persist: the live draft normally, but the last committed value while
-    /// the draft is over-long, so a persisted entry never carries a value the cap refused (GH#880).
+    /// the draft is over-long, so a persisted entry never carries a value the cap refused.
     /// </summary>
     public VocabEntry ToEntry() => IsTooLong ? CommittedEntry : DraftEntry();
 
@@ -94,7 +94,7 @@ public sealed partial class VocabularyRowViewModel : ObservableObject
     private VocabEntry DraftEntry() => new() { Term = Term.Trim(), Replacement = Replacement.Trim() };
 
     /// <summary>
-    /// The snapshot-commit boundary (GH#880): stores the live draft as the committed
+    /// The snapshot-commit boundary: stores the live draft as the committed
     /// snapshot, to be called only after a save actually succeeded.
     /// </summary>
     /// <returns>False — and nothing is committed — when the draft exceeds the sync cap.</returns>

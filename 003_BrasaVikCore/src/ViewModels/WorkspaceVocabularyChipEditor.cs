@@ -4,8 +4,8 @@ using BrasaVik.Core.Asr;
 namespace BrasaVik.Core.ViewModels;
 
 /// <summary>
-/// Chip-style editor model for the workspace Transcription tab's custom-vocabulary cluster
-/// (GH#817). Owns the user-visible, ordered set of vocabulary terms as individual bindable
+/// Chip-style editor model for the workspace Transcription tab's custom-vocabulary cluster.
+/// Owns the user-visible, ordered set of vocabulary terms as individual bindable
 /// <see cref="VocabularyChipViewModel"/>s AND produces the comma-joined string the
 /// settings model consumes.
 /// <para>
@@ -26,12 +26,12 @@ public sealed class WorkspaceVocabularyChipEditor
     /// in step with the saved setting.</summary>
     public ObservableCollection<VocabularyChipViewModel> Chips { get; } = [];
 
-    /// <summary>True when at least one chip's term is over-long (GH#710) — the host drives the
+    /// <summary>True when at least one chip's term is over-long — the host drives the
     /// cluster's ⚠ value-error icon + message from this.</summary>
     public bool HasOverLongTerms => Chips.Any(chip => chip.IsTooLong);
 
     /// <summary>Ordered terms that are over-long — the exact names repeated
-    /// in the cluster's ⚠ message (GH#710), so it never just says "a term is too long".</summary>
+    /// in the cluster's ⚠ message, so it never just says "a term is too long".</summary>
     public IReadOnlyList<string> OverLongTerms =>
         Chips.Where(chip => chip.IsTooLong).Select(chip => chip.Text).ToList();
 
@@ -116,7 +116,7 @@ public sealed class WorkspaceVocabularyChipEditor
     /// <summary>
     /// Replaces the ENTIRE chip set with the acceptable <paramref name="terms"/> in order — the
     /// "Clear all" / "Reset to default" host command target. Returns the subset that was
-    /// skipped for being over-long (GH#806), in input order.
+    /// skipped for being over-long, in input order.
     /// </summary>
     public IReadOnlyList<string> ReplaceAll(IEnumerable<string> terms)
     {
@@ -136,7 +136,7 @@ public sealed class WorkspaceVocabularyChipEditor
     /// <summary>
     /// Appends every term in <paramref name="terms"/> that isn't already present, ordinal-ignore-case —
     /// the "Add default terms" host command target. Does not touch existing chips' order. Returns
-    /// the subset that was skipped for being over-long (GH#806), in input order.
+    /// the subset that was skipped for being over-long, in input order.
     /// </summary>
     public IReadOnlyList<string> AddAll(IEnumerable<string> terms)
     {

@@ -129,7 +129,7 @@ public sealed partial class CommandMappingService : ICommandMappingService, IDis
             """;
         await cmd.ExecuteNonQueryAsync();
 
-        // Migration: add is_parameterized column for databases created before Phase 5.2.
+        // Migration: add is_parameterized column for databases created before it existed.
         // SqliteException means the column already exists — safe to ignore.
         try
         {
@@ -143,7 +143,7 @@ public sealed partial class CommandMappingService : ICommandMappingService, IDis
             // Column already exists — expected on all runs after the first.
         }
 
-        // Phase 3.2 sync v1: soft-delete columns. Pre-sync rows read back NULL = not deleted.
+        // Sync v1: soft-delete columns. Pre-sync rows read back NULL = not deleted.
         // SqliteException = column already exists, which is the expected steady state.
         await MigrateAddColumnAsync(connection, "command_mapping_groups", "deleted_at", "TEXT");
         await MigrateAddColumnAsync(connection, "command_mappings", "deleted_at", "TEXT");
@@ -1001,7 +1001,7 @@ public sealed partial class CommandMappingService : ICommandMappingService, IDis
         if (exact is not null)
             return new ResolvedMapping(exact.ActionType, exact.ActionParamsJson);
 
-        // 2. Auto resolver (token substitution — Phase 5.2). The structural gate that makes auto
+        // 2. Auto resolver (token substitution). The structural gate that makes auto
         //    mappings opt-in and drift-proof: only a mapping whose ActionParams carry the "auto"
         //    token is ever eligible, so rewriting any other action is impossible by construction.
         if (_autoResolver is not null && _autoMappings.Count > 0)
@@ -1012,7 +1012,7 @@ public sealed partial class CommandMappingService : ICommandMappingService, IDis
                 return autoResult.Mapping;
         }
 
-        // 3. Parameterized resolver (Phase 5.1 — commands with {placeholder} phrases)
+        // 3. Parameterized resolver (commands with {placeholder} phrases)
         if (_paramResolver is not null && _paramMappings.Count > 0)
         {
             var paramResult = _paramResolver.TryResolve(spokenText, _paramMappings);

@@ -10,9 +10,9 @@ public interface IPlatformAuthService
     /// <summary>
     /// Password signup and login are obsolete; SignInAsync replaces both.
     /// </summary>
-    [Obsolete("Use SignInAsync instead. Will be removed in Phase 4.")]
+    [Obsolete("Use SignInAsync instead.")]
     Task<PlatformSignupResult> SignupAsync(string email, string password, string displayName, CancellationToken ct = default);
-    [Obsolete("Use SignInAsync instead. Will be removed in Phase 4.")]
+    [Obsolete("Use SignInAsync instead.")]
     Task<PlatformLoginResult> LoginAsync(string email, string password, CancellationToken ct = default);
     event EventHandler? AuthStateChanged;
     Task<bool> IsConfiguredAsync();

@@ -1,7 +1,7 @@
 namespace BrasaVik.Core.ViewModels.Settings;
 
 /// <summary>
-/// The per-command field set scanned for a Commands-tab search query (GH#848), so the matcher
+/// The per-command field set scanned for a Commands-tab search query, so the matcher
 /// stays decoupled from the app-layer command registry — this record is the narrow seam between
 /// the two.
 /// </summary>
