@@ -997,8 +997,8 @@ public partial class App : Application
                 var wakeWordDecoding = WakeWordCpuActivity.IsBenignDecodeLoad(
                     wakeWordListening, wakeWordService?.LastSpeechDecodeUtc, now, sustainedRawHigh);
                 // This flag ORs every known-activity signal and is what the watchdog receives as
-                // its idle argument.
-                var isIdle = pipelineActive || transcribing || meetingActive
+                // its active-work argument.
+                var isActiveWork = pipelineActive || transcribing || meetingActive
                              || mediaBleeding || wakeWordDecoding;
 
                 // Per-thread CPU attribution, sampled only while CPU is high.
@@ -1022,7 +1022,7 @@ public partial class App : Application
                     catch { /* best-effort diagnostic */ }
                 }
 
-                var action = watchdog.Evaluate(cpuPercent, isIdle, now);
+                var action = watchdog.Evaluate(cpuPercent, isActiveWork, now);
                 switch (action)
                 {
                     case CpuWatchdog.Decision.Watching:
