@@ -38,15 +38,15 @@ public class AudioAccumulator
             }
 
             // Joins the buffers in the order they were added; the stored buffers stay until Clear.
-            byte[] array = new byte[_buffers.Sum((byte[] b) => b.Length)];
-            int num = 0;
+            byte[] audio = new byte[_buffers.Sum(b => b.Length)];
+            int offset = 0;
             foreach (byte[] buffer in _buffers)
             {
-                Buffer.BlockCopy(buffer, 0, array, num, buffer.Length);
-                num += buffer.Length;
+                Buffer.BlockCopy(buffer, 0, audio, offset, buffer.Length);
+                offset += buffer.Length;
             }
 
-            return array;
+            return audio;
         }
     }
 
@@ -56,7 +56,7 @@ public class AudioAccumulator
         {
             // Assumes 32000 bytes per second, which is 16-bit mono at 16 kHz; 64000 bytes gives 2
             // s.
-            return TimeSpan.FromSeconds((double)_buffers.Sum((byte[] b) => b.Length) / 32000.0);
+            return TimeSpan.FromSeconds(_buffers.Sum(b => b.Length) / 32000.0);
         }
     }
 

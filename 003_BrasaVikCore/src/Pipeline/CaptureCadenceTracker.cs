@@ -98,23 +98,23 @@ public sealed class CaptureCadenceTracker
             if (_hasPrevious)
             {
                 // Converts the timestamp difference into milliseconds using TimestampFrequency.
-                double num = (double)(timestamp - _lastStamp) * 1000.0 / (double)_time.TimestampFrequency;
-                double num2 = (double)frameBytes / 32.0;
-                if (num > _maxGapMs)
+                double gapMs = (timestamp - _lastStamp) * 1000.0 / _time.TimestampFrequency;
+                double frameMs = frameBytes / 32.0;
+                if (gapMs > _maxGapMs)
                 {
-                    _maxGapMs = num;
+                    _maxGapMs = gapMs;
                 }
 
                 // A frame is late when its gap is more than twice the audio it holds; for example
                 // 3200 bytes is 100 ms, so a gap over 200 ms counts as late. The first frame after
                 // a reset is never late.
-                if (num > num2 * 2.0)
+                if (gapMs > frameMs * 2.0)
                 {
                     _lateFrameCount++;
-                    double num3 = num - num2;
-                    if (num3 > _maxLatenessMs)
+                    double latenessMs = gapMs - frameMs;
+                    if (latenessMs > _maxLatenessMs)
                     {
-                        _maxLatenessMs = num3;
+                        _maxLatenessMs = latenessMs;
                     }
                 }
             }

@@ -40,11 +40,11 @@ public static class TranscriptExporter
     public static string ToSrt(Abstractions.Recording.RecordingSessionDetail d)
     {
         StringBuilder sb = new StringBuilder();
-        for (int num = 0; num < d.Segments.Count; num++)
+        for (int i = 0; i < d.Segments.Count; i++)
         {
-            Abstractions.Recording.TranscriptSegment transcriptSegment = d.Segments[num];
+            Abstractions.Recording.TranscriptSegment transcriptSegment = d.Segments[i];
             // Subtitle cue numbers start at 1, so the index is shifted by one.
-            sb.Append(num + 1).Append("\r\n");
+            sb.Append(i + 1).Append("\r\n");
             sb.Append(Srt(transcriptSegment.StartMs)).Append(" --> ").Append(Srt(transcriptSegment.EndMs))
                 .Append("\r\n");
             sb.Append(transcriptSegment.SpeakerLabel).Append(": ").Append(transcriptSegment.Text).Append("\r\n\r\n");
