@@ -73,11 +73,11 @@ public static class BatchAudioChunker
     /// Dispose every returned chunk; pooled arrays can be longer than Length, so read only through
     /// Span or Length.
     /// </summary>
-    public static List<AudioChunk> Split(byte[] pcmAudio, int maxAudioSeconds = 30)
+    public static List<AudioChunk> Split(byte[] pcmAudio, int maxAudioSeconds = DefaultMaxAudioSeconds)
     {
         if (maxAudioSeconds < 1)
         {
-            maxAudioSeconds = 30;
+            maxAudioSeconds = DefaultMaxAudioSeconds;
         }
 
         // The cap keeps seconds times 32000 inside int range: 36000 s gives 1152000000 bytes.
@@ -86,11 +86,11 @@ public static class BatchAudioChunker
             maxAudioSeconds = 36000;
         }
 
-        int num = maxAudioSeconds * 32000;
+        int maxBytes = maxAudioSeconds * BytesPerSecond;
         // Searching for a split starts at 87% of the maximum, rounded down to whole seconds; for
         // 30 s that is 26 s, or 832000 bytes.
-        int num2 = (int)((double)maxAudioSeconds * 0.87) * 32000;
-        if (pcmAudio.Length <= num)
+        int splitZoneStartBytes = (int)(maxAudioSeconds * SplitZoneRatio) * BytesPerSecond;
+        if (pcmAudio.Length <= maxBytes)
         {
             // Short audio is returned without copying and is not pooled.
             return new List<AudioChunk>
@@ -105,41 +105,41 @@ public static class BatchAudioChunker
             };
         }
 
-        List<AudioChunk> list = new List<AudioChunk>();
-        int num3 = 0;
+        List<AudioChunk> chunks = new List<AudioChunk>();
+        int offset = 0;
         bool hasLeadingOverlap = false;
-        while (num3 < pcmAudio.Length)
+        while (offset < pcmAudio.Length)
         {
-            int num4 = pcmAudio.Length - num3;
-            if (num4 <= num)
+            int remaining = pcmAudio.Length - offset;
+            if (remaining <= maxBytes)
             {
                 // A remainder under 2 s is appended to the previous chunk rather than sent alone,
                 // so that chunk may run past the maximum.
-                if (num4 < 64000 && list.Count > 0)
+                if (remaining < MinChunkBytes && chunks.Count > 0)
                 {
-                    AudioChunk audioChunk = list[^1];
-                    int num6 = hasLeadingOverlap ? Math.Clamp(audioChunk.Length - Math.Max(audioChunk.Length - 16000, 64000), 0, num4) : 0;
-                    int num5 = audioChunk.Length + num4 - num6;
-                    byte[] array = ArrayPool<byte>.Shared.Rent(num5);
-                    Buffer.BlockCopy(audioChunk.PcmData, 0, array, 0, audioChunk.Length);
-                    Buffer.BlockCopy(pcmAudio, num3 + num6, array, audioChunk.Length, num4 - num6);
-                    audioChunk.Dispose();
-                    list[^1] = new AudioChunk
+                    AudioChunk previous = chunks[^1];
+                    int remainderOverlap = hasLeadingOverlap ? Math.Clamp(previous.Length - Math.Max(previous.Length - OverlapBytes, MinChunkBytes), 0, remaining) : 0;
+                    int mergedLength = previous.Length + remaining - remainderOverlap;
+                    byte[] mergedData = ArrayPool<byte>.Shared.Rent(mergedLength);
+                    Buffer.BlockCopy(previous.PcmData, 0, mergedData, 0, previous.Length);
+                    Buffer.BlockCopy(pcmAudio, offset + remainderOverlap, mergedData, previous.Length, remaining - remainderOverlap);
+                    previous.Dispose();
+                    chunks[^1] = new AudioChunk
                     {
-                        PcmData = array,
-                        Length = num5,
-                        HasLeadingOverlap = audioChunk.HasLeadingOverlap,
+                        PcmData = mergedData,
+                        Length = mergedLength,
+                        HasLeadingOverlap = previous.HasLeadingOverlap,
                         IsPooled = true
                     };
                     break;
                 }
 
-                byte[] array2 = ArrayPool<byte>.Shared.Rent(num4);
-                Buffer.BlockCopy(pcmAudio, num3, array2, 0, num4);
-                list.Add(new AudioChunk
+                byte[] remainderData = ArrayPool<byte>.Shared.Rent(remaining);
+                Buffer.BlockCopy(pcmAudio, offset, remainderData, 0, remaining);
+                chunks.Add(new AudioChunk
                 {
-                    PcmData = array2,
-                    Length = num4,
+                    PcmData = remainderData,
+                    Length = remaining,
                     HasLeadingOverlap = hasLeadingOverlap,
                     IsPooled = true
                 });
@@ -147,51 +147,51 @@ public static class BatchAudioChunker
             }
             else
             {
-                SplitResult splitResult = FindEagerlySplitPoint(pcmAudio, num3, num2, num);
+                SplitResult splitResult = FindEagerlySplitPoint(pcmAudio, offset, splitZoneStartBytes, maxBytes);
                 if (splitResult.FoundSilence)
                 {
                     int splitOffset = splitResult.SplitOffset;
-                    byte[] array3 = ArrayPool<byte>.Shared.Rent(splitOffset);
-                    Buffer.BlockCopy(pcmAudio, num3, array3, 0, splitOffset);
-                    list.Add(new AudioChunk
+                    byte[] silenceChunkData = ArrayPool<byte>.Shared.Rent(splitOffset);
+                    Buffer.BlockCopy(pcmAudio, offset, silenceChunkData, 0, splitOffset);
+                    chunks.Add(new AudioChunk
                     {
-                        PcmData = array3,
+                        PcmData = silenceChunkData,
                         Length = splitOffset,
                         HasLeadingOverlap = hasLeadingOverlap,
                         IsPooled = true
                     });
-                    num3 += splitOffset;
+                    offset += splitOffset;
                     // A cut at silence needs no overlap, because no word is split in half.
                     hasLeadingOverlap = false;
                     continue;
                 }
 
-                int splitOffset2 = splitResult.SplitOffset;
-                byte[] array4 = ArrayPool<byte>.Shared.Rent(splitOffset2);
-                Buffer.BlockCopy(pcmAudio, num3, array4, 0, splitOffset2);
-                list.Add(new AudioChunk
+                int quietestOffset = splitResult.SplitOffset;
+                byte[] quietestChunkData = ArrayPool<byte>.Shared.Rent(quietestOffset);
+                Buffer.BlockCopy(pcmAudio, offset, quietestChunkData, 0, quietestOffset);
+                chunks.Add(new AudioChunk
                 {
-                    PcmData = array4,
-                    Length = splitOffset2,
+                    PcmData = quietestChunkData,
+                    Length = quietestOffset,
                     HasLeadingOverlap = hasLeadingOverlap,
                     IsPooled = true
                 });
                 // With no silence found, the next chunk steps back 0.5 s (16000 bytes) to overlap,
                 // but always moves forward at least 2 s so the loop ends.
-                num3 += Math.Max(splitOffset2 - 16000, 64000);
+                offset += Math.Max(quietestOffset - OverlapBytes, MinChunkBytes);
                 hasLeadingOverlap = true;
             }
         }
 
-        return list;
+        return chunks;
     }
 
-    public static List<AudioChunkWithOffset> SplitWithOffsets(byte[] pcmAudio, int maxAudioSeconds = 30)
+    public static List<AudioChunkWithOffset> SplitWithOffsets(byte[] pcmAudio, int maxAudioSeconds = DefaultMaxAudioSeconds)
     {
         List<AudioChunk> chunks = Split(pcmAudio, maxAudioSeconds);
-        List<AudioChunkWithOffset> list = new List<AudioChunkWithOffset>(chunks.Count);
-        long num = 0L;
-        int num2 = 0;
+        List<AudioChunkWithOffset> withOffsets = new List<AudioChunkWithOffset>(chunks.Count);
+        long absoluteStart = 0L;
+        int previousLength = 0;
         for (int i = 0; i < chunks.Count; i++)
         {
             AudioChunk audioChunk = chunks[i];
@@ -199,14 +199,14 @@ public static class BatchAudioChunker
             {
                 // The absolute start is the previous start plus the previous length, less the
                 // 16000-byte overlap when this chunk has one.
-                num += num2 - (audioChunk.HasLeadingOverlap ? 16000 : 0);
+                absoluteStart += previousLength - (audioChunk.HasLeadingOverlap ? OverlapBytes : 0);
             }
 
-            num2 = audioChunk.Length;
-            list.Add(new AudioChunkWithOffset(num, audioChunk));
+            previousLength = audioChunk.Length;
+            withOffsets.Add(new AudioChunkWithOffset(absoluteStart, audioChunk));
         }
 
-        return list;
+        return withOffsets;
     }
 
     public static string MergeTranscriptions(IReadOnlyList<string> texts, IReadOnlyList<bool> hasOverlap)
@@ -223,37 +223,37 @@ public static class BatchAudioChunker
 
         // Empty pieces are skipped; each new piece has the words it repeats from the running text
         // removed before it is added.
-        string text = texts[0].Trim();
+        string merged = texts[0].Trim();
         for (int i = 1; i < texts.Count; i++)
         {
-            string text2 = texts[i].Trim();
-            if (!string.IsNullOrEmpty(text2))
+            string piece = texts[i].Trim();
+            if (!string.IsNullOrEmpty(piece))
             {
-                text2 = StripOverlap(text, text2);
-                if (!string.IsNullOrEmpty(text2))
+                piece = StripOverlap(merged, piece);
+                if (!string.IsNullOrEmpty(piece))
                 {
-                    text = text.TrimEnd() + " " + text2.TrimStart();
+                    merged = merged.TrimEnd() + " " + piece.TrimStart();
                 }
             }
         }
 
-        return text.Trim();
+        return merged.Trim();
     }
 
     private static string StripOverlap(string accumulated, string newText)
     {
         string[] accumWords = accumulated.Split(' ', StringSplitOptions.RemoveEmptyEntries);
-        string[] array = newText.Split(' ', StringSplitOptions.RemoveEmptyEntries);
-        int num = FindExactSuffixPrefixOverlap(accumWords, array);
-        if (num > 0)
+        string[] newWords = newText.Split(' ', StringSplitOptions.RemoveEmptyEntries);
+        int exactOverlap = FindExactSuffixPrefixOverlap(accumWords, newWords);
+        if (exactOverlap > 0)
         {
-            return string.Join(' ', array.Skip(num));
+            return string.Join(' ', newWords.Skip(exactOverlap));
         }
 
-        int num2 = FindFuzzyNgramOverlap(accumWords, array);
-        if (num2 > 0)
+        int fuzzyOverlap = FindFuzzyNgramOverlap(accumWords, newWords);
+        if (fuzzyOverlap > 0)
         {
-            return string.Join(' ', array.Skip(num2));
+            return string.Join(' ', newWords.Skip(fuzzyOverlap));
         }
 
         return newText;
@@ -263,21 +263,21 @@ public static class BatchAudioChunker
     {
         // Keeps the longest run of words where the end of the running text equals the start of the
         // new text, ignoring case.
-        int num = Math.Min(accumWords.Length, newWords.Length);
+        int maxOverlap = Math.Min(accumWords.Length, newWords.Length);
         int result = 0;
-        for (int i = 1; i <= num; i++)
+        for (int i = 1; i <= maxOverlap; i++)
         {
-            bool flag = true;
+            bool allMatch = true;
             for (int j = 0; j < i; j++)
             {
                 if (!string.Equals(accumWords[accumWords.Length - i + j], newWords[j], StringComparison.OrdinalIgnoreCase))
                 {
-                    flag = false;
+                    allMatch = false;
                     break;
                 }
             }
 
-            if (flag)
+            if (allMatch)
             {
                 result = i;
             }
@@ -298,34 +298,34 @@ public static class BatchAudioChunker
             return 0;
         }
 
-        int num = Math.Max(0, accumWords.Length - 40);
-        int num2 = Math.Min(newWords.Length, 40);
+        int accumSearchStart = Math.Max(0, accumWords.Length - 40);
+        int newSearchEnd = Math.Min(newWords.Length, 40);
         int result = 0;
-        for (int i = 0; i <= num2 - 4; i++)
+        for (int i = 0; i <= newSearchEnd - 4; i++)
         {
-            for (int j = num; j < accumWords.Length; j++)
+            for (int j = accumSearchStart; j < accumWords.Length; j++)
             {
                 if (!string.Equals(accumWords[j], newWords[i], StringComparison.OrdinalIgnoreCase))
                 {
                     continue;
                 }
 
-                int num3 = 0;
-                int num4 = j;
-                int num5 = i;
-                while (num4 < accumWords.Length && num5 < newWords.Length && string.Equals(accumWords[num4], newWords[num5], StringComparison.OrdinalIgnoreCase))
+                int runLength = 0;
+                int accumIndex = j;
+                int newIndex = i;
+                while (accumIndex < accumWords.Length && newIndex < newWords.Length && string.Equals(accumWords[accumIndex], newWords[newIndex], StringComparison.OrdinalIgnoreCase))
                 {
-                    num3++;
-                    num4++;
-                    num5++;
+                    runLength++;
+                    accumIndex++;
+                    newIndex++;
                 }
 
-                if (num3 >= 4 && i <= 2)
+                if (runLength >= 4 && i <= 2)
                 {
-                    int val = i + num3;
-                    if (val > result)
+                    int dropCount = i + runLength;
+                    if (dropCount > result)
                     {
-                        result = val;
+                        result = dropCount;
                     }
                 }
             }
@@ -345,44 +345,44 @@ public static class BatchAudioChunker
             return text;
         }
 
-        List<SentenceSpan> list = SplitIntoSentences(text);
-        if (list.Count < 3)
+        List<SentenceSpan> sentences = SplitIntoSentences(text);
+        if (sentences.Count < 3)
         {
             return text;
         }
 
-        List<SentenceSpan> list2 = new List<SentenceSpan>(list.Count);
-        SentenceSpan? left = null;
-        int num = 0;
-        int num2 = 0;
-        foreach (SentenceSpan item in list)
+        List<SentenceSpan> kept = new List<SentenceSpan>(sentences.Count);
+        SentenceSpan? previous = null;
+        int runLength = 0;
+        int droppedCount = 0;
+        foreach (SentenceSpan sentence in sentences)
         {
-            if (left.HasValue && string.Equals(item.Normalized, left.Value.Normalized, StringComparison.OrdinalIgnoreCase))
+            if (previous.HasValue && string.Equals(sentence.Normalized, previous.Value.Normalized, StringComparison.OrdinalIgnoreCase))
             {
-                num++;
-                if (num >= 3)
+                runLength++;
+                if (runLength >= 3)
                 {
-                    num2++;
+                    droppedCount++;
                     continue;
                 }
             }
             else
             {
-                num = 1;
-                left = item;
+                runLength = 1;
+                previous = sentence;
             }
 
-            list2.Add(item);
+            kept.Add(sentence);
         }
 
-        if (num2 == 0)
+        if (droppedCount == 0)
         {
             return text;
         }
 
         // Original spans keep their trailing spaces, so joining them with nothing between restores
         // the spacing.
-        return string.Join("", list2.Select((SentenceSpan s) => s.Original)).Trim();
+        return string.Join("", kept.Select(s => s.Original)).Trim();
     }
 
     /// <summary>
@@ -396,22 +396,22 @@ public static class BatchAudioChunker
             return false;
         }
 
-        int num = 0;
-        string text2 = null;
-        foreach (SentenceSpan item in SplitIntoSentences(text))
+        int runLength = 0;
+        string previousNormalized = null;
+        foreach (SentenceSpan sentence in SplitIntoSentences(text))
         {
-            if (text2 != null && string.Equals(item.Normalized, text2, StringComparison.OrdinalIgnoreCase))
+            if (previousNormalized != null && string.Equals(sentence.Normalized, previousNormalized, StringComparison.OrdinalIgnoreCase))
             {
-                num++;
-                if (num >= 3)
+                runLength++;
+                if (runLength >= 3)
                 {
                     return true;
                 }
             }
             else
             {
-                num = 1;
-                text2 = item.Normalized;
+                runLength = 1;
+                previousNormalized = sentence.Normalized;
             }
         }
 
@@ -424,86 +424,84 @@ public static class BatchAudioChunker
     /// </summary>
     private static List<SentenceSpan> SplitIntoSentences(string text)
     {
-        List<SentenceSpan> list = new List<SentenceSpan>();
-        int num = 0;
+        List<SentenceSpan> sentences = new List<SentenceSpan>();
+        int sentenceStart = 0;
         for (int i = 0; i < text.Length; i++)
         {
-            bool flag = false;
-            int num2 = i;
+            bool isSentenceEnd = false;
+            int sentenceEnd = i;
             if (text[i] == '。')
             {
-                num2 = i + 1;
-                while (num2 < text.Length && text[num2] == ' ')
+                sentenceEnd = i + 1;
+                while (sentenceEnd < text.Length && text[sentenceEnd] == ' ')
                 {
-                    num2++;
+                    sentenceEnd++;
                 }
 
-                flag = true;
+                isSentenceEnd = true;
             }
             else if (text[i] == '.' && i + 1 < text.Length && text[i + 1] == ' ')
             {
-                num2 = i + 2;
-                while (num2 < text.Length && text[num2] == ' ')
+                sentenceEnd = i + 2;
+                while (sentenceEnd < text.Length && text[sentenceEnd] == ' ')
                 {
-                    num2++;
+                    sentenceEnd++;
                 }
 
-                flag = true;
+                isSentenceEnd = true;
             }
 
-            if (flag)
+            if (isSentenceEnd)
             {
-                string text2 = text;
-                int num3 = num;
-                string text3 = text2.Substring(num3, num2 - num3);
-                string item = text3.Trim().TrimEnd('.', '。').Trim();
+                string original = text.Substring(sentenceStart, sentenceEnd - sentenceStart);
+                string normalized = original.Trim().TrimEnd('.', '。').Trim();
                 // Pieces shorter than three words are joined onto the previous sentence, so short
                 // fragments never count as a repeat.
-                if (item.Split(' ', StringSplitOptions.RemoveEmptyEntries).Length >= 3)
+                if (normalized.Split(' ', StringSplitOptions.RemoveEmptyEntries).Length >= 3)
                 {
-                    list.Add(new SentenceSpan
+                    sentences.Add(new SentenceSpan
                     {
-                        Original = text3,
-                        Normalized = item
+                        Original = original,
+                        Normalized = normalized
                     });
                 }
-                else if (list.Count > 0)
+                else if (sentences.Count > 0)
                 {
-                    SentenceSpan sentenceSpan = list[^1];
-                    list[^1] = new SentenceSpan
+                    SentenceSpan last = sentences[^1];
+                    sentences[^1] = new SentenceSpan
                     {
-                        Original = sentenceSpan.Original + text3,
-                        Normalized = sentenceSpan.Normalized + " " + item
+                        Original = last.Original + original,
+                        Normalized = last.Normalized + " " + normalized
                     };
                 }
                 else
                 {
-                    list.Add(new SentenceSpan
+                    sentences.Add(new SentenceSpan
                     {
-                        Original = text3,
-                        Normalized = item
+                        Original = original,
+                        Normalized = normalized
                     });
                 }
 
-                num = num2;
+                sentenceStart = sentenceEnd;
             }
         }
 
-        if (num < text.Length)
+        if (sentenceStart < text.Length)
         {
-            string text2 = text.Substring(num);
-            string text4 = text2.Trim().TrimEnd('.', '。').Trim();
-            if (text4.Length > 0)
+            string original = text.Substring(sentenceStart);
+            string normalized = original.Trim().TrimEnd('.', '。').Trim();
+            if (normalized.Length > 0)
             {
-                list.Add(new SentenceSpan
+                sentences.Add(new SentenceSpan
                 {
-                    Original = text2,
-                    Normalized = text4
+                    Original = original,
+                    Normalized = normalized
                 });
             }
         }
 
-        return list;
+        return sentences;
     }
 
     /// <summary>
@@ -512,21 +510,21 @@ public static class BatchAudioChunker
     /// </summary>
     private static SplitResult FindEagerlySplitPoint(byte[] pcm, int baseOffset, int splitZoneStartBytes, int hardLimitBytes)
     {
-        int num = pcm.Length - baseOffset;
-        int val = Math.Min(hardLimitBytes, num);
+        int available = pcm.Length - baseOffset;
+        int searchEnd = Math.Min(hardLimitBytes, available);
         // If the zone is shorter than one window, the cut falls at the start of the zone.
-        int num2 = splitZoneStartBytes;
-        float num3 = float.MaxValue;
-        for (int i = splitZoneStartBytes; i + 3200 <= val; i += 3200)
+        int bestOffset = splitZoneStartBytes;
+        float lowestRms = float.MaxValue;
+        for (int i = splitZoneStartBytes; i + AnalysisWindowBytes <= searchEnd; i += AnalysisWindowBytes)
         {
-            float num4 = ComputeWindowRms(pcm, baseOffset + i, 3200);
-            if (num4 < num3)
+            float rms = ComputeWindowRms(pcm, baseOffset + i, AnalysisWindowBytes);
+            if (rms < lowestRms)
             {
-                num3 = num4;
-                num2 = i + 1600;
+                lowestRms = rms;
+                bestOffset = i + 1600;
             }
 
-            if (num4 < 0.005f)
+            if (rms < SilenceRmsThreshold)
             {
                 return new SplitResult
                 {
@@ -538,33 +536,33 @@ public static class BatchAudioChunker
 
         return new SplitResult
         {
-            SplitOffset = num2,
+            SplitOffset = bestOffset,
             FoundSilence = false
         };
     }
 
     private static float ComputeWindowRms(byte[] pcm, int offset, int length)
     {
-        double num = 0.0;
-        int num2 = length / 2;
-        for (int i = 0; i < num2; i++)
+        double sumOfSquares = 0.0;
+        int sampleCount = length / 2;
+        for (int i = 0; i < sampleCount; i++)
         {
-            int num3 = offset + i * 2;
-            if (num3 + 1 >= pcm.Length)
+            int byteIndex = offset + i * 2;
+            if (byteIndex + 1 >= pcm.Length)
             {
                 break;
             }
 
-            short num4 = (short)(pcm[num3] | (pcm[num3 + 1] << 8));
-            num += (double)num4 * (double)num4;
+            short sample = (short)(pcm[byteIndex] | (pcm[byteIndex + 1] << 8));
+            sumOfSquares += (double)sample * sample;
         }
 
-        if (num2 <= 0)
+        if (sampleCount <= 0)
         {
             return 0f;
         }
 
         // The result is scaled to 0..1 of full scale, to compare with the 0.005 silence level.
-        return (float)Math.Sqrt(num / (double)num2) / 32768f;
+        return (float)Math.Sqrt(sumOfSquares / sampleCount) / 32768f;
     }
 }
