@@ -164,7 +164,7 @@ namespace BrasaVik.UI.Views.Settings
 
             var providerList = new ItemsControl
             {
-                ItemTemplate = new FuncDataTemplate<CustomProviderItemViewModel>((_, _) => (Control)XamlClosure_22.Build_2(serviceProvider)),
+                ItemTemplate = new FuncDataTemplate<CustomProviderItemViewModel>((_, _) => (Control)ProviderTemplates.BuildProviderEntry(serviceProvider)),
             };
             providerList.Bind(ItemsControl.ItemsSourceProperty, new Binding("Providers"));
 

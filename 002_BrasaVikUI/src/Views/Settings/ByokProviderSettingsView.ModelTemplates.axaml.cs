@@ -16,26 +16,26 @@ namespace BrasaVik.UI.Views.Settings
 {
     public partial class ByokProviderSettingsView : UserControl
     {
-        private partial class XamlClosure_22
+        private partial class ProviderTemplates
         {
             /// <summary>
             /// Plain templates that show the bound item itself as text.
             /// </summary>
-            public static object Build_3(IServiceProvider serviceProvider)
+            public static object BuildPresetItem(IServiceProvider serviceProvider)
             {
                 var textBlock = new TextBlock();
                 textBlock.Bind(TextBlock.TextProperty, new Binding());
                 return textBlock;
             }
 
-            public static object Build_4(IServiceProvider serviceProvider)
+            public static object BuildSelectedPreset(IServiceProvider serviceProvider)
             {
                 var textBlock = new TextBlock();
                 textBlock.Bind(TextBlock.TextProperty, new Binding());
                 return textBlock;
             }
 
-            public static object Build_5(IServiceProvider serviceProvider)
+            public static object BuildModelRow(IServiceProvider serviceProvider)
             {
                 var stackPanel = new StackPanel();
                 stackPanel.Spacing = 2;
@@ -70,8 +70,8 @@ namespace BrasaVik.UI.Views.Settings
                 // The dropdown entries and the closed picker each get their own template so the
                 // raw type string is never shown; both pass it through the localizing converter,
                 // and the closed one uses a smaller font.
-                typePicker.ItemTemplate = new FuncDataTemplate<string>((_, _) => (Control)Build_6(serviceProvider));
-                typePicker.SelectedItemTemplate = new FuncDataTemplate<string>((_, _) => (Control)Build_7(serviceProvider));
+                typePicker.ItemTemplate = new FuncDataTemplate<string>((_, _) => (Control)BuildModelTypeItem(serviceProvider));
+                typePicker.SelectedItemTemplate = new FuncDataTemplate<string>((_, _) => (Control)BuildSelectedModelType(serviceProvider));
 
                 var contextWindowInput = new NumericUpDown();
                 grid.Children.Add(contextWindowInput);
@@ -158,14 +158,14 @@ namespace BrasaVik.UI.Views.Settings
                 return stackPanel;
             }
 
-            public static object Build_6(IServiceProvider serviceProvider)
+            public static object BuildModelTypeItem(IServiceProvider serviceProvider)
             {
                 var textBlock = new TextBlock();
                 textBlock.Bind(TextBlock.TextProperty, new Binding { Converter = ModelTypeToLocalizedConverter.Instance });
                 return textBlock;
             }
 
-            public static object Build_7(IServiceProvider serviceProvider)
+            public static object BuildSelectedModelType(IServiceProvider serviceProvider)
             {
                 var textBlock = new TextBlock();
                 textBlock.Bind(TextBlock.TextProperty, new Binding { Converter = ModelTypeToLocalizedConverter.Instance });
@@ -173,12 +173,12 @@ namespace BrasaVik.UI.Views.Settings
                 return textBlock;
             }
 
-            public static object Build_9(IServiceProvider serviceProvider) => Build_7(serviceProvider);
+            public static object BuildSelectedNewModelType(IServiceProvider serviceProvider) => BuildSelectedModelType(serviceProvider);
 
             /// <summary>
             /// Same localized text as the picker's item template, without the smaller font.
             /// </summary>
-            public static object Build_8(IServiceProvider serviceProvider)
+            public static object BuildNewModelTypeItem(IServiceProvider serviceProvider)
             {
                 var textBlock = new TextBlock();
                 textBlock.Bind(TextBlock.TextProperty, new Binding { Converter = ModelTypeToLocalizedConverter.Instance });

@@ -20,13 +20,13 @@ namespace BrasaVik.UI.Views.Settings
 {
     public partial class ByokProviderSettingsView : Avalonia.Controls.UserControl
     {
-        private partial class XamlClosure_22
+        private partial class ProviderTemplates
         {
             /// <summary>
             /// Builds the content for one provider entry: a summary card and an edit form stacked
             /// in the same cell, with an 8-unit gap beneath the entry.
             /// </summary>
-            public static object Build_2(IServiceProvider a)
+            public static object BuildProviderEntry(IServiceProvider a)
             {
                 // Both cards are added to one Panel and overlap; only one is ever visible, because
                 // the summary binds IsVisible to !IsEditing and the editor to IsEditing.
@@ -109,8 +109,8 @@ namespace BrasaVik.UI.Views.Settings
                 presetPicker.Bind(FlyoutPicker.SelectedItemProperty, new Binding("SelectedPreset"));
                 // The list entries and the closed picker each use their own template, so a preset
                 // can look different in the dropdown than when it is selected.
-                presetPicker.ItemTemplate = CreateTemplate(typeof(string), Build_3, services);
-                presetPicker.SelectedItemTemplate = CreateTemplate(typeof(string), Build_4, services);
+                presetPicker.ItemTemplate = CreateTemplate(typeof(string), BuildPresetItem, services);
+                presetPicker.SelectedItemTemplate = CreateTemplate(typeof(string), BuildSelectedPreset, services);
                 quickSetup.Children.Add(presetPicker);
 
                 quickSetup.Children.Add(CreateTextButton("common.apply", "btn-ghost", "ApplyPresetCommand", services));
@@ -208,7 +208,7 @@ namespace BrasaVik.UI.Views.Settings
 
                 var models = new ItemsControl();
                 models.Bind(ItemsControl.ItemsSourceProperty, new Binding("Models"));
-                models.ItemTemplate = CreateTemplate(typeof(ProviderModelLineItem), Build_5, services);
+                models.ItemTemplate = CreateTemplate(typeof(ProviderModelLineItem), BuildModelRow, services);
                 section.Children.Add(models);
 
                 var newModel = new Grid
@@ -228,8 +228,8 @@ namespace BrasaVik.UI.Views.Settings
                 modelType.ItemsSource = CustomProviderItemViewModel.ModelTypeOptions;
                 modelType.Bind(FlyoutPicker.SelectedItemProperty, new Binding("NewModelType"));
                 SetTranslated(modelType, FlyoutPicker.WatermarkProperty, "common.selectPlaceholder", services);
-                modelType.ItemTemplate = CreateTemplate(typeof(string), Build_8, services);
-                modelType.SelectedItemTemplate = CreateTemplate(typeof(string), Build_9, services);
+                modelType.ItemTemplate = CreateTemplate(typeof(string), BuildNewModelTypeItem, services);
+                modelType.SelectedItemTemplate = CreateTemplate(typeof(string), BuildSelectedNewModelType, services);
                 newModel.Children.Add(modelType);
 
                 // The range limits what the spinner offers: for example 50,000 to 1,000,000 tokens

@@ -23,14 +23,14 @@ namespace BrasaVik.UI.Views.Settings{
     /// </summary>
     public partial class CommandMappingsDialog : Window
     {
-        private partial class XamlClosure_23
+        private partial class MappingRowTemplate
         {
             /// <summary>
             /// Builds one row of the mappings list. The row's DataContext is a single mapping item,
             /// and every plain Binding here resolves against that item. Commands are the exception:
             /// they come from the dialog's view model through BindDialogCommand.
             /// </summary>
-            public static global::System.Object Build_5(global::System.IServiceProvider serviceProvider)
+            public static global::System.Object BuildMappingListRow(global::System.IServiceProvider serviceProvider)
             {
                 var rootProvider = (IRootObjectProvider?)serviceProvider.GetService(typeof(IRootObjectProvider));
                 // The tap handler lives on the dialog instance, so the root object must be this
@@ -166,7 +166,7 @@ namespace BrasaVik.UI.Views.Settings{
             }
 
             /// <summary>
-            /// The column must match the ColumnDefinitions built in Build_5. An index past the last
+            /// The column must match the ColumnDefinitions built in BuildMappingListRow. An index past the last
             /// column is clamped by Grid into the last column, where it would overlap the delete
             /// button.
             /// </summary>

@@ -21,8 +21,8 @@ namespace BrasaVik.UI.Views.Settings;
 /// </summary>
 public partial class CommandMappingsDialog : Window
 {
-    /// <summary>Mapping row template (XamlClosure_23.Build_5), which finds this dialog as its root object.</summary>
-    private Control BuildMappingItem() => (Control)XamlClosure_23.Build_5(new DialogRoot(this));
+    /// <summary>Mapping row template (MappingRowTemplate.BuildMappingListRow), which finds this dialog as its root object.</summary>
+    private Control BuildMappingItem() => (Control)MappingRowTemplate.BuildMappingListRow(new DialogRoot(this));
 
     // Escape leaves the edit form first, and closes the dialog only when no edit is open.
     private void OnDialogKeyDown(object? sender, KeyEventArgs e)

@@ -16,14 +16,14 @@ namespace BrasaVik.UI.Views.Settings {
     /// </summary>
     public partial class HandsFreeSettingsView : global::Avalonia.Controls.UserControl {
         
-        private partial class XamlClosure_33 {
+        private partial class MappingTemplates {
             
             /// <summary>
             /// Builds one mapping card: icon column, phrase and preview stack, then the type label.
             /// Every data binding is resolved by reflection against the item's data context at
             /// runtime, so a renamed property leaves its text empty instead of failing the build.
             /// </summary>
-            public static object Build_5(IServiceProvider param) {
+            public static object BuildMappingCard(IServiceProvider param) {
                 var border = new Border {
                     BorderThickness = new Thickness(1, 1, 1, 1),
                     Padding = new Thickness(12, 8, 12, 8),
@@ -110,7 +110,7 @@ namespace BrasaVik.UI.Views.Settings {
             /// <summary>
             /// Option row: the item's own text followed by a badge.
             /// </summary>
-            public static object Build_6(IServiceProvider param) {
+            public static object BuildOptionRow(IServiceProvider param) {
                 var panel = new StackPanel {
                     Orientation = Orientation.Horizontal,
                     Spacing = 6,
@@ -142,7 +142,7 @@ namespace BrasaVik.UI.Views.Settings {
                 return panel;
             }
             
-            public static object Build_7(IServiceProvider param) {
+            public static object BuildItemText(IServiceProvider param) {
                 var text = new TextBlock();
                 // A compiled binding with no path, which also shows the item itself.
                 text.Bind(TextBlock.TextProperty, new CompiledBindingExtension().ProvideValue(param));
@@ -152,19 +152,19 @@ namespace BrasaVik.UI.Views.Settings {
             /// <summary>
             /// These three templates are identical and each shows only DisplayName.
             /// </summary>
-            public static object Build_8(IServiceProvider param) {
+            public static object BuildDisplayNameItem1(IServiceProvider param) {
                 var text = new TextBlock();
                 text.Bind(TextBlock.TextProperty, new ReflectionBinding("DisplayName"));
                 return text;
             }
             
-            public static object Build_9(IServiceProvider param) {
+            public static object BuildDisplayNameItem2(IServiceProvider param) {
                 var text = new TextBlock();
                 text.Bind(TextBlock.TextProperty, new ReflectionBinding("DisplayName"));
                 return text;
             }
             
-            public static object Build_10(IServiceProvider param) {
+            public static object BuildDisplayNameItem3(IServiceProvider param) {
                 var text = new TextBlock();
                 text.Bind(TextBlock.TextProperty, new ReflectionBinding("DisplayName"));
                 return text;

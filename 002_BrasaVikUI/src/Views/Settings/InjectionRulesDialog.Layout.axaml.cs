@@ -45,7 +45,7 @@ namespace BrasaVik.UI.Views.Settings
             ExtendClientAreaToDecorationsHint = true;
             ExtendClientAreaTitleBarHeightHint = 38;
             BindResource(this, BackgroundProperty, "Bg");
-            ((ResourceDictionary)Resources).AddDeferred("IconChevU", provider => XamlClosure_37.Build_1(provider!));
+            ((ResourceDictionary)Resources).AddDeferred("IconChevU", provider => RuleTemplates.BuildChevronUpIcon(provider!));
 
             AddStyles();
 
@@ -436,7 +436,7 @@ namespace BrasaVik.UI.Views.Settings
             // passed with the null-forgiving operator even though the parameter is nullable.
             var rulesList = new ItemsControl
             {
-                ItemTemplate = new FuncDataTemplate<InjectionRuleItemViewModel>((_, _) => (Control)XamlClosure_37.Build_2(services!))
+                ItemTemplate = new FuncDataTemplate<InjectionRuleItemViewModel>((_, _) => (Control)RuleTemplates.BuildRuleCard(services!))
             };
             rulesList.Bind(ItemsControl.ItemsSourceProperty, new Binding("Rules"));
             listPanel.Children.Add(rulesList);

@@ -15,14 +15,14 @@ namespace BrasaVik.UI.Views.Settings
 {
     public partial class InjectionRulesDialog : Window
     {
-        private partial class XamlClosure_37
+        private partial class RuleTemplates
         {
             /// <summary>
             /// Builds one rule row as a card: name and details on the left, then mode chip, enable
             /// switch and action buttons. Every binding without a source resolves against the rule
             /// the row shows.
             /// </summary>
-            public static object Build_2(IServiceProvider serviceProvider)
+            public static object BuildRuleCard(IServiceProvider serviceProvider)
             {
                 var card = new Border();
                 card.Classes.Add("card-v2");

@@ -12,9 +12,9 @@ public partial class InjectionRulesDialog : Window
 {
     private void InitializeComponent() => BuildLayout(null);
 
-    private partial class XamlClosure_37
+    private partial class RuleTemplates
     {
-        public static object Build_1(IServiceProvider _) => Avalonia.Media.StreamGeometry.Parse("M6 15l6-6 6 6");
+        public static object BuildChevronUpIcon(IServiceProvider _) => Avalonia.Media.StreamGeometry.Parse("M6 15l6-6 6 6");
     }
 
     public PixelPoint? MonitorAnchor { get; set; }
