@@ -2,7 +2,7 @@
 # Stands in for a desktop (display, tray, browser) with a microphone and the vendor platform: runs the program here.
 #   bash stubs/run-here.sh            Xvfb + openbox when there is no $DISPLAY, the microphone FIFO (stubs/alsa),
 #                                     the platform stand-in on 127.0.0.1:41951 (web :41952), the models that can
-#                                     be had, then `dotnet run --project 002_BrasaVikUI` pointed at the stand-ins.
+#                                     be had, then `dotnet run --project BrasaVik.UI` pointed at the stand-ins.
 #   bash stubs/run-here.sh say TEXT   speaks TEXT (espeak-ng) into the running program's microphone.
 #   bash stubs/run-here.sh tray       clicks the program's tray icon (the tray stand-in, stubs/tray-host): its menu opens.
 #   bash stubs/run-here.sh signin EMAIL  signs in as EMAIL on the sign-in page the program last opened (stubs/xdg-open
@@ -29,7 +29,7 @@ if [ "${1:-}" = signin ]; then
   url=$(grep '/auth/desktop?' "$run/opened" | tail -1) || { echo "no sign-in page was opened (Account > Sign in)" >&2; exit 1; }
   link=$(curl -sfG "$url" --data-urlencode "email=${2:?usage: run-here.sh signin EMAIL}" -o /dev/null -w '%{redirect_url}')
   echo "$link"
-  exec dotnet run --no-build --project "$root/002_BrasaVikUI" -- "$link"
+  exec dotnet run --no-build --project "$root/BrasaVik.UI" -- "$link"
 fi
 
 pids=()
@@ -92,4 +92,4 @@ export BRASAVIK_ALLOW_API_ENVIRONMENT=1
 # The browser: the xdg-open stand-in records the URLs the program opens.
 export PATH="$root/stubs/xdg-open:$PATH"
 : >"$run/opened"
-dotnet run --project "$root/002_BrasaVikUI"
+dotnet run --project "$root/BrasaVik.UI"

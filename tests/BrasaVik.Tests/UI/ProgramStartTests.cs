@@ -40,7 +40,7 @@ public class ProgramProcessStartTests
         foreach (var (name, value) in env) psi.Environment[name] = value;
         // The program as built next to this test build (same configuration).
         var config = new DirectoryInfo(AppContext.BaseDirectory).Parent!.Name;
-        psi.ArgumentList.Add(Path.Combine(UiSession.RepoRoot, "002_BrasaVikUI", "bin", config, "net10.0", "BrasaVik.dll"));
+        psi.ArgumentList.Add(Path.Combine(UiSession.RepoRoot, "BrasaVik.UI", "bin", config, "net10.0", "BrasaVik.dll"));
         foreach (var a in args) psi.ArgumentList.Add(a);
         foreach (var (name, dir) in UiSession.HomeVariables(home)) psi.Environment[name] = dir;
         var p = Process.Start(psi)!;

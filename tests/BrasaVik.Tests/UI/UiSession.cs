@@ -47,7 +47,7 @@ public static class UiSession
 
     public static IServiceProvider Services => App.Services!;
 
-    public static string UiSource => Path.Combine(RepoRoot, "002_BrasaVikUI", "src");
+    public static string UiSource => Path.Combine(RepoRoot, "BrasaVik.UI", "src");
 
     public static string RepoRoot
     {
