@@ -1864,7 +1864,7 @@ public partial class MainViewModel : ViewModelBase
         });
     }
 
-    /// <summary>Surface saved microphone availability issues (PA-2026-09-28).</summary>
+    /// <summary>Surface saved microphone availability issues.</summary>
     private void OnAudioInputUnavailable(AudioInputUnavailableEvent e)
     {
         Avalonia.Threading.Dispatcher.UIThread.Post(() =>
@@ -1983,7 +1983,7 @@ public partial class MainViewModel : ViewModelBase
         catch (FormatException) { return template; }
     }
 
-    /// <summary>Surface model selection problems with a one-click fix (PA-2026-09-28).</summary>
+    /// <summary>Surface model selection problems with a one-click fix.</summary>
     private void OnModelError(ModelErrorEvent e)
     {
         Avalonia.Threading.Dispatcher.UIThread.Post(() =>
