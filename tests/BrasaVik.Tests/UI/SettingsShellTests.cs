@@ -140,7 +140,7 @@ public class SettingsShellTests
         var vm = SettingsUi.Vm;
         var before = vm.General.TeamDictionaryEnabled;
         SettingsUi.Click(SettingsUi.Find<CheckBox>(SettingsUi.Find<GeneralSettingsView>(window), c => c.Content as string == "Team dictionary"));
-        vm.ConfigurationSubTabIndex = 2;
+        vm.ConfigurationSubTabIndex = 1;
         await SettingsUi.PumpUntil(() => false, 300);
         vm.ConfigurationSubTabIndex = 0;
         await SettingsUi.PumpUntil(() => false, 300);
