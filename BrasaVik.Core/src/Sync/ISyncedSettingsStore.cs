@@ -10,8 +10,8 @@ public interface ISyncedSettingsStore
     /// </summary>
     event EventHandler? ExternalChangeApplied;
     Task<SyncedSettingsData> LoadAsync(CancellationToken ct = default);
-    /// <summary>As LoadAsync, but throws on a decrypt failure instead of returning defaults, so the sync service never mistakes an unreadable store for "empty" and overwrites the platform snapshot.</summary>
-    Task<SyncedSettingsData> TryLoadForSyncAsync(CancellationToken ct = default);
+    /// <summary>As LoadAsync, but null when there is no file yet instead of the empty defaults, so the sync service never mistakes a missing store for "empty" and overwrites the platform snapshot.</summary>
+    Task<SyncedSettingsData?> TryLoadForSyncAsync(CancellationToken ct = default);
     /// <summary>
     /// Local save; a successful save is what drives the local change signal.
     /// </summary>
