@@ -136,9 +136,6 @@ public partial class PersonalContextViewModel : ObservableObject
             var data = await _store.LoadAsync();
             data.GlobalLayerMaster = GlobalLayerMaster;
             data.PersonalContext = PersonalContext;
-            // Opt in to cloud sync for both the personal context and the custom vocabulary.
-            data.PersonalContextCloud = true;
-            data.CustomVocabularyCloud = true;
             await _store.SaveAsync(data);
             SaveFailed = false;
             // The snapshot is taken only after the store write returns, so a throwing save leaves

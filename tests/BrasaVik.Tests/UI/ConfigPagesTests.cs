@@ -147,11 +147,16 @@ public class ConfigPagesTests
         var page = SettingsUi.Find<PersonalContextSettingsView>(window);
         var text = SettingsUi.Find<TextBox>(page, t => t.AcceptsReturn);
         var context = $"I write release notes for BrasaVik ({Guid.NewGuid():N})";
+        // Sharing the context with cloud providers is off (as synced from another device); saving keeps it off.
+        var stored = await store.LoadAsync();
+        stored.PersonalContextCloud = false;
+        await store.SaveAsync(stored);
 
         text.Text = context;
         SettingsUi.Click(SettingsUi.ButtonFor(page, vm.SaveCommand));
         await SettingsUi.PumpUntil(() => !vm.IsDirty);
         Assert.Equal(context, (await store.LoadAsync()).PersonalContext);
+        Assert.False((await store.LoadAsync()).PersonalContextCloud);
 
         text.Text = "draft that is thrown away";
         SettingsUi.Click(SettingsUi.ButtonFor(page, vm.CancelCommand));
