@@ -108,7 +108,7 @@ public class DeepFilterModelManager : IDeepFilterModelManager
     /// Attempt to extract the model from the embedded assembly resource.
     /// Returns true if extraction succeeded, false if the resource was not found.
     /// </summary>
-    private bool TryExtractEmbeddedModel(IProgress<float>? progress)
+    public bool TryExtractEmbeddedModel(IProgress<float>? progress)
     {
         var assembly = typeof(DeepFilterModelManager).Assembly;
 

@@ -84,7 +84,7 @@ public class ModelDownloadOrchestrator
         {
             try
             {
-                await dfManager.DownloadModelAsync(null, default);
+                dfManager.TryExtractEmbeddedModel(null);
             }
             catch (Exception ex)
             {

@@ -1,3 +1,5 @@
+using System.Net;
+using System.Net.Sockets;
 using Avalonia.Controls;
 using Avalonia.Input;
 using Avalonia.Threading;
@@ -252,6 +254,38 @@ public class AudioPageTests(AlsaMicFixture mic)
         SettingsUi.Click(SettingsUi.ButtonFor(page, vm.SavePageCommand));
         await SettingsUi.PumpUntil(() => !vm.IsDirty);
         Assert.Equal(!stored, (await settings.LoadAsync()).WhisperModeEnabled);
+    });
+
+    [Fact]
+    public Task Turning_on_noise_suppression_without_its_model_asks_before_any_download() => UiSession.RunAsync(async () =>
+    {
+        var window = await ConfigPagesTests.OpenConfigAsync(2);
+        var vm = SettingsUi.Vm.Audio;
+        // Requests to other machines go to this proxy, which never answers.
+        var proxy = new TcpListener(IPAddress.Loopback, 0);
+        proxy.Start();
+        var direct = HttpClient.DefaultProxy;
+        HttpClient.DefaultProxy = new WebProxy($"http://127.0.0.1:{((IPEndPoint)proxy.LocalEndpoint).Port}", BypassOnLocal: true);
+        try
+        {
+            using var opened = new OpenedWindows();
+            var loc = UiSession.Services.GetRequiredService<BrasaVik.Abstractions.Localization.ILocalizationService>();
+            var header = loc.GetString("settings.audio.noiseSuppression");
+            var toggle = SettingsUi.Find<SettingsRow>(window, r => r.Header == header).GetVisualDescendants().OfType<ToggleSwitch>().Single();
+            SettingsUi.Click(toggle);
+            var ask = await opened.WaitAsync<Window>(w => w.Title == loc.GetString("dialog.deepFilter.consent.title"));
+            Assert.False(proxy.Pending());
+            SettingsUi.Click(SettingsUi.Find<Button>(ask, b => b.Content as string == loc.GetString("common.cancel")));
+            await SettingsUi.PumpUntil(() => !ask.IsVisible);
+            Assert.False(vm.DeepFilterEnabled);
+            Assert.False(toggle.IsChecked);
+            Assert.False(vm.IsDirty);
+        }
+        finally
+        {
+            HttpClient.DefaultProxy = direct;
+            proxy.Stop();
+        }
     });
 }
 

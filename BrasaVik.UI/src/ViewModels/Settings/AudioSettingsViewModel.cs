@@ -351,8 +351,7 @@ public partial class AudioSettingsViewModel : ViewModelBase, ISettingsPage
     {
         try
         {
-            await modelManager.DownloadModelAsync();
-            if (modelManager.IsModelDownloaded())
+            if (await Task.Run(() => modelManager.TryExtractEmbeddedModel(null)))
                 return; // extracted from bundle — no network needed
         }
         catch
