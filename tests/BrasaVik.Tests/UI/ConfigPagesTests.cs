@@ -157,8 +157,9 @@ public class ConfigPagesTests
         text.Text = context;
         SettingsUi.Click(SettingsUi.ButtonFor(page, vm.SaveCommand));
         await SettingsUi.PumpUntil(() => !vm.IsDirty);
-        Assert.Equal(context, (await store.LoadAsync()).PersonalContext);
-        Assert.False((await store.LoadAsync()).PersonalContextCloud);
+        var saved = await store.LoadAsync();
+        Assert.Equal(context, saved.PersonalContext);
+        Assert.False(saved.PersonalContextCloud);
 
         text.Text = "draft that is thrown away";
         SettingsUi.Click(SettingsUi.ButtonFor(page, vm.CancelCommand));
